@@ -1,0 +1,5 @@
+namespace QuaraLia.Services.Reputation;
+/// <summary>
+/// Records which party approved a reputation transition.
+/// </summary>
+public enum TransitionApprover { Manager, User, System }

@@ -1,0 +1,17 @@
+using System.Text.Json;
+namespace QuaraLia.Services.Tools;
+/// <summary>
+/// Wave 8 / Task 8.2: one entry in the bounded registry. `ParametersSchemaJson`
+/// is the model-facing JSON schema fragment for arguments; `ExecuteAsync`
+/// receives the already-parsed argument object plus a scoped context.
+/// </summary>
+public interface ITool
+{
+    string Name { get; }
+    string Description { get; }
+    string ParametersSchemaJson { get; }
+    /// <summary>
+    /// args is already parsed; tools read it against their own ParametersSchemaJson.
+    /// </summary>
+    Task<ToolExecutionResult> ExecuteAsync(JsonElement args, ToolExecutionContext context, CancellationToken ct);
+}

@@ -1,0 +1,72 @@
+namespace QuaraLia.Core.Infrastructure;
+
+public static class PathHelper
+{
+    /// <summary>Sidebar label for unnumbered one-time tabs.</summary>
+    public const string OneTimeDisplayLabel = "One-time";
+
+    /// <summary>
+    /// Computed on every access, not cached.
+    /// </summary>
+    public static string ScratchFolderPath =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuaraLia", "Scratch");
+
+    public static string CreateOneTimeWorkFolder()
+    {
+        // A new random folder on each call, so two one-time chats never share a work folder.
+        var path = Path.Combine(ScratchFolderPath, "one-time-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    /// <summary>
+    /// Returns true if the path is the Scratch folder itself or inside it
+    /// (e.g. temp upload subfolders).
+    /// </summary>
+    public static bool IsScratchPath(this string path) =>
+        !string.IsNullOrEmpty(path) && (path.PathEqualsSafe(ScratchFolderPath) || path.IsSubPathOfSafe(ScratchFolderPath));
+
+    /// <summary>
+    /// Removes every trailing separator; a bare root such as "C:\" becomes "C:".
+    /// </summary>
+    public static string NormalizePath(this string path) => path.TrimEnd('\\', '/');
+
+    /// <summary>
+    /// Comparison is case-insensitive and treats '/' and '\' alike after full-path expansion.
+    /// </summary>
+    public static bool PathEquals(this string path, string other) =>
+        string.Equals(
+            Path.GetFullPath(path).Replace('/', '\\').NormalizePath(),
+            Path.GetFullPath(other).Replace('/', '\\').NormalizePath(),
+            StringComparison.OrdinalIgnoreCase);
+
+    public static bool PathEqualsSafe(this string path, string other)
+    {
+        try { return path.PathEquals(other); }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or System.IO.PathTooLongException or System.Security.SecurityException)
+        {
+            // Falls back to a raw case-insensitive string comparison when the path cannot be
+            // expanded.
+            return string.Equals(path, other, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+
+    public static bool IsSubPathOf(this string path, string parent)
+    {
+        // The appended separator stops "C:\ab" from counting as inside "C:\a".
+        var normalizedPath = Path.GetFullPath(path).Replace('/', '\\').NormalizePath() + '\\';
+        var normalizedParent = Path.GetFullPath(parent).Replace('/', '\\').NormalizePath() + '\\';
+        // A path equal to its parent is not a sub-path.
+        return normalizedPath.StartsWith(normalizedParent, StringComparison.OrdinalIgnoreCase) && !normalizedPath.Equals(normalizedParent, StringComparison.OrdinalIgnoreCase);
+    }
+
+    public static bool IsSubPathOfSafe(this string path, string parent)
+    {
+        try { return path.IsSubPathOf(parent); }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or System.IO.PathTooLongException or System.Security.SecurityException)
+        {
+            // An unparseable path counts as outside the parent.
+            return false;
+        }
+    }
+}

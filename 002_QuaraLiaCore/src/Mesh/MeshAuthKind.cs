@@ -1,0 +1,10 @@
+namespace QuaraLia.Core.Mesh;
+
+/// <summary>
+/// Records how the caller authenticated, which handlers receive through the connection context.
+/// </summary>
+public enum MeshAuthKind
+{
+    LoopbackPaired,
+    RelayMachine,
+}

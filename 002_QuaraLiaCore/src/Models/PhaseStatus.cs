@@ -1,0 +1,15 @@
+namespace QuaraLia.Core.Models;
+
+public enum PhaseStatus
+{
+    Pending,
+    InProgress,
+    InReview,
+    Done,
+    Failed,
+    /// <summary>
+    /// Terminal state once the review-round cap is hit without consensus; it is distinct from
+    /// Failed.
+    /// </summary>
+    MaxReviewReached
+}

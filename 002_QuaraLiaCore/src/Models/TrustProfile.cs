@@ -1,0 +1,16 @@
+namespace QuaraLia.Core.Models;
+
+
+/// <summary>
+/// Feature 23: Trust profile lifecycle (replaces boolean v1.6).
+/// </summary>
+public enum TrustProfile
+{
+    /// <summary>
+    /// Disqualified is the last state listed in the lifecycle.
+    /// </summary>
+    New,
+    Probationary,
+    TrustedExecutor,
+    Disqualified,
+}

@@ -1,0 +1,37 @@
+using QuaraLia.Core.Models;
+
+namespace QuaraLia.Core.Services;
+
+/// <summary>
+/// The TeamTabView's state source (seam narrowing the concrete
+/// <c>OrchestratorService</c>). Means: the orchestration
+/// service publishes an event stream + accessors; the view observes and
+/// reads. Producer/consumer one-directional; tests fake the interface.
+/// </summary>
+public interface ITeamOrchestrationSource
+{
+    /// <summary>
+    /// Subscribers may be called off the UI thread; the view marshals them itself if needed.
+    /// </summary>
+    event Action<OrchestratorState> OnStateChanged;
+    event Action<string, string> OnActiveTaskChangedV2;
+    event Action<IReadOnlyList<SessionHealthInfo>> OnHealthSnapshot;
+    event Action<bool> OnSoftPauseRequested;
+
+    OrchestratorState State { get; }
+    /// <summary>
+    /// One entry per worker, pairing its state with the project it is working on.
+    /// </summary>
+    List<(OrchestratorState State, string ProjectName)> GetWorkerActivity();
+    int GetQueuedCount();
+
+    void Run();
+    void Resume();
+    void SoftPause();
+    /// <summary>
+    /// Cancels a soft pause that was requested but not yet applied.
+    /// </summary>
+    void ClearPendingSoftPause();
+    void HardPause();
+    void NotifyNewWork();
+}
