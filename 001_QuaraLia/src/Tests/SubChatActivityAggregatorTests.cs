@@ -1,4 +1,5 @@
 using QuaraLia.Core.Abstractions;
+using QuaraLia.Core.Models;
 using QuaraLia.ViewModels;
 
 namespace QuaraLia.Tests;
@@ -124,5 +125,30 @@ public class SubChatActivityAggregatorTests
     {
         public bool IsActive { get; init; }
         public bool NeedsEscalation { get; init; }
+
+        // The aggregator reads only the two flags above.
+        public string Id => "";
+        public string Title => "";
+        public SubChatItemType Type => SubChatItemType.Script;
+        public DateTime StartTime => default;
+        public string ProjectName => "";
+        public SubChatItemStatus Status => SubChatItemStatus.Running;
+        public string StatusIcon => "";
+        public bool IsRunning => IsActive;
+        public string ElapsedText => "";
+        public string OutputPreview => "";
+        public string ReviewRoundText => "";
+        public string Description => "";
+        public string EscalationMessage => "";
+        public string? CreatedByChatId => null;
+        public string? ParentChatKey => null;
+        public bool IsSessionActive => false;
+        public bool IsReviewFixSession => false;
+        public int SessionMessageCount => 0;
+        public IReadOnlyList<IMessage> SessionOrReviewMessages => Array.Empty<IMessage>();
+        public void ClearEscalation() { }
+        public bool RequestEscalationResponse(string userResponse) => false;
+        public void SendMessageToSession(string text) { }
+        public void StopSession() { }
     }
 }

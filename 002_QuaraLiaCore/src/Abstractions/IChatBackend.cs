@@ -54,14 +54,23 @@ public interface IChatBackend : IDisposable
     event Action<int> OnStreamStalled;   // fires with seconds of silence
     event Action OnStreamResumed;        // fires when data starts flowing again after a stall
 
+    event Action<string, string, string, string> OnForeignUserMessage;   // text, messageId, kind, corr
+    event Action<string> OnLocalUserMessageSent;
+    event Action<string> OnTurnUndelivered;
+    event Action<CliBackgroundTask> OnBackgroundTaskStarted;
+    event Action<string, int?, int?, double?, string?> OnBackgroundTaskProgress;
+    event Action<string, string, string> OnBackgroundTaskUpdated;
+    event Action<string, string, string, string, string?> OnBackgroundTaskNotification;
+    event Action<IReadOnlyList<CliBackgroundTask>> OnBackgroundTasksChanged;
+
     string EffortLevel { get; set; }
 
     /// <summary>
     /// attachments may be null when the message carries no files.
     /// </summary>
-    bool SendMessage(string text, List<FileAttachment>? attachments = null);
+    bool SendMessage(string text, List<FileAttachment>? attachments = null, string? cliText = null, bool systemTrigger = false);
 
-    void Cancel();
+    void Cancel(bool isUserCancel);
 
     /// <summary>
     /// Only requestId and behavior are required; the other reply fields default to null.

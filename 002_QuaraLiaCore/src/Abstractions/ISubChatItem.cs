@@ -34,6 +34,13 @@ public interface ISubChatItem
 
     string EscalationMessage { get; }
 
+    /// <summary>Running or awaiting the user's response.</summary>
+    bool IsActive { get; }
+
+    string? CreatedByChatId { get; }
+
+    string? ParentChatKey { get; }
+
     bool IsSessionActive { get; }
 
     bool IsReviewFixSession { get; }

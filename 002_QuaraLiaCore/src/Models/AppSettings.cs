@@ -146,7 +146,7 @@ public class AppSettings
     /// comfortable.
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter<LimitControlMode>))]
-    public LimitControlMode LimitControlMode { get; set; } = LimitControlMode.Observe;
+    public LimitControlMode LimitControlMode { get; set; } = LimitControlMode.Manual;
 
     /// <summary>Headroom reserve for the short (5h) window: this percentage of
     /// sessionLimit is NEVER handed to automated work — the cognit executor's

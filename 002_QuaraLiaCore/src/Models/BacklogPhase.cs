@@ -45,7 +45,7 @@ public class BacklogPhase
     public int ReviewRoundsCompleted { get; set; }
 
     /// <summary>
-    /// Examples: MaxReviewReached with 3 rounds gives 3. Completed or Escalated with 0 rounds gives
+    /// Examples: MaxReviewReached with 3 rounds gives 3. Done or Escalated with 0 rounds gives
     /// 1. Any other status with 2 rounds gives 3. Pending or Failed with 0 rounds gives 0. Once at
     /// least one round is counted, or the phase is approved or escalated, one more execution than
     /// the round count is reported, except at the cap.
@@ -53,7 +53,7 @@ public class BacklogPhase
     public static int ComputeReviewerExecutions(PhaseStatus status, int reviewRoundsCompleted) =>
         status == PhaseStatus.MaxReviewReached
             ? reviewRoundsCompleted                          // cap-out: no extra invocation past the last counted round
-            : (reviewRoundsCompleted > 0 || status is PhaseStatus.Completed or PhaseStatus.Escalated) ? reviewRoundsCompleted + 1
+            : (reviewRoundsCompleted > 0 || status is PhaseStatus.Done or PhaseStatus.Escalated) ? reviewRoundsCompleted + 1
             : 0;
 
     public int ReviewerExecutions => ComputeReviewerExecutions(Status, ReviewRoundsCompleted);
@@ -69,10 +69,10 @@ public class BacklogPhase
     public string? PendingReviewFeedback { get; set; }
     public string? PendingReviewCriticalSnippet { get; set; }
 
-    /// <summary>True for every TERMINAL PhaseStatus — Completed (approved), Failed, or
+    /// <summary>True for every TERMINAL PhaseStatus — Done (approved), Failed, or
     /// Escalated — i.e. a round the review loop has fully decided.</summary>
     public static bool IsTerminalStatus(PhaseStatus status) =>
-        status is PhaseStatus.Completed or PhaseStatus.Failed or PhaseStatus.Escalated;
+        status is PhaseStatus.Done or PhaseStatus.Failed or PhaseStatus.Escalated;
 
     /// <summary>When true the Developer's prior code is kept and the next Start
     /// resumes directly at the final review round instead of re-running

@@ -271,11 +271,11 @@ public static class FeatureTimings
             // Phases never started are skipped and do not count toward any.
             if (p?.StartedAt is not DateTime s) { continue; }
             DateTime end;
-            // A phase with no CompletedAt that is neither Running nor Reviewing contributes
+            // A phase with no CompletedAt that is neither InProgress nor InReview contributes
             // nothing and does not set any.
             if (p.CompletedAt is DateTime c)
                 end = c;
-            else if (p.Status is PhaseStatus.Running or PhaseStatus.Reviewing)
+            else if (p.Status is PhaseStatus.InProgress or PhaseStatus.InReview)
                 end = asOf;
             else
                 continue;

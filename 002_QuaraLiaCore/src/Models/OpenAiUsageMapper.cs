@@ -17,20 +17,24 @@ public static class OpenAiUsageMapper
         // gives cached 1000 and input 0.
         var cached = Math.Clamp(usage.CachedTokens ?? 0, 0, Math.Max(0, usage.PromptTokens));
 
-        // Cache-write counts and durations are always 0 from this mapper.
+        // Cache-write counts and the last-call context footprint are always 0 from this mapper.
         return new ResultData(
-            Result: null,
-            ModelUsed: model,
+            SessionId: null,
+            Model: model,
             InputTokens: Math.Max(0, usage.PromptTokens - cached),
             OutputTokens: Math.Max(0, usage.CompletionTokens),
             CacheReadTokens: cached,
-            CacheWriteTokens: 0,
-            CacheWrite5mTokens: 0,
-            CacheWrite1hTokens: 0,
-            DurationMs: 0,
-            DurationApiMs: 0,
+            CacheCreationTokens: 0,
+            ContextWindow: 0,
+            LastCallInputTokens: 0,
+            LastCallCacheReadTokens: 0,
+            LastCallCacheCreationTokens: 0,
+            LastCallOutputTokens: 0,
             IsError: false,
-            StopReason: null,
-            ReasoningTokens: Math.Max(0, usage.ReasoningTokens ?? 0));
+            RetryTokenDelta: null,
+            ResultText: null)
+        {
+            ReasoningTokens = Math.Max(0, usage.ReasoningTokens ?? 0),
+        };
     }
 }

@@ -11,5 +11,7 @@ public enum PhaseStatus
     /// Terminal state once the review-round cap is hit without consensus; it is distinct from
     /// Failed.
     /// </summary>
-    MaxReviewReached
+    MaxReviewReached,
+    /// <summary>Terminal state of a phase handed to the user instead of being approved or failed.</summary>
+    Escalated
 }

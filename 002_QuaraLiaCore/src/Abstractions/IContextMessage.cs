@@ -1,0 +1,10 @@
+namespace QuaraLia.Core.Abstractions;
+
+public interface IContextMessage
+{
+    MessageRole Role { get; }
+
+    string Text { get; }
+
+    bool IsArchived { get; }
+}

@@ -1,0 +1,6 @@
+namespace QuaraLia.Core.Abstractions;
+
+public interface IProjectActivitySource
+{
+    ActivityListResult GetActivity(string? projectFilter);
+}

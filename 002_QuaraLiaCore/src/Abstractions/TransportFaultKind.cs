@@ -1,0 +1,9 @@
+namespace QuaraLia.Core.Abstractions;
+
+public enum TransportFaultKind
+{
+    HostTimeout,
+    ConnectionLost,
+    BackendDisposed,
+    HostError
+}

@@ -1,0 +1,7 @@
+namespace QuaraLia.Core.Abstractions;
+
+public enum TransportFaultOrigin
+{
+    AccountBackend,
+    ThirdPartyProvider
+}

@@ -1,0 +1,8 @@
+namespace QuaraLia.Core.Mesh;
+
+public enum HostUsageWindow
+{
+    Session,
+    Weekly,
+    Daily
+}

@@ -1,0 +1,6 @@
+namespace QuaraLia.Core.Mesh;
+
+public interface IMachineActivitySource
+{
+    Task<MachineActivitySnapshot?> CollectAsync(CancellationToken ct);
+}

@@ -1,0 +1,6 @@
+namespace QuaraLia.Core.Mesh;
+
+public interface IMachineUpdater
+{
+    Task<MachineUpdateResult?> CheckAndUpdateAsync(CancellationToken ct);
+}

@@ -1,0 +1,10 @@
+namespace QuaraLia.Core.Mesh;
+
+public enum MachineUpdateOutcome
+{
+    AlreadyCurrent,
+    UpdateAvailable,
+    UpdateStarted,
+    CheckFailed,
+    NotSupported
+}

@@ -1,0 +1,7 @@
+namespace QuaraLia.Core.Mesh;
+
+public enum NodeDependencyAction
+{
+    Install,
+    Update
+}

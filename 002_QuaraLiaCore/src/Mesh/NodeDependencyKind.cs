@@ -1,0 +1,6 @@
+namespace QuaraLia.Core.Mesh;
+
+public enum NodeDependencyKind
+{
+    ClaudeCli
+}

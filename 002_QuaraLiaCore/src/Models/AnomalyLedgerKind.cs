@@ -1,0 +1,7 @@
+namespace QuaraLia.Core.Models;
+
+public enum AnomalyLedgerKind
+{
+    AbortedStream,
+    StalledExecutor
+}

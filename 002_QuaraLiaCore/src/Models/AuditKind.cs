@@ -1,0 +1,10 @@
+namespace QuaraLia.Core.Models;
+
+public enum AuditKind
+{
+    Bugs,
+    Security,
+    Performance,
+    Completeness,
+    Legal
+}

@@ -1,0 +1,8 @@
+namespace QuaraLia.Core.Models;
+
+public enum CliBackgroundTaskKind
+{
+    Subagent,
+    BackgroundScript,
+    DetachedProcess
+}

@@ -1,0 +1,9 @@
+namespace QuaraLia.Core.Models;
+
+public enum CommitOrigin
+{
+    UserManual,
+    UserAllInOne,
+    UserChatAction,
+    TeamAuto
+}

@@ -1,0 +1,8 @@
+namespace QuaraLia.Core.Models;
+
+public enum DashboardStuckReason
+{
+    Paused,
+    PlanningFailed,
+    BlockedByDependency
+}

@@ -1,0 +1,8 @@
+namespace QuaraLia.Core.Models;
+
+public enum InboxSourceKind
+{
+    TeamQuestion,
+    Escalation,
+    SubChatCompletion
+}

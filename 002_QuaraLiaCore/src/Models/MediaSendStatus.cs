@@ -1,0 +1,11 @@
+namespace QuaraLia.Core.Models;
+
+public enum MediaSendStatus
+{
+    Idle,
+    Uploading,
+    Verifying,
+    Ready,
+    DeliveredDirect,
+    Failed
+}

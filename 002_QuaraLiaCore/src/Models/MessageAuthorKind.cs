@@ -1,0 +1,8 @@
+namespace QuaraLia.Core.Models;
+
+public enum MessageAuthorKind
+{
+    Owner,
+    Secretary,
+    Guest
+}
