@@ -1,3 +1,5 @@
+using QuaraLia.Core.Services;
+
 namespace QuaraLia.Core.Mesh;
 
 public interface IMachineUpdater

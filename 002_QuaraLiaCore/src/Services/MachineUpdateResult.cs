@@ -1,4 +1,4 @@
-using QuaraLia.Core.Orchestration;
+using QuaraLia.Core.Mesh;
 
 namespace QuaraLia.Core.Services;
 

@@ -1,0 +1,14 @@
+namespace QuaraLia.Core.Models;
+
+/// <summary>An action whose safety is judged against the work still running.</summary>
+public enum SafetyAction
+{
+    ShutDownComputer,
+    Sleep,
+    LeaveNetwork,
+    UpdateApp,
+    AppUpdate,
+    SwitchAnthropicProfile,
+    LlmLogin,
+    StartFlow,
+}
