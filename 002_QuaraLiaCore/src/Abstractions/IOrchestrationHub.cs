@@ -8,7 +8,8 @@ public enum HubState
     PausePending,
     SoftPaused,
     HardPaused,
-    PausedForLimit
+    PausedForLimit,
+    PausedForOffline
 }
 
 public interface IOrchestrationHub

@@ -69,4 +69,17 @@ public static class PathHelper
             return false;
         }
     }
+
+    /// <summary>
+    /// One key for every spelling of a path that <see cref="PathEquals"/> counts as equal (case,
+    /// '/' or '\', trailing separators); a path that cannot be expanded keys by its raw text.
+    /// </summary>
+    public static string CanonicalPathKeySafe(string path)
+    {
+        try { return Path.GetFullPath(path).Replace('/', '\\').NormalizePath().ToUpperInvariant(); }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or System.IO.PathTooLongException or System.Security.SecurityException)
+        {
+            return path.ToUpperInvariant();
+        }
+    }
 }

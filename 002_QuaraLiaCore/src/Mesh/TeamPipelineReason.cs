@@ -1,11 +1,12 @@
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// Up is the zero value; Unknown comes last and is never the default.
+/// Why this node can or cannot run the Team Pipeline, as advertised in its descriptor. Unknown is
+/// never the default.
 /// </summary>
 public enum TeamPipelineReason
 {
-    Up,
+    Eligible,
     FlagOff,
     NoRunnableCli,
     LockHeldByAnotherHost,

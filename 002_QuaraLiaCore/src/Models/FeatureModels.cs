@@ -11,7 +11,7 @@ public enum FeatureStatus
     InProgress, Done, Cancelled, Paused,
 }
 
-public enum FeatureOutcome { CleanSuccess, NeedsAttention, Cancelled }
+public enum FeatureOutcome { CleanSuccess, ReviewCapReached, PartiallyFailed, Cancelled }
 
 /// <summary>
 /// Named TaskStatus, so inside this namespace it hides System.Threading.Tasks.TaskStatus.
@@ -38,7 +38,8 @@ public enum TokenUsageRecordType
     TeamDev,            // developer phase session tokens
     TeamPlan,           // planner session tokens
     TeamReview,         // reviewer session tokens
-    SubChatGeneric      // sub_chat_generic_sessions (FEAT_TODO chat AI)
+    SubChatGeneric,     // sub_chat_generic_sessions (FEAT_TODO chat AI)
+    RoleCall            // calls LlmRoleRouter routes to a cognit
 }
 
 public enum OnboardingStatus { None, InProgress, Completed, Skipped }

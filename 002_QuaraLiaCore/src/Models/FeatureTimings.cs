@@ -152,8 +152,8 @@ public static class FeatureTimings
 
     /// <summary>True for the pre-execution statuses before any phase has started.</summary>
     public static bool IsPreExecution(FeatureStatus status) =>
-        status == FeatureStatus.Draft || status == FeatureStatus.Planning
-        || status == FeatureStatus.Approved || status == FeatureStatus.Queued;
+        status == FeatureStatus.Planning || status == FeatureStatus.PlanReady
+        || status == FeatureStatus.PlanApproved || status == FeatureStatus.Queued;
 
     // f: the feature to resolve. Builds the phase span from the feature's phases and
     // delegates to the field-based overload. Returns (null, null) for a null feature

@@ -1,10 +1,4 @@
 namespace QuaraLia.Core.Models;
 
-/// <summary>Life of a queue gate: pending until its turn, active while it holds the queue, then released or failed.</summary>
-public enum QueueGateStatus
-{
-    Pending,
-    Active,
-    Released,
-    Failed,
-}
+/// <summary>A gate waits in the queue (Pending), holds it (Active), has let it pass (Released) or failed its action (Failed).</summary>
+public enum QueueGateStatus { Pending, Active, Released, Failed }
