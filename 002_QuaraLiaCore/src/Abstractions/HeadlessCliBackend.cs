@@ -1222,11 +1222,11 @@ namespace QuaraLia.Core.Abstractions
         /// </summary>
         private CliTransportFault? ClassifyTransportFault(Exception ex, string msg) =>
             ex is ObjectDisposedException ode && ode.ObjectName == nameof(HeadlessCliBackend)
-                ? new CliTransportFault(TransportFaultKind.BackendDisposed, msg, origin: TransportFaultOrigin.AccountBackend)
+                ? new CliTransportFault(TransportFaultKind.BackendDisposed, msg, Origin: TransportFaultOrigin.AccountBackend)
                 : ex is HeadlessTimeoutException
-                    ? new CliTransportFault(TransportFaultKind.HostTimeout, msg, origin: TransportFaultOrigin.AccountBackend)
+                    ? new CliTransportFault(TransportFaultKind.HostTimeout, msg, Origin: TransportFaultOrigin.AccountBackend)
                     : ex is HeadlessConnectionLostException || !_conn.IsConnected
-                        ? new CliTransportFault(TransportFaultKind.ConnectionLost, msg, origin: TransportFaultOrigin.AccountBackend)
+                        ? new CliTransportFault(TransportFaultKind.ConnectionLost, msg, Origin: TransportFaultOrigin.AccountBackend)
                         : null;
 
         private void RaiseTransportFaultFor(string method, Exception ex, string msg)

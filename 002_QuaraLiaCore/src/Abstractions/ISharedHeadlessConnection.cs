@@ -11,13 +11,15 @@ public interface ISharedHeadlessConnection
 {
     bool IsConnected { get; }
 
-    Task<JsonElement> SendCommandAsync(string method, JsonElement? @params, CancellationToken ct);
+    Task<JsonElement> SendCommandAsync(string method, JsonElement? @params, CancellationToken ct = default, string? frameId = null, string? idem = null);
 
-    event Action<HeadlessEventFrame> OnEvent;
+    event Action<HeadlessEventFrame>? OnEvent;
 
-    event Action<Exception?> OnDisconnected;
+    event Action<Exception>? OnDisconnected;
 
-    event Action OnReconnected;
+    event Action? OnReconnected;
+
+    event Action? OnGaveUp;
 }
 /// <summary>
 /// Multi-consumer wrapper over a <see cref="HeadlessControlPlaneClient"/>. Dispatches events to all subscribers.
@@ -37,17 +39,18 @@ public sealed class SingleClientConnection : ISharedHeadlessConnection
 
     public bool IsConnected => _client.IsConnected;
 
-    public Task<JsonElement> SendCommandAsync(string method, JsonElement? @params, CancellationToken ct)
-        => _client.SendCommandAsync(method, @params, ct);
+    public Task<JsonElement> SendCommandAsync(string method, JsonElement? @params, CancellationToken ct, string? frameId = null, string? idem = null)
+        => _client.SendCommandAsync(method, @params, ct, frameId, idem);
 
     public event Action<HeadlessEventFrame>? OnEvent;
-    public event Action<Exception?>? OnDisconnected;
+    public event Action<Exception>? OnDisconnected;
     public event Action? OnReconnected; // no-op for single client
+    public event Action? OnGaveUp;
 
     /// <summary>
     /// ?.Invoke reads the delegate once, so an unsubscribe during dispatch cannot cause a null
     /// call.
     /// </summary>
     private void RaiseEvent(HeadlessEventFrame frame) => OnEvent?.Invoke(frame);
-    private void RaiseDisconnected(Exception? ex) => OnDisconnected?.Invoke(ex);
+    private void RaiseDisconnected(Exception? ex) => OnDisconnected?.Invoke(ex!);
 }

@@ -8,11 +8,11 @@ public static class LocalSecretProtector
     /// <summary>
     /// DPAPI on Windows; elsewhere an AES-GCM key file under the roaming application data folder.
     /// </summary>
-    public static ILocalSecretProtector CreateDefault()
+    public static ILocalSecretProtector CreateDefault(string? keyPath = null)
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             return new QuaraLia.Core.Mesh.DpapiSecretProtector();
-        return new AesGcmLocalSecretProtector(DefaultKeyPath());
+        return new AesGcmLocalSecretProtector(keyPath ?? DefaultKeyPath());
     }
 
     /// <summary>
