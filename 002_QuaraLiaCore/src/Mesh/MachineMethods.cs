@@ -48,7 +48,7 @@ public static class MachineMethods
         // enrollment. No parameters, no from/to, no claims here — the node acts only on itself.
         Func<CancellationToken, Task<RotateOutcome>>? selfRotate = null)
     {
-        // This is the only handler here registered as remoteCallable.
+        // This is the only handler here registered as allowAnonymous.
         router.Register("machine.authenticate", new MeshCommandHandler((command, connection) =>
         {
             // This runs before the token is read, so a connection at the limit gets RATE_LIMITED
@@ -75,7 +75,7 @@ public static class MachineMethods
             connection.IsAuthenticated = true;
             connection.ClientId = command.From;
             return Task.FromResult<object?>(new { machineId = identity.MachineId });
-        }), remoteCallable: true);
+        }), allowAnonymous: true);
 
         router.Register("machine.describe", new MeshCommandHandler((_, _) =>
         {
