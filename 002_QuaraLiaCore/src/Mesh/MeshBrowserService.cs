@@ -38,12 +38,12 @@ public sealed class MeshBrowserService : IDisposable
     /// <summary>Register browser.* handlers with the router.</summary>
     public void Register(MeshRouter router)
     {
-        router.Register("browser.attach", HandleAttach, provider: false);
-        router.Register("browser.status", HandleStatus, provider: false);
-        router.Register("browser.tabs", HandleForward, provider: false);
-        router.Register("browser.getPage", HandleForward, provider: false);
-        router.Register("browser.navigate", HandleForward, provider: false);
-        router.Register("browser.screenshot", HandleForward, provider: false);
+        router.Register("browser.attach", HandleAttach, allowAnonymous: false);
+        router.Register("browser.status", HandleStatus, allowAnonymous: false);
+        router.Register("browser.tabs", HandleForward, allowAnonymous: false);
+        router.Register("browser.getPage", HandleForward, allowAnonymous: false);
+        router.Register("browser.navigate", HandleForward, allowAnonymous: false);
+        router.Register("browser.screenshot", HandleForward, allowAnonymous: false);
     }
 
     private Task<object?> HandleAttach(MeshCommandFrame command, MeshConnectionContext conn)
