@@ -103,7 +103,7 @@ public sealed class MeshChatService : IDisposable
     {
         router.Register("chat.newSession", HandleNewSession);
         router.Register("chat.send", HandleSend);
-        router.Register("chat.adoptPersisted", HandleAdoptPersisted, isMutation: false);
+        router.Register("chat.adoptPersisted", HandleAdoptPersisted, allowAnonymous: false);
         router.Register("chat.cancel", HandleCancel);
         router.Register("chat.endSession", HandleEndSession);
         router.Register("chat.getSnapshot", HandleGetSnapshot);
@@ -120,12 +120,12 @@ public sealed class MeshChatService : IDisposable
         router.Register("session.resume", HandleSessionResume);
         router.Register("chat.listSessions", HandleListSessions);
         router.Register("chat.listTeamSessions", HandleListTeamSessions);
-        router.Register("chat.getSessionMessages", HandleGetSessionMessages, isMutation: false);
+        router.Register("chat.getSessionMessages", HandleGetSessionMessages, allowAnonymous: false);
         // Mobile chat history (loopback-only).
-        router.Register("chat.listHistory", HandleListHistory, isMutation: false);
-        router.Register("chat.loadHistory", HandleLoadHistory, isMutation: false);
-        router.Register("chat.loadHistorySince", HandleLoadHistorySince, isMutation: false);
-        router.Register("chat.isHostIdle", HandleIsHostIdle, isMutation: false);
+        router.Register("chat.listHistory", HandleListHistory, allowAnonymous: false);
+        router.Register("chat.loadHistory", HandleLoadHistory, allowAnonymous: false);
+        router.Register("chat.loadHistorySince", HandleLoadHistorySince, allowAnonymous: false);
+        router.Register("chat.isHostIdle", HandleIsHostIdle, allowAnonymous: false);
     }
 
     private Task<object?> HandleNewSession(MeshCommandFrame command, MeshConnectionContext connection)

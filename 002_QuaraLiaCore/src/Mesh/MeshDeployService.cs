@@ -38,9 +38,9 @@ public sealed class MeshDeployService : IDisposable
     public void Register(MeshRouter router)
     {
         // Query — returns only enough for a host-side picker.
-        router.Register("deploy.listScripts", HandleListScripts, connectionBound: false);
-        router.Register("deploy.run", HandleRun, connectionBound: false);
-        router.Register("deploy.cancel", HandleCancel, connectionBound: false);
+        router.Register("deploy.listScripts", HandleListScripts, allowAnonymous: false);
+        router.Register("deploy.run", HandleRun, allowAnonymous: false);
+        router.Register("deploy.cancel", HandleCancel, allowAnonymous: false);
     }
 
     private sealed class DeployScriptDto

@@ -1,0 +1,100 @@
+using System.Text.Json;
+using QuaraLia.Core.Infrastructure;
+using QuaraLia.Core.Mesh;
+
+namespace QuaraLia.Tests.Mesh;
+
+public class MeshRouterTests
+{
+    private static readonly MeshConnectionContext Paired = new() { IsAuthenticated = true, AuthKind = MeshAuthKind.Normal };
+
+    internal static Task<MeshResultFrame> Send(MeshRouter router, string method, object? @params = null,
+        MeshConnectionContext? connection = null, string? idem = null) =>
+        router.DispatchAsync(new MeshCommandFrame
+        {
+            Id = "c1",
+            Method = method,
+            Params = @params is null ? null : JsonSerializer.SerializeToElement(@params, JsonDefaults.CompactOptions),
+            Idem = idem,
+        }, connection ?? Paired);
+
+    /// <summary>The result's data as the transports put it on the wire.</summary>
+    internal static JsonElement Data(MeshResultFrame result) =>
+        JsonSerializer.SerializeToElement(result.Data, JsonDefaults.CompactOptions);
+
+    [Fact]
+    public async Task UnknownMethod_AnswersUnknownMethodErrorFrame()
+    {
+        var result = await Send(new MeshRouter(), "nope.nothing");
+
+        Assert.False(result.Ok);
+        Assert.Equal("c1", result.Id);
+        Assert.Equal(MeshErrorCodes.UnknownMethod, result.Error!.Code);
+    }
+
+    [Fact]
+    public async Task UnpairedConnection_IsRefusedBeforeTheHandlerRuns()
+    {
+        var router = new MeshRouter();
+        var ran = false;
+        router.Register("x.do", (_, _) => { ran = true; return Task.FromResult<object?>(null); });
+
+        var result = await Send(router, "x.do", connection: new MeshConnectionContext());
+
+        Assert.Equal(MeshErrorCodes.Unauthorized, result.Error!.Code);
+        Assert.False(ran);
+    }
+
+    [Fact]
+    public async Task RepeatedIdem_ReplaysTheFirstResultWithoutRunningAgain()
+    {
+        var router = new MeshRouter();
+        var runs = 0;
+        router.Register("x.do", (_, _) => Task.FromResult<object?>(++runs));
+
+        await Send(router, "x.do", idem: "k1");
+        var replay = await Send(router, "x.do", idem: "k1");
+
+        Assert.Equal(1, runs);
+        Assert.Equal(1, Data(replay).GetInt32());
+    }
+
+    [Fact]
+    public async Task HandlerError_BecomesItsCodedFailureFrame()
+    {
+        var router = new MeshRouter();
+        router.Register("x.do", (_, _) => throw new MeshErrorException(MeshErrorCodes.RateLimited, "slow down", retryable: true));
+
+        var result = await Send(router, "x.do");
+
+        Assert.Equal(MeshErrorCodes.RateLimited, result.Error!.Code);
+        Assert.True(result.Error.Retryable);
+    }
+
+    [Fact]
+    public async Task UsageGet_AnswersTheFetchedUtilization()
+    {
+        var router = new MeshRouter();
+        using var usage = new MeshUsageService(() => "token", _ => Task.FromResult<(double, double, double)?>((0.5, 0.25, 0.1)));
+        usage.Register(router);
+
+        var data = Data(await Send(router, "usage.get"));
+
+        Assert.Equal(0.5, data.GetProperty("fiveHourUtilization").GetDouble());
+        Assert.Equal(0.25, data.GetProperty("sevenDayUtilization").GetDouble());
+    }
+
+    [Fact]
+    public async Task BrowserStatus_ReportsTheAttachedExtension()
+    {
+        var router = new MeshRouter();
+        using var browser = new MeshBrowserService();
+        browser.Register(router);
+
+        await Send(router, "browser.attach", new { client = "firefox", version = "1.2" });
+        var data = Data(await Send(router, "browser.status"));
+
+        Assert.True(data.GetProperty("connected").GetBoolean());
+        Assert.Equal("firefox", data.GetProperty("client").GetString());
+    }
+}
