@@ -3,7 +3,7 @@ using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using QuaraLia.Services;
 using QuaraLia.Services.Orchestration;
-using QuaraLia.Services.Tools;
+using QuaraLia.Core.Services.Tools;
 using NotificationService = QuaraLia.Services.NotificationService;
 
 namespace QuaraLia.ViewModels;

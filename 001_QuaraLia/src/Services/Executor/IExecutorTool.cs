@@ -1,6 +1,6 @@
 using System.Text.Json;
 using QuaraLia.Models;
-using QuaraLia.Services.Tools;
+using QuaraLia.Core.Services.Tools;
 namespace QuaraLia.Services.Executor;
 /// <summary>
 /// Wave 8 / Executor step 2: one operation the executor agent can run as a

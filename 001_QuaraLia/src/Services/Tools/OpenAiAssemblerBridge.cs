@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using QuaraLia.Core.Models;
+using QuaraLia.Core.Services.Tools;
 using QuaraLia.ViewModels;
 
 namespace QuaraLia.Services.Tools;

@@ -1,4 +1,5 @@
 using System.Text;
+using QuaraLia.Core.Services.Tools;
 
 namespace QuaraLia.Services.Tools;
 

@@ -1,5 +1,5 @@
 using System.Text.Json;
-namespace QuaraLia.Services.Tools;
+namespace QuaraLia.Core.Services.Tools;
 /// <summary>
 /// Wave 8 / Task 8.2: one entry in the bounded registry. `ParametersSchemaJson`
 /// is the model-facing JSON schema fragment for arguments; `ExecuteAsync`

@@ -1,6 +1,6 @@
 using System.Threading.Channels;
 using QuaraLia.Core.Models;
-namespace QuaraLia.Services.Tools;
+namespace QuaraLia.Core.Services.Tools;
 public sealed record ToolExecutionContext(string WorkingDirectory,bool AutoApprove);
 /// <summary>
 /// IsError marks a failed tool run while Content still carries text for the model; Ok and Error
