@@ -13,7 +13,7 @@ public static class PlanningPolicy
     /// backlog.
     /// </summary>
     public static bool ShouldAutoStartPlanning(FeatureStatus status, int orphanAttempts, bool isCurrentlyPlanning) =>
-        status == FeatureStatus.Backlog && !isCurrentlyPlanning && orphanAttempts == 0;
+        status == FeatureStatus.Planning && !isCurrentlyPlanning && orphanAttempts == 0;
 
     /// <summary>
     /// With a maximum of 2, attempts 0 and 1 retry. At 2 the feature gives up with

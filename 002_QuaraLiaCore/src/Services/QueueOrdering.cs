@@ -269,7 +269,7 @@ public static class QueueOrdering
         IEnumerable<QueueGate> projectGates)
     {
         var contributors = new List<(int? Order, DateTime CreatedAt, QueueUnit Unit)>();
-        // Only top-level Open and Queued rows contribute. AwaitingUser, Paused and child rows keep
+        // Only top-level Queued rows contribute. AwaitingUser, Paused and child rows keep
         // their ordinals but are absent from this list, so it can show gaps.
         foreach (var feature in GetQueueRows(projectFeatures))
         {
@@ -294,22 +294,22 @@ public static class QueueOrdering
     /// A Failed gate keeps its slot until it moves to another status.
     /// </summary>
     public static bool GateHoldsSlot(QueueGate g) => g.Status is
-        QueueGateStatus.Open or QueueGateStatus.Running
+        QueueGateStatus.Pending or QueueGateStatus.Active
         or QueueGateStatus.Failed;
 
     /// <summary>
-    /// The queue's visible rows: top-level features that are open or queued,
+    /// The queue's visible rows: top-level features that are queued,
     /// in persistent order. Child rows are never ordinary queue rows.
     /// </summary>
     public static List<BacklogFeature> GetQueueRows(
         IEnumerable<BacklogFeature> projectFeatures) =>
         projectFeatures.Where(f =>
             string.IsNullOrEmpty(f.ParentId) &&
-            f.Status is FeatureStatus.Open or FeatureStatus.Queued)
+            f.Status is FeatureStatus.Queued)
             .InPersistentOrder().ToList();
 
     /// <summary>
-    /// Whether a feature holds a queue slot: AwaitingUser, Open, Queued and
+    /// Whether a feature holds a queue slot: AwaitingUser, Queued and
     /// Paused rows do; any other status releases the slot.
     /// </summary>
     internal static bool HoldsQueueSlot(BacklogFeature f) => HoldsQueueSlot(f.Status);
@@ -318,7 +318,7 @@ public static class QueueOrdering
     /// InProgress is not in this set. Execution order lifts InProgress rows to the front instead.
     /// </summary>
     internal static bool HoldsQueueSlot(FeatureStatus status) =>
-        status is FeatureStatus.AwaitingUser or FeatureStatus.Open
+        status is FeatureStatus.AwaitingUser
             or FeatureStatus.Queued or FeatureStatus.Paused;
 }
 

@@ -394,15 +394,15 @@ public class TeamCompletionNotifierService : IDisposable
     private static InboxItem ToInboxItem(PendingNotification p) => new(
         // Rows without an Id get "", which never matches a real handle.
         Id: p.Id ?? "",
-        Category: "team",
+        Kind: "team",
         SourceKind: p.Correlation?.SourceKind.ToString(),
         FeatureId: p.Correlation?.FeatureId,
-        EscalationSessionId: p.Correlation?.EscalationSessionId,
-        Headline: InboxItem.MakePreview(p.Text),
+        EscalationCorrelationId: p.Correlation?.EscalationSessionId,
+        Preview: InboxItem.MakePreview(p.Text),
         CreatedAt: p.CreatedAt.ToString("o"),
-        TriggersClaudeTurn: p.TriggersClaudeTurn,
-        TargetChatId: p.ChatId,
-        Detail: p.Text);
+        Handled: false,
+        ChatId: p.ChatId,
+        Text: p.Text);
 
     /// <summary>
     /// Returns a snapshot of ALL queued (not-yet-delivered) items across every chat, without

@@ -1,0 +1,4 @@
+namespace QuaraLia.Core.Services;
+
+/// <summary>What the review inactivity watchdog asks for on a poll.</summary>
+public enum ReviewWatchdogAction { None, Nudge, Timeout }
