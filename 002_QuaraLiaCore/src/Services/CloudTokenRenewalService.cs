@@ -125,15 +125,15 @@ namespace QuaraLia.Core.Services
 				catch (ObjectDisposedException) { return; }              // Stop()/Dispose() raced us — drop quietly
 				var outcome = await _auth.RenewAsync(token).ConfigureAwait(false);
 
-				// Log each outcome transition at most once (suppress same-outcome repeats); Refreshed is silent.
+				// Log each outcome transition at most once (suppress same-outcome repeats); Renewed is silent.
 				if (outcome != _lastLoggedOutcome)
 				{
-					// Refreshed also updates the last outcome. A failure that follows a success is
+					// Renewed also updates the last outcome. A failure that follows a success is
 					// therefore logged again.
 					_lastLoggedOutcome = outcome;
 					switch (outcome)
 					{
-						case RenewOutcome.Refreshed:
+						case RenewOutcome.Renewed:
 							break;
 						default:
 							CoreDiagnostics.Log("AUTH_RENEW_SCHED", $"Scheduled renewal returned {outcome}.");

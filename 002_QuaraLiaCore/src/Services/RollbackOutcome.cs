@@ -1,0 +1,21 @@
+namespace QuaraLia.Core.Services;
+
+/// <summary>Outcome of executing a rollback (see <see cref="RollbackExecutor"/>).</summary>
+public enum RollbackOutcome
+{
+    Swapped,
+    InvalidRequest,
+    PlatformUnsupported,
+    SourceUnavailable,
+    SourceTransient,
+    MarkerWriteFailed,
+    SwapLaunchFailed,
+    VersionMismatch,
+    ChecksumMismatch,
+    RestoredPrevious,
+    Failed,
+
+    Success = Swapped,
+    LaunchFailed = SwapLaunchFailed,
+    UnsupportedPlatform = PlatformUnsupported,
+}

@@ -1,0 +1,4 @@
+namespace QuaraLia.Core.Services;
+
+/// <summary>Item count and bytes of one class of files in the chat store.</summary>
+public sealed record StoreClassStat(int Count, long Bytes);
