@@ -9,7 +9,6 @@ using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using QuaraLia.Core.Services.Tools;
-using QuaraLia.Core.Services.VectorMemory;
 
 namespace QuaraLia.Headless;
 
