@@ -65,7 +65,7 @@ internal static partial class Program
         var fallback = new AppSettings().AutoApprovePlans;
         try
         {
-            var settingsPath = new SettingsService(containerName: null).SettingsFilePath;
+            var settingsPath = new SettingsService(settingsDirOverride: null).SettingsFilePath;
             if (!File.Exists(settingsPath))
             {
                 return fallback;
@@ -96,7 +96,7 @@ internal static partial class Program
         var fallback = new AppSettings().SecretaryAutoCancelStaleProposals;
         try
         {
-            var settingsPath = new SettingsService(containerName: null).SettingsFilePath;
+            var settingsPath = new SettingsService(settingsDirOverride: null).SettingsFilePath;
             if (!File.Exists(settingsPath))
             {
                 return fallback;

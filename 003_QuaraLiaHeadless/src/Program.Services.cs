@@ -229,7 +229,7 @@ internal static partial class Program
             var bannedStore = new NodeBannedVersionsStore();
             var checker = new MacNodeUpdateChecker(
                 (req, ct) => CloudAuthService.Http.SendAsync(req, ct),
-                bannedSource: () => bannedStore.ReadBanned());
+                bannedVersions: () => bannedStore.ReadBanned());
             // Idle means no chat session in flight and either no orchestrator or one with no
             // active session; a null orchestrator never blocks an update.
             updater = new MacNodeIdleGatedUpdater(

@@ -39,6 +39,222 @@ internal static partial class Program
     [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
     private static extern bool AttachConsole(uint dwProcessId);
 
+    private static async Task<int> Main(string[] args)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            TryAttachParentConsole();
+        }
+
+        try
+        {
+            Console.OutputEncoding = System.Text.Encoding.UTF8;
+        }
+        catch (IOException)
+        {
+        }
+
+        CoreDiagnostics.Sink = (category, message) =>
+        {
+            Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] [{category}] {message}");
+            HeadlessFileLog.Log(category, message);
+        };
+
+        var meshDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaraLia", "mesh");
+        Directory.CreateDirectory(meshDir);
+
+        var config = HostConfig.LoadOrCreate(meshDir, out var configCreated);
+        var identity = MachineIdentity.LoadOrCreate(meshDir);
+
+        ILocalSecretProtector protector = OperatingSystem.IsWindows()
+            ? new DpapiSecretProtector()
+            : new PlainSecretProtector();
+
+        if (args is { Length: > 0 } && string.Equals(args[0], "enroll", StringComparison.OrdinalIgnoreCase))
+        {
+            var code = ResolveEnrollCode(args);
+            if (string.IsNullOrEmpty(code))
+                return await RunEnrollAsync(config, identity, protector, meshDir).ConfigureAwait(false);
+            return await RunRedeemAsync(config, identity, protector, meshDir, code, configCreated).ConfigureAwait(false);
+        }
+
+        using var guardian = TryStartStartupGuardian();
+        using var launchTelemetry = MacNodeLaunchTelemetry.CreateIfSupervised(
+            OperatingSystem.IsMacOS(), Environment.GetEnvironmentVariable("QUARALIA_UNDER_LAUNCHD"),
+            new LaunchHistoryStore(), HeadlessServer.OwnVersion, Environment.ProcessId);
+        var launchId = launchTelemetry?.BeginLaunch() ?? Guid.NewGuid();
+        launchTelemetry?.Start();
+        using var rollbackGuardian = TryStartMacNodeRollbackGuardian(launchId, launchTelemetry?.Store);
+
+        var pairing = new PairingTokenStore(meshDir, protector);
+        var (token, firstRun) = pairing.GetOrCreate();
+
+        var cloudAuth = new CloudAuthService();
+        HeadlessDiagnosticsWiring.Wire(() => cloudAuth.UserEmail);
+
+        var router = new MeshRouter();
+        var hub = new MeshEventHub();
+        var claudeExePath = config.ClaudeExePath ?? "claude";
+        var history = new ChatHistoryService(protector);
+
+        using var chat = MeshChatService.CreateWithCliOptions(identity, hub,
+            options => new ClaudeCliBackend(
+                options.WorkingDirectory,
+                claudeExePath,
+                options.Model,
+                options.DangerouslySkipPermissions ?? true,
+                options.DisallowedTools,
+                ComposeMainChatSystemPrompt(options),
+                options.AppendSystemPrompt),
+            history);
+        chat.Register(router);
+
+        using var settings = new MeshSettingsService();
+        settings.Register(router);
+
+        using var usage = new MeshUsageService();
+        usage.Register(router);
+
+        using var deploy = new MeshDeployService(hub, identity, chat.TryGetWorkingDirectory);
+        deploy.Register(router);
+
+        var backlog = new BacklogService();
+        backlog.Load();
+
+        using var orchestrator = config.TeamPipelineEnabled
+            ? new TeamOrchestratorService(backlog, new GitService()) { SettingsService = new SettingsService() }
+            : null;
+
+        using var team = new MeshTeamService(identity, hub, backlog, orchestrator);
+        team.Register(router);
+
+        using var snapshot = new MeshSnapshotService(identity, hub, chat, backlog, usage, orchestrator);
+
+        using var subChat = new MeshSubChatService(identity, hub,
+            (workingDirectory, allowWriteTools) => new ClaudeCliBackend(
+                workingDirectory,
+                claudeExePath,
+                model: null,
+                dangerouslySkipPermissions: false,
+                disallowedTools: MeshSubChatSession.CliDisallowedToolsFor(allowWriteTools),
+                systemPrompt: null,
+                appendSystemPrompt: true),
+            new SubChatHistoryService());
+        subChat.Register(router);
+
+        using var browser = new MeshBrowserService();
+        browser.Register(router);
+
+        var s3 = new S3MediaClient(cloudAuth);
+        var mediaCache = new MediaCacheService(s3);
+        Func<Guid, CancellationToken, Task<string>> materializeMedia = async (mediaId, ct) =>
+            await mediaCache.GetOrDownloadAsync(mediaId, ct: ct).ConfigureAwait(false)
+            ?? throw new InvalidOperationException($"media {mediaId} could not be downloaded.");
+
+        using var mail = new MeshMailService(new MailCommands(new MailCloudClient(cloudAuth), materializeMedia));
+        mail.Register(router);
+
+        using var storage = new MeshStorageService(new StorageCommands(new StorageCloudClient(cloudAuth, s3), materializeMedia));
+        storage.Register(router);
+
+        using var llm = TryRegisterLocalLlm(config, router);
+
+        var machineTokenStore = new MachineTokenStore(meshDir, protector);
+        var capabilities = new AdvertisedCapabilities(Capabilities);
+        await using var relay = new RelayLinkController(identity, router, hub, Capabilities, meshDir,
+            machineTokenStore, config, configCreated, onConnected: snapshot.PushNow,
+            capabilitiesSource: capabilities, teamPipeline: config.TeamPipelineEnabled);
+        relay.RegisterMethods(router);
+
+        await using var clientLink = new ClientLinkController(meshDir, machineTokenStore);
+        new MachineCallController(clientLink, router).RegisterMethods(router);
+
+        var installerLaunchGate = new InstallerLaunchCoordinator();
+        var bannedStore = new NodeBannedVersionsStore();
+        MachineMethods.Register(router, identity, pairing, Capabilities,
+            teamPipeline: config.TeamPipelineEnabled,
+            updater: new MacNodeUpdater(
+                new MacNodeUpdateChecker(
+                    (req, ct) => CloudAuthService.Http.SendAsync(req, ct),
+                    bannedVersions: () => bannedStore.ReadBanned()),
+                new ProcessInstallerLauncher(),
+                HeadlessServer.OwnVersion,
+                launchGate: installerLaunchGate),
+            nodeVersion: HeadlessServer.OwnVersion,
+            metricsCollector: MachineMetricsCollectorFactory.Create(),
+            metricsDiskPath: meshDir,
+            activitySource: new DaemonMachineActivitySource(identity, chat.SnapshotLiveActivity),
+            capabilitiesProvider: () => capabilities.Current,
+            selfRotate: relay.RotateTokenAsync);
+
+        await using var server = new HeadlessServer(
+            config.Port,
+            router,
+            hub,
+            onResult: (result, conn) => browser.OnProviderResult(conn, result),
+            onClosed: browser.OnConnectionClosed);
+
+        try
+        {
+            await server.StartAsync().ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is Microsoft.AspNetCore.Connections.AddressInUseException
+                                   || ex.InnerException is Microsoft.AspNetCore.Connections.AddressInUseException)
+        {
+            launchTelemetry?.NoteStartupBounce();
+            HeadlessFileLog.Echo($"Port {config.Port} is already in use — another headless host may be running.");
+            HeadlessFileLog.Echo($"Stop it, or change \"port\" in {Path.Combine(meshDir, "host.json")} and retry.");
+            return 1;
+        }
+
+        HeadlessFileLog.Echo($"QuaraLia headless host v{HeadlessServer.OwnVersion}");
+        HeadlessFileLog.Echo($"machine:   {identity.MachineId} ({identity.DisplayName})");
+        HeadlessFileLog.Echo($"endpoint:  ws://127.0.0.1:{server.Port}/ws");
+        HeadlessFileLog.Echo($"health:    http://127.0.0.1:{server.Port}/health");
+        HeadlessFileLog.Echo(firstRun
+            ? $"pairing:   first run — token (store it in the client): {token}"
+            : $"pairing:   token already minted ({pairing.FilePath})");
+
+        relay.StartFromConfigIfEnrolled();
+        clientLink.StartFromConfigIfEnrolled();
+
+        using var liveness = TryStartDaemonLivenessGuard(
+            server, () => relay.Link?.Status == RelayLinkStatus.Connected, meshDir);
+        if (liveness is not null)
+            launchTelemetry?.AttachServiceConfirmedSignal(() => liveness.ServiceConfirmed == true);
+        using var autoUpdate = TryStartMacNodeAutoUpdate(chat, orchestrator, installerLaunchGate);
+
+        var machineToken = machineTokenStore.Load();
+        var enrollment = RelayEnrollment.LoadOrNull(meshDir);
+        if (machineToken != null && enrollment != null)
+        {
+            HeadlessFileLog.Echo("chatsync: running startup chat-history sync...");
+            await RunStartupChatSyncAsync(
+                new ChatSyncEngine(
+                    MachineTokenAuthBuilder(machineToken),
+                    (req, ct) => CloudAuthService.Http.SendAsync(req, ct),
+                    "https://cloud.meshrelay.example/api/sync",
+                    history,
+                    identity.DisplayName,
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaraLia"),
+                    s => HeadlessFileLog.Echo($"chatsync: {s}"),
+                    e => HeadlessFileLog.Echo($"chatsync: {e.Message}")),
+                    CancellationToken.None)
+                .ConfigureAwait(false);
+        }
+        else
+        {
+            HeadlessFileLog.Echo("chatsync: machine not enrolled — startup sync skipped");
+        }
+
+        HeadlessFileLog.Echo("Ctrl+C to stop.");
+
+        await server.WaitForShutdownAsync().ConfigureAwait(false);
+        launchTelemetry?.NoteGracefulStop();
+        return 0;
+    }
+
     /// <summary>
     /// Owns the poll timer and the updater together so one Dispose stops both. The timer is
     /// disposed first so no further ticks are scheduled against an updater that is being released.
