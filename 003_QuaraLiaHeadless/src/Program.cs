@@ -110,6 +110,15 @@ internal static partial class Program
             history);
         chat.Register(router);
 
+        using var explorer = new MeshExplorerService(chat.TryGetWorkingDirectory);
+        explorer.Register(router);
+
+        using var notepad = new MeshNotepadService();
+        notepad.Register(router);
+
+        using var kb = new MeshKbService(chat.TryGetWorkingDirectory);
+        kb.Register(router);
+
         using var settings = new MeshSettingsService();
         settings.Register(router);
 

@@ -141,7 +141,7 @@ public sealed class RelayLinkController : IAsyncDisposable
         {
             // Checked before any params are read, so a non-loopback caller gets UNAUTHORIZED even
             // when its params are malformed.
-            if (connection.AuthKind != MeshAuthKind.Loopback)
+            if (connection.AuthKind != MeshAuthKind.LoopbackPaired)
                 throw new MeshErrorException("UNAUTHORIZED",
                     "machine.enroll is loopback-only.");
             // Params are loosely typed. A missing object, or a non-string value, leaves these
