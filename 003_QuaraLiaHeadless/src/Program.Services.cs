@@ -12,7 +12,6 @@ using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
-using QuaraLia.Core.Services.Tools;
 
 namespace QuaraLia.Headless;
 

@@ -8,7 +8,6 @@ using QuaraLia.Core;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
-using QuaraLia.Core.Services.Tools;
 
 namespace QuaraLia.Headless;
 
