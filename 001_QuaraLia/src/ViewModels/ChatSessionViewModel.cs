@@ -1,0 +1,590 @@
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Windows;
+using QuaraLia.Core;
+using QuaraLia.Core.Abstractions;
+using QuaraLia.Core.Models;
+using QuaraLia.Core.Services;
+using QuaraLia.Infrastructure;
+using QuaraLia.Services;
+
+namespace QuaraLia.ViewModels;
+
+/// <summary>
+/// One chat: its messages, the composer, and the CLI backend its turns go to. Backend events
+/// arrive on reader threads and are marshalled to the UI thread before they touch the messages.
+/// A <see cref="MainViewModel"/> (project tab) holds several of these; the chat view binds to one.
+/// </summary>
+public partial class ChatSessionViewModel : ViewModelBase, IChatSession
+{
+    private readonly ChatClaimCoordinator? _claim;
+    private string _currentChatId;
+    private string? _lastKnownChatId;
+    private string _workingDirectory;
+    private string _inputText = "";
+    private string _modelName = "";
+    private string? _mainChatProviderId;
+    private bool _isProcessing;
+    private bool _isRestoringHistory;
+    private bool _hasPendingControlRequest;
+    private string? _pendingControlRequestId;
+    private string? _pendingControlToolUseId;
+    private ChatClaimStatus? _claimStatus;
+    private MessageViewModel? _streaming;
+    private AssistantContentBlockViewModel? _streamingBlock;
+    private string _runningContextSummary = "";
+    private int _lastSummarizedIndex = -1;
+    private int _unreadTodos;
+    private DateTime _createdAt = DateTime.Now;
+    private string? _title;
+
+    internal ChatSessionViewModel(IChatBackend cliService, ChatSessionServices services, string workingDirectory, string? chatId = null)
+    {
+        CliService = cliService;
+        Services = services;
+        _workingDirectory = workingDirectory ?? "";
+        _currentChatId = string.IsNullOrEmpty(chatId) ? Guid.NewGuid().ToString() : chatId;
+        if (services.ChatClaim != null)
+            _claim = new ChatClaimCoordinator(services.ChatClaim, s => ClaimStatus = s, RunOnUi);
+
+        SendCommand = new RelayCommand(() => SendMessage(InputText), () => !IsProcessing && !string.IsNullOrWhiteSpace(InputText));
+        CancelCommand = new RelayCommand(() => CancelProcessing(), () => IsProcessing);
+
+        CliService.OnTextBlockStart += () => RunOnUi(StartTextBlock);
+        CliService.OnTextDelta += t => RunOnUi(() => AppendAssistantText(t));
+        CliService.OnThinkingDelta += t => RunOnUi(() => AppendThinking(t));
+        CliService.OnToolUseStarted += (name, id, input) => RunOnUi(() => AddToolUse(name, id, input));
+        CliService.OnToolResult += (name, id, content) => RunOnUi(() => SetToolResult(name, id, content));
+        CliService.OnCompleted += r => RunOnUi(() => CompleteTurn(r));
+        CliService.OnError += e => RunOnUi(() => FailTurn(e));
+        CliService.OnSessionStarted += (model, _, _) => RunOnUi(() => ModelName = model);
+        CliService.OnControlRequest += (requestId, toolName, toolUseId, _) => RunOnUi(() =>
+        {
+            _pendingControlRequestId = requestId;
+            _pendingControlToolUseId = toolUseId;
+            HasPendingControlRequest = true;
+            AppendSystemNotification($"{toolName} asks for permission.");
+        });
+        CliService.OnSystemNotification += n => RunOnUi(() => AppendSystemNotification(n));
+        CliService.OnAuthenticationError += () => RunOnUi(() => AuthenticationFailed?.Invoke());
+    }
+
+    // ---- wiring ----
+
+    public IChatBackend CliService { get; }
+    internal ChatSessionServices Services { get; }
+
+    /// <summary>Raised when the backend reports an expired sign-in.</summary>
+    public event Action? AuthenticationFailed;
+
+    /// <summary>Raised when a turn ends (completed, failed or cancelled).</summary>
+    public event Action<ChatSessionViewModel>? TurnEnded;
+
+    /// <summary>Raised when the session asks the view to save an expertise digest to a file.</summary>
+    public event Action<DigestDocument>? SaveExpertiseDocumentRequested;
+
+    /// <summary>Raised when a sub-chat item joins or leaves this chat.</summary>
+    public event Action<SubChatItemViewModel>? SubChatItemAdded;
+    public event Action<SubChatItemViewModel>? SubChatItemRemoved;
+
+    // ---- identity ----
+
+    public string CurrentChatId
+    {
+        get => _currentChatId;
+        private set
+        {
+            var old = _currentChatId;
+            if (SetProperty(ref _currentChatId, value) && !string.IsNullOrEmpty(old))
+                LastKnownChatId = old;
+        }
+    }
+
+    /// <summary>The chat id this session held before its current one.</summary>
+    public string? LastKnownChatId
+    {
+        get => _lastKnownChatId;
+        private set => SetProperty(ref _lastKnownChatId, value);
+    }
+
+    public bool OwnsChatId(string? chatId)
+        => !string.IsNullOrEmpty(chatId)
+           && (string.Equals(chatId, _currentChatId, StringComparison.OrdinalIgnoreCase)
+               || string.Equals(chatId, _lastKnownChatId, StringComparison.OrdinalIgnoreCase));
+
+    public string WorkingDirectory
+    {
+        get => _workingDirectory;
+        set
+        {
+            if (SetProperty(ref _workingDirectory, value ?? ""))
+            {
+                CliService.WorkingDirectory = _workingDirectory;
+                OnPropertyChanged(nameof(ProjectName));
+            }
+        }
+    }
+
+    public string ProjectName => string.IsNullOrEmpty(_workingDirectory)
+        ? ""
+        : Path.GetFileName(_workingDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+
+    /// <summary>The chat's title: the stored one, else the first line of the first user message.</summary>
+    public string Title
+    {
+        get
+        {
+            if (!string.IsNullOrEmpty(_title)) return _title;
+            var first = Messages.FirstOrDefault(m => m.IsUser)?.Text.Split('\n')[0].Trim();
+            if (string.IsNullOrEmpty(first)) return "New chat";
+            return first.Length > 60 ? first[..60] + "…" : first;
+        }
+        set
+        {
+            if (SetProperty(ref _title, value) && LinkedSubTab != null)
+                LinkedSubTab.Title = Title;
+        }
+    }
+
+    public SubTab? LinkedSubTab { get; set; }
+    string IChatSession.LinkedSubTabId => LinkedSubTab?.TabId ?? "";
+
+    public string ModelName
+    {
+        get => _modelName;
+        set => SetProperty(ref _modelName, value ?? "");
+    }
+
+    /// <summary>Provider of an OpenAI-compatible main chat; null for the Claude CLI.</summary>
+    public string? MainChatProviderId
+    {
+        get => _mainChatProviderId;
+        set => SetProperty(ref _mainChatProviderId, value);
+    }
+
+    public ChatClaimStatus? ClaimStatus
+    {
+        get => _claimStatus;
+        private set
+        {
+            if (SetProperty(ref _claimStatus, value))
+            {
+                OnPropertyChanged(nameof(ClaimBannerVisible));
+                OnPropertyChanged(nameof(ClaimBannerText));
+            }
+        }
+    }
+
+    public bool ClaimBannerVisible => ClaimBannerState.IsVisible(_claimStatus);
+    public string ClaimBannerText => ClaimBannerState.FormatText(_claimStatus);
+
+    public Task RenewClaimAsync() => _claim?.RenewAsync(_currentChatId) ?? Task.CompletedTask;
+
+    // ---- state ----
+
+    public ObservableCollection<MessageViewModel> Messages { get; } = new();
+    IReadOnlyList<IMessage> IChatSession.Messages => Messages;
+
+    public ObservableCollection<SubChatItemViewModel> SubChatItems { get; } = new();
+
+    public bool HasActiveSubChats => SubChatItems.Any(s => s.IsRunning);
+
+    public bool IsProcessing
+    {
+        get => _isProcessing;
+        private set
+        {
+            if (SetProperty(ref _isProcessing, value))
+            {
+                SendCommand.RaiseCanExecuteChanged();
+                CancelCommand.RaiseCanExecuteChanged();
+            }
+        }
+    }
+
+    /// <summary>True while a stored chat is being loaded into <see cref="Messages"/>.</summary>
+    public bool IsRestoringHistory
+    {
+        get => _isRestoringHistory;
+        private set => SetProperty(ref _isRestoringHistory, value);
+    }
+
+    public bool HasPendingControlRequest
+    {
+        get => _hasPendingControlRequest;
+        private set => SetProperty(ref _hasPendingControlRequest, value);
+    }
+
+    public string InputText
+    {
+        get => _inputText;
+        set
+        {
+            if (SetProperty(ref _inputText, value ?? ""))
+                SendCommand.RaiseCanExecuteChanged();
+        }
+    }
+
+    public RelayCommand SendCommand { get; }
+    public RelayCommand CancelCommand { get; }
+
+    public bool UseReviewer { get; set; }
+    public bool UseTester { get; set; }
+    public bool AutoConfirmEnabled { get; set; }
+    public bool IsExecutorSession { get; init; }
+    public bool IsTodoPopupOpen { get; set; }
+    public int UnreadTodos => _unreadTodos;
+    public string RunningContextSummary => _runningContextSummary;
+    public int LastSummarizedIndex => _lastSummarizedIndex;
+    public IVectorMemory VectorMemory => Services.VectorMemory;
+
+    // ---- sending ----
+
+    /// <summary>
+    /// Sends one user turn: the user message and an empty assistant message are added and the
+    /// text goes to the CLI backend. Returns false when busy, empty, or the backend refused it.
+    /// </summary>
+    public bool SendMessage(string? text)
+    {
+        if (IsProcessing || string.IsNullOrWhiteSpace(text)) return false;
+        var user = new MessageViewModel(MessageRole.User, text.Trim());
+        Messages.Add(user);
+        InputText = "";
+        _streaming = new MessageViewModel(MessageRole.Assistant, "") { IsThinking = true };
+        _streamingBlock = null;
+        Messages.Add(_streaming);
+        IsProcessing = true;
+        Services.OnActiveChatActivity?.Invoke(_currentChatId);
+
+        bool sent;
+        try
+        {
+            sent = CliService.SendMessage(user.Text);
+        }
+        catch (Exception ex)
+        {
+            DiagnosticLogger.Log("CHAT_SEND", $"SendMessage threw: {ex.Message}");
+            sent = false;
+        }
+        if (!sent)
+            FailTurn("The message could not be sent to the CLI.");
+        return sent;
+    }
+
+    /// <summary>Answers the pending permission request (allow or deny).</summary>
+    public void RespondToControlRequest(bool allow)
+    {
+        if (_pendingControlRequestId == null) return;
+        CliService.SendControlResponse(_pendingControlRequestId, allow ? "allow" : "deny",
+            toolUseId: _pendingControlToolUseId, errorMessage: allow ? null : "Denied by the user");
+        _pendingControlRequestId = null;
+        _pendingControlToolUseId = null;
+        HasPendingControlRequest = false;
+    }
+
+    /// <summary>Stops the running turn; the partial reply stays.</summary>
+    public void CancelProcessing(bool suppressAutoCompactResume = false, bool discardEscalation = true)
+    {
+        if (!IsProcessing) return;
+        try { CliService.Cancel(); }
+        catch (Exception ex) { DiagnosticLogger.Log("CHAT_CANCEL", ex.Message); }
+        EndTurn("Cancelled.");
+    }
+
+    /// <summary>Cancels the review sub-chats this chat runs.</summary>
+    public void CancelReview(bool settleUserPending = true)
+    {
+        foreach (var item in SubChatItems.Where(s => s.Type == SubChatItemType.Review && s.IsRunning).ToList())
+            item.RequestCancel();
+    }
+
+    public bool HasParkedReviewsForTrigger()
+        => SubChatItems.Any(s => s.Type == SubChatItemType.Review && s.IsReviewGateParked);
+
+    public bool HasLiveLimitInterruptLatch()
+        => Services.LimitInterruptLatch?.Exists(_currentChatId) == true;
+
+    private void StartTextBlock()
+    {
+        if (_streaming == null) return;
+        _streamingBlock = AssistantContentBlockViewModel.CreateText("");
+        _streamingBlock.IsStreaming = true;
+        _streaming.OrderedContent.Add(_streamingBlock);
+    }
+
+    private void AppendAssistantText(string delta)
+    {
+        if (_streaming == null) return;
+        _streaming.IsThinking = false;
+        _streaming.AppendText(delta);
+        if (_streamingBlock == null || _streamingBlock.BlockType != AssistantBlockType.Text) StartTextBlock();
+        _streamingBlock!.AppendText(delta);
+    }
+
+    private void AppendThinking(string delta)
+    {
+        if (_streaming == null) return;
+        _streaming.ThinkingText += delta;
+        if (_streamingBlock == null || _streamingBlock.BlockType != AssistantBlockType.Thinking)
+        {
+            if (_streamingBlock != null) _streamingBlock.IsStreaming = false;
+            _streamingBlock = AssistantContentBlockViewModel.CreateThinking("");
+            _streamingBlock.IsStreaming = true;
+            _streaming.OrderedContent.Add(_streamingBlock);
+        }
+        _streamingBlock.AppendThinking(delta);
+    }
+
+    private void AddToolUse(string name, string id, string input)
+    {
+        if (_streaming == null) return;
+        if (_streamingBlock != null) _streamingBlock.IsStreaming = false;
+        _streamingBlock = null;
+        var tool = new ToolUseViewModel(name, id, input ?? "", null);
+        _streaming.ToolUses.Add(tool);
+        _streaming.OrderedContent.Add(AssistantContentBlockViewModel.CreateToolUse(tool));
+    }
+
+    private void SetToolResult(string name, string id, string content)
+    {
+        if (_streaming == null) return;
+        var tool = _streaming.ToolUses.FirstOrDefault(t => t.ToolUseId == id)
+                   ?? _streaming.ToolUses.LastOrDefault(t => t.ToolName == name);
+        if (tool == null) return;
+        tool.Output = content;
+        tool.IsComplete = true;
+    }
+
+    private void CompleteTurn(ResultData result)
+    {
+        _streaming?.ExtractCompletionSummary();
+        EndTurn(null);
+        Services.Notification?.NotifyIfInactive();
+    }
+
+    private void FailTurn(string error)
+    {
+        if (_streaming != null)
+        {
+            _streaming.HasError = true;
+            _streaming.IsRetryable = true;
+            if (string.IsNullOrEmpty(_streaming.Text)) _streaming.Text = error;
+        }
+        AppendSystemNotification(error);
+        EndTurn(null);
+    }
+
+    private void EndTurn(string? note)
+    {
+        if (_streaming != null)
+        {
+            _streaming.IsThinking = false;
+            foreach (var block in _streaming.OrderedContent) block.IsStreaming = false;
+            // A reply that produced nothing at all is dropped rather than left as an empty bubble.
+            if (string.IsNullOrEmpty(_streaming.Text) && !_streaming.HasToolUses && string.IsNullOrEmpty(_streaming.ThinkingText))
+                Messages.Remove(_streaming);
+        }
+        _streaming = null;
+        _streamingBlock = null;
+        if (note != null) AppendSystemNotification(note);
+        IsProcessing = false;
+        if (LinkedSubTab != null) LinkedSubTab.Title = Title;
+        SaveChatHistory();
+        TurnEnded?.Invoke(this);
+    }
+
+    // ---- notices and sub-chats ----
+
+    public void AppendSystemNotification(string text)
+    {
+        if (string.IsNullOrEmpty(text)) return;
+        RunOnUi(() => Messages.Add(new MessageViewModel(MessageRole.System, text)));
+    }
+
+    /// <summary>A card telling that a guest changed files, with a revert action.</summary>
+    public void AddGuestChangeCard(IReadOnlyList<string> changedPaths, Action revert)
+    {
+        var text = "A guest changed " + changedPaths.Count + " file(s):\n" + string.Join("\n", changedPaths.Select(p => "  " + p));
+        AppendSystemNotification(text);
+        GuestRevert = revert;
+    }
+
+    /// <summary>Reverts the last guest change (the action of the guest change card).</summary>
+    public Action? GuestRevert { get; private set; }
+
+    public void AddThinkingEvent(ThinkingEvent evt)
+    {
+        var target = _streaming ?? Messages.LastOrDefault(m => m.IsAssistant);
+        target?.AddThinkingEvent(evt);
+    }
+
+    public void AddDelegatedSubChatItem(SubChatItemViewModel item)
+    {
+        if (SubChatItems.Contains(item)) return;
+        SubChatItems.Add(item);
+        OnPropertyChanged(nameof(HasActiveSubChats));
+        SubChatItemAdded?.Invoke(item);
+    }
+
+    public void ExecuteDismissSubChatItem(SubChatItemViewModel item)
+    {
+        if (item.IsRunning) item.RequestCancel();
+        if (!SubChatItems.Remove(item)) return;
+        OnPropertyChanged(nameof(HasActiveSubChats));
+        SubChatItemRemoved?.Invoke(item);
+    }
+
+    /// <summary>Starts a sub-chat that investigates the failed item's output.</summary>
+    public void ExecuteInvestigateSubChat(SubChatItemViewModel item)
+    {
+        var prompt = $"Investigate why the sub-chat \"{item.Title}\" ended as it did:\n\n{item.Output}";
+        if (IsProcessing) InputText = prompt;
+        else SendMessage(prompt);
+    }
+
+    /// <summary>Shows a review sub-chat's conversation in its own window.</summary>
+    public void ExecuteOpenReviewSubChat(SubChatItemViewModel item)
+    {
+        var window = new QuaraLia.Views.SubChatWindow { DataContext = item, Title = item.Title };
+        window.Owner = Application.Current?.MainWindow;
+        window.Show();
+    }
+
+    public void RequestSaveExpertiseDocument(DigestDocument doc) => SaveExpertiseDocumentRequested?.Invoke(doc);
+
+    // ---- IChatSession bookkeeping ----
+
+    public void IncrementUnreadTodos()
+    {
+        _unreadTodos++;
+        OnPropertyChanged(nameof(UnreadTodos));
+    }
+
+    public void TriggerPostAnalysis(string summary, int errorCount = 0, string taskType = "general")
+        => DiagnosticLogger.Log("POST_ANALYSIS", $"{_currentChatId}: {taskType}, {errorCount} error(s): {summary}");
+
+    /// <summary>Set when the project context changed since the digest was last built.</summary>
+    public bool ContextDigestDirty { get; set; }
+
+    public void MarkContextDigestDirty() => ContextDigestDirty = true;
+
+    public void UpdateRunningContextSummary(string summary, int newLastSummarizedIndex)
+    {
+        _runningContextSummary = summary ?? "";
+        _lastSummarizedIndex = newLastSummarizedIndex;
+        OnPropertyChanged(nameof(RunningContextSummary));
+        OnPropertyChanged(nameof(LastSummarizedIndex));
+    }
+
+    /// <summary>The next turn starts a fresh CLI session, so the preamble is sent again.</summary>
+    public void InvalidatePreamble() => CliService.ClearSessionForContextRebuild();
+
+    public void UpdateTaskIndicator() => OnPropertyChanged(nameof(UnreadTodos));
+
+    public string TriggerMaintenance()
+    {
+        var before = Messages.Count;
+        foreach (var m in Messages.Where(m => m.IsSystem && !m.IsArchived).ToList())
+            m.IsArchived = true;
+        SaveChatHistory();
+        return $"Archived {Messages.Count(m => m.IsArchived)} of {before} message(s).";
+    }
+
+    // ---- persistence ----
+
+    /// <summary>Writes the chat to the history store (nothing is written for an empty chat).</summary>
+    public void SaveChatHistory(bool persistTabs = true)
+    {
+        if (Messages.Count == 0) return;
+        try
+        {
+            Services.ChatHistory.Save(new ChatHistoryEntry
+            {
+                Id = _currentChatId,
+                Title = Title,
+                ProjectPath = string.IsNullOrEmpty(_workingDirectory) ? null : _workingDirectory,
+                CreatedAt = _createdAt,
+                RunningContextSummary = _runningContextSummary,
+                LastSummarizedIndex = _lastSummarizedIndex,
+                Messages = Messages.Select(ToChatMessage).ToList(),
+            });
+        }
+        catch (Exception ex)
+        {
+            DiagnosticLogger.Log("CHAT_SAVE", $"Saving chat {_currentChatId} failed: {ex.Message}");
+        }
+        if (persistTabs) HistorySaved?.Invoke();
+    }
+
+    /// <summary>Raised after a save that asked to persist the open tabs too.</summary>
+    internal event Action? HistorySaved;
+
+    /// <summary>Loads a stored chat into this session (the id becomes the current chat id).</summary>
+    public void LoadChat(string chatId)
+    {
+        var entry = Services.ChatHistory.Load(chatId);
+        CurrentChatId = chatId;
+        if (entry == null) return;
+        IsRestoringHistory = true;
+        try
+        {
+            Messages.Clear();
+            _createdAt = entry.CreatedAt == default ? DateTime.Now : entry.CreatedAt;
+            _title = entry.Title;
+            _runningContextSummary = entry.RunningContextSummary ?? "";
+            _lastSummarizedIndex = entry.LastSummarizedIndex;
+            if (!string.IsNullOrEmpty(entry.ProjectPath) && string.IsNullOrEmpty(_workingDirectory))
+                WorkingDirectory = entry.ProjectPath;
+            foreach (var msg in entry.Messages ?? new List<ChatMessage>())
+                Messages.Add(MessageVmFactory.FromStored(msg));
+        }
+        finally
+        {
+            IsRestoringHistory = false;
+        }
+        OnPropertyChanged(nameof(Title));
+        _ = _claim?.AcquireAsync(chatId);
+    }
+
+    /// <summary>The persisted form of a message (the inverse of MessageVmFactory.FromStored).</summary>
+    public static ChatMessage ToChatMessage(MessageViewModel vm) => new()
+    {
+        Role = vm.Role,
+        Text = vm.Text,
+        Timestamp = vm.Timestamp,
+        Seq = vm.Seq,
+        AuthorKind = vm.AuthorKind,
+        AuthorName = vm.AuthorName,
+        CompletionSummary = vm.CompletionSummary,
+        ThinkingText = vm.ThinkingText,
+        OriginalText = vm.OriginalText,
+        IsArchived = vm.IsArchived,
+        IsLiked = vm.IsLiked,
+        MediaRefs = vm.MediaRefs,
+        ToolUses = vm.ToolUses.Select(t => new ToolUseInfo
+        {
+            ToolName = t.ToolName,
+            ToolUseId = t.ToolUseId,
+            Input = t.Input,
+            Summary = t.Summary,
+            Output = t.Output,
+        }).ToList(),
+        ThinkingEvents = vm.HasThinkingEvents ? vm.ThinkingEvents.ToList() : null,
+    };
+
+    /// <summary>Stops the CLI process and releases the claim (tab close / app exit).</summary>
+    public void Shutdown()
+    {
+        SaveChatHistory();
+        try { CliService.StopSession(); }
+        catch (Exception ex) { DiagnosticLogger.Log("CHAT_STOP", ex.Message); }
+        _ = _claim?.ReleaseAsync(_currentChatId);
+    }
+
+    private static void RunOnUi(Action action)
+    {
+        var dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher == null || dispatcher.CheckAccess()) action();
+        else dispatcher.BeginInvoke(action);
+    }
+}
