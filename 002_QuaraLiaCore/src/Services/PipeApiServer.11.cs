@@ -10,8 +10,6 @@ using System.Text.Json;
 using QuaraLia.Core.Helpers;
 using QuaraLia.Core.Models;
 using Microsoft.Extensions.FileSystemGlobbing;
-using static QuaraLia.Core.Services.OauthJwtUtil;
-using static QuaraLia.Core.Services.PipeApiParams;
 
 namespace QuaraLia.Core.Services;
 

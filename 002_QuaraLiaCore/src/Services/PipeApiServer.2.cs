@@ -8,8 +8,6 @@ using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Mesh;
-using QuaraLia.Core.Services.Mail;
-using QuaraLia.Core.Services.Secret;
 
 namespace QuaraLia.Core.Services;
 

@@ -4,7 +4,6 @@ using System.Security.Principal;
 using System.Text.Json;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Models;
-using QuaraLia.Core.Providers;
 
 namespace QuaraLia.Core.Services;
 

@@ -5,9 +5,7 @@ using System.Text;
 using System.Text.Json;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Infrastructure;
-using QuaraLia.Core.Infrastructure.CrossPlatform;
 using QuaraLia.Core.Models;
-using QuaraLia.Core.Storage;
 
 namespace QuaraLia.Core.Services;
 

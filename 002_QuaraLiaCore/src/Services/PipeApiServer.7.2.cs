@@ -11,62 +11,6 @@ namespace QuaraLia.Core.Services;
 public sealed partial class PipeApiServer : IDisposable {
     // ── thinking.* handlers ──────────────────────────────────────────────────
 
-    private async Task<object?> HandleThinkingEvent(JsonElement p) {
-        // The event type is required and matched case-insensitively against ThinkingEventType; an
-        // unknown name fails with the full list of valid names.
-        var typeStr = GetString(p, "type") ?? throw new ArgumentException("type (string) is required");
-
-        if (!Enum.TryParse<ThinkingEventType>(typeStr, true, out var eventType)) {
-            throw new ArgumentException($"Invalid thinking event type: {typeStr}. Valid: {string.Join(", ", Enum.GetNames<ThinkingEventType>())}");
-        }
-
-        // Overlong values are cut rather than rejected: caseId keeps its first 100 characters,
-        // summary 500 and variant 200.
-        var caseId = GetString(p, "caseId");
-        if (caseId is { Length: > 100 })
-            caseId = caseId[..100];
-
-        var summary = GetString(p, "summary") ?? "";
-        var variant = GetString(p, "variant");
-
-        string[]? sources = null;
-        // Sources silently drop non-string items and strings over 200 characters, then keep at
-        // most the first 20 of what remains; a non-array value leaves sources null.
-        if (p.TryGetProperty("sources", out var srcProp) && srcProp.ValueKind == JsonValueKind.Array) {
-            sources = srcProp.EnumerateArray()
-                .Where(v => v.ValueKind == JsonValueKind.String)
-                .Select(v => v.GetString()!)
-                .Where(s => s.Length <= 200)
-                .Take(20)
-                .ToArray();
-        }
-
-        // The event is built before chatId is checked, so a request without chatId fails only
-        // after all the other fields have been parsed.
-        var evt = new ThinkingEvent {
-            Type = eventType,
-            CaseId = caseId,
-            Summary = summary.Length > 500 ? summary[..500] : summary,
-            Variant = variant?.Length > 200 ? variant[..200] : variant,
-            Sources = sources,
-        };
-
-        var chatId = GetString(p, "chatId") ?? throw new ArgumentException("chatId is required for thinking.event");
-        var dispatcher = _uiDispatcher;
-        if (dispatcher == null || !dispatcher.IsAvailable)
-            throw new InvalidOperationException("Application dispatcher not available");
-
-        // The session lookup and AddThinkingEvent run on the UI dispatcher, so the event is only
-        // added after the chatId has been resolved there; a missing or malformed chatId surfaces
-        // as an exception from this await.
-        await dispatcher.InvokeAsync(() => {
-            var sessionToUse = ResolveSession(chatId);
-            sessionToUse.AddThinkingEvent(evt);
-        });
-
-        return new { status = "ok", type = typeStr };
-    }
-
     private async Task<object?> HandleThinkingGetEvents(JsonElement p) {
         var chatId = GetString(p, "chatId") ?? throw new ArgumentException("chatId is required for thinking.getEvents");
         var dispatcher = _uiDispatcher;
@@ -99,27 +43,6 @@ public sealed partial class PipeApiServer : IDisposable {
     }
 
     // ── projects.* handlers ──────────────────────────────────────────────────
-
-    private Task<object?> HandleProjectsSearch(JsonElement p) {
-        var registry = _projectRegistry;
-        if (registry == null) {
-            // Without a registry the result is an empty array rather than an error, and the query
-            // is not even checked.
-            return Task.FromResult<object?>(Array.Empty<object?>());
-        }
-        var query = GetString(p, "query") ?? throw new ArgumentException("query is required");
-        var results = registry.SearchProjects(query);
-        var response = results.Select(proj => new {
-            name = proj.Name,
-            path = proj.Path,
-            description = proj.Description,
-            gitRemoteUrl = proj.GitRemoteUrl,
-            techStack = proj.TechStack,
-            lastOpened = proj.LastOpened,
-            notes = proj.Notes,
-        }).ToArray();
-        return Task.FromResult<object?>(response);
-    }
 
     // ── ssh.* handler ────────────────────────────────────────────────────────
 
@@ -196,45 +119,6 @@ public sealed partial class PipeApiServer : IDisposable {
     }
 
     // ── devkb.* handlers ─────────────────────────────────────────────────────
-
-    private Task<object?> HandleDevKbList(JsonElement p) {
-        var svc = _devKbService;
-        if (svc == null)
-            return Task.FromResult<object?>(new { articles = Array.Empty<object?>() });
-
-        // GetString returns null for a non-object params element, but TryGetProperty throws on
-        // one, so the object check must come first; only a literal JSON true enables the filter,
-        // and a string "true" or a number is ignored.
-        var requiredOnly = p.ValueKind == JsonValueKind.Object
-            && p.TryGetProperty("requiredOnly", out var rProp)
-            && rProp.ValueKind == JsonValueKind.True;
-
-        var articles = (requiredOnly ? svc.GetRequiredArticles() : svc.GetAllArticles())
-            .Select(a => new {
-                id = a.Id,
-                title = a.Title,
-                tags = a.Tags,
-                whenToRead = a.WhenToRead,
-                isRequired = a.IsRequired,
-            }).ToArray();
-        return Task.FromResult<object?>(new { articles });
-    }
-
-    private Task<object?> HandleDevKbRead(JsonElement p) {
-        var id = GetString(p, "id") ?? throw new ArgumentException("id is required");
-        var svc = _devKbService;
-        var article = svc?.GetArticleById(id);
-        if (article == null)
-            throw new InvalidOperationException($"Dev KB article '{id}' not found");
-        return Task.FromResult<object?>(new {
-            id = article.Id,
-            title = article.Title,
-            tags = article.Tags,
-            whenToRead = article.WhenToRead,
-            isRequired = article.IsRequired,
-            contentMd = article.ContentMd,
-        });
-    }
 
     // ── schedule.* handlers ──────────────────────────────────────────────────
 
@@ -542,18 +426,4 @@ public sealed partial class PipeApiServer : IDisposable {
         return Task.FromResult<object?>(notifier.GetPendingItems());
     }
 
-    internal static DateTime? ParseOptionalDate(JsonElement p, string propertyName) {
-        // Unlike the helpers above, this expects an object params element; a property that exists
-        // but is not a string or null makes GetString throw.
-        if (!p.TryGetProperty(propertyName, out var prop)) return null;
-        var dateStr = prop.GetString();
-        if (string.IsNullOrEmpty(dateStr)) return null;
-        // RoundtripKind keeps the Kind from the text: a trailing Z gives Utc, an offset gives
-        // Local, and no zone gives Unspecified.
-        if (!DateTime.TryParse(dateStr, System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.RoundtripKind, out var parsed)) {
-            throw new ArgumentException($"Invalid date format for '{propertyName}': {dateStr}");
-        }
-        return parsed;
-    }
 }

@@ -5,7 +5,6 @@ using System.Text.Json;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Models;
-using QuaraLia.Core.Services.Providers;
 
 namespace QuaraLia.Core.Services;
 

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Pipes;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Text;
 using System.Threading.Tasks;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
@@ -99,6 +101,13 @@ public sealed partial class PipeApiServer : IDisposable
     private CancellationTokenSource? _cts;
     private Task? _listenTask;
     private readonly Func<bool> _isWindows;
+    private DateTime _startTime;
+
+    /// <summary>Bounds the connections served at once; a client past the bound is told the server is busy.</summary>
+    private const int MaxConcurrentConnections = 16;
+    private readonly SemaphoreSlim _connectionGate = new(MaxConcurrentConnections, MaxConcurrentConnections);
+    private readonly object _inflightLock = new();
+    private readonly HashSet<Task> _inflightConnections = new();
 
     /// <summary>
     /// Wire-command registry: each handler takes the raw request JsonElement
@@ -107,6 +116,287 @@ public sealed partial class PipeApiServer : IDisposable
     private readonly Dictionary<string, Func<JsonElement, Task<object?>>> _handlers;
 
     private int _disposed;
+
+    /// <param name="isWindows">Whether the named-pipe surface may start; the OS check when null.</param>
+    public PipeApiServer(Func<bool>? isWindows = null)
+    {
+        _isWindows = isWindows ?? OperatingSystem.IsWindows;
+        _handlers = new Dictionary<string, Func<JsonElement, Task<object?>>>(StringComparer.Ordinal)
+        {
+            ["ping"] = HandlePing,
+            ["machine.pairingCode"] = HandleMachinePairingCode,
+            ["machine.whoami"] = HandleMachineWhoami,
+            ["machine.call"] = HandleMachineCall,
+            ["machine.list"] = HandleMachineList,
+            ["team.addTask"] = HandleTeamAddTask,
+            ["team.addBacklogTask"] = p => HandleTeamAddTaskCore(p, true),
+            ["team.listTasks"] = HandleTeamListTasks,
+            ["team.status"] = HandleTeamStatus,
+            ["team.getTask"] = HandleTeamGetTask,
+            ["team.setDependencies"] = HandleTeamSetDependencies,
+            ["team.reorderQueue"] = HandleTeamReorderQueue,
+            ["team.moveTaskFirst"] = HandleTeamMoveTaskFirst,
+            ["team.autoSortQueue"] = HandleTeamAutoSortQueue,
+            ["team.deleteTask"] = HandleTeamDeleteTask,
+            ["team.archiveTask"] = HandleTeamArchiveTask,
+            ["team.updateTask"] = HandleTeamUpdateTask,
+            ["team.cancelTask"] = HandleTeamCancelTask,
+            ["team.pauseTask"] = HandleTeamPauseTask,
+            ["team.switchTo"] = HandleTeamSwitchTo,
+            ["team.retryTask"] = HandleTeamRetryTask,
+            ["team.promoteProposal"] = HandleTeamPromoteProposal,
+            ["team.getNeedingInput"] = HandleTeamGetNeedingInput,
+            ["team.answerQuestion"] = HandleTeamAnswerQuestion,
+            ["team.getArchived"] = HandleTeamGetArchived,
+            ["team.progress"] = HandleTeamProgress,
+            ["team.dumpTranscript"] = HandleTeamDumpTranscript,
+            ["settings.get"] = HandleSettingsGet,
+            ["settings.list"] = HandleSettingsList,
+            ["settings.set"] = HandleSettingsSet,
+            ["context.archive"] = HandleContextArchive,
+            ["context.reset"] = HandleContextReset,
+            ["context.read"] = HandleContextRead,
+            ["context.updateSummary"] = HandleContextUpdateSummary,
+            ["context.getState"] = HandleContextGetState,
+            ["context.search"] = HandleContextSearch,
+            ["history.read"] = HandleHistoryRead,
+            ["subchat.listClosed"] = HandleSubChatListClosed,
+            ["subchat.readHistory"] = HandleSubChatReadHistory,
+            ["history.search"] = HandleHistorySearch,
+            ["orchestrator.start"] = HandleOrchestratorStart,
+            ["orchestrator.status"] = HandleOrchestratorStatus,
+            ["orchestrator.stop"] = HandleOrchestratorStop,
+            ["orchestrator.softPause"] = HandleOrchestratorSoftPause,
+            ["orchestrator.hardPause"] = HandleOrchestratorHardPause,
+            ["orchestrator.resume"] = HandleOrchestratorResume,
+            ["orchestrator.pauseProject"] = HandleOrchestratorPauseProject,
+            ["orchestrator.resumeProject"] = HandleOrchestratorResumeProject,
+            ["orchestrator.stopProject"] = HandleOrchestratorStopProject,
+            ["orchestrator.projectStatus"] = HandleOrchestratorProjectStatus,
+            ["orchestrator.getActiveSession"] = HandleOrchestratorGetActiveSession,
+            ["orchestrator.extendReview"] = HandleOrchestratorExtendReview,
+            ["orchestrator.hardResetStuck"] = HandleOrchestratorHardResetStuck,
+            ["orchestrator.listWorkers"] = HandleOrchestratorListWorkers,
+            ["orchestrator.forceResume"] = HandleOrchestratorForceResume,
+            ["orchestrator.tail"] = HandleOrchestratorTail,
+            ["activity.list"] = HandleActivityList,
+            ["subchat.list"] = HandleSubChatList,
+            ["escalation.list"] = HandleEscalationList,
+            ["subchat.getMessages"] = HandleSubChatGetMessages,
+            ["escalation.getContext"] = HandleEscalationGetContext,
+            ["escalation.respond"] = HandleEscalationRespond,
+            ["subchat.sendMessage"] = HandleSubChatSendMessage,
+            ["subchat.stop"] = HandleSubChatStop,
+            ["subchat.delegate"] = HandleSubChatDelegate,
+            ["notes.list"] = HandleNotesList,
+            ["notes.add"] = HandleNotesAdd,
+            ["notes.getUnreadCount"] = HandleNotesGetUnreadCount,
+            ["notes.markAllRead"] = HandleNotesMarkAllRead,
+            ["diagnostics.getLogDates"] = HandleDiagnosticsGetLogDates,
+            ["diagnostics.getLogs"] = HandleDiagnosticsGetLogs,
+            ["diagnostics.storeReport"] = HandleDiagnosticsStoreReport,
+            ["diagnostics.storeSweep"] = HandleDiagnosticsStoreSweep,
+            ["diagnostics.storeConvert"] = HandleDiagnosticsStoreConvert,
+            ["vault.list"] = HandleVaultList,
+            ["vault.get"] = HandleVaultGet,
+            ["vault.getValue"] = HandleVaultGetValue,
+            ["media.setS3Connection"] = HandleMediaSetS3Connection,
+            ["secret.use"] = HandleSecretUse,
+            ["vector.search"] = HandleVectorSearch,
+            ["experience.trackHit"] = HandleExperienceTrackHit,
+            ["experience.getStats"] = HandleExperienceGetStats,
+            ["experience.searchByTag"] = HandleExperienceSearchByTag,
+            ["task.create"] = HandleTaskCreate,
+            ["task.update"] = HandleTaskUpdate,
+            ["task.get"] = HandleTaskGet,
+            ["task.complete"] = HandleTaskComplete,
+            ["task.abandon"] = HandleTaskAbandon,
+            ["todo.add"] = HandleTodoAdd,
+            ["todo.list"] = HandleTodoList,
+            ["todo.complete"] = HandleTodoComplete,
+            ["todo.delete"] = HandleTodoDelete,
+            ["ideas.list"] = HandleIdeasList,
+            ["ideas.read"] = HandleIdeasRead,
+            ["ideas.add"] = HandleIdeasAdd,
+            ["ideas.update"] = HandleIdeasUpdate,
+            ["ideas.delete"] = HandleIdeasDelete,
+            ["findings.list"] = HandleFindingsList,
+            ["findings.read"] = HandleFindingsRead,
+            ["findings.mark"] = HandleFindingsMark,
+            ["pdf.info"] = HandlePdfInfo,
+            ["pdf.text"] = HandlePdfText,
+            ["team.feedback"] = HandleTeamFeedback,
+            ["team.feedback.markRead"] = HandleTeamFeedbackMarkRead,
+            ["feedback.myReports"] = HandleFeedbackMyReports,
+            ["decision.log"] = HandleDecisionLog,
+            ["decision.search"] = HandleDecisionSearch,
+            ["decision.list"] = HandleDecisionList,
+            ["providers.list"] = HandleProvidersList,
+            ["anomaly.report"] = HandleAnomalyReport,
+            ["secretary.status"] = HandleSecretaryStatus,
+            ["secretary.enable"] = HandleSecretaryEnable,
+            ["secretary.disable"] = HandleSecretaryDisable,
+            ["secretary.journal"] = HandleSecretaryJournal,
+            ["secretary.getInstruction"] = HandleSecretaryGetInstruction,
+            ["secretary.setInstruction"] = HandleSecretarySetInstruction,
+            ["secretary.listInstructions"] = HandleSecretaryListInstructions,
+            ["secretary.pauseInstruction"] = HandleSecretaryPauseInstruction,
+            ["secretary.resumeInstruction"] = HandleSecretaryResumeInstruction,
+            ["secretary.enableInstruction"] = HandleSecretaryEnableInstruction,
+            ["secretary.disableInstruction"] = HandleSecretaryDisableInstruction,
+            ["thinking.event"] = HandleThinkingEvent,
+            ["thinking.getEvents"] = GetThinkingEventsAsync,
+            ["projects.search"] = HandleProjectsSearch,
+            ["projects.set-home"] = HandleProjectSetHome,
+            ["ssh.list"] = HandleSshList,
+            ["devkb.list"] = HandleDevKbList,
+            ["devkb.read"] = HandleDevKbRead,
+            ["inbox.list"] = HandleInboxList,
+            ["inbox.cancel"] = HandleInboxCancel,
+            ["inbox.listAll"] = HandleInboxListAll,
+            ["inbox.dismiss"] = HandleInboxDismiss,
+            ["stats.percentiles"] = HandleStatsPercentiles,
+            ["stats.cost"] = HandleStatsCost,
+            ["stats.estimateNextStep"] = HandleStatsEstimateNextStep,
+            ["stats.by_machine"] = HandleStatsByMachine,
+            ["stats.by_account"] = HandleStatsByAccount,
+            ["feedback.report"] = HandleFeedbackReportAsync,
+            ["providers.add"] = HandleProvidersAdd,
+            ["providers.update"] = HandleProvidersUpdate,
+            ["providers.delete"] = DeleteProviderOnUiAsync,
+            ["cognits.list"] = HandleCognitsList,
+            ["cognits.stats"] = HandleCognitsStats,
+            ["cognits.calls"] = HandleCognitsCalls,
+            ["cognits.add"] = HandleCognitsAdd,
+            ["cognits.remove"] = HandleCognitsRemove,
+            ["cognits.update"] = HandleCognitsUpdate,
+            ["roles.list"] = HandleRolesList,
+            ["roles.assign"] = HandleRolesAssign,
+            ["roles.clear"] = HandleRolesClear,
+            ["llm.probe"] = HandleLlmProbe,
+            ["schedule.create"] = HandleScheduleCreate,
+            ["schedule.list"] = HandleScheduleList,
+            ["schedule.cancel"] = HandleScheduleCancel,
+            ["alias.assign"] = HandleAliasAssign,
+            ["alias.resolve"] = HandleAliasResolve,
+            ["alias.list"] = HandleAliasList,
+            ["alias.remove"] = HandleAliasRemove,
+            ["chat.find"] = HandleChatFind,
+            ["subchat.find"] = HandleSubChatFind,
+            ["notifications.pendingList"] = HandleNotificationsPendingList,
+            ["json.validate"] = HandleJsonValidate,
+        };
+
+        // The mail and storage commands are wired after construction; until then they report
+        // that the service is not configured.
+        foreach (var name in MailCommands.CommandNames)
+            _handlers[name] = p => (_mailCommands ?? throw new InvalidOperationException("Mail not configured")).Handlers[name](p, CancellationToken.None);
+        foreach (var name in StorageCommands.CommandNames)
+            _handlers[name] = async p => await (_storageCommands ?? throw new InvalidOperationException("Storage not configured")).Handlers[name](p, CancellationToken.None);
+    }
+
+    /// <summary>
+    /// Accepts connections until cancelled: one pipe instance per connection, owner-only ACL, each
+    /// connection served on its own task behind the connection gate and tracked until it ends.
+    /// </summary>
+    private async Task ListenLoopAsync()
+    {
+        var token = _cts!.Token;
+        try
+        {
+            CoreDiagnostics.Log("PIPE_API", $"Listening on \\\\.\\pipe\\{PipeName}");
+            while (!token.IsCancellationRequested)
+            {
+                // A fresh ACL is built for every instance. It grants full control only to the
+                // current user's SID, and when that SID is null no allow rule is added at all.
+                var pipeSecurity = new PipeSecurity();
+                var ownerSid = WindowsIdentity.GetCurrent().User;
+                if (ownerSid != null)
+                    pipeSecurity.AddAccessRule(new PipeAccessRule(
+                        ownerSid, PipeAccessRights.FullControl, AccessControlType.Allow));
+
+                var pipe = NamedPipeServerStreamAcl.Create(
+                    PipeName,
+                    PipeDirection.InOut,
+                    NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte,
+                    PipeOptions.Asynchronous,
+                    0, // inBufferSize — 0 = OS default
+                    0, // outBufferSize — 0 = OS default
+                    pipeSecurity);
+
+                try { await pipe.WaitForConnectionAsync(token).ConfigureAwait(false); }
+                catch { pipe.Dispose(); throw; }
+
+                var connectionTask = ServeConnectionAsync(pipe);
+                // In-flight tasks are tracked under a lock because continuations remove them
+                // from thread-pool threads while the loop keeps adding.
+                lock (_inflightLock)
+                    _inflightConnections.Add(connectionTask);
+                _ = connectionTask.ContinueWith(
+                    t => { lock (_inflightLock) _inflightConnections.Remove(t); },
+                    TaskScheduler.Default);
+            }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex)
+        {
+            // Any failure other than cancellation ends the listener; Start has to be called again.
+            CoreDiagnostics.Log("PIPE_API", $"Listener loop crashed: {ex.GetType().Name}: {ex.Message}");
+        }
+    }
+
+    private async Task ServeConnectionAsync(NamedPipeServerStream pipe)
+    {
+        try
+        {
+            if (!await _connectionGate.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false))
+            {
+                CoreDiagnostics.Log("PIPE_API", "Connection rejected: too many concurrent connections");
+                await using var writer = new StreamWriter(pipe, Encoding.UTF8, bufferSize: -1, leaveOpen: true) { AutoFlush = true };
+                await writer.WriteLineAsync("{\"success\":false,\"error\":\"Server busy, too many concurrent connections\"}");
+                return;
+            }
+            try { await HandleConnectionAsync(pipe).ConfigureAwait(false); }
+            finally { try { _connectionGate.Release(); } catch (ObjectDisposedException) { } }
+        }
+        catch (ObjectDisposedException) { }
+        catch (Exception ex)
+        {
+            CoreDiagnostics.Log("PIPE_API", $"Connection task error: {ex.GetType().Name}: {ex.Message}");
+        }
+        finally { pipe.Dispose(); }
+    }
+
+    /// <summary>A JSON true/false property; anything else (absent, null, a string) reads as the default.</summary>
+    private static bool GetBool(JsonElement p, string name, bool defaultValue = false) =>
+        GetNullableBool(p, name) ?? defaultValue;
+
+    /// <summary>A JSON true/false property, or null when it is absent or not a boolean.</summary>
+    private static bool? GetNullableBool(JsonElement p, string name)
+    {
+        if (p.ValueKind != JsonValueKind.Object || !p.TryGetProperty(name, out var prop)) return null;
+        return prop.ValueKind switch { JsonValueKind.True => true, JsonValueKind.False => false, _ => null };
+    }
+
+    /// <summary>The string items of an array property; an empty list when it is absent or not an array.</summary>
+    private static List<string> GetStringArray(JsonElement p, string name)
+    {
+        if (p.ValueKind != JsonValueKind.Object || !p.TryGetProperty(name, out var prop) || prop.ValueKind != JsonValueKind.Array)
+            return new List<string>();
+        return prop.EnumerateArray().Where(v => v.ValueKind == JsonValueKind.String).Select(v => v.GetString()!).ToList();
+    }
+
+    /// <summary>json.validate: checks the JSON text in <c>json</c>, or the file at <c>path</c>.</summary>
+    private Task<object?> HandleJsonValidate(JsonElement p)
+    {
+        var svc = _jsonValidation ?? throw new InvalidOperationException("JsonValidationService not configured");
+        var json = GetString(p, "json");
+        var path = GetString(p, "path");
+        if (json is null && path is null)
+            throw new ArgumentException("json or path is required");
+        return Task.FromResult<object?>(json is not null ? svc.Validate(json) : svc.ValidateFile(path!));
+    }
 
     /// <summary>
     /// Structured daemon state for a known project with no live worker.

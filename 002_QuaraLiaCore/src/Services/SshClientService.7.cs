@@ -7,8 +7,6 @@ using System.Text.Json;
 using Renci.SshNet;
 using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Models;
-using QuaraLia.Core.Security;
-using QuaraLia.Core.Storage;
 
 namespace QuaraLia.Core.Services;
 
