@@ -246,7 +246,7 @@ public partial class SshClientService : IDisposable
             }
         }
 
-        var keyMissing = authMethod == SshAuthMethod.PrivateKey
+        var keyMissing = authMethod == SshAuthMethod.Key
             && string.IsNullOrWhiteSpace(localKeyId);
         var credentialUnavailable = credGap || keyMissing;
 
@@ -305,7 +305,7 @@ public partial class SshClientService : IDisposable
                 // The key is checked under the same lock DeleteKeyAsync uses for its usage check.
                 // Together they ensure a key-auth connection is never added pointing at a key that
                 // is being deleted.
-                if (conn.AuthMethod == SshAuthMethod.PrivateKey &&
+                if (conn.AuthMethod == SshAuthMethod.Key &&
                     (string.IsNullOrEmpty(conn.SshKeyId) || !_keys.Any(k => k.Id == conn.SshKeyId)))
                     throw new ArgumentException($"SSH key '{conn.SshKeyId}' not found");
 
@@ -356,7 +356,7 @@ public partial class SshClientService : IDisposable
                 var conn = _connections.FirstOrDefault(c => c.Id == id)
                     ?? throw new InvalidOperationException($"SSH connection '{id}' not found");
 
-                if (request.AuthMethod == SshAuthMethod.PrivateKey &&
+                if (request.AuthMethod == SshAuthMethod.Key &&
                     (string.IsNullOrEmpty(request.SshKeyId) || !_keys.Any(k => k.Id == request.SshKeyId)))
                     throw new ArgumentException($"SSH key '{request.SshKeyId}' not found");
 

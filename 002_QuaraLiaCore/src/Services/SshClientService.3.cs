@@ -86,7 +86,7 @@ public partial class SshClientService : IDisposable
             if (conn.NeedsCredentialSetup)
                 throw new InvalidOperationException("Connection requires password — configure it in Infrastructure before connecting.");
             // Clone to prevent external mutation of the credential
-            return CloneConnection(conn, cloneCredential: true);
+            return CloneConnection(conn, includeSecrets: true);
         }
     }
 

@@ -147,11 +147,11 @@ public partial class SshClientService : IDisposable
             var serverStamp = dto != null
                 ? (dto.UpdatedAt != default ? dto.UpdatedAt : dto.CreatedAt)
                 : (DateTime?)null;
-            if (serverStamp is null or DateTime.MinValue)
+            if (serverStamp is null || serverStamp == DateTime.MinValue)
                 Trace.TraceWarning("[SshClient] PushConnection: server returned no timestamps for connection '" + conn.Id + "' — using MinValue");
             // MinValue rather than null, so a successful push without a timestamp is not mistaken
             // for a failure.
-            return serverStamp is null or DateTime.MinValue ? DateTime.MinValue : serverStamp.Value;
+            return serverStamp is null || serverStamp == DateTime.MinValue ? DateTime.MinValue : serverStamp.Value;
         }
         catch (Exception ex)
         {
@@ -405,7 +405,7 @@ public partial class SshClientService : IDisposable
                 var putStamp = serverKeyDto != null ? (serverKeyDto.UpdatedAt != default ? serverKeyDto.UpdatedAt : serverKeyDto.CreatedAt) : (DateTime?)null;
                 if (putStamp == null || putStamp == DateTime.MinValue)
                     Trace.TraceWarning("[SshClient] PushKey PUT: server returned no timestamp for key '" + key.Id + "' — using MinValue");
-                return putStamp is null or DateTime.MinValue ? DateTime.MinValue : putStamp.Value;
+                return putStamp is null || putStamp == DateTime.MinValue ? DateTime.MinValue : putStamp.Value;
             }
         }
         catch (Exception ex)

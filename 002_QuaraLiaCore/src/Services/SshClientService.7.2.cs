@@ -137,7 +137,7 @@ public partial class SshClientService : IDisposable
                 // key cannot be used. Such connections are added directly with a warning and
                 // NeedsCredentialSetup, without going through CreateConnectionAsync.
                 if (authMethod == SshAuthMethod.Password ||
-                    (authMethod == SshAuthMethod.KeyPair && string.IsNullOrWhiteSpace(localKeyId)))
+                    (authMethod == SshAuthMethod.Key && string.IsNullOrWhiteSpace(localKeyId)))
                 {
                     string? json;
                     lock (_lock)
@@ -327,7 +327,7 @@ public partial class SshClientService : IDisposable
                             if (localKey != null)
                             {
                                 localConn.SshKeyId = localKey.Id;
-                                if (localConn.NeedsCredentialSetup && localConn.AuthMethod == SshAuthMethod.KeyPair)
+                                if (localConn.NeedsCredentialSetup && localConn.AuthMethod == SshAuthMethod.Key)
                                 {
                                     localConn.NeedsCredentialSetup = false;
                                     localConn.SyncWarning = null;

@@ -147,7 +147,7 @@ public partial class SshClientService : IDisposable
                 // user opens Edit, which will prompt for a password and clear the flag.
                 // Similarly for Auto connections missing a key — the server says "auto"
                 // but no matching local key was found.
-                if (auth_method == SshAuthMethod.Password || (auth_method == SshAuthMethod.Auto && string.IsNullOrWhiteSpace(local_key_id)))
+                if (auth_method == SshAuthMethod.Password || (auth_method == SshAuthMethod.Key && string.IsNullOrWhiteSpace(local_key_id)))
                 {
                     bool preliminary;
                     string json;
@@ -361,7 +361,7 @@ public partial class SshClientService : IDisposable
                                 // Key successfully resolved — clear the "needs setup"
                                 // cloud warning that was set when the key was missing, but
                                 // only for key-based connections (not password).
-                                if (stored.NeedsCredentialSetup && stored.AuthMethod == SshAuthMethod.Auto)
+                                if (stored.NeedsCredentialSetup && stored.AuthMethod == SshAuthMethod.Key)
                                 {
                                     stored.NeedsCredentialSetup = false;
                                     stored.SyncWarning = null;

@@ -53,9 +53,9 @@ public partial class SshClientService : IDisposable
     private readonly CancellationTokenSource _disposeCts = new();
     private readonly SemaphoreSlim _syncSemaphore = new(1, 1);
 
-    internal static string ConnectionsPath = NormalizePath(SettingsService.GetAppDataPath("ssh-connections.json"));
-    internal static string KeysPath = NormalizePath(SettingsService.GetAppDataPath("ssh-keys.json"));
-    private static readonly string SyncStatePath = NormalizePath(SettingsService.GetAppDataPath("ssh-sync-state.json"));
+    internal static string ConnectionsPath = PathHelper.NormalizePath(SettingsService.GetAppDataPath("ssh-connections.json"));
+    internal static string KeysPath = PathHelper.NormalizePath(SettingsService.GetAppDataPath("ssh-keys.json"));
+    private static readonly string SyncStatePath = PathHelper.NormalizePath(SettingsService.GetAppDataPath("ssh-sync-state.json"));
 
     // Format version 2 uses PBKDF2 with 600k iterations. Format version 1 (legacy)
     // used 100k and is still decryptable for backward compatibility.
@@ -69,7 +69,7 @@ public partial class SshClientService : IDisposable
     private const int CurrentPbkdf2Iterations = 600_000;
     private const string PasswordSecretPrefix = "ssh-conn-password-"; // legacy per-UUID name
     private const string StablePasswordSecretPrefix = "ssh-conn-password-srv-"; // stable per-server-id name
-    private static readonly TimeSpan DefaultConnectionTimeout = SSH.RemoteSshClient.DefaultConnectionTimeout;
+    private static readonly TimeSpan DefaultConnectionTimeout = TimeSpan.FromSeconds(30);
     private const int MaxRepushAttempts = 3;
 
     private const string SshApiBase = "https://cloud.example/api/ssh-client";

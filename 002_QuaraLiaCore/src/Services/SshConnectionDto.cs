@@ -13,6 +13,7 @@ public class SshConnectionDto
     public bool IsOwner { get; set; }
     public string? OwnerEmail { get; set; }
     public List<SshConnectionShareEntry>? SharedWith { get; set; }
+    public string? KnownHostFingerprint { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
 }
