@@ -20,7 +20,7 @@ public interface IChatSession
     int LastSummarizedIndex { get; }
     IReadOnlyList<IMessage> Messages { get; }
     string LinkedSubTabId { get; }
-    bool IsTodoPopupOpen { get; }
+    bool IsTodoSurfaceVisible { get; }
     void IncrementUnreadTodos();
 
     void TriggerPostAnalysis(string summary, int errorCount = 0, string taskType = "general");
@@ -35,17 +35,26 @@ public interface IChatSession
     /// </summary>
     void UpdateRunningContextSummary(string summary, int newLastSummarizedIndex);
 
+    void ResetVisibleContext();
+
     void InvalidatePreamble();
 
     void UpdateTaskIndicator();
 
-    void AppendSystemNotification(string text);
+    void AppendSystemNotification(string text, InboxCorrelation? correlation = null);
 
     void AddThinkingEvent(QuaraLia.Core.Models.ThinkingEvent evt);
 
     string TriggerMaintenance();
 
     IVectorMemory VectorMemory { get; }
+
+    /// <summary>The predicate must accept a null correlation.</summary>
+    int RemoveQueuedByCorrelation(Func<InboxCorrelation?, bool> match);
+
+    IReadOnlyList<InboxItem> SnapshotQueuedInbox();
+
+    int RemoveQueuedByIds(IReadOnlyCollection<string?>? ids);
 }
 
 }
