@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using QuaraLia.Core.Infrastructure;
-using QuaraLia.Core.Updates;
 
 /// <summary>
 /// Outcome of a single <c>schtasks.exe</c> run: whether it succeeded (zero exit code), the exit

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.IO;
 using System.Security.Cryptography;
-using QuaraLia.Core.Logging;
 
 namespace QuaraLia.Services;
 

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using QuaraLia.Core.Constants;
 using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;

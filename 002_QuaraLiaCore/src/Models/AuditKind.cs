@@ -6,5 +6,7 @@ public enum AuditKind
     Security,
     Performance,
     Completeness,
-    Legal
+    Legal,
+    /// <summary>Review of one feature's work (DevReviewSession's default), not a project audit.</summary>
+    Feature
 }

@@ -1,7 +1,6 @@
 using System.Text;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
-using QuaraLia.Core.Util;
 
 namespace QuaraLia.Core.Services;
 

@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Infrastructure;
-using QuaraLia.Core.LlmHttp;
 
 namespace QuaraLia.Core.Services;
 
