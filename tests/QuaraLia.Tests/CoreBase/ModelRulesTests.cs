@@ -69,6 +69,38 @@ public class ModelRulesTests
         Assert.Equal(2, one.TotalActive);
     }
 
+    [Fact]
+    public void FeatureTimings_StampsStartAndEnd_AndClearsThemOnGoingBack()
+    {
+        var t0 = new DateTime(2026, 1, 1, 10, 0, 0, DateTimeKind.Utc);
+        var f = new BacklogFeature { Status = FeatureStatus.InProgress };
+
+        Assert.True(FeatureTimings.ApplyStatusTimestamps(f, t0));
+        f.Status = FeatureStatus.Done;
+        Assert.True(FeatureTimings.ApplyStatusTimestamps(f, t0.AddHours(1)));
+        Assert.False(FeatureTimings.ApplyStatusTimestamps(f, t0.AddHours(2)));
+        Assert.Equal((t0, t0.AddHours(1)), (f.StartedAt!.Value, f.CompletedAt!.Value));
+
+        f.Status = FeatureStatus.Queued;
+        Assert.True(FeatureTimings.ApplyStatusTimestamps(f, t0.AddHours(3)));
+        Assert.Null(f.StartedAt);
+        Assert.Null(f.CompletedAt);
+    }
+
+    [Fact]
+    public void FeatureTimings_PhaseWorkCountsRunningPhasesUpToNow()
+    {
+        var t0 = new DateTime(2026, 1, 1, 10, 0, 0, DateTimeKind.Utc);
+        var phases = new[]
+        {
+            new BacklogPhase { StartedAt = t0, CompletedAt = t0.AddMinutes(10), Status = PhaseStatus.Done },
+            new BacklogPhase { StartedAt = t0, Status = PhaseStatus.InReview },
+            new BacklogPhase { StartedAt = t0, Status = PhaseStatus.Failed },
+        };
+
+        Assert.Equal(TimeSpan.FromMinutes(40), FeatureTimings.PhaseWork(phases, t0.AddMinutes(30)));
+    }
+
     private static BacklogFeature Feature(params PhaseStatus[] phases) => new()
     {
         Status = FeatureStatus.Done,
