@@ -1,5 +1,5 @@
 using QuaraLia.Core.Models;
-using SmartSummarizer;
+using static QuaraLia.Core.Mesh.SmartSummarizer;
 
 namespace QuaraLia.Core.Mesh;
 
