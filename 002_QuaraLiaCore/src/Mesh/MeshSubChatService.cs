@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using QuaraLia.Core.Infrastructure;
-using QuaraLia.Core.Infrastructure.Validation;
+using static QuaraLia.Core.Infrastructure.Validation;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 
