@@ -103,7 +103,7 @@ public abstract class MachineMetricsCollectorBase : IMachineMetricsCollector
 
     /// <summary>Result of an already-completed probe task, or null if it did not finish in time.</summary>
     private static T? Completed<T>(Task<T?> task) where T : struct =>
-        task.Status == TaskStatus.RanToCompletion ? task.Result : null;
+        task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion ? task.Result : null;
 
     /// <summary>
     /// Every exception, including cancellation when the budget expires, becomes null. Only that

@@ -388,7 +388,7 @@ public sealed class MeshRelayLink : IAsyncDisposable
                     };
                     await SendFrameAsync(socket, stamped, ct);
                 },
-                cadenceLabel: "relay");
+                transportName: "relay");
             try
             {
                 await ReadLoopAsync(socket, connection, pump, ct);

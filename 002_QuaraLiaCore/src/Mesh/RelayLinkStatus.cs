@@ -16,4 +16,10 @@ public enum RelayLinkStatus
     /// restore the link.
     /// </summary>
     Revoked,             // 4003 — stop reconnect, reconnect-token only path
+    /// <summary>The relay answered that the mesh is not available to this profile.</summary>
+    MeshUnavailable,
+    /// <summary>Enrolled but waiting for the owner to approve the machine.</summary>
+    PendingApproval,
+    /// <summary>No relay configured or the link switched off; nothing to connect.</summary>
+    Disabled,
 }
