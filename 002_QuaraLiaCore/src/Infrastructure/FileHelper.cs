@@ -1,6 +1,6 @@
 namespace QuaraLia.Core.Infrastructure;
 
-public static class FileHelper
+public static partial class FileHelper
 {
     /// <summary>
     /// Formats a byte count as a human-readable size string (e.g. "42 B", "3.1 KiB", "12.4 MiB").
