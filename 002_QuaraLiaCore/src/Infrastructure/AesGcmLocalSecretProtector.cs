@@ -26,6 +26,8 @@ public sealed class AesGcmLocalSecretProtector : ILocalSecretProtector, IDisposa
 
     public AesGcmLocalSecretProtector(string keyFilePath) => _keyFilePath = keyFilePath;
 
+    public static bool IsEnvelope(byte[] blob) => blob.Length >= MagicLen + NonceLen + TagLen && blob.AsSpan(0, MagicLen).SequenceEqual(Magic);
+
     public byte[] Protect(byte[] plain)
     {
         var key = EnsureKey();

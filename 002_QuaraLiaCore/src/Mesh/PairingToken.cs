@@ -11,12 +11,6 @@ namespace QuaraLia.Core.Mesh;
 /// (<c>keys/local-at-rest.key</c>, mode 0600) sealing AES-256-GCM blobs. <see cref="PlainSecretProtector"/>
 /// remains for contexts where the local account boundary is the protection (and for tests).
 /// </summary>
-public interface ILocalSecretProtector
-{
-    byte[] Protect(byte[] plain);
-    byte[] Unprotect(byte[] cipher);
-}
-
 public sealed class DpapiSecretProtector : ILocalSecretProtector
 {
     public byte[] Protect(byte[] plain) => Infrastructure.DpapiCrypto.Protect(plain);
