@@ -1,0 +1,5 @@
+namespace QuaraLia.Core.Models
+{
+    /// <summary>One part of a multi-part message content.</summary>
+    public abstract record OpenAiContentPart;
+}

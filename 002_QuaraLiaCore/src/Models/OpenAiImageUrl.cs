@@ -1,0 +1,5 @@
+namespace QuaraLia.Core.Models
+{
+    /// <summary>The URL of an image part.</summary>
+    public sealed record OpenAiImageUrl(string Url);
+}

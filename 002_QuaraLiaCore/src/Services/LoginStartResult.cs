@@ -1,0 +1,10 @@
+namespace QuaraLia.Core.Services;
+
+/// <summary>Answer to starting a node login: the session, the URL to open and the state.</summary>
+public sealed class LoginStartResult
+{
+    public string? SessionId { get; init; }
+    public string? LoginUrl { get; init; }
+    public LoginState State { get; init; }
+    public string? Error { get; init; }
+}
