@@ -152,8 +152,8 @@ public static class FeatureTimings
 
     /// <summary>True for the pre-execution statuses before any phase has started.</summary>
     public static bool IsPreExecution(FeatureStatus status) =>
-        status == FeatureStatus.Draft || status == FeatureStatus.Planning
-        || status == FeatureStatus.Approved || status == FeatureStatus.Queued;
+        status == FeatureStatus.Planning || status == FeatureStatus.PlanReady
+        || status == FeatureStatus.PlanApproved || status == FeatureStatus.Queued;
 
     // f: the feature to resolve. Builds the phase span from the feature's phases and
     // delegates to the field-based overload. Returns (null, null) for a null feature
@@ -271,11 +271,11 @@ public static class FeatureTimings
             // Phases never started are skipped and do not count toward any.
             if (p?.StartedAt is not DateTime s) { continue; }
             DateTime end;
-            // A phase with no CompletedAt that is neither Running nor Reviewing contributes
+            // A phase with no CompletedAt that is neither InProgress nor InReview contributes
             // nothing and does not set any.
             if (p.CompletedAt is DateTime c)
                 end = c;
-            else if (p.Status is PhaseStatus.Running or PhaseStatus.Reviewing)
+            else if (p.Status is PhaseStatus.InProgress or PhaseStatus.InReview)
                 end = asOf;
             else
                 continue;
