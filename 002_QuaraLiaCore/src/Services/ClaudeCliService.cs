@@ -557,7 +557,7 @@ public sealed class ClaudeCliService
                 task = new CliBackgroundTask
                 {
                     TaskId = id,
-                    Kind = Str(root, "task_type") == "local_bash" ? CliBackgroundTaskKind.LocalBash : CliBackgroundTaskKind.LocalAgent,
+                    Kind = Str(root, "task_type") == "local_bash" ? CliBackgroundTaskKind.BackgroundScript : CliBackgroundTaskKind.Subagent,
                     Description = Str(root, "description"),
                     SubagentType = Str(root, "subagent_type"),
                     Status = "running",
@@ -579,7 +579,7 @@ public sealed class ClaudeCliService
                 var lastTool = Str(root, "last_tool_name");
                 task.TotalTokens = tokens ?? task.TotalTokens;
                 task.ToolUses = uses ?? task.ToolUses;
-                task.DurationMs = duration ?? task.DurationMs;
+                task.DurationMs = duration.HasValue ? (long)duration.Value : task.DurationMs;
                 task.LastToolName = lastTool ?? task.LastToolName;
                 OnBackgroundTaskProgress?.Invoke(id, tokens, uses, duration, lastTool);
                 break;
