@@ -161,7 +161,6 @@ public sealed class ClaudeCliService
 
             var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
             process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_stderr) _stderr.AppendLine(e.Data); };
-            process.Exited += (_, _) => HandleExited(process);
             lock (_stderr) _stderr.Clear();
             process.Start();
             process.BeginErrorReadLine();
@@ -191,8 +190,13 @@ public sealed class ClaudeCliService
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException)
         {
-            // The pipe closes when the child is killed; the exit handler reports what matters.
+            // The pipe closes when the child is killed; the exit handling below reports what matters.
         }
+        // Judged only once stdout is drained, so a result still in the pipe is never taken for a
+        // turn that died.
+        try { await process.WaitForExitAsync().ConfigureAwait(false); }
+        catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException) { }
+        HandleExited(process);
     }
 
     private void HandleExited(Process process)
