@@ -20,7 +20,7 @@ public static class NodeTransportFailureClassifier
     /// transport-class outcome. Every other frame error is prefixed so it is never
     /// mistaken for pre-reply silence.
     /// </summary>
-    public static string DescribeFrameError(MeshErrorInfo? error, string fallback)
+    public static string DescribeFrameError(MeshResultError? error, string fallback)
     {
         // With no error info the fallback is returned unprefixed, so its own text decides the
         // classification.
