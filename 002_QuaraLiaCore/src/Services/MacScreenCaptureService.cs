@@ -892,7 +892,7 @@ public sealed class MacScreenCaptureService : IScreenCaptureService
         return MacAxElementParser.ParseFound(json, maxDepth, maxResults, name, automationId, controlType, className);
     }
 
-    public (FoundElement element, int clickedX, int clickedY) FindAndClick(
+    public (FoundElement Element, int X, int Y) FindAndClick(
         string? name = null, string? automationId = null, string? controlType = null, string? className = null,
         IntPtr? hwnd = null, string button = "left", int maxDepth = 8)
     {
@@ -1010,20 +1010,20 @@ public sealed class MacScreenCaptureService : IScreenCaptureService
 
     // --- IScreenCaptureService: cursor + Retina-aware screen size (JXA + AppKit, live) ---
 
-    public (int x, int y) GetCursorPosition()
+    public (int X, int Y) GetCursorPosition()
     {
         var json = RunJxaAsync(BuildGetCursorScript()).GetAwaiter().GetResult();
         return ParseCursorPosition(json);
     }
 
-    public (int width, int height) GetScreenSize()
+    public (int Width, int Height) GetScreenSize()
     {
         var m = ReadScreenMetrics();
         // These are points; on Retina the pixel size is larger by the factor from GetDpiScale.
         return (m.MainWidth, m.MainHeight);
     }
 
-    public (double dpiX, double dpiY) GetDpiScale()
+    public (double X, double Y) GetDpiScale()
     {
         try
         {
