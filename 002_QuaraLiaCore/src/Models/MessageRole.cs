@@ -9,4 +9,5 @@ public enum MessageRole
     Assistant,
     System,
     SystemTrigger,
+    Tool,
 }

@@ -24,8 +24,8 @@ public sealed class ChatExportService
     public ChatExportEnvelope ExportEnvelope(string chatId)
     {
         var (entry, status) = _history.LoadWithStatus(chatId);
-        if (entry is null || status != ChatLoadStatus.Ok || entry.IsPartial)
-            throw new InvalidOperationException($"Chat '{chatId}' cannot be exported ({(entry is null ? status : ChatLoadStatus.Partial)}).");
+        if (entry is null || status != ChatLoadStatus.Ok)
+            throw new InvalidOperationException($"Chat '{chatId}' cannot be exported ({status}).");
 
         var envelope = new ChatExportEnvelope
         {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using QuaraLia.Core.Util;
 
 namespace QuaraLia.Core.Services;
 

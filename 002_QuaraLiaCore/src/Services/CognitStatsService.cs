@@ -1,5 +1,4 @@
 using QuaraLia.Core.Abstractions;
-using QuaraLia.Core.AI;
 
 namespace QuaraLia.Core.Services;
 

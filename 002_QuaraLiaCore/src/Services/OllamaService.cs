@@ -61,7 +61,7 @@ public partial class OllamaService : IDisposable
         }
         else
         {
-            if (IsPrivateHost(uri.Host))
+            if (QuaraLia.Core.Mesh.PrivateNetworkGuard.IsPrivateHost(uri.Host))
             {
                 return null;
             }
