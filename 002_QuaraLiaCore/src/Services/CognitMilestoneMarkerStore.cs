@@ -70,7 +70,7 @@ public sealed class CognitMilestoneMarkerStore
         var path = MapPath;
         // A new lock object is built on every call, but all of them key on the map path, so Mark*
         // calls from any process take turns on this file.
-        var @lock = new CrossProcessStoreLock(path, DiagCategory, intrusionSafetyFloorMs: 34);
+        var @lock = new CrossProcessStoreLock(path, DiagCategory);
         using (@lock.Acquire())
         {
             // Runs only while the lock is held and before the read, so the sweep never overlaps
