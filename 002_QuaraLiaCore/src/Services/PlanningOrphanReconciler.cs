@@ -229,7 +229,7 @@ public class PlanningOrphanReconciler
         foreach (var feature in _backlog.GetFeatures(projectPath))
         {
             var decision = PlanningPolicy.DecideUnplannedQueued(feature);
-            if (decision == PlanningPolicy.UnplannedQueuedDecision.None)
+            if (decision == PlanningPolicy.UnplannedQueuedDecision.Ignore)
                 continue;
             // A genuinely in-flight replan is left alone.
             if (_isLivePlanner(feature.Id))

@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Models;
+using TaskStatus = QuaraLia.Core.Models.TaskStatus;
 
 namespace QuaraLia.Core.Services;
 
