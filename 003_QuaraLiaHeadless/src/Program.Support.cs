@@ -8,8 +8,6 @@ using QuaraLia.Core;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
-using QuaraLia.Core.Services.Tools;
-using QuaraLia.Core.Services.VectorMemory;
 
 namespace QuaraLia.Headless;
 
