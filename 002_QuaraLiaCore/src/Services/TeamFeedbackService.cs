@@ -158,8 +158,8 @@ public class TeamFeedbackService : IDisposable
         var span = FeatureTimings.PhaseSpan(phases.Select(p => (p.StartedAt, p.CompletedAt)));
         // Status is always Done here, so the feature's completion rule applies.
         var span2 = FeatureTimings.ResolveSpan(featureStartedAt, featureCompletedAt, FeatureStatus.Done,
-            featureCreatedAt, featureUpdatedAt, span.Start, span.End, DateTime.UtcNow);
-        var wall = FeatureTimings.WallClock(span2.Start, span2.End, DateTime.UtcNow);
+            featureCreatedAt, featureUpdatedAt, span.start, span.end, DateTime.UtcNow);
+        var wall = FeatureTimings.WallClock(span2.start, span2.end, DateTime.UtcNow);
         var durationMinutes = (int)(wall ?? TimeSpan.Zero).TotalMinutes;
 
         var issues = new List<string>();
@@ -256,7 +256,7 @@ public class TeamFeedbackService : IDisposable
     /// nonetheless counts failed phases is surfaced as partially failed.
     /// </summary>
     internal static FeatureOutcome EffectiveOutcome(TeamFeedbackReport r) =>
-        r.Outcome != FeatureOutcome.Clean || r.FailedPhases <= 0
+        r.Outcome != FeatureOutcome.CleanSuccess || r.FailedPhases <= 0
             ? r.Outcome
             : FeatureOutcome.PartiallyFailed;
 
@@ -267,7 +267,7 @@ public class TeamFeedbackService : IDisposable
     {
         var sb = new StringBuilder();
         sb.Append($"- **{PreambleSanitizer.Sanitize(r.FeatureTitle)}**: ");
-        if (EffectiveOutcome(r) == FeatureOutcome.Clean)
+        if (EffectiveOutcome(r) == FeatureOutcome.CleanSuccess)
             sb.Append($"completed ({r.TotalPhases} phases, {r.TotalReviewRounds} review {BacklogPhase.RoundWord(r.TotalReviewRounds)}");
         else
             sb.Append($"partial ({r.SuccessfulPhases}/{r.TotalPhases} phases succeeded, {r.FailedPhases} failed, {r.TotalReviewRounds} review {BacklogPhase.RoundWord(r.TotalReviewRounds)}");

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using QuaraLia.Core.Utilities;
 
 namespace QuaraLia.Core.Services;
 

@@ -22,6 +22,9 @@ public enum TestQueueStatus
     Running,
     Fixing,
     Passed,
+    /// <summary>Passed after a fix cycle; FixedVerified once a re-test confirmed the fix.</summary>
+    Fixed,
+    FixedVerified,
     Failed,
     Error,
     Skipped,
