@@ -78,4 +78,18 @@ public static class FileHelper
             throw;
         }
     }
+
+    /// <summary>
+    /// Deletes the <c>{path}.{guid}.tmp</c> files a crashed <see cref="AtomicWrite"/> left next to
+    /// <paramref name="path"/>. Best effort: a temp that cannot be deleted is left for the next sweep.
+    /// </summary>
+    public static void SweepAbandonedTemps(string path)
+    {
+        var dir = Path.GetDirectoryName(path);
+        if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return;
+        foreach (var temp in Directory.EnumerateFiles(dir, Path.GetFileName(path) + ".*.tmp"))
+        {
+            try { File.Delete(temp); } catch { }
+        }
+    }
 }

@@ -53,11 +53,15 @@ public class BacklogService : IDisposable
         StartWatcher();
     }
 
+    /// <summary>
+    /// Reads the file under the lock, so a read cannot interleave with this process's own save;
+    /// content this process wrote last is not reloaded.
+    /// </summary>
     private bool ReadFromDisk()
     {
-        string? json = File.Exists(BacklogPath) ? File.ReadAllText(BacklogPath) : null;
         lock (_lock)
         {
+            string? json = File.Exists(BacklogPath) ? File.ReadAllText(BacklogPath) : null;
             if (json != null && json == _lastWritten) return false;
             var doc = string.IsNullOrWhiteSpace(json)
                 ? new BacklogDocument()
