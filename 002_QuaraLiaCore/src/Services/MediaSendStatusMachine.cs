@@ -5,7 +5,7 @@ namespace QuaraLia.Core.Services;
 public static class MediaSendStatusMachine
 {
     public static bool IsPreparing(MediaSendStatus status) =>
-        status == MediaSendStatus.Uploading || status == MediaSendStatus.WaitingForVerification;
+        status == MediaSendStatus.Uploading || status == MediaSendStatus.Verifying;
 
     public static bool AnyPreparing(IEnumerable<FileAttachment> attachments) =>
         attachments.Any(a => IsPreparing(a.Status));

@@ -7,7 +7,6 @@ using System.Net.Http.Headers;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
-using QuaraLia.Core.Helpers;
 using QuaraLia.Core.Models;
 using Microsoft.Extensions.FileSystemGlobbing;
 

@@ -231,9 +231,9 @@ public sealed partial class PipeApiServer : IDisposable
         public void UpdateRunningContextSummary(string summary, int newLastSummarizedIndex) => _session.UpdateRunningContextSummary(summary, newLastSummarizedIndex);
         public void MarkContextDigestDirty() => _session.MarkContextDigestDirty();
         /// <summary>
-        /// Always forces the save.
+        /// Always saves the open tabs too.
         /// </summary>
-        public void SaveChatHistory() => _session.SaveChatHistory(force: true);
+        public void SaveChatHistory() => _session.SaveChatHistory(persistTabs: true);
         /// <summary>
         /// Does nothing: archiving through this adapter never restarts the CLI.
         /// </summary>

@@ -508,13 +508,13 @@ public sealed partial class PipeApiServer : IDisposable
     /// judged as "C:\x". The UNC check runs on that normalized form. The deny-list check runs on
     /// the path GetFinalPath returns, not on the caller's spelling.
     /// </summary>
-    private static string ValidateProjectPath(string path, string paramName)
+    private static string ValidateProjectPath(string path, string paramName = "projectPath")
     {
         var fullPath = Path.GetFullPath(path);
         if (fullPath.StartsWith("\\\\", StringComparison.Ordinal))
             throw new ArgumentException($"UNC paths are not allowed for {paramName}");
 
-        var finalPath = Win32Path.GetFinalPath(fullPath)
+        var finalPath = Infrastructure.Win32Path.GetFinalPath(fullPath)
             ?? throw new ArgumentException($"Directory does not exist or cannot be resolved: {fullPath}");
         if (!Directory.Exists(finalPath))
             throw new ArgumentException($"Path is not a directory: {finalPath}");

@@ -361,19 +361,19 @@ public sealed partial class PipeApiServer : IDisposable
     internal static object ArchiveTaskCore(
         BacklogService backlog,
         string id,
-        Func<string, bool> plannerOwnsSession,
-        Action<string> stopPlannerSessions)
+        Func<string, bool> isPlanning,
+        Action<string> stopPlanning)
     {
         // Queued and InProgress tasks are never archived here; a Planning task is
         // archived only when no planner session of ours owns it.
         var archived = backlog.ArchiveFeature(id, f =>
             !(f.Status is FeatureStatus.Planning or FeatureStatus.InProgress)
-            || (f.Status == FeatureStatus.Planning && !plannerOwnsSession(f.Id)));
+            || (f.Status == FeatureStatus.Planning && !isPlanning(f.Id)));
         if (!archived)
             throw new ArgumentException($"Feature '{id}' not found");
 
         // Reached only after a successful archive, because a refusal throws above.
-        stopPlannerSessions(id);
+        stopPlanning(id);
         return new { archived };
     }
 

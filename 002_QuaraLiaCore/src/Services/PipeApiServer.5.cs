@@ -119,7 +119,7 @@ public sealed partial class PipeApiServer : IDisposable
                     var pauseUnitId = inFlight.IsEpic ? inFlight.Id : inFlight.ParentId;
                     // Only the second element of PauseFeatureUnit's result is used; it becomes the
                     // reported resumeArmed.
-                    resumeArmed = PauseFeatureUnit(backlog, dispatcher, inFlight, pauseUnitId, byUser: true, "pipe:HandleTeamSwitchTo").Item2;
+                    resumeArmed = PauseFeatureUnit(backlog, dispatcher, inFlight, pauseUnitId, unitInProgress: true, "pipe:HandleTeamSwitchTo").Item2;
                     // Re-read after the pause so the reported status reflects it.
                     var pausedRow = backlog.GetFeatureById(inFlight.Id)!;
                     pausedBy = new { id = inFlight.Id, status = pausedRow.Status.ToString() };
@@ -280,7 +280,7 @@ public sealed partial class PipeApiServer : IDisposable
                 id = f.Id,
                 title = f.Title,
                 // Bounded preview, never the full body.
-                rawIdea = TeamTaskLimits.TruncateForRemote(f.RawIdea),
+                rawIdea = TeamTaskLimits.TruncateForRemote(f.RawIdea, TeamTaskLimits.RemoteListRawIdeaLength),
                 status = f.Status.ToString(),
                 executorTestQuestion = f.PlannerQuestion,
                 awaitingReason = f.AwaitingReason?.ToString()
@@ -382,7 +382,7 @@ public sealed partial class PipeApiServer : IDisposable
         {
             id = f.Id,
             title = f.Title,
-            rawIdea = TeamTaskLimits.TruncateForRemote(f.RawIdea),
+            rawIdea = TeamTaskLimits.TruncateForRemote(f.RawIdea, TeamTaskLimits.RemoteListRawIdeaLength),
             status = f.Status.ToString(),
             priority = f.Priority,
             createdAt = f.CreatedAt,

@@ -3,7 +3,6 @@ using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
 using QuaraLia.Core.Abstractions;
-using QuaraLia.Core.Helpers;
 using QuaraLia.Core.Models;
 
 namespace QuaraLia.Core.Services;

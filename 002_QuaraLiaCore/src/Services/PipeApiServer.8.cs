@@ -120,8 +120,8 @@ public sealed partial class PipeApiServer : IDisposable
         {
             var correlation = new InboxCorrelation(
                 InboxSourceKind.Escalation,
-                BackingSource: null,
-                SubChatId: sessionId,
+                FeatureId: null,
+                EscalationSessionId: sessionId,
                 QuestionId: InboxCorrelation.MakeQuestionId(sessionId, questionMessageForSuppress));
             coordinator.SuppressAnswered(parentChatKeyForSuppress, correlation);
         }
@@ -242,7 +242,7 @@ public sealed partial class PipeApiServer : IDisposable
 
         // Extended params: role scoping + parent linkage + explicit model override
         var role = GetString(p, "role");
-        var parentChatId = NormalizeChatId(GetString(p, "parentChatId"), nameof(parentChatId));
+        var parentChatId = NormalizeChatId(GetString(p, "parentChatId"), "parentChatId");
         var provider = GetString(p, "provider");
         var model = GetString(p, "model");
         var trustProfile = GetString(p, "trustProfile");

@@ -109,6 +109,19 @@ public sealed partial class PipeApiServer : IDisposable
     private readonly object _inflightLock = new();
     private readonly HashSet<Task> _inflightConnections = new();
 
+    // Per-window orchestrators and planners (register/unregister from UI threads, snapshots from
+    // request threads).
+    private readonly object _orchestratorsLock = new();
+    private readonly List<TeamOrchestratorService> _orchestrators = new();
+    private readonly object _plannersLock = new();
+    private readonly List<PlannerService> _planners = new();
+    // Serializes standing-instruction writes, and the feedback_report daily-cap read-check-write.
+    private readonly object _standingInstructionsLock = new();
+    private readonly object _feedbackCapLock = new();
+
+    /// <summary>The mesh folder machine.whoami reads the machine identity from.</summary>
+    internal Func<string> MeshDirResolver = () => Path.Combine(AppPaths.StateRoot, "QuaraLia", "mesh");
+
     /// <summary>
     /// Wire-command registry: each handler takes the raw request JsonElement
     /// and returns the response data object.
@@ -366,6 +379,103 @@ public sealed partial class PipeApiServer : IDisposable
             CoreDiagnostics.Log("PIPE_API", $"Connection task error: {ex.GetType().Name}: {ex.Message}");
         }
         finally { pipe.Dispose(); }
+    }
+
+    /// <summary>Stops the planning and discussion sessions any registered planner holds for the feature.</summary>
+    private void StopPlannerSessions(string featureId)
+    {
+        foreach (var planner in SnapshotPlanners())
+        {
+            planner.StopPlanning(featureId);
+            planner.StopDiscussion(featureId);
+        }
+    }
+
+    /// <summary>
+    /// Cancels a task unit (an epic with its children). A unit with work in flight on a running
+    /// project is hard-paused first and the project resumed after, unless the user holds it paused.
+    /// False when the unit is in a status that can't be cancelled.
+    /// </summary>
+    private bool CancelTaskCore(BacklogService backlog, string id, TeamOrchestratorService? dispatcher)
+    {
+        var feature = backlog.GetFeatureById(id) ?? throw new ArgumentException($"Feature '{id}' not found");
+        if (feature.Status is not (FeatureStatus.Planning or FeatureStatus.AwaitingUser or FeatureStatus.PlanReady
+            or FeatureStatus.PlanApproved or FeatureStatus.Queued or FeatureStatus.InProgress))
+            return false;
+
+        var unitInProgress = feature.IsEpic
+            ? backlog.GetChildren(id).Any(c => c.Status == FeatureStatus.InProgress)
+            : feature.Status == FeatureStatus.InProgress;
+        var hardPaused = unitInProgress && dispatcher?.GetProjectState(feature.ProjectPath) == OrchestratorState.Running;
+        if (hardPaused)
+            dispatcher!.HardPauseProject(feature.ProjectPath, "pipe:" + nameof(HandleTeamCancelTask));
+        try
+        {
+            StopPlannerSessions(id);
+            backlog.ModifyFeature(id, f =>
+            {
+                f.Status = FeatureStatus.Cancelled;
+                f.CancelledByUser = true;
+                f.PausedByUser = false;
+            });
+            if (feature.IsEpic)
+                backlog.CancelEpicChildren(id);
+        }
+        finally
+        {
+            if (hardPaused && !dispatcher!.IsUserPaused)
+                dispatcher.StartOrResumeProject(feature.ProjectPath);
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Whether the request's chatId names a live chat: on the daemon, one its lookup knows; on the
+    /// desktop, an open session.
+    /// </summary>
+    private async Task<bool> IsSessionLive(JsonElement p)
+    {
+        var chatId = GetString(p, "chatId");
+        if (string.IsNullOrEmpty(chatId) || !Validation.ChatIdPattern.IsMatch(chatId)) return false;
+        if (_daemonWorkingDirectoryLookup is { } lookup)
+            return _contextReadSessionLookup?.Invoke(chatId) is not null || lookup(chatId) is not null;
+        var ui = _uiDispatcher;
+        if (ui is null || !ui.IsAvailable) return false;
+        return await ui.InvokeAsync(() => _sessionLookup?.Invoke(chatId) is not null);
+    }
+
+    /// <summary>
+    /// The project a request targets: its chat's working directory (the daemon's lookup, or the
+    /// desktop session's on the UI thread). With <paramref name="resolveWhenUnknownSnapshot"/> an
+    /// explicit projectPath stands in when the chat's directory is not known; with
+    /// <paramref name="requireOpenFolder"/> the directory must exist.
+    /// </summary>
+    private async Task<ProjectScope> ResolveProjectScope(JsonElement p, bool requireOpenFolder, bool resolveWhenUnknownSnapshot = false)
+    {
+        var chatId = GetString(p, "chatId");
+        var daemonHost = _daemonWorkingDirectoryLookup is not null;
+        string? wd;
+        if (_daemonWorkingDirectoryLookup is { } lookup)
+        {
+            wd = string.IsNullOrEmpty(chatId) || !Validation.ChatIdPattern.IsMatch(chatId) ? null : lookup(chatId);
+        }
+        else
+        {
+            var ui = _uiDispatcher;
+            if (ui is null || !ui.IsAvailable)
+                return ProjectScope.Unresolved("Application dispatcher not available", false, dispatcherUnavailable: true);
+            wd = await ui.InvokeAsync(() => string.IsNullOrEmpty(chatId) ? null : _sessionLookup?.Invoke(chatId)?.WorkingDirectory);
+        }
+
+        if (string.IsNullOrEmpty(wd) && resolveWhenUnknownSnapshot && GetString(p, "projectPath") is { Length: > 0 } projectPath)
+            wd = ValidateProjectPath(projectPath, "projectPath");
+        if (string.IsNullOrEmpty(wd))
+            return ProjectScope.Unresolved(daemonHost
+                ? $"No project is known for chat '{chatId ?? ""}' on this node; pass chatId of a live chat or projectPath"
+                : "No working directory", daemonHost);
+        if (requireOpenFolder && !Directory.Exists(wd))
+            return ProjectScope.Unresolved($"Working directory '{wd}' does not exist", daemonHost);
+        return ProjectScope.Resolved(wd);
     }
 
     /// <summary>A JSON true/false property; anything else (absent, null, a string) reads as the default.</summary>

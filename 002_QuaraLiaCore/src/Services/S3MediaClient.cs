@@ -231,20 +231,20 @@ public sealed class S3MediaClient
             {
                 // Server's 400 carries the validation reason — surface verbatim when present.
                 CoreDiagnostics.Log(LogCategory, "SetExpiry rejected: 400 validation failure");
-                // Validated: true marks a rejection by the server's own validation, separating it
+                // ValidationFailed: true marks a rejection by the server's own validation, separating it
                 // from the transport and status failures below.
                 return new MediaExpiryResult(
                     Ok: false,
                     ExpiryDays: null,
                     AppliedAt: null,
-                    ErrorMessage: TryExtractError(responseBody) ?? "Expiry must be at least 7 days (or Never).",
-                    Validated: true);
+                    Reason: TryExtractError(responseBody) ?? "Expiry must be at least 7 days (or Never).",
+                    ValidationFailed: true);
             }
             if (!response.IsSuccessStatusCode)
             {
                 var msg = TryExtractError(responseBody) ?? $"Server error: {(int)response.StatusCode}";
                 CoreDiagnostics.Log(LogCategory, $"SetExpiry failed: HTTP {(int)response.StatusCode}");
-                return new MediaExpiryResult(false, null, null, msg, Validated: false);
+                return new MediaExpiryResult(false, null, null, msg, ValidationFailed: false);
             }
 
             MediaExpiryResponseWire? parsed;
@@ -252,17 +252,17 @@ public sealed class S3MediaClient
             // time.
             try { parsed = JsonSerializer.Deserialize<MediaExpiryResponseWire>(responseBody, _json); }
             catch { parsed = null; }
-            return new MediaExpiryResult(true, parsed?.ExpiryDays, parsed?.AppliedAt, null);
+            return new MediaExpiryResult(true, parsed?.ExpiryDays, parsed?.AppliedAt, null, ValidationFailed: false);
         }
         catch (CloudAuthUnavailableException ex)
         {
             CoreDiagnostics.Log(LogCategory, "SetExpiry: " + ex.Message);
-            return new MediaExpiryResult(false, null, null, ex.Message, Validated: false);
+            return new MediaExpiryResult(false, null, null, ex.Message, ValidationFailed: false);
         }
         catch (Exception ex)
         {
             CoreDiagnostics.Log(LogCategory, "SetExpiry error: " + ex.GetType().Name);
-            return new MediaExpiryResult(false, null, null, "Connection error: " + ex.GetType().Name, Validated: false);
+            return new MediaExpiryResult(false, null, null, "Connection error: " + ex.GetType().Name, ValidationFailed: false);
         }
     }
 
