@@ -9,7 +9,6 @@ namespace QuaraLia.Core.Services
     using System.Text.Encodings.Web;
     using System.Text.Json;
     using System.Text.Json.Serialization;
-    using System.Text.Json.Serialization.Converters;
     using System.Text.Json.Serialization.Metadata;
 
     /// <summary>

@@ -8,7 +8,7 @@ namespace QuaraLia.Core.Services
     /// Every public call returns a result object instead of throwing. Failures are logged by status
     /// code or exception type name only.
     /// </summary>
-    public sealed class ChatShareCloudClient
+    public sealed partial class ChatShareCloudClient
     {
         private const string LogCategory = "SHARE";
 

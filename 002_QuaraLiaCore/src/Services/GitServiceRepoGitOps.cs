@@ -19,7 +19,7 @@ public sealed class GitServiceRepoGitOps : IRepoGitOps
 
     public Task<string> GetStagedDiffAsync(string workingDir, CancellationToken ct) => _git.GetStagedDiffAsync(workingDir);
 
-    public Task<(bool Success, string Output)> CommitAsync(string workingDir, string fullMessage, CancellationToken ct) =>
+    public Task<(bool Committed, string Output)> CommitAsync(string workingDir, string fullMessage, CancellationToken ct) =>
         _git.CommitAllStagedAsync(workingDir, fullMessage, _onWarning);
 
     /// <summary>

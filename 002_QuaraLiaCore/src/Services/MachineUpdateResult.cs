@@ -1,5 +1,3 @@
-using QuaraLia.Core.Orchestration;
-
 namespace QuaraLia.Core.Services;
 
 /// <summary>

@@ -7,6 +7,12 @@ using Renci.SshNet;
 namespace QuaraLia.Core.Services;
 
 /// <summary>
+/// DeniedReason is set only for policy refusals. Error holds input, decryption, execution, or
+/// timeout failures.
+/// </summary>
+public record SecretUseResult(bool Success, string? Output, string? Error, string? DeniedReason);
+
+/// <summary>
 /// Runs one allowlisted action with a vault secret. The order is action check, then host or origin
 /// check, then decryption, then execution, then capped and redacted output.
 /// </summary>

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Text.Json;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using QuaraLia.Core.Communication;
 using Microsoft.Win32.SafeHandles;
 
 namespace QuaraLia.Core.Services;
