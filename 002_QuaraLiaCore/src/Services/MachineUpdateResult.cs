@@ -1,3 +1,5 @@
+using QuaraLia.Core.Mesh;
+
 namespace QuaraLia.Core.Services;
 
 /// <summary>

@@ -1,6 +1,6 @@
-namespace QuaraLia.Core.Services;
+namespace QuaraLia.Core.Mesh;
 
-/// <summary>Outcome of a machine's update check (see <see cref="MachineUpdateResult"/>).</summary>
+/// <summary>Outcome of a machine's update check (see <see cref="Services.MachineUpdateResult"/>).</summary>
 public enum MachineUpdateOutcome
 {
     UpToDate,
