@@ -86,7 +86,7 @@ namespace QuaraLia.Core.Services
         // ── Commit operations ────────────────────────────────────────────
 
         public async Task<(bool Success, string Detail)> CommitFilesAsync(
-            List<string> files, string commitMessage, string workingDir)
+            List<string> files, string commitMessage, string workingDir, Action<string>? onWarning = null)
         {
             if (string.IsNullOrEmpty(workingDir) || files.Count == 0)
                 return (false, "No files or working directory");
@@ -147,6 +147,19 @@ namespace QuaraLia.Core.Services
                 return (false, $"Failed to stage {failedPaths.Count} file(s): {string.Join(", ", failedPaths)}");
             }
 
+            return await CommitAllStagedAsync(workingDir, commitMessage, onWarning);
+        }
+
+        /// <summary>
+        /// Commits what is staged now. Whatever git writes to stderr on a successful commit (line
+        /// ending notices, hook output) goes to <paramref name="onWarning"/>.
+        /// </summary>
+        public async Task<(bool Success, string Detail)> CommitAllStagedAsync(
+            string workingDir, string commitMessage, Action<string>? onWarning = null)
+        {
+            if (string.IsNullOrEmpty(workingDir))
+                return (false, "No working directory");
+
             // Check if there are actually staged changes to commit.
             var diffCheck = await RunGitAsync("diff --cached --name-only", workingDir);
             // Blank output means the index matches HEAD after staging. Committing then would make
@@ -164,9 +177,11 @@ namespace QuaraLia.Core.Services
                 // dashes reach git unchanged, with no argument escaping.
                 tempFile = Path.GetTempFileName();
                 File.WriteAllText(tempFile, commitMessage);
-                var commitResult = await RunGitAsync(new[] { "commit", "-F", tempFile }, workingDir);
-                if (commitResult == null)
+                var (commitExit, _, commitErr) = await RunGitFullAsync(new[] { "commit", "-F", tempFile }, workingDir);
+                if (commitExit != 0)
                     return (false, "Git commit failed");
+                if (!string.IsNullOrWhiteSpace(commitErr))
+                    onWarning?.Invoke(commitErr.Trim());
             }
             finally
             {
@@ -342,6 +357,20 @@ namespace QuaraLia.Core.Services
                     failures += batch.Count;
             }
             return failures;
+        }
+
+        /// <summary>
+        /// Stages every change of the work tree, untracked files included. Returns the number of
+        /// paths that failed to stage.
+        /// </summary>
+        public async Task<int> StageAllAsync(string workingDir)
+        {
+            var unstaged = (await GetChangedFilesWithStatusAsync(workingDir))
+                .Where(f => !f.IsStaged)
+                .Select(f => f.RelativePath)
+                .Distinct()
+                .ToList();
+            return await StageFilesAsync(unstaged, workingDir);
         }
 
         public async Task<bool> UnstageFileAsync(string relativePath, string workingDir)

@@ -513,8 +513,7 @@ public sealed class RollbackExecutor
             paths.TargetHeadless,
             paths.CleanupPath,
             paths.PsTargetExe,
-            UpdateScriptBuilder.SanitizeVersionLabel(req.FailedVersion),
-            verboseLogging: false);
+            UpdateScriptBuilder.SanitizeVersionLabel(req.FailedVersion));
 
         // LF → CRLF for the cmd script.
         script = script.Replace("\r\n", "\n").Replace("\n", "\r\n");

@@ -11,4 +11,6 @@ internal enum UsagePingDecision
     NeedsPing,
     /// <summary>The token is bad and cannot be refreshed: the user must log in again.</summary>
     NeedsRelogin,
+    /// <summary>The usage API has not been asked yet this session: the answer is still to come.</summary>
+    AwaitingFirstFetch,
 }

@@ -1,4 +1,4 @@
-namespace QuaraLia.Core.Services;
+namespace QuaraLia.Core.Models;
 
 /// <summary>Health figures of one installed version.</summary>
 public class VersionHealthRecord
