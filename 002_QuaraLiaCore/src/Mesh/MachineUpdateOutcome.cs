@@ -1,10 +1,15 @@
 namespace QuaraLia.Core.Mesh;
 
+/// <summary>Outcome of a machine's update check (see <see cref="Services.MachineUpdateResult"/>).</summary>
 public enum MachineUpdateOutcome
 {
-    AlreadyCurrent,
+    UpToDate,
     UpdateAvailable,
-    UpdateStarted,
+    /// <summary>The installer was launched; the node will restart.</summary>
+    Updating,
+    Updated,
     CheckFailed,
-    NotSupported
+    NotSupported,
+    NotAMacNode,
+    Failed,
 }
