@@ -318,7 +318,7 @@ internal sealed class MacNodeRollbackGuardian : IDisposable
         // A failed note write is logged and does not stop the launch.
         try
         {
-            _rollbackEventStore.Record(_ownVersion, toVersion: null, reason: decision.Reason, timestampUtc: _clock());
+            _rollbackEventStore.Record(_ownVersion, toVersion: null, reason: decision.Reason, nowUtc: _clock());
         }
         catch (Exception ex)
         {
