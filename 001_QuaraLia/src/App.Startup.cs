@@ -1,0 +1,260 @@
+using System.IO;
+using System.Threading;
+using System.Windows;
+using QuaraLia.ContextSnapshot;
+using QuaraLia.Core.Abstractions;
+using QuaraLia.Core.Models;
+using QuaraLia.Core.Services;
+using QuaraLia.Infrastructure;
+using QuaraLia.Services;
+using QuaraLia.ViewModels;
+
+namespace QuaraLia;
+
+/// <summary>
+/// The start and the exit path: single instance and launch history, splash, settings, the
+/// services the tab host takes, the tab host, the main window, tabs restored from settings,
+/// dependencies and sign-in, usage, the headless daemon controller, the machine activity poller
+/// and the health-minutes timer; on exit, the launch and startup marks and the disposals.
+/// </summary>
+public partial class App : IAppLifetime
+{
+    private async void Application_Startup(object sender, StartupEventArgs e)
+    {
+        _startupTimer.Mark("startup-entered");
+        WriteStartupLog("Application_Startup entered");
+        // Dialogs shown before the main window (login, dependency prompts) must not end the app.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+
+        // Single instance: a second copy tells the user and leaves.
+        _singleInstanceMutex = new Mutex(true, SingleInstanceMutexName, out bool createdNew);
+        if (!createdNew)
+        {
+            _singleInstanceMutex.Dispose();
+            _singleInstanceMutex = null;
+            System.Windows.MessageBox.Show("QuaraLia is already running.", "QuaraLia", MessageBoxButton.OK, MessageBoxImage.Information);
+            Shutdown(0);
+            return;
+        }
+        _confirmedPrimary = true;
+        WriteNonTerminalMark(m => m.MarkStarting());
+
+        _splash = new SplashController();
+        _splash.Show();
+        _startupTimer.Mark("splash");
+
+        MigrateFromClaudeCodeWin();
+        CleanupOldScreenshots();
+
+        // Settings.
+        var settingsService = new SettingsService();
+        _settings = settingsService.Load();
+        var failedVersion = CheckUpdateRollback();
+        _startupTimer.Mark("settings");
+
+        // The services TabHostViewModel takes.
+        var ui = new WpfUiDispatcher();
+        var timers = new DispatcherPeriodicTimerFactory();
+        var notificationService = new NotificationService();
+        var gitService = new GitService();
+        var updateService = new UpdateService(ui, this);
+        if (!string.IsNullOrEmpty(failedVersion))
+            updateService.BlacklistedVersions[failedVersion] = 0;
+        var fileIndexService = new FileIndexService();
+        var chatHistoryService = new ChatHistoryService();
+        var subChatHistoryService = new SubChatHistoryService();
+        var draftStorageService = new DraftStorageService();
+        var projectRegistry = new ProjectRegistryService();
+        var contextSnapshotService = new ContextSnapshotService();
+        var usageService = new UsageService(ui, timers);
+        var backlogService = new BacklogService();
+        var teamNotesService = new TeamNotesService();
+        var devKbService = new DevKbService();
+        var hub = new HubViewModel(new PlaceholderOrchestrationHub(), usageService, ui);
+
+        var tabHost = new TabHostViewModel(notificationService, settingsService, _settings, gitService, updateService,
+            fileIndexService, chatHistoryService, subChatHistoryService, draftStorageService, projectRegistry,
+            contextSnapshotService, usageService, backlogService, teamNotesService, timers, hub, devKbService)
+        {
+            ClaudeExePath = _settings.ClaudeExePath ?? "claude",
+        };
+        _startupTimer.Mark("tab-host");
+
+        // The main window builds and starts the pipe API and the relay client.
+        var cloudAuth = new CloudAuthService();
+        var vault = new SecretVaultService(settingsService, _settings);
+        var window = new MainWindow(tabHost, settingsService, _settings, gitService, projectRegistry, chatHistoryService,
+            devKbService, updateService, cloudAuth, vault, backlogService);
+        MainWindow = window;
+
+        RestoreTabs(tabHost, settingsService, _settings);
+        _startupTimer.Mark("tabs-restored");
+
+        _splash.Close();
+        _splash = null;
+        window.Show();
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+
+        // Dependencies (Git, the Claude Code CLI) and the Anthropic sign-in.
+        var depService = new ClaudeCodeDependencyService();
+        var depStatus = depService.GetStatus();
+        var firstTab = tabHost.ActiveTab ?? tabHost.CreateTab();
+        if (!await EnsureDependencies(firstTab, window, depService, depStatus.IsInstalled)) return;
+        if (!depStatus.IsInstalled) depStatus = depService.GetStatus();
+        if (depStatus.IsInstalled) tabHost.ClaudeExePath = depStatus.ExePath;
+        if (!EnsureAuthentication(depService, depStatus)) return;
+
+        ConfigureUsageService(tabHost, usageService, settingsService, _settings);
+        usageService.Configure(_settings, settingsService);
+        usageService.Start();
+        updateService.StartPeriodicCheck();
+        CheckInstructionDeduplication(_settings.WorkingDirectory);
+
+        // The headless daemon and its lifecycle.
+        var lifecycle = new HeadlessLifecycleManager();
+        _headlessController = new HeadlessRuntimeController(lifecycle, _settings,
+            detail => ui.Post(() =>
+            {
+                if (HeadlessGiveUpNotice.ShouldSurface(detail) && tabHost.ActiveTab is { } tab)
+                    tab.StatusText = HeadlessGiveUpNotice.ComposeBannerMessage(detail);
+            }),
+            connection => ui.Post(() =>
+            {
+                foreach (var tab in tabHost.Tabs) tab.SharedHeadlessConnection = connection;
+            }));
+        window.HeadlessController = _headlessController;
+        if (_settings.UseHeadlessControlPlane)
+            _ = _headlessController.EnsureStartedAsync();
+
+        // Other machines' activity, for the activity chip.
+        if (MainWindow.MeshClient is { } mesh)
+        {
+            _machineActivityPoller = new MachineActivityPoller(mesh, ui);
+            tabHost.ActivityPoller = _machineActivityPoller;
+            _machineActivityPoller.Start();
+        }
+
+        // Running: the marker, the ledger's health minutes and the launch survival mark.
+        _runningMarkAttempted = true;
+        _runningMarkPersisted = WriteNonTerminalMark(m => m.MarkRunning());
+        _startupMarker?.NotifyStartupCompleted();
+        _healthMinutesTimer = new System.Threading.Timer(_ => OnHealthMinute(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
+        _startupTimer.Mark("running");
+        WriteStartupLog("Startup completed");
+    }
+
+    /// <summary>
+    /// Opens the project tabs and chats saved in settings (one tab per project path). A tab whose
+    /// chats fail to open has its saved chat ids cleared. When the previous start died while
+    /// restoring (the startup-guard file is still there), nothing is restored this time.
+    /// </summary>
+    private static void RestoreTabs(TabHostViewModel tabHost, SettingsService settingsService, AppSettings settings)
+    {
+        var entries = settings.OpenChatTabs?.ToList() ?? new List<ChatTabEntry>();
+        bool previousRestoreCrashed = File.Exists(StartupGuardPath);
+        if (previousRestoreCrashed)
+        {
+            WriteStartupLog("Startup guard found: the previous start died while restoring tabs; tabs are not restored.");
+            entries.Clear();
+        }
+
+        foreach (var group in entries.GroupBy(en => en.Path ?? "", StringComparer.OrdinalIgnoreCase))
+        {
+            var tab = tabHost.CreateTab();
+            RunRestoreStep($"project path {group.Key}", () => tab.ProjectPath = string.IsNullOrEmpty(group.Key) ? null : group.Key);
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(StartupGuardPath)!);
+                File.WriteAllText(StartupGuardPath, GuardEntryForTab(settings, tab).Path ?? "");
+            }
+            catch { /* The guard is a hint only. */ }
+            foreach (var entry in group)
+            {
+                RunRestoreStep($"chat {entry.ChatId} in {group.Key}",
+                    () => tab.RestoreChatTab(tab.ProjectPath, entry.ChatId),
+                    _ => HandleTabInitCleanup(settings, settingsService, tab));
+            }
+        }
+        try { File.Delete(StartupGuardPath); }
+        catch { }
+
+        if (tabHost.Tabs.Count == 0)
+        {
+            var tab = tabHost.CreateTab();
+            RunRestoreStep("first tab", () =>
+            {
+                tab.ProjectPath = settings.WorkingDirectory;
+                tab.RestoreChatTab(settings.WorkingDirectory);
+            });
+        }
+        else if (settings.ActiveChatTabIndex is int index && index >= 0 && index < entries.Count)
+        {
+            var active = entries[index];
+            var tab = tabHost.Tabs.FirstOrDefault(t => EntryBelongsToTab(active, t));
+            if (tab != null)
+            {
+                tabHost.ActiveTab = tab;
+                var subTab = tab.SubTabs.FirstOrDefault(s => s.ChatSession?.CurrentChatId == active.ChatId);
+                if (subTab != null) tab.ActiveSubTab = subTab;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Runs each minute: adds a healthy minute for this version, retries a running mark that was
+    /// not persisted, and marks the launch survived once it outlived the short-launch threshold.
+    /// </summary>
+    private void OnHealthMinute()
+    {
+        try { _versionHealthLedger?.AddMinutes(_productVersion); }
+        catch { }
+        if (_runningMarkAttempted && !_runningMarkPersisted)
+            _runningMarkPersisted = WriteNonTerminalMark(m => m.MarkRunning());
+        if (!_launchSurvivalMarked && _launchHistoryStore != null)
+        {
+            var shortLaunch = TimeSpan.FromMinutes(Math.Max(1, _settings?.VersionPickerShortLaunchMinutes ?? 2));
+            TimeSpan uptime;
+            using (var self = System.Diagnostics.Process.GetCurrentProcess())
+                uptime = DateTime.Now - self.StartTime;
+            if (uptime >= shortLaunch)
+                _launchSurvivalMarked = _launchHistoryStore.MarkSurvived(_currentLaunchId);
+        }
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _healthMinutesTimer?.Dispose();
+        _healthMinutesTimer = null;
+        _chatClosureTickTimer?.Dispose();
+        _machineActivityPoller?.Dispose();
+
+        // A hand-off to the version picker leaves the marks to the picker.
+        if (!_versionPickerHandoff && _confirmedPrimary)
+        {
+            // A launch that ended before the short-launch threshold is a bounce; the mark gets a
+            // bounded time because the process is going away.
+            if (!_launchSurvivalMarked && _launchHistoryStore is { } store)
+            {
+                try { Task.Run(() => store.MarkBounced(_currentLaunchId)).Wait(BounceMarkBudgetMs); }
+                catch { }
+            }
+            TryWriteTerminalMark(m => m.MarkExited());
+        }
+
+        // The daemon keeps running for the other hosts; only this process's link to it closes.
+        if (_headlessController is { } controller)
+        {
+            try { controller.DisposeAsync(keepAlive: true).AsTask().Wait(TimeSpan.FromSeconds(3)); }
+            catch (Exception ex) { WriteStartupLog($"Headless controller dispose failed: {ex.Message}"); }
+        }
+
+        if (_singleInstanceMutex != null)
+        {
+            try { _singleInstanceMutex.ReleaseMutex(); }
+            catch { }
+            _singleInstanceMutex.Dispose();
+            _singleInstanceMutex = null;
+        }
+        base.OnExit(e);
+    }
+}

@@ -1,0 +1,297 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Input;
+using QuaraLia.Core.Models;
+using QuaraLia.Core.Services;
+using QuaraLia.Infrastructure;
+using QuaraLia.Services;
+using QuaraLia.Services.Components;
+using QuaraLia.Services.Reputation;
+using QuaraLia.ViewModels;
+using QuaraLia.Views;
+
+namespace QuaraLia;
+
+/// <summary>
+/// The main window: hosts the tab host's project tabs (each with its chat sub-tabs, the
+/// ChatControl and the composer), the menu that opens the other windows, and the status bar.
+/// It builds, starts and stops the local named-pipe API (<see cref="PipeApiServer"/>) and the
+/// relay client and hands both to the tab host.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private readonly TabHostViewModel _tabHost;
+    private readonly SettingsService _settingsService;
+    private readonly AppSettings _settings;
+    private readonly GitService _gitService;
+    private readonly ProjectRegistryService _projectRegistry;
+    private readonly ChatHistoryService _chatHistory;
+    private readonly DevKbService _devKb;
+    private readonly CloudAuthService _cloudAuth;
+    private readonly SecretVaultService _vault;
+    private readonly UpdateService _updateService;
+    private readonly PipeApiServer _pipeApi;
+    private readonly RelayClientService _relayClient;
+    private readonly DeployScriptMenuController _deployScripts;
+    private SshClientService? _sshClient;
+    private ReputationStore? _reputation;
+
+    /// <summary>
+    /// The desktop's mesh client (to the local daemon), for the views that talk to other machines.
+    /// The tab host holds the same instance (TabHostViewModel.MeshClient).
+    /// </summary>
+    internal static MeshClientService? MeshClient { get; private set; }
+
+    /// <summary>Set by App once the headless daemon controller exists (the Components window shows it).</summary>
+    internal HeadlessRuntimeController? HeadlessController { get; set; }
+
+    public MainWindow(TabHostViewModel tabHost, SettingsService settingsService, AppSettings settings,
+        GitService gitService, ProjectRegistryService projectRegistry, ChatHistoryService chatHistory,
+        DevKbService devKb, UpdateService updateService, CloudAuthService cloudAuth, SecretVaultService vault,
+        BacklogService backlog)
+    {
+        _tabHost = tabHost;
+        _settingsService = settingsService;
+        _settings = settings;
+        _gitService = gitService;
+        _projectRegistry = projectRegistry;
+        _chatHistory = chatHistory;
+        _devKb = devKb;
+        _updateService = updateService;
+        _cloudAuth = cloudAuth;
+        _vault = vault;
+
+        InitializeComponent();
+        DataContext = _tabHost;
+
+        // The activity aggregator is wired right after the host is built (see
+        // TabHostViewModel.ActivityAggregator); later tabs are hooked by CreateTab.
+        var ui = new WpfUiDispatcher();
+        _tabHost.BackgroundActivity ??= new BackgroundActivityService(ui);
+        _tabHost.ActivityAggregator = new ActivityAggregator(ui, _tabHost, _tabHost.BackgroundActivity, backlog);
+
+        // The local named-pipe API: built and wired here, handed to the host before the first
+        // tab exists so every tab and the shared dispatcher see it.
+        _pipeApi = new PipeApiServer();
+        _pipeApi.SetUiDispatcher(ui);
+        _pipeApi.SetSettings(_settingsService, _settings);
+        _pipeApi.SetChatHistory(_chatHistory);
+        _pipeApi.SetProjectRegistry(_projectRegistry);
+        _pipeApi.SetDevKbService(_devKb);
+        _pipeApi.SetVault(_vault);
+        _tabHost.PipeApiServer = _pipeApi;
+
+        // The relay client (phone app link), likewise handed to the host for every tab.
+        _relayClient = new RelayClientService(_cloudAuth, _tabHost, _chatHistory, ui);
+        _relayClient.OnError += message => DiagnosticLogger.Log("RELAY", message);
+        _tabHost.RelayClient = _relayClient;
+
+        _deployScripts = new DeployScriptMenuController(new DeployScriptService(), new WpfUserPromptDialogs());
+        _deployScripts.PopulateMenu(this, () => _tabHost.ActiveTab);
+
+        Loaded += (_, _) =>
+        {
+            _pipeApi.Start();
+            // The relay runs only when both remote access and cloud sync are on (as RemoteAccessWindow toggles it).
+            if (_settings.RemoteAccessEnabled && _settings.CloudSyncEnabled) _relayClient.Enable();
+        };
+        Closing += MainWindow_Closing;
+        Closed += (_, _) => StopServers();
+    }
+
+    /// <summary>Brings a window back from the taskbar and to the front.</summary>
+    internal static void RestoreAndActivate(Window window)
+    {
+        if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
+        if (!window.IsVisible) window.Show();
+        window.Activate();
+    }
+
+    /// <summary>Keeps the dependency-setup log scrolled to its last line.</summary>
+    public void ScrollDependencyLog()
+    {
+        if (FindName("DependencyLogBox") is System.Windows.Controls.TextBox box) box.ScrollToEnd();
+    }
+
+    // ---- project audits (the Orchestrator window's buttons) ----
+
+    /// <summary>
+    /// Runs an audit of a project: the project is chosen in FullProjectReviewDialog and the
+    /// audit request goes to a new chat in that project.
+    /// </summary>
+    internal void RunAudit(AuditKind kind)
+    {
+        var tab = _tabHost.ActiveTab;
+        var dialog = new FullProjectReviewDialog(_projectRegistry, tab?.WorkingDirectory ?? "", kind: kind) { Owner = this };
+        if (dialog.ShowDialog() != true || string.IsNullOrEmpty(dialog.SelectedProjectPath)) return;
+        StartChatWithPrompt(dialog.SelectedProjectPath, AuditPrompt(kind));
+    }
+
+    internal void RunFullProjectReview() => RunAudit(AuditKind.FullProjectReview);
+
+    internal void RunDocumentProject()
+    {
+        var path = _tabHost.ActiveTab?.WorkingDirectory;
+        if (string.IsNullOrEmpty(path)) return;
+        StartChatWithPrompt(path,
+            "Document this project: read the code and write or update its documentation (README and docs/) so that it tells what the project does, how it is built and how its parts meet.");
+    }
+
+    internal void RunProductComparison()
+    {
+        var path = _tabHost.ActiveTab?.WorkingDirectory;
+        if (string.IsNullOrEmpty(path)) return;
+        StartChatWithPrompt(path,
+            "Compare this product with the comparable products you know: list what they offer that this one lacks and what this one does better, with the evidence from the code.");
+    }
+
+    private static string AuditPrompt(AuditKind kind) => kind switch
+    {
+        AuditKind.SecurityAudit => "Run a security audit of this project: find vulnerabilities, unsafe handling of secrets and input, and report each with its location and a fix.",
+        AuditKind.PerformanceAudit => "Run a performance audit of this project: find slow paths, needless allocations and blocking calls, and report each with its location and a fix.",
+        AuditKind.CompletenessAudit => "Run a completeness audit of this project: find unfinished features, stubs, TODOs and missing error handling, and report each with its location.",
+        AuditKind.LegalAudit => "Run a legal audit of this project: check licences of dependencies and included code, and report conflicts and missing notices.",
+        _ => "Run a full review of this project: architecture, correctness, tests and maintainability; report the findings ordered by importance.",
+    };
+
+    private void StartChatWithPrompt(string projectPath, string prompt)
+    {
+        var tab = FindOrCreateTab(projectPath);
+        var subTab = tab.RestoreChatTab(projectPath);
+        if (subTab == null) return;
+        tab.ActiveSubTab = subTab;
+        subTab.ChatSession?.SendMessage(prompt);
+    }
+
+    private MainViewModel FindOrCreateTab(string projectPath)
+    {
+        var tab = _tabHost.Tabs.FirstOrDefault(t => Core.Infrastructure.PathHelper.PathEqualsSafe(t.ProjectPath, projectPath));
+        if (tab == null)
+        {
+            tab = _tabHost.CreateTab();
+            tab.ProjectPath = projectPath;
+        }
+        _tabHost.ActiveTab = tab;
+        return tab;
+    }
+
+    // ---- menu ----
+
+    private void NewProjectTab_Click(object sender, RoutedEventArgs e)
+    {
+        using var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = "Project folder" };
+        if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+        var tab = FindOrCreateTab(dialog.SelectedPath);
+        if (tab.SubTabs.Count == 0) tab.ActiveSubTab = tab.RestoreChatTab(dialog.SelectedPath);
+    }
+
+    private void CloseProjectTab_Click(object sender, RoutedEventArgs e)
+    {
+        var tab = _tabHost.ActiveTab;
+        if (tab == null) return;
+        int index = _tabHost.Tabs.IndexOf(tab);
+        _tabHost.Tabs.Remove(tab);
+        tab.Dispose();
+        _tabHost.ActiveTab = _tabHost.Tabs.Count == 0 ? null : _tabHost.Tabs[Math.Min(index, _tabHost.Tabs.Count - 1)];
+    }
+
+    private void Exit_Click(object sender, RoutedEventArgs e) => Close();
+
+    private void ComposerBox_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        // Enter sends; Shift+Enter is a new line.
+        if (e.Key != Key.Enter || Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) return;
+        var session = _tabHost.ActiveTab?.ActiveChatSession;
+        if (session?.SendCommand.CanExecute(null) == true) session.SendCommand.Execute(null);
+        e.Handled = true;
+    }
+
+    private void ShowOwned(Window window)
+    {
+        window.Owner = this;
+        window.Show();
+    }
+
+    private void Orchestrator_Click(object sender, RoutedEventArgs e)
+        => ShowOwned(new OrchestratorWindow(_tabHost.Hub, _tabHost.ActivityAggregator!, this));
+
+    private void TeamPanel_Click(object sender, RoutedEventArgs e) => ShowOwned(new TeamPanelWindow(_tabHost));
+
+    private void ProjectChanges_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.WorkspaceGitScan is not { } scan) return;
+        ShowOwned(new ProjectChangesWindow(scan, _gitService, _tabHost.ClaudeExePath, _settingsService,
+            _tabHost.ActiveTab?.ProjectPath,
+            path => _gitService.FetchAsync(path),
+            () => (false, 0, 0),
+            _tabHost.CommitMessageTracker));
+    }
+
+    private void GitClient_Click(object sender, RoutedEventArgs e) => ShowOwned(new GitClientWindow(_gitService, _projectRegistry));
+
+    private void Alarms_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ScheduleService is { } schedules) ShowOwned(new AlarmsWindow(schedules));
+    }
+
+    private void SendLaterQueue_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ActiveTab is { } tab) ShowOwned(new SendLaterQueueWindow(tab));
+    }
+
+    private void JsonValidator_Click(object sender, RoutedEventArgs e) => ShowOwned(new JsonValidatorWindow(new JsonValidationService()));
+
+    private void SecretVault_Click(object sender, RoutedEventArgs e) => new SecretVaultDialog(_vault) { Owner = this }.ShowDialog();
+
+    private void StoreHygiene_Click(object sender, RoutedEventArgs e) => ShowOwned(new StoreHygieneWindow(_chatHistory));
+
+    private void Components_Click(object sender, RoutedEventArgs e)
+    {
+        var managers = new List<IComponentManager> { new QuaraliaComponentManager(_updateService, (App)Application.Current) };
+        ShowOwned(new ComponentsWindow(managers, HeadlessController, _cloudAuth));
+    }
+
+    private void Infrastructure_Click(object sender, RoutedEventArgs e)
+        => ShowOwned(new InfrastructureWindow(_sshClient ??= new SshClientService(_vault), _cloudAuth));
+
+    private void Machines_Click(object sender, RoutedEventArgs e)
+    {
+        if (MeshClient is { } mesh) ShowOwned(new ProfileMachinesWindow(mesh, settings: _settings, settingsService: _settingsService));
+        else MessageBox.Show(this, "The local daemon is not connected.", "Machines", MessageBoxButton.OK, MessageBoxImage.Information);
+    }
+
+    private void RemoteAccess_Click(object sender, RoutedEventArgs e)
+        => ShowOwned(new RemoteAccessWindow(_settings, _settingsService, _cloudAuth, _relayClient));
+
+    private void CloudAuth_Click(object sender, RoutedEventArgs e) => ShowOwned(new CloudAuthWindow(_cloudAuth));
+
+    private void Reputation_Click(object sender, RoutedEventArgs e) => ShowOwned(new ReputationWindow(_reputation ??= new ReputationStore()));
+
+    private void KeyboardShortcuts_Click(object sender, RoutedEventArgs e) => ShowOwned(new KeyboardShortcutsWindow());
+
+    private void About_Click(object sender, RoutedEventArgs e)
+        => new AboutWindow(_tabHost.ActiveTab?.WorkingDirectory, _chatHistory, _devKb) { Owner = this }.ShowDialog();
+
+    // ---- shutdown ----
+
+    private void MainWindow_Closing(object? sender, CancelEventArgs e)
+    {
+        // Every chat is saved and the open chats are written to settings before the tabs go.
+        foreach (var tab in _tabHost.Tabs)
+            foreach (var session in tab.ChatSessions)
+                session.SaveChatHistory(persistTabs: false);
+        try { _settingsService.Save(_settings); }
+        catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Saving settings failed: {ex.Message}"); }
+    }
+
+    private void StopServers()
+    {
+        _tabHost.PipeApiServer = null;
+        _tabHost.RelayClient = null;
+        try { _pipeApi.Dispose(); }
+        catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Pipe API stop failed: {ex.Message}"); }
+        try { _relayClient.Dispose(); }
+        catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Relay stop failed: {ex.Message}"); }
+        _tabHost.DisposeAll();
+    }
+}
