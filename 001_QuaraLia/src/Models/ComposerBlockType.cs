@@ -1,0 +1,9 @@
+namespace QuaraLia.Models;
+
+/// <summary>The kind of a composer block.</summary>
+public enum ComposerBlockType
+{
+    Text,
+    InlineImage,
+    Quote
+}

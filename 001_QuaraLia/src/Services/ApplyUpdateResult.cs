@@ -1,0 +1,11 @@
+namespace QuaraLia.Services;
+
+/// <summary>What UpdateService.ApplyUpdate did with a downloaded update.</summary>
+public enum ApplyUpdateResult
+{
+    Applied,
+    Scheduled,
+    Started,
+    BlockedByActivity,
+    Failed
+}

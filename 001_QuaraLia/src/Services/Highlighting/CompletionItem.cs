@@ -1,0 +1,11 @@
+namespace QuaraLia.Services.Highlighting;
+
+/// <summary>One completion suggestion: the label shown, the text inserted, its kind and sort priority.</summary>
+public class CompletionItem
+{
+    public string Label { get; init; } = "";
+    public string InsertText { get; init; } = "";
+    public CompletionItemKind Kind { get; init; }
+    public string? Detail { get; init; }
+    public int SortPriority { get; init; }
+}
