@@ -22,8 +22,8 @@ public class ChatMessage
     public bool IsArchived { get; set; }
     public bool IsLiked { get; set; }
 
-    /// <summary>Marks the placeholder that stands for messages trimmed by sync.</summary>
-    public bool IsSyncTrimMarker { get; set; }
+    /// <summary>Marks the placeholder that stands for messages trimmed by sync; null on real messages.</summary>
+    public bool? IsSyncTrimMarker { get; set; }
 
     public MessageAuthorKind AuthorKind { get; set; }
     public string? AuthorName { get; set; }
