@@ -26,6 +26,10 @@ public class ChatHistoryEntry
     public int UnreadSystemCount { get; set; }
     public List<ChatMessage> Messages { get; set; } = [];
 
+    /// <summary>Set by a loader that could read only part of the transcript; never stored.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool IsPartial { get; set; }
+
     /// <summary>Marks a summary kept without its messages (distilled expertise).</summary>
     public const int DetachedSummaryIndex = -2;
 

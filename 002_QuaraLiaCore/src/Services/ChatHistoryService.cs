@@ -230,6 +230,44 @@ public sealed class ChatHistoryService
         return $"{info.Length:x}-{info.LastWriteTimeUtc.Ticks:x}";
     }
 
+    // ── Store hygiene ──
+
+    /// <summary>
+    /// The live segment files of a segmented chat directory (<c>&lt;id&gt;.chat</c>). This store keeps
+    /// every chat whole in one file, so there is no segment list: null, and hygiene leaves such
+    /// directories alone.
+    /// </summary>
+    public IReadOnlyList<string>? TryReadLiveSegmentNames(string chatId) => null;
+
+    /// <summary>
+    /// Compares a migrated remnant with the live chat: Matched when the live chat loads whole and
+    /// holds every message (by seq and text) the remnant holds.
+    /// </summary>
+    public MigratedVerdict VerifyMigratedReplacement(string chatId, string remnantPath)
+    {
+        var live = Load(chatId);
+        ChatHistoryEntry? old;
+        try
+        {
+            var bytes = File.ReadAllBytes(remnantPath);
+            if (_protector != null) bytes = _protector.Unprotect(bytes);
+            old = JsonSerializer.Deserialize<ChatHistoryEntry>(bytes, JsonDefaults.Options);
+        }
+        catch (Exception ex) when (ex is JsonException or IOException or CryptographicException or UnauthorizedAccessException)
+        {
+            return MigratedVerdict.Unreadable;
+        }
+        if (live is null || old is null) return MigratedVerdict.Unreadable;
+        var liveMessages = live.Messages.Select(m => (m.Seq, m.Text)).ToHashSet();
+        return old.Messages.All(m => liveMessages.Contains((m.Seq, m.Text))) ? MigratedVerdict.Matched : MigratedVerdict.Mismatched;
+    }
+
+    /// <summary>
+    /// Lists monoliths to split into segments. This store keeps chats whole by design, so it has
+    /// no conversion to make: the result names no candidates.
+    /// </summary>
+    public MonolithConversionResult ConvertOversizedMonoliths(bool apply) => new() { Applied = apply };
+
     /// <summary>The canonical JSON a chat is synced as, and the SHA-256 of it (hex).</summary>
     public static (string Serialized, string ContentHash) SerializeForSync(ChatHistoryEntry entry)
     {
