@@ -43,11 +43,6 @@ namespace QuaraLia.Core.Models
         : OpenAiStreamEvent;
 
     /// <summary>
-    /// A fatal error occurred during streaming.
-    /// </summary>
-    public sealed record OpenAiStreamError(string Message) : OpenAiStreamEvent;
-
-    /// <summary>
     /// The client is retrying the request after a transient failure.
     /// </summary>
     /// <param name="Attempt">Retry attempt number.</param>

@@ -119,7 +119,7 @@ public static class NodeChatResponseParser
     }
 
     /// <summary>Diagnostic for finish_reason=length with no message.content and no tool_calls.</summary>
-    internal static string BuildBudgetExhaustedDiagnostic(int? maxTokens) =>
+    internal static string BuildBudgetExhaustedDiagnostic(int? maxTokens = null) =>
         maxTokens is null
             ? "The model returned no answer and no tool call: the output budget was exhausted (finish_reason=length). " +
               "Raise the cognit's maxTokens or use a non-reasoning model. This is not an offline provider."

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using QuaraLia.Core.Infrastructure;
+using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 
 namespace QuaraLia.Core.Services;
@@ -716,7 +717,7 @@ public class OpenAiCompatibleService : IDisposable
             try
             {
                 meshResult = await _nodeLink.ListModelsAsync(
-                    machineId, provider.ApiEndpoint!, vendor: null, ct);
+                    machineId, provider.ApiEndpoint!, null, ct);
                 nodeAnswered = true;
             }
             finally
