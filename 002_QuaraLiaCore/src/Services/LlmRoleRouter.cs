@@ -166,9 +166,9 @@ public class LlmRoleRouter
             {
                 await using var enumerator = _openAiService.ChatStreamAsync(
                     cognitModelId, openAiMessages, null, routedOpenAiProvider, ct,
-                    temperature: routedCognit.Temperature,
-                    maxTokens: routedCognit.MaxTokens,
-                    isHealthCheck: false).GetAsyncEnumerator(default);
+                    temperatureOverride: routedCognit.Temperature,
+                    maxTokensOverride: routedCognit.MaxTokens,
+                    userInitiated: false).GetAsyncEnumerator(default);
                 while (await enumerator.MoveNextAsync())
                 {
                     var evt = enumerator.Current;
@@ -340,9 +340,9 @@ public class LlmRoleRouter
                     string? finishReason = null;
                     await using var enumerator = _openAiService.ChatStreamAsync(
                         cognit.ModelId, openAiMessages, null, openAiProvider, ct,
-                        temperature: cognit.Temperature,
-                        maxTokens: cognit.MaxTokens,
-                        isHealthCheck: false).GetAsyncEnumerator(default);
+                        temperatureOverride: cognit.Temperature,
+                        maxTokensOverride: cognit.MaxTokens,
+                        userInitiated: false).GetAsyncEnumerator(default);
                     while (await enumerator.MoveNextAsync())
                     {
                         var evt = enumerator.Current;
@@ -550,7 +550,7 @@ public class LlmRoleRouter
                 // provider are still returned. The streaming paths therefore still dispatch it
                 // through the OpenAI-compatible service. Callers pick the route by the non-null
                 // provider, not by this label.
-                return (provider.AllowPrivateNetwork ? LlmProvider.Ollama : LlmProvider.OpenAiCompatible, cognit, provider);
+                return (provider.AllowPrivateNetwork ? LlmProvider.Ollama : LlmProvider.OpenAi, cognit, provider);
             }
         }
 
