@@ -115,7 +115,7 @@ public static class LlmProbeService
 
                 try
                 {
-                    (models, probeError) = await svc.ListModelsAsync(provider, probeCts.Token, includeOllamaNative: true, quiet: true);
+                    (models, probeError) = await svc.ListModelsAsync(provider, probeCts.Token);
                 }
                 catch (OperationCanceledException) when (!ct.IsCancellationRequested)
                 {
