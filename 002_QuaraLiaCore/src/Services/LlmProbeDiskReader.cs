@@ -27,7 +27,7 @@ public static class LlmProbeDiskReader
     {
         // The load failure is raised as an exception, so a caller never receives rows built from
         // default settings.
-        if (!settingsService.TryLoad(out AppSettings settings, out string? loadError, throwOnFailure: false))
+        if (!settingsService.TryLoad(out AppSettings settings, out string? loadError))
         {
             // An empty path falls back to the bare file name so the message still names what to
             // fix.
