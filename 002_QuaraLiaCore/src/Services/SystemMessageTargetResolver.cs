@@ -30,7 +30,7 @@ public sealed class SystemMessageTargetResolver
         _currentProjectPath = currentProjectPath ?? (() => null);
     }
 
-    public TargetResolution Resolve(string? createdByChatId, string? projectPath)
+    public TargetResolution Resolve(string? createdByChatId = null, string? projectPath = null)
     {
         TargetResolution result;
 
