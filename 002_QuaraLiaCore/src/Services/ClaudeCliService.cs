@@ -161,7 +161,6 @@ public sealed class ClaudeCliService
 
             var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
             process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_stderr) _stderr.AppendLine(e.Data); };
-            process.Exited += (_, _) => HandleExited(process);
             lock (_stderr) _stderr.Clear();
             process.Start();
             process.BeginErrorReadLine();
@@ -191,8 +190,13 @@ public sealed class ClaudeCliService
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException)
         {
-            // The pipe closes when the child is killed; the exit handler reports what matters.
+            // The pipe closes when the child is killed; the exit handling below reports what matters.
         }
+        // Judged only once stdout is drained, so a result still in the pipe is never taken for a
+        // turn that died.
+        try { await process.WaitForExitAsync().ConfigureAwait(false); }
+        catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException) { }
+        HandleExited(process);
     }
 
     private void HandleExited(Process process)
@@ -557,7 +561,7 @@ public sealed class ClaudeCliService
                 task = new CliBackgroundTask
                 {
                     TaskId = id,
-                    Kind = Str(root, "task_type") == "local_bash" ? CliBackgroundTaskKind.LocalBash : CliBackgroundTaskKind.LocalAgent,
+                    Kind = Str(root, "task_type") == "local_bash" ? CliBackgroundTaskKind.BackgroundScript : CliBackgroundTaskKind.Subagent,
                     Description = Str(root, "description"),
                     SubagentType = Str(root, "subagent_type"),
                     Status = "running",
@@ -579,7 +583,7 @@ public sealed class ClaudeCliService
                 var lastTool = Str(root, "last_tool_name");
                 task.TotalTokens = tokens ?? task.TotalTokens;
                 task.ToolUses = uses ?? task.ToolUses;
-                task.DurationMs = duration ?? task.DurationMs;
+                task.DurationMs = duration.HasValue ? (long)duration.Value : task.DurationMs;
                 task.LastToolName = lastTool ?? task.LastToolName;
                 OnBackgroundTaskProgress?.Invoke(id, tokens, uses, duration, lastTool);
                 break;
