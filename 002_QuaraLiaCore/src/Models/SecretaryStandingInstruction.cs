@@ -111,3 +111,23 @@ public record SecretaryInstructionResponse
     /// <summary>The instruction, or null when Set is false.</summary>
     public SecretaryStandingInstruction? Instruction { get; init; }
 }
+
+/// <summary>
+/// Wire response carrying a list of standing instructions.
+/// </summary>
+public record SecretaryInstructionListResponse
+{
+    public IReadOnlyList<SecretaryStandingInstruction> Instructions { get; init; } = [];
+}
+
+/// <summary>
+/// Source-generated serializer context for the standing instruction types.
+/// </summary>
+[JsonSourceGenerationOptions(GenerationMode = JsonSourceGenerationMode.Metadata, WriteIndented = true, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, AllowTrailingCommas = true, ReadCommentHandling = JsonCommentHandling.Skip)]
+[JsonSerializable(typeof(Dictionary<string, SecretaryStandingInstruction>))]
+[JsonSerializable(typeof(SecretaryStandingInstruction))]
+[JsonSerializable(typeof(SecretaryInstructionResponse))]
+[JsonSerializable(typeof(SecretaryInstructionListResponse))]
+internal partial class SecretaryStandingInstructionJsonContext : JsonSerializerContext
+{
+}

@@ -17,4 +17,5 @@ public class TodoItem
     public DateTime? CompletedAt { get; set; }
     public string TabId { get; set; } = "";
     public string ChatId { get; set; } = "";
+    public string? ProjectPath { get; set; }
 }

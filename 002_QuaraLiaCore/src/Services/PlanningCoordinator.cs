@@ -88,9 +88,9 @@ public sealed class PlanningCoordinator : IDisposable
         _notifyUser = notifyUser;
         _reconciler = new PlanningOrphanReconciler(
             _backlog,
-            planningAnywhere: IsPlanningAnywhere,  // in-memory session OR MCP session claim (P1.3)
+            isLivePlanner: IsPlanningAnywhere,  // in-memory session OR MCP session claim (P1.3)
             // Re-drive planning onto an existing Planning feature whose session is gone.
-            redrivePlanning: f =>
+            redispatch: f =>
             {
                 // Same claim-then-start order as the sweep. On failure this path clears the claim
                 // itself and rethrows to the reconciler instead of recording PlanningFailed.
@@ -109,12 +109,11 @@ public sealed class PlanningCoordinator : IDisposable
                     throw;
                 }
             },
-            resetPlan: null /* keep the plan, only clear the activity parking + empty-attempt counter */,
-            sessionStartAt: id => _planner.GetSessionStartedAt(id),
-            cancelPlanning: id => { _planner.StopPlanning(id); _backlog.MarkPlanningInactive(id); },
-            planningIds: () => _planner.PlanningFeatureIds,
-            discussionIds: () => _planner.DiscussionFeatureIds,
-            stopDiscussion: id => _planner.StopDiscussion(id),
+            getPlanningStartedAt: id => _planner.GetSessionStartedAt(id),
+            forceStopPlanner: id => { _planner.StopPlanning(id); _backlog.MarkPlanningInactive(id); },
+            getLivePlanningIds: () => _planner.PlanningFeatureIds,
+            getLiveDiscussionIds: () => _planner.DiscussionFeatureIds,
+            forceStopDiscussion: id => _planner.StopDiscussion(id),
             canPlanNow: canPlanNow);
     }
 
@@ -233,7 +232,7 @@ public sealed class PlanningCoordinator : IDisposable
             // and saner).
             var snapshot = _backlog.GetFeatures();
             var toPlan = PlanningPolicy.SelectFeaturesToPlan(
-                snapshot, planningAnywhere: IsPlanningAnywhere);
+                snapshot, isCurrentlyPlanning: IsPlanningAnywhere);
             LogPlanningDependencyHolds(snapshot);
 
             foreach (var feature in toPlan)
@@ -278,7 +277,7 @@ public sealed class PlanningCoordinator : IDisposable
     private void LogPlanningDependencyHolds(IReadOnlyCollection<BacklogFeature> snapshot)
     {
         var held = PlanningPolicy.HeldBackByDependencies(
-            snapshot, planningAnywhere: IsPlanningAnywhere);
+            snapshot, isCurrentlyPlanning: IsPlanningAnywhere);
         var stillHeld = new HashSet<string>(StringComparer.Ordinal);
         foreach (var (feature, unplanned) in held)
         {

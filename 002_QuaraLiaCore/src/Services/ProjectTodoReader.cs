@@ -153,5 +153,6 @@ public class ProjectTodoReader
         return _storage.RemoveItemAtomic(item.TabId, item.Id);
     }
 
-    private static bool PathKeyEquals(string? a, string? b) => PathHelper.PathKeyEquals(a, b);
+    private static bool PathKeyEquals(string? a, string? b) =>
+        a != null && b != null && PathHelper.CanonicalPathKeySafe(a) == PathHelper.CanonicalPathKeySafe(b);
 }

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using QuaraLia.Core.Infrastructure;
-using QuaraLia.Core.Infrastructure.Validation;
+using static QuaraLia.Core.Infrastructure.Validation;
 
 namespace QuaraLia.Core.Services;
 

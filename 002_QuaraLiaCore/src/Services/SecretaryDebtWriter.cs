@@ -557,7 +557,7 @@ public sealed class SecretaryDebtWriter
             {
                 retirableTodos++;
             }
-            if (finding.Status != SecretaryDebtStatus.Open
+            if (finding.Status != SecretaryFindingStatus.Open
                 || finding.MaterializedKind != SecretaryMaterializedKind.None
                 || finding.Confidence < _minConfidenceToRecord)
             {
@@ -802,7 +802,7 @@ public sealed class SecretaryDebtWriter
             // Only open backlog findings that carry a backlog link are considered.
             List<SecretaryFinding> proposals = _journal.List(chatId, false)
                 .Where(f => f is not null
-                            && f.Status == SecretaryDebtStatus.Open
+                            && f.Status == SecretaryFindingStatus.Open
                             && f.Type == SecretaryDebtType.Backlog
                             && f.MaterializedKind == SecretaryMaterializedKind.Backlog
                             && !string.IsNullOrEmpty(f.MaterializedItemId))
@@ -876,7 +876,7 @@ public sealed class SecretaryDebtWriter
         {
             List<SecretaryFinding> todos = _journal.List(chatId, false)
                 .Where(f => f is not null
-                            && f.Status == SecretaryDebtStatus.Open
+                            && f.Status == SecretaryFindingStatus.Open
                             && f.MaterializedKind == SecretaryMaterializedKind.Todo
                             && !string.IsNullOrEmpty(f.MaterializedItemId))
                 .ToList();

@@ -16,7 +16,7 @@ public sealed record SecretaryFindingDto(
     DateTime CreatedAt,
     DateTime ExpiresAt,
     bool IsArchived = false,
-    string Status = SecretaryFindingStatus.Open,
+    string Status = nameof(SecretaryFindingStatus.Open),
     string? ClosureOutcome = null,
     string? ClosureReason = null,
     string? ClosureEvidenceChatId = null,

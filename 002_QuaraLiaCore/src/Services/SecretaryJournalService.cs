@@ -86,7 +86,7 @@ public class SecretaryJournalService
         _path = Path.Combine(_dir, "journal.json");
         // Lock waits are bounded at 5 seconds. How an unresolved wait is handled is surfaced
         // through Unsynchronized.
-        _storeLock = new CrossProcessStoreLock(_path, "SECRETARY_JOURNAL", lockTimeoutSeconds: 5);
+        _storeLock = new CrossProcessStoreLock(_path, "SECRETARY_JOURNAL", 5);
         Load();
     }
 

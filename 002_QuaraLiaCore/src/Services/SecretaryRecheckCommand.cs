@@ -1,5 +1,5 @@
 using System.Text.Json;
-using QuaraLia.Core.Infrastructure.Validation;
+using static QuaraLia.Core.Infrastructure.Validation;
 
 namespace QuaraLia.Core.Services;
 

@@ -14,21 +14,6 @@ public readonly record struct AnswerQuestionOutcome(
 	string? Status);
 
 /// <summary>
-/// Errors from <see cref="TeamQuestionResolver.ApplyAnswer"/>. Kept categorical
-/// so hosts map to their own status codes.
-/// </summary>
-public enum AnswerQuestionError
-{
-	NotFound,
-	NotAwaitingInput,
-	OrchestratorOwns,
-	/// <summary>Planner session exists but failed to resume and a fresh restart also failed.</summary>
-	PlanningRestartFailed,
-	/// <summary>Answer exceeds the configured transport max length (prompt-injection guard).</summary>
-	AnswerTooLarge
-}
-
-/// <summary>
 /// Shared logic for resolving a user answer to a feature awaiting input.
 /// Transport-agnostic — called by IPC (TeamService), MCP (ExecutionApi), and WebUI.
 ///
