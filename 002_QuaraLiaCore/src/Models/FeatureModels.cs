@@ -20,7 +20,7 @@ public enum TaskStatus { Draft, Active, Testing, Done, Abandoned }
 
 public enum ScheduleKind { Prompt, Script }
 public enum ScheduleMode { OneShot, Recurring }
-public enum ScheduleStatus { Scheduled, Running, Completed, Cancelled, Failed }
+public enum ScheduleStatus { Scheduled, Running, Completed, Cancelled, Failed, Disabled }
 public enum ScheduleTarget { SubChat, NewChat, ChatId }
 
 public enum SubChatItemType { Script, Review, Investigation, UserTask, Test }
