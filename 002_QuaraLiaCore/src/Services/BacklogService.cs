@@ -220,26 +220,10 @@ public class BacklogService : IDisposable
         lock (_lock) return ProjectLocked(projectPath).Count(f => !IsTerminal(f.Status));
     }
 
-    /// <summary>
-    /// The team strip's pipeline counters over every project: backlog (planned or waiting on the
-    /// user), planning, paused, queued, executing, done, and the total of live (not cancelled) tasks.
-    /// Epic cards are groupings and are not counted.
-    /// </summary>
+    /// <summary>The team strip's pipeline counters over every project (see <see cref="TeamStripTally"/>).</summary>
     public (int Backlog, int Planning, int Paused, int Queued, int Executing, int Done, int Total) CountStripBuckets()
     {
-        lock (_lock)
-        {
-            var tasks = _features.Where(f => !f.IsEpic).ToList();
-            int Count(params FeatureStatus[] statuses) => tasks.Count(f => statuses.Contains(f.Status));
-            return (
-                Count(FeatureStatus.PlanReady, FeatureStatus.PlanApproved, FeatureStatus.AwaitingUser, FeatureStatus.PlanningFailed),
-                Count(FeatureStatus.Planning),
-                Count(FeatureStatus.Paused),
-                Count(FeatureStatus.Queued),
-                Count(FeatureStatus.InProgress),
-                Count(FeatureStatus.Done),
-                tasks.Count(f => f.Status != FeatureStatus.Cancelled));
-        }
+        lock (_lock) return TeamStripTally.Count(_features);
     }
 
     /// <summary>Projects that hold any unfinished feature.</summary>

@@ -104,7 +104,7 @@ public static class SecretaryDashboardActivity
     }
 
     /// <summary>
-    /// One-line display form of the phase model: the first InProgress/NeedsUser phase's title,
+    /// One-line display form of the phase model: the first InProgress/Escalated phase's title,
     /// else the first non-terminal phase's title, else null.
     /// </summary>
     private static string? ActivePhaseName(BacklogFeature f)
@@ -113,7 +113,7 @@ public static class SecretaryDashboardActivity
         if (phases is null || phases.Count == 0) return null;
         // A started phase beats any earlier unstarted one. Among several, the lowest Order is
         // taken.
-        var started = phases.Where(p => p.Status is PhaseStatus.InProgress or PhaseStatus.NeedsUser)
+        var started = phases.Where(p => p.Status is PhaseStatus.InProgress or PhaseStatus.Escalated)
             .OrderBy(p => p.Order).FirstOrDefault();
         if (started is not null) return started.Title;
         return phases.Where(p => !BacklogPhase.IsTerminalStatus(p.Status))
