@@ -446,11 +446,11 @@ public sealed partial class PipeApiServer : IDisposable
             callerMachineId = explicitMachineIdField;
             // An explicit id that equals this machine's id takes the name from the local identity
             // rather than the mesh list.
-            if (callerIdentity is { } self && string.Equals(self.Id, explicitMachineIdField, StringComparison.Ordinal))
+            if (callerIdentity is { } self && string.Equals(self.MachineId, explicitMachineIdField, StringComparison.Ordinal))
                 callerMachineName = self.Name;
             else
             {
-                var selected = meshCallCtxRead?.Machines.FirstOrDefault(m => string.Equals(m.Id, explicitMachineIdField, StringComparison.Ordinal))
+                var selected = meshCallCtxRead?.Machines.FirstOrDefault(m => string.Equals(m.MachineId, explicitMachineIdField, StringComparison.Ordinal))
                     ?? null;
                 // An unknown id is a refusal reply with changed=false, not an exception.
                 if (selected is null)
@@ -461,7 +461,7 @@ public sealed partial class PipeApiServer : IDisposable
         }
         else if (callerIdentity is { } c)
         {
-            callerMachineId = c.Id;
+            callerMachineId = c.MachineId;
             callerMachineName = c.Name;
         }
         else

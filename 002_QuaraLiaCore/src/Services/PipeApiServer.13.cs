@@ -23,7 +23,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.Http;
 using TaskStatus = QuaraLia.Core.Models.TaskStatus;
-using ClaudeSettings = QuaraLia.Core.Models.ClaudeSettings;
 
 namespace QuaraLia.Core.Services;
 

@@ -123,19 +123,13 @@ public sealed partial class PipeApiServer : IDisposable
                 var gate = dep.Status switch
                 {
                     FeatureStatus.Done => "satisfied",
-                    FeatureStatus.Archived => "satisfied",
-                    FeatureStatus.Library => "satisfied",
                     FeatureStatus.Planning => "deferred",
-                    FeatureStatus.PlanReview => "deferred",
-                    FeatureStatus.PlanValidation => "prompt-validation",
                     FeatureStatus.PlanReady => "awaiting-plan-approval",
                     FeatureStatus.PlanApproved => "queued-pending-promotion",
                     FeatureStatus.Queued => "queued",
                     FeatureStatus.Paused => "paused",
                     FeatureStatus.InProgress => "in-progress",
-                    FeatureStatus.Rejected => "dead",
                     FeatureStatus.Cancelled => "dead",
-                    FeatureStatus.Deleted => "dead",
                     _ => "unknown"
                 };
                 return new { id = dep.Id, title = dep.Title, status = dep.Status.ToString(), gate };

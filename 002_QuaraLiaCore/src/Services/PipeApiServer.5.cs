@@ -431,12 +431,12 @@ public sealed partial class PipeApiServer : IDisposable
     private static object ProgressForFeature(BacklogFeature f, bool includeInputSignals)
     {
         var phaseCount = f.Phases.Count;
-        // Only Done phases count, so Implemented phases are still outstanding in phasesDone.
+        // Only Done phases count, so phases in review are still outstanding in phasesDone.
         var phasesDone = f.Phases.Count(ph => ph.Status == PhaseStatus.Done);
         // OrderBy is a stable sort, so phases with equal Order keep their stored order.
         var ordered = f.Phases.OrderBy(ph => ph.Order).ToList();
         // The active phase: the first one mid-run.
-        var active = ordered.FirstOrDefault(ph => ph.Status is PhaseStatus.InProgress or PhaseStatus.Implemented);
+        var active = ordered.FirstOrDefault(ph => ph.Status is PhaseStatus.InProgress or PhaseStatus.InReview);
         return new
         {
             id = f.Id,

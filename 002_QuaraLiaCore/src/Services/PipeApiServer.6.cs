@@ -786,7 +786,7 @@ public sealed partial class PipeApiServer : IDisposable
     /// <summary>
     /// Precedence runs as follows: any Running state wins, then pausing or paused states, then
     /// WaitingForWork, otherwise the first orchestrator's state. Several distinct pause states
-    /// collapse to HardPaused, so SoftPaused with HardPausing reports HardPaused. An empty list
+    /// collapse to HardPaused, so SoftPaused with HardPaused reports HardPaused. An empty list
     /// reports "NotAvailable".
     /// </summary>
     private static string AggregateOrchestratorState(List<TeamOrchestratorService> orchestrators)
@@ -797,8 +797,7 @@ public sealed partial class PipeApiServer : IDisposable
         if (states.Any(s => s == OrchestratorState.Running))
             return OrchestratorState.Running.ToString();
         var nonIdlePaused = states
-            .Where(s => s is OrchestratorState.SoftPausing or OrchestratorState.SoftPaused
-                or OrchestratorState.HardPausing or OrchestratorState.HardPaused)
+            .Where(s => s is OrchestratorState.SoftPaused or OrchestratorState.HardPaused)
             .Distinct()
             .ToList();
         if (nonIdlePaused.Count > 0)

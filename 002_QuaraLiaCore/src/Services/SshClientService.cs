@@ -53,9 +53,9 @@ public partial class SshClientService : IDisposable
     private readonly CancellationTokenSource _disposeCts = new();
     private readonly SemaphoreSlim _syncSemaphore = new(1, 1);
 
-    internal static string ConnectionsPath = PathHelper.NormalizePath(SettingsService.GetAppDataPath("ssh-connections.json"));
-    internal static string KeysPath = PathHelper.NormalizePath(SettingsService.GetAppDataPath("ssh-keys.json"));
-    private static readonly string SyncStatePath = PathHelper.NormalizePath(SettingsService.GetAppDataPath("ssh-sync-state.json"));
+    internal static string ConnectionsPath = PathHelper.NormalizePath(Path.Combine(AppPaths.StateRoot, "QuaraLia", "ssh-connections.json"));
+    internal static string KeysPath = PathHelper.NormalizePath(Path.Combine(AppPaths.StateRoot, "QuaraLia", "ssh-keys.json"));
+    private static readonly string SyncStatePath = PathHelper.NormalizePath(Path.Combine(AppPaths.StateRoot, "QuaraLia", "ssh-sync-state.json"));
 
     // Format version 2 uses PBKDF2 with 600k iterations. Format version 1 (legacy)
     // used 100k and is still decryptable for backward compatibility.
