@@ -340,8 +340,8 @@ public sealed partial class PipeApiServer : IDisposable
 
         var records = stats.LoadRange(fromUtc, toUtc);
         // chatId is compared ordinally and as given, without the GUID normalisation the inbox
-        // handlers apply, so it must match the stored ProjectChatId form exactly.
-        records = [.. records.Where(r => r.ProjectChatId == chatId)];
+        // handlers apply, so it must match the stored ChatId form exactly.
+        records = [.. records.Where(r => r.ChatId == chatId)];
         // A missing or empty projectPath means no project filter. When present, it is matched
         // case-insensitively.
         if (!string.IsNullOrEmpty(projectPath))
@@ -423,32 +423,32 @@ public sealed partial class PipeApiServer : IDisposable
         var toUtc = toDate ?? DateTime.UtcNow;
 
         var records = stats.LoadRange(fromUtc, toUtc);
-        records = [.. records.Where(r => r.ProjectChatId == chatId)];
+        records = [.. records.Where(r => r.ChatId == chatId)];
         if (!string.IsNullOrEmpty(projectPath))
             records = [.. records.Where(r => string.Equals(r.ProjectPath, projectPath, StringComparison.OrdinalIgnoreCase))];
 
         var costCalc = _costCalculator;
 
         // Token totals do not depend on the cost calculator and are always returned.
-        var totalRows = records.Sum(r => r.TotalInputTokens);
-        // Costs are null, not zero, when no cost calculator is available. Entity and generic
-        // tokens are priced separately, each with the record's own model.
-        decimal? totalEntityCost = costCalc == null ? null : records.Sum(r => TokenUsageStatsService.ComputeCost(r.EntityInputTokens, costCalc, r.Model));
-        decimal? totalGenericCost = costCalc == null ? null : records.Sum(r => TokenUsageStatsService.ComputeCost(r.GenericInputTokens, costCalc, r.Model));
+        var totalRows = records.Sum(r => TokenUsageStatsService.RecordInputTokens(r));
+        // Costs are null, not zero, when no cost calculator is available. Fresh (entity) and cached
+        // (generic) input tokens are priced separately, each with the record's own model.
+        decimal? totalEntityCost = costCalc == null ? null : records.Sum(r => TokenUsageStatsService.ComputeCost(r.InputTokens, costCalc, r.Model));
+        decimal? totalGenericCost = costCalc == null ? null : records.Sum(r => TokenUsageStatsService.ComputeCost((r.CacheReadTokens + r.CacheCreationTokens), costCalc, r.Model));
 
         var byRecordType = records.GroupBy(r => r.RecordType).Select(g =>
         {
-            long rows = g.Sum(r => r.TotalInputTokens);
-            decimal? entityCost = costCalc == null ? null : g.Sum(r => TokenUsageStatsService.ComputeCost(r.EntityInputTokens, costCalc, r.Model));
-            decimal? genericCost = costCalc == null ? null : g.Sum(r => TokenUsageStatsService.ComputeCost(r.GenericInputTokens, costCalc, r.Model));
+            long rows = g.Sum(r => TokenUsageStatsService.RecordInputTokens(r));
+            decimal? entityCost = costCalc == null ? null : g.Sum(r => TokenUsageStatsService.ComputeCost(r.InputTokens, costCalc, r.Model));
+            decimal? genericCost = costCalc == null ? null : g.Sum(r => TokenUsageStatsService.ComputeCost((r.CacheReadTokens + r.CacheCreationTokens), costCalc, r.Model));
             return new { recordType = g.Key.ToString(), records = g.Count(), inputTokens = rows, entityCost, genericCost };
         }).ToList();
 
         var byModel = records.GroupBy(r => r.Model).Select(g =>
         {
-            long tokens = g.Sum(r => r.TotalInputTokens);
-            decimal? entityCost = costCalc == null ? null : g.Sum(r => TokenUsageStatsService.ComputeCost(r.EntityInputTokens, costCalc, g.Key));
-            decimal? genericCost = costCalc == null ? null : g.Sum(r => TokenUsageStatsService.ComputeCost(r.GenericInputTokens, costCalc, g.Key));
+            long tokens = g.Sum(r => TokenUsageStatsService.RecordInputTokens(r));
+            decimal? entityCost = costCalc == null ? null : g.Sum(r => TokenUsageStatsService.ComputeCost(r.InputTokens, costCalc, g.Key));
+            decimal? genericCost = costCalc == null ? null : g.Sum(r => TokenUsageStatsService.ComputeCost((r.CacheReadTokens + r.CacheCreationTokens), costCalc, g.Key));
             return new { model = g.Key, inputTokens = tokens, entityCost, genericCost };
         }).ToList();
 

@@ -122,9 +122,9 @@ public sealed partial class PipeApiServer : IDisposable
         await SaveSettingsAsync().ConfigureAwait(false);
         return new
         {
-            id = result.Id,
+            id = result.IssueId,
             status = result.Status,
-            alreadyKnown = result.AlreadyKnown,
+            alreadyKnown = result.Duplicate,
             verified = result.Verified,
             clientReportId
         };

@@ -470,6 +470,12 @@ public class TokenUsageStatsService : IDisposable
         return result;
     }
 
+    /// <summary>All the input side of one record: fresh input plus cache reads and writes.</summary>
+    public static long RecordInputTokens(TokenUsageRecord r) => r.InputTokens + r.CacheReadTokens + r.CacheCreationTokens;
+
+    /// <summary>USD price of <paramref name="tokens"/> at the model's rate.</summary>
+    public static decimal ComputeCost(long tokens, CostCalculator costCalculator, string? model) => costCalculator.TokensToUsd(tokens, model);
+
     /// <summary>Computes a 0-based index for a percentile using the standard ceil formula.</summary>
     public static int GetPercentileIndex(int count, double percentile)
     {
