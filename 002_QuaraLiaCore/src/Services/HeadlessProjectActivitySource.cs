@@ -79,10 +79,12 @@ public sealed class HeadlessProjectActivitySource : IProjectActivitySource
                 Kind: ProjectActivityKind.MainChat,
                 // Fall back to SessionId rather than emitting a blank line when the session
                 // has no title yet.
-                Title: string.IsNullOrEmpty(session.Title) ? session.SessionId : session.Title,
+                Label: string.IsNullOrEmpty(session.Title) ? session.SessionId : session.Title,
                 StartedAtUtc: null,
                 ProjectPath: session.WorkingDirectory ?? string.Empty,
-                SubChatId: session.SessionId);
+                ChatId: session.SessionId,
+                Role: null,
+                FeatureId: null);
         }
     }
 
@@ -98,7 +100,8 @@ public sealed class HeadlessProjectActivitySource : IProjectActivitySource
                 row.StartedAtUtc,
                 row.ProjectPath ?? string.Empty,
                 row.Id,
-                row.Role);
+                row.Role,
+                null);
         }
     }
 
@@ -118,7 +121,7 @@ public sealed class HeadlessProjectActivitySource : IProjectActivitySource
                 featureLabelResolver(featureId),
                 StartedAtUtc: null,
                 ProjectPath: projectDirectory ?? string.Empty,
-                SubChatId: null,
+                ChatId: null,
                 null,
                 featureId);
         }

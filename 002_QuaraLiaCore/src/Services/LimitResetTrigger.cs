@@ -167,7 +167,7 @@ public sealed class LimitResetTrigger
 
         var window = _parkedWindowProvider();
         // Any other limit state, including none, is not watched; the tick ends with no signal.
-        if (window is not (LimitState.FiveHour or LimitState.Weekly))
+        if (window is not (LimitState.LimitedSession or LimitState.LimitedWeekly))
         {
             // No limit window under watch right now. No signal.
             return;

@@ -38,5 +38,5 @@ public sealed record SettingDescriptor(
     Action<AppSettings, object> Setter,
     bool Settable,
     bool IsSecret,
-    string DenyReason,
-    Func<object, string> Validator);
+    string DenyReason = null,
+    Func<object, string> Validator = null);

@@ -249,9 +249,9 @@ public static class SettingsRegistry
 
         return new SettingDescriptor(
             name, MapClrType(clr), get, null,
-            Exposed: false,
-            Secret: secretMark,
-            Reason: reason);
+            Settable: false,
+            IsSecret: secretMark,
+            DenyReason: reason);
     }
 
     /// <summary>True when the declared type is a collection/complex object.</summary>

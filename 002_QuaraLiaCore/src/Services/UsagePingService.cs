@@ -98,8 +98,8 @@ public sealed class UsagePingService
         ArgumentNullException.ThrowIfNull(usage);
         ArgumentNullException.ThrowIfNull(pingExecutor);
         return new UsagePingService(
-            new DispatcherUiDispatcher(),
-            new DispatcherPeriodicTimerFactory(),
+            usage.Ui,
+            usage.TimerFactory,
             settings,
             readInputs: () => BuildInputs(usage),
             executePing: pingExecutor.ExecuteAsync,
@@ -119,7 +119,7 @@ public sealed class UsagePingService
         var isFresh = usage.IsLoaded && snapshot.LastError == UsageFetchError.None;
         // Server errors are treated the same as rate-limited answers.
         var isRateLimited = usage.IsRateLimited
-                            || snapshot.LastError is UsageFetchError.RateLimited or UsageFetchError.ServerError;
+                            || snapshot.LastError is UsageFetchError.RateLimitedWithDeadline or UsageFetchError.RateLimitedNoDeadline or UsageFetchError.HttpServer5xx;
         var isAuth = snapshot.LastError is UsageFetchError.Auth or UsageFetchError.AuthAwaitingFirstRequest;
         return new UsagePingInputs
         {

@@ -168,7 +168,7 @@ public class UsageService : IUsageReadModel, IAccountResetStore
 
     public bool IsRateLimited => GetActiveSnapshot().IsRateLimited;
 
-    public UsageFetchError LastFetchError => GetActiveSnapshot().LastError;
+    public UsageFetchError LastFetchError => GetActiveSnapshot().LastError ?? UsageFetchError.None;
 
     // Adapter surface — maps Core's internal FetchUsageAsync to the platform-neutral
     // IUsageReadModel.RefreshAsync name.
@@ -232,6 +232,10 @@ public class UsageService : IUsageReadModel, IAccountResetStore
 
     /// <summary>Snapshot for the currently active account (new key or anonymous).</summary>
     public UsageAccountSnapshot ActiveSnapshot => GetActiveSnapshot();
+
+    /// <summary>The UI dispatcher and timer factory this service runs on, for the services it drives.</summary>
+    internal IUiDispatcher Ui => _ui;
+    internal IPeriodicTimerFactory TimerFactory => _timerFactory;
 
     /// <summary>Per-account snapshot store — read-only view for tests + future per-account UI.</summary>
     public IReadOnlyDictionary<string, UsageAccountSnapshot> AllSnapshots => _snapshots;
@@ -720,6 +724,18 @@ public class UsageService : IUsageReadModel, IAccountResetStore
         }
     }
 
+    /// <summary>
+    /// Fetches only when the active account has no usage yet or its last fetch is older than
+    /// the poll interval; fresh data is left as it is.
+    /// </summary>
+    public Task RefreshUsageIfStaleOrMissingAsync()
+    {
+        var snapshot = GetActiveSnapshot();
+        var stale = !snapshot.IsLoaded || snapshot.LastFetchedAt is not { } fetchedAt
+            || DateTime.UtcNow - fetchedAt.ToUniversalTime() >= _pollTimer.Interval;
+        return stale ? FetchUsageAsync() : Task.CompletedTask;
+    }
+
     private async Task FetchUsageCoreAsync()
     {
         // Panel switch in flight — the cached snapshot is the only account-correct state
@@ -748,7 +764,7 @@ public class UsageService : IUsageReadModel, IAccountResetStore
             // Only the ATTRIBUTABLE active instance may receive the absent-credential signal.
             var credSnapshot = GetAttributableSnapshot();
             if (credSnapshot is not null)
-                credSnapshot.LastError = _hasSentClaudeRequest ? UsageFetchError.Auth : UsageFetchError.NotLoggedIn;
+                credSnapshot.LastError = _hasSentClaudeRequest ? UsageFetchError.Auth : UsageFetchError.AuthAwaitingFirstRequest;
             return;
         }
 
@@ -909,7 +925,7 @@ public class UsageService : IUsageReadModel, IAccountResetStore
             {
                 if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
                 {
-                    snapshot.LastError = _hasSentClaudeRequest ? UsageFetchError.Auth : UsageFetchError.NotLoggedIn;
+                    snapshot.LastError = _hasSentClaudeRequest ? UsageFetchError.Auth : UsageFetchError.AuthAwaitingFirstRequest;
                     snapshot.LastErrorStatusCode = (int)response.StatusCode;
                     snapshot.RateLimitedUntilUtc = null;
                     return new FetchOutcome(FetchResult.AuthError, null);
@@ -945,8 +961,8 @@ public class UsageService : IUsageReadModel, IAccountResetStore
                     return new FetchOutcome(FetchResult.RateLimited, computedRetryAfter);
                 }
 
-                // 5xx maps to Server; any other non-success code, such as 404, maps to Http.
-                snapshot.LastError = (int)response.StatusCode >= 500 ? UsageFetchError.Server : UsageFetchError.Http;
+                // 5xx maps to HttpServer5xx; any other non-success code, such as 404, maps to HttpClient4xx.
+                snapshot.LastError = (int)response.StatusCode >= 500 ? UsageFetchError.HttpServer5xx : UsageFetchError.HttpClient4xx;
                 snapshot.LastErrorStatusCode = (int)response.StatusCode;
                 snapshot.RateLimitedUntilUtc = null;
                 return new FetchOutcome(FetchResult.HttpError, null);

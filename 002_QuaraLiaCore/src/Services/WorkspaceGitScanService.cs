@@ -209,7 +209,7 @@ namespace QuaraLia.Core.Services
                 LastOpened = r.LastOpened,
                 IsActiveProject = r.IsActiveProject
             }));
-            return new WorkspaceGitScanResult(new SnapshotList<ProjectGitStatus>(projects), source.SkippedCount);
+            return new WorkspaceGitScanResult(projects.AsReadOnly(), source.SkippedCount);
         }
 
         // Failure-free results expire at full TTL, failure-tainted ones at a
