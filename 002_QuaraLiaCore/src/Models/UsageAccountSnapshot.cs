@@ -22,4 +22,26 @@ public class UsageAccountSnapshot
 	public UsageFetchError? LastError { get; set; }
 	public int? LastErrorStatusCode { get; set; }
 	public DateTime? RateLimitedUntilUtc { get; set; }
+
+	/// <summary>Copies every field of <paramref name="other"/> onto this instance.</summary>
+	public void CopyFrom(UsageAccountSnapshot other)
+	{
+		Email = other.Email;
+		SessionUtilization = other.SessionUtilization;
+		SessionResetsAt = other.SessionResetsAt;
+		WeeklyUtilization = other.WeeklyUtilization;
+		WeeklyResetsAt = other.WeeklyResetsAt;
+		DailyUtilization = other.DailyUtilization;
+		DailyResetsAt = other.DailyResetsAt;
+		SonnetUtilization = other.SonnetUtilization;
+		SonnetResetsAt = other.SonnetResetsAt;
+		IsLoaded = other.IsLoaded;
+		IsOnline = other.IsOnline;
+		IsRateLimited = other.IsRateLimited;
+		ConsecutiveFailures = other.ConsecutiveFailures;
+		LastFetchedAt = other.LastFetchedAt;
+		LastError = other.LastError;
+		LastErrorStatusCode = other.LastErrorStatusCode;
+		RateLimitedUntilUtc = other.RateLimitedUntilUtc;
+	}
 }

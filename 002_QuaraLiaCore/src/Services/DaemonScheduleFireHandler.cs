@@ -42,7 +42,7 @@ public sealed class DaemonScheduleFireHandler : IScheduleFireHandler
     /// Daemon wiring: there is no local session cache to consult, so return null and let the
     /// caller resolve the working directory and chat name through its own fallback chain.
     /// </summary>
-    public Task<(string? WorkingDirectory, string? ChatName)> ResolveSessionContextAsync(string? createdByChatId)
+    public Task<(string? ParentChatId, string? Cwd)> ResolveSessionContextAsync(string? createdByChatId)
         => Task.FromResult<(string?, string?)>((null, null));
 
     private Task Deliver(ScheduleEntry entry, int expectedGeneration, string? promptOverride)
