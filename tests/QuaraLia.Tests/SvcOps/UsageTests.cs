@@ -1,6 +1,7 @@
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
+using QuaraLia.Headless;
 
 namespace QuaraLia.Tests.SvcOps;
 
@@ -113,6 +114,55 @@ public sealed class UsageTests : IDisposable
         usage.Raise();
         Assert.Equal(LimitState.LimitedSession, governor.State);
         Assert.Equal(new[] { LimitState.LimitedSession, LimitState.LimitedWeekly, LimitState.LimitedSession }, seen);
+    }
+
+    [Fact]
+    public async Task ReserveGatePausesAtTheCeilingOfTheWindowThatHitIt()
+    {
+        double session = 0, weekly = 0;
+        var sessionReset = new DateTime(2026, 2, 1, 5, 0, 0, DateTimeKind.Utc);
+        var weeklyReset = new DateTime(2026, 2, 7, 0, 0, 0, DateTimeKind.Utc);
+        var usage = new UsageService(new InlineUi(), new ManualPeriodicTimerFactory(), () => "token",
+            (_, snap) =>
+            {
+                snap.SessionUtilization = session;
+                snap.WeeklyUtilization = weekly;
+                snap.SessionResetsAt = sessionReset;
+                snap.WeeklyResetsAt = weeklyReset;
+                return Task.FromResult(new UsageService.FetchOutcome(UsageService.FetchResult.Success, null));
+            },
+            _ => { }, () => null);
+        var settings = new AppSettings { ReservedSessionPct = 8, ReservedWeeklyPct = 2, PredictiveLimitGateEnabled = false };
+        var governor = new LimitGovernor(usage, settings, new SettingsService(_dir), null!, null!);
+
+        async Task<LimitGateResult> Gate(double s, double w)
+        {
+            (session, weekly) = (s, w);
+            await usage.FetchUsageAsync();
+            return governor.CheckGate(TokenUsageRecordType.UserTurn);
+        }
+
+        Assert.False((await Gate(91.9, 97.9)).ShouldPause);
+        Assert.Equal(LimitState.Ok, governor.ParkedWindow());
+        var sessionHit = await Gate(92, 50);
+        Assert.Equal((true, sessionReset), (sessionHit.ShouldPause, sessionHit.ResumeAt));
+        Assert.Equal(LimitState.LimitedSession, governor.ParkedWindow());
+        var weeklyHit = await Gate(10, 98);
+        Assert.Equal((true, weeklyReset), (weeklyHit.ShouldPause, weeklyHit.ResumeAt));
+        Assert.Equal((92, 98), (governor.SessionCeiling, governor.WeeklyCeiling));
+        Assert.Equal(100, LimitGovernor.CeilingFromReserve(-5));
+    }
+
+    private sealed class InlineUi : IUiDispatcher
+    {
+        public void Post(Action action) => action();
+        public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
+        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
+        public void Invoke(Action action) => action();
+        public T Invoke<T>(Func<T> func) => func();
+        public bool TryInvoke(Action action, TimeSpan timeout) { action(); return true; }
+        public bool CheckAccess() => true;
+        public bool IsAvailable => true;
     }
 
     private sealed class FakeUsage : IUsageReadModel
