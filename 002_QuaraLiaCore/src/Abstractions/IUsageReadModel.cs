@@ -18,8 +18,18 @@ public interface IUsageReadModel
     /// </summary>
     DateTime? SessionResetsAt { get; }
     DateTime? WeeklyResetsAt { get; }
+    DateTime? DailyResetsAt { get; }
+
+    /// <summary>When a fetch last succeeded, and when one was last attempted; null before the first.</summary>
+    DateTime? LastSuccessfulFetchUtc { get; }
+    DateTime? LastFetchEvaluatedUtc { get; }
 
     bool IsRateLimited { get; }
+
+    /// <summary>The end of the usage endpoint's own rate-limit backoff, when one is in force.</summary>
+    DateTime? RateLimitedUntilUtc { get; }
+
+    UsageFetchError LastFetchError { get; }
 
     /// <summary>Raised on the UI thread after usage data is refreshed.</summary>
     event Action? OnUsageUpdated;

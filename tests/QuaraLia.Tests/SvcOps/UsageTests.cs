@@ -153,6 +153,44 @@ public sealed class UsageTests : IDisposable
         Assert.Equal(100, LimitGovernor.CeilingFromReserve(-5));
     }
 
+    [Fact]
+    public void ResetTriggerBacksOffAfterAFailedFetchAndSignalsSuccessOnce()
+    {
+        var now = new DateTime(2026, 2, 1, 4, 0, 0, DateTimeKind.Utc);
+        var reset = now.AddMinutes(30);
+        var usage = new FakeUsage { SessionUtilization = 100, FetchSucceeds = false, Now = () => now };
+        var timers = new ManualPeriodicTimerFactory();
+        var trigger = new LimitResetTrigger(new FixedReset(reset), () => "a@example.invalid", usage, timers,
+            () => LimitState.LimitedSession, () => true, () => now);
+        var signals = new List<ResetElapsedSignal>();
+        trigger.OnResetElapsed += signals.Add;
+        trigger.Start();
+        void Tick() { timers.Created.Single().Fire(); trigger.TestWaitForLastTick(); }
+
+        Tick();
+        Assert.Empty(signals);
+        Assert.Equal(0, usage.Refreshes);
+
+        now = reset.AddSeconds(1);
+        Tick();
+        Assert.False(signals.Single().Success);
+        now = now.AddSeconds(30);
+        usage.FetchSucceeds = true;
+        Tick();
+        Assert.Equal(1, usage.Refreshes);
+
+        now = now.AddSeconds(31);
+        Tick();
+        Tick();
+        Assert.Equal(new ResetElapsedSignal(true, "a@example.invalid", reset, LimitState.LimitedSession), signals[1]);
+        Assert.Equal((2, 2), (signals.Count, usage.Refreshes));
+    }
+
+    private sealed class FixedReset(DateTime reset) : IAccountResetStore
+    {
+        public DateTime? GetResetUtc(string email, LimitState window) => reset;
+    }
+
     private sealed class InlineUi : IUiDispatcher
     {
         public void Post(Action action) => action();
@@ -172,10 +210,24 @@ public sealed class UsageTests : IDisposable
         public double DailyUtilization { get; set; }
         public DateTime? SessionResetsAt { get; } = new DateTime(2026, 1, 1, 5, 0, 0, DateTimeKind.Utc);
         public DateTime? WeeklyResetsAt { get; } = new DateTime(2026, 1, 7, 0, 0, 0, DateTimeKind.Utc);
+        public DateTime? DailyResetsAt => null;
+        public DateTime? LastSuccessfulFetchUtc { get; private set; }
+        public DateTime? LastFetchEvaluatedUtc { get; private set; }
+        public DateTime? RateLimitedUntilUtc => null;
+        public UsageFetchError LastFetchError => UsageFetchError.None;
         public bool IsRateLimited { get; set; }
         public event Action? OnUsageUpdated;
         public event Action<bool>? OnRateLimitChanged;
         public void Raise() { OnUsageUpdated?.Invoke(); OnRateLimitChanged?.Invoke(IsRateLimited); }
-        public Task RefreshAsync() => Task.CompletedTask;
+        public bool FetchSucceeds { get; set; } = true;
+        public Func<DateTime> Now { get; init; } = () => DateTime.UtcNow;
+        public int Refreshes { get; private set; }
+        public Task RefreshAsync()
+        {
+            Refreshes++;
+            LastFetchEvaluatedUtc = Now();
+            if (FetchSucceeds) LastSuccessfulFetchUtc = Now();
+            return Task.CompletedTask;
+        }
     }
 }
