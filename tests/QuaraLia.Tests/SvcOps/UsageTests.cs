@@ -191,6 +191,34 @@ public sealed class UsageTests : IDisposable
         public DateTime? GetResetUtc(string email, LimitState window) => reset;
     }
 
+    [Fact]
+    public void LimitLatchIsStoredEncryptedAndACorruptOneIsSetAside()
+    {
+        var key = Path.Combine(_dir, "key.bin");
+        using var protector = new QuaraLia.Core.Infrastructure.AesGcmLocalSecretProtector(key);
+        var store = new LimitInterruptLatchStore(Path.Combine(_dir, "latches"), protector);
+        var chat = Guid.NewGuid().ToString();
+        store.Save(chat, new LimitInterruptLatch { ChatId = "someone-else", Profile = "work", Window = "session" });
+
+        var raw = File.ReadAllBytes(Path.Combine(_dir, "latches", chat + ".json"));
+        Assert.DoesNotContain("work", System.Text.Encoding.UTF8.GetString(raw));
+        var back = store.Load(chat);
+        Assert.Equal((chat, "work", "session"), (back!.ChatId, back.Profile, back.Window));
+        Assert.Null(store.Load("../escape"));
+
+        var broken = Guid.NewGuid().ToString();
+        File.WriteAllText(Path.Combine(_dir, "latches", broken + ".json"), "{ not json");
+        Assert.Null(store.Load(broken));
+        Assert.False(store.Exists(broken));
+        Assert.Single(Directory.GetFiles(Path.Combine(_dir, "latches"), broken + ".corrupt-*.json"));
+
+        File.SetLastWriteTimeUtc(Path.Combine(_dir, "latches", chat + ".json"), DateTime.UtcNow.AddDays(-8));
+        Assert.Equal(0, store.PurgeOrphans(null));
+        Assert.Equal(0, store.PurgeOrphans(new[] { chat.ToUpperInvariant() }));
+        Assert.Equal(1, store.PurgeOrphans(Array.Empty<string>()));
+        Assert.False(store.Exists(chat));
+    }
+
     private sealed class InlineUi : IUiDispatcher
     {
         public void Post(Action action) => action();
