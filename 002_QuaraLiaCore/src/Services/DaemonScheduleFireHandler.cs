@@ -40,7 +40,7 @@ public sealed class DaemonScheduleFireHandler : IScheduleFireHandler
 
     /// <summary>
     /// Daemon wiring: there is no local session cache to consult, so return null and let the
-    /// caller resolve the working directory and chat name through its own fallback chain.
+    /// caller resolve the parent chat and working directory through its own fallback chain.
     /// </summary>
     public Task<(string? ParentChatId, string? Cwd)> ResolveSessionContextAsync(string? createdByChatId)
         => Task.FromResult<(string?, string?)>((null, null));
