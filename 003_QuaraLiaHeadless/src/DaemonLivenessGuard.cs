@@ -101,12 +101,12 @@ public sealed class DaemonLivenessGuard : IDisposable
         // therefore never does network or relay I/O itself.
         _monitor = new DaemonLivenessMonitor(
             clock: () => DateTime.UtcNow,
-            probes: () => new HealthProbe(_relaySample, _healthSample),
+            probe: () => new HealthProbe(_relaySample, _healthSample),
             shutdownRequested: SafeShutdownRequested,
             readLastSelfExit: ReadLastSelfExit,
             recordSelfExit: RecordSelfExit,
             options: options,
-            selfTerminate: OnSelfTerminate,
+            onSelfTerminate: OnSelfTerminate,
             timerFactory: timerFactory);
         // The monitor is expected to create its timer through the factory while it is being
         // constructed. The guard keeps that first timer so it can fire it by hand from its own

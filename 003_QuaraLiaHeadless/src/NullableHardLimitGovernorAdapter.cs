@@ -23,7 +23,7 @@ internal sealed class NullableHardLimitGovernorAdapter : QuaraLia.Core.Abstracti
     /// Each member calls _live() afresh, so two reads in a row may see different governors, or
     /// none.
     /// </summary>
-    public LimitState State => _live()?.State ?? LimitState.Normal;
+    public LimitState State => _live()?.State ?? LimitState.Ok;
     public DateTime? NextResetUtc => _live()?.NextResetUtc;
 
     /// <summary>The adapter never raises this event; subscribe/unsubscribe are no-ops.</summary>

@@ -8,7 +8,7 @@ namespace QuaraLia.Headless;
 /// Adapts the headless host's nullable services governor (the provider may return <c>null</c>) to the
 /// non-nullable services limit governor. <b>null provider ⇒ safe stand-in</b>: both gate checks return a
 /// <c>"reserved-budget-governor-absent"</c> result, utilizations read as 100, ceilings read as 0, and
-/// <see cref="ParkedWindow"/> reads <see cref="LimitState.Normal"/>. Keeps the provider dynamic —
+/// <see cref="ParkedWindow"/> reads <see cref="LimitState.Ok"/>. Keeps the provider dynamic —
 /// late-bound governors resolve per call.
 /// </summary>
 internal sealed class NullableReservedBudgetGovernorAdapter : QuaraLia.Core.Services.ILimitGovernor
@@ -32,7 +32,7 @@ internal sealed class NullableReservedBudgetGovernorAdapter : QuaraLia.Core.Serv
     /// <summary>
     /// Reports Normal without a governor, even though utilization reads 100 above.
     /// </summary>
-    public LimitState ParkedWindow() => _live()?.ParkedWindow() ?? LimitState.Normal;
+    public LimitState ParkedWindow() => _live()?.ParkedWindow() ?? LimitState.Ok;
 
     public LimitGateResult CheckThresholdGate() =>
         _live()?.CheckThresholdGate() ?? new LimitGateResult(true, "reserved-budget-governor-absent", null);

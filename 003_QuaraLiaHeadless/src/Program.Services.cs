@@ -173,7 +173,7 @@ internal static partial class Program
 
             var updatesDir = Path.Combine(AppPaths.LocalStateRoot, "QuaraLia", "updates");
             // A caller-supplied store is shared; otherwise a fresh LaunchHistoryStore is used.
-            var store = launchStore ?? new LaunchHistoryStore();
+            var store = launchStore ?? new LaunchHistoryStore(LaunchHistoryStore.DefaultFilePath);
             string ownVersion = HeadlessServer.OwnVersion;
             // The stash and the launch history are read through delegates, so each sweep sees the
             // current disk state. History covers the last 60 minutes measured from UTC now at the

@@ -81,7 +81,7 @@ internal static partial class Program
         using var guardian = TryStartStartupGuardian();
         using var launchTelemetry = MacNodeLaunchTelemetry.CreateIfSupervised(
             OperatingSystem.IsMacOS(), Environment.GetEnvironmentVariable("QUARALIA_UNDER_LAUNCHD"),
-            new LaunchHistoryStore(), HeadlessServer.OwnVersion, Environment.ProcessId);
+            new LaunchHistoryStore(LaunchHistoryStore.DefaultFilePath), HeadlessServer.OwnVersion, Environment.ProcessId);
         var launchId = launchTelemetry?.BeginLaunch() ?? Guid.NewGuid();
         launchTelemetry?.Start();
         using var rollbackGuardian = TryStartMacNodeRollbackGuardian(launchId, launchTelemetry?.Store);

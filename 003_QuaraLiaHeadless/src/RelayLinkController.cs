@@ -169,12 +169,12 @@ public sealed class RelayLinkController : IAsyncDisposable
                 throw new MeshErrorException("INTERNAL", outcome.Error ?? "enrollment failed.");
             return new { profileId = outcome.ProfileId, machineId = outcome.MachineId };
         },
-        targetMachineIdRequired: false);
+        allowAnonymous: false);
 
         // Status() is synchronous, so it is wrapped in a completed task to fit the handler shape.
         // There is no AuthKind check here, unlike machine.enroll.
         router.Register("machine.relayStatus", (_, _) => Task.FromResult<object>(Status()),
-        targetMachineIdRequired: false);
+        allowAnonymous: false);
     }
 
     /// <summary>
@@ -301,12 +301,12 @@ public sealed class RelayLinkController : IAsyncDisposable
         {
             // Theft is the only rotation outcome that sets _lastError. It returns without touching
             // the current link.
-            case MeshRotateTokenClient.RotateResultKind.Theft:
+            case MeshRotateTokenClient.RotateResultKind.AlreadyRotated:
                 _lastError = outcome.Error;
                 _log($"relay:     token rotation refused (401) — {outcome.Error}");
                 return RotateOutcome.Theft(outcome.Error!);
             // A plain failure leaves both _lastError and the link as they were.
-            case MeshRotateTokenClient.RotateResultKind.Failed:
+            case MeshRotateTokenClient.RotateResultKind.TransientError:
                 _log($"relay:     token rotation failed — {outcome.Error}");
                 return RotateOutcome.Failed(outcome.Error!);
         }

@@ -468,7 +468,7 @@ public sealed class StartupGuardianService : IDisposable
 
         // No cooldown is set on decline. The UserDeclined check earlier in the sweep keeps later
         // sweeps quiet.
-        if (answer == RollbackPromptAnswer.Declined)
+        if (answer == RollbackPromptAnswer.No)
         {
             _incidentStore.MarkUserDeclined(incident);
             CoreDiagnostics.Log("STARTUP_GUARDIAN", $"user declined rollback for {installedVersion}");
