@@ -1,6 +1,6 @@
 namespace QuaraLia.Core.Infrastructure;
 
-public static class FileHelper
+public static partial class FileHelper
 {
     /// <summary>
     /// Formats a byte count as a human-readable size string (e.g. "42 B", "3.1 KiB", "12.4 MiB").
@@ -76,6 +76,20 @@ public static class FileHelper
         {
             try { File.Delete(tempPath); } catch { }
             throw;
+        }
+    }
+
+    /// <summary>
+    /// Deletes the <c>{path}.{guid}.tmp</c> files a crashed <see cref="AtomicWrite"/> left next to
+    /// <paramref name="path"/>. Best effort: a temp that cannot be deleted is left for the next sweep.
+    /// </summary>
+    public static void SweepAbandonedTemps(string path)
+    {
+        var dir = Path.GetDirectoryName(path);
+        if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return;
+        foreach (var temp in Directory.EnumerateFiles(dir, Path.GetFileName(path) + ".*.tmp"))
+        {
+            try { File.Delete(temp); } catch { }
         }
     }
 }
