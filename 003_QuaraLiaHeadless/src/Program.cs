@@ -60,7 +60,8 @@ internal static partial class Program
         };
 
         var meshDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaraLia", "mesh");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+            "QuaraLia", "mesh");
         Directory.CreateDirectory(meshDir);
 
         var config = HostConfig.LoadOrCreate(meshDir, out var configCreated);
