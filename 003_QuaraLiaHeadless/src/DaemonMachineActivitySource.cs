@@ -64,10 +64,10 @@ public sealed class DaemonMachineActivitySource : IMachineActivitySource
     /// <summary>
     /// The per-session → per-item mapping. Each in-flight session becomes one item
     /// carrying its SessionId, labelled by <paramref name="sessionLabel"/>;
-    /// team-internal sessions file as <see cref="ActivityKind.DaemonTeamMember"/>,
-    /// all others as <see cref="ActivityKind.DaemonTeamLeader"/>. Each
+    /// team-internal sessions file as <see cref="ActivityKind.TeamPhase"/>,
+    /// all others as <see cref="ActivityKind.Chat"/>. Each
     /// <paramref name="teamPhaseLabels"/> entry files as a non-session
-    /// <see cref="ActivityKind.DaemonPrayer"/> item.
+    /// <see cref="ActivityKind.TeamPhase"/> item.
     /// </summary>
     private static List<ActivityItem> BuildActivityItems(
         IReadOnlyList<MeshLiveActivitySession> liveSessions,
@@ -81,7 +81,7 @@ public sealed class DaemonMachineActivitySource : IMachineActivitySource
             // session items.
             if (!s.InFlight) continue;
             items.Add(new ActivityItem(
-                s.IsTeamInternal ? ActivityKind.DaemonTeamMember : ActivityKind.DaemonTeamLeader,
+                s.IsTeamInternal ? ActivityKind.TeamPhase : ActivityKind.Chat,
                 sessionLabel(s),
                 s.SessionId,
                 null));
@@ -90,7 +90,7 @@ public sealed class DaemonMachineActivitySource : IMachineActivitySource
         foreach (var label in teamPhaseLabels)
         {
             // Phase items carry no session id.
-            items.Add(new ActivityItem(ActivityKind.DaemonPrayer, label, null, null));
+            items.Add(new ActivityItem(ActivityKind.TeamPhase, label, null, null));
         }
 
         return items;
@@ -98,11 +98,11 @@ public sealed class DaemonMachineActivitySource : IMachineActivitySource
 
     /// <summary>
     /// A session counts as spending only while running a command
-    /// (<see cref="OrchestratorState.PrimaryRunning"/> AND a nonblank execution id).
+    /// (<see cref="OrchestratorState.Running"/> AND a nonblank execution id).
     /// </summary>
     internal static bool IsRunningPhaseSpending(
         (OrchestratorState State, string ExecutionId) w) =>
-        w.State == OrchestratorState.PrimaryRunning && !string.IsNullOrEmpty(w.ExecutionId);
+        w.State == OrchestratorState.Running && !string.IsNullOrEmpty(w.ExecutionId);
 
     /// <summary>
     /// Counts the token-spending activity through
@@ -120,7 +120,7 @@ public sealed class DaemonMachineActivitySource : IMachineActivitySource
         {
             if (IsRunningPhaseSpending(w)) runningSessions++;
         }
-        // Each running worker goes in as one empty-label DaemonPrayer item through the phase-label
+        // Each running worker goes in as one empty-label TeamPhase item through the phase-label
         // path. For example, 2 in-flight sessions and 3 running workers give the counter 5 items.
         return ActivitySpendClassification.CountTokenSpending(
             BuildActivityItems(liveSessions, _ => "", Enumerable.Repeat("", runningSessions).ToList()));

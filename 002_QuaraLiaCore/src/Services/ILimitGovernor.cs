@@ -22,4 +22,7 @@ public interface ILimitGovernor
 
     /// <summary>Pre-flight gate covering both kill switches AND category budget caps.</summary>
     LimitGateResult CheckGate(TokenUsageRecordType type);
+
+    /// <summary>Normative parked-window policy snapshot evaluated under adaptive reserves.</summary>
+    LimitState ParkedWindow();
 }
