@@ -60,7 +60,8 @@ internal static partial class Program
         };
 
         var meshDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaraLia", "mesh");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+            "QuaraLia", "mesh");
         Directory.CreateDirectory(meshDir);
 
         var config = HostConfig.LoadOrCreate(meshDir, out var configCreated);
@@ -81,7 +82,7 @@ internal static partial class Program
         using var guardian = TryStartStartupGuardian();
         using var launchTelemetry = MacNodeLaunchTelemetry.CreateIfSupervised(
             OperatingSystem.IsMacOS(), Environment.GetEnvironmentVariable("QUARALIA_UNDER_LAUNCHD"),
-            new LaunchHistoryStore(), HeadlessServer.OwnVersion, Environment.ProcessId);
+            new LaunchHistoryStore(LaunchHistoryStore.DefaultFilePath), HeadlessServer.OwnVersion, Environment.ProcessId);
         var launchId = launchTelemetry?.BeginLaunch() ?? Guid.NewGuid();
         launchTelemetry?.Start();
         using var rollbackGuardian = TryStartMacNodeRollbackGuardian(launchId, launchTelemetry?.Store);
