@@ -15,7 +15,7 @@ namespace QuaraLia.ViewModels;
 /// arrive on reader threads and are marshalled to the UI thread before they touch the messages.
 /// A <see cref="MainViewModel"/> (project tab) holds several of these; the chat view binds to one.
 /// </summary>
-public partial class ChatSessionViewModel : ViewModelBase, IChatSession
+public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNotificationTarget
 {
     private readonly ChatClaimCoordinator? _claim;
     private string _currentChatId;
@@ -30,8 +30,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
     private string? _pendingControlRequestId;
     private string? _pendingControlToolUseId;
     private ChatClaimStatus? _claimStatus;
-    private MessageViewModel? _streaming;
-    private AssistantContentBlockViewModel? _streamingBlock;
+    private readonly ChatMessageAssembler _assembler;
     private string _runningContextSummary = "";
     private int _lastSummarizedIndex = -1;
     private int _unreadTodos;
@@ -44,18 +43,19 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
         Services = services;
         _workingDirectory = workingDirectory ?? "";
         _currentChatId = string.IsNullOrEmpty(chatId) ? Guid.NewGuid().ToString() : chatId;
+        _assembler = new ChatMessageAssembler(Messages);
         if (services.ChatClaim != null)
             _claim = new ChatClaimCoordinator(services.ChatClaim, s => ClaimStatus = s, RunOnUi);
 
         SendCommand = new RelayCommand(() => SendMessage(InputText), () => !IsProcessing && !string.IsNullOrWhiteSpace(InputText));
         CancelCommand = new RelayCommand(() => CancelProcessing(), () => IsProcessing);
 
-        CliService.OnTextBlockStart += () => RunOnUi(StartTextBlock);
-        CliService.OnTextDelta += t => RunOnUi(() => AppendAssistantText(t));
-        CliService.OnThinkingDelta += t => RunOnUi(() => AppendThinking(t));
-        CliService.OnToolUseStarted += (name, id, input) => RunOnUi(() => AddToolUse(name, id, input));
-        CliService.OnToolResult += (name, id, content) => RunOnUi(() => SetToolResult(name, id, content));
-        CliService.OnCompleted += r => RunOnUi(() => CompleteTurn(r));
+        CliService.OnTextBlockStart += () => RunOnUi(_assembler.HandleTextBlockStart);
+        CliService.OnTextDelta += t => RunOnUi(() => _assembler.HandleTextDelta(t));
+        CliService.OnThinkingDelta += t => RunOnUi(() => _assembler.HandleThinkingDelta(t));
+        CliService.OnToolUseStarted += (name, id, input) => RunOnUi(() => _assembler.HandleToolUseStarted(name, id, input));
+        CliService.OnToolResult += (name, id, content) => RunOnUi(() => _assembler.HandleToolResult(name, id, content));
+        CliService.OnCompleted += r => RunOnUi(CompleteTurn);
         CliService.OnError += e => RunOnUi(() => FailTurn(e));
         CliService.OnSessionStarted += (model, _, _) => RunOnUi(() => ModelName = model);
         CliService.OnControlRequest += (requestId, toolName, toolUseId, _) => RunOnUi(() =>
@@ -247,12 +247,9 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
     public bool SendMessage(string? text)
     {
         if (IsProcessing || string.IsNullOrWhiteSpace(text)) return false;
-        var user = new MessageViewModel(MessageRole.User, text.Trim());
-        Messages.Add(user);
+        var user = _assembler.AddUserMessage(text.Trim());
         InputText = "";
-        _streaming = new MessageViewModel(MessageRole.Assistant, "") { IsThinking = true };
-        _streamingBlock = null;
-        Messages.Add(_streaming);
+        _assembler.BeginAssistantMessage(ModelName);
         IsProcessing = true;
         Services.OnActiveChatActivity?.Invoke(_currentChatId);
 
@@ -288,6 +285,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
         if (!IsProcessing) return;
         try { CliService.Cancel(); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_CANCEL", ex.Message); }
+        _assembler.HandleCompleted();
         EndTurn("Cancelled.");
     }
 
@@ -304,88 +302,21 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
     public bool HasLiveLimitInterruptLatch()
         => Services.LimitInterruptLatch?.Exists(_currentChatId) == true;
 
-    private void StartTextBlock()
+    private void CompleteTurn()
     {
-        if (_streaming == null) return;
-        _streamingBlock = AssistantContentBlockViewModel.CreateText("");
-        _streamingBlock.IsStreaming = true;
-        _streaming.OrderedContent.Add(_streamingBlock);
-    }
-
-    private void AppendAssistantText(string delta)
-    {
-        if (_streaming == null) return;
-        _streaming.IsThinking = false;
-        _streaming.AppendText(delta);
-        if (_streamingBlock == null || _streamingBlock.BlockType != AssistantBlockType.Text) StartTextBlock();
-        _streamingBlock!.AppendText(delta);
-    }
-
-    private void AppendThinking(string delta)
-    {
-        if (_streaming == null) return;
-        _streaming.ThinkingText += delta;
-        if (_streamingBlock == null || _streamingBlock.BlockType != AssistantBlockType.Thinking)
-        {
-            if (_streamingBlock != null) _streamingBlock.IsStreaming = false;
-            _streamingBlock = AssistantContentBlockViewModel.CreateThinking("");
-            _streamingBlock.IsStreaming = true;
-            _streaming.OrderedContent.Add(_streamingBlock);
-        }
-        _streamingBlock.AppendThinking(delta);
-    }
-
-    private void AddToolUse(string name, string id, string input)
-    {
-        if (_streaming == null) return;
-        if (_streamingBlock != null) _streamingBlock.IsStreaming = false;
-        _streamingBlock = null;
-        var tool = new ToolUseViewModel(name, id, input ?? "", null);
-        _streaming.ToolUses.Add(tool);
-        _streaming.OrderedContent.Add(AssistantContentBlockViewModel.CreateToolUse(tool));
-    }
-
-    private void SetToolResult(string name, string id, string content)
-    {
-        if (_streaming == null) return;
-        var tool = _streaming.ToolUses.FirstOrDefault(t => t.ToolUseId == id)
-                   ?? _streaming.ToolUses.LastOrDefault(t => t.ToolName == name);
-        if (tool == null) return;
-        tool.Output = content;
-        tool.IsComplete = true;
-    }
-
-    private void CompleteTurn(ResultData result)
-    {
-        _streaming?.ExtractCompletionSummary();
+        _assembler.HandleCompleted();
         EndTurn(null);
         Services.Notification?.NotifyIfInactive();
     }
 
     private void FailTurn(string error)
     {
-        if (_streaming != null)
-        {
-            _streaming.HasError = true;
-            _streaming.IsRetryable = true;
-            if (string.IsNullOrEmpty(_streaming.Text)) _streaming.Text = error;
-        }
-        AppendSystemNotification(error);
+        _assembler.HandleError(error);
         EndTurn(null);
     }
 
     private void EndTurn(string? note)
     {
-        if (_streaming != null)
-        {
-            _streaming.IsThinking = false;
-            foreach (var block in _streaming.OrderedContent) block.IsStreaming = false;
-            // A reply that produced nothing at all is dropped rather than left as an empty bubble.
-            if (string.IsNullOrEmpty(_streaming.Text) && !_streaming.HasToolUses && string.IsNullOrEmpty(_streaming.ThinkingText))
-                Messages.Remove(_streaming);
-        }
-        _streaming = null;
-        _streamingBlock = null;
         if (note != null) AppendSystemNotification(note);
         IsProcessing = false;
         if (LinkedSubTab != null) LinkedSubTab.Title = Title;
@@ -414,7 +345,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
 
     public void AddThinkingEvent(ThinkingEvent evt)
     {
-        var target = _streaming ?? Messages.LastOrDefault(m => m.IsAssistant);
+        var target = _assembler.Current ?? Messages.LastOrDefault(m => m.IsAssistant);
         target?.AddThinkingEvent(evt);
     }
 
@@ -572,9 +503,26 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
         ThinkingEvents = vm.HasThinkingEvents ? vm.ThinkingEvents.ToList() : null,
     };
 
+    public bool IsDisposed { get; private set; }
+
+    /// <summary>
+    /// Sends a message the system wrote (a revive, a delegated result) as the next turn. It fails
+    /// when a turn is running or the backend refuses it; <paramref name="rethrowOnFailure"/> turns
+    /// that failure into an exception.
+    /// </summary>
+    public Task TriggerSystemMessageAsync(string text, bool rethrowOnFailure = false)
+    {
+        var dispatcher = Application.Current?.Dispatcher;
+        bool sent = dispatcher == null || dispatcher.CheckAccess() ? SendMessage(text) : dispatcher.Invoke(() => SendMessage(text));
+        if (!sent && rethrowOnFailure)
+            return Task.FromException(new InvalidOperationException("The chat could not take the system message."));
+        return Task.CompletedTask;
+    }
+
     /// <summary>Stops the CLI process and releases the claim (tab close / app exit).</summary>
     public void Shutdown()
     {
+        IsDisposed = true;
         SaveChatHistory();
         try { CliService.StopSession(); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_STOP", ex.Message); }

@@ -6,6 +6,7 @@ using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using QuaraLia.Infrastructure;
+using QuaraLia.Models;
 using QuaraLia.Services;
 
 namespace QuaraLia.ViewModels;
@@ -62,6 +63,9 @@ public class MainViewModel : ViewModelBase, IDisposable
             DevKb = devKbService,
         };
         Archive = new ArchiveViewModel(chatHistoryService, this);
+        Notepad = new NotepadViewModel(new NotepadFileStore());
+        Team = TeamViewModel.CreateSharedLiveObserver(backlogService, gitService, "", projectRegistry, notificationService,
+            settingsService, settings, hostDispatcher, cli.ClaudeExePath ?? "claude");
         NewChatCommand = new RelayCommand(() => ActiveSubTab = RestoreChatTab(ProjectPath));
         CloseSubTabCommand = new RelayCommand(p => CloseSubTab(p as SubTab ?? ActiveSubTab));
         SaveExpertiseDocumentCommand = new RelayCommand(p =>
@@ -168,10 +172,13 @@ public class MainViewModel : ViewModelBase, IDisposable
     /// <summary>
     /// Opens a chat on a new sub-tab: a stored chat when <paramref name="chatId"/> names one
     /// (an id never saved opens empty under that id), else a new chat. The first chat of a tab
-    /// runs on the CLI service the tab was built with; later ones get their own.
+    /// runs on the CLI service the tab was built with; later ones get their own. The sub-tab
+    /// becomes the active one unless <paramref name="inBackground"/>; <paramref name="indicator"/>
+    /// names its starting TabIndicatorState.
     /// </summary>
     public SubTab? RestoreChatTab(string? projectPath = null, string? chatId = null, string? title = null,
-        string? chatFolderId = null, string? providerId = null, string? modelName = null)
+        string? chatFolderId = null, string? modelName = null, string? indicator = null, bool inBackground = false,
+        string? providerId = null, string? tabTitle = null)
     {
         var workDir = projectPath ?? ProjectPath ?? "";
         var cli = _firstCliTaken ? NewCliLike(_firstCli) : _firstCli;
@@ -194,11 +201,12 @@ public class MainViewModel : ViewModelBase, IDisposable
             if (!IsActiveTab || !ReferenceEquals(s, ActiveChatSession)) HasNotification = true;
         };
 
-        var subTab = new SubTab(SubTabType.Chat, session.Title, null, session) { ChatFolderId = chatFolderId };
+        var subTab = new SubTab(SubTabType.Chat, tabTitle ?? session.Title, null, session) { ChatFolderId = chatFolderId };
+        if (Enum.TryParse<TabIndicatorState>(indicator, out var state)) subTab.IndicatorState = state;
         ChatSessions.Add(session);
         SubTabs.Add(subTab);
         if (ProjectPath == null && !string.IsNullOrEmpty(workDir)) ProjectPath = workDir;
-        ActiveSubTab ??= subTab;
+        if (!inBackground || ActiveSubTab == null) ActiveSubTab = subTab;
         PersistOpenTabs();
         return subTab;
     }
@@ -270,6 +278,8 @@ public class MainViewModel : ViewModelBase, IDisposable
             OnPropertyChanged(nameof(EffectiveProjectName));
             OnPropertyChanged(nameof(TabTitle));
             OnPropertyChanged(nameof(WorkingDirectory));
+            Explorer.RootPath = value;
+            if (Team != null) Team.ProjectPath = value ?? "";
             RefreshDirtyProjects(force: true);
         }
     }
