@@ -48,6 +48,7 @@ public class MessageViewModel : ViewModelBase, IMessage, IDisposable
         Timestamp = DateTime.Now;
         if (_text.Length > 0) _textAppearedAt = Timestamp;
         ToolUses.CollectionChanged += OnToolUsesChanged;
+        OrderedContent.CollectionChanged += OnOrderedContentChanged;
     }
 
     public MessageRole Role { get; }
@@ -291,8 +292,12 @@ public class MessageViewModel : ViewModelBase, IMessage, IDisposable
     private void OnToolUsesChanged(object? sender, NotifyCollectionChangedEventArgs e)
         => OnPropertyChanged(nameof(HasToolUses));
 
+    private void OnOrderedContentChanged(object? sender, NotifyCollectionChangedEventArgs e)
+        => OnPropertyChanged(nameof(HasContentParts));
+
     public void Dispose()
     {
         ToolUses.CollectionChanged -= OnToolUsesChanged;
+        OrderedContent.CollectionChanged -= OnOrderedContentChanged;
     }
 }
