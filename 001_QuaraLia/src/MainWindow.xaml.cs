@@ -86,12 +86,21 @@ public partial class MainWindow : Window
         _relayClient.OnError += message => DiagnosticLogger.Log("RELAY", message);
         _tabHost.RelayClient = _relayClient;
 
+        // The machine mesh (other machines of the user), once this machine is enrolled and signed in.
+        var enrollment = Core.Mesh.RelayEnrollment.LoadOrNull(HeadlessLifecycleManager.MeshDir);
+        if (enrollment != null && _cloudAuth.IsAuthenticated)
+        {
+            MeshClient = new MeshClientService(enrollment.RelayUrl, enrollment.ProfileId, _cloudAuth.GetBearerToken, HeadlessLifecycleManager.MeshDir);
+            _tabHost.MeshClient = MeshClient;
+        }
+
         _deployScripts = new DeployScriptMenuController(new DeployScriptService(), new WpfUserPromptDialogs());
         _deployScripts.PopulateMenu(this, () => _tabHost.ActiveTab);
 
         Loaded += (_, _) =>
         {
             _pipeApi.Start();
+            MeshClient?.Start();
             // The relay runs only when both remote access and cloud sync are on (as RemoteAccessWindow toggles it).
             if (_settings.RemoteAccessEnabled && _settings.CloudSyncEnabled) _relayClient.Enable();
         };
@@ -292,6 +301,13 @@ public partial class MainWindow : Window
         catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Pipe API stop failed: {ex.Message}"); }
         try { _relayClient.Dispose(); }
         catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Relay stop failed: {ex.Message}"); }
+        if (MeshClient is { } mesh)
+        {
+            _tabHost.MeshClient = null;
+            MeshClient = null;
+            try { mesh.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(2)); }
+            catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Mesh client stop failed: {ex.Message}"); }
+        }
         _tabHost.DisposeAll();
     }
 }

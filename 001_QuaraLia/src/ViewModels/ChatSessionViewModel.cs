@@ -31,6 +31,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     private string? _pendingControlToolUseId;
     private ChatClaimStatus? _claimStatus;
     private readonly ChatMessageAssembler _assembler;
+    private readonly List<QueuedSystemMessage> _queuedInbox = new();
     private string _runningContextSummary = "";
     private int _lastSummarizedIndex = -1;
     private int _unreadTodos;
@@ -232,7 +233,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     public bool UseTester { get; set; }
     public bool AutoConfirmEnabled { get; set; }
     public bool IsExecutorSession { get; init; }
-    public bool IsTodoPopupOpen { get; set; }
+    /// <summary>True while the chat's todo list is on screen.</summary>
+    public bool IsTodoSurfaceVisible { get; set; }
     public int UnreadTodos => _unreadTodos;
     public string RunningContextSummary => _runningContextSummary;
     public int LastSummarizedIndex => _lastSummarizedIndex;
@@ -322,15 +324,25 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         if (LinkedSubTab != null) LinkedSubTab.Title = Title;
         SaveChatHistory();
         TurnEnded?.Invoke(this);
+        DeliverQueued();
     }
 
     // ---- notices and sub-chats ----
 
-    public void AppendSystemNotification(string text)
+    /// <summary>Adds a system notice to the chat (from any thread).</summary>
+    public void AppendSystemNotification(string text, InboxCorrelation? correlation = null,
+        MessageAuthorKind? authorKind = null, string? authorName = null)
     {
         if (string.IsNullOrEmpty(text)) return;
-        RunOnUi(() => Messages.Add(new MessageViewModel(MessageRole.System, text)));
+        RunOnUi(() => Messages.Add(new MessageViewModel(MessageRole.System, text)
+        {
+            AuthorKind = authorKind ?? MessageAuthorKind.Owner,
+            AuthorName = authorName,
+        }));
     }
+
+    void IChatSession.AppendSystemNotification(string text, InboxCorrelation? correlation)
+        => AppendSystemNotification(text, correlation);
 
     /// <summary>A card telling that a guest changed files, with a revert action.</summary>
     public void AddGuestChangeCard(IReadOnlyList<string> changedPaths, Action revert)
@@ -506,17 +518,65 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     public bool IsDisposed { get; private set; }
 
     /// <summary>
-    /// Sends a message the system wrote (a revive, a delegated result) as the next turn. It fails
-    /// when a turn is running or the backend refuses it; <paramref name="rethrowOnFailure"/> turns
-    /// that failure into an exception.
+    /// Sends a message the system wrote (a revive, a delegated result, an inbox delivery) as the
+    /// next turn. While a turn runs it waits in the queued inbox and goes out when the turn ends.
+    /// A refused send fails; <paramref name="rethrowOnFailure"/> turns that into an exception.
     /// </summary>
-    public Task TriggerSystemMessageAsync(string text, bool rethrowOnFailure = false)
+    public Task TriggerSystemMessageAsync(string text, bool rethrowOnFailure = false, InboxCorrelation? correlation = null,
+        string? notificationId = null, string? projectPath = null, MessageAuthorKind? authorKind = null, string? authorName = null)
     {
+        bool Deliver()
+        {
+            if (IsProcessing)
+            {
+                _queuedInbox.Add(new QueuedSystemMessage(notificationId ?? Guid.NewGuid().ToString("N"), text, correlation, DateTime.UtcNow));
+                return true;
+            }
+            return SendMessage(text);
+        }
         var dispatcher = Application.Current?.Dispatcher;
-        bool sent = dispatcher == null || dispatcher.CheckAccess() ? SendMessage(text) : dispatcher.Invoke(() => SendMessage(text));
-        if (!sent && rethrowOnFailure)
+        bool accepted = dispatcher == null || dispatcher.CheckAccess() ? Deliver() : dispatcher.Invoke(Deliver);
+        if (!accepted && rethrowOnFailure)
             return Task.FromException(new InvalidOperationException("The chat could not take the system message."));
         return Task.CompletedTask;
+    }
+
+    /// <summary>The system messages waiting for the running turn to end.</summary>
+    public IReadOnlyList<InboxItem> SnapshotQueuedInbox()
+        => _queuedInbox.Select(q => new InboxItem(q.Id, "queued", q.Correlation?.SourceKind.ToString(), q.Correlation?.FeatureId,
+            q.Correlation?.EscalationSessionId, InboxItem.MakePreview(q.Text), q.CreatedAtUtc.ToString("o"), false, _currentChatId, q.Text)).ToList();
+
+    public int RemoveQueuedByIds(IReadOnlyCollection<string?>? ids)
+        => ids == null ? 0 : _queuedInbox.RemoveAll(q => ids.Contains(q.Id));
+
+    public int RemoveQueuedByCorrelation(Func<InboxCorrelation?, bool> match)
+        => _queuedInbox.RemoveAll(q => match(q.Correlation));
+
+    /// <summary>Sends the oldest queued system message, if any (after a turn ended).</summary>
+    private void DeliverQueued()
+    {
+        if (IsProcessing || _queuedInbox.Count == 0) return;
+        var next = _queuedInbox[0];
+        _queuedInbox.RemoveAt(0);
+        SendMessage(next.Text);
+    }
+
+    /// <summary>A system message waiting for the running turn to end.</summary>
+    private sealed record QueuedSystemMessage(string Id, string Text, InboxCorrelation? Correlation, DateTime CreatedAtUtc);
+
+    /// <summary>
+    /// Starts the visible context over: the conversation so far is archived (system notices stay),
+    /// the running summary is cleared, and the next turn starts a new CLI session.
+    /// </summary>
+    public void ResetVisibleContext()
+    {
+        foreach (var m in Messages)
+            if (m.Role is not (MessageRole.System or MessageRole.SystemTrigger)) m.IsArchived = true;
+        int coverable = Messages.Count(m => m.IsUser || m.IsAssistant);
+        UpdateRunningContextSummary("", coverable - 1);
+        CliService.ClearSessionForContextRebuild();
+        CliService.ResetSessionSync();
+        SaveChatHistory();
     }
 
     /// <summary>Stops the CLI process and releases the claim (tab close / app exit).</summary>
