@@ -127,7 +127,7 @@ public partial class App : IAppLifetime
             _ = _headlessController.EnsureStartedAsync();
 
         // Other machines' activity, for the activity chip.
-        if (MainWindow.MeshClient is { } mesh)
+        if (QuaraLia.MainWindow.MeshClient is { } mesh)
         {
             _machineActivityPoller = new MachineActivityPoller(mesh, ui);
             tabHost.ActivityPoller = _machineActivityPoller;

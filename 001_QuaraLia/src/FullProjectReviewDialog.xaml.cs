@@ -15,7 +15,7 @@ public partial class FullProjectReviewDialog : Window
     public string SelectedProjectPath { get; private set; }
 
     public FullProjectReviewDialog(ProjectRegistryService projectRegistry, string currentWorkingDirectory,
-        System.Func<string, bool>? isProjectReviewActive = null, AuditKind kind = AuditKind.ProjectReview)
+        System.Func<string, bool>? isProjectReviewActive = null, AuditKind kind = AuditKind.Bugs)
     {
         InitializeComponent();
 

@@ -136,7 +136,7 @@ public partial class MainWindow : Window
         StartChatWithPrompt(dialog.SelectedProjectPath, AuditPrompt(kind));
     }
 
-    internal void RunFullProjectReview() => RunAudit(AuditKind.FullProjectReview);
+    internal void RunFullProjectReview() => RunAudit(AuditKind.Bugs);
 
     internal void RunDocumentProject()
     {
@@ -156,10 +156,10 @@ public partial class MainWindow : Window
 
     private static string AuditPrompt(AuditKind kind) => kind switch
     {
-        AuditKind.SecurityAudit => "Run a security audit of this project: find vulnerabilities, unsafe handling of secrets and input, and report each with its location and a fix.",
-        AuditKind.PerformanceAudit => "Run a performance audit of this project: find slow paths, needless allocations and blocking calls, and report each with its location and a fix.",
-        AuditKind.CompletenessAudit => "Run a completeness audit of this project: find unfinished features, stubs, TODOs and missing error handling, and report each with its location.",
-        AuditKind.LegalAudit => "Run a legal audit of this project: check licences of dependencies and included code, and report conflicts and missing notices.",
+        AuditKind.Security => "Run a security audit of this project: find vulnerabilities, unsafe handling of secrets and input, and report each with its location and a fix.",
+        AuditKind.Performance => "Run a performance audit of this project: find slow paths, needless allocations and blocking calls, and report each with its location and a fix.",
+        AuditKind.Completeness => "Run a completeness audit of this project: find unfinished features, stubs, TODOs and missing error handling, and report each with its location.",
+        AuditKind.Legal => "Run a legal audit of this project: check licences of dependencies and included code, and report conflicts and missing notices.",
         _ => "Run a full review of this project: architecture, correctness, tests and maintainability; report the findings ordered by importance.",
     };
 

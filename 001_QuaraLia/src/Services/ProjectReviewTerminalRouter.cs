@@ -51,7 +51,7 @@ internal sealed class ProjectReviewTerminalRouter
     };
 
     /// <summary>Terminal-text for a run that was queued.</summary>
-    public static string ComposeQueuedText(int moduleCount, bool truncated, AuditKind kind = AuditKind.Improvement)
+    public static string ComposeQueuedText(int moduleCount, bool truncated, AuditKind kind = AuditKind.Bugs)
     {
         // A truncated discovery switches to the Partial name and reports the recovered module
         // count, for example "only 12 modules were recovered".
@@ -66,11 +66,11 @@ internal sealed class ProjectReviewTerminalRouter
     /// The error text is inserted as given, and the advice after it starts with a space. The
     /// caller's message should therefore end with its own punctuation.
     /// </summary>
-    public static string ComposeErrorText(string error, AuditKind kind = AuditKind.Improvement)
+    public static string ComposeErrorText(string error, AuditKind kind = AuditKind.Bugs)
         => DisplayName(kind) + " FAILED — " + error
             + " See the diagnostic log; you can re-run it from the menu.";
 
-    public static string ComposeNoProjectText(AuditKind kind = AuditKind.Improvement)
+    public static string ComposeNoProjectText(AuditKind kind = AuditKind.Bugs)
         => DisplayName(kind) + " FAILED — no project folder is open.";
 
     /// <summary>Terminal-text for a start while this project's review of the same kind is already running.</summary>

@@ -285,7 +285,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     public void CancelProcessing(bool suppressAutoCompactResume = false, bool discardEscalation = true)
     {
         if (!IsProcessing) return;
-        try { CliService.Cancel(); }
+        try { CliService.Cancel(isUserCancel: true); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_CANCEL", ex.Message); }
         _assembler.HandleCompleted();
         EndTurn("Cancelled.");

@@ -50,7 +50,7 @@ public class FullProjectReviewDialogViewModel : ViewModelBase
     public FullProjectReviewDialogViewModel(
         IEnumerable<ProjectInfo> allProjects,
         IEnumerable<ProjectInfo> defaultProjects)
-        : this(allProjects, defaultProjects, AuditKind.Review) { }
+        : this(allProjects, defaultProjects, AuditKind.Bugs) { }
 
     public ObservableCollection<ProjectInfo> FilteredProjects { get; } = new();
 

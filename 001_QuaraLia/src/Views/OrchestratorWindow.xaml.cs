@@ -48,11 +48,11 @@ public partial class OrchestratorWindow : Window
     /// <summary>
     /// Each audit button hands its work to the owner window, which runs it.
     /// </summary>
-    private void FullProjectReview_Click(object sender, RoutedEventArgs e) => _owner.RunAudit(AuditKind.FullProjectReview);
-    private void SecurityAudit_Click(object sender, RoutedEventArgs e) => _owner.RunAudit(AuditKind.SecurityAudit);
-    private void PerformanceAudit_Click(object sender, RoutedEventArgs e) => _owner.RunAudit(AuditKind.PerformanceAudit);
-    private void CompletenessAudit_Click(object sender, RoutedEventArgs e) => _owner.RunAudit(AuditKind.CompletenessAudit);
-    private void LegalAudit_Click(object sender, RoutedEventArgs e) => _owner.RunAudit(AuditKind.LegalAudit);
+    private void FullProjectReview_Click(object sender, RoutedEventArgs e) => _owner.RunAudit(AuditKind.Bugs);
+    private void SecurityAudit_Click(object sender, RoutedEventArgs e) => _owner.RunAudit(AuditKind.Security);
+    private void PerformanceAudit_Click(object sender, RoutedEventArgs e) => _owner.RunAudit(AuditKind.Performance);
+    private void CompletenessAudit_Click(object sender, RoutedEventArgs e) => _owner.RunAudit(AuditKind.Completeness);
+    private void LegalAudit_Click(object sender, RoutedEventArgs e) => _owner.RunAudit(AuditKind.Legal);
     private void DocumentProject_Click(object sender, RoutedEventArgs e) => _owner.RunDocumentProject();
     private void ProductComparison_Click(object sender, RoutedEventArgs e) => _owner.RunProductComparison();
 }
