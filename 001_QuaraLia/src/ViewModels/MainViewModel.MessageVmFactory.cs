@@ -1,5 +1,4 @@
 using System.Linq;
-using QuaraLia.I18n;
 using QuaraLia.Infrastructure;
 using QuaraLia.Core.Models;
 using QuaraLia.Models;

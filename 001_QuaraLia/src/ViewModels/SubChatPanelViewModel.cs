@@ -3,7 +3,6 @@ using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using QuaraLia.Infrastructure;
 using QuaraLia.Services;
-using QuaraLia.ViewModels.Collections;
 
 namespace QuaraLia.ViewModels;
 
