@@ -910,7 +910,7 @@ namespace QuaraLia.Core.Abstractions
             {
                 RaiseTransportFault(new CliTransportFault(TransportFaultKind.ConnectionLost,
                     "Headless connection lost — the turn was interrupted.",
-                    origin: TransportFaultOrigin.AccountBackend));
+                    Origin: TransportFaultOrigin.AccountBackend));
                 RaiseError("Headless connection lost — the turn was interrupted.");
             }
         }
@@ -955,7 +955,7 @@ namespace QuaraLia.Core.Abstractions
             {
                 RaiseTransportFault(new CliTransportFault(TransportFaultKind.HostTimeout,
                     "Headless host is not responding — the message was not delivered.",
-                    origin: TransportFaultOrigin.AccountBackend));
+                    Origin: TransportFaultOrigin.AccountBackend));
                 RaiseError("Headless host is not responding — the message was not delivered.");
             }
         }
