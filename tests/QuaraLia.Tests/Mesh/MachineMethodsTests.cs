@@ -3,20 +3,17 @@ using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.Mesh;
 
-public sealed class MachineMethodsTests : IDisposable
+public sealed class MachineMethodsTests : TempDirTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("mesh-machine-").FullName;
     private readonly MeshRouter _router = new();
     private readonly string _token;
 
     public MachineMethodsTests()
     {
-        var pairing = new PairingTokenStore(_dir, new PlainSecretProtector());
+        var pairing = new PairingTokenStore(Dir, new PlainSecretProtector());
         _token = pairing.GetOrCreate().Token;
         MachineMethods.Register(_router, new MachineIdentity { MachineId = "m-1", DisplayName = "box" }, pairing, ["chat", "explorer"]);
     }
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
     public async Task Authenticate_WithThePairingToken_PairsTheConnectionForOtherMethods()

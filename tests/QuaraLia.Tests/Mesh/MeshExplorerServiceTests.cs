@@ -3,20 +3,17 @@ using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.Mesh;
 
-public sealed class MeshExplorerServiceTests : IDisposable
+public sealed class MeshExplorerServiceTests : TempDirTest
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("mesh-explorer-").FullName;
     private readonly MeshRouter _router = new();
 
     public MeshExplorerServiceTests()
     {
-        Directory.CreateDirectory(Path.Combine(_root, "src"));
-        Directory.CreateDirectory(Path.Combine(_root, "node_modules"));
-        File.WriteAllText(Path.Combine(_root, "src", "a.txt"), "hello");
-        new MeshExplorerService(id => id == "s1" ? _root : null).Register(_router);
+        Directory.CreateDirectory(Path.Combine(Dir, "src"));
+        Directory.CreateDirectory(Path.Combine(Dir, "node_modules"));
+        File.WriteAllText(Path.Combine(Dir, "src", "a.txt"), "hello");
+        new MeshExplorerService(id => id == "s1" ? Dir : null).Register(_router);
     }
-
-    public void Dispose() => Directory.Delete(_root, recursive: true);
 
     [Fact]
     public async Task GetTree_ListsTheSessionProjectWithoutHiddenFolders()
@@ -56,6 +53,6 @@ public sealed class MeshExplorerServiceTests : IDisposable
         var result = await Send(_router, "explorer.writeFile", new { sessionId = "s1", path = "src/new.txt", content = "x" });
 
         Assert.False(result.Ok);
-        Assert.False(File.Exists(Path.Combine(_root, "src", "new.txt")));
+        Assert.False(File.Exists(Path.Combine(Dir, "src", "new.txt")));
     }
 }

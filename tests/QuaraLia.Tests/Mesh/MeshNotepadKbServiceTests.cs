@@ -4,16 +4,12 @@ using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.Mesh;
 
-public sealed class MeshNotepadKbServiceTests : IDisposable
+public sealed class MeshNotepadKbServiceTests : TempDirTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("mesh-notes-kb-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
     [Fact]
     public async Task NotepadSave_StoresTheNoteAndMarksOnlyANewOneUnread()
     {
-        var store = new NotepadFileStore(Path.Combine(_dir, "notes"));
+        var store = new NotepadFileStore(Path.Combine(Dir, "notes"));
         var router = new MeshRouter();
         new MeshNotepadService(store).Register(router);
 
@@ -34,7 +30,7 @@ public sealed class MeshNotepadKbServiceTests : IDisposable
     public async Task NotepadGet_RefusesNamesThatAreNotPlainFileNames(string noteName)
     {
         var router = new MeshRouter();
-        new MeshNotepadService(new NotepadFileStore(Path.Combine(_dir, "notes"))).Register(router);
+        new MeshNotepadService(new NotepadFileStore(Path.Combine(Dir, "notes"))).Register(router);
 
         var result = await Send(router, "notepad.get", new { noteName });
 
@@ -44,10 +40,10 @@ public sealed class MeshNotepadKbServiceTests : IDisposable
     [Fact]
     public async Task KbListAndGet_ServeTheArticlesForAnActiveSession()
     {
-        var kbDir = Directory.CreateDirectory(Path.Combine(_dir, "kb")).FullName;
+        var kbDir = Directory.CreateDirectory(Path.Combine(Dir, "kb")).FullName;
         File.WriteAllText(Path.Combine(kbDir, "git-flow.md"), "---\ntitle: Git flow\ntags: git, ci\n---\nRebase, never merge.");
         var router = new MeshRouter();
-        new MeshKbService(id => id == "s1" ? _dir : null, new DevKbService(kbDir)).Register(router);
+        new MeshKbService(id => id == "s1" ? Dir : null, new DevKbService(kbDir)).Register(router);
 
         var entry = Assert.Single(Data(await Send(router, "kb.list", new { sessionId = "s1" })).GetProperty("entries").EnumerateArray());
         var article = Data(await Send(router, "kb.get", new { sessionId = "s1", articleId = "git-flow" }));

@@ -5,16 +5,12 @@ using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.Mesh;
 
-public sealed class MeshStatsAnomalyServiceTests : IDisposable
+public sealed class MeshStatsAnomalyServiceTests : TempDirTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("mesh-stats-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
     [Fact]
     public async Task StatsByMachine_SumsTheRecordedTurnsPerMachine()
     {
-        using var stats = new TokenUsageStatsService(_dir);
+        using var stats = new TokenUsageStatsService(Dir);
         stats.Record(new TokenUsageRecord { Timestamp = DateTime.UtcNow, MachineId = "m1", InputTokens = 10, OutputTokens = 5 });
         stats.Record(new TokenUsageRecord { Timestamp = DateTime.UtcNow, MachineId = "m1", InputTokens = 1, OutputTokens = 1 });
         stats.Flush();

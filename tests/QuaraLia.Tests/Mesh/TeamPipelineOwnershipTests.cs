@@ -2,12 +2,12 @@ using QuaraLia.Core.Mesh;
 
 namespace QuaraLia.Tests.Mesh;
 
-public class TeamPipelineOwnershipTests
+public sealed class TeamPipelineOwnershipTests : TempDirTest
 {
     [Fact]
     public void TryAcquire_AllowsOneHolderUntilItReleases()
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory("team-lock-").FullName, "team-pipeline.lock");
+        var path = Path.Combine(Dir, "team-pipeline.lock");
 
         Assert.True(TeamPipelineOwnership.TryAcquire(out var first, path));
         Assert.False(TeamPipelineOwnership.TryAcquire(out var second, path));
@@ -15,6 +15,5 @@ public class TeamPipelineOwnershipTests
         first!.Dispose();
         Assert.True(TeamPipelineOwnership.TryAcquire(out var third, path));
         third!.Dispose();
-        Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 }
