@@ -463,7 +463,7 @@ public sealed class ClaudeCliService
     }
 
     private string FullPath(string path) =>
-        Path.GetFullPath(Path.IsPathRooted(path) ? path : Path.Combine(WorkingDirectory, path));
+        Path.GetFullPath(Path.IsPathRooted(path) ? path : Path.Combine(WorkingDirectory ?? Environment.CurrentDirectory, path));
 
     private static string Fingerprint(string fullPath)
     {

@@ -113,6 +113,30 @@ public class ClaudeCliServiceTests
         Assert.Equal((1, 1), (auth, rate));
     }
 
+    [Fact]
+    public void FileEditTool_RaisesFileChangedOnlyWhenTheFileChanged()
+    {
+        var dir = Directory.CreateTempSubdirectory("svcchat-snap-").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "one");
+            var cli = new ClaudeCliService { WorkingDirectory = dir };
+            var changed = new List<string>();
+            cli.OnFileChanged += changed.Add;
+
+            cli.ProcessLine("""{"type":"assistant","message":{"content":[{"type":"tool_use","id":"e1","name":"Edit","input":{"file_path":"a.txt"}},{"type":"tool_use","id":"e2","name":"Write","input":{"file_path":"b.txt"}}]}}""");
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "two");
+            cli.ProcessLine("""{"type":"user","message":{"content":[{"type":"tool_result","tool_use_id":"e1","content":"ok"},{"type":"tool_result","tool_use_id":"e2","content":"failed"}]}}""");
+
+            Assert.Equal(new[] { Path.Combine(dir, "a.txt") }, changed);
+            Assert.NotNull(cli.GetFileSnapshot(Path.Combine(dir, "a.txt")));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
     [Theory]
     [InlineData("allow", null, "{\"type\":\"control_response\",\"response\":{\"subtype\":\"success\",\"request_id\":\"r1\",\"response\":{\"behavior\":\"allow\",\"updatedInput\":{\"command\":\"ls\"},\"toolUseID\":\"tu1\"}}}")]
     [InlineData("allow", "{\"command\":\"pwd\"}", "{\"type\":\"control_response\",\"response\":{\"subtype\":\"success\",\"request_id\":\"r1\",\"response\":{\"behavior\":\"allow\",\"updatedInput\":{\"command\":\"pwd\"},\"toolUseID\":\"tu1\"}}}")]
