@@ -59,10 +59,8 @@ public class OpenAiAgentTests
     {
         var dir = Directory.CreateTempSubdirectory("svcchat-agent-").FullName;
         File.WriteAllText(Path.Combine(dir, "notes.txt"), "the secret is 42\n");
-        var port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        var (listener, port) = StartListener();
+        using var _ = listener;
         var requests = new List<JsonElement>();
         var server = Task.Run(async () =>
         {
@@ -115,12 +113,26 @@ public class OpenAiAgentTests
         }
     }
 
-    private static int FreePort()
+    /// <summary>A loopback listener on a free port; retried, since another process may take the port first.</summary>
+    private static (HttpListener Listener, int Port) StartListener()
     {
-        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
+        for (int attempt = 0; ; attempt++)
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            try
+            {
+                listener.Start();
+                return (listener, port);
+            }
+            catch (HttpListenerException) when (attempt < 5)
+            {
+                listener.Close();
+            }
+        }
     }
 }
