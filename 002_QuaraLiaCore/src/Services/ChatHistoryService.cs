@@ -165,6 +165,7 @@ public sealed class ChatHistoryService
                 UpdatedAt = entry.UpdatedAt,
                 MessageCount = entry.Messages.Count,
                 TeamRole = entry.TeamRole,
+                IsGeneral = entry.IsGeneral,
             };
             lock (_summaryCache) _summaryCache[id] = (stamp, summary);
             list.Add(summary);

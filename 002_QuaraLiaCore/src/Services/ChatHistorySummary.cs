@@ -10,4 +10,5 @@ public sealed class ChatHistorySummary
     public DateTime UpdatedAt { get; set; }
     public int MessageCount { get; set; }
     public string? TeamRole { get; set; }
+    public bool IsGeneral { get; set; }
 }

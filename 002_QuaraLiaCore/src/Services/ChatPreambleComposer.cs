@@ -8,24 +8,6 @@ using System.Threading.Tasks;
 
 namespace QuaraLia.Core.Services;
 
-public sealed record PreambleAttachment(string FilePath, string FileName);
-
-// Chat send preamble parameter bundle; ComposeAsync receives this as its single argument.
-public sealed record ComposeRequest
-{
-    public string? ChatId { get; init; }
-    public string? WorkingDirectory { get; init; }
-    public bool IsExecutor { get; init; }
-    public string? ExecutorProjectRoot { get; init; }
-    /// <summary>
-    /// Only entries whose path ends in .pdf are used, for the PDF preview.
-    /// </summary>
-    public IReadOnlyList<PreambleAttachment>? Attachments { get; init; }
-}
-
-// Chat send preamble result: the composed text and the ids of the feedback reports it contains.
-public sealed record ComposeResult(string Preamble, IReadOnlyList<string> TeamFeedbackReportIds);
-
 // Preambulul injectat la Send. Ordine de compoziție: articole obligatorii → registrul de
 // proiecte → [context documente] → [acces SSH] → [seif de secrete] → [previzualizare PDF din
 // cache] → [feedback blocant] → notificări review sub-chat → decision log.

@@ -1,0 +1,3 @@
+namespace QuaraLia.Core.Services;
+
+public sealed record PreambleAttachment(string FilePath, string FileName);
