@@ -11,6 +11,10 @@ public static class PathHelper
     public static string ScratchFolderPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuaraLia", "Scratch");
 
+    /// <summary>The shared Documents project when no override is set: "QuaraLia Documents" in the user's Documents folder.</summary>
+    public static string DefaultDocumentsProjectPath =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaraLia Documents");
+
     public static string CreateOneTimeWorkFolder()
     {
         // A new random folder on each call, so two one-time chats never share a work folder.
