@@ -450,6 +450,41 @@ public sealed class ClaudeCliService
         return args;
     }
 
+    /// <summary>
+    /// Liveness probe of one model (the probe <see cref="ModelFailoverService"/> is built with): a
+    /// tiny tool-free turn on <paramref name="cliValue"/>. An answer is Alive; a refusal of the model
+    /// itself (unknown, retired, no access) is Dead; overload, rate limit, timeout or anything
+    /// else says nothing about the model and is Ambiguous.
+    /// </summary>
+    public async Task<ModelHealth> ProbeModelAsync(string cliValue, TimeSpan timeout, CancellationToken ct)
+    {
+        try
+        {
+            await ClaudeCliOneShotRunner.RunAsync(ClaudeExePath, BuildOneShotArguments(null, cliValue), "Reply with OK.",
+                Directory.Exists(WorkingDirectory) ? WorkingDirectory : Environment.CurrentDirectory,
+                Math.Max(1, (int)timeout.TotalSeconds), "model probe", ct).ConfigureAwait(false);
+            return ModelHealth.Alive;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            return ClassifyProbeFailure(ex);
+        }
+    }
+
+    private static readonly Regex ModelRefusedPattern = new(
+        @"not_found_error|model[^\n]{0,60}(?:not found|(?:does|may) not exist|is not available|not supported|deprecated|retired)|invalid model|unknown model|\b404\b",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+    internal static ModelHealth ClassifyProbeFailure(Exception ex)
+    {
+        if (ex is not ClaudeCliExitException exit || ClaudeCliErrors.IsRateLimitError(ex)) return ModelHealth.Ambiguous;
+        return ModelRefusedPattern.IsMatch(exit.Stderr + "\n" + exit.Stdout) ? ModelHealth.Dead : ModelHealth.Ambiguous;
+    }
+
     // ── File snapshots ──
 
     public string? GetFileSnapshot(string filePath)

@@ -151,6 +151,14 @@ public class ClaudeCliServiceTests
     }
 
     [Theory]
+    [InlineData("API Error: 404 {\"type\":\"error\",\"error\":{\"type\":\"not_found_error\",\"message\":\"model: claude-x\"}}", ClaudeCliService.ModelHealth.Dead)]
+    [InlineData("There's an issue with the selected model (claude-x). It may not exist or you may not have access to it.", ClaudeCliService.ModelHealth.Dead)]
+    [InlineData("API Error: 529 Overloaded", ClaudeCliService.ModelHealth.Ambiguous)]
+    [InlineData("Claude usage limit reached", ClaudeCliService.ModelHealth.Ambiguous)]
+    public void ProbeFailure_IsDeadOnlyWhenTheModelIsRefused(string stderr, ClaudeCliService.ModelHealth expected) =>
+        Assert.Equal(expected, ClaudeCliService.ClassifyProbeFailure(new ClaudeCliExitException(1, stderr, "")));
+
+    [Theory]
     [InlineData("API Error: 401 {\"type\":\"error\",\"error\":{\"type\":\"authentication_error\"}}", true)]
     [InlineData("OAuth token has expired. Please obtain a new token", true)]
     [InlineData("error: 429 too many requests", false)]
