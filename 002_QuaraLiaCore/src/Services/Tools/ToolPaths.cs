@@ -68,7 +68,8 @@ public static class ToolPaths
         }
         try
         {
-            var fullRoot = Path.GetFullPath(root);
+            // No project directory means the process's current one.
+            var fullRoot = Path.GetFullPath(string.IsNullOrWhiteSpace(root) ? Environment.CurrentDirectory : root);
             resolved = Path.GetFullPath(Path.IsPathRooted(path) ? path : Path.Combine(fullRoot, path));
             var rootWithSep = fullRoot.EndsWith(Path.DirectorySeparatorChar) ? fullRoot : fullRoot + Path.DirectorySeparatorChar;
             if (string.Equals(resolved, fullRoot, PathComparison) || resolved.StartsWith(rootWithSep, PathComparison))
@@ -89,7 +90,7 @@ public static class ToolPaths
 
     private static bool HasSegment(string path, string root, HashSet<string> segments)
     {
-        var relative = Path.GetRelativePath(root, path);
+        var relative = Path.GetRelativePath(string.IsNullOrWhiteSpace(root) ? Environment.CurrentDirectory : root, path);
         return relative.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries)
             .Any(segments.Contains);
     }
