@@ -20,18 +20,18 @@ public interface ITeamOrchestrationSource
 
     OrchestratorState State { get; }
     /// <summary>
-    /// One entry per worker, pairing its state with the project it is working on.
+    /// One entry per worker, pairing its state with the feature it is working on (null when idle).
     /// </summary>
-    List<(OrchestratorState State, string ProjectName)> GetWorkerActivity();
+    List<(OrchestratorState State, string FeatureId)> GetWorkerActivity();
     int GetQueuedCount();
 
     void Run();
-    void Resume();
-    void SoftPause();
+    void Resume(string source = "unattributed");
+    void SoftPause(string source = "unattributed");
     /// <summary>
     /// Cancels a soft pause that was requested but not yet applied.
     /// </summary>
     void ClearPendingSoftPause();
-    void HardPause();
+    void HardPause(string source = "unattributed");
     void NotifyNewWork();
 }

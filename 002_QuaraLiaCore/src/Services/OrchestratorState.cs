@@ -18,5 +18,6 @@ public enum OrchestratorState
     /// Left automatically when the limit gate clears at the next iteration start, with no user
     /// action needed.
     /// </summary>
-    PausedForLimit    // LimitState.LimitedSession/LimitedWeekly; re-evaluated at iteration start
+    PausedForLimit,   // LimitState.LimitedSession/LimitedWeekly; re-evaluated at iteration start
+    PausedForOffline  // the machine went offline; resumes when connectivity returns
 }

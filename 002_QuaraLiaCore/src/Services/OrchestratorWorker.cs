@@ -1,0 +1,526 @@
+using System.Text;
+using System.Text.Json;
+using QuaraLia.Core.Infrastructure;
+using QuaraLia.Core.Models;
+
+namespace QuaraLia.Core.Services;
+
+/// <summary>
+/// One project's team worker, driven by <see cref="TeamOrchestratorService"/>. While running it
+/// takes the project's next pending phase from the backlog (the running feature first, then the
+/// queue head), has a developer session carry out the phase plan, then a reviewer session judge
+/// the change; review feedback goes back to the developer until the reviewer approves or the
+/// rounds run out. A feature is Done when its phases are. Sessions come from
+/// <see cref="CliBackendFactory"/> (working directory, system prompt, model, audit kind).
+/// A soft pause takes effect at the next phase boundary; a hard pause cancels the running session
+/// and puts its phase back to Pending.
+/// </summary>
+public sealed class OrchestratorWorker : IDisposable
+{
+    private const int MaxReviewRounds = 3;
+    private const string DeveloperPrompt =
+        "You are the developer of a software team. Carry out the phase plan you are given in this project, " +
+        "keep the change to what the phase asks, and finish with a short summary of what you changed.";
+    private const string ReviewerPrompt =
+        "You are the reviewer of a software team. Judge whether the change carries out the phase plan correctly. " +
+        "Answer with one JSON block: {\"verdict\": \"approve\" or \"changes\", \"feedback\": \"what must change\"}.";
+
+    private readonly BacklogService _backlog;
+    private readonly GitService _git;
+    private readonly object _lock = new();
+    private readonly SemaphoreSlim _wake = new(0);
+    private volatile OrchestratorState _state = OrchestratorState.Stopped;
+    private volatile string? _activeFeatureId;
+    private volatile bool _softPauseRequested;
+    private volatile bool _disposed;
+    private CancellationTokenSource? _runCts;
+    private CancellationTokenSource? _sessionCts;
+    private QuaraLia.Core.Mesh.ICliChatBackend? _session;
+    private SessionPhase _activePhase;
+    private string _activeTaskText = "";
+    private string _currentStep = "";
+    private AppSettings? _settings;
+
+    public OrchestratorWorker(BacklogService backlog, GitService git)
+    {
+        _backlog = backlog;
+        _git = git;
+    }
+
+    // ---- wiring set by the orchestrator ----
+    public TeamNotesService TeamNotesService { get; set; }
+    public LlmRoleRouter LlmRouter { get; set; }
+    public Func<string, string, CancellationToken, Task<string>> ClaudeOneShot { get; set; }
+    public CommitMessageActivityTracker CommitMessageTracker { get; set; }
+    public TokenUsageStatsService TokenStats { get; set; }
+    public ILimitGovernor LimitGovernor { get; set; }
+    public QuaraLia.Core.Abstractions.ILimitGovernor LimitStateGovernor { get; set; }
+    public ModelFailoverService ModelFailover { get; set; }
+    public Func<string, string, string, AuditKind, QuaraLia.Core.Mesh.ICliChatBackend> CliBackendFactory { get; set; }
+    public Func<string, string, Task> DeployChatLauncher { get; set; }
+    public QuaraLia.Core.Abstractions.IAccountResetStore AccountResetStore { get; set; }
+    public Func<string> ActiveEmailProvider { get; set; }
+    public LimitResetTrigger LimitResetTrigger { get; set; }
+    public Func<QuaraLia.Core.Mesh.FleetBudgetView> FleetBudgetProvider { get; set; }
+    public bool SuppressInternetHealthProbe { get; set; }
+    internal Func<Task<bool>> TestInternetOverride { get; set; }
+    /// <summary>Asked at a feature boundary: true when this worker should give its slot to a waiting project.</summary>
+    public Func<string, bool> ShouldYieldSlotAtFeatureBoundary { get; set; }
+    public Func<string, bool> IsFeatureLiveElsewhere { get; set; }
+    public Func<string, bool> IsAnyWorkLiveInProject { get; set; }
+    public Func<bool> IsTeamGloballyFrozen { get; set; }
+    public bool AutoStartTeamTasks { get; set; } = true;
+
+    // ---- events ----
+    public event Action<string, string, string> OnChangelogGenerated;
+    public event Action<string> OnLog;
+    public event Action<OrchestratorState> OnStateChanged;
+    public event Action<string, string> OnPhaseStarted;
+    public event Action<TeamStepStarted> OnPhaseStepStarted;
+    public event Action<string, string, PhaseStatus> OnPhaseCompleted;
+    public event Action<string> OnDevTextDelta;
+    public event Action<string> OnReviewTextDelta;
+    public event Action<string> OnError;
+    public event Action OnDevTextBlockStart;
+    public event Action<string> OnDevThinkingDelta;
+    public event Action<string, string, string> OnDevToolUseStarted;
+    public event Action<string, string, string> OnDevToolResult;
+    public event Action OnDevCompleted;
+    public event Action<string> OnDevError;
+    public event Action OnReviewCompleted;
+    public event Action<string> OnReviewError;
+    public event Action<IReadOnlyList<SessionHealthInfo>> OnHealthSnapshot;
+    public event Action<string> OnActiveTaskChanged;
+    public event Action<bool> OnSoftPauseRequested;
+    public event Action OnAuthenticationError;
+    public event Action<string, string> OnDevQuestionTimedOut;
+    public event Action<string> OnParkedNeedsSweep;
+
+    // ---- state ----
+    public string ConfiguredWorkingDirectory { get; private set; }
+    public OrchestratorState State { get { lock (_lock) return _state; } }
+    public OrchestratorState StateLockFree => _state;
+    public string ActiveFeatureIdLockFree => _activeFeatureId;
+    public string GetActiveFeatureId() { lock (_lock) return _activeFeatureId; }
+    public bool IsSoftPauseRequested => _softPauseRequested;
+    public bool IsPausedForLimit => _state == OrchestratorState.PausedForLimit;
+    public DateTime? LimitResumeAtUtc => null;
+    public bool IsPaused => _state is OrchestratorState.SoftPaused or OrchestratorState.HardPaused
+        or OrchestratorState.PausedForLimit or OrchestratorState.PausedForOffline;
+    public bool HasActiveSession => _session != null;
+    // This worker arms no limit, transport or internet retry timers and parks no reserved budget.
+    public bool IsLimitResumeTimerArmed => false;
+    public bool IsLimitRetryTimerArmed => false;
+    public bool IsTransportRetryTimerArmed => false;
+    public bool IsInternetRetryTimerArmed => false;
+    public bool HasUnconsumedReservedBudgetRelease => false;
+    public bool? ReservedBudgetParkNextUnitIsReview => null;
+    public string ReservedBudgetParkFeatureId => null;
+    internal Task TestLastResumeTask { get; private set; } = Task.CompletedTask;
+
+    public (OrchestratorState state, bool hasActive, bool softPending, bool limitPaused, string activeTaskText, SessionPhase activePhase, string currentStepName) GetSessionSnapshot()
+    {
+        lock (_lock) return (_state, _activeFeatureId != null, _softPauseRequested, IsPausedForLimit, _activeTaskText, _activePhase, _currentStep);
+    }
+
+    public void Configure(string claudeExePath, string projectPath, AppSettings settings)
+    {
+        lock (_lock)
+        {
+            ConfiguredWorkingDirectory = projectPath;
+            _settings = settings;
+        }
+    }
+
+    private void SetState(OrchestratorState state)
+    {
+        lock (_lock)
+        {
+            if (_state == state) return;
+            _state = state;
+        }
+        OnStateChanged?.Invoke(state);
+    }
+
+    private void Log(string message)
+    {
+        CoreDiagnostics.Log("TEAM_WORKER", $"[{ConfiguredWorkingDirectory}] {message}");
+        OnLog?.Invoke(message);
+    }
+
+    // ---- control ----
+
+    public void Start()
+    {
+        lock (_lock)
+        {
+            if (_disposed || _runCts != null) return;
+            _runCts = new CancellationTokenSource();
+            _softPauseRequested = false;
+        }
+        SetState(OrchestratorState.Running);
+        var token = _runCts.Token;
+        _ = Task.Run(() => RunLoopAsync(token));
+    }
+
+    public void Stop()
+    {
+        CancellationTokenSource? cts;
+        lock (_lock) { cts = _runCts; _runCts = null; }
+        cts?.Cancel();
+        CancelSession();
+        _wake.Release();
+        SetState(OrchestratorState.Stopped);
+    }
+
+    public void NotifyNewWork(bool tabless = false)
+    {
+        if (_state == OrchestratorState.Stopped && AutoStartTeamTasks && !string.IsNullOrEmpty(ConfiguredWorkingDirectory))
+            Start();
+        _wake.Release();
+    }
+
+    public void SoftPause()
+    {
+        if (_state is not (OrchestratorState.Running or OrchestratorState.WaitingForWork)) return;
+        _softPauseRequested = true;
+        OnSoftPauseRequested?.Invoke(true);
+        if (_activeFeatureId == null) ApplySoftPause();
+        _wake.Release();
+    }
+
+    /// <summary>Soft-pauses and completes once the running phase has ended (or at once when idle).</summary>
+    public async Task SoftPauseAsync(CancellationToken ct)
+    {
+        SoftPause();
+        while (_softPauseRequested && _state != OrchestratorState.SoftPaused && _state != OrchestratorState.Stopped)
+            await Task.Delay(100, ct).ConfigureAwait(false);
+    }
+
+    private void ApplySoftPause()
+    {
+        _softPauseRequested = false;
+        OnSoftPauseRequested?.Invoke(false);
+        SetState(OrchestratorState.SoftPaused);
+    }
+
+    public void ClearPendingSoftPause()
+    {
+        if (!_softPauseRequested) return;
+        _softPauseRequested = false;
+        OnSoftPauseRequested?.Invoke(false);
+    }
+
+    public void HardPause()
+    {
+        if (_state == OrchestratorState.Stopped) return;
+        _softPauseRequested = false;
+        SetState(OrchestratorState.HardPaused);
+        CancelSession();
+    }
+
+    public void Resume()
+    {
+        if (!IsPaused) return;
+        SetState(OrchestratorState.Running);
+        _wake.Release();
+        TestLastResumeTask = Task.CompletedTask;
+    }
+
+    public void ResumeIfSoftPaused()
+    {
+        if (_state == OrchestratorState.SoftPaused) Resume();
+    }
+
+    public void OfflinePause()
+    {
+        if (_state == OrchestratorState.Stopped) return;
+        SetState(OrchestratorState.PausedForOffline);
+        CancelSession();
+    }
+
+    public void ResumeFromOffline()
+    {
+        if (_state == OrchestratorState.PausedForOffline) Resume();
+    }
+
+    /// <summary>The signed-in account changed: the next session starts under the new one.</summary>
+    public void OnActiveAccountSwitched() => Log("active account switched; the next session uses it");
+
+    private void CancelSession()
+    {
+        CancellationTokenSource? cts;
+        lock (_lock) cts = _sessionCts;
+        cts?.Cancel();
+    }
+
+    // ---- the work loop ----
+
+    private async Task RunLoopAsync(CancellationToken token)
+    {
+        while (!token.IsCancellationRequested && !_disposed)
+        {
+            try
+            {
+                if (IsPaused || IsTeamGloballyFrozen?.Invoke() == true)
+                {
+                    await _wake.WaitAsync(TimeSpan.FromSeconds(5), token).ConfigureAwait(false);
+                    continue;
+                }
+                var next = _backlog.GetNextPendingPhase(ConfiguredWorkingDirectory);
+                if (next is not { } work || IsFeatureLiveElsewhere?.Invoke(work.Item1.Id) == true)
+                {
+                    if (_state == OrchestratorState.Running) SetState(OrchestratorState.WaitingForWork);
+                    Health(Array.Empty<SessionHealthInfo>());
+                    await _wake.WaitAsync(TimeSpan.FromSeconds(30), token).ConfigureAwait(false);
+                    continue;
+                }
+                if (_state == OrchestratorState.WaitingForWork) SetState(OrchestratorState.Running);
+                await RunPhaseAsync(work.Item1, work.Item2, token).ConfigureAwait(false);
+                if (_softPauseRequested) ApplySoftPause();
+                if (_backlog.GetFeatureById(work.Item1.Id)?.Status == FeatureStatus.Done
+                    && ShouldYieldSlotAtFeatureBoundary?.Invoke(ConfiguredWorkingDirectory) == true)
+                {
+                    Log("yielding the slot to a waiting project at a feature boundary");
+                    Stop();
+                }
+            }
+            catch (OperationCanceledException) when (token.IsCancellationRequested)
+            {
+                break;
+            }
+            catch (Exception ex)
+            {
+                Log("worker loop error: " + ex.Message);
+                OnError?.Invoke(ex.Message);
+                await Task.Delay(TimeSpan.FromSeconds(5), CancellationToken.None).ConfigureAwait(false);
+            }
+        }
+    }
+
+    private async Task RunPhaseAsync(BacklogFeature feature, BacklogPhase phase, CancellationToken token)
+    {
+        if (CliBackendFactory == null)
+        {
+            Log("no CLI backend factory is wired, so no team session can start");
+            OnError?.Invoke("Team sessions cannot start: no CLI backend is configured.");
+            HardPause();
+            return;
+        }
+        lock (_lock)
+        {
+            _activeFeatureId = feature.Id;
+            _activeTaskText = string.IsNullOrEmpty(feature.Title) ? TeamTaskLimits.OneLineTitle(feature) : feature.Title;
+        }
+        OnActiveTaskChanged?.Invoke(feature.Id);
+        _backlog.ModifyFeature(feature.Id, f =>
+        {
+            f.Status = FeatureStatus.InProgress;
+            f.StartedAt ??= DateTime.UtcNow;
+            var p = f.Phases.First(x => x.Id == phase.Id);
+            p.Status = PhaseStatus.InProgress;
+            p.StartedAt ??= DateTime.UtcNow;
+        });
+        OnPhaseStarted?.Invoke(feature.Id, phase.Id);
+        try
+        {
+            var outcome = await DevelopAndReviewAsync(feature, phase, token).ConfigureAwait(false);
+            if (outcome is { } status) FinishPhase(feature.Id, phase.Id, status);
+        }
+        finally
+        {
+            lock (_lock) { _activeFeatureId = null; _activeTaskText = ""; _currentStep = ""; }
+            OnActiveTaskChanged?.Invoke(null);
+            Health(Array.Empty<SessionHealthInfo>());
+        }
+    }
+
+    /// <summary>Develop-review rounds of one phase; null when the phase was interrupted by a pause or stop.</summary>
+    private async Task<PhaseStatus?> DevelopAndReviewAsync(BacklogFeature feature, BacklogPhase phase, CancellationToken token)
+    {
+        var feedback = phase.PendingReviewFeedback;
+        var rounds = phase.ReviewRoundsCompleted;
+        while (true)
+        {
+            var dev = await RunSessionAsync(feature, phase, "developer", DeveloperPrompt,
+                BuildDevPrompt(feature, phase, feedback), token).ConfigureAwait(false);
+            if (dev.Interrupted) return Interrupt(feature.Id, phase.Id);
+            if (dev.Error != null)
+            {
+                OnDevError?.Invoke(dev.Error);
+                return Fail(feature.Id, phase.Id, "Developer session failed: " + dev.Error);
+            }
+            OnDevCompleted?.Invoke();
+            _backlog.ModifyFeature(feature.Id, f => f.Phases.First(x => x.Id == phase.Id).Summary = Truncate(dev.Text, 4000));
+
+            var diff = await _git.RunGitAsync("diff HEAD", ConfiguredWorkingDirectory).ConfigureAwait(false) ?? "";
+            var review = await RunSessionAsync(feature, phase, "reviewer", ReviewerPrompt,
+                BuildReviewPrompt(phase, dev.Text, diff), token).ConfigureAwait(false);
+            if (review.Interrupted) return Interrupt(feature.Id, phase.Id);
+            if (review.Error != null)
+            {
+                OnReviewError?.Invoke(review.Error);
+                return Fail(feature.Id, phase.Id, "Reviewer session failed: " + review.Error);
+            }
+            OnReviewCompleted?.Invoke();
+            rounds++;
+            var (approved, reviewFeedback) = ParseVerdict(review.Text);
+            var roundsDone = rounds;
+            _backlog.ModifyFeature(feature.Id, f =>
+            {
+                var p = f.Phases.First(x => x.Id == phase.Id);
+                p.ReviewRoundsCompleted = roundsDone;
+                p.ReviewerExecutionsCompleted++;
+                p.PendingReviewFeedback = approved ? null : reviewFeedback;
+            });
+            if (approved) return PhaseStatus.Done;
+            if (rounds >= MaxReviewRounds) return PhaseStatus.MaxReviewReached;
+            feedback = reviewFeedback;
+        }
+    }
+
+    private static (bool Approved, string Feedback) ParseVerdict(string text)
+    {
+        var json = JsonBlockExtractor.Extract(text);
+        if (json == null) return (false, "The review gave no verdict block; review the change again.");
+        using var doc = JsonDocument.Parse(json);
+        var verdict = doc.RootElement.TryGetProperty("verdict", out var v) ? v.GetString() : null;
+        var feedback = doc.RootElement.TryGetProperty("feedback", out var f) && f.ValueKind == JsonValueKind.String ? f.GetString() ?? "" : "";
+        return (string.Equals(verdict, "approve", StringComparison.OrdinalIgnoreCase), feedback);
+    }
+
+    private PhaseStatus? Interrupt(string featureId, string phaseId)
+    {
+        _backlog.ModifyFeature(featureId, f =>
+        {
+            var p = f.Phases.First(x => x.Id == phaseId);
+            if (p.Status is PhaseStatus.InProgress or PhaseStatus.InReview) p.Status = PhaseStatus.Pending;
+        });
+        return null;
+    }
+
+    private PhaseStatus Fail(string featureId, string phaseId, string error)
+    {
+        Log(error);
+        OnError?.Invoke(error);
+        return PhaseStatus.Failed;
+    }
+
+    /// <summary>Records the phase result; the feature is Done once every phase is, and waits on the user when one fails.</summary>
+    private void FinishPhase(string featureId, string phaseId, PhaseStatus status)
+    {
+        _backlog.ModifyFeature(featureId, f =>
+        {
+            var p = f.Phases.First(x => x.Id == phaseId);
+            p.Status = status;
+            p.CompletedAt = DateTime.UtcNow;
+            if (f.Phases.All(x => x.Status == PhaseStatus.Done))
+            {
+                f.Status = FeatureStatus.Done;
+            }
+            else if (status != PhaseStatus.Done)
+            {
+                f.Status = FeatureStatus.AwaitingUser;
+                f.NeedsUserInput = true;
+                f.ErrorSummary = status == PhaseStatus.MaxReviewReached
+                    ? $"Phase '{p.Title}' was not approved after {MaxReviewRounds} review rounds."
+                    : $"Phase '{p.Title}' failed.";
+            }
+        });
+        OnPhaseCompleted?.Invoke(featureId, phaseId, status);
+        if (status == PhaseStatus.Done && _backlog.GetFeatureById(featureId) is { Status: FeatureStatus.Done } done)
+            Log($"feature '{TeamTaskLimits.OneLineTitle(done)}' ({featureId}) is done");
+    }
+
+    private sealed record SessionResult(string Text, string? Error, bool Interrupted);
+
+    /// <summary>Runs one turn of a role session and collects its text; deltas are forwarded as they stream.</summary>
+    private async Task<SessionResult> RunSessionAsync(BacklogFeature feature, BacklogPhase phase, string role,
+        string systemPrompt, string prompt, CancellationToken token)
+    {
+        var isDev = role == "developer";
+        lock (_lock)
+        {
+            _activePhase = isDev ? (phase.ReviewRoundsCompleted > 0 ? SessionPhase.FixingIssues : SessionPhase.Development) : SessionPhase.Review;
+            _currentStep = role;
+        }
+        OnPhaseStepStarted?.Invoke(new TeamStepStarted(feature.Id, phase.Id, role));
+        if (!isDev)
+            _backlog.ModifyFeature(feature.Id, f => f.Phases.First(x => x.Id == phase.Id).Status = PhaseStatus.InReview);
+        Health(new[] { new SessionHealthInfo
+        {
+            ProjectPath = ConfiguredWorkingDirectory, Role = role, PhaseName = phase.Title,
+            ReviewRound = phase.ReviewRoundsCompleted, MaxReviewRounds = MaxReviewRounds, Health = SessionHealth.Healthy,
+        } });
+
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
+        var backend = CliBackendFactory(ConfiguredWorkingDirectory, systemPrompt, null, AuditKind.Feature);
+        lock (_lock) { _sessionCts = cts; _session = backend; }
+        var text = new StringBuilder();
+        var done = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        backend.OnTextDelta += t =>
+        {
+            text.Append(t);
+            if (isDev) OnDevTextDelta?.Invoke(t); else OnReviewTextDelta?.Invoke(t);
+        };
+        if (isDev)
+        {
+            backend.OnTextBlockStart += () => OnDevTextBlockStart?.Invoke();
+            backend.OnThinkingDelta += t => OnDevThinkingDelta?.Invoke(t);
+            backend.OnToolUseStarted += (id, name, input) => OnDevToolUseStarted?.Invoke(name, id, input);
+            backend.OnToolResult += (id, name, result) => OnDevToolResult?.Invoke(name, id, result);
+        }
+        backend.OnCompleted += _ => done.TrySetResult(null);
+        backend.OnError += e => done.TrySetResult(e);
+        backend.OnAuthenticationError += () => { OnAuthenticationError?.Invoke(); done.TrySetResult("authentication expired"); };
+        try
+        {
+            if (!backend.SendMessage(prompt)) return new SessionResult("", "the session did not accept the message", false);
+            using (cts.Token.Register(() => done.TrySetCanceled()))
+            {
+                try
+                {
+                    var error = await done.Task.ConfigureAwait(false);
+                    return new SessionResult(text.ToString(), error, false);
+                }
+                catch (TaskCanceledException)
+                {
+                    try { backend.Cancel(); } catch { }
+                    return new SessionResult(text.ToString(), null, true);
+                }
+            }
+        }
+        finally
+        {
+            lock (_lock) { _sessionCts = null; _session = null; }
+            try { backend.Dispose(); } catch { }
+        }
+    }
+
+    private static string BuildDevPrompt(BacklogFeature feature, BacklogPhase phase, string? feedback)
+    {
+        var sb = new StringBuilder();
+        sb.AppendLine($"Task: {(string.IsNullOrEmpty(feature.Title) ? feature.RawIdea : feature.Title)}");
+        sb.AppendLine($"Phase {phase.Order}: {phase.Title}");
+        sb.AppendLine().AppendLine("Plan:").AppendLine(phase.Plan);
+        if (!string.IsNullOrWhiteSpace(phase.AcceptanceCriteria)) sb.AppendLine().AppendLine("Acceptance criteria:").AppendLine(phase.AcceptanceCriteria);
+        if (!string.IsNullOrWhiteSpace(feedback)) sb.AppendLine().AppendLine("The reviewer asked for these changes:").AppendLine(feedback);
+        return sb.ToString();
+    }
+
+    private static string BuildReviewPrompt(BacklogPhase phase, string devSummary, string diff) =>
+        $"Phase: {phase.Title}\n\nPlan:\n{phase.Plan}\n\n" +
+        (string.IsNullOrWhiteSpace(phase.AcceptanceCriteria) ? "" : $"Acceptance criteria:\n{phase.AcceptanceCriteria}\n\n") +
+        $"The developer reports:\n{Truncate(devSummary, 4000)}\n\nThe change (git diff):\n{Truncate(diff, 60000)}";
+
+    private static string Truncate(string text, int max) => text.Length <= max ? text : text[..max] + "…";
+
+    private void Health(IReadOnlyList<SessionHealthInfo> items) => OnHealthSnapshot?.Invoke(items);
+
+    public void Dispose()
+    {
+        if (_disposed) return;
+        Stop();
+        _disposed = true;
+    }
+}
