@@ -86,12 +86,21 @@ public partial class MainWindow : Window
         _relayClient.OnError += message => DiagnosticLogger.Log("RELAY", message);
         _tabHost.RelayClient = _relayClient;
 
+        // The machine mesh (other machines of the user), once this machine is enrolled and signed in.
+        var enrollment = Core.Mesh.RelayEnrollment.LoadOrNull(HeadlessLifecycleManager.MeshDir);
+        if (enrollment != null && _cloudAuth.IsAuthenticated)
+        {
+            MeshClient = new MeshClientService(enrollment.RelayUrl, enrollment.ProfileId, _cloudAuth.GetBearerToken, HeadlessLifecycleManager.MeshDir);
+            _tabHost.MeshClient = MeshClient;
+        }
+
         _deployScripts = new DeployScriptMenuController(new DeployScriptService(), new WpfUserPromptDialogs());
         _deployScripts.PopulateMenu(this, () => _tabHost.ActiveTab);
 
         Loaded += (_, _) =>
         {
             _pipeApi.Start();
+            MeshClient?.Start();
             // The relay runs only when both remote access and cloud sync are on (as RemoteAccessWindow toggles it).
             if (_settings.RemoteAccessEnabled && _settings.CloudSyncEnabled) _relayClient.Enable();
         };
@@ -127,7 +136,7 @@ public partial class MainWindow : Window
         StartChatWithPrompt(dialog.SelectedProjectPath, AuditPrompt(kind));
     }
 
-    internal void RunFullProjectReview() => RunAudit(AuditKind.FullProjectReview);
+    internal void RunFullProjectReview() => RunAudit(AuditKind.Bugs);
 
     internal void RunDocumentProject()
     {
@@ -147,10 +156,10 @@ public partial class MainWindow : Window
 
     private static string AuditPrompt(AuditKind kind) => kind switch
     {
-        AuditKind.SecurityAudit => "Run a security audit of this project: find vulnerabilities, unsafe handling of secrets and input, and report each with its location and a fix.",
-        AuditKind.PerformanceAudit => "Run a performance audit of this project: find slow paths, needless allocations and blocking calls, and report each with its location and a fix.",
-        AuditKind.CompletenessAudit => "Run a completeness audit of this project: find unfinished features, stubs, TODOs and missing error handling, and report each with its location.",
-        AuditKind.LegalAudit => "Run a legal audit of this project: check licences of dependencies and included code, and report conflicts and missing notices.",
+        AuditKind.Security => "Run a security audit of this project: find vulnerabilities, unsafe handling of secrets and input, and report each with its location and a fix.",
+        AuditKind.Performance => "Run a performance audit of this project: find slow paths, needless allocations and blocking calls, and report each with its location and a fix.",
+        AuditKind.Completeness => "Run a completeness audit of this project: find unfinished features, stubs, TODOs and missing error handling, and report each with its location.",
+        AuditKind.Legal => "Run a legal audit of this project: check licences of dependencies and included code, and report conflicts and missing notices.",
         _ => "Run a full review of this project: architecture, correctness, tests and maintainability; report the findings ordered by importance.",
     };
 
@@ -292,6 +301,13 @@ public partial class MainWindow : Window
         catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Pipe API stop failed: {ex.Message}"); }
         try { _relayClient.Dispose(); }
         catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Relay stop failed: {ex.Message}"); }
+        if (MeshClient is { } mesh)
+        {
+            _tabHost.MeshClient = null;
+            MeshClient = null;
+            try { mesh.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(2)); }
+            catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Mesh client stop failed: {ex.Message}"); }
+        }
         _tabHost.DisposeAll();
     }
 }

@@ -1,6 +1,7 @@
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
+using QuaraLia.Headless;
 
 namespace QuaraLia.Tests.SvcOps;
 
@@ -115,6 +116,121 @@ public sealed class UsageTests : IDisposable
         Assert.Equal(new[] { LimitState.LimitedSession, LimitState.LimitedWeekly, LimitState.LimitedSession }, seen);
     }
 
+    [Fact]
+    public async Task ReserveGatePausesAtTheCeilingOfTheWindowThatHitIt()
+    {
+        double session = 0, weekly = 0;
+        var sessionReset = new DateTime(2026, 2, 1, 5, 0, 0, DateTimeKind.Utc);
+        var weeklyReset = new DateTime(2026, 2, 7, 0, 0, 0, DateTimeKind.Utc);
+        var usage = new UsageService(new InlineUi(), new ManualPeriodicTimerFactory(), () => "token",
+            (_, snap) =>
+            {
+                snap.SessionUtilization = session;
+                snap.WeeklyUtilization = weekly;
+                snap.SessionResetsAt = sessionReset;
+                snap.WeeklyResetsAt = weeklyReset;
+                return Task.FromResult(new UsageService.FetchOutcome(UsageService.FetchResult.Success, null));
+            },
+            _ => { }, () => null);
+        var settings = new AppSettings { ReservedSessionPct = 8, ReservedWeeklyPct = 2, PredictiveLimitGateEnabled = false };
+        var governor = new LimitGovernor(usage, settings, new SettingsService(_dir), null!, null!);
+
+        async Task<LimitGateResult> Gate(double s, double w)
+        {
+            (session, weekly) = (s, w);
+            await usage.FetchUsageAsync();
+            return governor.CheckGate(TokenUsageRecordType.UserTurn);
+        }
+
+        Assert.False((await Gate(91.9, 97.9)).ShouldPause);
+        Assert.Equal(LimitState.Ok, governor.ParkedWindow());
+        var sessionHit = await Gate(92, 50);
+        Assert.Equal((true, sessionReset), (sessionHit.ShouldPause, sessionHit.ResumeAt));
+        Assert.Equal(LimitState.LimitedSession, governor.ParkedWindow());
+        var weeklyHit = await Gate(10, 98);
+        Assert.Equal((true, weeklyReset), (weeklyHit.ShouldPause, weeklyHit.ResumeAt));
+        Assert.Equal((92, 98), (governor.SessionCeiling, governor.WeeklyCeiling));
+        Assert.Equal(100, LimitGovernor.CeilingFromReserve(-5));
+    }
+
+    [Fact]
+    public void ResetTriggerBacksOffAfterAFailedFetchAndSignalsSuccessOnce()
+    {
+        var now = new DateTime(2026, 2, 1, 4, 0, 0, DateTimeKind.Utc);
+        var reset = now.AddMinutes(30);
+        var usage = new FakeUsage { SessionUtilization = 100, FetchSucceeds = false, Now = () => now };
+        var timers = new ManualPeriodicTimerFactory();
+        var trigger = new LimitResetTrigger(new FixedReset(reset), () => "a@example.invalid", usage, timers,
+            () => LimitState.LimitedSession, () => true, () => now);
+        var signals = new List<ResetElapsedSignal>();
+        trigger.OnResetElapsed += signals.Add;
+        trigger.Start();
+        void Tick() { timers.Created.Single().Fire(); trigger.TestWaitForLastTick(); }
+
+        Tick();
+        Assert.Empty(signals);
+        Assert.Equal(0, usage.Refreshes);
+
+        now = reset.AddSeconds(1);
+        Tick();
+        Assert.False(signals.Single().Success);
+        now = now.AddSeconds(30);
+        usage.FetchSucceeds = true;
+        Tick();
+        Assert.Equal(1, usage.Refreshes);
+
+        now = now.AddSeconds(31);
+        Tick();
+        Tick();
+        Assert.Equal(new ResetElapsedSignal(true, "a@example.invalid", reset, LimitState.LimitedSession), signals[1]);
+        Assert.Equal((2, 2), (signals.Count, usage.Refreshes));
+    }
+
+    private sealed class FixedReset(DateTime reset) : IAccountResetStore
+    {
+        public DateTime? GetResetUtc(string email, LimitState window) => reset;
+    }
+
+    [Fact]
+    public void LimitLatchIsStoredEncryptedAndACorruptOneIsSetAside()
+    {
+        var key = Path.Combine(_dir, "key.bin");
+        using var protector = new QuaraLia.Core.Infrastructure.AesGcmLocalSecretProtector(key);
+        var store = new LimitInterruptLatchStore(Path.Combine(_dir, "latches"), protector);
+        var chat = Guid.NewGuid().ToString();
+        store.Save(chat, new LimitInterruptLatch { ChatId = "someone-else", Profile = "work", Window = "session" });
+
+        var raw = File.ReadAllBytes(Path.Combine(_dir, "latches", chat + ".json"));
+        Assert.DoesNotContain("work", System.Text.Encoding.UTF8.GetString(raw));
+        var back = store.Load(chat);
+        Assert.Equal((chat, "work", "session"), (back!.ChatId, back.Profile, back.Window));
+        Assert.Null(store.Load("../escape"));
+
+        var broken = Guid.NewGuid().ToString();
+        File.WriteAllText(Path.Combine(_dir, "latches", broken + ".json"), "{ not json");
+        Assert.Null(store.Load(broken));
+        Assert.False(store.Exists(broken));
+        Assert.Single(Directory.GetFiles(Path.Combine(_dir, "latches"), broken + ".corrupt-*.json"));
+
+        File.SetLastWriteTimeUtc(Path.Combine(_dir, "latches", chat + ".json"), DateTime.UtcNow.AddDays(-8));
+        Assert.Equal(0, store.PurgeOrphans(null));
+        Assert.Equal(0, store.PurgeOrphans(new[] { chat.ToUpperInvariant() }));
+        Assert.Equal(1, store.PurgeOrphans(Array.Empty<string>()));
+        Assert.False(store.Exists(chat));
+    }
+
+    private sealed class InlineUi : IUiDispatcher
+    {
+        public void Post(Action action) => action();
+        public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
+        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
+        public void Invoke(Action action) => action();
+        public T Invoke<T>(Func<T> func) => func();
+        public bool TryInvoke(Action action, TimeSpan timeout) { action(); return true; }
+        public bool CheckAccess() => true;
+        public bool IsAvailable => true;
+    }
+
     private sealed class FakeUsage : IUsageReadModel
     {
         public double SessionUtilization { get; set; }
@@ -122,10 +238,24 @@ public sealed class UsageTests : IDisposable
         public double DailyUtilization { get; set; }
         public DateTime? SessionResetsAt { get; } = new DateTime(2026, 1, 1, 5, 0, 0, DateTimeKind.Utc);
         public DateTime? WeeklyResetsAt { get; } = new DateTime(2026, 1, 7, 0, 0, 0, DateTimeKind.Utc);
+        public DateTime? DailyResetsAt => null;
+        public DateTime? LastSuccessfulFetchUtc { get; private set; }
+        public DateTime? LastFetchEvaluatedUtc { get; private set; }
+        public DateTime? RateLimitedUntilUtc => null;
+        public UsageFetchError LastFetchError => UsageFetchError.None;
         public bool IsRateLimited { get; set; }
         public event Action? OnUsageUpdated;
         public event Action<bool>? OnRateLimitChanged;
         public void Raise() { OnUsageUpdated?.Invoke(); OnRateLimitChanged?.Invoke(IsRateLimited); }
-        public Task RefreshAsync() => Task.CompletedTask;
+        public bool FetchSucceeds { get; set; } = true;
+        public Func<DateTime> Now { get; init; } = () => DateTime.UtcNow;
+        public int Refreshes { get; private set; }
+        public Task RefreshAsync()
+        {
+            Refreshes++;
+            LastFetchEvaluatedUtc = Now();
+            if (FetchSucceeds) LastSuccessfulFetchUtc = Now();
+            return Task.CompletedTask;
+        }
     }
 }
