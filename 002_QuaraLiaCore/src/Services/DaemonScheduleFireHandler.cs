@@ -74,8 +74,8 @@ public sealed class DaemonScheduleFireHandler : IScheduleFireHandler
         // The idempotency key ties each enqueue to (entry, generation), so a retried fire at the
         // same generation never produces a duplicate message.
         if (_notifier.EnqueuePendingIfAbsent(targetChatId, prompt, DateTime.UtcNow,
-                idempotencyKey, consumeOnExtract: true,
-                workingDirectory: entry.WorkingDirectory))
+                idempotencyKey, triggersClaudeTurn: true,
+                projectPath: entry.WorkingDirectory))
         {
             // The fire completes only after the enqueue has succeeded.
             _svc.CompleteFire(entry, expectedGeneration, repeated: false);

@@ -35,11 +35,15 @@ public sealed class OrchestratorWorker : IDisposable
     private volatile bool _disposed;
     private CancellationTokenSource? _runCts;
     private CancellationTokenSource? _sessionCts;
-    private QuaraLia.Core.Mesh.ICliChatBackend? _session;
+    private QuaraLia.Core.Abstractions.ICliChatBackend? _session;
     private SessionPhase _activePhase;
     private string _activeTaskText = "";
     private string _currentStep = "";
     private AppSettings? _settings;
+    private DateTime? _limitResumeAtUtc;
+    private string? _injectedMessage;
+    private readonly StringBuilder _sessionText = new();
+    private readonly List<string> _sessionChangedFiles = new();
 
     public OrchestratorWorker(BacklogService backlog, GitService git)
     {
@@ -56,7 +60,7 @@ public sealed class OrchestratorWorker : IDisposable
     public ILimitGovernor LimitGovernor { get; set; }
     public QuaraLia.Core.Abstractions.ILimitGovernor LimitStateGovernor { get; set; }
     public ModelFailoverService ModelFailover { get; set; }
-    public Func<string, string, string, AuditKind, QuaraLia.Core.Mesh.ICliChatBackend> CliBackendFactory { get; set; }
+    public Func<string, string, string, AuditKind, QuaraLia.Core.Abstractions.ICliChatBackend> CliBackendFactory { get; set; }
     public Func<string, string, Task> DeployChatLauncher { get; set; }
     public QuaraLia.Core.Abstractions.IAccountResetStore AccountResetStore { get; set; }
     public Func<string> ActiveEmailProvider { get; set; }
@@ -104,7 +108,7 @@ public sealed class OrchestratorWorker : IDisposable
     public string GetActiveFeatureId() { lock (_lock) return _activeFeatureId; }
     public bool IsSoftPauseRequested => _softPauseRequested;
     public bool IsPausedForLimit => _state == OrchestratorState.PausedForLimit;
-    public DateTime? LimitResumeAtUtc => null;
+    public DateTime? LimitResumeAtUtc => _limitResumeAtUtc;
     public bool IsPaused => _state is OrchestratorState.SoftPaused or OrchestratorState.HardPaused
         or OrchestratorState.PausedForLimit or OrchestratorState.PausedForOffline;
     public bool HasActiveSession => _session != null;
@@ -117,6 +121,40 @@ public sealed class OrchestratorWorker : IDisposable
     public bool? ReservedBudgetParkNextUnitIsReview => null;
     public string ReservedBudgetParkFeatureId => null;
     internal Task TestLastResumeTask { get; private set; } = Task.CompletedTask;
+    public bool HasLiveWorkLockFree => _activeFeatureId != null;
+    public int MaxReviewRetries => MaxReviewRounds;
+    /// <summary>The queue of phases this worker has sent to testing.</summary>
+    public TestQueueService TestQueue { get; } = new();
+
+    /// <summary>Whether new work would get this worker running: a stopped one only when auto-start is on (or the project has no tab).</summary>
+    public bool WouldStartOnNewWork(bool tabless) => _state switch
+    {
+        OrchestratorState.Stopped => AutoStartTeamTasks || tabless,
+        OrchestratorState.Running or OrchestratorState.WaitingForWork => true,
+        _ => false,
+    };
+
+    /// <summary>Why new work would not start now; null when it would.</summary>
+    public string? DispatchBlockReason(bool tabless)
+    {
+        if (WouldStartOnNewWork(tabless)) return null;
+        return _state == OrchestratorState.Stopped ? "auto-start of team tasks is off" : "worker is " + _state;
+    }
+
+    public (OrchestratorState, string?) HeartbeatSnapshot(bool tablessExempt) => (_state, DispatchBlockReason(tablessExempt));
+
+    public (string text, string step, SessionPhase phase) GetActiveSessionText()
+    {
+        lock (_lock) return (_sessionText.ToString(), _currentStep, _activePhase);
+    }
+
+    public List<string> GetActiveSessionChangedFiles()
+    {
+        lock (_lock) return _sessionChangedFiles.Distinct().ToList();
+    }
+
+    /// <summary>This worker never parks work on the reserved budget, so a grant finds nothing to release.</summary>
+    public ReservedBudgetReleaseOutcome GrantReservedBudgetReleaseAndResume() => ReservedBudgetReleaseOutcome.NothingParked;
 
     public (OrchestratorState state, bool hasActive, bool softPending, bool limitPaused, string activeTaskText, SessionPhase activePhase, string currentStepName) GetSessionSnapshot()
     {
@@ -175,9 +213,109 @@ public sealed class OrchestratorWorker : IDisposable
 
     public void NotifyNewWork(bool tabless = false)
     {
-        if (_state == OrchestratorState.Stopped && AutoStartTeamTasks && !string.IsNullOrEmpty(ConfiguredWorkingDirectory))
+        if (_state == OrchestratorState.Stopped && (AutoStartTeamTasks || tabless) && !string.IsNullOrEmpty(ConfiguredWorkingDirectory))
             Start();
         _wake.Release();
+    }
+
+    /// <summary>At startup: runs when auto-start is on and the project has work waiting.</summary>
+    public void NotifyStartupWork()
+    {
+        if (AutoStartTeamTasks) StartReady();
+    }
+
+    /// <summary>Starts the worker when its project has a phase ready to run.</summary>
+    public void StartReady()
+    {
+        if (string.IsNullOrEmpty(ConfiguredWorkingDirectory) || _backlog.GetNextPendingPhase(ConfiguredWorkingDirectory) == null) return;
+        if (_state == OrchestratorState.Stopped) Start();
+        else _wake.Release();
+    }
+
+    /// <summary>Restores a usage-limit pause that outlived a restart; the orchestrator resumes it when the limit lifts.</summary>
+    public void RestorePausedForLimit(DateTime? resumeAtUtc)
+    {
+        _limitResumeAtUtc = resumeAtUtc;
+        if (_state == OrchestratorState.Stopped) Start();
+        SetState(OrchestratorState.PausedForLimit);
+    }
+
+    /// <summary>
+    /// The user's answer to a task of this project that waits on them (a failed phase or one out
+    /// of review rounds): the answer goes to the developer as guidance and the task is queued again.
+    /// </summary>
+    public bool AnswerDevQuestion(string featureId, string answer) => Requeue(featureId, answer);
+
+    /// <summary>Gives a task stuck waiting on the user back to the queue, its unfinished phase restarting.</summary>
+    public bool ResolveStuckProposal(string featureId) => Requeue(featureId, null);
+
+    private bool Requeue(string featureId, string? guidance)
+    {
+        var done = false;
+        _backlog.ModifyFeature(featureId, f =>
+        {
+            if (f.Status != FeatureStatus.AwaitingUser || !PathHelper.PathEqualsSafe(f.ProjectPath, ConfiguredWorkingDirectory)) return;
+            var phase = f.Phases.OrderBy(p => p.Order).FirstOrDefault(p => p.Status != PhaseStatus.Done);
+            if (phase != null)
+            {
+                phase.Status = PhaseStatus.Pending;
+                if (guidance != null) phase.PendingReviewFeedback = guidance;
+            }
+            f.Status = FeatureStatus.Queued;
+            f.NeedsUserInput = false;
+            f.ErrorSummary = null;
+            done = true;
+        });
+        if (done) NotifyNewWork();
+        return done;
+    }
+
+    /// <summary>Lets a phase that ran out of review rounds have another set of rounds.</summary>
+    public ExtendReviewResult ExtendPhaseReview(string featureId, string phaseId)
+    {
+        var result = ExtendReviewResult.Failure($"phase {phaseId} of feature {featureId} is not waiting for more review rounds");
+        _backlog.ModifyFeature(featureId, f =>
+        {
+            var phase = f.Phases.FirstOrDefault(p => p.Id == phaseId);
+            if (phase?.Status != PhaseStatus.MaxReviewReached) return;
+            phase.ReviewRoundsBaseline = phase.ReviewRoundsCompleted;
+            phase.Status = PhaseStatus.Pending;
+            f.Status = FeatureStatus.Queued;
+            f.NeedsUserInput = false;
+            f.ErrorSummary = null;
+            result = ExtendReviewResult.Success();
+        });
+        if (result.Ok) NotifyNewWork();
+        return result;
+    }
+
+    /// <summary>
+    /// A user message for the running task: it goes into the developer's next prompt; a hard
+    /// interrupt stops the running session so the phase restarts with it at once.
+    /// </summary>
+    public bool InjectUserMessage(string featureId, string text, bool hardInterrupt)
+    {
+        if (!string.Equals(_activeFeatureId, featureId, StringComparison.Ordinal)) return false;
+        lock (_lock) _injectedMessage = string.IsNullOrEmpty(_injectedMessage) ? text : _injectedMessage + "\n\n" + text;
+        if (hardInterrupt) CancelSession();
+        return true;
+    }
+
+    /// <summary>Stops whatever runs the feature and puts its started phases back to Pending, the feature back in the queue.</summary>
+    public bool HardResetStuckFeature(string featureId)
+    {
+        if (string.Equals(_activeFeatureId, featureId, StringComparison.Ordinal)) CancelSession();
+        var done = false;
+        _backlog.ModifyFeature(featureId, f =>
+        {
+            if (f.Status != FeatureStatus.InProgress) return;
+            foreach (var p in f.Phases.Where(p => p.Status is PhaseStatus.InProgress or PhaseStatus.InReview))
+                p.Status = PhaseStatus.Pending;
+            f.Status = FeatureStatus.Queued;
+            done = true;
+        });
+        if (done) NotifyNewWork();
+        return done;
     }
 
     public void SoftPause()
@@ -342,8 +480,15 @@ public sealed class OrchestratorWorker : IDisposable
         var rounds = phase.ReviewRoundsCompleted;
         while (true)
         {
+            if (ConsumeInjected() is { } message)
+                feedback = string.IsNullOrEmpty(feedback) ? message : feedback + "\n\nThe user adds: " + message;
             var dev = await RunSessionAsync(feature, phase, "developer", DeveloperPrompt,
                 BuildDevPrompt(feature, phase, feedback), token).ConfigureAwait(false);
+            if (dev.Interrupted && ConsumeInjected() is { } injected && !token.IsCancellationRequested && !IsPaused)
+            {
+                feedback = injected;
+                continue;
+            }
             if (dev.Interrupted) return Interrupt(feature.Id, phase.Id);
             if (dev.Error != null)
             {
@@ -374,8 +519,18 @@ public sealed class OrchestratorWorker : IDisposable
                 p.PendingReviewFeedback = approved ? null : reviewFeedback;
             });
             if (approved) return PhaseStatus.Done;
-            if (rounds >= MaxReviewRounds) return PhaseStatus.MaxReviewReached;
+            if (rounds - phase.ReviewRoundsBaseline >= MaxReviewRounds) return PhaseStatus.MaxReviewReached;
             feedback = reviewFeedback;
+        }
+    }
+
+    private string? ConsumeInjected()
+    {
+        lock (_lock)
+        {
+            var message = _injectedMessage;
+            _injectedMessage = null;
+            return message;
         }
     }
 
@@ -455,12 +610,19 @@ public sealed class OrchestratorWorker : IDisposable
 
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
         var backend = CliBackendFactory(ConfiguredWorkingDirectory, systemPrompt, null, AuditKind.Feature);
-        lock (_lock) { _sessionCts = cts; _session = backend; }
+        lock (_lock)
+        {
+            _sessionCts = cts;
+            _session = backend;
+            _sessionText.Clear();
+            if (isDev) _sessionChangedFiles.Clear();
+        }
         var text = new StringBuilder();
         var done = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         backend.OnTextDelta += t =>
         {
             text.Append(t);
+            lock (_lock) _sessionText.Append(t);
             if (isDev) OnDevTextDelta?.Invoke(t); else OnReviewTextDelta?.Invoke(t);
         };
         if (isDev)
@@ -469,6 +631,7 @@ public sealed class OrchestratorWorker : IDisposable
             backend.OnThinkingDelta += t => OnDevThinkingDelta?.Invoke(t);
             backend.OnToolUseStarted += (id, name, input) => OnDevToolUseStarted?.Invoke(name, id, input);
             backend.OnToolResult += (id, name, result) => OnDevToolResult?.Invoke(name, id, result);
+            backend.OnFileChanged += path => { lock (_lock) _sessionChangedFiles.Add(path); };
         }
         backend.OnCompleted += _ => done.TrySetResult(null);
         backend.OnError += e => done.TrySetResult(e);

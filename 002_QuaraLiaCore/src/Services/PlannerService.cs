@@ -53,12 +53,16 @@ public class PlannerService : IPlanningStarter
     public void StartPlanning(BacklogFeature feature, string? dependencyContext = null) =>
         Run(feature, BuildPrompt(feature, dependencyContext));
 
-    /// <summary>Continues planning after the user answered the planner's question.</summary>
-    public void ResumePlanning(BacklogFeature feature, string answer)
+    /// <summary>
+    /// Continues the feature's planning session after the user answered its question. False when
+    /// the feature has no session waiting (it ended or the process restarted).
+    /// </summary>
+    public bool ResumePlanning(BacklogFeature feature, string answer)
     {
-        var earlier = _planning.TryGetValue(feature.Id, out var s) ? s.Transcript : BuildPrompt(feature, null);
-        Run(feature, earlier + "\n\nYour question was: " + feature.PlannerQuestion + "\nThe user answered: " + answer
+        if (!_planning.TryGetValue(feature.Id, out var s)) return false;
+        Run(feature, s.Transcript + "\n\nYour question was: " + feature.PlannerQuestion + "\nThe user answered: " + answer
             + "\n\nContinue planning and answer with the JSON block.");
+        return true;
     }
 
     public void StopPlanning(string featureId)

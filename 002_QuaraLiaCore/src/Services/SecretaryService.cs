@@ -583,8 +583,8 @@ public class SecretaryService : IDisposable
     {
         // Closed and archived debts are never offered to the closure model, so a signal naming one
         // fails the lookup below.
-        var open = _journal.List(chatId, includeClosed: false)
-            .Where(f => f.Status == SecretaryStatus.Open && !f.IsArchived)
+        var open = _journal.List(chatId)
+            .Where(f => f.Status == SecretaryFindingStatus.Open && !f.IsArchived)
             .ToList();
         if (open.Count == 0)
             return;
@@ -1106,7 +1106,7 @@ public class SecretaryService : IDisposable
 
             // Close the debt — NOT_ACHIEVABLE, the cancellation branch that writes no completion
             // event (the row no longer exists, so there is nothing to complete).
-            var evidence = new SecretaryClosureEvidence(chatId, finding.FromSeq, finding.ToSeq, quote: null);
+            var evidence = new SecretaryClosureEvidence(chatId, finding.FromSeq, finding.ToSeq, Quote: null);
             if (!_journal.Close(finding.Id, SecretaryClosureOutcome.NotAchievable, reason, evidence))
             {
                 // The cancel LANDED while the journal close did not take — park the verified
@@ -1141,7 +1141,7 @@ public class SecretaryService : IDisposable
             return;
         try
         {
-            var evidence = new SecretaryClosureEvidence(chatId, proposal.FromSeq, proposal.ToSeq, quote: null);
+            var evidence = new SecretaryClosureEvidence(chatId, proposal.FromSeq, proposal.ToSeq, Quote: null);
             // A refused close keeps the entry. It is tried again on each later pass that still
             // carries the proposal stood down, until its own chat's pass prunes it.
             if (!_journal.Close(proposal.Id, SecretaryClosureOutcome.NotAchievable, pending.Reason, evidence))

@@ -331,7 +331,7 @@ namespace QuaraLia.Core.Services
             var outcome = string.IsNullOrWhiteSpace(reason)
                 ? OutcomeStandDownPrefix
                 : OutcomeStandDownPrefix + ":" + reason;
-            _store.RecordPass(chatId, now, outcome, posted: false, preservedMarker: preservedMarker);
+            _store.RecordPass(chatId, now, outcome, posted: false, activityMarker: preservedMarker);
         }
 
         /// <summary>

@@ -262,12 +262,12 @@ namespace QuaraLia.Core.Services
             {
                 var now = _utcNow();
 
-                // 1. Hard limit: any non-Open state is a machine-wide stop.
+                // 1. Hard limit: any non-Ok state is a machine-wide stop.
                 // LimitGovernor is the single policy authority for the standing-instruction
                 // secondary consumer; the scheduler only supplies its own local context
                 // (chat busy, marker comparison) and writes the persisted marker.
                 var hardState = SafeHardState();
-                if (hardState != LimitState.Open)
+                if (hardState != LimitState.Ok)
                 {
                     RecordSkip(chatId, now, $"{OutcomeSkipHardLimit}:{hardState}", inst.LastActivityMarker);
                     return;
@@ -335,7 +335,7 @@ namespace QuaraLia.Core.Services
                     // Example outcome: "error:InvalidOperationException". A cancellation not
                     // caused by passCts also lands here. The old marker is kept, so the same
                     // activity stays eligible.
-                    _store.RecordPass(chatId, now, $"{OutcomeError}:{ex.GetType().Name}", posted: false, preservedMarker: inst.LastActivityMarker);
+                    _store.RecordPass(chatId, now, $"{OutcomeError}:{ex.GetType().Name}", posted: false, activityMarker: inst.LastActivityMarker);
                 }
             }
             catch (Exception ex)
@@ -389,7 +389,7 @@ namespace QuaraLia.Core.Services
             string outcome,
             long? preservedMarker)
         {
-            _store.RecordPass(chatId, now, outcome, posted: false, preservedMarker: preservedMarker);
+            _store.RecordPass(chatId, now, outcome, posted: false, activityMarker: preservedMarker);
         }
 
         /// <summary>

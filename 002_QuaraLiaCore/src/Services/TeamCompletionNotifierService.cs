@@ -564,7 +564,7 @@ public class TeamCompletionNotifierService : IDisposable
     {
         try
         {
-            await session.TriggerSystemMessageAsync(notification.Text, requested: true, correlation: notification.Correlation, notificationId: notification.Id, projectPath: notification.ProjectPath);
+            await session.TriggerSystemMessageAsync(notification.Text, rethrowOnFailure: true, correlation: notification.Correlation, notificationId: notification.Id, projectPath: notification.ProjectPath);
         }
         catch (Exception ex)
         {
@@ -600,7 +600,7 @@ public class TeamCompletionNotifierService : IDisposable
         if (target is null || target.IsDisposed) return false;
 
         if (triggersClaudeTurn)
-            await target.TriggerSystemMessageAsync(text, requested: true, correlation, notificationId: notifyId, projectPath: projectPath);
+            await target.TriggerSystemMessageAsync(text, rethrowOnFailure: true, correlation, notificationId: notifyId, projectPath: projectPath);
         else
         {
             target.AppendSystemNotification(text, correlation);
@@ -1630,7 +1630,7 @@ public class TeamCompletionNotifierService : IDisposable
                 if (session != null && !session.IsDisposed)
                 {
                     if (triggersClaudeTurn)
-                        await session.TriggerSystemMessageAsync(text, requested: true, correlation, notificationId: notifyId, projectPath: projectPath);
+                        await session.TriggerSystemMessageAsync(text, rethrowOnFailure: true, correlation, notificationId: notifyId, projectPath: projectPath);
                     else
                     {
                         session.AppendSystemNotification(text, correlation);

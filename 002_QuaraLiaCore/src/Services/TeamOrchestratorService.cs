@@ -76,7 +76,7 @@ public class TeamOrchestratorService : IDisposable, QuaraLia.Core.Abstractions.I
     private ILimitGovernor _limitGovernor;
     private QuaraLia.Core.Abstractions.ILimitGovernor _limitStateGovernor;
     private ModelFailoverService _modelFailover;
-    private Func<string, string, string, AuditKind, QuaraLia.Core.Mesh.ICliChatBackend> _cliBackendFactory;
+    private Func<string, string, string, AuditKind, QuaraLia.Core.Abstractions.ICliChatBackend> _cliBackendFactory;
     private Func<string, string, Task> _deployChatLauncher;
     private QuaraLia.Core.Abstractions.IAccountResetStore _accountResetStore;
     private Func<string> _activeEmailProvider;
@@ -1159,7 +1159,7 @@ public class TeamOrchestratorService : IDisposable, QuaraLia.Core.Abstractions.I
     public ModelFailoverService ModelFailover {
         get => _modelFailover; set { _modelFailover = value; ApplyHooks(); }
     }
-    internal Func<string, string, string, AuditKind, QuaraLia.Core.Mesh.ICliChatBackend> CliBackendFactory {
+    internal Func<string, string, string, AuditKind, QuaraLia.Core.Abstractions.ICliChatBackend> CliBackendFactory {
         get => _cliBackendFactory; set { _cliBackendFactory = value; ApplyHooks(); }
     }
     internal Func<QuaraLia.Core.Mesh.FleetBudgetView> FleetBudgetProvider {
@@ -2302,7 +2302,7 @@ public class TeamOrchestratorService : IDisposable, QuaraLia.Core.Abstractions.I
         var projectDirs = WorkerSnapshot().Select(w => w.ConfiguredWorkingDirectory).Where(d => !string.IsNullOrEmpty(d)).ToList();
         foreach (var feature in _backlogService.GetFeatures().Where(f => !f.IsEpic && f.Status == FeatureStatus.InProgress
                                                           && !string.IsNullOrEmpty(f.ProjectPath) && !projectDirs.Any(p => PathHelper.PathEqualsSafe(p, f.ProjectPath)))) {
-            foreach (var ph in feature.Phases.Where(p => p.Status is PhaseStatus.InProgress or PhaseStatus.UserPaused).ToList())
+            foreach (var ph in feature.Phases.Where(p => p.Status is PhaseStatus.InProgress or PhaseStatus.InReview).ToList())
                 _backlogService.MarkPhaseStatus(feature.Id, ph.Id, PhaseStatus.Pending);
         }
     }
