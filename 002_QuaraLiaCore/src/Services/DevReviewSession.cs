@@ -76,7 +76,7 @@ public class DevReviewSession
     public DateTime DevLaunchedAt = DateTime.UtcNow;
 
     // Stall tracking
-    public volatile SessionPhase CurrentPhase = SessionPhase.Dev;
+    public volatile SessionPhase CurrentPhase = SessionPhase.Development;
     /// <summary>
     /// Stall counters are plain ints counting seconds, not TimeSpan values.
     /// </summary>

@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json;
 using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Models;
 
@@ -21,9 +20,6 @@ public sealed class OrchestratorWorker : IDisposable
     private const string DeveloperPrompt =
         "You are the developer of a software team. Carry out the phase plan you are given in this project, " +
         "keep the change to what the phase asks, and finish with a short summary of what you changed.";
-    private const string ReviewerPrompt =
-        "You are the reviewer of a software team. Judge whether the change carries out the phase plan correctly. " +
-        "Answer with one JSON block: {\"verdict\": \"approve\" or \"changes\", \"feedback\": \"what must change\"}.";
 
     private readonly BacklogService _backlog;
     private readonly GitService _git;
@@ -496,11 +492,11 @@ public sealed class OrchestratorWorker : IDisposable
                 return Fail(feature.Id, phase.Id, "Developer session failed: " + dev.Error);
             }
             OnDevCompleted?.Invoke();
-            _backlog.ModifyFeature(feature.Id, f => f.Phases.First(x => x.Id == phase.Id).Summary = Truncate(dev.Text, 4000));
+            _backlog.ModifyFeature(feature.Id, f => f.Phases.First(x => x.Id == phase.Id).Summary = ReviewService.Clip(dev.Text, 4000));
 
             var diff = await _git.RunGitAsync("diff HEAD", ConfiguredWorkingDirectory).ConfigureAwait(false) ?? "";
-            var review = await RunSessionAsync(feature, phase, "reviewer", ReviewerPrompt,
-                BuildReviewPrompt(phase, dev.Text, diff), token).ConfigureAwait(false);
+            var review = await RunSessionAsync(feature, phase, "reviewer", ReviewService.SystemPrompt,
+                ReviewService.BuildPrompt(phase, dev.Text, diff), token).ConfigureAwait(false);
             if (review.Interrupted) return Interrupt(feature.Id, phase.Id);
             if (review.Error != null)
             {
@@ -509,7 +505,7 @@ public sealed class OrchestratorWorker : IDisposable
             }
             OnReviewCompleted?.Invoke();
             rounds++;
-            var (approved, reviewFeedback) = ParseVerdict(review.Text);
+            var (approved, reviewFeedback) = ReviewService.ParseVerdict(review.Text);
             var roundsDone = rounds;
             _backlog.ModifyFeature(feature.Id, f =>
             {
@@ -532,16 +528,6 @@ public sealed class OrchestratorWorker : IDisposable
             _injectedMessage = null;
             return message;
         }
-    }
-
-    private static (bool Approved, string Feedback) ParseVerdict(string text)
-    {
-        var json = JsonBlockExtractor.Extract(text);
-        if (json == null) return (false, "The review gave no verdict block; review the change again.");
-        using var doc = JsonDocument.Parse(json);
-        var verdict = doc.RootElement.TryGetProperty("verdict", out var v) ? v.GetString() : null;
-        var feedback = doc.RootElement.TryGetProperty("feedback", out var f) && f.ValueKind == JsonValueKind.String ? f.GetString() ?? "" : "";
-        return (string.Equals(verdict, "approve", StringComparison.OrdinalIgnoreCase), feedback);
     }
 
     private PhaseStatus? Interrupt(string featureId, string phaseId)
@@ -617,14 +603,11 @@ public sealed class OrchestratorWorker : IDisposable
             _sessionText.Clear();
             if (isDev) _sessionChangedFiles.Clear();
         }
-        var text = new StringBuilder();
-        var done = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        backend.OnTextDelta += t =>
+        void Collect(string t)
         {
-            text.Append(t);
             lock (_lock) _sessionText.Append(t);
-            if (isDev) OnDevTextDelta?.Invoke(t); else OnReviewTextDelta?.Invoke(t);
-        };
+            if (isDev) OnDevTextDelta?.Invoke(t);
+        }
         if (isDev)
         {
             backend.OnTextBlockStart += () => OnDevTextBlockStart?.Invoke();
@@ -633,25 +616,22 @@ public sealed class OrchestratorWorker : IDisposable
             backend.OnToolResult += (id, name, result) => OnDevToolResult?.Invoke(name, id, result);
             backend.OnFileChanged += path => { lock (_lock) _sessionChangedFiles.Add(path); };
         }
-        backend.OnCompleted += _ => done.TrySetResult(null);
-        backend.OnError += e => done.TrySetResult(e);
-        backend.OnAuthenticationError += () => { OnAuthenticationError?.Invoke(); done.TrySetResult("authentication expired"); };
+        backend.OnAuthenticationError += () => OnAuthenticationError?.Invoke();
         try
         {
-            if (!backend.SendMessage(prompt)) return new SessionResult("", "the session did not accept the message", false);
-            using (cts.Token.Register(() => done.TrySetCanceled()))
+            (string Text, string? Error, bool Interrupted) turn;
+            if (isDev)
             {
-                try
-                {
-                    var error = await done.Task.ConfigureAwait(false);
-                    return new SessionResult(text.ToString(), error, false);
-                }
-                catch (TaskCanceledException)
-                {
-                    try { backend.Cancel(); } catch { }
-                    return new SessionResult(text.ToString(), null, true);
-                }
+                turn = await ReviewService.RunTurnAsync(backend, prompt, Collect, cts.Token).ConfigureAwait(false);
             }
+            else
+            {
+                var reviewer = new ReviewService(backend);
+                reviewer.OnTextDelta += t => { Collect(t); OnReviewTextDelta?.Invoke(t); };
+                turn = await reviewer.ReviewAsync(prompt, cts.Token).ConfigureAwait(false);
+                reviewer.DetachEvents();
+            }
+            return new SessionResult(turn.Text, turn.Error, turn.Interrupted);
         }
         finally
         {
@@ -670,13 +650,6 @@ public sealed class OrchestratorWorker : IDisposable
         if (!string.IsNullOrWhiteSpace(feedback)) sb.AppendLine().AppendLine("The reviewer asked for these changes:").AppendLine(feedback);
         return sb.ToString();
     }
-
-    private static string BuildReviewPrompt(BacklogPhase phase, string devSummary, string diff) =>
-        $"Phase: {phase.Title}\n\nPlan:\n{phase.Plan}\n\n" +
-        (string.IsNullOrWhiteSpace(phase.AcceptanceCriteria) ? "" : $"Acceptance criteria:\n{phase.AcceptanceCriteria}\n\n") +
-        $"The developer reports:\n{Truncate(devSummary, 4000)}\n\nThe change (git diff):\n{Truncate(diff, 60000)}";
-
-    private static string Truncate(string text, int max) => text.Length <= max ? text : text[..max] + "…";
 
     private void Health(IReadOnlyList<SessionHealthInfo> items) => OnHealthSnapshot?.Invoke(items);
 
