@@ -194,7 +194,7 @@ public partial class App : IAppLifetime
             if (tab != null)
             {
                 tabHost.ActiveTab = tab;
-                var subTab = tab.SubTabs.FirstOrDefault(s => s.ChatSession?.CurrentChatId == active.ChatId);
+                var subTab = tab.SubTabs.FirstOrDefault(s => s.LinkedChatSession?.CurrentChatId == active.ChatId);
                 if (subTab != null) tab.ActiveSubTab = subTab;
             }
         }

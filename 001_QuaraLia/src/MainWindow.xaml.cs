@@ -169,7 +169,7 @@ public partial class MainWindow : Window
         var subTab = tab.RestoreChatTab(projectPath);
         if (subTab == null) return;
         tab.ActiveSubTab = subTab;
-        subTab.ChatSession?.SendMessage(prompt);
+        subTab.LinkedChatSession?.SendMessage(prompt);
     }
 
     private MainViewModel FindOrCreateTab(string projectPath)

@@ -424,7 +424,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                 existing.CliService.OnAuthenticationError += OnBoundAuthError;
 
                 _svc.RegisterCancelAction(entry.Id,
-                    () => existing.CliService.Cancel());
+                    () => existing.CliService.Cancel(isUserCancel: true));
 
                 try
                 {
@@ -528,7 +528,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
         newSession.CliService.OnAuthenticationError += OnNewChatAuthError;
 
         _svc.RegisterCancelAction(entry.Id,
-            () => newSession.CliService.Cancel());
+            () => newSession.CliService.Cancel(isUserCancel: true));
 
         try
         {
@@ -646,7 +646,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
         session.CliService.OnError += OnChatIdError;
         session.CliService.OnAuthenticationError += OnChatIdAuthError;
 
-        _svc.RegisterCancelAction(entry.Id, () => session.CliService.Cancel());
+        _svc.RegisterCancelAction(entry.Id, () => session.CliService.Cancel(isUserCancel: true));
 
         try
         {

@@ -246,10 +246,12 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     /// Sends one user turn: the user message and an empty assistant message are added and the
     /// text goes to the CLI backend. Returns false when busy, empty, or the backend refused it.
     /// </summary>
-    public bool SendMessage(string? text)
+    public bool SendMessage(string? text, bool systemTrigger = false)
     {
         if (IsProcessing || string.IsNullOrWhiteSpace(text)) return false;
-        var user = _assembler.AddUserMessage(text.Trim());
+        var sentText = text.Trim();
+        if (systemTrigger) Messages.Add(new MessageViewModel(MessageRole.SystemTrigger, sentText));
+        else _assembler.AddUserMessage(sentText);
         InputText = "";
         _assembler.BeginAssistantMessage(ModelName);
         IsProcessing = true;
@@ -258,7 +260,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         bool sent;
         try
         {
-            sent = CliService.SendMessage(user.Text);
+            sent = CliService.SendMessage(sentText, systemTrigger: systemTrigger);
         }
         catch (Exception ex)
         {
@@ -268,6 +270,31 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         if (!sent)
             FailTurn("The message could not be sent to the CLI.");
         return sent;
+    }
+
+    /// <summary>
+    /// Sends a message that came from outside the composer (a schedule, the phone). A visible one
+    /// is also shown on the other connected devices (<see cref="RemoteMessageSent"/>). Throws when
+    /// the chat cannot take it.
+    /// </summary>
+    public Task SendRemoteMessageAsync(string text, bool visible = true)
+    {
+        var dispatcher = Application.Current?.Dispatcher;
+        bool sent = dispatcher == null || dispatcher.CheckAccess() ? SendMessage(text) : dispatcher.Invoke(() => SendMessage(text));
+        if (!sent) return Task.FromException(new InvalidOperationException("The chat is busy or the CLI refused the message."));
+        if (visible) RemoteMessageSent?.Invoke(text);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Raised after a visible remote message was sent (the relay shows it on the phone).</summary>
+    public event Action<string>? RemoteMessageSent;
+
+    /// <summary>A deploy script this chat started failed: its output goes into the chat to be read and fixed.</summary>
+    public void AddDeployScriptFailure(string scriptName, string output, DateTime startedAtUtc)
+    {
+        const int MaxTail = 4000;
+        var tail = output.Length > MaxTail ? "…" + output[^MaxTail..] : output;
+        AppendSystemNotification($"Deploy script \"{scriptName}\" (started {startedAtUtc.ToLocalTime():HH:mm}) failed:\n```\n{tail.TrimEnd()}\n```");
     }
 
     /// <summary>Answers the pending permission request (allow or deny).</summary>
@@ -532,7 +559,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
                 _queuedInbox.Add(new QueuedSystemMessage(notificationId ?? Guid.NewGuid().ToString("N"), text, correlation, DateTime.UtcNow));
                 return true;
             }
-            return SendMessage(text);
+            return SendMessage(text, systemTrigger: true);
         }
         var dispatcher = Application.Current?.Dispatcher;
         bool accepted = dispatcher == null || dispatcher.CheckAccess() ? Deliver() : dispatcher.Invoke(Deliver);
@@ -558,7 +585,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         if (IsProcessing || _queuedInbox.Count == 0) return;
         var next = _queuedInbox[0];
         _queuedInbox.RemoveAt(0);
-        SendMessage(next.Text);
+        SendMessage(next.Text, systemTrigger: true);
     }
 
     /// <summary>A system message waiting for the running turn to end.</summary>

@@ -163,7 +163,7 @@ public class MainViewModel : ViewModelBase, IDisposable
             if (_activeSubTab != null)
             {
                 _activeSubTab.IsActive = true;
-                if (_activeSubTab.ChatSession != null) ActiveChatSession = _activeSubTab.ChatSession;
+                if (_activeSubTab.LinkedChatSession != null) ActiveChatSession = _activeSubTab.ChatSession;
             }
             OnPropertyChanged();
         }
@@ -196,6 +196,7 @@ public class MainViewModel : ViewModelBase, IDisposable
         session.SubChatItemAdded += item => OnSubChatItemAdded?.Invoke(item);
         session.SubChatItemRemoved += item => OnSubChatItemRemoved?.Invoke(item);
         session.HistorySaved += PersistOpenTabs;
+        session.RemoteMessageSent += text => RelayClient?.PushUserMessage(text, session.CurrentChatId);
         session.TurnEnded += s =>
         {
             if (!IsActiveTab || !ReferenceEquals(s, ActiveChatSession)) HasNotification = true;
@@ -225,7 +226,7 @@ public class MainViewModel : ViewModelBase, IDisposable
         int index = SubTabs.IndexOf(tab);
         if (index < 0) return;
         SubTabs.RemoveAt(index);
-        if (tab.ChatSession is { } session)
+        if (tab.LinkedChatSession is { } session)
         {
             ChatSessions.Remove(session);
             var removed = session.SubChatItems.ToList();

@@ -22,7 +22,7 @@ public class SubTab : ViewModelBase
         Type = type;
         _title = title;
         FilePath = filePath;
-        ChatSession = chatSession;
+        LinkedChatSession = chatSession;
         if (chatSession != null)
         {
             chatSession.LinkedSubTab = this;
@@ -43,7 +43,7 @@ public class SubTab : ViewModelBase
 
     public string? FilePath { get; }
 
-    public ChatSessionViewModel? ChatSession { get; }
+    public ChatSessionViewModel? LinkedChatSession { get; }
 
     public string Title
     {
@@ -116,6 +116,6 @@ public class SubTab : ViewModelBase
             IndicatorState = TabIndicatorState.Working;
         else if (_indicatorState == TabIndicatorState.Working)
             IndicatorState = IsActive ? TabIndicatorState.None
-                : ChatSession?.Messages.LastOrDefault()?.HasError == true ? TabIndicatorState.Failed : TabIndicatorState.Done;
+                : LinkedChatSession?.Messages.LastOrDefault()?.HasError == true ? TabIndicatorState.Failed : TabIndicatorState.Done;
     }
 }
