@@ -221,6 +221,48 @@ public partial class MainWindow : Window
         window.Show();
     }
 
+    /// <summary>Shows a control in a plain window of its own, over this one.</summary>
+    private void ShowInWindow(string title, FrameworkElement content, object? dataContext)
+    {
+        content.DataContext = dataContext;
+        ShowOwned(new Window
+        {
+            Title = title,
+            Content = content,
+            Width = 720,
+            Height = 560,
+            Background = (System.Windows.Media.Brush)FindResource("BackgroundBrush"),
+            Foreground = (System.Windows.Media.Brush)FindResource("TextBrush"),
+        });
+    }
+
+    private void ChatInfo_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ActiveTab?.ActiveChatSession is { } session)
+            new ChatInfoWindow(new ChatInfoViewModel(session)) { Owner = this }.ShowDialog();
+    }
+
+    private void ChatBrief_Click(object sender, RoutedEventArgs e)
+        => ShowInWindow("Chat brief", new ChatBriefPanel(),
+            new ChatBriefPanelViewModel(() => _tabHost.ActiveTab?.ActiveChatSession?.CurrentChatId));
+
+    private void Archive_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ActiveTab is not { } tab) return;
+        tab.Archive.Refresh(tab.ProjectPath);
+        ShowInWindow("Chat archive", new ArchiveControl(), tab.Archive);
+    }
+
+    private void TeamChat_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ActiveTab?.Team is { } team) ShowOwned(new TeamChatWindow { DataContext = team, Title = $"Team chat — {team.ProjectName}" });
+    }
+
+    private void Hub_Click(object sender, RoutedEventArgs e) => ShowInWindow("Orchestration hub", new HubPopup(), _tabHost.Hub);
+
+    private void BackgroundActivity_Click(object sender, RoutedEventArgs e)
+        => ShowInWindow("Background activity", new BackgroundActivityPanel { Activities = _tabHost.BackgroundActivity?.Activities }, null);
+
     private void Orchestrator_Click(object sender, RoutedEventArgs e)
         => ShowOwned(new OrchestratorWindow(_tabHost.Hub, _tabHost.ActivityAggregator!, this));
 
@@ -285,6 +327,18 @@ public partial class MainWindow : Window
 
     private void MainWindow_Closing(object? sender, CancelEventArgs e)
     {
+        // With chats still working the user chooses whether to close anyway.
+        bool busy = _tabHost.Tabs.Any(t => t.ChatSessions.Any(s => s.IsProcessing));
+        if (busy)
+        {
+            var choice = new ShutdownChoiceWindow("Some chats are still working; closing stops them.", isBusy: true) { Owner = this };
+            choice.ShowDialog();
+            if (choice.Result == ShutdownChoice.Cancel)
+            {
+                e.Cancel = true;
+                return;
+            }
+        }
         // Every chat is saved and the open chats are written to settings before the tabs go.
         foreach (var tab in _tabHost.Tabs)
             foreach (var session in tab.ChatSessions)
