@@ -72,11 +72,15 @@ public partial class App : IAppLifetime
         var devKbService = new DevKbService();
         var hub = new HubViewModel(new PlaceholderOrchestrationHub(), usageService, ui);
 
+        // The CLI is located before any tab exists, since each tab's CLI service takes the path
+        // the host holds when the tab is created.
+        var depService = new ClaudeCodeDependencyService();
+        var depStatus = depService.GetStatus();
         var tabHost = new TabHostViewModel(notificationService, settingsService, _settings, gitService, updateService,
             fileIndexService, chatHistoryService, subChatHistoryService, draftStorageService, projectRegistry,
             contextSnapshotService, usageService, backlogService, teamNotesService, timers, hub, devKbService)
         {
-            ClaudeExePath = _settings.ClaudeExePath ?? "claude",
+            ClaudeExePath = depStatus.IsInstalled ? depStatus.ExePath : _settings.ClaudeExePath ?? "claude",
         };
         _startupTimer.Mark("tab-host");
 
@@ -96,8 +100,6 @@ public partial class App : IAppLifetime
         ShutdownMode = ShutdownMode.OnMainWindowClose;
 
         // Dependencies (Git, the Claude Code CLI) and the Anthropic sign-in.
-        var depService = new ClaudeCodeDependencyService();
-        var depStatus = depService.GetStatus();
         var firstTab = tabHost.ActiveTab ?? tabHost.CreateTab();
         if (!await EnsureDependencies(firstTab, window, depService, depStatus.IsInstalled)) return;
         if (!depStatus.IsInstalled) depStatus = depService.GetStatus();

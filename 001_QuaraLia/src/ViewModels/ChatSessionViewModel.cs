@@ -466,10 +466,15 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     public void SaveChatHistory(bool persistTabs = true)
     {
         if (Messages.Count == 0) return;
+        // Messages get their sequence numbers when first stored, in order after the highest one.
+        long nextSeq = Messages.Max(m => m.Seq) + 1;
+        foreach (var m in Messages)
+            if (m.Seq == 0) m.Seq = nextSeq++;
         try
         {
             Services.ChatHistory.Save(new ChatHistoryEntry
             {
+                LastAssignedSeq = nextSeq - 1,
                 Id = _currentChatId,
                 Title = Title,
                 ProjectPath = string.IsNullOrEmpty(_workingDirectory) ? null : _workingDirectory,
@@ -531,17 +536,27 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         IsArchived = vm.IsArchived,
         IsLiked = vm.IsLiked,
         MediaRefs = vm.MediaRefs,
-        ToolUses = vm.ToolUses.Select(t => new ToolUseInfo
-        {
-            ToolName = t.ToolName,
-            ToolUseId = t.ToolUseId,
-            Input = t.Input,
-            Summary = t.Summary,
-            Output = t.Output,
-        }).ToList(),
+        ToolUses = vm.ToolUses.Select(ToToolUseInfo).ToList(),
         ThinkingEvents = vm.HasThinkingEvents ? vm.ThinkingEvents.ToList() : null,
+        OrderedContent = vm.OrderedContent.Count == 0 ? null : vm.OrderedContent.Select(b => new AssistantContentBlock
+        {
+            BlockType = b.BlockType,
+            Text = b.BlockType == AssistantBlockType.Text ? b.Text : null,
+            ThinkingText = b.ThinkingText,
+            ToolUse = b.ToolUse == null ? null : ToToolUseInfo(b.ToolUse),
+        }).ToList(),
     };
 
+    private static ToolUseInfo ToToolUseInfo(ToolUseViewModel t) => new()
+    {
+        ToolName = t.ToolName,
+        ToolUseId = t.ToolUseId,
+        Input = t.Input,
+        Summary = t.Summary,
+        Output = t.Output,
+    };
+
+    /// <summary>True once the chat was shut down (its tab closed).</summary>
     public bool IsDisposed { get; private set; }
 
     /// <summary>

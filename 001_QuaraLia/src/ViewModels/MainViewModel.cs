@@ -163,7 +163,7 @@ public class MainViewModel : ViewModelBase, IDisposable
             if (_activeSubTab != null)
             {
                 _activeSubTab.IsActive = true;
-                if (_activeSubTab.LinkedChatSession != null) ActiveChatSession = _activeSubTab.ChatSession;
+                if (_activeSubTab.LinkedChatSession != null) ActiveChatSession = _activeSubTab.LinkedChatSession;
             }
             OnPropertyChanged();
         }
