@@ -1711,7 +1711,7 @@ namespace QuaraLia.ViewModels
         /// fire. The shared dispatcher is built and its hosting decided before any tab can reach
         /// it. The static update hooks are installed last-host-wins.
         /// </summary>
-        public TabHostViewModel(NotificationService notificationService, SettingsService settingsService, AppSettings settings, GitService gitService, UpdateService updateService, FileIndexService fileIndexService, ChatHistoryService chatHistoryService, SubChatHistoryService subChatHistoryService, DraftStorageService draftStorageService, ProjectRegistryService projectRegistry, QuaraLia.ContextSnapshot.ContextSnapshotService contextSnapshotService, UsageService usageService, BacklogService backlogService, TeamNotesService teamNotesService, IPeriodicTimerFactory periodicTimerFactory, HubViewModel hub, DevKbService? devKbService = null)
+        public TabHostViewModel(NotificationService notificationService, SettingsService settingsService, AppSettings settings, GitService gitService, UpdateService updateService, FileIndexService fileIndexService, ChatHistoryService chatHistoryService, SubChatHistoryService subChatHistoryService, DraftStorageService draftStorageService, ProjectRegistryService projectRegistry, QuaraLia.ContextSnapshot.ContextSnapshotService contextSnapshotService, UsageService usageService, BacklogService backlogService, TeamNotesService teamNotesService, Core.Abstractions.IPeriodicTimerFactory periodicTimerFactory, HubViewModel hub, DevKbService? devKbService = null)
         {
             _notificationService = notificationService;
             _settingsService = settingsService;
