@@ -15,7 +15,7 @@ namespace QuaraLia.ViewModels;
 /// arrive on reader threads and are marshalled to the UI thread before they touch the messages.
 /// A <see cref="MainViewModel"/> (project tab) holds several of these; the chat view binds to one.
 /// </summary>
-public partial class ChatSessionViewModel : ViewModelBase, IChatSession
+public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNotificationTarget
 {
     private readonly ChatClaimCoordinator? _claim;
     private string _currentChatId;
@@ -30,8 +30,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
     private string? _pendingControlRequestId;
     private string? _pendingControlToolUseId;
     private ChatClaimStatus? _claimStatus;
-    private MessageViewModel? _streaming;
-    private AssistantContentBlockViewModel? _streamingBlock;
+    private readonly ChatMessageAssembler _assembler;
+    private readonly List<QueuedSystemMessage> _queuedInbox = new();
     private string _runningContextSummary = "";
     private int _lastSummarizedIndex = -1;
     private int _unreadTodos;
@@ -44,18 +44,19 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
         Services = services;
         _workingDirectory = workingDirectory ?? "";
         _currentChatId = string.IsNullOrEmpty(chatId) ? Guid.NewGuid().ToString() : chatId;
+        _assembler = new ChatMessageAssembler(Messages);
         if (services.ChatClaim != null)
             _claim = new ChatClaimCoordinator(services.ChatClaim, s => ClaimStatus = s, RunOnUi);
 
         SendCommand = new RelayCommand(() => SendMessage(InputText), () => !IsProcessing && !string.IsNullOrWhiteSpace(InputText));
         CancelCommand = new RelayCommand(() => CancelProcessing(), () => IsProcessing);
 
-        CliService.OnTextBlockStart += () => RunOnUi(StartTextBlock);
-        CliService.OnTextDelta += t => RunOnUi(() => AppendAssistantText(t));
-        CliService.OnThinkingDelta += t => RunOnUi(() => AppendThinking(t));
-        CliService.OnToolUseStarted += (name, id, input) => RunOnUi(() => AddToolUse(name, id, input));
-        CliService.OnToolResult += (name, id, content) => RunOnUi(() => SetToolResult(name, id, content));
-        CliService.OnCompleted += r => RunOnUi(() => CompleteTurn(r));
+        CliService.OnTextBlockStart += () => RunOnUi(_assembler.HandleTextBlockStart);
+        CliService.OnTextDelta += t => RunOnUi(() => _assembler.HandleTextDelta(t));
+        CliService.OnThinkingDelta += t => RunOnUi(() => _assembler.HandleThinkingDelta(t));
+        CliService.OnToolUseStarted += (name, id, input) => RunOnUi(() => _assembler.HandleToolUseStarted(name, id, input));
+        CliService.OnToolResult += (name, id, content) => RunOnUi(() => _assembler.HandleToolResult(name, id, content));
+        CliService.OnCompleted += r => RunOnUi(CompleteTurn);
         CliService.OnError += e => RunOnUi(() => FailTurn(e));
         CliService.OnSessionStarted += (model, _, _) => RunOnUi(() => ModelName = model);
         CliService.OnControlRequest += (requestId, toolName, toolUseId, _) => RunOnUi(() =>
@@ -232,7 +233,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
     public bool UseTester { get; set; }
     public bool AutoConfirmEnabled { get; set; }
     public bool IsExecutorSession { get; init; }
-    public bool IsTodoPopupOpen { get; set; }
+    /// <summary>True while the chat's todo list is on screen.</summary>
+    public bool IsTodoSurfaceVisible { get; set; }
     public int UnreadTodos => _unreadTodos;
     public string RunningContextSummary => _runningContextSummary;
     public int LastSummarizedIndex => _lastSummarizedIndex;
@@ -247,12 +249,9 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
     public bool SendMessage(string? text)
     {
         if (IsProcessing || string.IsNullOrWhiteSpace(text)) return false;
-        var user = new MessageViewModel(MessageRole.User, text.Trim());
-        Messages.Add(user);
+        var user = _assembler.AddUserMessage(text.Trim());
         InputText = "";
-        _streaming = new MessageViewModel(MessageRole.Assistant, "") { IsThinking = true };
-        _streamingBlock = null;
-        Messages.Add(_streaming);
+        _assembler.BeginAssistantMessage(ModelName);
         IsProcessing = true;
         Services.OnActiveChatActivity?.Invoke(_currentChatId);
 
@@ -286,8 +285,9 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
     public void CancelProcessing(bool suppressAutoCompactResume = false, bool discardEscalation = true)
     {
         if (!IsProcessing) return;
-        try { CliService.Cancel(); }
+        try { CliService.Cancel(isUserCancel: true); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_CANCEL", ex.Message); }
+        _assembler.HandleCompleted();
         EndTurn("Cancelled.");
     }
 
@@ -304,102 +304,45 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
     public bool HasLiveLimitInterruptLatch()
         => Services.LimitInterruptLatch?.Exists(_currentChatId) == true;
 
-    private void StartTextBlock()
+    private void CompleteTurn()
     {
-        if (_streaming == null) return;
-        _streamingBlock = AssistantContentBlockViewModel.CreateText("");
-        _streamingBlock.IsStreaming = true;
-        _streaming.OrderedContent.Add(_streamingBlock);
-    }
-
-    private void AppendAssistantText(string delta)
-    {
-        if (_streaming == null) return;
-        _streaming.IsThinking = false;
-        _streaming.AppendText(delta);
-        if (_streamingBlock == null || _streamingBlock.BlockType != AssistantBlockType.Text) StartTextBlock();
-        _streamingBlock!.AppendText(delta);
-    }
-
-    private void AppendThinking(string delta)
-    {
-        if (_streaming == null) return;
-        _streaming.ThinkingText += delta;
-        if (_streamingBlock == null || _streamingBlock.BlockType != AssistantBlockType.Thinking)
-        {
-            if (_streamingBlock != null) _streamingBlock.IsStreaming = false;
-            _streamingBlock = AssistantContentBlockViewModel.CreateThinking("");
-            _streamingBlock.IsStreaming = true;
-            _streaming.OrderedContent.Add(_streamingBlock);
-        }
-        _streamingBlock.AppendThinking(delta);
-    }
-
-    private void AddToolUse(string name, string id, string input)
-    {
-        if (_streaming == null) return;
-        if (_streamingBlock != null) _streamingBlock.IsStreaming = false;
-        _streamingBlock = null;
-        var tool = new ToolUseViewModel(name, id, input ?? "", null);
-        _streaming.ToolUses.Add(tool);
-        _streaming.OrderedContent.Add(AssistantContentBlockViewModel.CreateToolUse(tool));
-    }
-
-    private void SetToolResult(string name, string id, string content)
-    {
-        if (_streaming == null) return;
-        var tool = _streaming.ToolUses.FirstOrDefault(t => t.ToolUseId == id)
-                   ?? _streaming.ToolUses.LastOrDefault(t => t.ToolName == name);
-        if (tool == null) return;
-        tool.Output = content;
-        tool.IsComplete = true;
-    }
-
-    private void CompleteTurn(ResultData result)
-    {
-        _streaming?.ExtractCompletionSummary();
+        _assembler.HandleCompleted();
         EndTurn(null);
         Services.Notification?.NotifyIfInactive();
     }
 
     private void FailTurn(string error)
     {
-        if (_streaming != null)
-        {
-            _streaming.HasError = true;
-            _streaming.IsRetryable = true;
-            if (string.IsNullOrEmpty(_streaming.Text)) _streaming.Text = error;
-        }
-        AppendSystemNotification(error);
+        _assembler.HandleError(error);
         EndTurn(null);
     }
 
     private void EndTurn(string? note)
     {
-        if (_streaming != null)
-        {
-            _streaming.IsThinking = false;
-            foreach (var block in _streaming.OrderedContent) block.IsStreaming = false;
-            // A reply that produced nothing at all is dropped rather than left as an empty bubble.
-            if (string.IsNullOrEmpty(_streaming.Text) && !_streaming.HasToolUses && string.IsNullOrEmpty(_streaming.ThinkingText))
-                Messages.Remove(_streaming);
-        }
-        _streaming = null;
-        _streamingBlock = null;
         if (note != null) AppendSystemNotification(note);
         IsProcessing = false;
         if (LinkedSubTab != null) LinkedSubTab.Title = Title;
         SaveChatHistory();
         TurnEnded?.Invoke(this);
+        DeliverQueued();
     }
 
     // ---- notices and sub-chats ----
 
-    public void AppendSystemNotification(string text)
+    /// <summary>Adds a system notice to the chat (from any thread).</summary>
+    public void AppendSystemNotification(string text, InboxCorrelation? correlation = null,
+        MessageAuthorKind? authorKind = null, string? authorName = null)
     {
         if (string.IsNullOrEmpty(text)) return;
-        RunOnUi(() => Messages.Add(new MessageViewModel(MessageRole.System, text)));
+        RunOnUi(() => Messages.Add(new MessageViewModel(MessageRole.System, text)
+        {
+            AuthorKind = authorKind ?? MessageAuthorKind.Owner,
+            AuthorName = authorName,
+        }));
     }
+
+    void IChatSession.AppendSystemNotification(string text, InboxCorrelation? correlation)
+        => AppendSystemNotification(text, correlation);
 
     /// <summary>A card telling that a guest changed files, with a revert action.</summary>
     public void AddGuestChangeCard(IReadOnlyList<string> changedPaths, Action revert)
@@ -414,7 +357,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
 
     public void AddThinkingEvent(ThinkingEvent evt)
     {
-        var target = _streaming ?? Messages.LastOrDefault(m => m.IsAssistant);
+        var target = _assembler.Current ?? Messages.LastOrDefault(m => m.IsAssistant);
         target?.AddThinkingEvent(evt);
     }
 
@@ -572,9 +515,74 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession
         ThinkingEvents = vm.HasThinkingEvents ? vm.ThinkingEvents.ToList() : null,
     };
 
+    public bool IsDisposed { get; private set; }
+
+    /// <summary>
+    /// Sends a message the system wrote (a revive, a delegated result, an inbox delivery) as the
+    /// next turn. While a turn runs it waits in the queued inbox and goes out when the turn ends.
+    /// A refused send fails; <paramref name="rethrowOnFailure"/> turns that into an exception.
+    /// </summary>
+    public Task TriggerSystemMessageAsync(string text, bool rethrowOnFailure = false, InboxCorrelation? correlation = null,
+        string? notificationId = null, string? projectPath = null, MessageAuthorKind? authorKind = null, string? authorName = null)
+    {
+        bool Deliver()
+        {
+            if (IsProcessing)
+            {
+                _queuedInbox.Add(new QueuedSystemMessage(notificationId ?? Guid.NewGuid().ToString("N"), text, correlation, DateTime.UtcNow));
+                return true;
+            }
+            return SendMessage(text);
+        }
+        var dispatcher = Application.Current?.Dispatcher;
+        bool accepted = dispatcher == null || dispatcher.CheckAccess() ? Deliver() : dispatcher.Invoke(Deliver);
+        if (!accepted && rethrowOnFailure)
+            return Task.FromException(new InvalidOperationException("The chat could not take the system message."));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The system messages waiting for the running turn to end.</summary>
+    public IReadOnlyList<InboxItem> SnapshotQueuedInbox()
+        => _queuedInbox.Select(q => new InboxItem(q.Id, "queued", q.Correlation?.SourceKind.ToString(), q.Correlation?.FeatureId,
+            q.Correlation?.EscalationSessionId, InboxItem.MakePreview(q.Text), q.CreatedAtUtc.ToString("o"), false, _currentChatId, q.Text)).ToList();
+
+    public int RemoveQueuedByIds(IReadOnlyCollection<string?>? ids)
+        => ids == null ? 0 : _queuedInbox.RemoveAll(q => ids.Contains(q.Id));
+
+    public int RemoveQueuedByCorrelation(Func<InboxCorrelation?, bool> match)
+        => _queuedInbox.RemoveAll(q => match(q.Correlation));
+
+    /// <summary>Sends the oldest queued system message, if any (after a turn ended).</summary>
+    private void DeliverQueued()
+    {
+        if (IsProcessing || _queuedInbox.Count == 0) return;
+        var next = _queuedInbox[0];
+        _queuedInbox.RemoveAt(0);
+        SendMessage(next.Text);
+    }
+
+    /// <summary>A system message waiting for the running turn to end.</summary>
+    private sealed record QueuedSystemMessage(string Id, string Text, InboxCorrelation? Correlation, DateTime CreatedAtUtc);
+
+    /// <summary>
+    /// Starts the visible context over: the conversation so far is archived (system notices stay),
+    /// the running summary is cleared, and the next turn starts a new CLI session.
+    /// </summary>
+    public void ResetVisibleContext()
+    {
+        foreach (var m in Messages)
+            if (m.Role is not (MessageRole.System or MessageRole.SystemTrigger)) m.IsArchived = true;
+        int coverable = Messages.Count(m => m.IsUser || m.IsAssistant);
+        UpdateRunningContextSummary("", coverable - 1);
+        CliService.ClearSessionForContextRebuild();
+        CliService.ResetSessionSync();
+        SaveChatHistory();
+    }
+
     /// <summary>Stops the CLI process and releases the claim (tab close / app exit).</summary>
     public void Shutdown()
     {
+        IsDisposed = true;
         SaveChatHistory();
         try { CliService.StopSession(); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_STOP", ex.Message); }
