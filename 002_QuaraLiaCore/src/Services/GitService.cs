@@ -197,6 +197,25 @@ namespace QuaraLia.Core.Services
             return (true, detail);
         }
 
+        /// <summary>
+        /// The paths <c>git add -A</c> would sweep, relative to the repo and as git status writes
+        /// them (a rename keeps its "old -> new" form). Null when the work tree could not be read,
+        /// which differs from an empty list for a clean tree.
+        /// </summary>
+        public async Task<IReadOnlyList<string>?> GetDirtyFilePathsAsync(string workingDir)
+        {
+            if (string.IsNullOrEmpty(workingDir))
+                return null;
+            var (exitCode, output, _) = await RunGitFullAsync(
+                new[] { "status", "--porcelain", "--untracked-files=all" }, workingDir);
+            if (exitCode != 0)
+                return null;
+            return output.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
+                .Where(line => line.Length >= 4)
+                .Select(line => line.Substring(3).Trim().Trim('"'))
+                .ToList();
+        }
+
         public async Task<List<string>> GetChangedFilesAsync(string workingDir)
         {
             if (string.IsNullOrEmpty(workingDir))

@@ -181,7 +181,7 @@ public sealed class LiveRoutingReloader : IDisposable
             {
                 // OutOfMemoryException and StackOverflowException are excluded from the catch
                 // below so they propagate. Every other failure keeps the applied state.
-                loadedOk = _settingsService.TryLoad(out loaded, out loadError, throwOnFailure: false);
+                loadedOk = _settingsService.TryLoad(out loaded, out loadError);
             }
             catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
             {

@@ -76,6 +76,10 @@ public sealed class GitServiceTests : IDisposable
         var changes = await _git.GetChangedFilesWithStatusAsync(_repo);
         Assert.Equal(new[] { "a.txt M True", "a.txt M False", "keep.txt D False" },
             changes.Select(c => $"{c.RelativePath} {c.DisplayStatus} {c.IsStaged}"));
+        Assert.Equal(new[] { "a.txt", "keep.txt" }, await _git.GetDirtyFilePathsAsync(_repo));
+        var notARepo = Directory.CreateTempSubdirectory("ql-norepo-");
+        Assert.Null(await _git.GetDirtyFilePathsAsync(notARepo.FullName));
+        notARepo.Delete();
         var (branch, dirty, _) = await _git.GetStatusAsync(_repo);
         Assert.False(string.IsNullOrEmpty(branch));
         Assert.Equal(2, dirty);
