@@ -148,4 +148,42 @@ public sealed class SettingsVaultTests : IDisposable
         vault.ApplyCloudData(new VaultData { Entries = { new VaultEntry { Id = local.Id, Name = "older", UpdatedAt = localUpdated } } });
         Assert.Equal("tie", vault.GetById(local.Id)!.Name);
     }
+
+    [Fact]
+    public async Task TokenRenewalStoresTheNewTokenBacksOffOnFailureAndLatchesOnRejection()
+    {
+        var now = new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+        var replies = new Queue<(System.Net.HttpStatusCode Code, string Body)>();
+        var sent = 0;
+        Task<HttpResponseMessage> Send(HttpRequestMessage request, CancellationToken _)
+        {
+            sent++;
+            Assert.EndsWith("/auth/session/renew", request.RequestUri!.AbsolutePath);
+            var (code, body) = replies.Dequeue();
+            return Task.FromResult(new HttpResponseMessage(code) { Content = new StringContent(body) });
+        }
+        var statePath = Path.Combine(_dir, "cloud-auth.json");
+        var auth = new CloudAuthService(statePath, Send, () => now);
+        Assert.Equal(RenewOutcome.NoToken, await auth.RenewAsync());
+        auth.SimulateLoginForTests("token-1");
+
+        replies.Enqueue((System.Net.HttpStatusCode.OK, """{"token":"token-2","expiresInSeconds":3600}"""));
+        Assert.Equal(RenewOutcome.Renewed, await auth.RenewAsync());
+        Assert.Equal("token-2", new CloudAuthService(statePath, Send, () => now).GetBearerToken());
+        Assert.DoesNotContain("token-2", File.ReadAllText(statePath));
+
+        now = now.AddMinutes(2);
+        replies.Enqueue((System.Net.HttpStatusCode.Unauthorized, "{}"));
+        Assert.Equal(RenewOutcome.TransientError, await auth.RenewAsync());
+        Assert.Equal(RenewOutcome.TransientError, await auth.RenewAsync());
+        Assert.Equal(2, sent);
+        Assert.False(auth.NeedsRelogin);
+
+        now = now.AddSeconds(31);
+        replies.Enqueue((System.Net.HttpStatusCode.Unauthorized, """{"error":"invalid_token"}"""));
+        Assert.Equal(RenewOutcome.Unauthorized, await auth.RenewAsync());
+        Assert.True(auth.NeedsRelogin);
+        Assert.Equal(RenewOutcome.Unauthorized, await auth.RenewAsync());
+        Assert.Equal(3, sent);
+    }
 }
