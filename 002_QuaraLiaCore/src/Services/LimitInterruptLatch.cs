@@ -1,8 +1,8 @@
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// A chat's turn that a usage limit interrupted, kept until the limit window resets so the turn
-/// can be resumed. The store stamps <see cref="ChatId"/> from the file it is saved under.
+/// A chat's turn that a usage limit interrupted, kept per account profile and limit window until
+/// it is resumed. The store stamps <see cref="ChatId"/> from the file it is saved under.
 /// </summary>
 public sealed record LimitInterruptLatch
 {
@@ -11,7 +11,4 @@ public sealed record LimitInterruptLatch
     public string? Profile { get; init; }
     /// <summary>The limit window that was exhausted (session or weekly).</summary>
     public string? Window { get; init; }
-    public DateTime InterruptedUtc { get; init; }
-    /// <summary>When the window resets and the turn may resume; null when not known.</summary>
-    public DateTime? ResetsUtc { get; init; }
 }
