@@ -744,8 +744,8 @@ public sealed class MeshChatService : IDisposable
         var id = session.CanonicalChatId;
         if (id is not { Length: > 0 } || session.TeamRole is not null) return;
         var spec = lookup(id);
-        // Done and Canceled tasks are not armed; any other status is.
-        if (spec is null or { Status: QuaraLia.Core.Models.TaskStatus.Done or QuaraLia.Core.Models.TaskStatus.Canceled }) return;
+        // Done and Abandoned tasks are not armed; any other status is.
+        if (spec is null or { Status: QuaraLia.Core.Models.TaskStatus.Done or QuaraLia.Core.Models.TaskStatus.Abandoned }) return;
         var block = TaskPreambleFormatter.Build(spec);
         if (string.IsNullOrEmpty(block)) return;
         session.AppendPendingPreamble("<active-task>\n" + block + "\n</active-task>");

@@ -435,7 +435,7 @@ public sealed partial class MeshChatSession : IDisposable
 
             var wirePrompt = ComposeCliBase(text, cliText);
             var effectivePrompt = ApplyOneShotPreambles(wirePrompt, cliText, attachments, out var taskPreamble, out var contextPreamble, out var composedPreamble);
-            if (_backend.SendMessage(effectivePrompt, attachments, awaitCommand: true))
+            if (_backend.SendMessage(effectivePrompt, attachments, autoStart: true))
             {
                 lock (_lock)
                 {
@@ -510,7 +510,7 @@ public sealed partial class MeshChatSession : IDisposable
         if (canceledQuestion != null)
         {
             _pendingQuestion = null;
-            Emit("question.superseded", new { requestId = canceledQuestion.RequestId, reason });
+            Emit("question.superseded", new { questionId = canceledQuestion.RequestId, reason });
         }
 
         // Unrelated control requests can park parallel to a question; they die with the turn too.
@@ -585,7 +585,7 @@ public sealed partial class MeshChatSession : IDisposable
 
         if (_backend.SendControlResponse(pending.RequestId, behavior: "allow", updatedInputJson, pending.ToolUseId))
         {
-            lock (_lock) Emit("question.answered", new { requestId = questionId });
+            lock (_lock) Emit("question.answered", new { questionId = questionId });
         }
         else
         {
@@ -605,7 +605,7 @@ public sealed partial class MeshChatSession : IDisposable
                 }
                 else
                 {
-                    Emit("question.superseded", new { requestId = questionId, reason = "error" });
+                    Emit("question.superseded", new { questionId = questionId, reason = "error" });
                 }
             }
             throw new MeshErrorException("INTERNAL",
@@ -643,7 +643,7 @@ public sealed partial class MeshChatSession : IDisposable
         {
             // A delivered decline ends the question with reason "declined"; there is no separate
             // answered event.
-            lock (_lock) Emit("question.superseded", new { requestId = questionId, reason = "declined" });
+            lock (_lock) Emit("question.superseded", new { questionId = questionId, reason = "declined" });
         }
         else
         {
@@ -659,7 +659,7 @@ public sealed partial class MeshChatSession : IDisposable
                 }
                 else
                 {
-                    Emit("question.superseded", new { requestId = questionId, reason = "error" });
+                    Emit("question.superseded", new { questionId = questionId, reason = "error" });
                 }
             }
             throw new MeshErrorException("INTERNAL",
@@ -1333,7 +1333,7 @@ public sealed partial class MeshChatSession : IDisposable
                     ? Array.Empty<object>()
                     : new object[] { new
                     {
-                        requestId = _pendingQuestion.RequestId,
+                        questionId = _pendingQuestion.RequestId,
                         questions = ParseDetached(_pendingQuestion.QuestionsArrayRaw)
                     } },
                 replay
@@ -1348,7 +1348,7 @@ public sealed partial class MeshChatSession : IDisposable
             ObjectDisposedException.ThrowIf(_disposed, this);
             var totalCount = _messages.Count;
             // beforeIndex is exclusive and clamped to the count. Example: limit 50, beforeIndex
-            // 120 of 200 returns indexes 70–119, with HasEarlier true.
+            // 120 of 200 returns indexes 70–119, with HasMore true.
             var end = Math.Min(beforeIndex ?? totalCount, totalCount);
             var start = Math.Max(0, end - limit);
             var messages = new List<MeshTranscriptMessage>(end - start);
@@ -1357,7 +1357,7 @@ public sealed partial class MeshChatSession : IDisposable
                 var m = _messages[i];
                 messages.Add(new MeshTranscriptMessage(m.Role, m.Text, m.Ts));
             }
-            return new MeshTranscriptPage(messages, totalCount, HasEarlier: start > 0, EarliestIndex: start);
+            return new MeshTranscriptPage(messages, totalCount, HasMore: start > 0, StartIndex: start);
         }
     }
 
@@ -1796,7 +1796,7 @@ public sealed partial class MeshChatSession : IDisposable
         if (promoted is not { } send) return;
         var wirePrompt = ComposeCliBase(send.Text, send.CliText);
         var effectivePrompt = ApplyOneShotPreambles(wirePrompt, send.CliText, send.Attachments, out var taskPreamble, out var contextPreamble, out var composedPreamble);
-        if (_backend.SendMessage(effectivePrompt, send.Attachments, awaitCommand: false))
+        if (_backend.SendMessage(effectivePrompt, send.Attachments, autoStart: false))
         {
             lock (_lock)
             {
@@ -1885,7 +1885,7 @@ public sealed partial class MeshChatSession : IDisposable
             if (errorPendingQuestion != null)
             {
                 _pendingQuestion = null;
-                Emit("question.superseded", new { requestId = errorPendingQuestion.RequestId, reason = "error" });
+                Emit("question.superseded", new { questionId = errorPendingQuestion.RequestId, reason = "error" });
             }
             // Parked control requests die with the process too.
             if (_pendingControlRequests.Count > 0)

@@ -37,8 +37,8 @@ public sealed class MeshStorageService : IDisposable
                 {
                     return await handler(command.Params ?? default, CancellationToken.None).ConfigureAwait(false);
                 }
-                catch (InvalidOperationException ex) { throw new MeshErrorException(MeshErrorCode.InvalidParams, ex.Message); }
-                catch (ArgumentException ex) { throw new MeshErrorException(MeshErrorCode.InvalidParams, ex.Message); }
+                catch (InvalidOperationException ex) { throw new MeshErrorException(MeshErrorCodes.InvalidParams, ex.Message); }
+                catch (ArgumentException ex) { throw new MeshErrorException(MeshErrorCodes.InvalidParams, ex.Message); }
             }));
         }
     }

@@ -101,17 +101,17 @@ public sealed class MeshSubChatService : IDisposable
         var brief = OptionalString(command.Params, "brief");
         if (string.IsNullOrWhiteSpace(brief))
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, "subchat.delegate requires a non-empty 'brief'.");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, "subchat.delegate requires a non-empty 'brief'.");
         }
         if (brief.Length > MaxBriefLength)
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, $"'brief' exceeds maximum length of {MaxBriefLength} characters.");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, $"'brief' exceeds maximum length of {MaxBriefLength} characters.");
         }
         var workingDirectory = OptionalString(command.Params, "workingDirectory")
-            ?? throw new MeshErrorException(MeshErrorCode.InvalidParams, "subchat.delegate requires 'workingDirectory' (the project the sub-chat works in).");
+            ?? throw new MeshErrorException(MeshErrorCodes.InvalidParams, "subchat.delegate requires 'workingDirectory' (the project the sub-chat works in).");
         if (!Directory.Exists(workingDirectory))
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, $"workingDirectory does not exist: {workingDirectory}");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, $"workingDirectory does not exist: {workingDirectory}");
         }
         var allowWriteTools = OptionalBool(command.Params, "allowWriteTools") ?? false;
 
@@ -119,14 +119,14 @@ public sealed class MeshSubChatService : IDisposable
         var parentChatId = OptionalString(command.Params, "parentChatId");
         if (string.IsNullOrWhiteSpace(parentChatId))
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, "subchat.delegate requires 'parentChatId' (the chat that owns this sub-chat).");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, "subchat.delegate requires 'parentChatId' (the chat that owns this sub-chat).");
         }
 
         // Validate parentChatId before the sub-chat spawns a model process; the id is persisted with the
         // transcript and used to address the owner notice.
         if (!ChatIdValidator.TryNormalize(parentChatId, out var normalizedParentChatId))
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, "parentChatId must be a valid GUID (≤ 200 characters).");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, "parentChatId must be a valid GUID (≤ 200 characters).");
         }
         parentChatId = normalizedParentChatId;
 
@@ -149,15 +149,15 @@ public sealed class MeshSubChatService : IDisposable
     {
         if (string.IsNullOrWhiteSpace(brief))
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, "Launch requires a non-empty 'brief'.");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, "Launch requires a non-empty 'brief'.");
         }
         if (brief.Length > MaxBriefLength)
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, $"'brief' exceeds maximum length of {MaxBriefLength} characters.");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, $"'brief' exceeds maximum length of {MaxBriefLength} characters.");
         }
         if (string.IsNullOrWhiteSpace(workingDirectory) || !Directory.Exists(workingDirectory))
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, $"workingDirectory does not exist: {workingDirectory}");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, $"workingDirectory does not exist: {workingDirectory}");
         }
 
         ArgumentNullException.ThrowIfNull(onTerminal);
@@ -178,7 +178,7 @@ public sealed class MeshSubChatService : IDisposable
             parentChatId,
             role,
             _clock,
-            isUserTask: true);
+            appendAgentInstructions: true);
         session.OnEscalated += HandleSessionEscalated;
         session.OnTerminal += HandleSessionTerminal;
         if (extraTerminal is not null)
@@ -196,7 +196,7 @@ public sealed class MeshSubChatService : IDisposable
             if (_sessions.Values.Count(s => s.IsActive) >= MaxRunningSessions)
             {
                 session.Dispose();
-                throw new MeshErrorException(MeshErrorCode.RateLimited,
+                throw new MeshErrorException(MeshErrorCodes.RateLimited,
                     $"Too many running sub-chats (max {MaxRunningSessions}). Stop one via subchat.stop or retry after a session finishes.",
                     retryable: true);
             }
@@ -270,11 +270,11 @@ public sealed class MeshSubChatService : IDisposable
         var text = OptionalString(command.Params, "message");
         if (string.IsNullOrWhiteSpace(text))
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, "subchat.sendMessage requires a non-empty 'message'.");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, "subchat.sendMessage requires a non-empty 'message'.");
         }
         if (text.Length > MaxMessageLength)
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, $"'message' exceeds maximum length of {MaxMessageLength} characters.");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, $"'message' exceeds maximum length of {MaxMessageLength} characters.");
         }
 
         session.SendMessage(text);
@@ -288,7 +288,7 @@ public sealed class MeshSubChatService : IDisposable
         // Stop() reports false when the session has already ended.
         if (!session.Stop())
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, $"Sub-chat '{session.SubChatId}' has already ended ({session.StatusString()}).");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, $"Sub-chat '{session.SubChatId}' has already ended ({session.StatusString()}).");
         }
         return Task.FromResult<object?>(new { stopped = true, subChatId = session.SubChatId });
     }
@@ -321,10 +321,10 @@ public sealed class MeshSubChatService : IDisposable
         // sessionId is a caller-supplied path segment; reject anything outside the canonical id alphabet
         // before touching the filesystem.
         var sessionId = OptionalString(command.Params, "sessionId")
-            ?? throw new MeshErrorException(MeshErrorCode.InvalidParams, "subchat.readHistory requires a 'sessionId'.");
+            ?? throw new MeshErrorException(MeshErrorCodes.InvalidParams, "subchat.readHistory requires a 'sessionId'.");
         if (!ChatIdPattern.IsMatch(sessionId))
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, "Invalid sessionId format");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, "Invalid sessionId format");
         }
 
         var offset = OptionalInt(command.Params, "offset") ?? 0;
@@ -337,7 +337,7 @@ public sealed class MeshSubChatService : IDisposable
         var entry = await Task.Run(() => _history.Load(sessionId));
         if (entry is null)
         {
-            throw new MeshErrorException(MeshErrorCode.InvalidParams, $"Sub-chat '{sessionId}' not found on disk");
+            throw new MeshErrorException(MeshErrorCodes.InvalidParams, $"Sub-chat '{sessionId}' not found on disk");
         }
 
         // Filter to user/assistant messages, tracking the original transcript index of each one.
@@ -397,13 +397,13 @@ public sealed class MeshSubChatService : IDisposable
         var registry = _aliasRegistry;
         if (registry is null)
         {
-            throw new MeshErrorException(MeshErrorCode.MethodUnavailable, "AliasRegistryService not available");
+            throw new MeshErrorException(MeshErrorCodes.MethodUnavailable, "AliasRegistryService not available");
         }
 
         registry.ReloadIfChanged();
 
         var raw = OptionalString(command.Params, "alias")
-            ?? throw new MeshErrorException(MeshErrorCode.InvalidParams, "subchat.find requires an 'alias'.");
+            ?? throw new MeshErrorException(MeshErrorCodes.InvalidParams, "subchat.find requires an 'alias'.");
 
         var record = registry.Resolve(raw);
         if (record is not null && record.Kind == AliasKind.SubChat)
@@ -603,11 +603,11 @@ public sealed class MeshSubChatService : IDisposable
     private MeshSubChatSession RequireSession(JsonElement? @params)
     {
         var subChatId = OptionalString(@params, "subChatId")
-            ?? throw new MeshErrorException(MeshErrorCode.InvalidParams, "Missing 'subChatId'.");
+            ?? throw new MeshErrorException(MeshErrorCodes.InvalidParams, "Missing 'subChatId'.");
         lock (_lock)
         {
             return _sessions.GetValueOrDefault(subChatId)
-                ?? throw new MeshErrorException(MeshErrorCode.InvalidParams, $"Unknown subChatId '{subChatId}' — it may have been evicted; see subchat.list.");
+                ?? throw new MeshErrorException(MeshErrorCodes.InvalidParams, $"Unknown subChatId '{subChatId}' — it may have been evicted; see subchat.list.");
         }
     }
 

@@ -30,7 +30,7 @@ public sealed class MeshTeamService : IDisposable
     private readonly MeshEventHub _hub;
     private readonly BacklogService _backlog;
     private readonly TeamOrchestratorService? _orchestrator;
-    private readonly QuaraLia.Core.Abstractions.IPlanningStarter? _planner;
+    private readonly PlannerService? _planner;
     private readonly Func<DateTime> _clock;
     private readonly Func<int> _archiveRetentionDays;
 
@@ -51,7 +51,7 @@ public sealed class MeshTeamService : IDisposable
         MeshEventHub hub,
         BacklogService backlog,
         TeamOrchestratorService? orchestrator = null,
-        QuaraLia.Core.Abstractions.IPlanningStarter? planner = null,
+        PlannerService? planner = null,
         Func<DateTime>? clock = null,
         Func<int>? archiveRetentionDaysProvider = null)
     {
