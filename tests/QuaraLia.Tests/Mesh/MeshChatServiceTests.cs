@@ -1,0 +1,71 @@
+using System.Reflection;
+using System.Text.Json;
+using System.Threading.Channels;
+using QuaraLia.Core.Abstractions;
+using QuaraLia.Core.Mesh;
+using static QuaraLia.Tests.Mesh.MeshRouterTests;
+
+namespace QuaraLia.Tests.Mesh;
+
+public sealed class MeshChatServiceTests : TempDirTest
+{
+    /// <summary>The CLI backend seen from the session: every call succeeds and is recorded.</summary>
+    public class RecordingBackend : DispatchProxy
+    {
+        public List<(string Method, object?[] Args)> Calls { get; } = [];
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            lock (Calls) Calls.Add((method!.Name, args ?? []));
+            var type = method.ReturnType;
+            if (type == typeof(bool)) return true;
+            if (type == typeof(Task)) return Task.CompletedTask;
+            return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+        }
+    }
+
+    [Fact]
+    public async Task NewSessionThenSend_DeliversTheTextToTheCliAndListsTheSession()
+    {
+        var backend = DispatchProxy.Create<ICliChatBackend, RecordingBackend>();
+        var router = new MeshRouter();
+        using var chat = MeshChatService.CreateWithCliOptions(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(), _ => backend);
+        chat.Register(router);
+
+        var sessionId = Data(await Send(router, "chat.newSession", new { workingDirectory = Dir })).GetProperty("sessionId").GetString();
+        var send = await Send(router, "chat.send", new { sessionId, text = "hello there" });
+        var listed = Data(await Send(router, "chat.listSessions")).GetProperty("sessions");
+
+        Assert.True(send.Ok, send.Error?.Message);
+        var calls = ((RecordingBackend)(object)backend).Calls;
+        Assert.Contains(calls, c => c.Method == "SendMessage" && ((string)c.Args[0]!).Contains("hello there"));
+        Assert.Contains(listed.EnumerateArray(), s => s.GetProperty("id").GetString() == sessionId);
+    }
+
+    [Fact]
+    public async Task CliQuestion_IsPublishedAndItsAnswerGoesBackToTheCli()
+    {
+        var backend = DispatchProxy.Create<ICliChatBackend, RecordingBackend>();
+        var calls = ((RecordingBackend)(object)backend).Calls;
+        var hub = new MeshEventHub();
+        var events = Channel.CreateUnbounded<MeshEventFrame>();
+        using var subscription = hub.Subscribe(new MeshConnectionContext { IsAuthenticated = true }, f => events.Writer.WriteAsync(f).AsTask());
+        var router = new MeshRouter();
+        using var chat = MeshChatService.CreateWithCliOptions(new MachineIdentity { MachineId = "m1" }, hub, _ => backend);
+        chat.Register(router);
+        await Send(router, "chat.newSession", new { workingDirectory = Dir });
+
+        var raise = (Action<string, string, string, JsonElement>)calls.First(c => c.Method == "add_OnControlRequest").Args[0]!;
+        raise("req-1", "AskUserQuestion", "tu-1", JsonSerializer.SerializeToElement(new { questions = new[] { new { question = "Which db?" } } }));
+        MeshEventFrame asked;
+        using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
+            do asked = await events.Reader.ReadAsync(cts.Token); while (asked.Method != "ask.user.question");
+        var answer = await Send(router, "chat.answerQuestion", new { questionId = "req-1", answers = new Dictionary<string, string> { ["Which db?"] = "sqlite" } });
+
+        Assert.Equal("req-1", JsonSerializer.SerializeToElement(asked.Payload).GetProperty("questionId").GetString());
+        Assert.True(answer.Ok, answer.Error?.Message);
+        var response = calls.Last(c => c.Method == "SendControlResponse").Args;
+        Assert.Equal(("req-1", "allow"), ((string)response[0]!, (string)response[1]!));
+        Assert.Contains("sqlite", (string)response[2]!);
+    }
+}
