@@ -59,18 +59,18 @@ public static partial class ActivityIndicatorPresenter
     /// <summary>User-facing label for a <see cref="SafetyAction"/>.</summary>
     public static string VerdictActionLabel(SafetyAction action) => action switch
     {
-        SafetyAction.Sleep => "Shut down this computer",
-        SafetyAction.StartFlow => "Move to weak or no internet",
-        SafetyAction.AppUpdate => "Update the app",
-        SafetyAction.LlmLogin => "Switch Anthropic profile",
+        SafetyAction.ShutDownComputer => "Shut down this computer",
+        SafetyAction.LeaveNetwork => "Move to weak or no internet",
+        SafetyAction.UpdateApp => "Update the app",
+        SafetyAction.SwitchAnthropicProfile => "Switch Anthropic profile",
         _ => action.ToString(),
     };
 
     /// <summary>Which brush key a verdict's status dot uses.</summary>
     public static string VerdictBrushKey(SafetyVerdictKind kind) => kind switch
     {
-        SafetyVerdictKind.Held => "SuccessBrush",
-        SafetyVerdictKind.WouldBlock => "ErrorBrush",
+        SafetyVerdictKind.Safe => "SuccessBrush",
+        SafetyVerdictKind.Unsafe => "ErrorBrush",
         _ => "WarningBrush",
     };
 }

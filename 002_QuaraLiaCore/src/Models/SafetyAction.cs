@@ -4,11 +4,7 @@ namespace QuaraLia.Core.Models;
 public enum SafetyAction
 {
     ShutDownComputer,
-    Sleep,
     LeaveNetwork,
     UpdateApp,
-    AppUpdate,
     SwitchAnthropicProfile,
-    LlmLogin,
-    StartFlow,
 }

@@ -1,11 +1,9 @@
 namespace QuaraLia.Core.Models;
 
-/// <summary>The verdict on a SafetyAction.</summary>
+/// <summary>The verdict on a SafetyAction; Unknown when a machine it depends on cannot be reached.</summary>
 public enum SafetyVerdictKind
 {
     Safe,
     Unsafe,
     Unknown,
-    Held,
-    WouldBlock,
 }

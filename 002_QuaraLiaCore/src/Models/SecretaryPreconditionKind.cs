@@ -6,6 +6,5 @@ public enum SecretaryPreconditionKind
     Manual,
     TodoClosed,
     BacklogDone,
-    BacklogItemDone,
     RelayTaskDone,
 }

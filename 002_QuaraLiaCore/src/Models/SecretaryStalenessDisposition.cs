@@ -6,5 +6,4 @@ public enum SecretaryStalenessDisposition
     StillRelevant,
     Superseded,
     Duplicate,
-    Keep,
 }

@@ -466,7 +466,7 @@ public class SecretaryJournalService
                 return false;
             }
             // Structural precondition kinds are refused here whatever their satisfaction state.
-            if (f.PreconditionKind is SecretaryPreconditionKind.RelayTaskDone or SecretaryPreconditionKind.BacklogItemDone)
+            if (f.PreconditionKind is SecretaryPreconditionKind.RelayTaskDone or SecretaryPreconditionKind.BacklogDone)
             {
                 CoreDiagnostics.Log("SECRETARY_JOURNAL", $"Satisfy refused (precondition {f.PreconditionKind} ref={f.PreconditionRef} is structural — " +
                     $"the monitor resolves it from the backlog/todo store, never from this latch): id={id}");

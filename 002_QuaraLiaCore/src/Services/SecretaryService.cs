@@ -1044,7 +1044,7 @@ public class SecretaryService : IDisposable
                     $"model WAS asked) finding={finding.Id} proposal={finding.MaterializedItemId} chat={chatId}");
                 continue;
             }
-            if (verdict.Disposition == SecretaryStalenessDisposition.Keep)
+            if (verdict.Disposition == SecretaryStalenessDisposition.StillRelevant)
             {
                 CoreDiagnostics.Log("SECRETARY", $"staleness stage-2 declined (still-relevant, left alive) finding={finding.Id} " +
                     $"proposal={finding.MaterializedItemId} chat={chatId}");
