@@ -1,3 +1,4 @@
+// Project-wide using lines (moved here from the older PipeApiServer.17.cs, which stays out of the build).
 global using System;
 global using System.Collections.Concurrent;
 global using System.Collections.Generic;
