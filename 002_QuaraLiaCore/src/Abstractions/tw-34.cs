@@ -9,15 +9,6 @@ using QuaraLia.Core.Models;
 
 namespace QuaraLia.Core.Abstractions
 {
-    public interface IAccountResetStore
-    {
-        /// <summary>
-        /// window is a LimitState, so Ok can be passed as well as the two limited states; the
-        /// result is nullable.
-        /// </summary>
-        DateTime? GetResetUtc(string email, LimitState window);
-    }
-
     public interface IAppLifetime
     {
         void Shutdown(int exitCode = 0);
@@ -196,45 +187,6 @@ namespace QuaraLia.Core.Abstractions
         int RemoveQueuedByIds(IReadOnlyCollection<string?>? ids);
     }
 
-    public interface IContextMessage
-    {
-        MessageRole Role { get; }
-
-        string Text { get; }
-
-        bool IsArchived { get; }
-    }
-
-    public interface IContextReadSession
-    {
-        IReadOnlyList<IContextMessage> ContextMessages { get; }
-
-        string? RunningContextSummary { get; }
-
-        int LastSummarizedIndex { get; }
-
-        string? WorkingDirectory { get; }
-
-        string? CurrentChatId { get; }
-    }
-
-    public interface IContextWriteSession : IContextReadSession
-    {
-        void SetArchived(int fullIndex, bool archived);
-
-        void UpdateRunningContextSummary(string? summary, int newLastSummarizedIndex);
-
-        void MarkContextDigestDirty();
-
-        void SaveChatHistory();
-
-        void RestartCliAfterArchive();
-
-        void AddThinkingEvent(ThinkingEvent evt);
-
-        IReadOnlyList<ThinkingEvent> SnapshotThinkingEvents();
-    }
-
     public interface ILimitGovernor
     {
         LimitState State { get; }
@@ -311,52 +263,6 @@ namespace QuaraLia.Core.Abstractions
     public interface IPeriodicTimerFactory
     {
         IPeriodicTimer Create(TimeSpan interval);
-    }
-
-    public interface IPlanningStarter
-    {
-        void StartPlanning(BacklogFeature feature, string? dependencyContext = null);
-
-        bool IsPlanning(string featureId);
-
-        DateTime? GetSessionStartedAt(string featureId);
-
-        void StopPlanning(string featureId);
-
-        void StopDiscussion(string featureId);
-
-        string GetSessionId(string featureId);
-
-        IReadOnlyCollection<string> PlanningFeatureIds { get; }
-
-        IReadOnlyCollection<string> DiscussionFeatureIds { get; }
-
-        event Action<string, string>? OnQuestionAsked;
-
-        event Action<string, string, string, List<BacklogPhase>>? OnPlanReady;
-
-        event Action<string, string, string, List<SubTaskPlan>?>? OnEpicPlanReady;
-
-        event Action<string, string>? OnPlannerError;
-
-        event Action<string>? OnPlanEmpty;
-    }
-
-    public interface IProcessSnapshotProvider
-    {
-        ProcessSnapshot Capture();
-    }
-
-    public interface IProjectActivitySource
-    {
-        ActivityListResult GetActivity(string? projectFilter);
-    }
-
-    public interface IRollbackPrompt
-    {
-        RollbackPromptAnswer Confirm(string? message, TimeSpan timeout);
-
-        void Notify(string? message, TimeSpan timeout);
     }
 
     public interface IScheduleFireHandler
@@ -625,11 +531,6 @@ namespace QuaraLia.Core.Abstractions
         List<VectorSearchResult>? Search(string? projectPath, string? query, int topK = 10, string? sourceTypeFilter = null);
     }
 
-    public interface IVersionPickerLauncher
-    {
-        bool Launch(VersionPickerLaunchRequest? request);
-    }
-
     /// <summary>
     /// Ok is the zero value, so default(LimitState) reads as not limited.
     /// </summary>
@@ -638,31 +539,6 @@ namespace QuaraLia.Core.Abstractions
         Ok,
         LimitedSession,
         LimitedWeekly
-    }
-
-    /// <summary>
-    /// Yes is the zero value, so default(RollbackPromptAnswer) and any unset field read as Yes;
-    /// NoAnswer must be assigned explicitly.
-    /// </summary>
-    public enum RollbackPromptAnswer
-    {
-        Yes,
-        No,
-        NoAnswer
-    }
-
-    public enum TransportFaultKind
-    {
-        HostTimeout,
-        ConnectionLost,
-        BackendDisposed,
-        HostError
-    }
-
-    public enum TransportFaultOrigin
-    {
-        AccountBackend,
-        ThirdPartyProvider
     }
 
     /// <summary>
@@ -694,12 +570,6 @@ namespace QuaraLia.Core.Mesh
         RateLimited
     }
 
-    public enum DaemonLivenessAction
-    {
-        None,
-        SelfTerminate
-    }
-
     /// <summary>
     /// Unknown is the zero value, so an unset verdict never reads as HasBudget or Exhausted.
     /// </summary>
@@ -708,13 +578,6 @@ namespace QuaraLia.Core.Mesh
         Unknown,
         HasBudget,
         Exhausted
-    }
-
-    public enum HostUsageWindow
-    {
-        Session,
-        Weekly,
-        Daily
     }
 
     /// <summary>
@@ -746,69 +609,6 @@ namespace QuaraLia.Core.Mesh
         byte[] Unprotect(byte[]? cipher);
     }
 
-    public interface IMachineActivitySource
-    {
-        Task<MachineActivitySnapshot?> CollectAsync(CancellationToken ct);
-    }
-
-    public interface IMachineCallContext
-    {
-        IReadOnlyList<MeshMachineInfo> Machines { get; }
-
-        string? SelfMachineId { get; }
-
-        (string MachineId, string Name)? TryReadSelfIdentity();
-
-        (string State, string? Status) LinkState { get; }
-
-        Task<MeshResultFrame?> SendCommandAsync(string? method, string machineId, object? @params, TimeSpan timeout, CancellationToken ct);
-
-        Task<object?> DispatchLocalAsync(string? method, JsonElement? @params, CancellationToken ct);
-    }
-
-    public interface IMachineMetricsCollector
-    {
-        Task<MachineMetricsSnapshot?> CollectAsync(string diskPath, CancellationToken ct);
-    }
-
-    public interface IMachineUpdater
-    {
-        Task<MachineUpdateResult?> CheckAndUpdateAsync(CancellationToken ct);
-    }
-
-    public interface IMeshClientChannel
-    {
-        IReadOnlyList<MeshMachineInfo> Machines { get; }
-
-        Task<MeshResultFrame?> SendCommandAsync(string? method, string machineId, object? @params, TimeSpan timeout, CancellationToken ct);
-
-        event Action<MeshEventFrame>? EventReceived;
-
-        string? LocalMachineId { get; }
-
-        RelayLinkStatus LinkStatus { get; }
-
-        event Action<RelayLinkStatus>? LinkStatusChanged;
-
-        event Action? MachinesChanged;
-    }
-
-    public interface ISubChatToolPolicy
-    {
-        bool IsToolAllowed(string? toolName, JsonElement input, string? workingDirectory);
-
-        IReadOnlyList<string> CliDisallowedTools { get; }
-    }
-
-    public enum MachineUpdateOutcome
-    {
-        AlreadyCurrent,
-        UpdateAvailable,
-        UpdateStarted,
-        CheckFailed,
-        NotSupported
-    }
-
     public enum MeshAuthKind
     {
         Unspecified,
@@ -836,52 +636,6 @@ namespace QuaraLia.Core.Mesh
 
     public delegate bool MeshSubChatOwnerNotice(string? chatId, string? text, DateTime createdAt, string? id, bool triggersClaudeTurn, string? projectPath);
 
-    public enum NodeDependencyAction
-    {
-        Install,
-        Update
-    }
-
-    public enum NodeDependencyKind
-    {
-        ClaudeCli
-    }
-
-    /// <summary>
-    /// Completed is the zero value, so an unset outcome reads as success.
-    /// </summary>
-    public enum NodeExecOutcome
-    {
-        Completed,
-        TimedOut,
-        WorkingDirectoryMissing,
-        WorkingDirectoryRejected,
-        SpawnFailed,
-        RefusedByConfig
-    }
-
-    public enum OsKind
-    {
-        Windows,
-        Linux,
-        Mac
-    }
-
-    /// <summary>
-    /// Ready is the zero value, so an unset verdict reads as ready; Unknown comes last and must be
-    /// assigned explicitly.
-    /// </summary>
-    public enum PreflightVerdict
-    {
-        Ready,
-        Stale,
-        Dirty,
-        Conflicted,
-        NotARepo,
-        Missing,
-        Unknown
-    }
-
     public enum RelayLinkStatus
     {
         Disconnected,
@@ -892,62 +646,10 @@ namespace QuaraLia.Core.Mesh
         PendingApproval
     }
 
-    /// <summary>
-    /// Up is the zero value; Unknown comes last and is never the default.
-    /// </summary>
-    public enum TeamPipelineReason
-    {
-        Up,
-        FlagOff,
-        NoRunnableCli,
-        LockHeldByAnotherHost,
-        ConstructionFailed,
-        CliInstalledRestartPending,
-        Unknown
-    }
-
-    /// <summary>
-    /// Cloned is the zero value, so an unset outcome reads as a successful clone.
-    /// </summary>
-    public enum TransferOutcome
-    {
-        Cloned,
-        Synced,
-        TargetNotEmpty,
-        Refused,
-        AuthOrHostKeyFailure,
-        RemoteNotFound,
-        BudgetExceeded,
-        Failed
-    }
 }
 
 namespace QuaraLia.Core.Models
 {
-    public enum ActivityKind
-    {
-        Chat,
-        PendingQuestion,
-        SubChat,
-        TeamPhase,
-        ProjectReview,
-        Background,
-        Planning,
-        CommitMessage,
-        Cognit,
-        Compaction
-    }
-
-    /// <summary>
-    /// Ask is the zero value, so unset consent means asking.
-    /// </summary>
-    public enum AgentReportConsent
-    {
-        Ask,
-        Always,
-        Never
-    }
-
     public enum AliasKind
     {
         Schedule,
@@ -955,26 +657,11 @@ namespace QuaraLia.Core.Models
         SubChat
     }
 
-    public enum AnomalyLedgerKind
-    {
-        AbortedStream,
-        StalledExecutor
-    }
-
     public enum AssistantBlockType
     {
         Text,
         ToolUse,
         Thinking
-    }
-
-    public enum AuditKind
-    {
-        Bugs,
-        Security,
-        Performance,
-        Completeness,
-        Legal
     }
 
     public enum AwaitingUserReason
@@ -997,60 +684,12 @@ namespace QuaraLia.Core.Models
         Ready
     }
 
-    public enum CliBackgroundTaskKind
-    {
-        Subagent,
-        BackgroundScript,
-        DetachedProcess
-    }
-
-    public enum CommitOrigin
-    {
-        UserManual,
-        UserAllInOne,
-        UserChatAction,
-        TeamAuto
-    }
-
     public enum CompletionCondition
     {
         Never,
         Always,
         OnNonZero,
         OnStdoutMatch
-    }
-
-    public enum DashboardStuckReason
-    {
-        Paused,
-        PlanningFailed,
-        BlockedByDependency
-    }
-
-    /// <summary>
-    /// Serialized through DigestItemKindJsonConverter instead of the default numeric form of
-    /// System.Text.Json; what renaming, reordering or adding members does to stored data depends on
-    /// that converter.
-    /// </summary>
-    [JsonConverter(typeof(DigestItemKindJsonConverter))]
-    public enum DigestItemKind
-    {
-        Answer,
-        HypothesisConfirmed,
-        HypothesisRefuted,
-        Constraint,
-        Decision,
-        OpenQuestion
-    }
-
-    /// <summary>
-    /// Serialized through DigestVisibilityJsonConverter; OwnerOnly is the only member and therefore
-    /// also the default value.
-    /// </summary>
-    [JsonConverter(typeof(DigestVisibilityJsonConverter))]
-    public enum DigestVisibility
-    {
-        OwnerOnly
     }
 
     /// <summary>
@@ -1081,36 +720,6 @@ namespace QuaraLia.Core.Models
         Paused
     }
 
-    public enum InboxSourceKind
-    {
-        TeamQuestion,
-        Escalation,
-        SubChatCompletion
-    }
-
-    public enum LimitControlMode
-    {
-        Manual,
-        Auto
-    }
-
-    public enum MediaSendStatus
-    {
-        Idle,
-        Uploading,
-        Verifying,
-        Ready,
-        DeliveredDirect,
-        Failed
-    }
-
-    public enum MessageAuthorKind
-    {
-        Owner,
-        Secretary,
-        Guest
-    }
-
     public enum MessageRole
     {
         User,
@@ -1131,14 +740,4 @@ namespace QuaraLia.Core.Models
         Skipped
     }
 
-    /// <summary>
-    /// Resolvable is the zero value, so an unset state reads as Resolvable and not as
-    /// NeverRecorded.
-    /// </summary>
-    public enum OriginChatState
-    {
-        Resolvable,
-        ChatGone,
-        NeverRecorded
-    }
 }
