@@ -30,16 +30,24 @@ public class BacklogService : IDisposable
     private List<BacklogFeature> _features = new();
     private List<QueueGate> _gates = new();
     private readonly HashSet<string> _planningActive = new(StringComparer.Ordinal);
+    private readonly Func<int> _archiveRetentionDays;
     private string? _lastWritten;
     private FileSystemWatcher? _watcher;
 
     public event Action? OnChanged;
     public event Action? OnExternalChange;
 
-    public BacklogService(string? directory = null)
+    /// <param name="archiveRetentionDays">Days an archived feature stays in archive.json before a prune moves it to a pruned sidecar.</param>
+    public BacklogService(string? directory = null, Func<int>? archiveRetentionDays = null)
     {
         _directory = directory ?? Path.Combine(AppPaths.StateRoot, "QuaraLia", "team");
+        _archiveRetentionDays = archiveRetentionDays ?? (() => new AppSettings().ArchiveRetentionDays);
     }
+
+    /// <summary>Entry cap of archive.json; older entries are pruned to a sidecar.</summary>
+    private const int ArchiveCapCount = 200;
+    /// <summary>Raw byte budget of archive.json.</summary>
+    private const long MaxArchiveRawBytes = 64L * 1024 * 1024;
 
     private string BacklogPath => Path.Combine(_directory, "backlog.json");
     private string ArchivePath => Path.Combine(_directory, "archive.json");
@@ -423,8 +431,9 @@ public class BacklogService : IDisposable
         }
         var archive = ReadArchive(out var fault);
         if (fault != ArchiveReadFault.None)
-            throw new IOException("archive.json could not be read; the feature stays in the backlog.");
+            throw new InvalidOperationException("archive.json could not be read; the feature stays in the backlog.");
         archive.AddRange(moved.Select(Clone));
+        PruneToSidecar(archive, now);
         FileHelper.AtomicWrite(ArchivePath, JsonSerializer.Serialize(archive, JsonDefaults.Options));
         _features.RemoveAll(moved.Contains);
         _planningActive.Remove(id);
@@ -744,6 +753,110 @@ public class BacklogService : IDisposable
         var wanted = ids.ToHashSet(StringComparer.Ordinal);
         var archive = ReadArchive(out var fault);
         return fault != ArchiveReadFault.None ? (null, fault) : (archive.Where(f => wanted.Contains(f.Id)).ToList(), fault);
+    }
+
+    // ─────────────────────────── archive pruning ───────────────────────────
+
+    private string SidecarPath(string stamp) => Path.Combine(_directory, $"archive-pruned-{stamp}.json");
+
+    private static long RawBytes(List<BacklogFeature> archive) =>
+        System.Text.Encoding.UTF8.GetByteCount(JsonSerializer.Serialize(archive, JsonDefaults.Options));
+
+    /// <summary>
+    /// Which archive entries a prune cuts, and why: older than the retention, beyond the newest
+    /// <paramref name="cap"/> entries, or (oldest first) while the archive is over its byte budget.
+    /// </summary>
+    private static Dictionary<string, CutReason> PlanPrune(List<BacklogFeature> archive, DateTime now,
+        int retentionDays, int cap, long maxBytes)
+    {
+        var cut = new Dictionary<string, CutReason>(StringComparer.Ordinal);
+        var newestFirst = archive.OrderByDescending(f => f.ArchivedAt ?? f.UpdatedAt).ToList();
+        foreach (var f in newestFirst)
+            if (retentionDays > 0 && (f.ArchivedAt ?? f.UpdatedAt) < now.AddDays(-retentionDays)) cut.TryAdd(f.Id, CutReason.Age);
+        foreach (var f in newestFirst.Where(f => !cut.ContainsKey(f.Id)).Skip(cap)) cut.TryAdd(f.Id, CutReason.Count);
+        var kept = newestFirst.Where(f => !cut.ContainsKey(f.Id)).ToList();
+        while (kept.Count > 0 && RawBytes(kept) > maxBytes)
+        {
+            cut.TryAdd(kept[^1].Id, CutReason.Bytes);
+            kept.RemoveAt(kept.Count - 1);
+        }
+        return cut;
+    }
+
+    /// <summary>Moves the entries a prune cuts out of <paramref name="archive"/> into today's pruned sidecar.</summary>
+    private void PruneToSidecar(List<BacklogFeature> archive, DateTime now)
+    {
+        var cut = PlanPrune(archive, now, _archiveRetentionDays(), ArchiveCapCount, MaxArchiveRawBytes);
+        if (cut.Count == 0) return;
+        var path = SidecarPath(now.ToString("yyyyMMdd"));
+        var sidecar = File.Exists(path)
+            ? JsonSerializer.Deserialize<List<BacklogFeature>>(File.ReadAllText(path), JsonDefaults.Options) ?? new()
+            : new List<BacklogFeature>();
+        sidecar.AddRange(archive.Where(f => cut.ContainsKey(f.Id)));
+        FileHelper.AtomicWrite(path, JsonSerializer.Serialize(sidecar, JsonDefaults.Options));
+        archive.RemoveAll(f => cut.ContainsKey(f.Id));
+    }
+
+    /// <summary>The pruned sidecars on disk, newest first.</summary>
+    public List<PrunedSidecarInfo> ListPrunedSidecars()
+    {
+        if (!Directory.Exists(_directory)) return new List<PrunedSidecarInfo>();
+        var result = new List<PrunedSidecarInfo>();
+        foreach (var path in Directory.GetFiles(_directory, "archive-pruned-*.json"))
+        {
+            var stamp = Path.GetFileNameWithoutExtension(path)["archive-pruned-".Length..];
+            int count;
+            try { count = JsonSerializer.Deserialize<List<BacklogFeature>>(File.ReadAllText(path), JsonDefaults.Options)?.Count ?? 0; }
+            catch (Exception ex) when (ex is IOException or JsonException) { count = 0; }
+            result.Add(new PrunedSidecarInfo(stamp, count, new FileInfo(path).Length));
+        }
+        return result.OrderByDescending(s => s.Stamp, StringComparer.Ordinal).ToList();
+    }
+
+    /// <summary>
+    /// Puts a pruned sidecar's entries back into archive.json. Entries that are live again or
+    /// already archived are skipped, and so are rows that never were archived. When some restored
+    /// entries would be cut again by the next prune, the restore is refused unless
+    /// <paramref name="force"/> is set.
+    /// </summary>
+    public RestorePrunedSidecarResult RestorePrunedSidecar(string stamp, DateTime now, int retentionDays,
+        int archiveCapCount, long maxArchiveRawBytes, bool force)
+    {
+        RestorePrunedSidecarResult Refuse(string reason, int requested = 0, int origin = 0, int live = 0, int dup = 0) =>
+            new(stamp, false, requested, 0, 0, origin, live, dup, File.Exists(ArchivePath) ? new FileInfo(ArchivePath).Length : 0,
+                false, reason, new Dictionary<string, CutReason>());
+        var path = SidecarPath(stamp);
+        if (!File.Exists(path)) return Refuse($"No pruned sidecar for {stamp}.");
+        lock (_lock)
+        {
+            List<BacklogFeature> entries;
+            try { entries = JsonSerializer.Deserialize<List<BacklogFeature>>(File.ReadAllText(path), JsonDefaults.Options) ?? new(); }
+            catch (Exception ex) when (ex is IOException or JsonException) { return Refuse($"The sidecar {stamp} cannot be read: {ex.Message}"); }
+            var archive = ReadArchive(out var fault);
+            if (fault != ArchiveReadFault.None) return Refuse("archive.json cannot be read right now.", entries.Count);
+            int origin = 0, live = 0, dup = 0;
+            var restorable = new List<BacklogFeature>();
+            foreach (var f in entries)
+            {
+                if (f.ArchivedAt is null) origin++;
+                else if (FindLocked(f.Id) != null) live++;
+                else if (archive.Any(a => a.Id == f.Id) || restorable.Any(r => r.Id == f.Id)) dup++;
+                else restorable.Add(f);
+            }
+            var candidate = archive.Concat(restorable).ToList();
+            var cut = PlanPrune(candidate, now, retentionDays, archiveCapCount, maxArchiveRawBytes);
+            var cutBy = restorable.Where(f => cut.ContainsKey(f.Id)).ToDictionary(f => f.Id, f => cut[f.Id], StringComparer.Ordinal);
+            if (cutBy.Count > 0 && !force)
+                return Refuse($"{cutBy.Count} of the restored entries would be cut again by the next prune; pass force to restore anyway.",
+                    entries.Count, origin, live, dup) with { WillBeCutNextPrune = cutBy.Count, RestoredSurvivingNextPrune = restorable.Count - cutBy.Count, CutBy = cutBy };
+            FileHelper.AtomicWrite(ArchivePath, JsonSerializer.Serialize(candidate, JsonDefaults.Options));
+            var left = entries.Where(f => !restorable.Contains(f)).ToList();
+            if (left.Count == 0) File.Delete(path);
+            else FileHelper.AtomicWrite(path, JsonSerializer.Serialize(left, JsonDefaults.Options));
+            var bytesAfter = new FileInfo(ArchivePath).Length;
+            return new RestorePrunedSidecarResult(stamp, restorable.Count > 0, entries.Count, restorable.Count - cutBy.Count,
+                cutBy.Count, origin, live, dup, bytesAfter, bytesAfter > maxArchiveRawBytes, null, cutBy);
+        }
     }
 
     public void Dispose()

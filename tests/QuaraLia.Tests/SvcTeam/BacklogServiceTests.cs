@@ -144,4 +144,30 @@ public sealed class BacklogServiceTests : IDisposable
         Assert.Equal(children[0].Id, backlog.GetNextPendingPhase(Project)!.Value.Item1.Id);
         Assert.Empty(backlog.GetFeatureById(epic.Id)!.PendingSubTasks);
     }
+
+    [Fact]
+    public void PrunedSidecar_IsRestoredIntoTheArchive_UnlessTheNextPruneWouldCutItAgain()
+    {
+        using var backlog = Open();
+        var live = backlog.AddFeature(Project, "still live", "chat-1").Id;
+        var archivedAt = DateTime.UtcNow.AddDays(-3);
+        var pruned = new[]
+        {
+            new BacklogFeature { Id = "old1", ProjectPath = Project, Status = FeatureStatus.Done, ArchivedAt = archivedAt },
+            new BacklogFeature { Id = live, ProjectPath = Project, Status = FeatureStatus.Done, ArchivedAt = archivedAt },
+        };
+        File.WriteAllText(Path.Combine(_dir, "archive-pruned-20260101.json"),
+            System.Text.Json.JsonSerializer.Serialize(pruned, QuaraLia.Core.Infrastructure.JsonDefaults.Options));
+        Assert.Equal(2, Assert.Single(backlog.ListPrunedSidecars()).Count);
+
+        var refused = backlog.RestorePrunedSidecar("20260101", DateTime.UtcNow, 1, 200, 1 << 20, force: false);
+        Assert.False(refused.Written);
+        Assert.Equal(CutReason.Age, refused.CutBy!["old1"]);
+
+        var restored = backlog.RestorePrunedSidecar("20260101", DateTime.UtcNow, 30, 200, 1 << 20, force: false);
+        Assert.True(restored.Written);
+        Assert.Equal((1, 1), (restored.RestoredSurvivingNextPrune, restored.LiveIdSkipped));
+        var (archived, _) = backlog.TryResolveArchivedFeature("old1");
+        Assert.NotNull(archived);
+    }
 }
