@@ -10,7 +10,8 @@ namespace QuaraLia.Core.Services;
 /// queue head), has a developer session carry out the phase plan, then a reviewer session judge
 /// the change; review feedback goes back to the developer until the reviewer approves or the
 /// rounds run out. A feature is Done when its phases are. Sessions come from
-/// <see cref="CliBackendFactory"/> (working directory, system prompt, model, audit kind).
+/// <see cref="CliBackendFactory"/> (working directory, system prompt, model, audit kind) when the
+/// host wires one, else from the Claude CLI the worker was configured with.
 /// A soft pause takes effect at the next phase boundary; a hard pause cancels the running session
 /// and puts its phase back to Pending.
 /// </summary>
@@ -36,6 +37,7 @@ public sealed class OrchestratorWorker : IDisposable
     private string _activeTaskText = "";
     private string _currentStep = "";
     private AppSettings? _settings;
+    private string _claudeExePath = "claude";
     private DateTime? _limitResumeAtUtc;
     private string? _injectedMessage;
     private readonly StringBuilder _sessionText = new();
@@ -162,6 +164,7 @@ public sealed class OrchestratorWorker : IDisposable
         lock (_lock)
         {
             ConfiguredWorkingDirectory = projectPath;
+            _claudeExePath = claudeExePath;
             _settings = settings;
         }
     }
@@ -434,13 +437,6 @@ public sealed class OrchestratorWorker : IDisposable
 
     private async Task RunPhaseAsync(BacklogFeature feature, BacklogPhase phase, CancellationToken token)
     {
-        if (CliBackendFactory == null)
-        {
-            Log("no CLI backend factory is wired, so no team session can start");
-            OnError?.Invoke("Team sessions cannot start: no CLI backend is configured.");
-            HardPause();
-            return;
-        }
         lock (_lock)
         {
             _activeFeatureId = feature.Id;
@@ -595,7 +591,9 @@ public sealed class OrchestratorWorker : IDisposable
         } });
 
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
-        var backend = CliBackendFactory(ConfiguredWorkingDirectory, systemPrompt, null, AuditKind.Feature);
+        var backend = CliBackendFactory?.Invoke(ConfiguredWorkingDirectory, systemPrompt, null, AuditKind.Feature)
+            ?? new QuaraLia.Core.Mesh.ClaudeCliBackend(ConfiguredWorkingDirectory, _claudeExePath, null, true,
+                QuaraLia.Core.Mesh.AuditToolPolicy.DisallowedToolsFor(AuditKind.Feature), systemPrompt);
         lock (_lock)
         {
             _sessionCts = cts;
