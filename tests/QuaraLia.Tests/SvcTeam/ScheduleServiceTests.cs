@@ -81,4 +81,38 @@ public sealed class ScheduleServiceTests : IDisposable
         AlarmEditSession.Begin(svc, entry.Id).CancelEdit();
         Assert.Equal(ScheduleStatus.Disabled, svc.List().Single().Status);
     }
+
+    private sealed class NoUi : IUiDispatcher
+    {
+        public void Post(Action action) => action();
+        public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
+        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
+        public void Invoke(Action action) => action();
+        public T Invoke<T>(Func<T> func) => func();
+        public bool TryInvoke(Action action, TimeSpan timeout) { action(); return true; }
+        public bool CheckAccess() => true;
+        public bool IsAvailable => false;
+    }
+
+    [Fact]
+    public async Task DaemonFire_QueuesThePromptForTheTargetChatOnceAndCompletesTheOneShot()
+    {
+        using var backlog = new BacklogService(Path.Combine(_dir, "team"));
+        var notifier = new TeamCompletionNotifierService(backlog, new NoUi())
+        {
+            PersistPathOverride = Path.Combine(_dir, "pending.json"),
+        };
+        using var svc = Open();
+        svc.Start(new DaemonScheduleFireHandler(svc, notifier));
+        var entry = await svc.CreateAsync("chat-1", "run the nightly report", ScheduleMode.OneShot, 0, null,
+            ScheduleTarget.ChatId, "chat-2", true, null);
+
+        svc.Tick();
+        WaitFor(() => svc.List().Single().Status == ScheduleStatus.Completed);
+
+        Assert.Equal(ScheduleStatus.Completed, svc.List().Single().Status);
+        var pending = Assert.Single(notifier.ListPending("chat-2"));
+        Assert.Equal("run the nightly report", pending.Text);
+        Assert.Empty(notifier.ListPending("chat-1"));
+    }
 }
