@@ -54,10 +54,22 @@ public class BacklogService : IDisposable
 
     // ─────────────────────────── load / save ───────────────────────────
 
-    /// <summary>Reads backlog.json (a missing file is an empty backlog) and starts watching it.</summary>
+    /// <summary>
+    /// Reads backlog.json (a missing file is an empty backlog) and starts watching it. A file that
+    /// does not parse is kept as backlog.json.corrupt and the backlog starts empty, as the other
+    /// stores do.
+    /// </summary>
     public void Load()
     {
-        ReadFromDisk();
+        try
+        {
+            ReadFromDisk();
+        }
+        catch (JsonException ex)
+        {
+            CoreDiagnostics.Log("BACKLOG", $"backlog.json is corrupt ({ex.Message}); kept as backlog.json.corrupt, starting empty");
+            File.Copy(BacklogPath, BacklogPath + ".corrupt", overwrite: true);
+        }
         StartWatcher();
     }
 
