@@ -106,4 +106,42 @@ public sealed class TeamStateRulesTests : IDisposable
         Assert.Equal(new[] { baseTask, late }, QueueOrdering.GetQueueRows(_backlog.GetFeatures(Project)).Select(f => f.Id));
         Assert.False(_backlog.IsPromotionDependencyBlocked(late));
     }
+
+    private sealed class PushOk : IQueueGateCommitPush
+    {
+        public Task<(bool Ok, string Detail)> RunAsync(string projectPath, string title, CancellationToken ct) =>
+            Task.FromResult((true, "pushed"));
+    }
+
+    [Fact]
+    public async Task DeployGate_PushesSeedsTheDeployChatWithWorkSinceTheLastGateAndReleases()
+    {
+        var t0 = DateTime.UtcNow.AddHours(-3);
+        var board = new
+        {
+            features = new[]
+            {
+                new BacklogFeature { Id = "before", ProjectPath = Project, Title = "Older work", Status = FeatureStatus.Done, CompletedAt = t0 },
+                new BacklogFeature { Id = "after", ProjectPath = Project, Title = "New export", Status = FeatureStatus.Done, CompletedAt = t0.AddHours(2) },
+            },
+            gates = new[]
+            {
+                new QueueGate { Id = "g1", ProjectPath = Project, Kind = QueueGateKind.Manual, Status = QueueGateStatus.Released, ReleasedAt = t0.AddHours(1) },
+                new QueueGate { Id = "g2", ProjectPath = Project, Kind = QueueGateKind.Deploy, Status = QueueGateStatus.Active, ReleaseAfterPush = true },
+            },
+        };
+        Directory.CreateDirectory(Path.Combine(_dir, "gates"));
+        File.WriteAllText(Path.Combine(_dir, "gates", "backlog.json"),
+            System.Text.Json.JsonSerializer.Serialize(board, QuaraLia.Core.Infrastructure.JsonDefaults.Options));
+        using var backlog = new BacklogService(Path.Combine(_dir, "gates"));
+        backlog.Load();
+        string? seed = null;
+
+        await QueueGateRunner.RunGateAsync(backlog.GetGates(Project).Single(g => g.Id == "g2"), backlog, new PushOk(),
+            CancellationToken.None, (_, prompt) => { seed = prompt; return Task.CompletedTask; });
+
+        Assert.Contains("- after: New export", seed);
+        Assert.DoesNotContain("Older work", seed);
+        Assert.Equal(QueueGateStatus.Released, backlog.GetGates(Project).Single(g => g.Id == "g2").Status);
+    }
 }
