@@ -1,0 +1,91 @@
+using System.Diagnostics;
+using System.Net.Http;
+using System.Text.Json;
+
+namespace QuaraLia.Tests.Headless;
+
+/// <summary>The daemon as `dotnet run --project 003_QuaraLiaHeadless` starts it, on a clean data folder.</summary>
+public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
+{
+    private readonly DaemonProcess _daemon;
+
+    public DaemonStartTests(DaemonProcess daemon) => _daemon = daemon;
+
+    [Fact]
+    public async Task Start_PrintsEndpointAndToken_AndAnswersHealth()
+    {
+        Assert.Contains($"endpoint:  ws://127.0.0.1:{_daemon.Port}/ws", _daemon.Output);
+        Assert.False(string.IsNullOrWhiteSpace(_daemon.Token));
+
+        using var http = new HttpClient();
+        var health = JsonDocument.Parse(await http.GetStringAsync($"http://127.0.0.1:{_daemon.Port}/health")).RootElement;
+        Assert.Equal("healthy", health.GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public async Task Authenticate_WithPairingToken_ThenDescribeAndCapabilities()
+    {
+        using var socket = await _daemon.ConnectAsync();
+        var auth = await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = _daemon.Token });
+        Assert.True(auth.GetProperty("ok").GetBoolean(), auth.ToString());
+
+        var describe = await DaemonProcess.CallAsync(socket, "machine.describe");
+        Assert.True(describe.GetProperty("ok").GetBoolean(), describe.ToString());
+
+        var capabilities = await DaemonProcess.CallAsync(socket, "machine.capabilities");
+        var advertised = capabilities.GetProperty("data").GetProperty("capabilities")
+            .EnumerateArray().Select(c => c.GetString()).ToList();
+        Assert.Contains("mail", advertised);
+        Assert.Contains("storage", advertised);
+    }
+
+    [Fact]
+    public async Task Authenticate_WithWrongToken_IsRefused()
+    {
+        using var socket = await _daemon.ConnectAsync();
+        var auth = await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = "not-the-token" });
+        Assert.False(auth.GetProperty("ok").GetBoolean());
+        Assert.Equal("UNAUTHORIZED", auth.GetProperty("error").GetProperty("code").GetString());
+
+        var describe = await DaemonProcess.CallAsync(socket, "machine.describe");
+        Assert.Equal("UNAUTHORIZED", describe.GetProperty("error").GetProperty("code").GetString());
+    }
+
+    /// <summary>Each registered service answers one of its commands once the connection is paired.</summary>
+    [Theory]
+    [InlineData("notepad.list")]
+    [InlineData("browser.status")]
+    [InlineData("usage.get")]
+    [InlineData("machine.relayStatus")]
+    public async Task RegisteredService_AnswersItsCommand(string method)
+    {
+        using var socket = await _daemon.ConnectAsync();
+        await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = _daemon.Token });
+
+        var reply = await DaemonProcess.CallAsync(socket, method);
+        if (!reply.GetProperty("ok").GetBoolean())
+            Assert.DoesNotContain(reply.GetProperty("error").GetProperty("code").GetString(),
+                new[] { "UNKNOWN_METHOD", "UNAUTHORIZED" });
+    }
+}
+
+public sealed class DaemonEnrollTests
+{
+    [Fact]
+    public void Enroll_WithNeitherCodeNorToken_SaysWhatItNeeds_AndExitsNonZero()
+    {
+        var root = Directory.CreateTempSubdirectory("quaralia-headless-").FullName;
+        try
+        {
+            using var process = DaemonProcess.Start(root, "enroll");
+            var output = process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(60_000));
+            Assert.NotEqual(0, process.ExitCode);
+            Assert.Contains("QUARALIA_ENROLL_TOKEN", output);
+        }
+        finally
+        {
+            try { Directory.Delete(root, recursive: true); } catch { }
+        }
+    }
+}
