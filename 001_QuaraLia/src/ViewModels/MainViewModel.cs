@@ -455,6 +455,7 @@ public class MainViewModel : ViewModelBase, IDisposable
             session.Shutdown();
         _disposed = true;
         Team?.Dispose();
+        Notepad?.Shutdown();
         if (_activeChatSession != null) _activeChatSession.PropertyChanged -= ActiveSession_PropertyChanged;
     }
 }
