@@ -14,7 +14,7 @@ public class BackgroundActivity : System.ComponentModel.INotifyPropertyChanged
     public string ChatId { get; init; } = string.Empty;
     public DateTime StartedAtUtc { get; init; }
     public TimeSpan? EstimatedDuration { get; init; }
-    public ActivityKind Kind { get; init; } = ActivityKind.PromptSent;
+    public ActivityKind Kind { get; init; } = ActivityKind.Background;
     public string Category { get; init; } = string.Empty;
 
     /// <summary>Live detail text. Raises PropertyChanged so views bind to it directly.</summary>

@@ -3,4 +3,3 @@ namespace QuaraLia.Services.Orchestration;
 /// PausePending can still be withdrawn through CancelPendingPause before it becomes a pause.
 /// </summary>
 public enum GlobalOrchestrationState { Running, PausePending, SoftPaused, HardPaused, PausedForLimit, Idle, Stopped }
-public enum WorkItemKind { Team, SubChat }
