@@ -263,6 +263,34 @@ public partial class MainWindow : Window
     private void BackgroundActivity_Click(object sender, RoutedEventArgs e)
         => ShowInWindow("Background activity", new BackgroundActivityPanel { Activities = _tabHost.BackgroundActivity?.Activities }, null);
 
+    /// <summary>Asks what skill to explore and sends it to the active chat.</summary>
+    private void ExploreSkill_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ActiveTab?.ActiveChatSession is not { } session) return;
+        var dialog = new ExploreSkillDialog { Owner = this };
+        if (dialog.ShowDialog() == true && !string.IsNullOrEmpty(dialog.UserInput))
+            session.SendMessage(dialog.UserInput);
+    }
+
+    /// <summary>Shares the active chat through the chat-share cloud (when it is configured).</summary>
+    private void ShareChat_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ActiveTab?.ActiveChatSession is not { } session) return;
+        if (_tabHost.ChatShare is not { } client)
+        {
+            MessageBox.Show(this, "Chat sharing is not configured.", "Share chat", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        new ShareChatWindow(new ShareChatViewModel(client, session.CurrentChatId, session.Title, _tabHost.Digests)) { Owner = this }.ShowDialog();
+    }
+
+    private void ResourceLeaks_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ResourceLeakWatchdog is not { } watchdog) return;
+        ShowOwned(new ResourceLeakDetailsWindow(watchdog.CurrentFindings, watchdog.IncompleteScans, watchdog.AnyScanIncomplete,
+            _settings, _settingsService));
+    }
+
     private void Orchestrator_Click(object sender, RoutedEventArgs e)
         => ShowOwned(new OrchestratorWindow(_tabHost.Hub, _tabHost.ActivityAggregator!, this));
 
