@@ -333,6 +333,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
 
     private void CompleteTurn()
     {
+        // A completion after the turn was cancelled has nothing left to end.
+        if (!IsProcessing) return;
         _assembler.HandleCompleted();
         EndTurn(null);
         Services.Notification?.NotifyIfInactive();
@@ -340,6 +342,12 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
 
     private void FailTurn(string error)
     {
+        // An error outside a turn (the CLI process died between turns) is only shown.
+        if (!IsProcessing)
+        {
+            AppendSystemNotification(error);
+            return;
+        }
         _assembler.HandleError(error);
         EndTurn(null);
     }
