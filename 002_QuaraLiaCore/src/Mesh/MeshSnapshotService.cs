@@ -138,7 +138,7 @@ public sealed class MeshSnapshotService : IDisposable
         {
             SessionId = s.SessionId,
             Title = s.Title,
-            IsProcessing = false,
+            IsProcessing = s.IsProcessing,
             LastUserAt = s.LastUserAt,
         }).ToList();
 
