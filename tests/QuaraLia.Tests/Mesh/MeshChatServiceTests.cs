@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Text.Json;
-using System.Threading.Channels;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
 using static QuaraLia.Tests.Mesh.MeshRouterTests;
@@ -48,8 +47,8 @@ public sealed class MeshChatServiceTests : TempDirTest
         var backend = DispatchProxy.Create<ICliChatBackend, RecordingBackend>();
         var calls = ((RecordingBackend)(object)backend).Calls;
         var hub = new MeshEventHub();
-        var events = Channel.CreateUnbounded<MeshEventFrame>();
-        using var subscription = hub.Subscribe(new MeshConnectionContext { IsAuthenticated = true }, f => events.Writer.WriteAsync(f).AsTask());
+        var (events, subscription) = Subscribe(hub);
+        using var _ = subscription;
         var router = new MeshRouter();
         using var chat = MeshChatService.CreateWithCliOptions(new MachineIdentity { MachineId = "m1" }, hub, _ => backend);
         chat.Register(router);
@@ -57,9 +56,7 @@ public sealed class MeshChatServiceTests : TempDirTest
 
         var raise = (Action<string, string, string, JsonElement>)calls.First(c => c.Method == "add_OnControlRequest").Args[0]!;
         raise("req-1", "AskUserQuestion", "tu-1", JsonSerializer.SerializeToElement(new { questions = new[] { new { question = "Which db?" } } }));
-        MeshEventFrame asked;
-        using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
-            do asked = await events.Reader.ReadAsync(cts.Token); while (asked.Method != "ask.user.question");
+        var asked = await NextEvent(events, "ask.user.question");
         var answer = await Send(router, "chat.answerQuestion", new { questionId = "req-1", answers = new Dictionary<string, string> { ["Which db?"] = "sqlite" } });
 
         Assert.Equal("req-1", JsonSerializer.SerializeToElement(asked.Payload).GetProperty("questionId").GetString());

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Threading.Channels;
 using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Mesh;
 
@@ -21,6 +22,22 @@ public class MeshRouterTests
     /// <summary>The result's data as the transports put it on the wire.</summary>
     internal static JsonElement Data(MeshResultFrame result) =>
         JsonSerializer.SerializeToElement(result.Data, JsonDefaults.CompactOptions);
+
+    /// <summary>Events the hub delivers to a paired connection.</summary>
+    internal static (ChannelReader<MeshEventFrame> Events, IDisposable Subscription) Subscribe(MeshEventHub hub)
+    {
+        var events = Channel.CreateUnbounded<MeshEventFrame>();
+        return (events.Reader, hub.Subscribe(new MeshConnectionContext { IsAuthenticated = true }, f => events.Writer.WriteAsync(f).AsTask()));
+    }
+
+    /// <summary>The next event of the given method, skipping others; fails after 5 s.</summary>
+    internal static async Task<MeshEventFrame> NextEvent(ChannelReader<MeshEventFrame> events, string method)
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        MeshEventFrame frame;
+        do frame = await events.ReadAsync(cts.Token); while (frame.Method != method);
+        return frame;
+    }
 
     [Fact]
     public async Task UnknownMethod_AnswersUnknownMethodErrorFrame()

@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Text.Json;
-using System.Threading.Channels;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Mesh;
@@ -16,8 +15,8 @@ public sealed class MeshSnapshotServiceTests : TempDirTest
     public async Task PushNow_PublishesTheBusySessionInTheStateSnapshot()
     {
         var hub = new MeshEventHub();
-        var events = Channel.CreateUnbounded<MeshEventFrame>();
-        using var subscription = hub.Subscribe(new MeshConnectionContext { IsAuthenticated = true }, f => events.Writer.WriteAsync(f).AsTask());
+        var (events, subscription) = Subscribe(hub);
+        using var _ = subscription;
         var identity = new MachineIdentity { MachineId = "m1" };
         var router = new MeshRouter();
         using var chat = MeshChatService.CreateWithCliOptions(identity, hub, _ => DispatchProxy.Create<ICliChatBackend, RecordingBackend>());
@@ -28,9 +27,7 @@ public sealed class MeshSnapshotServiceTests : TempDirTest
         await Send(router, "chat.send", new { sessionId, text = "work" });
 
         snapshot.PushNow();
-        MeshEventFrame frame;
-        using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
-            do frame = await events.Reader.ReadAsync(cts.Token); while (frame.Method != "state.snapshot");
+        var frame = await NextEvent(events, "state.snapshot");
 
         var state = JsonSerializer.SerializeToElement(frame.Payload, JsonDefaults.CompactOptions);
         Assert.True(state.GetProperty("chatBusy").GetBoolean());
