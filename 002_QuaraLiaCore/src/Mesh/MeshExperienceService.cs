@@ -82,11 +82,11 @@ public sealed class MeshExperienceService
         var rulesContent = TryReadFile(ExperienceBriefs.IndexPath(workDir));
         var similarCases = BuildSimilarCases(workDir, summary);
         var prompt = ExperienceBriefs.BuildPrompt(
-            summary, conversationContext, rulesContent, similarCases, now: null);
+            summary, conversationContext, rulesContent, similarCases, today: null);
 
         // The handler fires off the SubChat's lifecycle, not ours.
-        var childChatId = _subChat.Launch(prompt, workDir, readOnly: false,
-            title: "Post-Analysis", logTab: "Post-Analysis", parentId: parent,
+        var childChatId = _subChat.Launch(prompt, workDir, allowWriteTools: true,
+            title: "Post-Analysis", role: "Post-Analysis", parentChatId: parent,
             onTerminal: s => OnAnalysisTerminal(s, workDir));
 
         // The reply only confirms the launch. The case is written later by the terminal callback,
@@ -123,8 +123,8 @@ public sealed class MeshExperienceService
         var prompt = ExperienceBriefs.BuildMaintenancePrompt(
             allCases, rulesContent, indexContent, "Similarity analysis not available.");
 
-        var childChatId = _subChat.Launch(prompt, workDir, readOnly: false,
-            title: "Maintenance", logTab: "Maintenance", parentId: parent,
+        var childChatId = _subChat.Launch(prompt, workDir, allowWriteTools: true,
+            title: "Maintenance", role: "Maintenance", parentChatId: parent,
             onTerminal: s => OnMaintenanceTerminal(s, workDir));
 
         return Task.FromResult<object?>(new
