@@ -15,6 +15,38 @@ public static class PathHelper
     public static string DefaultDocumentsProjectPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaraLia Documents");
 
+    /// <summary>The folder new projects go in when none is configured: "QuaraLia Projects" in the user's Documents folder.</summary>
+    public static string DefaultNewProjectsRoot =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaraLia Projects");
+
+    /// <summary>The configured new-projects folder, or the default when none is set.</summary>
+    public static string EffectiveNewProjectsRoot(string? configured) =>
+        string.IsNullOrWhiteSpace(configured) ? DefaultNewProjectsRoot : configured;
+
+    /// <summary>
+    /// Checks a NewProjectsRoot value. Blank means "use the default" (ok, normalized null);
+    /// otherwise it must be a fully qualified, non-UNC path outside the protected system folders,
+    /// and the normalized form is its full path without a trailing separator.
+    /// </summary>
+    public static (bool Ok, string? Normalized, string? Error) ValidateNewProjectsRoot(string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value)) return (true, null, null);
+        var trimmed = value.Trim();
+        if (trimmed.StartsWith(@"\\", StringComparison.Ordinal))
+            return (false, null, "NewProjectsRoot must not be a UNC path");
+        if (!Path.IsPathFullyQualified(trimmed))
+            return (false, null, "NewProjectsRoot must be an absolute path");
+        string full;
+        try { full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(trimmed)); }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+        {
+            return (false, null, "NewProjectsRoot is not a valid path: " + ex.Message);
+        }
+        return ProjectPathPolicy.IsDeniedRoot(full)
+            ? (false, null, "NewProjectsRoot must not be inside a system folder")
+            : (true, full, null);
+    }
+
     public static string CreateOneTimeWorkFolder()
     {
         // A new random folder on each call, so two one-time chats never share a work folder.

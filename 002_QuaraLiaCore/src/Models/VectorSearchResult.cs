@@ -4,7 +4,8 @@ namespace QuaraLia.Core.Models;
 public class VectorSearchResult
 {
     public string SourceType { get; set; } = "";
-    public string SourcePath { get; set; } = "";
+    public string SourceId { get; set; } = "";
     public string Text { get; set; } = "";
-    public double Score { get; set; }
+    public double Similarity { get; set; }
+    public Dictionary<string, string> Metadata { get; set; } = [];
 }

@@ -223,7 +223,7 @@ namespace QuaraLia.Core.Services
             var activeSessions = new List<(string State, bool SessionRunning, bool Paused, bool SoftPausePending, string? FeatureId, string Phase, string? ProjectPath)>();
             // Snapshots are visited in orchestrator order, then in each orchestrator's snapshot
             // order. The first entry seen for a path wins unless a later rule replaces it.
-            foreach (var orch in orchestrators.SelectMany(o => o.GetAllSessionSnapshots()))
+            foreach ((string State, bool SessionRunning, bool Paused, bool SoftPausePending, string? FeatureId, string Phase, string? ProjectPath) orch in orchestrators.SelectMany(o => o.GetAllSessionSnapshots()))
             {
                 var existing = activeSessions.FindIndex(s => PathKeyEquals(s.ProjectPath, orch.ProjectPath));
                 if (existing < 0)
@@ -251,7 +251,7 @@ namespace QuaraLia.Core.Services
             }).ToArray();
             // GetSessionSnapshot, not GetAllSessionSnapshots: the top level shows a single session
             // even when orchestrators[0] runs several.
-            var orch0 = orchestrators[0].GetSessionSnapshot();
+            (OrchestratorState State, bool SessionRunning, bool Paused, bool SoftPausePending, string? FeatureId, SessionPhase Phase, string? ProjectPath) orch0 = orchestrators[0].GetSessionSnapshot();
             return new
             {
                 state = orch0.State.ToString(),
@@ -278,7 +278,7 @@ namespace QuaraLia.Core.Services
             for (int i = 0; i < orchestrators.Count; i++)
             {
                 var projectPath = orchestrators[i].ConfiguredWorkingDirectory;
-                foreach (var w in orchestrators[i].GetAllSessionSnapshots())
+                foreach ((string State, bool SessionRunning, bool Paused, bool SoftPausePending, string? FeatureId, string Phase, string? ProjectPath) w in orchestrators[i].GetAllSessionSnapshots())
                 {
                     workerRows.Add(new
                     {
@@ -301,7 +301,7 @@ namespace QuaraLia.Core.Services
         internal static List<string> OrchestratorTailSnapshotLines(TeamOrchestratorService orch)
         {
             return orch.GetAllSessionSnapshots()
-                .Select(s => (string)($"project={s.ProjectPath ?? "<none>"} state={s.State} phase={s.Phase} " +
+                .Select(((string State, bool SessionRunning, bool Paused, bool SoftPausePending, string? FeatureId, string Phase, string? ProjectPath) s) => (string)($"project={s.ProjectPath ?? "<none>"} state={s.State} phase={s.Phase} " +
                           $"feature={s.FeatureId ?? "-"} running={s.SessionRunning} paused={s.Paused}"))
                 .ToList();
         }
@@ -651,31 +651,18 @@ namespace QuaraLia.Core.Services
             // A null coordinator yields an empty array rather than an error, unlike the sub-chat
             // list, which throws when its host is missing.
             var coordinator = _inboxCoordinator;
-            return await dispatcher.InvokeAsync(() => (coordinator?.EscalationItems ?? []).Select(e => new
-            {
-                sourceId = e.SourceId,
-                source = e.Source.ToString(),
-                title = e.Title,
-                projectName = e.ProjectName,
-                previewText = e.PreviewText,
-                createdAt = e.CreatedAt,
-                statusLabel = e.StatusLabel,
-                pendingQuestion = e.PendingQuestion == null ? null : new
+            // The coordinator's pending escalation items, whichever chat they wait for.
+            return await dispatcher.InvokeAsync(() => (coordinator?.ListAllPending() ?? [])
+                .Where(e => e.SourceKind == nameof(InboxSourceKind.Escalation))
+                .Select(e => new
                 {
-                    question = e.PendingQuestion.Question,
-                    questionId = e.PendingQuestion.QuestionId,
-                    hasOptions = e.PendingQuestion.HasOptions,
-                    isSelectionDialog = e.PendingQuestion.IsSelectionDialog,
-                    options = e.PendingQuestion.Options.Select((o, i) => new
-                    {
-                        index = i + 1,
-                        number = o.Number,
-                        label = o.Label,
-                        description = o.Description,
-                        isSelected = o.IsSelected,
-                    }).ToArray(),
-                },
-            }).ToArray());
+                    sourceId = e.EscalationCorrelationId ?? e.Id,
+                    source = e.SourceKind,
+                    chatId = e.ChatId,
+                    previewText = e.Preview,
+                    createdAt = e.CreatedAt,
+                    text = e.Text,
+                }).ToArray());
         }
     }
 }

@@ -83,12 +83,12 @@ public sealed partial class PipeApiServer : IDisposable
         // The similarity filter runs after Search has taken topK, so fewer than topK results can
         // come back.
         var results = vm.Search(wd, query, topK, sourceTypeFilter)
-            .Where(r => r.Score >= minSimilarity)
+            .Where(r => r.Similarity >= minSimilarity)
             .Select(r => new
             {
-                id = r.SourcePath,
-                similarity = Math.Round(r.Score, 4),
-                metadata = r.SourceType,
+                id = r.SourceId,
+                similarity = Math.Round((double)r.Similarity, 4),
+                metadata = r.Metadata,
                 preview = r.Text?.Length > 200 ? r.Text[..200] + "..." : r.Text,
             })
             .ToList();

@@ -43,6 +43,12 @@ public class PlannerService : IPlanningStarter
 
     public bool IsPlanning(string featureId) => _planning.ContainsKey(featureId);
 
+    /// <summary>The project folder of the window this planner serves; null until the window sets it.</summary>
+    public string? WorkingDirectory { get; set; }
+
+    /// <summary>Whether this planner holds a planning or discussion session for the feature.</summary>
+    public bool OwnsSession(string featureId) => _planning.ContainsKey(featureId) || _discussions.ContainsKey(featureId);
+
     public DateTime? GetSessionStartedAt(string featureId) =>
         _planning.TryGetValue(featureId, out var s) ? s.StartedAt : null;
 
