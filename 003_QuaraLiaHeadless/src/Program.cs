@@ -104,6 +104,15 @@ internal static partial class Program
         using var browser = new MeshBrowserService();
         browser.Register(router);
 
+        var s3 = new S3MediaClient(cloudAuth);
+        var mediaCache = new MediaCacheService(s3);
+        Func<Guid, CancellationToken, Task<string>> materializeMedia = async (mediaId, ct) =>
+            await mediaCache.GetOrDownloadAsync(mediaId, ct: ct).ConfigureAwait(false)
+            ?? throw new InvalidOperationException($"media {mediaId} could not be downloaded.");
+
+        using var mail = new MeshMailService(new MailCommands(new MailCloudClient(cloudAuth), materializeMedia));
+        mail.Register(router);
+
         var machineTokenStore = new MachineTokenStore(meshDir, protector);
         var capabilities = new AdvertisedCapabilities(Capabilities);
         await using var relay = new RelayLinkController(identity, router, hub, Capabilities, meshDir,
@@ -111,8 +120,17 @@ internal static partial class Program
             capabilitiesSource: capabilities, teamPipeline: config.TeamPipelineEnabled);
         relay.RegisterMethods(router);
 
+        var installerLaunchGate = new InstallerLaunchCoordinator();
+        var bannedStore = new NodeBannedVersionsStore();
         MachineMethods.Register(router, identity, pairing, Capabilities,
             teamPipeline: config.TeamPipelineEnabled,
+            updater: new MacNodeUpdater(
+                new MacNodeUpdateChecker(
+                    (req, ct) => CloudAuthService.Http.SendAsync(req, ct),
+                    bannedVersions: () => bannedStore.ReadBanned()),
+                new ProcessInstallerLauncher(),
+                HeadlessServer.OwnVersion,
+                launchGate: installerLaunchGate),
             nodeVersion: HeadlessServer.OwnVersion,
             metricsCollector: MachineMetricsCollectorFactory.Create(),
             metricsDiskPath: meshDir,

@@ -56,6 +56,7 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
     [InlineData("notepad.list")]
     [InlineData("browser.status")]
     [InlineData("usage.get")]
+    [InlineData("mail.address")]
     [InlineData("machine.relayStatus")]
     public async Task RegisteredService_AnswersItsCommand(string method)
     {
