@@ -6,7 +6,6 @@ using QuaraLia.Core;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
-using QuaraLia.Utils;
 
 namespace QuaraLia.Services;
 

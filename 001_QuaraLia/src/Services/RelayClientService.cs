@@ -11,7 +11,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using QuaraLia.Core.Services;
 using QuaraLia.Core.Infrastructure;
-using QuaraLia.Services.RelayInbox;
 using QuaraLia.Core.Models;
 
 namespace QuaraLia.Services;

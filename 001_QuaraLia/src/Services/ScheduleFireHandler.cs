@@ -54,15 +54,15 @@ public class ScheduleFireHandler : IScheduleFireHandler
                 : BusyTargetAction.Fail;
 
     /// <summary>
-    /// Runs the lookup on the UI thread. If no session matches, both working directory and
-    /// executable path come back null.
+    /// Runs the lookup on the UI thread. If no session matches, both chat id and working
+    /// directory come back null.
     /// </summary>
-    public Task<(string? workingDir, string claudeExePath)> ResolveSessionContextAsync(string? createdByChatId)
+    public Task<(string? ParentChatId, string? Cwd)> ResolveSessionContextAsync(string? createdByChatId)
     {
         return _ui.InvokeAsync(() =>
         {
             var session = _sessionLookup(createdByChatId!);
-            return (session?.WorkingDirectory, session?.CliService?.ClaudeExePath!);
+            return (session?.CurrentChatId, session?.WorkingDirectory);
         });
     }
 

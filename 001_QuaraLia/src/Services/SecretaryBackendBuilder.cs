@@ -1,4 +1,5 @@
 using QuaraLia.Core.Infrastructure;
+using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;

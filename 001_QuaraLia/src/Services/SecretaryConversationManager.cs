@@ -1,5 +1,6 @@
 using System.Linq;
 using QuaraLia.Core.Infrastructure;
+using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Services;
 

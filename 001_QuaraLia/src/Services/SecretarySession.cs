@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Text.Json;
+using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.ViewModels;

@@ -113,16 +113,16 @@ namespace QuaraLia.Services
         /// Creates the CLI backend a new sub-chat runs on, given the working directory. Seam: tests
         /// swap in a fake against the ICliChatBackend contract and never spawn a real claude CLI.
         /// </summary>
-        internal Func<string?, QuaraLia.Core.Mesh.ICliChatBackend>? CliBackendFactory { get; set; }
+        internal Func<string?, QuaraLia.Core.Abstractions.ICliChatBackend>? CliBackendFactory { get; set; }
 
-        private QuaraLia.Core.Mesh.ICliChatBackend CreateBackend()
+        private QuaraLia.Core.Abstractions.ICliChatBackend CreateBackend()
         {
             // The working directory is read when the backend is created.
             return (CliBackendFactory ?? DefaultBackend)(_workingDirectory);
         }
 
         // Sub-chats run as in-process players rather than spawned processes.
-        private QuaraLia.Core.Mesh.ICliChatBackend DefaultBackend(string? wd) =>
+        private QuaraLia.Core.Abstractions.ICliChatBackend DefaultBackend(string? wd) =>
             QuaraLia.Core.Mesh.InProcessCliBackendFactory.Create(wd, _claudeExePath,
                 null, false, null, null, true, "subchat");
 

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Text;
 using System.Timers;
+using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.ViewModels;

@@ -12,7 +12,7 @@ public class CSharpCompletionProvider : ICompletionProvider
     /// Returns the start index and text of the identifier fragment immediately before the caret,
     /// or (-1, "") when there is none.
     /// </summary>
-    public (int Start, string Word) GetWordAtCaret(string text, int caretPosition)
+    public (int start, string word) GetWordAtCaret(string text, int caretPosition)
     {
         // A caret at 0 or beyond the text gives no word. A caret equal to text.Length is valid and
         // means the end of the text.

@@ -27,7 +27,7 @@ public class GoCompletionProvider : ICompletionProvider
         return char.IsLetterOrDigit(c) || c == '_';
     }
 
-    public (int wordStart, string wordPrefix) GetWordAtCaret(string text, int caretPosition)
+    public (int start, string word) GetWordAtCaret(string text, int caretPosition)
     {
         if (caretPosition <= 0 || caretPosition > text.Length)
             return (-1, "");

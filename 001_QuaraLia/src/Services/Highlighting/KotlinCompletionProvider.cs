@@ -18,7 +18,7 @@ public class KotlinCompletionProvider : ICompletionProvider
     /// <summary>
     /// Example: "val fooBar" with caret 10 scans back to the space at 3 and returns (4, "fooBar").
     /// </summary>
-    public (int start, string text) GetWordAtCaret(string text, int caretPosition)
+    public (int start, string word) GetWordAtCaret(string text, int caretPosition)
     {
         if (caretPosition <= 0 || caretPosition > text.Length)
             return (-1, "");

@@ -17,7 +17,7 @@ public class RustCompletionProvider : ICompletionProvider
     public bool IsIdentifierChar(char c)
         => char.IsLetterOrDigit(c) || c == '_' || c == '!';
 
-    public (int start, string text) GetWordAtCaret(string text, int caretPosition)
+    public (int start, string word) GetWordAtCaret(string text, int caretPosition)
     {
         if (caretPosition <= 0 || caretPosition > text.Length)
             return (-1, "");

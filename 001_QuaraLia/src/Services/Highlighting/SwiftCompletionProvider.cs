@@ -38,7 +38,7 @@ public class SwiftCompletionProvider : ICompletionProvider
         return char.IsLetterOrDigit(c) || c == '_';
     }
 
-    public (int wordStart, string prefix) GetWordAtCaret(string text, int caretPosition)
+    public (int start, string word) GetWordAtCaret(string text, int caretPosition)
     {
         if (caretPosition <= 0 || caretPosition > text.Length)
             return (-1, "");
