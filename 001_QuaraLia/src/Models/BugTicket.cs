@@ -8,6 +8,7 @@ public class BugTicket
 {
     public string Id { get; set; } = "";
     public BugStatus Status { get; set; }
+    public DateTime FoundDate { get; set; }
     public BugEnvironment Environment { get; set; } = new();
     public List<BugFixAttempt> FixAttempts { get; set; } = new();
     public BugCycleDetection? CycleDetection { get; set; }

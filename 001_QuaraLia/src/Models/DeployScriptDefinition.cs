@@ -28,6 +28,8 @@ public class DeployScriptDefinition
 
     /// <summary>True for AI-generated suggestions; false for manual user definitions.</summary>
     public bool AiGenerated { get; set; }
+    public DateTime? LastRunUtc { get; set; }
+    public bool Verified { get; set; }
 }
 
 /// <summary>

@@ -296,18 +296,18 @@ public sealed class FleetStatsFanout : IFleetStatsFanout
             long cc = GetLong(b, "totalCacheCreation");
             // A turnCount that does not fit in an int likewise reads as 0.
             int turns = GetInt(b, "turnCount");
-            // CacheHitTokens is the sum of all four counts. For example, input 100, output 50,
+            // TotalTokens is the sum of all four counts. For example, input 100, output 50,
             // cache read 30 and cache creation 20 give 200.
             rows.Add(new TokenAttributionRow(
-                MachineId: rawKey,
+                GroupLabel: rawKey,
                 IsAttributed: isAttributed,
                 TurnCount: turns,
-                InputTokens: input,
-                OutputTokens: output,
-                CacheReadTokens: cr,
-                CacheCreationTokens: cc,
-                CacheHitTokens: input + output + cr + cc,
-                SourceNodeMachineId: sourceNode));
+                TotalInput: input,
+                TotalOutput: output,
+                TotalCacheRead: cr,
+                TotalCacheCreation: cc,
+                TotalTokens: input + output + cr + cc,
+                SourceNode: sourceNode));
         }
 
         return rows;

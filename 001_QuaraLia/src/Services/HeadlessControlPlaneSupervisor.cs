@@ -189,11 +189,11 @@ public sealed class HeadlessControlPlaneSupervisor : ISharedHeadlessConnection, 
 				}
 				catch
 				{
-					// A throwing connect is retried like a Transient outcome.
-					connect = ConnectOutcome.Transient;
+					// A throwing connect is retried like a NotRunning outcome.
+					connect = ConnectOutcome.NotRunning;
 				}
 
-				if (connect == ConnectOutcome.Success)
+				if (connect == ConnectOutcome.Connected)
 				{
 					bool shutdownRace;
 					lock (_lock)
@@ -358,10 +358,10 @@ public sealed class HeadlessControlPlaneSupervisor : ISharedHeadlessConnection, 
 					}
 					catch
 					{
-						connect = ConnectOutcome.Transient;
+						connect = ConnectOutcome.NotRunning;
 					}
 
-					if (connect == ConnectOutcome.Success)
+					if (connect == ConnectOutcome.Connected)
 					{
 						bool shutdownRace;
 						lock (_lock)

@@ -4,7 +4,7 @@ namespace QuaraLia.Services;
 /// hides) the app — close-X, tray Exit, Ctrl+Q, WM_ENDSESSION, updater handoff,
 /// self-restart — runs through here.
 /// </summary>
-public enum ShutdownGate { BlockedByUpdate, Cancelled, CloseImmediately, MinimizeToTray }
+public enum ShutdownGate { BlockedByUpdate, Cancelled, CloseImmediately, MinimizeToTray, Armed, ArmedAwaitingManagerStop }
 /// <summary>
 /// The answer to closing while work is busy; Cancel keeps the app open.
 /// </summary>

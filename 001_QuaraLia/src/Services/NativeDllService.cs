@@ -379,8 +379,7 @@ public static class NativeDllService
             catch (Exception ex) when (retry == MaxRetries - 1)
             {
                 DiagnosticLogger.Log("NATIVE_DLL_ERROR",
-                    $"Download failed after {MaxRetries} attempts: {url} -> {destPath}",
-                    detail: ex.ToString());
+                    $"Download failed after {MaxRetries} attempts: {url} -> {destPath}\n{ex}");
                 throw new InvalidOperationException(
                     $"Ne mogu da preuzmem native DLL posle {MaxRetries} pokušaja.\n{ex.Message}", ex);
             }

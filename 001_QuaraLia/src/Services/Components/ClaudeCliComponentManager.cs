@@ -1,3 +1,4 @@
+using System.IO;
 namespace QuaraLia.Services.Components;
 
 /// <summary>

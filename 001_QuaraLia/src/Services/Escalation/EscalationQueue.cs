@@ -74,7 +74,7 @@ public sealed class EscalationQueue
         }
         catch (JsonException ex)
         {
-            DiagnosticLogger.LogError("ESCALATION", $"Failed to load queue.json; saves disabled until a successful reload. {ex.Message}");
+            DiagnosticLogger.Log("ESCALATION", $"Failed to load queue.json; saves disabled until a successful reload. {ex.Message}");
             // The previously loaded list is kept in memory.
             _loadFailed = true;
         }

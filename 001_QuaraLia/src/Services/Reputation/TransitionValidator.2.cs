@@ -51,11 +51,11 @@ public static class TransitionValidator
             case TrustProfile.New when targetProfile == TrustProfile.Probationary:
                 return ValidateNewToProbationary(record);
 
-            case TrustProfile.Probationary when targetProfile == TrustProfile.Trusted:
+            case TrustProfile.Probationary when targetProfile == TrustProfile.TrustedExecutor:
                 return ValidateProbationaryToTrusted(record);
 
-            case TrustProfile.Trusted when targetProfile == TrustProfile.Probationary:
-            case TrustProfile.Trusted when targetProfile == TrustProfile.New:
+            case TrustProfile.TrustedExecutor when targetProfile == TrustProfile.Probationary:
+            case TrustProfile.TrustedExecutor when targetProfile == TrustProfile.New:
                 return new TransitionResult(
                     true, null,
                     TransitionApprover.User);
