@@ -13,4 +13,5 @@ public enum TrustProfile
     Probationary,
     TrustedExecutor,
     Disqualified,
+    WorkerL0, WorkerL1, WorkerL2, WorkerRemote, ReadOnly, ExecutorWithSecret,
 }
