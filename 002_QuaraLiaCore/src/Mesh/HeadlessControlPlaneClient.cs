@@ -57,6 +57,11 @@ public sealed class HeadlessControlPlaneClient : IAsyncDisposable, IDisposable
 
     public bool IsConnected => _connected;
 
+    public HeadlessControlPlaneClient()
+        : this(new ClientWebSocketTransport(), DefaultTokenProvider, DefaultUriProvider)
+    {
+    }
+
     internal HeadlessControlPlaneClient(
         IControlPlaneTransport transport,
         Func<string> tokenProvider,
