@@ -608,7 +608,7 @@ public sealed class MeshGitService : IDisposable
         {
             // Releasing the key also happens after a budget overrun, while the abandoned clone is
             // still writing into its own scratch directory.
-            _activeCloneTargets.TryRemove(cloneKey, out _);
+            _activeCloneTargets.TryRemove(cloneKey, out var _);
         }
     }
 

@@ -18,6 +18,8 @@ public sealed record InboxItem(
 {
     private const int PreviewLength = 160;
 
+    public string PreviewText => Preview;
+
     /// <summary>The first line of the text, cut to a short preview with an ellipsis.</summary>
     public static string MakePreview(string? text)
     {

@@ -83,6 +83,20 @@ namespace QuaraLia.Core.Services
             return (branch.Trim(), dirtyCount, unpushedCount);
         }
 
+        /// <summary>
+        /// <see cref="GetStatusAsync"/>'s figures, with null where git could not read them (not a
+        /// repo, a failed status, no upstream to count unpushed commits against).
+        /// </summary>
+        public async Task<(string? Branch, int? DirtyCount, int? UnpushedCount, bool HasUpstream)> GetStatusDetailedAsync(string workingDir)
+        {
+            var branch = await RunGitAsync("rev-parse --abbrev-ref HEAD", workingDir);
+            if (branch == null) return (null, null, null, false);
+            var status = await RunGitAsync("status --porcelain", workingDir);
+            var unpushed = await RunGitAsync("rev-list @{u}..HEAD --count", workingDir);
+            int? ahead = int.TryParse(unpushed?.Trim(), out var n) ? n : null;
+            return (branch.Trim(), status?.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length, ahead, ahead != null);
+        }
+
         // ── Commit operations ────────────────────────────────────────────
 
         public async Task<(bool Success, string Detail)> CommitFilesAsync(
@@ -486,14 +500,14 @@ namespace QuaraLia.Core.Services
 
         // ── Remote sync ──────────────────────────────────────────────────
 
-        /// <summary>Runs `git fetch --all --prune`. Never throws — surfaces stderr in the Detail string.</summary>
-        public async Task<(bool Success, string Detail)> FetchAsync(string workingDir)
+        /// <summary>Runs `git fetch --all --prune` (with `--tags` when asked). Never throws — surfaces stderr in the Detail string.</summary>
+        public async Task<(bool Success, string Detail)> FetchAsync(string workingDir, bool withTags = false)
         {
             if (string.IsNullOrEmpty(workingDir))
                 return (false, "No working directory");
 
             var (exit, _, stderr) = await RunGitFullAsync(
-                new[] { "fetch", "--all", "--prune" },
+                withTags ? new[] { "fetch", "--all", "--prune", "--tags" } : new[] { "fetch", "--all", "--prune" },
                 workingDir, timeoutMs: 60_000);
 
             if (exit == 0)
@@ -519,6 +533,29 @@ namespace QuaraLia.Core.Services
             // Exits non-zero without an upstream, which is reported as 0 incoming.
             return int.TryParse(stdout.Trim(), out var n) ? n : 0;
         }
+
+        /// <summary>Like <see cref="GetIncomingCommitsCountAsync"/>, but null when the count can't be read.</summary>
+        public async Task<int?> TryGetIncomingCommitsCountAsync(string workingDir)
+        {
+            var (exit, stdout, _) = await RunGitFullAsync("rev-list HEAD..@{u} --count", workingDir);
+            return exit == 0 && int.TryParse(stdout.Trim(), out var n) ? n : null;
+        }
+
+        /// <summary>
+        /// Clones <paramref name="remoteUrl"/> (one <paramref name="branch"/> when given) into
+        /// <paramref name="targetPath"/>, run from its parent folder.
+        /// </summary>
+        public Task<(int ExitCode, string Stdout, string Stderr)> CloneAsync(string targetPath, string remoteUrl, string? branch)
+        {
+            var args = new List<string> { "clone" };
+            if (!string.IsNullOrEmpty(branch)) args.AddRange(new[] { "--branch", branch });
+            args.AddRange(new[] { "--", remoteUrl, targetPath });
+            return RunGitFullAsync(args, Path.GetDirectoryName(Path.GetFullPath(targetPath))!, timeoutMs: 1_800_000);
+        }
+
+        /// <summary>Replaces the user-info part of every URL in <paramref name="text"/> (https://user:token@host) with ***.</summary>
+        public static string? RedactUrlCredentials(string? text)
+            => text is null ? null : System.Text.RegularExpressions.Regex.Replace(text, @"(?<=://)[^/\s@]+@", "***@");
 
         /// <summary>
         /// Returns the set of files currently in the unmerged (U flag) state.
@@ -928,7 +965,7 @@ namespace QuaraLia.Core.Services
         /// Autostash protects uncommitted changes during the rebase.
         /// </summary>
         /// <returns>Success, HasConflict (true when pull failed due to rebase conflict), and Detail.</returns>
-        public async Task<(bool Success, bool HasConflict, string Detail)> PullRebaseAsync(string workingDir)
+        public async Task<(bool Success, bool HasConflict, string Detail)> PullRebaseAsync(string workingDir, bool noAutostash = false)
         {
             if (string.IsNullOrEmpty(workingDir))
                 return (false, false, "No working directory");
@@ -942,7 +979,7 @@ namespace QuaraLia.Core.Services
             try
             {
                 var (exit, stdout, stderr) = await RunGitFullAsync(
-                    new[] { "pull", "--rebase", "--autostash" },
+                    new[] { "pull", "--rebase", noAutostash ? "--no-autostash" : "--autostash" },
                     workingDir, timeoutMs: 300_000);
 
                 var combined = (stdout + "\n" + stderr).Trim();
