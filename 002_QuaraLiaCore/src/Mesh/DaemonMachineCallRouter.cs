@@ -14,23 +14,23 @@ namespace QuaraLia.Core.Mesh;
 public sealed class DaemonMachineCallRouter
 {
     private readonly Func<IReadOnlyList<MeshMachineInfo>> _machinesProvider;
-    private readonly Func<string> _selfIdProvider;
+    private readonly Func<string?> _selfIdProvider;
     private readonly Func<string, JsonElement?, CancellationToken, Task<object?>> _localDispatch;
     private readonly Func<string, string, JsonElement?, TimeSpan, CancellationToken, Task<MeshResultFrame>> _remoteSend;
     private readonly Func<(string state, string? lastError)> _linkStateProvider;
 
     public DaemonMachineCallRouter(
-        Func<IReadOnlyList<MeshMachineInfo>> machinesProvider,
-        Func<string> selfIdProvider,
-        Func<string, JsonElement?, CancellationToken, Task<object?>> localDispatch,
-        Func<string, string, JsonElement?, TimeSpan, CancellationToken, Task<MeshResultFrame>> remoteSend,
-        Func<(string state, string? lastError)> linkStateProvider)
+        Func<IReadOnlyList<MeshMachineInfo>> listAccounts,
+        Func<string?> localMachineId,
+        Func<string, JsonElement?, CancellationToken, Task<object?>> sendLocalAsync,
+        Func<string, string, JsonElement?, TimeSpan, CancellationToken, Task<MeshResultFrame>> sendRemoteAsync,
+        Func<(string state, string? lastError)> linkStatus)
     {
-        _machinesProvider = machinesProvider ?? throw new ArgumentNullException(nameof(machinesProvider));
-        _selfIdProvider = selfIdProvider ?? throw new ArgumentNullException(nameof(selfIdProvider));
-        _localDispatch = localDispatch ?? throw new ArgumentNullException(nameof(localDispatch));
-        _remoteSend = remoteSend ?? throw new ArgumentNullException(nameof(remoteSend));
-        _linkStateProvider = linkStateProvider ?? throw new ArgumentNullException(nameof(linkStateProvider));
+        _machinesProvider = listAccounts ?? throw new ArgumentNullException(nameof(listAccounts));
+        _selfIdProvider = localMachineId ?? throw new ArgumentNullException(nameof(localMachineId));
+        _localDispatch = sendLocalAsync ?? throw new ArgumentNullException(nameof(sendLocalAsync));
+        _remoteSend = sendRemoteAsync ?? throw new ArgumentNullException(nameof(sendRemoteAsync));
+        _linkStateProvider = linkStatus ?? throw new ArgumentNullException(nameof(linkStatus));
     }
 
     private static MeshErrorException LinkDown(string linkState, string? lastError, string machineId)
