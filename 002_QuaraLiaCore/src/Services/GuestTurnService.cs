@@ -149,17 +149,17 @@ public sealed class GuestTurnService
                     snapshotLivePredicate: () => Volatile.Read(in snapshotLiveBox.Value),
                     isPathIgnored: isPathIgnored);
                 // The id is derived from link and seq, e.g. link "L1" seq 7 gives
-                // "guest-turn:L1:7". saveChat is false for this turn.
+                // "guest-turn:L1:7".
                 session = new MeshSubChatSession(
-                    id: $"guest-turn:{q.LinkId}:{q.Seq}",
+                    subChatId: $"guest-turn:{q.LinkId}:{q.Seq}",
                     title: "Guest answer turn",
-                    projectDir: projectDir,
+                    workingDirectory: projectDir,
                     backend: backend,
-                    saveChat: false,
-                    sourceChatId: q.ChatId,
-                    nativeSessionId: null,
+                    allowWriteTools: snapshotLive,
+                    parentChatId: q.ChatId,
+                    role: "guest",
                     clock: _clock,
-                    toolPolicy: guestPolicy);
+                    policy: guestPolicy);
                 // Subscribed before Start so a terminal event raised during Start is not missed.
                 session.OnTerminal += _ => terminal.TrySetResult(true);
                 session.Start(wrappedText);
