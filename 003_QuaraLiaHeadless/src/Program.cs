@@ -79,11 +79,13 @@ internal static partial class Program
             return await RunRedeemAsync(config, identity, protector, meshDir, code, configCreated).ConfigureAwait(false);
         }
 
+        using var guardian = TryStartStartupGuardian();
         using var launchTelemetry = MacNodeLaunchTelemetry.CreateIfSupervised(
             OperatingSystem.IsMacOS(), Environment.GetEnvironmentVariable("QUARALIA_UNDER_LAUNCHD"),
             new LaunchHistoryStore(LaunchHistoryStore.DefaultFilePath), HeadlessServer.OwnVersion, Environment.ProcessId);
-        launchTelemetry?.BeginLaunch();
+        var launchId = launchTelemetry?.BeginLaunch() ?? Guid.NewGuid();
         launchTelemetry?.Start();
+        using var rollbackGuardian = TryStartMacNodeRollbackGuardian(launchId, launchTelemetry?.Store);
 
         var pairing = new PairingTokenStore(meshDir, protector);
         var (token, firstRun) = pairing.GetOrCreate();
@@ -93,13 +95,56 @@ internal static partial class Program
 
         var router = new MeshRouter();
         var hub = new MeshEventHub();
+        var claudeExePath = config.ClaudeExePath ?? "claude";
         var history = new ChatHistoryService(protector);
+
+        using var chat = MeshChatService.CreateWithCliOptions(identity, hub,
+            options => new ClaudeCliBackend(
+                options.WorkingDirectory,
+                claudeExePath,
+                options.Model,
+                options.DangerouslySkipPermissions ?? true,
+                options.DisallowedTools,
+                ComposeMainChatSystemPrompt(options),
+                options.AppendSystemPrompt),
+            history);
+        chat.Register(router);
+
+        using var explorer = new MeshExplorerService(chat.TryGetWorkingDirectory);
+        explorer.Register(router);
 
         using var notepad = new MeshNotepadService();
         notepad.Register(router);
 
+        using var kb = new MeshKbService(chat.TryGetWorkingDirectory);
+        kb.Register(router);
+
         using var usage = new MeshUsageService();
         usage.Register(router);
+
+        using var deploy = new MeshDeployService(hub, identity, chat.TryGetWorkingDirectory);
+        deploy.Register(router);
+
+        var backlog = new BacklogService();
+        backlog.Load();
+
+        using var orchestrator = config.TeamPipelineEnabled
+            ? new TeamOrchestratorService(backlog, new GitService()) { SettingsService = new SettingsService() }
+            : null;
+
+        using var snapshot = new MeshSnapshotService(identity, hub, chat, backlog, usage, orchestrator);
+
+        using var subChat = new MeshSubChatService(identity, hub,
+            (workingDirectory, allowWriteTools) => new ClaudeCliBackend(
+                workingDirectory,
+                claudeExePath,
+                model: null,
+                dangerouslySkipPermissions: false,
+                disallowedTools: MeshSubChatSession.CliDisallowedToolsFor(allowWriteTools),
+                systemPrompt: null,
+                appendSystemPrompt: true),
+            new SubChatHistoryService());
+        subChat.Register(router);
 
         using var browser = new MeshBrowserService();
         browser.Register(router);
@@ -113,12 +158,20 @@ internal static partial class Program
         using var mail = new MeshMailService(new MailCommands(new MailCloudClient(cloudAuth), materializeMedia));
         mail.Register(router);
 
+        using var storage = new MeshStorageService(new StorageCommands(new StorageCloudClient(cloudAuth, s3), materializeMedia));
+        storage.Register(router);
+
+        using var llm = TryRegisterLocalLlm(config, router);
+
         var machineTokenStore = new MachineTokenStore(meshDir, protector);
         var capabilities = new AdvertisedCapabilities(Capabilities);
         await using var relay = new RelayLinkController(identity, router, hub, Capabilities, meshDir,
-            machineTokenStore, config, configCreated, onConnected: () => { },
+            machineTokenStore, config, configCreated, onConnected: snapshot.PushNow,
             capabilitiesSource: capabilities, teamPipeline: config.TeamPipelineEnabled);
         relay.RegisterMethods(router);
+
+        await using var clientLink = new ClientLinkController(meshDir, machineTokenStore);
+        new MachineCallController(clientLink, router).RegisterMethods(router);
 
         var installerLaunchGate = new InstallerLaunchCoordinator();
         var bannedStore = new NodeBannedVersionsStore();
@@ -134,6 +187,7 @@ internal static partial class Program
             nodeVersion: HeadlessServer.OwnVersion,
             metricsCollector: MachineMetricsCollectorFactory.Create(),
             metricsDiskPath: meshDir,
+            activitySource: new DaemonMachineActivitySource(identity, chat.SnapshotLiveActivity),
             capabilitiesProvider: () => capabilities.Current,
             selfRotate: relay.RotateTokenAsync);
 
@@ -166,6 +220,13 @@ internal static partial class Program
             : $"pairing:   token already minted ({pairing.FilePath})");
 
         relay.StartFromConfigIfEnrolled();
+        clientLink.StartFromConfigIfEnrolled();
+
+        using var liveness = TryStartDaemonLivenessGuard(
+            server, () => relay.Link?.Status == RelayLinkStatus.Connected, meshDir);
+        if (liveness is not null)
+            launchTelemetry?.AttachServiceConfirmedSignal(() => liveness.ServiceConfirmed == true);
+        using var autoUpdate = TryStartMacNodeAutoUpdate(chat, orchestrator, installerLaunchGate);
 
         var machineToken = machineTokenStore.Load();
         var enrollment = RelayEnrollment.LoadOrNull(meshDir);

@@ -53,11 +53,18 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
 
     /// <summary>Each registered service answers one of its commands once the connection is paired.</summary>
     [Theory]
+    [InlineData("chat.listSessions")]
+    [InlineData("subchat.list")]
+    [InlineData("explorer.getTree")]
     [InlineData("notepad.list")]
+    [InlineData("kb.list")]
     [InlineData("browser.status")]
     [InlineData("usage.get")]
+    [InlineData("deploy.listScripts")]
     [InlineData("mail.address")]
+    [InlineData("storage.usage")]
     [InlineData("machine.relayStatus")]
+    [InlineData("machine.list")]
     public async Task RegisteredService_AnswersItsCommand(string method)
     {
         using var socket = await _daemon.ConnectAsync();
