@@ -40,6 +40,16 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
     }
 
     [Fact]
+    public void SecondDaemon_OnTheSamePort_SaysSo_AndExitsNonZero()
+    {
+        using var second = DaemonProcess.Start(_daemon.Root);
+        var output = second.StandardOutput.ReadToEnd();
+        Assert.True(second.WaitForExit(60_000));
+        Assert.Equal(1, second.ExitCode);
+        Assert.Contains($"Port {_daemon.Port} is already in use", output);
+    }
+
+    [Fact]
     public async Task Authenticate_WithWrongToken_IsRefused()
     {
         using var socket = await _daemon.ConnectAsync();
