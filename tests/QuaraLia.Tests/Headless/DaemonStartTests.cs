@@ -40,6 +40,16 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
     }
 
     [Fact]
+    public void SecondDaemon_OnTheSamePort_SaysSo_AndExitsNonZero()
+    {
+        using var second = DaemonProcess.Start(_daemon.Root);
+        var output = second.StandardOutput.ReadToEnd();
+        Assert.True(second.WaitForExit(60_000));
+        Assert.Equal(1, second.ExitCode);
+        Assert.Contains($"Port {_daemon.Port} is already in use", output);
+    }
+
+    [Fact]
     public async Task Authenticate_WithWrongToken_IsRefused()
     {
         using var socket = await _daemon.ConnectAsync();
@@ -53,11 +63,18 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
 
     /// <summary>Each registered service answers one of its commands once the connection is paired.</summary>
     [Theory]
+    [InlineData("chat.listSessions")]
+    [InlineData("subchat.list")]
+    [InlineData("explorer.getTree")]
     [InlineData("notepad.list")]
+    [InlineData("kb.list")]
     [InlineData("browser.status")]
     [InlineData("usage.get")]
+    [InlineData("deploy.listScripts")]
     [InlineData("mail.address")]
+    [InlineData("storage.usage")]
     [InlineData("machine.relayStatus")]
+    [InlineData("machine.list")]
     public async Task RegisteredService_AnswersItsCommand(string method)
     {
         using var socket = await _daemon.ConnectAsync();
