@@ -1,7 +1,5 @@
 namespace QuaraLia.Services;
 
-public enum MaintenanceActionType { Merge, Create, Delete }
-
 /// <summary>
 /// Which of the two case ids a Merge, Create or Delete uses is not fixed by this record.
 /// </summary>

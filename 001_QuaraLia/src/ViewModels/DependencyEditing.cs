@@ -8,12 +8,6 @@ using QuaraLia.Core.Services;
 namespace QuaraLia.ViewModels;
 
 /// <summary>
-/// One switchable top-level feature in the editor. Together with the title and status shown
-/// alongside it, the id is what lets the person tell two look-alike switches apart.
-/// </summary>
-public readonly record struct DependencyCandidate(string FeatureId, string Title, string StatusLabel, bool IsInitiallyOn);
-
-/// <summary>
 /// The outcome the editor announces for a change it asked for. <see cref="Success"/> false
 /// carries the reason nothing changed and the features involved.
 /// </summary>
