@@ -321,7 +321,7 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
         // Only entries of kind UserChat count, which means only chats with a Processing turn. A
         // chat that is only awaiting an answer gets its false edge here.
         foreach (var e in ComputeActivityEntries())
-            if (e.Kind == ProjectActivityKind.UserChat && !string.IsNullOrEmpty(e.ChatId))
+            if (e.Kind == ProjectActivityKind.MainChat && !string.IsNullOrEmpty(e.ChatId))
                 ids.Add(e.ChatId!);
         // Add returns false for an id fed earlier, so each chat gets exactly one true edge per
         // processing run.
@@ -407,11 +407,11 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
                         chat.CliService.IsProcessRunning))
                     {
                         case SessionBusyKind.Processing:
-                            items.Add(new ActivityItem(ActivityKind.UserChat, name,
+                            items.Add(new ActivityItem(ActivityKind.Chat, name,
                                 meshSessionId, meshSessionHost));
                             break;
                         case SessionBusyKind.AwaitingAnswer:
-                            awaiting.Add(new ActivityItem(ActivityKind.AwaitingAnswer, name,
+                            awaiting.Add(new ActivityItem(ActivityKind.PendingQuestion, name,
                                 meshSessionId, meshSessionHost));
                             break;
                     }
@@ -440,10 +440,10 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
         foreach (var o in orchestrators)
             foreach (var (state, featureId) in o.GetWorkerActivity())
                 if (state == OrchestratorState.Running && !string.IsNullOrEmpty(featureId))
-                    items.Add(new ActivityItem(ActivityKind.Team, ResolveTeamLabel(featureId)));
+                    items.Add(new ActivityItem(ActivityKind.TeamPhase, ResolveTeamLabel(featureId)));
         foreach (var (review, _) in reviews)
             if (review.IsRunning)
-                items.Add(new ActivityItem(ActivityKind.Review, "Code review"));
+                items.Add(new ActivityItem(ActivityKind.ProjectReview, "Code review"));
         // Planning and discussion ids both become Planning rows. An id in both lists yields two
         // rows.
         foreach (var p in planners)
@@ -463,7 +463,7 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
         if (cognit is not null)
             foreach (var call in cognit.GetActive())
                 if (!string.Equals(call.Role, "changelog", StringComparison.Ordinal))
-                    items.Add(new ActivityItem(ActivityKind.LlmProcessing,
+                    items.Add(new ActivityItem(ActivityKind.Cognit,
                         CognitActivityTracker.Describe(call, cognit.MachineNameResolver))
                     { FellBackToClaude = call.FellBackToClaude });
         var background = _background;
@@ -517,10 +517,10 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
                         ResolveTeamLabel(ticketRef), null, projectPath ?? string.Empty, null, null, ticketRef));
         foreach (var (review, path) in reviews)
             if (review.IsRunning)
-                entries.Add(new ActivityEntry(ProjectActivityKind.Review, "Code review", null, path));
+                entries.Add(new ActivityEntry(ProjectActivityKind.ProjectReview, "Code review", null, path));
         if (_background is not null)
             foreach (var a in _background.Activities)
-                entries.Add(new ActivityEntry(ProjectActivityKind.Background, a.Description, a.StartedAtUtc, string.Empty, a.ChatId));
+                entries.Add(new ActivityEntry(ProjectActivityKind.BackgroundActivity, a.Description, a.StartedAtUtc, string.Empty, a.ChatId));
         // Planning and discussion chats project into entries via
         // PlanningActivityProjection; the title is the feature title and the
         // project path is resolved from the backlog rows.
@@ -576,8 +576,8 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
     // The processing-vs-awaiting axis projected onto the entry kind.
     internal static ProjectActivityKind? MapSessionKind(SessionBusyKind busy) => busy switch
     {
-        SessionBusyKind.Processing => ProjectActivityKind.UserChat,
-        SessionBusyKind.AwaitingAnswer => ProjectActivityKind.AwaitingAnswer,
+        SessionBusyKind.Processing => ProjectActivityKind.MainChat,
+        SessionBusyKind.AwaitingAnswer => ProjectActivityKind.PendingQuestion,
         _ => null,
     };
 
@@ -591,18 +591,17 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
     }
 
     /// <summary>
-    /// Review rows always read "Code review", whatever the label. Kinds not listed, UserChat and
+    /// Review rows always read "Code review", whatever the label. Kinds not listed, Chat and
     /// SubChat among them, show the bare label.
     /// </summary>
     public static string ProjectBusyName(ActivityItem item) => item.Kind switch
     {
-        ActivityKind.AwaitingAnswer => $"Awaiting answer: {item.Label}",
-        ActivityKind.Team => $"Team: {item.Label}",
-        ActivityKind.Review => "Code review",
+        ActivityKind.PendingQuestion => $"Awaiting answer: {item.Label}",
+        ActivityKind.TeamPhase => $"Team: {item.Label}",
+        ActivityKind.ProjectReview => "Code review",
         // item.Label is the feature title (ResolveTeamLabel), not the raw id.
         ActivityKind.Planning => $"Planning: {item.Label}",
-        ActivityKind.LlmProcessing => item.Label,
-        ActivityKind.Workflow => item.Label,
+        ActivityKind.Cognit => item.Label,
         _ => item.Label,
     };
 

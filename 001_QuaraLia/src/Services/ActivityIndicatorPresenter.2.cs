@@ -16,14 +16,14 @@ public static partial class ActivityIndicatorPresenter
     public static string ActivityKindLabel(ActivityKind kind) => kind switch
     {
         ActivityKind.Chat => "Chat",
-        ActivityKind.AwaitingAnswer => "Awaiting answer",
+        ActivityKind.PendingQuestion => "Awaiting answer",
         ActivityKind.SubChat => "Sub-chat",
         ActivityKind.TeamPhase => "Team phase",
-        ActivityKind.CodeReview => "Code review",
+        ActivityKind.ProjectReview => "Code review",
         ActivityKind.Background => "Background",
         ActivityKind.Planning => "Planning",
         ActivityKind.CommitMessage => "Commit message",
-        ActivityKind.Cognits => "Cognits",
+        ActivityKind.Cognit => "Cognits",
         ActivityKind.Compaction => "Chat compaction",
         _ => kind.ToString(),
     };
