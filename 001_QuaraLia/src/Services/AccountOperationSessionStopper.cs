@@ -22,7 +22,7 @@ public static class AccountOperationSessionStopper
                 var sub2 = sub.ActiveSession;
                 if (sub2 is null)
                     continue;
-                sub2.Messages.Add(new MessageViewModel(Core.Models.MessageRole.system, notice));
+                sub2.Messages.Add(new MessageViewModel(Core.Models.MessageRole.System, notice));
                 sub.Interrupt(notice);
                 sub2.Stop();
             }

@@ -421,7 +421,7 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
             items.AddRange(awaiting);
             foreach (var sub in _tabHost.GlobalSubChatItems)
                 if (sub.IsRunning)
-                    items.Add(new ActivityItem(ActivityKind.SubChat, sub.Title));
+                    items.Add(new ActivityItem(ActivityKind.SubChat, sub.Title, null, null));
         }
         List<TeamOrchestratorService> orchestrators;
         List<(ProjectReviewService, string)> reviews;
@@ -440,36 +440,36 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
         foreach (var o in orchestrators)
             foreach (var (state, featureId) in o.GetWorkerActivity())
                 if (state == OrchestratorState.Running && !string.IsNullOrEmpty(featureId))
-                    items.Add(new ActivityItem(ActivityKind.TeamPhase, ResolveTeamLabel(featureId)));
+                    items.Add(new ActivityItem(ActivityKind.TeamPhase, ResolveTeamLabel(featureId), null, null));
         foreach (var (review, _) in reviews)
             if (review.IsRunning)
-                items.Add(new ActivityItem(ActivityKind.ProjectReview, "Code review"));
+                items.Add(new ActivityItem(ActivityKind.ProjectReview, "Code review", null, null));
         // Planning and discussion ids both become Planning rows. An id in both lists yields two
         // rows.
         foreach (var p in planners)
         {
             foreach (var id in p.PlanningFeatureIds)
-                items.Add(new ActivityItem(ActivityKind.Planning, ResolveTeamLabel(id)));
+                items.Add(new ActivityItem(ActivityKind.Planning, ResolveTeamLabel(id), null, null));
             foreach (var id in p.DiscussionFeatureIds)
-                items.Add(new ActivityItem(ActivityKind.Planning, ResolveTeamLabel(id)));
+                items.Add(new ActivityItem(ActivityKind.Planning, ResolveTeamLabel(id), null, null));
         }
         // The volatile field is read once, so the null check and the scan use the same tracker
         // even if it is replaced concurrently.
         var commitMsg = _commitMsg;
         if (commitMsg is not null)
             foreach (var label in commitMsg.SnapshotLabels())
-                items.Add(new ActivityItem(ActivityKind.CommitMessage, label));
+                items.Add(new ActivityItem(ActivityKind.CommitMessage, label, null, null));
         var cognit = _cognit;
         if (cognit is not null)
             foreach (var call in cognit.GetActive())
                 if (!string.Equals(call.Role, "changelog", StringComparison.Ordinal))
                     items.Add(new ActivityItem(ActivityKind.Cognit,
-                        CognitActivityTracker.Describe(call, cognit.MachineNameResolver))
+                        CognitActivityTracker.Describe(call, cognit.MachineNameResolver), null, null)
                     { FellBackToClaude = call.FellBackToClaude });
         var background = _background;
         if (background is not null)
             foreach (var a in background.Activities)
-                items.Add(new ActivityItem(a.Kind, a.Description));
+                items.Add(new ActivityItem(a.Kind, a.Description, null, null));
         return items;
     }
 
@@ -492,12 +492,12 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
                 // Path precedence is the chat's working directory, then the tab's project path,
                 // then empty.
                 var path = chat.WorkingDirectory ?? tab.ProjectPath ?? string.Empty;
-                entries.Add(new ActivityEntry(kind.Value, name, null, path, chat.CurrentChatId));
+                entries.Add(new ActivityEntry(kind.Value, name, null, path, chat.CurrentChatId, null, null));
             }
         foreach (var sub in _tabHost.GlobalSubChatItems)
             if (sub.IsRunning)
                 entries.Add(new ActivityEntry(ProjectActivityKind.SubChat, sub.Title,
-                    sub.StartTime, ResolveSubChatProjectPath(sub.ProjectName), sub.Id, sub.Role));
+                    sub.StartTime, ResolveSubChatProjectPath(sub.ProjectName), sub.Id, sub.Role, null));
         List<TeamOrchestratorService> orchestrators;
         List<(ProjectReviewService, string)> reviews;
         List<IPlanningActivitySource> planners;
@@ -517,10 +517,10 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
                         ResolveTeamLabel(ticketRef), null, projectPath ?? string.Empty, null, null, ticketRef));
         foreach (var (review, path) in reviews)
             if (review.IsRunning)
-                entries.Add(new ActivityEntry(ProjectActivityKind.ProjectReview, "Code review", null, path));
+                entries.Add(new ActivityEntry(ProjectActivityKind.ProjectReview, "Code review", null, path, null, null, null));
         if (_background is not null)
             foreach (var a in _background.Activities)
-                entries.Add(new ActivityEntry(ProjectActivityKind.BackgroundActivity, a.Description, a.StartedAtUtc, string.Empty, a.ChatId));
+                entries.Add(new ActivityEntry(ProjectActivityKind.BackgroundActivity, a.Description, a.StartedAtUtc, string.Empty, a.ChatId, null, null));
         // Planning and discussion chats project into entries via
         // PlanningActivityProjection; the title is the feature title and the
         // project path is resolved from the backlog rows.

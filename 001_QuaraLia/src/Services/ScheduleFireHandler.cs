@@ -137,7 +137,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             if (entry.Mode == ScheduleMode.IfIdle)
             {
                 _svc.RecordSkip(entry, "No active chat session");
-                _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                 return Task.CompletedTask;
             }
             throw new InvalidOperationException("No active chat session");
@@ -149,7 +149,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             if (entry.Mode == ScheduleMode.IfIdle)
             {
                 _svc.RecordSkip(entry, "Sub-chat service not available");
-                _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                 return Task.CompletedTask;
             }
             throw new InvalidOperationException("Sub-chat service not available");
@@ -174,7 +174,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             if (entry.Mode == ScheduleMode.IfIdle)
             {
                 _svc.RecordSkip(entry, "Delegation session failed to start");
-                _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                 return Task.CompletedTask;
             }
             throw new InvalidOperationException("Delegation session failed to start");
@@ -238,7 +238,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                 tabHost.UpdateGlobalSubChatHeader();
                 ScheduleItemDismiss(tabHost, item);
                 _svc.RecordEscalationComplete(entry);
-                _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                 return;
             }
 
@@ -250,7 +250,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             DisposeSession();
             tabHost.UpdateGlobalSubChatHeader();
             ScheduleItemDismiss(tabHost, item);
-            _svc.CompleteFire(entry, expectedGeneration, advance: true);
+            _svc.CompleteFire(entry, expectedGeneration, repeated: true);
         });
 
         session.OnError += error => _ui.Post(() =>
@@ -263,7 +263,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             if (entry.Mode == ScheduleMode.IfIdle)
             {
                 _svc.RecordSkip(entry, error);
-                _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: true);
             }
             else
             {
@@ -281,7 +281,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             if (entry.Mode == ScheduleMode.IfIdle)
             {
                 _svc.RecordSkip(entry, "Authentication expired");
-                _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: true);
             }
             else
             {
@@ -321,7 +321,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             tabHost.UpdateGlobalSubChatHeader();
             ScheduleItemDismiss(tabHost, item);
             // Unlike normal completion, a stop completes the fire with advance: false.
-            _svc.CompleteFire(entry, expectedGeneration, advance: false);
+            _svc.CompleteFire(entry, expectedGeneration, repeated: false);
         });
 
         // Every terminal handler above unregisters this cancel action, so it stays registered only
@@ -355,7 +355,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                     if (entry.Mode == ScheduleMode.IfIdle)
                     {
                         _svc.RecordSkip(entry, "Bound session is busy");
-                        _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                        _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                         return;
                     }
                     throw new InvalidOperationException("Bound session is busy processing another message");
@@ -370,7 +370,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                     {
                         _svc.UnregisterCancelAction(entry.Id);
                         UnhookBoundSession();
-                        _svc.CompleteFire(entry, expectedGeneration, advance: false);
+                        _svc.CompleteFire(entry, expectedGeneration, repeated: false);
                     });
                 }
 
@@ -383,7 +383,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                         if (entry.Mode == ScheduleMode.IfIdle)
                         {
                             _svc.RecordSkip(entry, error);
-                            _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                            _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                         }
                         else
                         {
@@ -401,7 +401,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                         if (entry.Mode == ScheduleMode.IfIdle)
                         {
                             _svc.RecordSkip(entry, "Authentication expired");
-                            _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                            _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                         }
                         else
                         {
@@ -456,7 +456,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             if (entry.Mode == ScheduleMode.IfIdle)
             {
                 _svc.RecordSkip(entry, "Failed to create new chat tab");
-                _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                 return;
             }
             throw new InvalidOperationException("Failed to create new chat tab");
@@ -472,7 +472,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                 // failed send, so a chat that was created stays attached to the entry.
                 var chatId = newSession.CurrentChatId;
                 if (chatId != null) _svc.SetBoundChatId(entry, chatId);
-                _svc.CompleteFire(entry, expectedGeneration, advance: false);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: false);
             });
         }
 
@@ -487,7 +487,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                 if (entry.Mode == ScheduleMode.IfIdle)
                 {
                     _svc.RecordSkip(entry, error);
-                    _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                    _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                 }
                 else
                 {
@@ -507,7 +507,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                 if (entry.Mode == ScheduleMode.IfIdle)
                 {
                     _svc.RecordSkip(entry, "Authentication expired");
-                    _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                    _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                 }
                 else
                 {
@@ -560,7 +560,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             if (entry.Mode == ScheduleMode.IfIdle)
             {
                 _svc.RecordSkip(entry, "Target session not found");
-                _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: true);
             }
             else
             {
@@ -577,7 +577,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             {
                 case BusyTargetAction.SkipRecurring:
                     _svc.RecordSkip(entry, "Target session is busy");
-                    _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                    _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                     return;
                 case BusyTargetAction.RequeueForRetry:
                     // Requeued fires return without CompleteFire, because the retry handles this
@@ -595,7 +595,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             {
                 _svc.UnregisterCancelAction(entry.Id);
                 UnhookChatIdSession();
-                _svc.CompleteFire(entry, expectedGeneration, advance: false);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: false);
             });
         }
 
@@ -608,7 +608,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                 if (entry.Mode == ScheduleMode.IfIdle)
                 {
                     _svc.RecordSkip(entry, error);
-                    _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                    _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                 }
                 else
                 {
@@ -626,7 +626,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                 if (entry.Mode == ScheduleMode.IfIdle)
                 {
                     _svc.RecordSkip(entry, "Authentication expired");
-                    _svc.CompleteFire(entry, expectedGeneration, advance: true);
+                    _svc.CompleteFire(entry, expectedGeneration, repeated: true);
                 }
                 else
                 {

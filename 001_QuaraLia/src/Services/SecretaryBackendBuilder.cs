@@ -1,3 +1,4 @@
+using System.IO;
 using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
@@ -239,14 +240,12 @@ public sealed class SecretaryBackendBuilder
                 spec.Llm!, spec.Tools, MaxIterations, spec.Cognit.Temperature, spec.Cognit.MaxTokens);
         }
 
-        // Arguments are positional. SecretaryRole goes last, so the subprocess runs under the same
-        // role name the assignment was resolved from.
+        // Arguments are positional.
         return InProcessCliBackendFactory.Create(
             spec.WorkingDir, spec.ClaudeExePath,
             null,
             false, null,
             spec.SystemPrompt,
-            true,
-            SecretaryRole);
+            true);
     }
 }

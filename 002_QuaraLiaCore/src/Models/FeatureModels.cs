@@ -19,12 +19,12 @@ public enum FeatureOutcome { CleanSuccess, ReviewCapReached, PartiallyFailed, Ca
 public enum TaskStatus { Draft, Active, Testing, Done, Abandoned }
 
 public enum ScheduleKind { Prompt, Script }
-public enum ScheduleMode { OneShot, Recurring }
+public enum ScheduleMode { OneShot, Recurring, IfIdle }
 public enum ScheduleStatus { Scheduled, Running, Completed, Cancelled, Failed, Disabled }
 public enum ScheduleTarget { SubChat, NewChat, ChatId }
 
-public enum SubChatItemType { Script, Review, Investigation, UserTask, Test }
-public enum SubChatItemStatus { Running, Completed, Failed, Interrupted }
+public enum SubChatItemType { Script, Review, Investigation, UserTask, Test, Schedule, Execution }
+public enum SubChatItemStatus { Running, Completed, Failed, Interrupted, Stopped }
 
 public enum TeamRole { Planner, Developer, Reviewer }
 
@@ -39,7 +39,8 @@ public enum TokenUsageRecordType
     TeamPlan,           // planner session tokens
     TeamReview,         // reviewer session tokens
     SubChatGeneric,     // sub_chat_generic_sessions (FEAT_TODO chat AI)
-    RoleCall            // calls LlmRoleRouter routes to a cognit
+    RoleCall,           // calls LlmRoleRouter routes to a cognit
+    ScheduleInvocation, Delegation
 }
 
 public enum OnboardingStatus { None, InProgress, Completed, Skipped }

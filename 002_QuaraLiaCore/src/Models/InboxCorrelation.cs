@@ -11,7 +11,7 @@ public sealed record InboxCorrelation(
     InboxSourceKind SourceKind,
     string? FeatureId,
     string? EscalationSessionId,
-    string? QuestionId)
+    string? QuestionId = null)
 {
     /// <summary>A stable id for one question: the head of the SHA-256 of its anchor (feature or session id) and its text.</summary>
     public static string MakeQuestionId(string? anchorId, string? question)

@@ -4,5 +4,6 @@ public enum InboxSourceKind
 {
     TeamQuestion,
     Escalation,
-    SubChatCompletion
+    SubChatCompletion,
+    Chat
 }

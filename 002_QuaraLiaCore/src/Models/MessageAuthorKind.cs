@@ -4,5 +4,6 @@ public enum MessageAuthorKind
 {
     Owner,
     Secretary,
-    Guest
+    Guest,
+    GuestQuestion
 }

@@ -66,6 +66,16 @@ public class ScheduleService : IDisposable
     private ScheduleEntry FindLocked(string id) =>
         _entries.FirstOrDefault(e => e.Id == id) ?? throw new KeyNotFoundException($"Schedule '{id}' not found");
 
+    /// <summary>One activity row per script schedule whose run is in progress.</summary>
+    public IEnumerable<ActivityEntry> GetActiveScriptRuns()
+    {
+        lock (_lock) return _entries
+            .Where(e => e.Kind == ScheduleKind.Script && e.Status == ScheduleStatus.Running)
+            .Select(e => new ActivityEntry(ProjectActivityKind.ScheduledRun, e.Alias ?? e.Command ?? e.Id, e.LastFireAt,
+                e.CommandWorkingDirectory ?? e.WorkingDirectory ?? string.Empty, e.CreatedByChatId, null, null))
+            .ToList();
+    }
+
     /// <summary>Copies of the schedules (only those one chat created, when given), soonest first.</summary>
     public List<ScheduleEntry> List(string? createdByChatId = null)
     {
