@@ -4,5 +4,8 @@ namespace QuaraLia.Services;
 public enum MiniDumpOutcome
 {
     Written,
-    PreflightFailure
+    /// <summary>Nothing was written: the folder or file could not be made, or dumps are not possible here.</summary>
+    PreflightFailure,
+    /// <summary>The native dump call ran and failed.</summary>
+    Failed
 }

@@ -130,7 +130,7 @@ public sealed class UiHangWatchdog
 
         _modalMonitor = new ModalBlockMonitor(
             threshold: TimeSpan.FromSeconds(modalSeconds),
-            conversionThreshold: 5);
+            stillBlockingUpdateEveryNPolls: 5);
         _nonPumpingMonitor = new NonPumpingStallMonitor(
             conversionThreshold: 5);
 
@@ -577,7 +577,7 @@ public sealed class UiHangWatchdog
             long privateMb;
             try
             {
-                privateMb = _privateBytesProbe();
+                privateMb = _privateBytesProbe() / (1024 * 1024);
             }
             catch (Exception probeEx)
             {
