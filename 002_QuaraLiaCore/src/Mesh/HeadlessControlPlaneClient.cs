@@ -57,10 +57,7 @@ public sealed class HeadlessControlPlaneClient : IAsyncDisposable, IDisposable
 
     public bool IsConnected => _connected;
 
-    public HeadlessControlPlaneClient()
-        : this(new ClientWebSocketTransport(), DefaultTokenProvider, DefaultUriProvider)
-    {
-    }
+    public HeadlessControlPlaneClient() : this(new ClientWebSocketTransport(), DefaultTokenProvider, DefaultUriProvider) { }
 
     internal HeadlessControlPlaneClient(
         IControlPlaneTransport transport,
