@@ -555,7 +555,7 @@ namespace QuaraLia.Core.Services
 
         /// <summary>Replaces the user-info part of every URL in <paramref name="text"/> (https://user:token@host) with ***.</summary>
         public static string? RedactUrlCredentials(string? text)
-            => text is null ? null : System.Text.RegularExpressions.Regex.Replace(text, @"(?<=://)[^/\s@]+@", "***@");
+            => text is null ? null : System.Text.RegularExpressions.Regex.Replace(text, @"(?<=://)[^/\s]+@", "***@");
 
         /// <summary>
         /// Returns the set of files currently in the unmerged (U flag) state.
