@@ -114,13 +114,13 @@ namespace QuaraLia.Converters
 
             return t switch
             {
-                ThinkingEventType.Start    => "●",
-                ThinkingEventType.Step     => "├",
-                ThinkingEventType.Error    => "✗",
-                ThinkingEventType.Analysis => "◆",
-                ThinkingEventType.Complete => "✓",
-                ThinkingEventType.Warning  => "▲",
-                ThinkingEventType.Enriched => "★",
+                ThinkingEventType.CaseLoaded => "●",
+                ThinkingEventType.CaseConsidered => "├",
+                ThinkingEventType.CaseRejected => "✗",
+                ThinkingEventType.CaseApplied => "◆",
+                ThinkingEventType.CaseSucceeded => "✓",
+                ThinkingEventType.CaseMissed => "▲",
+                ThinkingEventType.CaseCreated => "★",
                 _                          => "?",
             };
         }
@@ -168,19 +168,19 @@ namespace QuaraLia.Converters
 
         public object Convert(object value, Type targetType, object? parameter, CultureInfo culture)
         {
-            // Unknown or missing types share the Step gray rather than failing.
+            // Unknown or missing types share the CaseConsidered gray rather than failing.
             if (value is not ThinkingEventType t)
                 return GrayBrush;
 
             return t switch
             {
-                ThinkingEventType.Start    => TealBrush,
-                ThinkingEventType.Step     => GrayBrush,
-                ThinkingEventType.Error    => DimRedBrush,
-                ThinkingEventType.Analysis => BlueBrush,
-                ThinkingEventType.Complete => GreenBrush,
-                ThinkingEventType.Warning  => AmberBrush,
-                ThinkingEventType.Enriched => MauveBrush,
+                ThinkingEventType.CaseLoaded => TealBrush,
+                ThinkingEventType.CaseConsidered => GrayBrush,
+                ThinkingEventType.CaseRejected => DimRedBrush,
+                ThinkingEventType.CaseApplied => BlueBrush,
+                ThinkingEventType.CaseSucceeded => GreenBrush,
+                ThinkingEventType.CaseMissed => AmberBrush,
+                ThinkingEventType.CaseCreated => MauveBrush,
                 _                          => GrayBrush,
             };
         }

@@ -8,12 +8,6 @@ using QuaraLia.Core.Services;
 namespace QuaraLia.ViewModels;
 
 /// <summary>
-/// One switchable top-level feature in the editor. Together with the title and status shown
-/// alongside it, the id is what lets the person tell two look-alike switches apart.
-/// </summary>
-public readonly record struct DependencyCandidate(string FeatureId, string Title, string StatusLabel, bool IsInitiallyOn);
-
-/// <summary>
 /// The outcome the editor announces for a change it asked for. <see cref="Success"/> false
 /// carries the reason nothing changed and the features involved.
 /// </summary>
@@ -88,9 +82,9 @@ public static class DependencyEditing
     {
         FeatureStatus.Planning => "Planning",
         FeatureStatus.PlanningFailed => "Planning failed",
-        FeatureStatus.AwaitingInput => "Awaiting input",
+        FeatureStatus.AwaitingUser => "Awaiting input",
         FeatureStatus.PlanReady => "Plan ready",
-        FeatureStatus.Backlog => "Backlog",
+        FeatureStatus.PlanApproved => "Plan approved",
         FeatureStatus.Queued => "Queued",
         FeatureStatus.InProgress => "In progress",
         FeatureStatus.Done => "Done",
