@@ -82,9 +82,9 @@ public static class DependencyEditing
     {
         FeatureStatus.Planning => "Planning",
         FeatureStatus.PlanningFailed => "Planning failed",
-        FeatureStatus.AwaitingInput => "Awaiting input",
+        FeatureStatus.AwaitingUser => "Awaiting input",
         FeatureStatus.PlanReady => "Plan ready",
-        FeatureStatus.Backlog => "Backlog",
+        FeatureStatus.PlanApproved => "Plan approved",
         FeatureStatus.Queued => "Queued",
         FeatureStatus.InProgress => "In progress",
         FeatureStatus.Done => "Done",
