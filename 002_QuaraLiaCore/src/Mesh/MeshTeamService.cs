@@ -306,7 +306,7 @@ public sealed class MeshTeamService : IDisposable
             throw new MeshErrorException("INVALID_PARAMS", "backlog.restorePrunedSidecar requires a 'stamp' (yyyyMMdd).");
         // This rejects any stamp that is not an actual calendar day in yyyyMMdd, not only strings
         // of the wrong length.
-        if (!DateTime.TryParseExact(stamp, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
+        if (!DateTime.TryParseExact(stamp, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var _))
             throw new MeshErrorException("INVALID_PARAMS", $"'stamp' must be an 8-digit yyyyMMdd day (got '{stamp}').");
         var force = OptionalBool(command.Params, "force") ?? false;
         var result = _backlog.RestorePrunedSidecar(stamp, _clock(), _archiveRetentionDays(),
@@ -405,8 +405,8 @@ public sealed class MeshTeamService : IDisposable
         // The decision is made first and then overridden for backlogOnly, so a parked task always
         // reports willAutoStart=false whatever the orchestrator state is.
         var (willAutoStart, reason) = PipeApiServer.DecideAutoStart(
-            orchestratorState, orchestratorRunning, orchestratorAvailable, dryRun: false,
-            planningAvailable: true);
+            orchestratorState, orchestratorRunning, orchestratorAvailable, inlinePlanningStarted: false,
+            externalPickupPossible: true);
         if (backlogOnly)
         {
             willAutoStart = false;
