@@ -527,7 +527,7 @@ public sealed partial class PipeApiServer : IDisposable
     }
 
     /// <summary>
-    /// Loads the record snapshot for stats.by_machine / stats.by_account.
+    /// Loads the record snapshot for stats.byMachine / stats.byAccount.
     /// Uses the range loader when both bounds are given; otherwise loads all
     /// records and applies whichever bound was supplied.
     /// </summary>
@@ -548,7 +548,7 @@ public sealed partial class PipeApiServer : IDisposable
         return filtered;
     }
 
-    /// <summary>stats.by_machine: per-machine aggregation.</summary>
+    /// <summary>stats.byMachine: per-machine aggregation.</summary>
     internal Task<object?> HandleStatsByMachine(JsonElement p)
     {
         var stats = _tokenUsageStats ?? throw new InvalidOperationException("TokenUsageStatsService not available");
@@ -562,7 +562,7 @@ public sealed partial class PipeApiServer : IDisposable
         return Task.FromResult<object?>(new { summaries, currentMachineId });
     }
 
-    /// <summary>stats.by_account: per-account aggregation.</summary>
+    /// <summary>stats.byAccount: per-account aggregation.</summary>
     internal Task<object?> HandleStatsByAccount(JsonElement p)
     {
         var stats = _tokenUsageStats ?? throw new InvalidOperationException("TokenUsageStatsService not available");
