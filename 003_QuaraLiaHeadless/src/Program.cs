@@ -119,6 +119,9 @@ internal static partial class Program
         using var kb = new MeshKbService(chat.TryGetWorkingDirectory);
         kb.Register(router);
 
+        using var settings = new MeshSettingsService();
+        settings.Register(router);
+
         using var usage = new MeshUsageService();
         usage.Register(router);
 

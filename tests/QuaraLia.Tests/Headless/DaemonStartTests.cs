@@ -68,6 +68,7 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
     [InlineData("explorer.getTree")]
     [InlineData("notepad.list")]
     [InlineData("kb.list")]
+    [InlineData("settings.get")]
     [InlineData("browser.status")]
     [InlineData("usage.get")]
     [InlineData("deploy.listScripts")]
