@@ -85,7 +85,8 @@ internal static partial class Program
             new LaunchHistoryStore(LaunchHistoryStore.DefaultFilePath), HeadlessServer.OwnVersion, Environment.ProcessId);
         var launchId = launchTelemetry?.BeginLaunch() ?? Guid.NewGuid();
         launchTelemetry?.Start();
-        using var rollbackGuardian = TryStartMacNodeRollbackGuardian(launchId, launchTelemetry?.Store);
+        var rollbackEvents = new NodeRollbackEventStore();
+        using var rollbackGuardian = TryStartMacNodeRollbackGuardian(launchId, launchTelemetry?.Store, rollbackEvents);
 
         var pairing = new PairingTokenStore(meshDir, protector);
         var (token, firstRun) = pairing.GetOrCreate();
@@ -170,7 +171,8 @@ internal static partial class Program
         var capabilities = new AdvertisedCapabilities(Capabilities);
         await using var relay = new RelayLinkController(identity, router, hub, Capabilities, meshDir,
             machineTokenStore, config, configCreated, onConnected: snapshot.PushNow,
-            capabilitiesSource: capabilities, teamPipeline: config.TeamPipelineEnabled);
+            capabilitiesSource: capabilities, teamPipeline: config.TeamPipelineEnabled,
+            lastRollbackProvider: rollbackEvents.Load);
         relay.RegisterMethods(router);
 
         await using var clientLink = new ClientLinkController(meshDir, machineTokenStore);
@@ -192,6 +194,7 @@ internal static partial class Program
             metricsDiskPath: meshDir,
             activitySource: new DaemonMachineActivitySource(identity, chat.SnapshotLiveActivity),
             capabilitiesProvider: () => capabilities.Current,
+            lastRollbackProvider: rollbackEvents.Load,
             selfRotate: relay.RotateTokenAsync);
 
         await using var server = new HeadlessServer(
