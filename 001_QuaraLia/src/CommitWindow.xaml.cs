@@ -1804,7 +1804,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
     async Task<string?> IRepoGitOps.GetStagedDiffAsync(string workingDir, CancellationToken ct)
         => await _gitService.GetStagedDiffAsync(workingDir);
 
-    async Task<(bool Success, string? Error)> IRepoGitOps.CommitAsync(string workingDir, string fullMessage, CancellationToken ct)
+    async Task<(bool Committed, string Output)> IRepoGitOps.CommitAsync(string workingDir, string fullMessage, CancellationToken ct)
     {
         var ctx = FindContext(workingDir);
         // Every listed path of the repo is passed, whatever its IsStaged flag. With no matching
@@ -1815,7 +1815,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
         return await _gitService.CommitFilesAsync(paths, fullMessage, workingDir, CollectCommitWarning);
     }
 
-    async Task<(bool Success, string Error)> IRepoGitOps.PushAsync(string workingDir, string? branch, CancellationToken ct)
+    async Task<(bool Success, string Output)> IRepoGitOps.PushAsync(string workingDir, string? branch, CancellationToken ct)
     {
         // A null or empty branch means the default push, which matches
         // RepoCommitRequest.PushBranch being null when the user kept the default target.

@@ -144,6 +144,13 @@ public sealed class OrchestrationHubService : IOrchestrationHub, IDisposable
         Recompute();
     }
 
+    /// <summary>New work arrived: the team is told, then the state is recomputed.</summary>
+    public void WakeFromIdle()
+    {
+        _team.NotifyNewWork();
+        Recompute();
+    }
+
     /// <summary>
     /// Cancel one sub-chat by id. Team workers have no individual cancel, so only active
     /// sub-chats are stopped.
