@@ -3,7 +3,7 @@ namespace QuaraLia.Views;
 public partial class ArchiveControl : UserControl
 {
     /// <summary>
-    /// Loads the XAML layout, which defines only an empty grid.
+    /// Loads the XAML layout: the archived chats of the ArchiveViewModel it is bound to.
     /// </summary>
     public ArchiveControl() => InitializeComponent();
 }

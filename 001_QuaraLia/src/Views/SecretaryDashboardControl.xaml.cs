@@ -7,7 +7,7 @@ public partial class SecretaryDashboardControl : System.Windows.Controls.UserCon
 {
     public SecretaryDashboardControl()
     {
-        // Only loads the XAML, whose root is an empty Grid.
+        // Loads the XAML: the dashboard of the SecretaryDashboardViewModel it is bound to.
         InitializeComponent();
     }
 }
