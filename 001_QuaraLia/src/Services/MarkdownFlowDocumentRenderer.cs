@@ -942,7 +942,30 @@ namespace QuaraLia.Services
         /// </summary>
         public static Func<string> WorkingDirectoryProvider { get; set; }
 
-        private static void OpenLocalPath(string raw)
+        internal static void OpenLocalPath(string raw)
+        {
+            try
+            {
+                // Relative paths open only when a working directory is supplied; with no
+                // provider or an empty root the click does nothing.
+                var path = TryResolveLocalPath(raw);
+                if (path is null) return;
+
+                // Only existing files or folders are shell-opened; any exception is swallowed so a
+                // bad path cannot break the UI.
+                if (File.Exists(path) || Directory.Exists(path))
+                {
+                    Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+                }
+            }
+            catch { }
+        }
+
+        /// <summary>
+        /// The full path a file link points at: the `:LINE[:COL]` suffix stripped and a relative
+        /// path rooted at <see cref="WorkingDirectoryProvider"/>; null when it cannot be rooted.
+        /// </summary>
+        internal static string? TryResolveLocalPath(string raw)
         {
             try
             {
@@ -956,20 +979,50 @@ namespace QuaraLia.Services
                 if (!System.IO.Path.IsPathRooted(path))
                 {
                     var root = WorkingDirectoryProvider?.Invoke();
-                    // Relative paths open only when a working directory is supplied; with no
-                    // provider or an empty root the click does nothing.
-                    if (string.IsNullOrEmpty(root)) return;
+                    if (string.IsNullOrEmpty(root)) return null;
                     path = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, path));
                 }
-
-                // Only existing files or folders are shell-opened; any exception is swallowed so a
-                // bad path cannot break the UI.
-                if (File.Exists(path) || Directory.Exists(path))
-                {
-                    Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-                }
+                return path;
             }
-            catch { }
+            catch { return null; }
+        }
+
+        /// <summary>
+        /// Streaming append: <paramref name="newText"/> continues <paramref name="oldText"/>, which
+        /// <paramref name="document"/> shows. The blocks after the committed ones are rebuilt from
+        /// the committed line on; lines up to the last blank line outside a code fence are then
+        /// committed, since no later text can change the blocks they make. False (document
+        /// untouched) when the text does not continue the shown one.
+        /// </summary>
+        internal static bool TryAppendTail(FlowDocument document, string oldText, string newText, ResourceDictionary theme,
+            bool preserveLineBreaks, ref int committedLineCount, ref int committedBlockCount)
+        {
+            if (preserveLineBreaks || !newText.StartsWith(oldText, StringComparison.Ordinal)) return false;
+            var lines = newText.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
+            if (committedLineCount > lines.Length || committedBlockCount > document.Blocks.Count) return false;
+
+            var tail = lines[committedLineCount..];
+            int settled = 0, fenceLen = 0;
+            // The last line may still be growing, so it never settles the lines before it.
+            for (int i = 0; i < tail.Length - 1; i++)
+            {
+                var trimmed = tail[i].Trim();
+                int ticks = CountLeadingBackticks(trimmed);
+                if (fenceLen == 0 && ticks >= 3) fenceLen = ticks;
+                else if (fenceLen > 0 && ticks >= fenceLen && trimmed.Length == ticks) fenceLen = 0;
+                else if (fenceLen == 0 && trimmed.Length == 0) settled = i + 1;
+            }
+
+            var settledBlocks = ParseBlocks(tail[..settled], theme, preserveLineBreaks);
+            var openBlocks = ParseBlocks(tail[settled..], theme, preserveLineBreaks);
+            while (document.Blocks.Count > committedBlockCount)
+                document.Blocks.Remove(document.Blocks.LastBlock);
+            foreach (var block in settledBlocks) document.Blocks.Add(block);
+            foreach (var block in openBlocks) document.Blocks.Add(block);
+
+            committedLineCount += settled;
+            committedBlockCount += settledBlocks.Count;
+            return true;
         }
 
         private static int FindClosingParen(string text, int start)
