@@ -132,11 +132,7 @@ internal static partial class Program
         var backlog = new BacklogService();
         backlog.Load();
 
-        using var orchestrator = config.TeamPipelineEnabled
-            ? new TeamOrchestratorService(backlog, new GitService()) { SettingsService = new SettingsService() }
-            : null;
-
-        using var snapshot = new MeshSnapshotService(identity, hub, chat, backlog, usage, orchestrator);
+        using var snapshot = new MeshSnapshotService(identity, hub, chat, backlog, usage);
 
         using var subChat = new MeshSubChatService(identity, hub,
             (workingDirectory, allowWriteTools) => new ClaudeCliBackend(
@@ -232,7 +228,7 @@ internal static partial class Program
             server, () => relay.Link?.Status == RelayLinkStatus.Connected, meshDir);
         if (liveness is not null)
             launchTelemetry?.AttachServiceConfirmedSignal(() => liveness.ServiceConfirmed == true);
-        using var autoUpdate = TryStartMacNodeAutoUpdate(chat, orchestrator, installerLaunchGate);
+        using var autoUpdate = TryStartMacNodeAutoUpdate(chat, null, installerLaunchGate);
 
         var machineToken = machineTokenStore.Load();
         var enrollment = RelayEnrollment.LoadOrNull(meshDir);
