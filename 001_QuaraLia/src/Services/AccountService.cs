@@ -6,4 +6,5 @@ namespace QuaraLia.Services;
 /// </summary>
 public class AccountService
 {
+    public bool IsSwitching { get; set; }
 }

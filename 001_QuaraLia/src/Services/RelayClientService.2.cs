@@ -578,16 +578,14 @@ public sealed partial class RelayClientService : IDisposable
 
         try
         {
-            var entries = kb.LoadEntries(workDir);
-            // Dates use the round-trip "o" format so the client can parse them exactly.
+            var entries = kb.GetAllArticles();
             var result = entries.Select(e => new
             {
                 id = e.Id,
-                date = e.Date.ToString("o"),
-                source = e.Source,
+                title = e.Title,
                 tags = e.Tags,
                 whenToRead = e.WhenToRead,
-                file = e.File
+                required = e.IsRequired
             }).ToArray();
 
             SendResponse(id, true, data: new { entries = result });
@@ -620,7 +618,7 @@ public sealed partial class RelayClientService : IDisposable
 
         try
         {
-            var content = kb.GetArticleContent(workDir, safeArticleId);
+            var content = kb.GetArticleById(safeArticleId)?.ContentMd;
             // A null result means the article does not exist. Read failures throw instead and are
             // caught below.
             if (content == null)

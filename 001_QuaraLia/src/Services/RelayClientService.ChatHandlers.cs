@@ -451,7 +451,7 @@ public sealed partial class RelayClientService
         var timerCt = newCts.Token;
         var rawAttsForActive = attachments;
         var mediaRefsForActive = mediaRefs;
-        OffThreadProcessor.Invoke(() => ProcessActiveSendAsync(handler, text, msgId, echoChatId, rawAttsForActive, mediaRefsForActive, newCts, timerCt, gen));
+        _ = Task.Run(() => ProcessActiveSendAsync(handler, text, msgId, echoChatId, rawAttsForActive, mediaRefsForActive, newCts, timerCt, gen));
         return Task.CompletedTask;
     }
 
