@@ -1,0 +1,43 @@
+using System.Reflection;
+using System.Text.Json;
+using System.Threading.Channels;
+using QuaraLia.Core.Abstractions;
+using QuaraLia.Core.Models;
+using QuaraLia.Core.Services;
+using QuaraLia.Services;
+
+namespace QuaraLia.Tests.DesktopServices;
+
+public class RelayClientServiceTests
+{
+    private sealed class NoTabs : ITabHost
+    {
+        public IReadOnlyList<ISubChatItem> GlobalSubChatItems => [];
+        public IChatSession? ActiveChatSession => null;
+    }
+
+    [Fact]
+    public async Task A_command_frame_reaches_its_handler_and_its_response_frame_carries_the_request_id()
+    {
+        var dir = Directory.CreateTempSubdirectory("relay-test").FullName;
+        try
+        {
+            var history = new ChatHistoryService(historyDir: dir);
+            history.Save(new ChatHistoryEntry { Id = "chat1", Title = "First chat" });
+            using var relay = new RelayClientService(new CloudAuthService(Path.Combine(dir, "auth.json")), new NoTabs(), history, new ImmediateUiDispatcher());
+
+            var handle = typeof(RelayClientService).GetMethod("HandleIncomingMessage", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            await (Task)handle.Invoke(relay, ["{\"type\":\"session.list\",\"id\":\"r1\"}"])!;
+
+            var outgoing = (Channel<string>)typeof(RelayClientService).GetField("_sendChannel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(relay)!;
+            Assert.True(outgoing.Reader.TryRead(out var json));
+            var root = JsonDocument.Parse(json!).RootElement;
+            var payload = root.GetProperty("payload");
+            Assert.Equal("response", root.GetProperty("type").GetString());
+            Assert.Equal("r1", payload.GetProperty("requestId").GetString());
+            Assert.True(payload.GetProperty("success").GetBoolean());
+            Assert.Equal("chat1", payload.GetProperty("data").GetProperty("sessions")[0].GetProperty("id").GetString());
+        }
+        finally { Directory.Delete(dir, recursive: true); }
+    }
+}
