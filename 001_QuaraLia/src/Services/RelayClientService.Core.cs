@@ -176,15 +176,19 @@ public sealed partial class RelayClientService
         if (enrollment == null || string.IsNullOrEmpty(enrollment.RelayUrl) || !_cloudAuth.IsAuthenticated || string.IsNullOrEmpty(relayKey))
             throw new InvalidOperationException("not signed in or this machine is not enrolled with a relay");
 
-        // The relay's scheme mirrors the enrolled URL: https becomes wss, http becomes ws.
-        var baseUri = new UriBuilder(enrollment.RelayUrl.TrimEnd('/') + "/api/relay/desktop");
-        baseUri.Scheme = baseUri.Scheme == Uri.UriSchemeHttp ? "ws" : baseUri.Scheme == Uri.UriSchemeHttps ? "wss" : baseUri.Scheme;
-        baseUri.Port = baseUri.Uri.IsDefaultPort ? -1 : baseUri.Port;
-        baseUri.Query = "key=" + Uri.EscapeDataString(relayKey);
+        // As the mesh client link builds its socket address: http maps to ws and https to wss, and
+        // the relay's base path is kept. The phone link is keyed by this account's relay key.
+        var relayUri = new Uri(enrollment.RelayUrl, UriKind.Absolute);
+        var uri = new UriBuilder(relayUri)
+        {
+            Scheme = relayUri.Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
+            Path = relayUri.AbsolutePath.TrimEnd('/') + "/api/relay/desktop",
+            Query = "key=" + Uri.EscapeDataString(relayKey),
+        }.Uri;
 
         using var ws = new ClientWebSocket();
         ws.Options.SetRequestHeader("Authorization", "Bearer " + _cloudAuth.GetBearerToken());
-        await ws.ConnectAsync(baseUri.Uri, ct);
+        await ws.ConnectAsync(uri, ct);
 
         var channel = Channel.CreateBounded<string>(1000);
         lock (_lock) { _sendChannel = channel; _ws = ws; }
@@ -194,7 +198,6 @@ public sealed partial class RelayClientService
         finally
         {
             loopCts.Cancel();
-            channel.Writer.TryComplete();
             await sendTask;
             lock (_lock) { if (_ws == ws) _ws = null; }
             // A turn still running when the link drops is released so the next one is not refused.
@@ -403,11 +406,47 @@ public sealed partial class RelayClientService
 
     // ---- team ----
 
-    private void HandleTeamGetState(string? id) => ForwardToPipe(id, "team.status", null);
     private void HandleTeamAddTask(string? id, JsonElement? payload) => ForwardToPipe(id, "team.addTask", payload);
-    private void HandleTeamPauseResume(string? id, JsonElement? payload) => ForwardToPipe(id, "team.pauseTask", payload);
-    private void HandleTeamAnswerQuestion(string? id, JsonElement? payload) => ForwardToPipe(id, "team.answerQuestion", payload);
-    private void HandleTeamCancelTask(string? id, JsonElement? payload) => ForwardToPipe(id, "team.cancelTask", payload);
+    // The phone names the task featureId; the pipe's handlers read it as id.
+    private void HandleTeamAnswerQuestion(string? id, JsonElement? payload) => ForwardToPipe(id, "team.answerQuestion",
+        JsonSerializer.SerializeToElement(new { id = GetString(payload, "featureId") ?? GetString(payload, "id"), answer = GetString(payload, "answer") }));
+    private void HandleTeamCancelTask(string? id, JsonElement? payload) => ForwardToPipe(id, "team.cancelTask",
+        JsonSerializer.SerializeToElement(new { id = GetString(payload, "featureId") ?? GetString(payload, "id") }));
+
+    /// <summary>The backlog's tasks, as the daemon's team.getState lists them.</summary>
+    private void HandleTeamGetState(string? id)
+    {
+        var backlog = _backlog;
+        if (backlog == null) { SendResponse(id, false, error: "Backlog not available"); return; }
+        var features = backlog.GetFeatures(null).Select(f => new
+        {
+            id = f.Id,
+            projectPath = f.ProjectPath,
+            title = f.Title,
+            status = f.Status.ToString(),
+            priority = f.Priority,
+            plannerQuestion = f.PlannerQuestion,
+            errorSummary = f.ErrorSummary,
+        }).ToArray();
+        SendResponse(id, true, new { features });
+    }
+
+    /// <summary>Start, pause, resume or stop the team: the whole pipeline, or one project when projectPath is given.</summary>
+    private void HandleTeamPauseResume(string? id, JsonElement? payload)
+    {
+        var projectPath = GetString(payload, "projectPath");
+        bool project = !string.IsNullOrWhiteSpace(projectPath);
+        var action = GetString(payload, "action");
+        var command = action switch
+        {
+            "start" or "resume" => project ? "orchestrator.resumeProject" : "orchestrator." + action,
+            "pause" => project ? "orchestrator.pauseProject" : "orchestrator.softPause",
+            "stop" => project ? "orchestrator.stopProject" : "orchestrator.stop",
+            _ => null,
+        };
+        if (command == null) { SendResponse(id, false, error: $"Unknown action: {action}"); return; }
+        ForwardToPipe(id, command, JsonSerializer.SerializeToElement(new { projectPath, mode = "soft" }));
+    }
 
     private void HandleTeamApprovePlan(string? id, JsonElement? payload)
     {
@@ -434,13 +473,15 @@ public sealed partial class RelayClientService
     private void HandleSettingsUpdate(string? id, JsonElement? payload) => ForwardToMesh(id, "settings.update", payload);
     private void HandleUsageGet(string? id) => ForwardToMesh(id, "usage.get", null);
 
+    private static readonly JsonElement EmptyObject = JsonDocument.Parse("{}").RootElement;
+
     private void ForwardToPipe(string? id, string command, JsonElement? payload)
     {
         var pipe = _pipeProvider();
         if (pipe == null) { SendResponse(id, false, error: "Pipe API not available"); return; }
         Track(Task.Run(async () =>
         {
-            try { SendResponse(id, true, await pipe.DispatchLocalCommandAsync(command, payload?.Clone())); }
+            try { SendResponse(id, true, await pipe.DispatchLocalCommandAsync(command, payload?.Clone() ?? EmptyObject)); }
             catch (Exception ex) { SendResponse(id, false, error: ex.Message); }
         }));
     }
