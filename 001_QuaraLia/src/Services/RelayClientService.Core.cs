@@ -514,9 +514,7 @@ public sealed partial class RelayClientService
         if (!_runningDeploys.TryAdd(script.Name, cts)) { cts.Dispose(); SendResponse(id, false, error: "Script already running"); return; }
         try
         {
-            var psi = OperatingSystem.IsWindows()
-                ? new ProcessStartInfo("cmd.exe", "/c \"" + script.Command + "\"")
-                : new ProcessStartInfo("/bin/sh", new[] { "-c", script.Command });
+            var psi = new ProcessStartInfo("cmd.exe", "/c \"" + script.Command + "\"");
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;
             psi.UseShellExecute = false;
