@@ -132,6 +132,9 @@ internal static partial class Program
         var backlog = new BacklogService();
         backlog.Load();
 
+        using var team = new MeshTeamService(identity, hub, backlog);
+        team.Register(router);
+
         using var snapshot = new MeshSnapshotService(identity, hub, chat, backlog, usage);
 
         using var subChat = new MeshSubChatService(identity, hub,

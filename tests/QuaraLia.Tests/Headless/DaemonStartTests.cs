@@ -64,6 +64,7 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
     /// <summary>Each registered service answers one of its commands once the connection is paired.</summary>
     [Theory]
     [InlineData("chat.listSessions")]
+    [InlineData("team.status")]
     [InlineData("subchat.list")]
     [InlineData("explorer.getTree")]
     [InlineData("notepad.list")]
