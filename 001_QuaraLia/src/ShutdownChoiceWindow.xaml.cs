@@ -18,10 +18,10 @@ public partial class ShutdownChoiceWindow : Window
     /// <summary>
     /// When the chosen branch should unfold — captured from the timing
     /// panel when the user picks one of the closing options.
-    /// <see cref="ShutdownWhen.Now"/> whenever the panel was hidden or the
+    /// <see cref="ShutdownWhen.CloseNow"/> whenever the panel was hidden or the
     /// dialog was cancelled.
     /// </summary>
-    public ShutdownWhen Timing { get; private set; } = ShutdownWhen.Now;
+    public ShutdownWhen Timing { get; private set; } = ShutdownWhen.CloseNow;
 
     /// <param name="busyWarning">When non-empty, shown as a red banner above
     /// the buttons.</param>
@@ -46,8 +46,8 @@ public partial class ShutdownChoiceWindow : Window
         // still gives Now.
         Timing = TimingPanel.Visibility == Visibility.Visible
             && AfterWorkRadio.IsChecked == true
-            ? ShutdownWhen.AfterWork
-            : ShutdownWhen.Now;
+            ? ShutdownWhen.AfterWorkFinishes
+            : ShutdownWhen.CloseNow;
     }
 
     private void CloseEverything_Click(object sender, RoutedEventArgs e)

@@ -51,23 +51,23 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         SendCommand = new RelayCommand(() => SendMessage(InputText), () => !IsProcessing && !string.IsNullOrWhiteSpace(InputText));
         CancelCommand = new RelayCommand(() => CancelProcessing(), () => IsProcessing);
 
-        CliService.OnTextBlockStart += () => RunOnUi(_assembler.HandleTextBlockStart);
-        CliService.OnTextDelta += t => RunOnUi(() => _assembler.HandleTextDelta(t));
-        CliService.OnThinkingDelta += t => RunOnUi(() => _assembler.HandleThinkingDelta(t));
-        CliService.OnToolUseStarted += (name, id, input) => RunOnUi(() => _assembler.HandleToolUseStarted(name, id, input));
-        CliService.OnToolResult += (name, id, content) => RunOnUi(() => _assembler.HandleToolResult(name, id, content));
-        CliService.OnCompleted += r => RunOnUi(CompleteTurn);
-        CliService.OnError += e => RunOnUi(() => FailTurn(e));
-        CliService.OnSessionStarted += (model, _, _) => RunOnUi(() => ModelName = model);
-        CliService.OnControlRequest += (requestId, toolName, toolUseId, _) => RunOnUi(() =>
+        CliService.OnTextBlockStart += () => RunOnUI(_assembler.HandleTextBlockStart);
+        CliService.OnTextDelta += t => RunOnUI(() => _assembler.HandleTextDelta(t));
+        CliService.OnThinkingDelta += t => RunOnUI(() => _assembler.HandleThinkingDelta(t));
+        CliService.OnToolUseStarted += (name, id, input) => RunOnUI(() => _assembler.HandleToolUseStarted(name, id, input));
+        CliService.OnToolResult += (name, id, content) => RunOnUI(() => _assembler.HandleToolResult(name, id, content));
+        CliService.OnCompleted += r => RunOnUI(CompleteTurn);
+        CliService.OnError += e => RunOnUI(() => FailTurn(e));
+        CliService.OnSessionStarted += (model, _, _) => RunOnUI(() => ModelName = model);
+        CliService.OnControlRequest += (requestId, toolName, toolUseId, _) => RunOnUI(() =>
         {
             _pendingControlRequestId = requestId;
             _pendingControlToolUseId = toolUseId;
             HasPendingControlRequest = true;
             AppendSystemNotification($"{toolName} asks for permission.");
         });
-        CliService.OnSystemNotification += n => RunOnUi(() => AppendSystemNotification(n));
-        CliService.OnAuthenticationError += () => RunOnUi(() => AuthenticationFailed?.Invoke());
+        CliService.OnSystemNotification += n => RunOnUI(() => AppendSystemNotification(n));
+        CliService.OnAuthenticationError += () => RunOnUI(() => AuthenticationFailed?.Invoke());
     }
 
     // ---- wiring ----
@@ -369,7 +369,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         MessageAuthorKind? authorKind = null, string? authorName = null)
     {
         if (string.IsNullOrEmpty(text)) return;
-        RunOnUi(() => Messages.Add(new MessageViewModel(MessageRole.System, text)
+        RunOnUI(() => Messages.Add(new MessageViewModel(MessageRole.System, text)
         {
             AuthorKind = authorKind ?? MessageAuthorKind.Owner,
             AuthorName = authorName,
@@ -637,12 +637,5 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         try { CliService.StopSession(); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_STOP", ex.Message); }
         _ = _claim?.ReleaseAsync(_currentChatId);
-    }
-
-    private static void RunOnUi(Action action)
-    {
-        var dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher == null || dispatcher.CheckAccess()) action();
-        else dispatcher.BeginInvoke(action);
     }
 }
