@@ -2172,7 +2172,7 @@ namespace QuaraLia.ViewModels
             var window = new QuaraLia.Views.SubChatWindow();
             if (liveActive != null)
             {
-                window.SetSession(liveActive, item.Title, item, transferOwnership: false);
+                window.SetSession(liveActive, item.Title, item, ownsSession: false);
             }
             else
             {
@@ -2633,7 +2633,7 @@ namespace QuaraLia.ViewModels
             var strip = TeamPanelAggregator.MapAggregateStateToStrip(
                 aggregate,
                 aggregateSoftPaused,
-                planningAvailable: PlanningCountAll > 0);
+                hasPlanningFeatures: PlanningCountAll > 0);
 
             StripStateLabel = strip.Label;
             // The label, the brush and the planning flag all read the same fresh snapshot count.
@@ -3685,10 +3685,10 @@ namespace QuaraLia.ViewModels
             // The unfinished-feature count is read only in all-projects mode; otherwise 0 is
             // passed.
             return TeamPanelAggregator.ShouldShowBoard(
-                allProjectsMode: IsAllProjectsMode,
+                isAllProjectsMode: IsAllProjectsMode,
                 isActiveTab: ReferenceEquals(tab, _activeTab),
-                unfinishedCountForTabProject: IsAllProjectsMode && !string.IsNullOrEmpty(tab.ProjectPath) ? _backlogService.GetFeatures(tab.ProjectPath).Count : 0,
-                tabTeamHasActiveSession: tab.Team?.HasActiveSession ?? false);
+                ownFeatureCount: IsAllProjectsMode && !string.IsNullOrEmpty(tab.ProjectPath) ? _backlogService.GetFeatures(tab.ProjectPath).Count : 0,
+                hasOwnActiveSession: tab.Team?.HasActiveSession ?? false);
         }
 
         private static string PathLeaf(string path)
