@@ -132,7 +132,25 @@ internal static partial class Program
         var backlog = new BacklogService();
         backlog.Load();
 
-        using var team = new MeshTeamService(identity, hub, backlog);
+        // The team pipeline runs only on a node with TeamPipelineEnabled that holds the machine
+        // pipeline lock; elsewhere the team.* methods that need it answer METHOD_UNAVAILABLE.
+        using var pipelineOwnership = config.TeamPipelineEnabled && TeamPipelineOwnership.TryAcquire(out var held) ? held : null;
+        using var orchestrator = pipelineOwnership is null ? null : new TeamOrchestratorService(backlog, new GitService())
+        {
+            SettingsService = new SettingsService(),
+            CliBackendFactory = (wd, sp, model, kind) =>
+                InProcessCliBackendFactory.CreateDaemonDevBackend(claudeExePath, wd, sp, model, kind),
+        };
+        var planner = orchestrator is null ? null : new PlannerService(async (prompt, wd, ct) =>
+            await new ClaudeCliService { ClaudeExePath = claudeExePath, WorkingDirectory = wd }
+                .RunOneShotAsync(prompt, null, ct).ConfigureAwait(false)
+            ?? throw new InvalidOperationException("the planner's CLI turn gave no answer."));
+        using var planning = planner is null ? null
+            : new PlanningCoordinator(backlog, new ImmediateUiDispatcher(), planner, ReadAutoApprovePlans);
+        orchestrator?.Initialize();
+        planning?.Initialize();
+
+        using var team = new MeshTeamService(identity, hub, backlog, orchestrator, planner);
         team.Register(router);
 
         using var snapshot = new MeshSnapshotService(identity, hub, chat, backlog, usage);
@@ -231,7 +249,7 @@ internal static partial class Program
             server, () => relay.Link?.Status == RelayLinkStatus.Connected, meshDir);
         if (liveness is not null)
             launchTelemetry?.AttachServiceConfirmedSignal(() => liveness.ServiceConfirmed == true);
-        using var autoUpdate = TryStartMacNodeAutoUpdate(chat, null, installerLaunchGate);
+        using var autoUpdate = TryStartMacNodeAutoUpdate(chat, orchestrator, installerLaunchGate);
 
         var machineToken = machineTokenStore.Load();
         var enrollment = RelayEnrollment.LoadOrNull(meshDir);

@@ -21,7 +21,10 @@ public sealed class DaemonProcess : IDisposable
     public string Token { get; } = "";
     public string Output { get { lock (_output) return _output.ToString(); } }
 
-    public DaemonProcess()
+    public DaemonProcess() : this("") { }
+
+    /// <summary><paramref name="hostJsonExtra"/> is appended to host.json's members, e.g. <c>,"teamPipelineEnabled":true</c>.</summary>
+    internal DaemonProcess(string hostJsonExtra)
     {
         Root = Directory.CreateTempSubdirectory("quaralia-headless-").FullName;
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -30,7 +33,7 @@ public sealed class DaemonProcess : IDisposable
         probe.Stop();
         var meshDir = Path.Combine(Root, "config", "QuaraLia", "mesh");
         Directory.CreateDirectory(meshDir);
-        File.WriteAllText(Path.Combine(meshDir, "host.json"), $"{{\"port\":{Port}}}");
+        File.WriteAllText(Path.Combine(meshDir, "host.json"), $"{{\"port\":{Port}{hostJsonExtra}}}");
 
         _process = Start(Root);
         var ready = new TaskCompletionSource();
