@@ -188,7 +188,7 @@ internal static partial class Program
         var capabilities = new AdvertisedCapabilities(Capabilities);
         await using var relay = new RelayLinkController(identity, router, hub, Capabilities, meshDir,
             machineTokenStore, config, configCreated, onConnected: snapshot.PushNow,
-            capabilitiesSource: capabilities, teamPipeline: config.TeamPipelineEnabled,
+            capabilitiesSource: capabilities, teamPipeline: orchestrator is not null,
             lastRollbackProvider: rollbackEvents.Load);
         relay.RegisterMethods(router);
 
@@ -198,7 +198,7 @@ internal static partial class Program
         var installerLaunchGate = new InstallerLaunchCoordinator();
         var bannedStore = new NodeBannedVersionsStore();
         MachineMethods.Register(router, identity, pairing, Capabilities,
-            teamPipeline: config.TeamPipelineEnabled,
+            teamPipeline: orchestrator is not null,
             updater: new MacNodeUpdater(
                 new MacNodeUpdateChecker(
                     (req, ct) => CloudAuthService.Http.SendAsync(req, ct),
