@@ -720,34 +720,34 @@ public partial class App : System.Windows.Application
             status = "Error. Please sign in";
             isError = true;
         }
-        else if (lastError == UsageFetchError.TokenRefreshRequired)
+        else if (lastError == UsageFetchError.AuthAwaitingFirstRequest)
         {
             status = "Cannot fetch usage. Send Claude any message to refresh.";
             isError = true;
         }
-        else if (lastError == UsageFetchError.Unauthorized)
+        else if (lastError == UsageFetchError.Auth)
         {
             status = "Error. Please sign in";
             isError = true;
         }
-        else if (lastError == UsageFetchError.RateLimited
+        else if (lastError == UsageFetchError.RateLimitedWithDeadline
                  && activeSnapshot!.RateLimitedUntilUtc is { } rateLimitedUntil
                  && utcNow < rateLimitedUntil)
         {
             status = $"Error. Too many requests, unblocks at {rateLimitedUntil.ToLocalTime():HH:mm}";
             isError = true;
         }
-        else if (lastError == UsageFetchError.RateLimited)
+        else if (lastError == UsageFetchError.RateLimitedWithDeadline)
         {
             status = "Error. Too many requests, waiting for next poll";
             isError = true;
         }
-        else if (lastError == UsageFetchError.RateLimitedNoResetTime)
+        else if (lastError == UsageFetchError.RateLimitedNoDeadline)
         {
             status = "Error. Too many requests, no unblock time given";
             isError = true;
         }
-        else if (!isOnline || lastError == UsageFetchError.NetworkError)
+        else if (!isOnline || lastError == UsageFetchError.Network)
         {
             // A missing next-poll time counts as now, and the result is clamped to at least 1 s;
             // for example, 0.2 s left shows "1s".
@@ -756,22 +756,22 @@ public partial class App : System.Windows.Application
             status = $"Error. Connection issue, next attempt in {seconds}s";
             isError = true;
         }
-        else if (lastError == UsageFetchError.ServerError)
+        else if (lastError == UsageFetchError.HttpServer5xx)
         {
             status = "Error. Request issue on Anthropic side";
             isError = true;
         }
-        else if (lastError == UsageFetchError.BadRequest)
+        else if (lastError == UsageFetchError.HttpClient4xx)
         {
             status = "Error. Request issue on QuaraLia side";
             isError = true;
         }
-        else if (lastError == UsageFetchError.ParseError)
+        else if (lastError == UsageFetchError.Parse)
         {
             status = "Error. Request issue on QuaraLia side";
             isError = true;
         }
-        else if (lastError == UsageFetchError.InternalError)
+        else if (lastError == UsageFetchError.Internal)
         {
             status = "Error. QuaraLia internal failure";
             isError = true;
