@@ -27,7 +27,7 @@ public partial class AlarmEditWindow : Window
         _session = session ?? throw new System.ArgumentNullException(nameof(session));
         _entry = entry ?? throw new System.ArgumentNullException(nameof(entry));
 
-        var isCommand = entry.Kind == ScheduleKind.Command;
+        var isCommand = entry.Kind == ScheduleKind.Script;
         FieldLabel.Text = isCommand ? "Command" : "Prompt";
         PromptBox.Text = (isCommand ? entry.Command : entry.Prompt) ?? string.Empty;
 
@@ -39,7 +39,7 @@ public partial class AlarmEditWindow : Window
             : entry.NextFireAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
 
         // Non-interval entries hide the panel, and Save then sends a null interval.
-        if (entry.Mode == ScheduleMode.Interval)
+        if (entry.Mode == ScheduleMode.Recurring)
             IntervalBox.Text = entry.IntervalSeconds?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
         else
             IntervalPanel.Visibility = Visibility.Collapsed;
@@ -51,7 +51,7 @@ public partial class AlarmEditWindow : Window
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        var isCommand = _entry.Kind == ScheduleKind.Command;
+        var isCommand = _entry.Kind == ScheduleKind.Script;
 
         var text = (PromptBox.Text ?? string.Empty).Trim();
         if (text.Length == 0)
@@ -78,7 +78,7 @@ public partial class AlarmEditWindow : Window
         }
 
         int? interval = null;
-        if (_entry.Mode == ScheduleMode.Interval)
+        if (_entry.Mode == ScheduleMode.Recurring)
         {
             // An empty box fails to parse, so interval entries always need a value. Range rules
             // are left to Save.
@@ -96,7 +96,7 @@ public partial class AlarmEditWindow : Window
         var patch = new SchedulePatch(
             Prompt: isCommand ? null : text,
             Notes: NotesBox.Text ?? string.Empty,
-            NextFireAt: nextFireAt,
+            NextFireAtUtc: nextFireAt,
             IntervalSeconds: interval,
             Command: isCommand ? text : null);
 

@@ -25,8 +25,8 @@ public sealed class AlarmRowViewModel
         // "one-shot".
         ModeText = e.Mode switch
         {
-            ScheduleMode.Interval when e.IntervalSeconds.HasValue => $"every {e.IntervalSeconds.Value} s",
-            ScheduleMode.Interval => "recurring",
+            ScheduleMode.Recurring when e.IntervalSeconds.HasValue => $"every {e.IntervalSeconds.Value} s",
+            ScheduleMode.Recurring => "recurring",
             _ => "one-shot",
         };
 
@@ -58,9 +58,9 @@ public sealed class AlarmRowViewModel
 
         // Toggle button visibility: only the action that's actionable for this row shows.
         EnableVisibility = e.Status == ScheduleStatus.Cancelled ? Visibility.Visible : Visibility.Collapsed;
-        DisableVisibility = e.Status == ScheduleStatus.Pending ? Visibility.Visible : Visibility.Collapsed;
+        DisableVisibility = e.Status == ScheduleStatus.Scheduled ? Visibility.Visible : Visibility.Collapsed;
         // Edit shows for Pending and Cancelled rows; any other status shows no buttons at all.
-        EditVisibility = e.Status == ScheduleStatus.Pending || e.Status == ScheduleStatus.Cancelled
+        EditVisibility = e.Status == ScheduleStatus.Scheduled || e.Status == ScheduleStatus.Cancelled
             ? Visibility.Visible
             : Visibility.Collapsed;
     }

@@ -110,7 +110,7 @@ public partial class AlarmsWindow : Window
 
     /// <summary>Terminal statuses: Completed, Cancelled, Abandoned.</summary>
     private static bool IsTerminal(ScheduleStatus status) =>
-        status is ScheduleStatus.Completed or ScheduleStatus.Cancelled or ScheduleStatus.Abandoned;
+        status is ScheduleStatus.Completed or ScheduleStatus.Cancelled or ScheduleStatus.Cancelled;
 
     private void Enable_Click(object sender, RoutedEventArgs e) => Toggle(sender, true);
 

@@ -1176,7 +1176,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
                 }
                 return true;
             }
-            case PushFailureKind.Authentication:
+            case PushFailureKind.AuthenticationFailed:
                 MessageBox.Show(this, "Git could not authenticate. Check your credential manager or SSH key configuration.\n\nDetails:\n" + pushStderr,
                     "Authentication failed", MessageBoxButton.OK, MessageBoxImage.Warning);
                 StatusText.Text = "Push failed: authentication error.";
@@ -1332,7 +1332,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             return (false, "No files staged for commit.");
 
         // Tag every commit made through this window with its origin.
-        var fullMsg = CommitOriginFormat.Compose(msg, CommitOrigin.Manual);
+        var fullMsg = CommitOriginFormat.Compose(msg, CommitOrigin.UserManual);
         var (commitSuccess, commitOutput) = await _gitService.CommitFilesAsync(paths, fullMsg, _active.WorkingDirectory, CollectCommitWarning);
         if (!commitSuccess)
             return (false, $"Commit failed: {commitOutput}");
@@ -1701,7 +1701,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
                 TypedMessage = c.DraftMessage,
                 PushBranch = c.SelectedPushBranch != null && c.SelectedPushBranch.Name != c.DefaultPushBranch ? c.SelectedPushBranch.Name : null,
                 HasUnpushedCommits = c.Unpushed.Count > 0,
-                Origin = CommitOrigin.NuancedManaged,
+                Origin = CommitOrigin.UserAllInOne,
             }).ToList();
 
             StatusText.Text = requests.Count == 1

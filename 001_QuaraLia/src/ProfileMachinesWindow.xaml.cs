@@ -597,7 +597,7 @@ public partial class ProfileMachinesWindow : Window
 
         // The banner shows one message, in this order: mesh unavailable, then an empty roster,
         // then an unknown self identity. It is hidden only when none of these applies.
-        if (!_mesh.IsAvailable || _mesh.Status == RelayLinkStatus.AuthFailed)
+        if (!_mesh.IsAvailable || _mesh.Status == RelayLinkStatus.Revoked)
         {
             StatusBanner.Text = "Mesh unavailable — this machine is not enrolled or sign-in was rejected.";
             StatusBanner.Visibility = Visibility.Visible;

@@ -61,9 +61,9 @@ internal class ReputationItemViewModel
     /// </summary>
     public SolidColorBrush ProfileBrush => _record.Profile switch
     {
-        TrustProfile.Established => new SolidColorBrush((Color)ColorConverter.ConvertFromString("#56d364")!),
-        TrustProfile.Suspect => new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFAB1A")!),
-        TrustProfile.Banned => new SolidColorBrush((Color)ColorConverter.ConvertFromString("#f85149")!),
+        TrustProfile.TrustedExecutor => new SolidColorBrush((Color)ColorConverter.ConvertFromString("#56d364")!),
+        TrustProfile.Probationary => new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFAB1A")!),
+        TrustProfile.Disqualified => new SolidColorBrush((Color)ColorConverter.ConvertFromString("#f85149")!),
         _ => new SolidColorBrush((Color)ColorConverter.ConvertFromString("#6e7681")!),
     };
 

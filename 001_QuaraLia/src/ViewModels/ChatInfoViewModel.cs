@@ -521,9 +521,8 @@ namespace QuaraLia.ViewModels
             return all
                 .Where(f =>
                     f.CreatedByChatId == chatId &&
-                    f.Status != FeatureStatus.Completed &&
-                    f.Status != FeatureStatus.Cancelled &&
-                    f.Status != FeatureStatus.Inbox)
+                    f.Status != FeatureStatus.Done &&
+                    f.Status != FeatureStatus.Cancelled)
                 .ToList();
         }
     }

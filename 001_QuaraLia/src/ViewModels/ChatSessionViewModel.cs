@@ -286,6 +286,12 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         return Task.CompletedTask;
     }
 
+    private static void RunOnUi(Action action)
+    {
+        var dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher == null || dispatcher.CheckAccess()) action(); else dispatcher.BeginInvoke(action);
+    }
+
     /// <summary>Raised after a visible remote message was sent (the relay shows it on the phone).</summary>
     public event Action<string>? RemoteMessageSent;
 
@@ -380,7 +386,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         => AppendSystemNotification(text, correlation);
 
     /// <summary>A card telling that a guest changed files, with a revert action.</summary>
-    public void AddGuestChangeCard(IReadOnlyList<string> changedPaths, Action revert)
+    public void AddGuestChangeCard(IReadOnlyList<string> changedPaths, Func<IReadOnlyList<string>, CancellationToken, Task<bool>> revert)
     {
         var text = "A guest changed " + changedPaths.Count + " file(s):\n" + string.Join("\n", changedPaths.Select(p => "  " + p));
         AppendSystemNotification(text);
@@ -388,7 +394,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     }
 
     /// <summary>Reverts the last guest change (the action of the guest change card).</summary>
-    public Action? GuestRevert { get; private set; }
+    public Func<IReadOnlyList<string>, CancellationToken, Task<bool>>? GuestRevert { get; private set; }
 
     public void AddThinkingEvent(ThinkingEvent evt)
     {

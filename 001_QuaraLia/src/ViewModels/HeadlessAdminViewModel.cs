@@ -258,7 +258,7 @@ namespace QuaraLia.ViewModels;
                 // After ConfigureAwait(false) the code may continue off the UI thread. That is why
                 // every change to bound state below goes through RunOnUI.
                 var sessionsResult = await connection
-                    .SendCommandAsync("session.list", cancellationToken: sessionsCts.Token)
+                    .SendCommandAsync("session.list", null, ct: sessionsCts.Token)
                     .ConfigureAwait(false);
                 var rows = ParseSessions(sessionsResult);
                 RunOnUI(() =>
@@ -277,7 +277,7 @@ namespace QuaraLia.ViewModels;
             {
                 using var describeCts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
                 var describeResult = await connection
-                    .SendCommandAsync("machine.describe", cancellationToken: describeCts.Token)
+                    .SendCommandAsync("machine.describe", null, ct: describeCts.Token)
                     .ConfigureAwait(false);
                 var version = ParseVersion(describeResult);
                 RunOnUI(() => VersionText = version ?? "unknown");

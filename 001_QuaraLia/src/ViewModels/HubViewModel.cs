@@ -88,8 +88,8 @@ public sealed class HubViewModel : ViewModelBase, IDisposable
             HubState.PausePending => "⏸",
             HubState.SoftPaused => "⏸",
             HubState.HardPaused => "⏸",
-            HubState.LimitPaused => "⏱",
-            HubState.WaitingForInternet => "🌐",
+            HubState.PausedForLimit => "⏱",
+            HubState.PausedForOffline => "🌐",
             _ => "○",
         };
         StateLabel = state switch
@@ -98,17 +98,17 @@ public sealed class HubViewModel : ViewModelBase, IDisposable
             HubState.PausePending => "Pause pending",
             HubState.SoftPaused => "Paused",
             HubState.HardPaused => "Paused",
-            HubState.LimitPaused => "Limit-paused",
-            HubState.WaitingForInternet => "Waiting for internet",
+            HubState.PausedForLimit => "Limit-paused",
+            HubState.PausedForOffline => "Waiting for internet",
             _ => "Idle",
         };
-        // Completed and any unlisted state show the idle glyph and label. PausePending allows a
+        // Any unlisted state shows the idle glyph and label. PausePending allows a
         // hard pause and cancelling the pause, but not another soft pause.
-        CanRun = state is HubState.Idle or HubState.Completed;
+        CanRun = state == HubState.Idle;
         CanSoftPause = state == HubState.Running;
         ShowCancelPause = state == HubState.PausePending;
         CanHardPause = state is HubState.Running or HubState.PausePending;
-        CanResume = state is HubState.SoftPaused or HubState.HardPaused or HubState.LimitPaused or HubState.WaitingForInternet;
+        CanResume = state is HubState.SoftPaused or HubState.HardPaused or HubState.PausedForLimit or HubState.PausedForOffline;
     }
 
     internal void RefreshLimits()
@@ -142,10 +142,10 @@ public sealed class HubViewModel : ViewModelBase, IDisposable
 
     private static string FormatUsageError(UsageAccountSnapshot snap) => snap.LastError switch
     {
-        UsageFetchError.RateLimited when snap.RateLimitedUntilUtc is { } until && DateTime.UtcNow < until
+        UsageFetchError.RateLimitedWithDeadline when snap.RateLimitedUntilUtc is { } until && DateTime.UtcNow < until
             => $"Usage: 429, unblocks at {until.ToLocalTime():HH:mm}",
-        UsageFetchError.RateLimited or UsageFetchError.Throttled => "Usage: 429, rate-limited",
-        UsageFetchError.AuthRequired or UsageFetchError.NoSession => "Usage: sign-in required",
+        UsageFetchError.RateLimitedWithDeadline or UsageFetchError.RateLimitedNoDeadline => "Usage: 429, rate-limited",
+        UsageFetchError.Auth or UsageFetchError.AuthAwaitingFirstRequest => "Usage: sign-in required",
         UsageFetchError.Network => "Usage: connection issue",
         _ => "Usage: fetch error",
     };

@@ -782,8 +782,8 @@ namespace QuaraLia.ViewModels
             int dedicatedAgentCount = 0;
             // Groups with a MachineId are the non-local ones; BuildActivityGroup treats a null
             // MachineId as the local machine. Example: two local items, plus peers holding 3 and 1
-            // items, give LocalAgentCount 2 and DedicatedAgentCount 4.
-            foreach (var g in rollup.MachineGroups)
+            // items, give LocalItemCount 2 and RemoteItemCount 4.
+            foreach (var g in rollup.Groups)
             {
                 if (g.MachineId != null)
                 {
@@ -792,9 +792,9 @@ namespace QuaraLia.ViewModels
             }
 
             var safetyRows = SafetyVerdicts.Evaluate(new SafetyInputs(
-                LocalAgentCount: localItems.Count,
-                DedicatedAgentCount: dedicatedAgentCount,
-                FleetTotalWorkerCount: rollup.FleetTotalWorkers,
+                LocalItemCount: localItems.Count,
+                RemoteItemCount: dedicatedAgentCount,
+                UnreachableMachineCount: rollup.Unreachable,
                 UpdateOrCliSwapInProgress: UpdateOrCliSwapInProgress));
 
             // One map, built once per recompute: the reason label for each unreachable peer.
@@ -811,14 +811,14 @@ namespace QuaraLia.ViewModels
 
             // Badge and tooltip come from the merged rollup, so local and fleet work both count.
             var combinedBadge = ActivityIndicatorPresenter.BuildBadge(
-                rollup.AnyBusy,
-                rollup.FleetTotalWorkers);
+                rollup.Total,
+                rollup.Unreachable);
             ActivityBadgeText = combinedBadge.Text;
             ActivityBadgeBrush = ResolveBrush(combinedBadge.BrushKey);
             ActivityHasUnreachable = combinedBadge.ShowUnreachableMarker;
             ActivityTooltipText = ActivityIndicatorPresenter.BuildTooltip(
-                rollup.AnyBusy,
-                rollup.FleetTotalWorkers);
+                rollup.Total,
+                rollup.Unreachable);
 
             var rows = new List<SafetyVerdictRow>(safetyRows.Count);
             foreach (var verdict in safetyRows)
@@ -834,8 +834,8 @@ namespace QuaraLia.ViewModels
             // Each recompute assigns a new list, so bindings see a reference change every time.
             SafetyVerdictRows = rows;
 
-            var groups = new List<HostActivityGroup>(rollup.MachineGroups.Count);
-            foreach (var group in rollup.MachineGroups)
+            var groups = new List<HostActivityGroup>(rollup.Groups.Count);
+            foreach (var group in rollup.Groups)
             {
                 groups.Add(BuildActivityGroup(group, unreachableReasons));
             }
@@ -2652,21 +2652,20 @@ namespace QuaraLia.ViewModels
 
         /// <summary>
         /// Strip-state pill foreground per <see cref="TeamOrchestratorService"/> state.
-        /// Running -> PrimaryBrush, Stopping -> WarningBrush, Pausing -> Warning,
-        /// Paused -> AccentBrush, Idle + Planning -> InfoBrush, else -> TextSecondaryBrush.
+        /// Running -> PrimaryBrush, SoftPaused -> WarningBrush,
+        /// HardPaused -> AccentBrush, Stopped + Planning -> InfoBrush, else -> TextSecondaryBrush.
         /// </summary>
         private static System.Windows.Media.Brush ResolveStripStateBrush(
             OrchestratorState state,
             bool planning)
         {
-            // Idle and any state not listed share the planning-dependent key.
+            // Stopped and any state not listed share the planning-dependent key.
             string key = state switch
             {
                 OrchestratorState.Running => "PrimaryBrush",
-                OrchestratorState.Stopping => "WarningBrush",
-                OrchestratorState.Pausing => "WarningBrush",
-                OrchestratorState.Paused => "AccentBrush",
-                OrchestratorState.Idle => planning ? "InfoBrush" : "TextSecondaryBrush",
+                OrchestratorState.SoftPaused => "WarningBrush",
+                OrchestratorState.HardPaused => "AccentBrush",
+                OrchestratorState.Stopped => planning ? "InfoBrush" : "TextSecondaryBrush",
                 _ => planning ? "InfoBrush" : "TextSecondaryBrush",
             };
             return System.Windows.Application.Current?.TryFindResource(key) as System.Windows.Media.Brush
@@ -2872,7 +2871,7 @@ namespace QuaraLia.ViewModels
             // can claim what it finds.
             _hostDispatcher.ResumePausedWorkers();
             _hostDispatcher.Start();
-            _hostDispatcher.SweepBacklogForWork(autoClaim: true);
+            _hostDispatcher.SweepBacklogForWork(explicitRun: true);
         }
 
         // Return to Backlog is the operator's HARD STOP: the shared dispatcher stops (cancelling its

@@ -85,7 +85,7 @@ public static class TeamPanelAggregator
         var state = getProjectState ?? (_ => OrchestratorState.Stopped);
 
         var executingFeatures = features
-            .Where(f => f != null && f.Status == FeatureStatus.Executing && !f.IsEpic && !string.IsNullOrEmpty(f.ProjectPath))
+            .Where(f => f != null && f.Status == FeatureStatus.InProgress && !f.IsEpic && !string.IsNullOrEmpty(f.ProjectPath))
             .OrderBy(f => f.Id, StringComparer.Ordinal);
         var seenPaths = new List<string>();
         foreach (var feature in executingFeatures)
@@ -126,7 +126,7 @@ public static class TeamPanelAggregator
         foreach (var i in items)
             if (HealthArm(i.Health) is { } h) present.Add(h);
         if (StateArm(state) is { } s) present.Add(s);
-        if (feature.Status == FeatureStatus.AwaitingUserInput || feature.NeedsUserInput)
+        if (feature.Status == FeatureStatus.AwaitingUser || feature.NeedsUserInput)
             present.Add(TeamStripRowStatus.AwaitingUser);
         foreach (var candidate in StatusPrecedence)
             if (present.Contains(candidate)) return candidate;
@@ -136,23 +136,23 @@ public static class TeamPanelAggregator
     // An unmapped health state throws instead of being silently ignored.
     private static TeamStripRowStatus? HealthArm(SessionHealth health) => health switch
     {
-        SessionHealth.LimitReached    => TeamStripRowStatus.PausedForLimit,
+        SessionHealth.RateLimited    => TeamStripRowStatus.PausedForLimit,
         SessionHealth.Error           => TeamStripRowStatus.Error,
         SessionHealth.Stalled         => TeamStripRowStatus.Stalled,
-        SessionHealth.Alive           => TeamStripRowStatus.Running,
-        SessionHealth.PausedForOffline => null, // contributes nothing
+        SessionHealth.Healthy           => TeamStripRowStatus.Running,
+        SessionHealth.Stopped => null, // contributes nothing
         _ => throw new ArgumentOutOfRangeException(nameof(health), health, "Unmapped SessionHealth — add an explicit arm.")
     };
 
     // OrchestratorState -> TeamStripRowStatus|null. Running, Idle and Stopped contribute nothing.
     private static TeamStripRowStatus? StateArm(OrchestratorState state) => state switch
     {
-        OrchestratorState.ReviewCappedPaused => TeamStripRowStatus.PausedForLimit,
-        OrchestratorState.Paused             => TeamStripRowStatus.PausedByUser,
-        OrchestratorState.UserPaused         => TeamStripRowStatus.PausedByUser,
+        OrchestratorState.PausedForLimit => TeamStripRowStatus.PausedForLimit,
+        OrchestratorState.SoftPaused             => TeamStripRowStatus.PausedByUser,
+        OrchestratorState.HardPaused         => TeamStripRowStatus.PausedByUser,
         OrchestratorState.PausedForOffline   => TeamStripRowStatus.PausedForOffline,
         OrchestratorState.Running            => null,
-        OrchestratorState.Idle               => null,
+        OrchestratorState.WaitingForWork               => null,
         OrchestratorState.Stopped            => null,
         _ => throw new ArgumentOutOfRangeException(nameof(state), state, "Unmapped OrchestratorState — add an explicit arm.")
     };
@@ -172,11 +172,11 @@ public static class TeamPanelAggregator
         OrchestratorState.Running            => softPausePending
                                                 ? new StripStateView("Soft pause after the current task", new[] { StripAction.CancelPause, StripAction.HardStop })
                                                 : new StripStateView("The team performs tasks", new[] { StripAction.SoftPause, StripAction.HardStop }),
-        OrchestratorState.Paused             => new StripStateView("The team is paused by the user's decision", new[] { StripAction.Resume, StripAction.ReturnToBacklog }),
-        OrchestratorState.UserPaused         => new StripStateView("The team is paused by the user's decision", new[] { StripAction.Resume, StripAction.ReturnToBacklog }),
-        OrchestratorState.ReviewCappedPaused => new StripStateView("The team is paused due to limits", new[] { StripAction.TryResume, StripAction.ReturnToBacklog }),
+        OrchestratorState.SoftPaused             => new StripStateView("The team is paused by the user's decision", new[] { StripAction.Resume, StripAction.ReturnToBacklog }),
+        OrchestratorState.HardPaused         => new StripStateView("The team is paused by the user's decision", new[] { StripAction.Resume, StripAction.ReturnToBacklog }),
+        OrchestratorState.PausedForLimit => new StripStateView("The team is paused due to limits", new[] { StripAction.TryResume, StripAction.ReturnToBacklog }),
         OrchestratorState.PausedForOffline   => new StripStateView("The team is paused — waiting for internet", new[] { StripAction.TryResume, StripAction.ReturnToBacklog }),
-        OrchestratorState.Idle               => hasPlanningFeatures
+        OrchestratorState.WaitingForWork               => hasPlanningFeatures
                                                 ? new StripStateView("The planner is planning tasks", new StripAction[1])
                                                 : new StripStateView("Idle — no pending work", new StripAction[1]),
         _                                    => hasPlanningFeatures
@@ -190,11 +190,11 @@ public static class TeamPanelAggregator
         static int Rank(OrchestratorState s) => s switch
         {
             OrchestratorState.Running            => 6,
-            OrchestratorState.Paused             => 5,
-            OrchestratorState.UserPaused         => 5,
-            OrchestratorState.ReviewCappedPaused => 4,
+            OrchestratorState.SoftPaused             => 5,
+            OrchestratorState.HardPaused         => 5,
+            OrchestratorState.PausedForLimit => 4,
             OrchestratorState.PausedForOffline   => 3,
-            OrchestratorState.Idle               => 2,
+            OrchestratorState.WaitingForWork               => 2,
             _                                    => 1,
         };
         // Materialised once so that Count, Select and Where do not enumerate a lazy source several

@@ -292,7 +292,7 @@ namespace QuaraLia.ViewModels
                     calibrationMsg = ratioService.Status switch
                     {
                         QuaraLia.Core.Models.CalibrationStatus.Calibrating => "Calibrating: collecting usage data…",
-                        QuaraLia.Core.Models.CalibrationStatus.Calibrated => "",
+                        QuaraLia.Core.Models.CalibrationStatus.Ready => "",
                         _ => "Not calibrated yet"
                     };
                 }

@@ -12,6 +12,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Infrastructure;
+using QuaraLia.Core.Services;
 using QuaraLia.Infrastructure;
 using QuaraLia.Models;
 using QuaraLia.Services;

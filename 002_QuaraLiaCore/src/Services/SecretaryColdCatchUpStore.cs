@@ -129,7 +129,7 @@ public class SecretaryColdCatchUpStore
         }
     }
 
-    private bool Mutate(string chatId, Action<SecretaryColdCatchUpEntry> edit)
+    internal bool Mutate(string chatId, Action<SecretaryColdCatchUpEntry> edit)
     {
         lock (_lock)
         {
