@@ -46,7 +46,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         _currentChatId = string.IsNullOrEmpty(chatId) ? Guid.NewGuid().ToString() : chatId;
         _assembler = new ChatMessageAssembler(Messages);
         if (services.ChatClaim != null)
-            _claim = new ChatClaimCoordinator(services.ChatClaim, s => ClaimStatus = s, RunOnUi);
+            _claim = new ChatClaimCoordinator(services.ChatClaim, s => ClaimStatus = s, RunOnUI);
 
         SendCommand = new RelayCommand(() => SendMessage(InputText), () => !IsProcessing && !string.IsNullOrWhiteSpace(InputText));
         CancelCommand = new RelayCommand(() => CancelProcessing(), () => IsProcessing);
