@@ -2652,21 +2652,21 @@ namespace QuaraLia.ViewModels
 
         /// <summary>
         /// Strip-state pill foreground per <see cref="TeamOrchestratorService"/> state.
-        /// Running -> PrimaryBrush, Stopping -> WarningBrush, Pausing -> Warning,
-        /// Paused -> AccentBrush, Idle + Planning -> InfoBrush, else -> TextSecondaryBrush.
+        /// Running -> PrimaryBrush, SoftPaused / PausedForLimit / PausedForOffline -> WarningBrush,
+        /// HardPaused -> AccentBrush, Planning -> InfoBrush, else -> TextSecondaryBrush.
         /// </summary>
         private static System.Windows.Media.Brush ResolveStripStateBrush(
             OrchestratorState state,
             bool planning)
         {
-            // Idle and any state not listed share the planning-dependent key.
+            // WaitingForWork, Stopped and any state not listed share the planning-dependent key.
             string key = state switch
             {
                 OrchestratorState.Running => "PrimaryBrush",
-                OrchestratorState.Stopping => "WarningBrush",
-                OrchestratorState.Pausing => "WarningBrush",
-                OrchestratorState.Paused => "AccentBrush",
-                OrchestratorState.Idle => planning ? "InfoBrush" : "TextSecondaryBrush",
+                OrchestratorState.SoftPaused => "WarningBrush",
+                OrchestratorState.PausedForLimit => "WarningBrush",
+                OrchestratorState.PausedForOffline => "WarningBrush",
+                OrchestratorState.HardPaused => "AccentBrush",
                 _ => planning ? "InfoBrush" : "TextSecondaryBrush",
             };
             return System.Windows.Application.Current?.TryFindResource(key) as System.Windows.Media.Brush

@@ -85,7 +85,7 @@ public static class TeamPanelAggregator
         var state = getProjectState ?? (_ => OrchestratorState.Stopped);
 
         var executingFeatures = features
-            .Where(f => f != null && f.Status == FeatureStatus.Executing && !f.IsEpic && !string.IsNullOrEmpty(f.ProjectPath))
+            .Where(f => f != null && f.Status == FeatureStatus.InProgress && !f.IsEpic && !string.IsNullOrEmpty(f.ProjectPath))
             .OrderBy(f => f.Id, StringComparer.Ordinal);
         var seenPaths = new List<string>();
         foreach (var feature in executingFeatures)
@@ -126,7 +126,7 @@ public static class TeamPanelAggregator
         foreach (var i in items)
             if (HealthArm(i.Health) is { } h) present.Add(h);
         if (StateArm(state) is { } s) present.Add(s);
-        if (feature.Status == FeatureStatus.AwaitingUserInput || feature.NeedsUserInput)
+        if (feature.Status == FeatureStatus.AwaitingUser || feature.NeedsUserInput)
             present.Add(TeamStripRowStatus.AwaitingUser);
         foreach (var candidate in StatusPrecedence)
             if (present.Contains(candidate)) return candidate;
@@ -136,23 +136,23 @@ public static class TeamPanelAggregator
     // An unmapped health state throws instead of being silently ignored.
     private static TeamStripRowStatus? HealthArm(SessionHealth health) => health switch
     {
-        SessionHealth.LimitReached    => TeamStripRowStatus.PausedForLimit,
+        SessionHealth.RateLimited     => TeamStripRowStatus.PausedForLimit,
         SessionHealth.Error           => TeamStripRowStatus.Error,
         SessionHealth.Stalled         => TeamStripRowStatus.Stalled,
-        SessionHealth.Alive           => TeamStripRowStatus.Running,
-        SessionHealth.PausedForOffline => null, // contributes nothing
+        SessionHealth.Healthy         => TeamStripRowStatus.Running,
+        SessionHealth.Stopped         => null, // contributes nothing
         _ => throw new ArgumentOutOfRangeException(nameof(health), health, "Unmapped SessionHealth — add an explicit arm.")
     };
 
-    // OrchestratorState -> TeamStripRowStatus|null. Running, Idle and Stopped contribute nothing.
+    // OrchestratorState -> TeamStripRowStatus|null. Running (soft pause pending included), WaitingForWork and Stopped contribute nothing.
     private static TeamStripRowStatus? StateArm(OrchestratorState state) => state switch
     {
-        OrchestratorState.ReviewCappedPaused => TeamStripRowStatus.PausedForLimit,
-        OrchestratorState.Paused             => TeamStripRowStatus.PausedByUser,
-        OrchestratorState.UserPaused         => TeamStripRowStatus.PausedByUser,
+        OrchestratorState.PausedForLimit     => TeamStripRowStatus.PausedForLimit,
+        OrchestratorState.HardPaused         => TeamStripRowStatus.PausedByUser,
         OrchestratorState.PausedForOffline   => TeamStripRowStatus.PausedForOffline,
         OrchestratorState.Running            => null,
-        OrchestratorState.Idle               => null,
+        OrchestratorState.SoftPaused         => null,
+        OrchestratorState.WaitingForWork     => null,
         OrchestratorState.Stopped            => null,
         _ => throw new ArgumentOutOfRangeException(nameof(state), state, "Unmapped OrchestratorState — add an explicit arm.")
     };
@@ -166,17 +166,17 @@ public static class TeamPanelAggregator
         return !string.IsNullOrEmpty(dirName) ? dirName : projectPath;
     }
 
-    // The two Paused arms share label and action row. Unknown states are treated like Stopped.
+    // SoftPaused reads as Running with a soft pause pending. Unknown states are treated like Stopped.
     public static StripStateView MapAggregateStateToStrip(OrchestratorState state, bool softPausePending, bool hasPlanningFeatures) => state switch
     {
+        OrchestratorState.SoftPaused         => new StripStateView("Soft pause after the current task", new[] { StripAction.CancelPause, StripAction.HardStop }),
         OrchestratorState.Running            => softPausePending
                                                 ? new StripStateView("Soft pause after the current task", new[] { StripAction.CancelPause, StripAction.HardStop })
                                                 : new StripStateView("The team performs tasks", new[] { StripAction.SoftPause, StripAction.HardStop }),
-        OrchestratorState.Paused             => new StripStateView("The team is paused by the user's decision", new[] { StripAction.Resume, StripAction.ReturnToBacklog }),
-        OrchestratorState.UserPaused         => new StripStateView("The team is paused by the user's decision", new[] { StripAction.Resume, StripAction.ReturnToBacklog }),
-        OrchestratorState.ReviewCappedPaused => new StripStateView("The team is paused due to limits", new[] { StripAction.TryResume, StripAction.ReturnToBacklog }),
+        OrchestratorState.HardPaused         => new StripStateView("The team is paused by the user's decision", new[] { StripAction.Resume, StripAction.ReturnToBacklog }),
+        OrchestratorState.PausedForLimit     => new StripStateView("The team is paused due to limits", new[] { StripAction.TryResume, StripAction.ReturnToBacklog }),
         OrchestratorState.PausedForOffline   => new StripStateView("The team is paused — waiting for internet", new[] { StripAction.TryResume, StripAction.ReturnToBacklog }),
-        OrchestratorState.Idle               => hasPlanningFeatures
+        OrchestratorState.WaitingForWork     => hasPlanningFeatures
                                                 ? new StripStateView("The planner is planning tasks", new StripAction[1])
                                                 : new StripStateView("Idle — no pending work", new StripAction[1]),
         _                                    => hasPlanningFeatures
@@ -184,29 +184,30 @@ public static class TeamPanelAggregator
                                                 : new StripStateView("The team stopped", new StripAction[1]),
     };
 
-    // Worst-wins aggregate rank. Running(6) > paused-by-user(5) > paused-by-limit(4) > paused-for-offline(3) > Idle(2) > Stopped and anything else(1).
+    // Worst-wins aggregate rank. Running(6) > paused-by-user(5) > paused-by-limit(4) > paused-for-offline(3) > WaitingForWork(2) > Stopped and anything else(1).
     public static (OrchestratorState NewAggState, bool NewSoftPause) AggregateStripState(IEnumerable<(OrchestratorState orchState, bool softPause)> orchestrators)
     {
         static int Rank(OrchestratorState s) => s switch
         {
             OrchestratorState.Running            => 6,
-            OrchestratorState.Paused             => 5,
-            OrchestratorState.UserPaused         => 5,
-            OrchestratorState.ReviewCappedPaused => 4,
+            OrchestratorState.HardPaused         => 5,
+            OrchestratorState.PausedForLimit     => 4,
             OrchestratorState.PausedForOffline   => 3,
-            OrchestratorState.Idle               => 2,
+            OrchestratorState.WaitingForWork     => 2,
             _                                    => 1,
         };
         // Materialised once so that Count, Select and Where do not enumerate a lazy source several
-        // times.
-        var list = orchestrators as IReadOnlyList<(OrchestratorState orchState, bool softPause)> ?? orchestrators.ToList();
+        // times. SoftPaused counts as Running with the soft pause set.
+        var list = orchestrators
+            .Select(o => o.orchState == OrchestratorState.SoftPaused ? (orchState: OrchestratorState.Running, softPause: true) : o)
+            .ToList();
         // Having no orchestrators reads as Stopped with no soft pause.
         if (list.Count == 0) return (OrchestratorState.Stopped, false);
-        // OrderByDescending is stable, so Paused and UserPaused (both rank 5) resolve to whichever
-        // comes first in the input.
+        // OrderByDescending is stable, so equal ranks resolve to whichever comes first in the
+        // input.
         var winner = list.Select(o => o.orchState).OrderByDescending(Rank).First();
         // Soft pause is reported only when the winner is Running and every Running orchestrator
-        // has it set. For example, (Running, true), (Running, false) and (Paused, true) give
+        // has it set. For example, (Running, true), (Running, false) and (HardPaused, true) give
         // (Running, false).
         var softAgg = winner == OrchestratorState.Running && list.Where(o => o.orchState == OrchestratorState.Running).All(o => o.softPause);
         return (winner, softAgg);
