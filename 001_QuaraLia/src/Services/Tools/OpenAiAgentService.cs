@@ -5,6 +5,8 @@ using System.Text.Json;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 
+using QuaraLia.Core.Services.Tools;
+
 namespace QuaraLia.Services.Tools;
 
 /// <summary>

@@ -1,5 +1,8 @@
+using System.IO;
 using System.Text;
 using System.Text.Json;
+
+using QuaraLia.Core.Services.Tools;
 
 namespace QuaraLia.Services.Tools;
 
