@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using QuaraLia.Core;
+using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
@@ -67,9 +68,7 @@ internal static partial class Program
         var config = HostConfig.LoadOrCreate(meshDir, out var configCreated);
         var identity = MachineIdentity.LoadOrCreate(meshDir);
 
-        ILocalSecretProtector protector = OperatingSystem.IsWindows()
-            ? new DpapiSecretProtector()
-            : new PlainSecretProtector();
+        ILocalSecretProtector protector = LocalSecretProtector.CreateDefault();
 
         if (args is { Length: > 0 } && string.Equals(args[0], "enroll", StringComparison.OrdinalIgnoreCase))
         {
