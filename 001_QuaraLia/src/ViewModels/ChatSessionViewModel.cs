@@ -46,7 +46,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         _currentChatId = string.IsNullOrEmpty(chatId) ? Guid.NewGuid().ToString() : chatId;
         _assembler = new ChatMessageAssembler(Messages);
         if (services.ChatClaim != null)
-            _claim = new ChatClaimCoordinator(services.ChatClaim, s => ClaimStatus = s, RunOnUi);
+            _claim = new ChatClaimCoordinator(services.ChatClaim, s => ClaimStatus = s, RunOnUI);
 
         SendCommand = new RelayCommand(() => SendMessage(InputText), () => !IsProcessing && !string.IsNullOrWhiteSpace(InputText));
         CancelCommand = new RelayCommand(() => CancelProcessing(), () => IsProcessing);
@@ -284,12 +284,6 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         if (!sent) return Task.FromException(new InvalidOperationException("The chat is busy or the CLI refused the message."));
         if (visible) RemoteMessageSent?.Invoke(text);
         return Task.CompletedTask;
-    }
-
-    private static void RunOnUi(Action action)
-    {
-        var dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher == null || dispatcher.CheckAccess()) action(); else dispatcher.BeginInvoke(action);
     }
 
     /// <summary>Raised after a visible remote message was sent (the relay shows it on the phone).</summary>

@@ -251,7 +251,7 @@ public sealed class InboxPanelItemViewModel : ViewModelBase
     public string? FullText => _item.Text;
     public string ChatId => _item.ChatId;
     public bool IsUnaddressed => string.IsNullOrEmpty(_item.ChatId);
-    // The item carries no turn trigger, so the source kind decides.
+    // Core's InboxItem carries no turn-trigger flag or layer, so the source kind alone decides.
     public bool IsActionable => _item.SourceKind == "Escalation"
         || _item.SourceKind == "TeamQuestion";
 
@@ -260,12 +260,7 @@ public sealed class InboxPanelItemViewModel : ViewModelBase
         "TeamQuestion" => "Team question",
         "Escalation" => "Reviewer escalation",
         "SubChatCompletion" => "Sub-chat completed",
-        _ => _item.Kind switch
-        {
-            "team" => "Team notification",
-            "subchat" => "Sub-chat notification",
-            _ => "Notification",
-        },
+        _ => "Notification",
     };
 
     public string HeaderText => IsUnaddressed

@@ -2652,20 +2652,21 @@ namespace QuaraLia.ViewModels
 
         /// <summary>
         /// Strip-state pill foreground per <see cref="TeamOrchestratorService"/> state.
-        /// Running -> PrimaryBrush, SoftPaused -> WarningBrush,
-        /// HardPaused -> AccentBrush, Stopped + Planning -> InfoBrush, else -> TextSecondaryBrush.
+        /// Running -> PrimaryBrush, SoftPaused / PausedForLimit / PausedForOffline -> WarningBrush,
+        /// HardPaused -> AccentBrush, Planning -> InfoBrush, else -> TextSecondaryBrush.
         /// </summary>
         private static System.Windows.Media.Brush ResolveStripStateBrush(
             OrchestratorState state,
             bool planning)
         {
-            // Stopped and any state not listed share the planning-dependent key.
+            // WaitingForWork, Stopped and any state not listed share the planning-dependent key.
             string key = state switch
             {
                 OrchestratorState.Running => "PrimaryBrush",
                 OrchestratorState.SoftPaused => "WarningBrush",
+                OrchestratorState.PausedForLimit => "WarningBrush",
+                OrchestratorState.PausedForOffline => "WarningBrush",
                 OrchestratorState.HardPaused => "AccentBrush",
-                OrchestratorState.Stopped => planning ? "InfoBrush" : "TextSecondaryBrush",
                 _ => planning ? "InfoBrush" : "TextSecondaryBrush",
             };
             return System.Windows.Application.Current?.TryFindResource(key) as System.Windows.Media.Brush
