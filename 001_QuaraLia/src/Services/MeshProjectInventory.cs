@@ -55,6 +55,10 @@ public sealed class MeshProjectInventory
                     IsRepo = Directory.Exists(Path.Combine(d, ".git")),
                 })
                 .ToList();
+            // With a git service, each repository also reports its current branch.
+            if (_gitService is not null)
+                foreach (var p in projects.Where(p => p.IsRepo))
+                    p.Branch = Task.Run(() => _gitService.GetStatusDetailedAsync(p.Path)).GetAwaiter().GetResult().Branch;
             return new(projects, root, projects.Count == 0 ? "No projects found." : null);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
