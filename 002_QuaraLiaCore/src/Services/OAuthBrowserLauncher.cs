@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.RegularExpressions;
 
 namespace QuaraLia.Core.Services;
@@ -29,4 +30,22 @@ public static class OAuthBrowserLauncher
     /// <summary>Scheme, host and path only; "(none)" when the text is no URL.</summary>
     public static string ExtractUrlPrefix(string? url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.GetLeftPart(UriPartial.Path) : "(none)";
+
+    /// <summary>A machine's own persistent browser profile folder, so each node's account stays signed in apart.</summary>
+    public static string GetMachineProfileDir(string machineId)
+    {
+        var safe = string.Concat((machineId ?? "").Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '_'));
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "QuaraLia", "browser-profiles", safe);
+    }
+
+    public static void OpenUrlInPersistentProfile(string url, string profileDir)
+    {
+        Directory.CreateDirectory(profileDir);
+        var psi = new ProcessStartInfo("msedge") { UseShellExecute = true };
+        psi.ArgumentList.Add($"--user-data-dir={profileDir}");
+        psi.ArgumentList.Add("--new-window");
+        psi.ArgumentList.Add(url);
+        Process.Start(psi);
+    }
 }
