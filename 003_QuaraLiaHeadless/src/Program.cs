@@ -146,6 +146,7 @@ internal static partial class Program
             ?? throw new InvalidOperationException("the planner's CLI turn gave no answer."));
         using var planning = planner is null ? null
             : new PlanningCoordinator(backlog, new ImmediateUiDispatcher(), planner, ReadAutoApprovePlans);
+        TeamOrchestratorService.VerboseDispatchDiagnostics = config.TeamDispatchVerboseDiagnostics;
         orchestrator?.Initialize();
         planning?.Initialize();
 
