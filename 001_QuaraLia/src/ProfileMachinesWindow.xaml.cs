@@ -1503,7 +1503,7 @@ public partial class ProfileMachinesWindow : Window
     }
 
     private static bool IsSuccessDependencyOutcome(NodeDependencyOutcome o)
-        => o is NodeDependencyOutcome.Installed or NodeDependencyOutcome.Updated or NodeDependencyOutcome.AlreadyNewest;
+        => o is NodeDependencyOutcome.Installed or NodeDependencyOutcome.Updated or NodeDependencyOutcome.AlreadyUpToDate;
 
     /// <summary>
     /// Validation runs first for both paths. An own-row save is written synchronously through the

@@ -248,21 +248,21 @@ internal sealed class MacNodeLaunchTelemetry : IDisposable
         {
             // TickCount64 is monotonic milliseconds, unaffected by changes to the wall clock.
             long deadline = Environment.TickCount64 + MarkBudgetMs;
-            var outcome = LaunchSurvivalMark.Locked;
+            var outcome = LaunchSurvivalMark.NotPersisted;
             // At most 3 attempts, 150 ms apart, with no retry once 2.5 s have passed. For example,
             // three Locked outcomes cost about 300 ms of sleep plus the store calls.
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 outcome = mark(LaunchId);
                 // Only Locked retries. Every other outcome is final on the first attempt.
-                if (outcome != LaunchSurvivalMark.Locked || attempt == 2 || Environment.TickCount64 >= deadline) break;
+                if (outcome != LaunchSurvivalMark.NotPersisted || attempt == 2 || Environment.TickCount64 >= deadline) break;
                 System.Threading.Thread.Sleep(150);
             }
             switch (outcome)
             {
-                case LaunchSurvivalMark.Applied:
+                case LaunchSurvivalMark.Persisted:
                     return; // terminal stamp landed — the common, quiet path
-                case LaunchSurvivalMark.NotFound:
+                case LaunchSurvivalMark.RecordMissing:
                     HeadlessFileLog.Echo(LogPrefix + $"  could not mark launch {LaunchId} as {what} — no such row (evicted from the launch-history ring)");
                     break;
                 // Covers Locked after the last attempt and any other outcome that is neither

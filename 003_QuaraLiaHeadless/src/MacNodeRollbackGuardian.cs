@@ -234,9 +234,9 @@ internal sealed class MacNodeRollbackGuardian : IDisposable
                 }
                 LaunchRollback(decision);
                 break;
-            case MacRollbackVerdict.None:
+            case MacRollbackVerdict.NotLooping:
                 break;
-            case MacRollbackVerdict.RefusedNoUsableStash:
+            case MacRollbackVerdict.NoUsableStash:
                 if (now >= _noStashLogAllowedAtUtc)
                 {
                     HeadlessFileLog.Echo($"{LogPrefix}  rollback refused — {decision.Reason} (node left on the current build; nothing usable in .rollback to restore).");
@@ -347,7 +347,7 @@ internal sealed class MacNodeRollbackGuardian : IDisposable
     private StashAvailability SafeStash()
     {
         try { return _stashAvailability(); }
-        catch { return StashAvailability.NoStash; }
+        catch { return StashAvailability.Absent; }
     }
 
     // A failed launch-history read returns an empty list so the decider sees "no launches in window".
@@ -391,7 +391,7 @@ internal sealed class MacNodeRollbackGuardian : IDisposable
         {
             // A network-mounted bin dir can still raise IOException / UnauthorizedAccessException.
             // Return NoStash so the decider stays a no-op tick.
-            return StashAvailability.NoStash;
+            return StashAvailability.Absent;
         }
     }
 

@@ -98,7 +98,7 @@ internal sealed class MacNodeUpdater : IMachineUpdater
                 return new MachineUpdateResult(MachineUpdateOutcome.UpToDate, _ownVersion, remote,
                     $"This node is up to date (version {_ownVersion}).");
 
-            case UpdateDecision.UpdateAvailable:
+            case UpdateDecision.NewerAvailable:
                 return Apply(remote);
 
             // Any verdict other than the two above, including a version the checker rejects,

@@ -380,7 +380,7 @@ public sealed class StartupGuardianService : IDisposable
             CoreDiagnostics.Log("STARTUP_GUARDIAN", $"rollback proposed but no target this pass: {target.Reason}");
             return;
         }
-        if (target.Kind == RollbackTargetKind.Reinstall)
+        if (target.Kind == RollbackTargetKind.FullReinstall)
         {
             // The notice goes out only when the store call returns true. The cooldown below is
             // armed either way, so a bottomed-out ladder is re-checked at most every 30 minutes.
@@ -495,7 +495,7 @@ public sealed class StartupGuardianService : IDisposable
 
         // Only a Version target carrying a valid version string is executed. Anything else falls
         // to the deferral below.
-        if (target.Kind == RollbackTargetKind.Version && VersionString.IsValid(target.Version))
+        if (target.Kind == RollbackTargetKind.LocalOrNetworkVersion && VersionString.IsValid(target.Version))
         {
             bool succeeded = false;
             var cooldown = RollbackCooldown;
@@ -515,10 +515,10 @@ public sealed class StartupGuardianService : IDisposable
                     null);
                 CoreDiagnostics.Log("STARTUP_GUARDIAN",
                     $"rollback {installedVersion} -> {target.Version}: {result.Outcome} ({result.Reason})");
-                succeeded = result.Outcome == RollbackOutcome.Success;
+                succeeded = result.Outcome == RollbackOutcome.Swapped;
                 switch (result.Outcome)
                 {
-                    case RollbackOutcome.Success:
+                    case RollbackOutcome.Swapped:
                         _retryBackoff = default;
                         break;
                     case RollbackOutcome.VersionMismatch:
@@ -536,10 +536,10 @@ public sealed class StartupGuardianService : IDisposable
                         cooldown = NextRetryBackoff();
                         break;
                     case RollbackOutcome.Failed:
-                    case RollbackOutcome.LaunchFailed:
+                    case RollbackOutcome.SwapLaunchFailed:
                         cooldown = NextRetryBackoff();
                         break;
-                    case RollbackOutcome.UnsupportedPlatform:
+                    case RollbackOutcome.PlatformUnsupported:
                         // Latching the decline makes this incident terminal, and no further offer
                         // is made until it closes.
                         _incidentStore.MarkUserDeclined(incident);

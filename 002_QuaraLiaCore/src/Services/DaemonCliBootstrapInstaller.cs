@@ -71,7 +71,7 @@ public sealed class DaemonCliBootstrapInstaller
         // actual state rather than the install result.
         var after = await _reprobe(ct).ConfigureAwait(false);
 
-        if (result.Outcome == NodeDependencyOutcome.Success)
+        if (result.Outcome == NodeDependencyOutcome.Installed)
         {
             _log?.Invoke(NodeDependencyProbe.ShouldAdvertiseChat(after)
                 ? "cli-install: Claude CLI installed and usable — re-advertising chat; pipeline pending restart."

@@ -9,8 +9,4 @@ public enum LaunchSurvivalMark
     RecordMissing,
     /// <summary>The file could not be read or written safely; the stamp may be retried.</summary>
     NotPersisted,
-
-    Applied = Persisted,
-    NotFound = RecordMissing,
-    Locked = NotPersisted,
 }

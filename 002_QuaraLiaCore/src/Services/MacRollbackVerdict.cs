@@ -8,7 +8,4 @@ public enum MacRollbackVerdict
     /// <summary>Looping or banned, but no usable .rollback stash: refuse.</summary>
     NoUsableStash,
     RollBack,
-
-    None = NotLooping,
-    RefusedNoUsableStash = NoUsableStash,
 }

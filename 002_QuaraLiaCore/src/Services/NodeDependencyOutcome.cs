@@ -9,7 +9,4 @@ public enum NodeDependencyOutcome
     AlreadyUpToDate,
     Unsupported,
     Failed,
-
-    Success = Installed,
-    AlreadyNewest = AlreadyUpToDate,
 }

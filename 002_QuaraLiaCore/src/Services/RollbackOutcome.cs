@@ -14,8 +14,4 @@ public enum RollbackOutcome
     ChecksumMismatch,
     RestoredPrevious,
     Failed,
-
-    Success = Swapped,
-    LaunchFailed = SwapLaunchFailed,
-    UnsupportedPlatform = PlatformUnsupported,
 }

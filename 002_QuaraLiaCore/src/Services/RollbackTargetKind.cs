@@ -6,7 +6,4 @@ public enum RollbackTargetKind
     None,
     LocalOrNetworkVersion,
     FullReinstall,
-
-    Version = LocalOrNetworkVersion,
-    Reinstall = FullReinstall,
 }

@@ -7,6 +7,4 @@ public enum StashAvailability
     /// <summary>Present but stamped as already restored.</summary>
     Consumed,
     Usable,
-
-    NoStash = Absent,
 }

@@ -7,6 +7,4 @@ public enum UpdateDecision
     NewerAvailable,
     /// <summary>The check could not prove a newer version (fetch, parse or blank version).</summary>
     CheckFailed,
-
-    UpdateAvailable = NewerAvailable,
 }
