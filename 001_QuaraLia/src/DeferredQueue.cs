@@ -29,9 +29,9 @@ internal static class DeferredQueue
     /// and target chat ids must all be the same non-empty id.
     /// </summary>
     public static bool IsDeferredUserMessage(ScheduleEntry e) =>
-        e.Kind == ScheduleKind.Once
-        && e.Mode == ScheduleMode.Local
-        && e.Target == ScheduleTarget.Chat
+        e.Kind == ScheduleKind.Prompt
+        && e.Mode == ScheduleMode.OneShot
+        && e.Target == ScheduleTarget.ChatId
         && string.IsNullOrEmpty(e.QuietProjectPath)
         && !string.IsNullOrEmpty(e.CreatedByChatId)
         && e.QuietChatId == e.CreatedByChatId
@@ -108,7 +108,7 @@ internal static class DeferredQueue
     /// (<see cref="IsDeferredUserMessage"/>), newest first.</summary>
     public static List<ScheduleEntry> Select(IEnumerable<ScheduleEntry> entriesForChat) =>
         entriesForChat
-            .Where(e => e.Status == ScheduleStatus.Pending && IsDeferredUserMessage(e))
+            .Where(e => e.Status == ScheduleStatus.Scheduled && IsDeferredUserMessage(e))
             .OrderByDescending(e => e.CreatedAt)
             .ToList();
 

@@ -9,5 +9,5 @@ internal static class DeferredDeliveryGate
     internal static bool IsChatBusy(
         bool sessionExists, bool isProcessing, CtaState cta)
         => !sessionExists || isProcessing
-            || cta is CtaState.Working or CtaState.ReviewInRound;
+            || cta is CtaState.Processing or CtaState.Reviewing;
 }

@@ -50,7 +50,7 @@ public sealed class FeatureDependencyGraph
     /// empty set.
     /// <para>
     /// Only an edge that <see cref="DependencyGraph.EvaluateEdge"/> rates
-    /// Unsatisfied is a block, and a resolved dependency that
+    /// NotSatisfied is a block, and a resolved dependency that
     /// <see cref="QueueOrdering.HoldsQueueSlot"/> is a PASS. Empty ⇒ the
     /// materialize path is UNTOUCHED.
     /// </para>
@@ -66,9 +66,9 @@ public sealed class FeatureDependencyGraph
         foreach (var depId in leader.DependsOn)
         {
             _byId.TryGetValue(depId, out var dep);
-            // Only the Unsatisfied rating can block; every other satisfaction state passes the
+            // Only the NotSatisfied rating can block; every other satisfaction state passes the
             // gate.
-            if (DependencyGraph.EvaluateEdge(dep) == DependencyGraph.DependencySatisfaction.Unsatisfied)
+            if (DependencyGraph.EvaluateEdge(dep) == DependencyGraph.DependencySatisfaction.NotSatisfied)
             {
                 // An unresolved dep blocks; a resolved dep that holds a queue slot passes.
                 if (dep is null || !QueueOrdering.HoldsQueueSlot(dep))

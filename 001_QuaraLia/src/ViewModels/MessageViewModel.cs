@@ -152,6 +152,20 @@ public class MessageViewModel : ViewModelBase, IMessage, IDisposable
         set => SetProperty(ref _isThinking, value);
     }
 
+    /// <summary>
+    /// True while a block of the reply still streams (the assembler starts each block's stream).
+    /// Setting it false ends the stream where it stands; an aborted reply keeps its text.
+    /// </summary>
+    public bool IsStreaming
+    {
+        get => OrderedContent.Any(b => b.IsStreaming);
+        set
+        {
+            if (!value)
+                foreach (var block in OrderedContent) block.IsStreaming = false;
+        }
+    }
+
     public bool IsThinkingExpanded
     {
         get => _isThinkingExpanded;

@@ -69,7 +69,7 @@ public class PhaseDisplayItem : ViewModelBase
         PhaseStatus.InReview => "[R]",
         PhaseStatus.Pending => "[-]",
         PhaseStatus.Failed => "[!]",
-        PhaseStatus.MaxReviewIterations => "[~]",
+        PhaseStatus.MaxReviewReached => "[~]",
         _ => "[-]"
     };
 
@@ -165,7 +165,7 @@ public class PhaseDisplayItem : ViewModelBase
                 PhaseStatus.InReview => $"in review ({InReviewRoundText})",
                 PhaseStatus.Pending => "pending",
                 PhaseStatus.Failed => "failed",
-                PhaseStatus.MaxReviewIterations => "max re-review reached" + roundsSuffix,
+                PhaseStatus.MaxReviewReached => "max re-review reached" + roundsSuffix,
                 _ => ""
             };
 
@@ -183,7 +183,7 @@ public class PhaseDisplayItem : ViewModelBase
     }
 
     /// <summary>True when this phase exhausted its retry budget.</summary>
-    public bool IsMaxReviewReached => Phase.Status == PhaseStatus.MaxReviewIterations;
+    public bool IsMaxReviewReached => Phase.Status == PhaseStatus.MaxReviewReached;
 
     /// <summary>
     /// Task-56: the phase's exact session-history files, selected from the owning feature's session list.

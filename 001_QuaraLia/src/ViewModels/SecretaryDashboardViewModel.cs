@@ -350,16 +350,16 @@ public sealed class DashboardProjectRowViewModel : ViewModelBase
         StuckLabel = "Stuck (" + FormatCount(wih.StuckTotal) + ")";
         HasStuck = SectionRenders(wih.StuckTotal);
 
-        _todoCount = row.TodoCount;
+        _todoCount = row.OpenTodoCount;
 
         _completeTodo = completeTodo;
         _dismissTodo = dismissTodo;
 
-        AwaitingUser = row.AwaitingUser.Select(t => new DashboardTaskRowViewModel(t, openChatById, askInChat)).ToList();
+        AwaitingUser = row.AwaitingTasks.Select(t => new DashboardTaskRowViewModel(t, openChatById, askInChat)).ToList();
         // Falls back to the current time when no build time is passed.
         var now = nowUtc ?? DateTime.UtcNow;
         Todos = new ObservableCollection<DashboardTodoRowViewModel>(
-            row.Todos.Select(t => new DashboardTodoRowViewModel(
+            row.OpenTodos.Select(t => new DashboardTodoRowViewModel(
                 t, openChatById, CompleteTodo, DismissTodo, now)));
     }
 
@@ -485,7 +485,7 @@ public sealed class DashboardActivityLineViewModel : ViewModelBase
     // True only when a click can actually open a known chat (openable origin
     // chat + an available resolver).
     public bool IsClickable
-        => _originChat == OriginChatState.OpenableInChat && _openChatById != null;
+        => _originChat == OriginChatState.Resolvable && _openChatById != null;
 
     // Why a line is not navigable, visible instead of a disabled control with
     // no reason.
@@ -540,7 +540,7 @@ public sealed class DashboardActivityLineViewModel : ViewModelBase
         => reason switch
         {
             DashboardStuckReason.Paused => "paused",
-            DashboardStuckReason.PlanFailed => "planning failed",
+            DashboardStuckReason.PlanningFailed => "planning failed",
             DashboardStuckReason.BlockedByDependency => "blocked by dependency",
             _ => ""
         };
@@ -559,9 +559,9 @@ internal static class DashboardChatLink
             return missing;
         // Checked after the state message, so a closed or unavailable chat reports that state even
         // when the id is empty. An empty id on an otherwise openable row is reported with the
-        // Unknown-state message.
+        // NeverRecorded-state message.
         if (string.IsNullOrEmpty(chatId))
-            return SecretaryDashboardActions.MissingChatMessage(OriginChatState.Unknown)!;
+            return SecretaryDashboardActions.MissingChatMessage(OriginChatState.NeverRecorded)!;
         if (openChatById == null)
             return "Chat navigation is not available.";
         // Null clears any earlier status message after a successful open.
@@ -717,7 +717,7 @@ public sealed class DashboardTaskRowViewModel : ViewModelBase
         => reason switch
         {
             AwaitingUserReason.PlanningQuestion => "Planning question",
-            AwaitingUserReason.DeveloperQuestion => "Developer question",
+            AwaitingUserReason.DevQuestion => "Developer question",
             AwaitingUserReason.StuckProposal => "Stuck proposal",
             _ => "Awaiting input"
         };
@@ -768,7 +768,7 @@ public sealed class DashboardTodoRowViewModel : ViewModelBase
     // True only when a click can actually open a known chat (OpenableInChat +
     // an available resolver).
     public bool IsClickable
-        => _originChat == OriginChatState.OpenableInChat && _openChatById != null;
+        => _originChat == OriginChatState.Resolvable && _openChatById != null;
 
     // Why the row's click-through is unavailable, visible instead of a
     // silently disabled control.

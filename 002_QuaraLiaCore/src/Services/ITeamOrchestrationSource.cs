@@ -19,6 +19,10 @@ public interface ITeamOrchestrationSource
     event Action<bool> OnSoftPauseRequested;
 
     OrchestratorState State { get; }
+    /// <summary>The user paused the team (soft or hard), as opposed to a limit or offline pause.</summary>
+    bool IsUserPaused { get; }
+    /// <summary>Every running worker has a soft pause requested that waits for its work to finish.</summary>
+    bool IsSoftPausePendingWhileRunning { get; }
     /// <summary>
     /// One entry per worker, pairing its state with the feature it is working on (null when idle).
     /// </summary>

@@ -2,4 +2,4 @@ namespace QuaraLia.Services.Orchestration;
 /// <summary>
 /// PausePending can still be withdrawn through CancelPendingPause before it becomes a pause.
 /// </summary>
-public enum GlobalOrchestrationState { Running, PausePending, SoftPaused, HardPaused, PausedForLimit, Idle, Stopped }
+public enum GlobalOrchestrationState { Running, PausePending, SoftPaused, HardPaused, PausedForLimit, PausedForOffline, Idle, Stopped }

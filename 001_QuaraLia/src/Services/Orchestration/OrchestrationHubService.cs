@@ -57,7 +57,7 @@ public sealed class OrchestrationHubService : IOrchestrationHub, IDisposable
     /// Single source of truth for the sub-chat spawn gate: closed when the user paused all from
     /// the Tower (the latched command), OR the rate-limit signal is asserted, OR the team source
     /// reports <c>IsUserPaused</c>, OR the team orchestrator is in a blocking state
-    /// (<c>SoftPaused</c>, <c>HardPaused</c>, <c>PausedForQuota</c>, <c>PausedForOffline</c>).
+    /// (<c>SoftPaused</c>, <c>HardPaused</c>, <c>PausedForLimit</c>, <c>PausedForOffline</c>).
     /// The latch releases itself once the sources no longer corroborate a pause.
     /// <see cref="GateClosedByCommand"/> / <see cref="GateClosedByLimit"/> expose the two causes
     /// separately for the UI chips.
@@ -213,12 +213,12 @@ public sealed class OrchestrationHubService : IOrchestrationHub, IDisposable
     private bool IsTeamPausedLocked() =>
         _team.State is OrchestratorState.SoftPaused
             or OrchestratorState.HardPaused
-            or OrchestratorState.PausedForQuota
+            or OrchestratorState.PausedForLimit
             or OrchestratorState.PausedForOffline;
 
     /// <summary>
     /// Merge the team orchestrator's state with the hub's own signals: the rate-limit signal maps
-    /// to <c>PausedForLimit</c> even if the orchestrator is not itself PausedForQuota.
+    /// to <c>PausedForLimit</c> even if the orchestrator is not itself PausedForLimit.
     /// <c>PausedForOffline</c> takes precedence over every other state.
     /// </summary>
     private GlobalOrchestrationState ComputeState()
@@ -228,7 +228,7 @@ public sealed class OrchestrationHubService : IOrchestrationHub, IDisposable
         // and unlisted states map to Stopped.
         if (_team.State == OrchestratorState.PausedForOffline)
             return GlobalOrchestrationState.PausedForOffline;
-        if (_isPausedForLimit() || _team.State == OrchestratorState.PausedForQuota)
+        if (_isPausedForLimit() || _team.State == OrchestratorState.PausedForLimit)
             return GlobalOrchestrationState.PausedForLimit;
         if (_team.State == OrchestratorState.HardPaused)
             return GlobalOrchestrationState.HardPaused;
@@ -238,7 +238,7 @@ public sealed class OrchestrationHubService : IOrchestrationHub, IDisposable
             return GlobalOrchestrationState.SoftPaused;
         if (_team.State == OrchestratorState.Running)
             return GlobalOrchestrationState.Running;
-        if (_team.State == OrchestratorState.Idle)
+        if (_team.State == OrchestratorState.WaitingForWork)
             return GlobalOrchestrationState.Idle;
         return GlobalOrchestrationState.Stopped;
     }
