@@ -147,6 +147,8 @@ public class MainViewModel : ViewModelBase, IDisposable
             OnPropertyChanged(nameof(IsProcessing));
             OnPropertyChanged(nameof(ModelName));
             OnPropertyChanged(nameof(WorkingDirectory));
+            OnPropertyChanged(nameof(DeferredMessages));
+            OnPropertyChanged(nameof(DeferredCount));
             if (_activeChatSession != null) OnActiveChatSessionChanged?.Invoke(_activeChatSession.CurrentChatId);
         }
     }
@@ -377,10 +379,22 @@ public class MainViewModel : ViewModelBase, IDisposable
 
     public bool ShowReviewRunningBanner => ActiveChatSession?.SubChatItems.Any(s => s.Type == SubChatItemType.Review && s.IsRunning) ?? false;
 
-    public string ReviewRunningBannerText => ShowReviewRunningBanner ? "A review is running…" : "";
+    public string ReviewRunningBannerText =>
+        ActiveChatSession?.SubChatItems.FirstOrDefault(s => s.Type == SubChatItemType.Review && s.IsRunning) is { } review
+            ? ReviewCtaText.BuildReviewingText(review.ReviewRound, review.ReviewMaxRounds, hasOrphanedReviews: false,
+                review.IsReviewFinishing, review.IsReviewPaused)
+            : "";
 
-    /// <summary>Messages queued for later sending in this tab.</summary>
-    public int DeferredCount => 0;
+    /// <summary>The active chat's messages waiting behind a deferral, newest first.</summary>
+    public List<DeferredMessageItem> DeferredMessages => DeferredQueue.Build(ActiveChatScheduleEntries());
+
+    /// <summary>Messages queued for later sending in the active chat.</summary>
+    public int DeferredCount => DeferredQueue.Select(ActiveChatScheduleEntries()).Count;
+
+    private List<ScheduleEntry> ActiveChatScheduleEntries() =>
+        ScheduleService is { } schedules && ActiveChatSession?.CurrentChatId is { Length: > 0 } chatId
+            ? schedules.List(chatId)
+            : new List<ScheduleEntry>();
 
     public bool ShowAuthExpiredBanner
     {
@@ -406,6 +420,9 @@ public class MainViewModel : ViewModelBase, IDisposable
                 OnPropertyChanged(nameof(IsProcessing));
                 OnPropertyChanged(nameof(ShowReviewRunningBanner));
                 OnPropertyChanged(nameof(ReviewRunningBannerText));
+                // A deferred message goes out once its chat is free.
+                OnPropertyChanged(nameof(DeferredMessages));
+                OnPropertyChanged(nameof(DeferredCount));
                 StatusText = IsProcessing ? "Processing..." : "Ready";
                 break;
             case nameof(ChatSessionViewModel.ModelName):

@@ -1056,6 +1056,34 @@ namespace QuaraLia.ViewModels
         public UpdateViewModel Update { get; }
         public HubViewModel Hub { get; }
 
+        /// <summary>
+        /// The one merged view over the shared team dispatcher and the sub-chats, and the sub-chat
+        /// spawn gate; built with the dispatcher, handed to every tab, disposed with the host.
+        /// </summary>
+        internal Services.Orchestration.OrchestrationHubService OrchestrationHub { get; }
+        /// <summary>The ad-hoc sub-chats registry the hub reads.</summary>
+        internal SubChatService SubChats { get; } = new();
+
+        private SecretaryDashboardViewModel? _secretaryDashboard;
+        /// <summary>
+        /// The Secretary dashboard over every registered project (team activity, tasks waiting on
+        /// the user, open to-dos): built and first filled on first use, disposed with the host.
+        /// </summary>
+        internal SecretaryDashboardViewModel SecretaryDashboard
+        {
+            get
+            {
+                if (_secretaryDashboard != null) return _secretaryDashboard;
+                _secretaryDashboard = new SecretaryDashboardViewModel(_backlogService,
+                    ProjectTodoReader ?? new Core.Services.ProjectTodoReader(TodoStorageService ?? new Core.Services.TodoStorageService()),
+                    _projectRegistry, sessionExists: id => FindSessionByChatId(id) != null,
+                    historyExists: _chatHistoryService.Exists, UiDispatcher, OpenChatById,
+                    askInChat: (chatId, question, _) => FindSessionByChatId(chatId)?.SendMessage(question));
+                _ = _secretaryDashboard.RefreshAsync();
+                return _secretaryDashboard;
+            }
+        }
+
         private bool _isTeamPanelVisible;
         public bool IsTeamPanelVisible
         {
@@ -1772,6 +1800,7 @@ namespace QuaraLia.ViewModels
                 DiagnosticLogger.Log("TEAM_OWNERSHIP",
                     "another host already owns the Team pipeline lock on this machine — desktop starting WITHOUT hosting the pipeline (no second orchestrator).");
             }
+            OrchestrationHub = new Services.Orchestration.OrchestrationHubService(_hostDispatcher, SubChats);
             // Registered before open-tab tracking, so on each Tabs change the strip resync runs
             // before the open-tab snapshot rebuild.
             Tabs.CollectionChanged += (_, _) => SyncStripSubscriptions();
@@ -3209,6 +3238,7 @@ namespace QuaraLia.ViewModels
                 sharedServices.ProviderRegistry = ProviderRegistry;
                 sharedServices.TokenStats = TokenStats;
                 sharedServices.BackgroundActivity = BackgroundActivity;
+                sharedServices.OrchestrationHub = OrchestrationHub;
                 // Per-PROCESS storage-layer services: MUST be set alongside the per-device ones above.
                 sharedServices.TodoStorage = TodoStorageService;
                 sharedServices.ProjectTodoReader = ProjectTodoReader;
@@ -3463,6 +3493,8 @@ namespace QuaraLia.ViewModels
             SecretaryConversation?.DisposeAll();
             // Shared team orchestrator owned by the host VM - disposed once here so no window teardown path
             // (Close, CleanupAndExit, etc.) can accidentally call `.Dispose()` twice.
+            OrchestrationHub.Dispose();
+            _secretaryDashboard?.Dispose();
             _hostDispatcher.Dispose();
             // W-4 halt: release the process-wide pipeline lock LAST, so another host's orchestrator only
             // takes the shared pipeline once this host's own dispatcher above has fully stopped.

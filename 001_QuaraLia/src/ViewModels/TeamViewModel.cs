@@ -22,6 +22,7 @@ public class TeamViewModel : ViewModelBase, IDisposable
     private int _pendingTaskCount;
     private bool _hasActiveSession;
     private string _executorInput = "";
+    private BacklogFeature? _selectedFeature;
 
     private TeamViewModel(BacklogService backlog, string projectPath, TeamOrchestratorService? dispatcher)
     {
@@ -77,6 +78,30 @@ public class TeamViewModel : ViewModelBase, IDisposable
         set => SetProperty(ref _isExpandedInPanel, value);
     }
 
+    /// <summary>The feature whose detail (its phases, the dependencies it waits for) the board shows.</summary>
+    public BacklogFeature? SelectedFeature
+    {
+        get => _selectedFeature;
+        set
+        {
+            if (!SetProperty(ref _selectedFeature, value)) return;
+            OnPropertyChanged(nameof(SelectedFeaturePhases));
+            OnPropertyChanged(nameof(SelectedFeatureWaitsFor));
+        }
+    }
+
+    /// <summary>The selected feature's phases in order, with the project's review-round budget.</summary>
+    public IReadOnlyList<PhaseDisplayItem> SelectedFeaturePhases => _selectedFeature is not { } feature
+        ? Array.Empty<PhaseDisplayItem>()
+        : feature.Phases.OrderBy(p => p.Order)
+            .Select(p => new PhaseDisplayItem(p, feature.Id, ObserverDispatcher?.MaxReviewRetries ?? 22, feature)).ToList();
+
+    /// <summary>The selected feature's dependencies that are not done yet ("" when none).</summary>
+    public string SelectedFeatureWaitsFor => _selectedFeature is { } feature
+        && new FeatureDependencyGraph(Features).UnsatisfiedDependencies(feature.Id) is { Count: > 0 } open
+            ? "Waits for: " + string.Join(", ", open.Select(id => Features.FirstOrDefault(f => f.Id == id)?.Title ?? id))
+            : "";
+
     /// <summary>Features not yet done or cancelled.</summary>
     public int PendingTaskCount
     {
@@ -117,6 +142,8 @@ public class TeamViewModel : ViewModelBase, IDisposable
         var features = string.IsNullOrEmpty(_projectPath) ? new List<BacklogFeature>() : _backlog.GetFeatures(_projectPath);
         Features.Clear();
         foreach (var feature in features) Features.Add(feature);
+        // The re-read features are new objects: the selection follows its id.
+        SelectedFeature = Features.FirstOrDefault(f => f.Id == _selectedFeature?.Id);
         PendingTaskCount = features.Count(f => f.Status is not (FeatureStatus.Done or FeatureStatus.Cancelled));
         HasActiveSession = RunningFeatureId() != null;
         OnPropertyChanged(nameof(RendersInPanel));
