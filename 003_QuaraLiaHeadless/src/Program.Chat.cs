@@ -116,4 +116,50 @@ internal static partial class Program
 
         return fallback;
     }
+
+    /// <summary>
+    /// Builds the secretary that watches this node's main-chat turns, only when host.json's
+    /// secretaryObservationEnabled is on; each pass reads the flag again, so turning it off later
+    /// leaves the secretary dormant. The stale-proposal recheck follows the user's
+    /// secretaryAutoCancelStaleProposals setting. Returns null when the flag is off or when
+    /// construction throws.
+    /// </summary>
+    internal static SecretaryService? TryStartSecretary(
+        string meshDir, ChatHistoryService history, BacklogService backlog, string claudeExePath)
+    {
+        if (!HostConfig.ReadSecretaryObservationEnabled(meshDir))
+        {
+            HeadlessFileLog.Echo("secretary: observation off (host.json secretaryObservationEnabled)");
+            return null;
+        }
+
+        try
+        {
+            var (_, llmRouter) = RoleRoutingDiskReader.BuildRouter(new SettingsService());
+            var classifier = new SecretaryClassifier(llmRouter, new RolePromptService(),
+                async (prompt, system, ct) => await new ClaudeCliService { ClaudeExePath = claudeExePath }
+                    .RunOneShotAsync(prompt, system, ct).ConfigureAwait(false) ?? "");
+            var journal = new SecretaryJournalService();
+            var writer = new SecretaryDebtWriter(new ProjectTodoReader(new TodoStorageService()), backlog, journal,
+                new SecretaryPassStatsStore(), chatId => history.Load(chatId)?.ProjectPath ?? "");
+            var secretary = new SecretaryService(history, new SecretaryCursorStore(), journal, classifier,
+                observationEnabled: () => HostConfig.ReadSecretaryObservationEnabled(meshDir),
+                debtWriter: writer,
+                completeMaterializedItem: writer.TryCompleteMaterializedItem,
+                coldStore: new SecretaryColdCatchUpStore(),
+                cancelMaterializedProposal: writer.TryCancelMaterializedProposal,
+                autoCancelEnabled: ReadSecretaryAutoCancelStaleProposals,
+                stalenessCandidates: writer.FindStaleProposalCandidates,
+                stalenessTodoCandidates: writer.FindStaleTodoCandidates,
+                retireMaterializedTodo: writer.TryRetireMaterializedTodo);
+            secretary.Start();
+            HeadlessFileLog.Echo("secretary: observing chat turns");
+            return secretary;
+        }
+        catch (Exception ex)
+        {
+            HeadlessFileLog.Echo($"secretary: failed to start — {ex.Message}");
+            return null;
+        }
+    }
 }

@@ -131,6 +131,10 @@ internal static partial class Program
         var backlog = new BacklogService();
         backlog.Load();
 
+        using var secretary = TryStartSecretary(meshDir, history, backlog, claudeExePath);
+        if (secretary is not null)
+            chat.OnCanonicalTurnCompleted = secretary.OnTurnCompleted;
+
         // The team pipeline runs only on a node with TeamPipelineEnabled that holds the machine
         // pipeline lock; elsewhere the team.* methods that need it answer METHOD_UNAVAILABLE.
         using var pipelineOwnership = config.TeamPipelineEnabled && TeamPipelineOwnership.TryAcquire(out var held) ? held : null;
@@ -146,6 +150,10 @@ internal static partial class Program
             ?? throw new InvalidOperationException("the planner's CLI turn gave no answer."));
         using var planning = planner is null ? null
             : new PlanningCoordinator(backlog, new ImmediateUiDispatcher(), planner, ReadAutoApprovePlans);
+        var teamPipelineReason = TeamPipelineReasonWire.ToWire(
+            !config.TeamPipelineEnabled ? TeamPipelineReason.FlagOff
+            : pipelineOwnership is null ? TeamPipelineReason.LockHeldByAnotherHost
+            : TeamPipelineReason.Eligible);
         TeamOrchestratorService.VerboseDispatchDiagnostics = config.TeamDispatchVerboseDiagnostics;
         orchestrator?.Initialize();
         planning?.Initialize();
@@ -185,10 +193,10 @@ internal static partial class Program
         using var llm = TryRegisterLocalLlm(config, router);
 
         var machineTokenStore = new MachineTokenStore(meshDir, protector);
-        var capabilities = new AdvertisedCapabilities(Capabilities);
+        var capabilities = new AdvertisedCapabilities(Capabilities, teamPipelineReason: teamPipelineReason);
         await using var relay = new RelayLinkController(identity, router, hub, Capabilities, meshDir,
             machineTokenStore, config, configCreated, onConnected: snapshot.PushNow,
-            capabilitiesSource: capabilities, teamPipeline: orchestrator is not null,
+            capabilitiesSource: capabilities, teamPipeline: orchestrator is not null, teamPipelineReason: teamPipelineReason,
             lastRollbackProvider: rollbackEvents.Load);
         relay.RegisterMethods(router);
 

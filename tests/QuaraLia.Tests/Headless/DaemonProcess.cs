@@ -23,10 +23,12 @@ public sealed class DaemonProcess : IDisposable
 
     public DaemonProcess() : this("") { }
 
-    /// <summary><paramref name="hostJsonExtra"/> is appended to host.json's members, e.g. <c>,"teamPipelineEnabled":true</c>.</summary>
-    internal DaemonProcess(string hostJsonExtra)
+    /// <summary><paramref name="hostJsonExtra"/> is appended to host.json's members, e.g. <c>,"teamPipelineEnabled":true</c>;
+    /// <paramref name="beforeStart"/> gets the data root before the daemon starts.</summary>
+    internal DaemonProcess(string hostJsonExtra, Action<string>? beforeStart = null)
     {
         Root = Directory.CreateTempSubdirectory("quaralia-headless-").FullName;
+        beforeStart?.Invoke(Root);
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         Port = ((IPEndPoint)probe.LocalEndpoint).Port;

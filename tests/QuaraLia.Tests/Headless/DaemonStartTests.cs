@@ -37,6 +37,7 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
             .EnumerateArray().Select(c => c.GetString()).ToList();
         Assert.Contains("mail", advertised);
         Assert.Contains("storage", advertised);
+        Assert.Equal("flagOff", capabilities.GetProperty("data").GetProperty("teamPipelineReason").GetString());
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using QuaraLia.Core.Mesh;
+
 namespace QuaraLia.Tests.Headless;
 
 /// <summary>The daemon with host.json's teamPipelineEnabled: Main hosts the team orchestrator.</summary>
@@ -16,5 +18,30 @@ public sealed class DaemonTeamPipelineTests
 
         var orchestrator = await DaemonProcess.CallAsync(socket, "orchestrator.status");
         Assert.True(orchestrator.GetProperty("ok").GetBoolean(), orchestrator.ToString());
+
+        var capabilities = await DaemonProcess.CallAsync(socket, "machine.capabilities");
+        Assert.Equal("eligible", capabilities.GetProperty("data").GetProperty("teamPipelineReason").GetString());
+    }
+
+    [Fact]
+    public async Task TeamPipelineEnabled_LockHeldByAnotherHost_RunsNoPipelineAndSaysWhy()
+    {
+        TeamPipelineOwnership? held = null;
+        try
+        {
+            using var daemon = new DaemonProcess(",\"teamPipelineEnabled\":true", root =>
+                Assert.True(TeamPipelineOwnership.TryAcquire(out held,
+                    Path.Combine(root, "data", "QuaraLia", "team-pipeline.lock"))));
+            using var socket = await daemon.ConnectAsync();
+            await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
+
+            var capabilities = await DaemonProcess.CallAsync(socket, "machine.capabilities");
+            Assert.False(capabilities.GetProperty("data").GetProperty("teamPipeline").GetBoolean());
+            Assert.Equal("lockHeldByAnotherHost", capabilities.GetProperty("data").GetProperty("teamPipelineReason").GetString());
+        }
+        finally
+        {
+            held?.Dispose();
+        }
     }
 }
