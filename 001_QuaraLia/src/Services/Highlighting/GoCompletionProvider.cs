@@ -160,7 +160,7 @@ public class GoCompletionProvider : ICompletionProvider
                     if (token.Type == SyntaxTokenType.Keyword ||
                         token.Type == SyntaxTokenType.Builtin ||
                         token.Type == SyntaxTokenType.Preprocessor ||
-                        token.Type == SyntaxTokenType.Constant)
+                        token.Type == SyntaxTokenType.Literal)
                     {
                         pos = token.Start + token.Length;
                         continue;

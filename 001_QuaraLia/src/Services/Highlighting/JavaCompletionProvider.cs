@@ -142,8 +142,8 @@ public class JavaCompletionProvider : ICompletionProvider
                         continue;
                     }
 
-                    if (tok.Type is SyntaxTokenType.Keyword or SyntaxTokenType.Control or SyntaxTokenType.Type
-                        or SyntaxTokenType.Constant or SyntaxTokenType.Preprocessor)
+                    if (tok.Type is SyntaxTokenType.Keyword or SyntaxTokenType.ControlKeyword or SyntaxTokenType.TypeKeyword
+                        or SyntaxTokenType.Literal or SyntaxTokenType.Preprocessor)
                     {
                         pos = tok.Start + tok.Length;
                         continue;

@@ -158,8 +158,8 @@ public class JavaScriptCompletionProvider : ICompletionProvider
 
                     // Unlike the Java provider, Preprocessor tokens are not in this list, so their
                     // words reach the character scan.
-                    if (tok.Type is SyntaxTokenType.Keyword or SyntaxTokenType.Control or SyntaxTokenType.Type
-                        or SyntaxTokenType.Constant)
+                    if (tok.Type is SyntaxTokenType.Keyword or SyntaxTokenType.ControlKeyword or SyntaxTokenType.TypeKeyword
+                        or SyntaxTokenType.Literal)
                     {
                         pos = tok.Start + tok.Length;
                         continue;

@@ -106,7 +106,7 @@ public class KotlinCompletionProvider : ICompletionProvider
                 {
                     // Skip strings and comments entirely
                     if (t.Type is SyntaxTokenType.String or
-                        SyntaxTokenType.LineComment or SyntaxTokenType.BlockComment)
+                        SyntaxTokenType.Comment)
                     {
                         i = t.Start + t.Length;
                         continue;

@@ -136,7 +136,7 @@ public class RustCompletionProvider : ICompletionProvider
                     if (t.Type == SyntaxTokenType.Keyword ||
                         t.Type == SyntaxTokenType.ControlKeyword ||
                         t.Type == SyntaxTokenType.TypeKeyword ||
-                        t.Type == SyntaxTokenType.LiteralKeyword)
+                        t.Type == SyntaxTokenType.Literal)
                     {
                         pos = t.Start + t.Length;
                         continue;

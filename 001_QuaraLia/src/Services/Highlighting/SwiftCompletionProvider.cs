@@ -170,7 +170,7 @@ public class SwiftCompletionProvider : ICompletionProvider
                             continue;
 
                         case SyntaxTokenType.Keyword:
-                        case SyntaxTokenType.Type:
+                        case SyntaxTokenType.TypeKeyword:
                         case SyntaxTokenType.Operator:
                         case SyntaxTokenType.Literal:
                             // Keywords and types are already in completions;

@@ -38,4 +38,15 @@ public enum SyntaxTokenType
     /// <c>&lt;/StackPanel&gt;</c>.
     /// </summary>
     TagName,
+    /// <summary>
+    /// Kinds a language's completion provider sets apart from plain code: a built-in function
+    /// (Go's <c>len</c>), a character literal, an operator, and Kotlin's function names.
+    /// </summary>
+    Builtin,
+    Character,
+    Operator,
+    FunctionDeclaration,
+    TopLevelFunction,
+    CompanionExtensionFunction,
+    TestFunction,
 }
