@@ -37,7 +37,7 @@ public class CSharpCompletionProvider : ICompletionProvider
     /// Returns identifier + keyword completion items filtered by prefix typed at caret.
     /// For <see cref="CompletionTrigger.Dot"/>: returns ALL identifiers in document (no prefix filter).
     /// For <see cref="CompletionTrigger.Typing"/>: filters by prefix, requires at least 2 chars typed.
-    /// For <see cref="CompletionTrigger.CtrlSpace"/>: filters by prefix without a minimum length.
+    /// For <see cref="CompletionTrigger.Manual"/>: filters by prefix without a minimum length.
     /// </summary>
     public List<CompletionItem> GetCompletions(string text, int caretPosition, CompletionTrigger trigger, List<SyntaxToken> tokens)
     {
