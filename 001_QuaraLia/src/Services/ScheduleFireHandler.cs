@@ -569,7 +569,8 @@ public class ScheduleFireHandler : IScheduleFireHandler
             return;
         }
 
-        if (session.IsProcessing)
+        // A deferred message (quiet-chat gate) also waits out a running review round.
+        if (string.IsNullOrEmpty(entry.QuietChatId) ? session.IsProcessing : DeferredDeliveryGate.IsChatBusy(true, session.IsProcessing, session.Cta))
         {
             // A non-empty QuietChatId counts as the quiet-chat gate. IfIdle is checked first, so
             // an IfIdle schedule skips even when that gate is set.

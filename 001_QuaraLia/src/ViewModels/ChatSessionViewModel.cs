@@ -216,6 +216,12 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         private set => SetProperty(ref _hasPendingControlRequest, value);
     }
 
+    /// <summary>Where the chat's action bar stands: a turn running, a permission to confirm, a review round running, or ready.</summary>
+    internal CtaState Cta => IsProcessing ? CtaState.Processing
+        : HasPendingControlRequest ? CtaState.ConfirmOperation
+        : SubChatItems.Any(s => s.Type == SubChatItemType.Review && s.IsRunning) ? CtaState.Reviewing
+        : CtaState.Ready;
+
     public string InputText
     {
         get => _inputText;
