@@ -42,18 +42,18 @@ public class BackgroundTaskViewModel : ViewModelBase
     /// <summary>"Subagent", "Script", or "Process" — used as the card header label.</summary>
     public string KindLabel => Kind switch
     {
-        CliBackgroundTaskKind.LocalAgent => "Subagent",
-        CliBackgroundTaskKind.LocalBash => "Script",
-        CliBackgroundTaskKind.Monitor => "Process",
+        CliBackgroundTaskKind.Subagent => "Subagent",
+        CliBackgroundTaskKind.BackgroundScript => "Script",
+        CliBackgroundTaskKind.DetachedProcess => "Process",
         _ => "Task"
     };
 
     /// <summary>🤖 for subagents, 🖥 for scripts, ⚙ for processes and anything else.</summary>
     public string KindIcon => Kind switch
     {
-        CliBackgroundTaskKind.LocalAgent => "🤖",
-        CliBackgroundTaskKind.LocalBash => "🖥",
-        CliBackgroundTaskKind.Monitor => "⚙",
+        CliBackgroundTaskKind.Subagent => "🤖",
+        CliBackgroundTaskKind.BackgroundScript => "🖥",
+        CliBackgroundTaskKind.DetachedProcess => "⚙",
         _ => "⚙"
     };
 

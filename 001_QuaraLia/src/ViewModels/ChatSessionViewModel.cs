@@ -68,6 +68,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         });
         CliService.OnSystemNotification += n => RunOnUI(() => AppendSystemNotification(n));
         CliService.OnAuthenticationError += () => RunOnUI(() => AuthenticationFailed?.Invoke());
+        CliService.OnBackgroundTasksChanged += tasks => RunOnUI(() => ApplyBackgroundTasks(tasks));
     }
 
     // ---- wiring ----
@@ -189,6 +190,23 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     public ObservableCollection<SubChatItemViewModel> SubChatItems { get; } = new();
 
     public bool HasActiveSubChats => SubChatItems.Any(s => s.IsRunning);
+
+    /// <summary>The work the CLI left running past its turns (sub-agents, scripts, processes).</summary>
+    public ObservableCollection<BackgroundTaskViewModel> BackgroundTasks { get; } = new();
+
+    /// <summary>Folds the CLI's task snapshot in: new tasks join, known ones update, vanished ones end.</summary>
+    private void ApplyBackgroundTasks(IReadOnlyList<CliBackgroundTask> tasks)
+    {
+        foreach (var task in tasks)
+        {
+            var vm = BackgroundTasks.FirstOrDefault(b => b.TaskId == task.TaskId);
+            if (vm == null) BackgroundTasks.Add(vm = new BackgroundTaskViewModel(task));
+            else vm.Update(task);
+            vm.UpdateElapsed();
+        }
+        foreach (var gone in BackgroundTasks.Where(b => tasks.All(t => t.TaskId != b.TaskId)))
+            gone.MarkEndedByListRemoval();
+    }
 
     public bool IsProcessing
     {
@@ -459,13 +477,39 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
 
     public void UpdateTaskIndicator() => OnPropertyChanged(nameof(UnreadTodos));
 
+    private ExperienceMaintenanceService? _maintenance;
+
+    /// <summary>
+    /// Starts the Analyzer's maintenance pass over this project's experience library. Returns
+    /// "started", or why not: "no_workdir", "no_claude", "rate_limited" (5 min between passes).
+    /// </summary>
     public string TriggerMaintenance()
     {
-        var before = Messages.Count;
-        foreach (var m in Messages.Where(m => m.IsSystem && !m.IsArchived).ToList())
-            m.IsArchived = true;
-        SaveChatHistory();
-        return $"Archived {Messages.Count(m => m.IsArchived)} of {before} message(s).";
+        if (string.IsNullOrEmpty(_workingDirectory)) return "no_workdir";
+        var claudeExe = CliService.ClaudeExePath;
+        if (string.IsNullOrEmpty(claudeExe)) return "no_claude";
+        var settings = Services.Settings;
+        if (DateTime.UtcNow - (settings.LastExperienceMaintenanceUtc ?? DateTime.MinValue) < TimeSpan.FromMinutes(5))
+            return "rate_limited";
+        settings.LastExperienceMaintenanceUtc = DateTime.UtcNow;
+
+        if (_maintenance == null)
+        {
+            _maintenance = new ExperienceMaintenanceService();
+            _maintenance.OnCompleted += r => RunOnUI(() => AppendSystemNotification("Experience maintenance: " + r.Report));
+            _maintenance.OnError += e => RunOnUI(() => AppendSystemNotification(e));
+        }
+        _maintenance.Configure(claudeExe, _workingDirectory);
+        static string ReadOrEmpty(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
+        var similarity = Services.VectorMemory is { } vectors
+            ? ExperienceMaintenanceService.BuildSimilarityReport(vectors, _workingDirectory)
+            : "Similarity analysis not available.";
+        _maintenance.StartMaintenance(
+            ExperienceMaintenanceService.LoadAllCases(_workingDirectory),
+            ReadOrEmpty(QuaraLia.Core.Services.Experience.ExperienceBriefs.RulesPath(_workingDirectory)),
+            ReadOrEmpty(QuaraLia.Core.Services.Experience.ExperienceBriefs.IndexPath(_workingDirectory)),
+            similarity);
+        return "started";
     }
 
     // ---- persistence ----
@@ -478,8 +522,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         long nextSeq = Messages.Max(m => m.Seq) + 1;
         foreach (var m in Messages)
             if (m.Seq == 0) m.Seq = nextSeq++;
-        try
-        {
+        // A transient IO failure loses this one save; anything else is a bug and propagates.
+        SafeIo.TryRun(() =>
             Services.ChatHistory.Save(new ChatHistoryEntry
             {
                 LastAssignedSeq = nextSeq - 1,
@@ -490,12 +534,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
                 RunningContextSummary = _runningContextSummary,
                 LastSummarizedIndex = _lastSummarizedIndex,
                 Messages = Messages.Select(ToChatMessage).ToList(),
-            });
-        }
-        catch (Exception ex)
-        {
-            DiagnosticLogger.Log("CHAT_SAVE", $"Saving chat {_currentChatId} failed: {ex.Message}");
-        }
+            }), $"chat {_currentChatId}");
         if (persistTabs) HistorySaved?.Invoke();
     }
 
@@ -634,6 +673,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     {
         IsDisposed = true;
         SaveChatHistory();
+        _maintenance?.Dispose();
         try { CliService.StopSession(); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_STOP", ex.Message); }
         _ = _claim?.ReleaseAsync(_currentChatId);

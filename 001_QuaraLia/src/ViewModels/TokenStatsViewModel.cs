@@ -266,6 +266,174 @@ public partial class TokenStatsViewModel : ViewModelBase
         return Task.Run(() => LoadInternal(cts.Token));
     }
 
+    private async Task LoadInternal(CancellationToken ct)
+    {
+        // Clears any earlier error at the start of every load so a successful reload does not
+        // keep showing it.
+        RunOnUI(() => { IsLoading = true; ErrorMessage = null; });
+
+        try
+        {
+            var stats = _session.Services.TokenStats;
+            // A missing stats service ends the load with an error while keeping the previous
+            // rows and totals.
+            if (stats == null)
+            {
+                RunOnUI(() => { ErrorMessage = "Token stats service unavailable"; IsLoading = false; });
+                return;
+            }
+
+            var costCalc = _session.Services.CostCalculator;
+            var ratioService = _session.Services.UsageRatio;
+            var grouping = _selectedGrouping;
+            var (from, to) = GetDateRange(_selectedTimeRange);
+
+            // The All range loads every record rather than asking for MinValue to now.
+            var records = _selectedTimeRange == TokenStatsTimeRange.All
+                ? stats.LoadAll()
+                : stats.LoadRange(from, to);
+
+            if (ct.IsCancellationRequested) return;
+
+            records = FilterByScope(records);
+
+            // Totals reflect the scoped records, so the token count follows the chat or
+            // project filter.
+            var totalTokens = records.Sum(r => r.TotalTokens);
+
+            if (ct.IsCancellationRequested) return;
+
+            var rows = new List<TokenStatsRow>();
+            List<TokenAttributionRow>? attributionRows = null;
+            FleetMergeResult? fleet = null;
+
+            if (IsPartialGrouping(grouping))
+            {
+                // Machine/account grouping: the local rows, merged with the fleet's replies when
+                // the mesh is there to ask.
+                attributionRows = BuildAttributionRows(grouping, stats, records);
+                var fanout = _session.Services.FleetStats;
+                if (fanout != null)
+                {
+                    RunOnUI(() => IsFleetPulling = true);
+                    try
+                    {
+                        var (chatId, projectPath) = FleetScopeArgs();
+                        fleet = await PullFleetMergeAsync(fanout, grouping, attributionRows,
+                            _session.Services.OwnMachineIdProvider?.Invoke() ?? "", chatId, projectPath, from, to, ct);
+                    }
+                    finally
+                    {
+                        RunOnUI(() => IsFleetPulling = false);
+                    }
+                }
+            }
+            else
+            {
+                // Compute per-record type percentile stats, including pct-of-limit.
+                var percentileDict = ratioService != null
+                    ? stats.GetPercentilesWithPctByRecordType(records, ratioService)
+                    : null;
+
+                if (percentileDict != null)
+                {
+                    foreach (var kvp in percentileDict)
+                    {
+                        var (costAvg, costP95) = CostStats(records.Where(r => r.RecordType == kvp.Key), costCalc);
+                        rows.Add(new TokenStatsRow(
+                            kvp.Key.ToString(),
+                            kvp.Value.SampleCount,
+                            (long)kvp.Value.Avg,
+                            (long)kvp.Value.P95,
+                            costAvg,
+                            costP95,
+                            kvp.Value.AvgSessionPct,
+                            kvp.Value.P95SessionPct,
+                            kvp.Value.AvgWeeklyPct,
+                            kvp.Value.P95WeeklyPct));
+                    }
+                }
+                else
+                {
+                    // Fallback: tokens only, no pct-of-limit
+                    foreach (var group in records.GroupBy(r => r.RecordType))
+                    {
+                        // Sorted ascending as GetPercentileValue requires.
+                        var tokenValues = group.Select(r => (double)r.TotalTokens).OrderBy(t => t).ToList();
+                        var (costAvg, costP95) = CostStats(group, costCalc);
+                        rows.Add(new TokenStatsRow(
+                            group.Key.ToString(),
+                            tokenValues.Count,
+                            (long)tokenValues.Average(),
+                            (long)GetPercentileValue(tokenValues, 0.95),
+                            costAvg,
+                            costP95,
+                            null, null, null, null));
+                    }
+                }
+            }
+
+            if (ct.IsCancellationRequested) return;
+
+            // Totals stay null, shown as "—", when there is no cost calculator or no record.
+            decimal? totalEur = null;
+            decimal? totalUsd = null;
+            if (costCalc != null && records.Count > 0)
+            {
+                totalEur = records.Sum(r => costCalc.ComputeEur(r, r.Model));
+                totalUsd = records.Sum(r => costCalc.ComputeUsd(r, r.Model));
+            }
+
+            // The status string must match the names IsCalibrating and IsNotCalibrated compare
+            // against.
+            var calibrationStatus = ratioService?.Status.ToString() ?? "NotCalibrated";
+            var calibrationMsg = ratioService == null
+                ? "Usage ratio service unavailable"
+                : ratioService.Status switch
+                {
+                    QuaraLia.Core.Models.CalibrationStatus.Calibrating => "Calibrating: collecting usage data…",
+                    QuaraLia.Core.Models.CalibrationStatus.Ready => "",
+                    _ => "Not calibrated yet"
+                };
+
+            var catalogDate = $"Pricing catalog: {PricingTable.CatalogDate:yyyy-MM-dd}";
+
+            RunOnUI(() =>
+            {
+                // Re-checked on the UI thread: a newer load may have started since.
+                if (ct.IsCancellationRequested) return;
+                Rows = rows;
+                AttributionRows = fleet != null ? fleet.Rows.ToList() : attributionRows ?? new();
+                IsPartialView = fleet?.IsPartial ?? false;
+                PartialViewNotice = fleet?.Notice ?? "";
+                TotalTokens = totalTokens;
+                TotalCostEur = totalEur;
+                TotalCostUsd = totalUsd;
+                ErrorMessage = null;
+                CalibrationStatus = calibrationStatus;
+                CalibrationMessage = calibrationMsg;
+                CatalogDateText = catalogDate;
+                IsLoading = false;
+            });
+        }
+        catch (Exception ex)
+        {
+            // A load superseded by a newer one ends silently.
+            if (ct.IsCancellationRequested) return;
+            DiagnosticLogger.Log("TOKEN_STATS_LOAD", ex.Message);
+            RunOnUI(() => { ErrorMessage = "Failed to load token stats"; IsLoading = false; });
+        }
+    }
+
+    /// <summary>Average and p95 cost (EUR) of the records, or nulls without a cost calculator.</summary>
+    private static (decimal? Avg, decimal? P95) CostStats(IEnumerable<TokenUsageRecord> records, CostCalculator? costCalc)
+    {
+        if (costCalc == null) return (null, null);
+        // Sorted ascending because GetDecimalPercentile expects sorted input.
+        var costs = records.Select(r => costCalc.ComputeEur(r, r.Model)).OrderBy(v => v).ToList();
+        return costs.Count == 0 ? (null, null) : (costs.Average(), GetDecimalPercentile(costs, 0.95));
+    }
+
     // ── Fleet merge orchestration (PURE, off-UI-thread) ───────────────────
 
     /// <summary>
@@ -360,28 +528,26 @@ public partial class TokenStatsViewModel : ViewModelBase
             case TokenStatsGrouping.ByMachine:
                 foreach (var m in stats.GetByMachine(records))
                     attributionRows.Add(new TokenAttributionRow(
-                        Label: m.MachineId,
+                        GroupLabel: m.MachineId,
                         IsAttributed: m.IsAttributed,
                         TurnCount: m.TurnCount,
                         TotalInput: m.TotalInput,
                         TotalOutput: m.TotalOutput,
                         TotalCacheRead: m.TotalCacheRead,
                         TotalCacheCreation: m.TotalCacheCreation,
-                        TotalTokens: m.TotalTokens,
-                        AccountEmail: null));
+                        TotalTokens: m.TotalTokens));
                 break;
             case TokenStatsGrouping.ByAccount:
                 foreach (var a in stats.GetByAccount(records))
                     attributionRows.Add(new TokenAttributionRow(
-                        Label: a.AccountEmail,
+                        GroupLabel: a.AccountEmail,
                         IsAttributed: a.IsAttributed,
                         TurnCount: a.TurnCount,
                         TotalInput: a.TotalInput,
                         TotalOutput: a.TotalOutput,
                         TotalCacheRead: a.TotalCacheRead,
                         TotalCacheCreation: a.TotalCacheCreation,
-                        TotalTokens: a.TotalTokens,
-                        AccountEmail: null));
+                        TotalTokens: a.TotalTokens));
                 break;
         }
         return attributionRows;
