@@ -15,7 +15,7 @@ namespace QuaraLia.ViewModels;
 /// arrive on reader threads and are marshalled to the UI thread before they touch the messages.
 /// A <see cref="MainViewModel"/> (project tab) holds several of these; the chat view binds to one.
 /// </summary>
-public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNotificationTarget
+public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNotificationTarget, IReconcileTarget
 {
     private readonly ChatClaimCoordinator? _claim;
     private string _currentChatId;
@@ -568,6 +568,43 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         _ = _claim?.AcquireAsync(chatId);
     }
 
+    /// <summary>
+    /// Reconcile tick (GuiReconcileCoordinator): re-reads the stored history, lets unsaved rows
+    /// that it already holds take their stored sequence numbers, and runs the structural anomaly
+    /// inspector over the rows shown against it. Skipped mid-turn, while restoring and once closed.
+    /// </summary>
+    public async Task ReconcileFromCanonAsync()
+    {
+        if (IsProcessing || IsRestoringHistory || IsDisposed) return;
+        var chatId = _currentChatId;
+        var entry = await Task.Run(() => Services.ChatHistory.Load(chatId));
+        // The chat may have moved on while the history was read.
+        if (entry == null || chatId != _currentChatId || IsProcessing || IsDisposed) return;
+
+        var canon = entry.Messages;
+        var existing = Messages.Select(m => (m.Role, m.Timestamp,
+            Key: TextKey(m.Text, m.ToolUses.Select(t => t.ToolUseId)), m.Seq,
+            ToolId: m.ToolUses.FirstOrDefault()?.ToolUseId ?? "")).ToList();
+        var plan = BuildReconcilePlan(existing, canon);
+        foreach (var (room, _, seq, _) in plan.ToAdopt)
+            Messages[room].Seq = seq;
+
+        var anomalies = ChatStructuralAnomalyDetector.Detect(existing, canon, plan, canonIsFullTranscript: true);
+        var rollupDue = ChatAnomalyStats.RecordTick();
+        if (anomalies.Count > 0)
+        {
+            ChatAnomalyStats.RecordHit(anomalies.Count, ChatStructuralAnomalyDetector.WorstLayer(anomalies), anomalies.Any(a => a.Confirmed));
+            foreach (var a in ChatAnomalyStats.RecordDistinct(chatId, anomalies))
+                DiagnosticLogger.Log("RECONCILE_ANOMALY",
+                    $"{chatId}: {a.Kind} layer={a.Layer} count={a.Count} confirmed={a.Confirmed} key=\"{a.TextKeyPreview}\"");
+        }
+        if (rollupDue)
+        {
+            DiagnosticLogger.Log("RECONCILE_ANOMALY", ChatAnomalyStats.FormatRollup());
+            AnomalyStatsPersister.Flush();
+        }
+    }
+
     /// <summary>The persisted form of a message (the inverse of MessageVmFactory.FromStored).</summary>
     public static ChatMessage ToChatMessage(MessageViewModel vm) => new()
     {
@@ -674,6 +711,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         IsDisposed = true;
         SaveChatHistory();
         _maintenance?.Dispose();
+        AnomalyStatsPersister.Flush();
         try { CliService.StopSession(); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_STOP", ex.Message); }
         _ = _claim?.ReleaseAsync(_currentChatId);

@@ -2000,7 +2000,18 @@ namespace QuaraLia.ViewModels
             GlobalSubChatItems.CollectionChanged += GlobalSubChatItems_BusyCollectionChanged;
             // First visibility pass from the restored hide preference, before any tab exists.
             RecomputeTeamPanelVisibility();
+            // The reconcile tick: the chat each tab shows re-reads its stored history on a period.
+            GuiReconcile = new GuiReconcileCoordinator(
+                () => Tabs.Select(t => t.ActiveChatSession).OfType<IReconcileTarget>().ToList(),
+                () => ActiveTab?.ActiveChatSession,
+                body => System.Windows.Application.Current?.Dispatcher.InvokeAsync(body).Task.Unwrap() ?? body());
+            _guiReconcileTimer = periodicTimerFactory.Create(TimeSpan.FromSeconds(GuiReconcileCoordinator.PeriodicIntervalSeconds));
+            _guiReconcileTimer.Tick += () => _ = GuiReconcile.ReconcileVisibleTabsAsync("periodic");
+            _guiReconcileTimer.Start();
         }
+
+        internal GuiReconcileCoordinator GuiReconcile { get; }
+        private readonly Core.Abstractions.IPeriodicTimer _guiReconcileTimer;
 
         // ANY change to the global sub-chat item set (add, removal, reset) must keep the
         // aggregate busy state fresh; each item's IsRunning / IsActive transitions are
