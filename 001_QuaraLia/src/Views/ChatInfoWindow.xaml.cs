@@ -10,5 +10,7 @@ public partial class ChatInfoWindow : Window
         InitializeComponent();
         // Bindings declared in the markup resolve against this view model.
         DataContext = viewModel;
+        // The chat's details and token stats load once the window is up.
+        Loaded += (_, _) => _ = viewModel.LoadAsync();
     }
 }
