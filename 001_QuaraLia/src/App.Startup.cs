@@ -13,9 +13,10 @@ namespace QuaraLia;
 
 /// <summary>
 /// The start and the exit path: single instance and launch history, splash, settings, the
-/// services the tab host takes, the tab host, the main window, tabs restored from settings,
-/// dependencies and sign-in, usage, the headless daemon controller, the machine activity poller
-/// and the health-minutes timer; on exit, the launch and startup marks and the disposals.
+/// services the tab host takes, the tab host and its shared services (App.Services.cs), the
+/// main window, tabs restored from settings, dependencies and sign-in, usage, the headless daemon
+/// controller, the machine activity poller and the health-minutes timer; on exit, the launch and
+/// startup marks and the disposals.
 /// </summary>
 public partial class App : IAppLifetime
 {
@@ -68,6 +69,7 @@ public partial class App : IAppLifetime
         var contextSnapshotService = new ContextSnapshotService();
         var usageService = new UsageService(ui, timers);
         var backlogService = new BacklogService();
+        backlogService.Load();
         var teamNotesService = new TeamNotesService();
         var devKbService = new DevKbService();
         var hub = new HubViewModel(new PlaceholderOrchestrationHub(), usageService, ui);
@@ -84,9 +86,15 @@ public partial class App : IAppLifetime
         };
         _startupTimer.Mark("tab-host");
 
-        // The main window builds and starts the pipe API and the relay client.
+        // The cloud sign-in, the secret vault and the services the tab host shares with its tabs.
         var cloudAuth = new CloudAuthService();
         var vault = new SecretVaultService(settingsService, _settings);
+        vault.Load();
+        WireServices(tabHost, settingsService, _settings, ui, timers, usageService, chatHistoryService, backlogService,
+            projectRegistry, cloudAuth, vault);
+        _startupTimer.Mark("services");
+
+        // The main window builds and starts the pipe API and the relay client.
         var window = new MainWindow(tabHost, settingsService, _settings, gitService, projectRegistry, chatHistoryService,
             devKbService, updateService, cloudAuth, vault, backlogService);
         MainWindow = window;
@@ -109,6 +117,7 @@ public partial class App : IAppLifetime
         ConfigureUsageService(tabHost, usageService, settingsService, _settings);
         usageService.Configure(_settings, settingsService);
         usageService.Start();
+        StartTabServices(tabHost, ui, timers);
         updateService.StartPeriodicCheck();
         CheckInstructionDeduplication(_settings.WorkingDirectory);
 
@@ -229,6 +238,7 @@ public partial class App : IAppLifetime
         _healthMinutesTimer = null;
         _chatClosureTickTimer?.Dispose();
         _machineActivityPoller?.Dispose();
+        DisposeOwnedServices();
 
         // A hand-off to the version picker leaves the marks to the picker.
         if (!_versionPickerHandoff && _confirmedPrimary)

@@ -2400,7 +2400,7 @@ namespace QuaraLia.ViewModels
         /// <see cref="ChatSessionViewModel.OwnsChatId"/> accepts the id is returned, and an ambiguous
         /// ownership resolves to null.
         /// </summary>
-        private ChatSessionViewModel? FindSessionByChatId(string? chatId)
+        internal ChatSessionViewModel? FindSessionByChatId(string? chatId)
         {
             if (string.IsNullOrEmpty(chatId))
             {

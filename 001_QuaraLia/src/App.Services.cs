@@ -1,0 +1,138 @@
+using System.Threading;
+using QuaraLia.Core.Abstractions;
+using QuaraLia.Core.Models;
+using QuaraLia.Core.Services;
+using QuaraLia.Core.Services.Tools;
+using QuaraLia.Services;
+using QuaraLia.Services.Executor;
+using QuaraLia.ViewModels;
+
+namespace QuaraLia;
+
+/// <summary>
+/// The shared services the tab host hands to its dispatcher and to every tab (CreateTab copies
+/// them, the dispatcher's on the first tab only), so they are built before the first tab: the LLM
+/// routing stack, token stats and the limit governors, the per-process stores, the secretary, the
+/// notifiers and the schedules; and the cloud token renewal. Those holding timers or files are
+/// disposed on exit, last built first.
+/// </summary>
+public partial class App
+{
+    private readonly List<IDisposable> _ownedServices = new();
+
+    private void WireServices(TabHostViewModel tabHost, SettingsService settingsService, AppSettings settings,
+        IUiDispatcher ui, IPeriodicTimerFactory timers, UsageService usageService, ChatHistoryService chatHistory,
+        BacklogService backlog, ProjectRegistryService projectRegistry, CloudAuthService cloudAuth, SecretVaultService vault)
+    {
+        T Own<T>(T service) where T : IDisposable { _ownedServices.Add(service); return service; }
+        // One-shot Claude turns for the router's fallbacks, read against the CLI path current at call time.
+        Func<string, string, CancellationToken, Task<string>> claudeOneShot = async (prompt, system, ct) =>
+            await new ClaudeCliService { ClaudeExePath = tabHost.ClaudeExePath }.RunOneShotAsync(prompt, system, ct) ?? "";
+
+        // The LLM routing stack as RoleRoutingDiskReader.BuildRouter builds it, over the live settings and vault.
+        var ollama = Own(new OllamaService());
+        ollama.Configure(settings.Ollama);
+        ollama.StartHealthCheck();
+        var openAi = Own(new OpenAiCompatibleService(vault));
+        var providers = new OpenAiProviderRegistry(settingsService, settings);
+        var cognits = new CognitRegistry(settingsService, settings, ui);
+        var tokenStats = Own(new TokenUsageStatsService { AccountEmailProvider = () => usageService.ActiveEmail, MachineIdProvider = () => tabHost.MeshClient?.SelfMachineId });
+        _cognitActivityTracker = new CognitActivityTracker();
+        var router = new LlmRoleRouter(openAi, cognits, providers, ollama, new RolePromptService(), new CognitCallLedger(), tokenStats, _cognitActivityTracker);
+        tabHost.OllamaService = ollama;
+        tabHost.OpenAiCompatibleService = openAi;
+        tabHost.ProviderRegistry = providers;
+        tabHost.CognitRegistry = cognits;
+        tabHost.CognitActivity = _cognitActivityTracker;
+        tabHost.TokenStats = tokenStats;
+        tabHost.LlmRouter = router;
+        tabHost.ToolRegistry = DefaultToolset.Create();
+        tabHost.ChangelogClaudeOneShot = claudeOneShot;
+        tabHost.SecretaryConversation = new SecretaryConversationManager(cognits, providers, openAi, () => tabHost.ClaudeExePath);
+        tabHost.ExecutorAgentService = new ExecutorAgentService(openAi, new ExecutorToolDispatcher(new AbstractToolResolver(), new AbstractToolProcessRunner()));
+
+        // Cost, usage ratio and the limit governors; the reset trigger starts with the usage polling.
+        var usageRatio = Own(new UsageRatioService(usageService, tokenStats));
+        var governor = new LimitGovernor(usageService, settings, settingsService, usageRatio, tokenStats);
+        tabHost.CostCalculator = new CostCalculator();
+        tabHost.UsageRatio = usageRatio;
+        tabHost.LimitGovernor = governor;
+        tabHost.LimitGovernorService = new LimitGovernorService(usageService);
+        tabHost.LimitResetTrigger = new LimitResetTrigger(usageService, () => usageService.ActiveEmail ?? "", usageService, timers, governor.ParkedWindow, tabHost.AnyAutonomousWorkParked);
+
+        // The per-process stores and the plain services every tab shares.
+        var todoStorage = new TodoStorageService();
+        var todoReader = new ProjectTodoReader(todoStorage);
+        var chatBriefStorage = new ChatBriefStorageService();
+        var coldCatchUp = new SecretaryColdCatchUpStore();
+        tabHost.UiDispatcher = ui;
+        tabHost.TodoStorageService = todoStorage;
+        tabHost.ProjectTodoReader = todoReader;
+        tabHost.ChatBriefStorage = chatBriefStorage;
+        tabHost.ChatBrief = new ChatBriefService(chatHistory, router, chatBriefStorage, claudeOneShot);
+        tabHost.StandingInstructionStore = new SecretaryStandingInstructionStore();
+        tabHost.SecretaryColdCatchUp = coldCatchUp;
+        tabHost.LimitInterruptLatch = new LimitInterruptLatchStore();
+        tabHost.SubChatPanelStateStorage = new SubChatPanelStateStorageService();
+        tabHost.DecisionLog = new DecisionLogService();
+        tabHost.BuildWarningStorage = new BuildWarningStorageService();
+        tabHost.DocumentsProject = new DocumentsProjectService(settings, projectRegistry);
+        tabHost.KnowledgeBase = new KnowledgeBaseService();
+        tabHost.CloudSync = new CloudSyncService();
+        tabHost.PdfSidecar = new PdfSidecarService();
+        tabHost.S3MediaClient = new S3MediaClient(cloudAuth);
+        tabHost.GeneralChat = new GeneralChatService(chatHistory);
+        tabHost.CommitMessageTracker = new CommitMessageActivityTracker();
+        tabHost.ChatClosureWatchdog = new ChatClosureWatchdog();
+        tabHost.ScheduleService = Own(new ScheduleService());
+
+        // The secretary, as the daemon's TryStartSecretary builds it; the settings switch it on and off.
+        var journal = new SecretaryJournalService();
+        var writer = new SecretaryDebtWriter(todoReader, backlog, journal, new SecretaryPassStatsStore(), chatId => chatHistory.Load(chatId)?.ProjectPath ?? "");
+        var secretary = Own(new SecretaryService(chatHistory, new SecretaryCursorStore(), journal,
+            new SecretaryClassifier(router, new RolePromptService(), claudeOneShot),
+            observationEnabled: () => settings.SecretaryObservationEnabled,
+            debtWriter: writer,
+            completeMaterializedItem: writer.TryCompleteMaterializedItem,
+            coldStore: coldCatchUp,
+            cancelMaterializedProposal: writer.TryCancelMaterializedProposal,
+            autoCancelEnabled: () => settings.SecretaryAutoCancelStaleProposals,
+            stalenessCandidates: writer.FindStaleProposalCandidates,
+            stalenessTodoCandidates: writer.FindStaleTodoCandidates,
+            retireMaterializedTodo: writer.TryRetireMaterializedTodo));
+        secretary.Start();
+        tabHost.Secretary = secretary;
+
+        // The completion notifiers deliver into the open chat sessions; their pending queues come back from disk.
+        var subChatNotifier = Own(new SubChatCompletionNotifierService(ui));
+        subChatNotifier.SetSessionLookup(tabHost.FindSessionByChatId);
+        subChatNotifier.Load();
+        tabHost.SubChatNotifier = subChatNotifier;
+        var teamNotifier = Own(new TeamCompletionNotifierService(backlog, ui));
+        teamNotifier.SetSessionLookup(tabHost.FindSessionByChatId);
+        teamNotifier.Load();
+        tabHost.TeamNotifier = teamNotifier;
+
+        // The cloud sign-in's token is renewed before it runs out (a signed-out check does nothing).
+        Own(new CloudTokenRenewalService(cloudAuth, timers)).Start();
+    }
+
+    /// <summary>
+    /// Starts what acts on the restored tabs and on usage: the limit-reset trigger and the schedules.
+    /// </summary>
+    private static void StartTabServices(TabHostViewModel tabHost, IUiDispatcher ui, IPeriodicTimerFactory timers)
+    {
+        tabHost.LimitResetTrigger?.Start();
+        tabHost.ScheduleService?.Start(new ScheduleFireHandler(tabHost.ScheduleService, ui, timers, tabHost.FindSessionByChatId, () => tabHost));
+    }
+
+    private void DisposeOwnedServices()
+    {
+        for (int i = _ownedServices.Count - 1; i >= 0; i--)
+        {
+            try { _ownedServices[i].Dispose(); }
+            catch (Exception ex) { WriteStartupLog($"Service dispose failed: {ex.Message}"); }
+        }
+        _ownedServices.Clear();
+    }
+}
