@@ -4,8 +4,6 @@ namespace QuaraLia.Services;
 public enum ApplyUpdateResult
 {
     Applied,
-    Scheduled,
-    Started,
     BlockedByActivity,
     Failed
 }

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Reflection;
@@ -536,9 +537,7 @@ public class UpdateService
             resolved.MarkerPath, resolved.RollbackPath,
             resolved.SourceRuntimes, resolved.TargetRuntimes,
             resolved.SourceHeadless, resolved.TargetHeadless,
-            resolved.CleanupPath, resolved.PsTargetExe,
-            launchSucceededNotMarkerPath: null,
-            launchLithium: !resolved.IsFolder);
+            resolved.CleanupPath, resolved.PsTargetExe);
         // CRLF line endings — Windows `if/else` blocks need them to execute
         // cmds reliably; pure-LF scripts silently drop lines after a block.
         scriptContent = scriptContent.Replace("\r\n", "\n").Replace("\n", "\r\n");

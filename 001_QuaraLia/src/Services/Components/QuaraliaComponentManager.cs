@@ -86,7 +86,7 @@ public class QuaraliaComponentManager : IComponentManager
     {
         if (_pendingUpdatePath is null) throw new InvalidOperationException("No pending update to apply.");
         var result = _updateService.ApplyUpdate(_pendingUpdatePath);
-        if (result != ApplyUpdateResult.Scheduled)
+        if (result != ApplyUpdateResult.Applied)
             throw new InvalidOperationException($"Update could not be applied: {result}");
         // Shut down only after the update was scheduled. Any other result throws and the app keeps
         // running.
