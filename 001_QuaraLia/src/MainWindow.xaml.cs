@@ -33,6 +33,7 @@ public partial class MainWindow : Window
     private readonly PipeApiServer _pipeApi;
     private readonly RelayClientService _relayClient;
     private readonly DeployScriptMenuController _deployScripts;
+    private readonly DeferredUpdateController _deferredUpdate;
     private SshClientService? _sshClient;
     private ReputationStore? _reputation;
 
@@ -69,6 +70,12 @@ public partial class MainWindow : Window
         var ui = new WpfUiDispatcher();
         _tabHost.BackgroundActivity ??= new BackgroundActivityService(ui);
         _tabHost.ActivityAggregator = new ActivityAggregator(ui, _tabHost, _tabHost.BackgroundActivity, backlog);
+
+        // The update flow: Help > Install update downloads the offered version, and the download is
+        // applied when ready (ApplyReadyUpdate), or once nothing is busy when the user defers it.
+        _deferredUpdate = new DeferredUpdateController(_tabHost.ActivityAggregator, new DispatcherPeriodicTimerFactory(),
+            (path, version) => _updateService.ApplyUpdate(path, version));
+        _tabHost.Update.OnReadyToApply += (path, version) => ui.Post(() => ApplyReadyUpdate(path, version));
 
         // The local named-pipe API: built and wired here, handed to the host before the first
         // tab exists so every tab and the shared dispatcher see it.
@@ -184,14 +191,63 @@ public partial class MainWindow : Window
         return tab;
     }
 
+    /// <summary>
+    /// Applies a downloaded update. While work runs the user chooses in UpdateBusyDialog: update once
+    /// everything finishes (the deferred-update controller), now (the running work is stopped), or later.
+    /// </summary>
+    private void ApplyReadyUpdate(string path, string version)
+    {
+        _deferredUpdate.Cancel();
+        if (_updateService.ApplyUpdate(path, version) != ApplyUpdateResult.BlockedByActivity) return;
+        switch (UpdateBusyDialog.Show(this, _tabHost.ActivityAggregator?.GetBusyItemNames() ?? [], version))
+        {
+            case UpdateBusyChoice.Defer: _deferredUpdate.Arm(path, version); break;
+            case UpdateBusyChoice.UpdateNow: _updateService.ApplyUpdate(path, version, force: true); break;
+        }
+    }
+
     // ---- menu ----
 
+    /// <summary>
+    /// Opens a project in a tab, chosen in the project list (ProjectSelectionOverlay): a known
+    /// project, a folder, a new project, the documents project or one-time work, on this machine.
+    /// </summary>
     private void NewProjectTab_Click(object sender, RoutedEventArgs e)
     {
-        using var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = "Project folder" };
-        if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-        var tab = FindOrCreateTab(dialog.SelectedPath);
-        if (tab.SubTabs.Count == 0) tab.ActiveSubTab = tab.RestoreChatTab(dialog.SelectedPath);
+        var overlay = new ProjectSelectionOverlay();
+        var window = ShowInWindow("Open project", overlay, null);
+        overlay.Initialize(_projectRegistry, new DocumentsProjectService(_settings, _projectRegistry), _gitService,
+            new NewProjectService(_projectRegistry),
+            () => new NewProjectHostResolution(new Core.Mesh.HostMachineOption { IsLocal = true, IsSelectable = true }),
+            () => Core.Infrastructure.PathHelper.EffectiveNewProjectsRoot(_settings.NewProjectsRoot));
+        overlay.Cancelled += window.Close;
+        overlay.ProjectSelected += path =>
+        {
+            window.Close();
+            var tab = FindOrCreateTab(path);
+            if (tab.SubTabs.Count == 0) tab.ActiveSubTab = tab.RestoreChatTab(path);
+        };
+    }
+
+    /// <summary>
+    /// Schedules the composer's text for the active chat (SendLaterWindow): at a clock time, after a
+    /// wait, or when the limits recover.
+    /// </summary>
+    private async void SendLater_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ActiveTab is not { ScheduleService: { } schedules } tab || tab.ActiveChatSession is not { } session) return;
+        bool hasChat = !string.IsNullOrEmpty(session.CurrentChatId);
+        if (!SendLaterGate.CanSendLater(true, session.InputText, false, false, hasChat, true))
+        {
+            MessageBox.Show(this, SendLaterGate.DisabledReason(session.InputText, false, false, hasChat, true), "Send later");
+            return;
+        }
+        var dialog = new SendLaterWindow(tab.SharedChatServices?.Usage?.IsRateLimited == true) { Owner = this };
+        if (dialog.ShowDialog() != true || dialog.Result is not { } result) return;
+        SendLaterScheduling.TryResolve(result, DateTime.UtcNow, out bool waitForLimits, out int? delay);
+        await schedules.CreateAsync(session.CurrentChatId, session.InputText, ScheduleMode.OneShot, delay, null,
+            ScheduleTarget.ChatId, session.CurrentChatId, true, null, waitForLimitRecovery: waitForLimits);
+        session.InputText = "";
     }
 
     private void CloseProjectTab_Click(object sender, RoutedEventArgs e)
@@ -222,10 +278,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Shows a control in a plain window of its own, over this one.</summary>
-    private void ShowInWindow(string title, FrameworkElement content, object? dataContext)
+    private Window ShowInWindow(string title, FrameworkElement content, object? dataContext)
     {
         content.DataContext = dataContext;
-        ShowOwned(new Window
+        var window = new Window
         {
             Title = title,
             Content = content,
@@ -233,7 +289,9 @@ public partial class MainWindow : Window
             Height = 560,
             Background = (System.Windows.Media.Brush)FindResource("BackgroundBrush"),
             Foreground = (System.Windows.Media.Brush)FindResource("TextBrush"),
-        });
+        };
+        ShowOwned(window);
+        return window;
     }
 
     private void ChatInfo_Click(object sender, RoutedEventArgs e)
@@ -284,6 +342,13 @@ public partial class MainWindow : Window
         new ShareChatWindow(new ShareChatViewModel(client, session.CurrentChatId, session.Title, _tabHost.Digests)) { Owner = this }.ShowDialog();
     }
 
+    private void Storage_Click(object sender, RoutedEventArgs e)
+    {
+        var storage = new StorageManagerViewModel(new StorageCloudClient(_cloudAuth, new S3MediaClient(_cloudAuth)), _cloudAuth);
+        ShowInWindow("Cloud storage", new StorageManagerControl(), storage);
+        _ = storage.RefreshAsync();
+    }
+
     private void ResourceLeaks_Click(object sender, RoutedEventArgs e)
     {
         if (_tabHost.ResourceLeakWatchdog is not { } watchdog) return;
@@ -306,6 +371,26 @@ public partial class MainWindow : Window
             _tabHost.CommitMessageTracker));
     }
 
+    /// <summary>
+    /// Lists the active project's features; a double-click edits that feature's dependencies
+    /// (DependencyEditorWindow), written through the backlog.
+    /// </summary>
+    private void FeatureDependencies_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ActiveTab?.Team is not { } team || _tabHost.Backlog is not { } backlog) return;
+        var list = new System.Windows.Controls.ListBox { ItemsSource = team.Features, DisplayMemberPath = nameof(BacklogFeature.Title) };
+        ShowInWindow($"Feature dependencies — {team.ProjectName}", list, null);
+        list.MouseDoubleClick += (_, _) =>
+        {
+            if (list.SelectedItem is not BacklogFeature feature) return;
+            new DependencyEditorWindow(DependencyEditing.BuildCandidates(backlog.GetFeatures(feature.ProjectPath), feature), ids =>
+            {
+                var r = backlog.SetDependencies(feature.Id, ids.ToList());
+                return DependencyEditing.MapResult(new SetDependenciesResult(r.Accepted, r.Changed, r.Reason, r.DependsOn), ids);
+            }) { Owner = this }.ShowDialog();
+        };
+    }
+
     private void GitClient_Click(object sender, RoutedEventArgs e) => ShowOwned(new GitClientWindow(_gitService, _projectRegistry));
 
     private void Alarms_Click(object sender, RoutedEventArgs e)
@@ -326,7 +411,12 @@ public partial class MainWindow : Window
 
     private void Components_Click(object sender, RoutedEventArgs e)
     {
-        var managers = new List<IComponentManager> { new QuaraliaComponentManager(_updateService, (App)Application.Current) };
+        var managers = new List<IComponentManager>
+        {
+            new QuaraliaComponentManager(_updateService, (App)Application.Current),
+            new ClaudeCliComponentManager(new CliUpdateService(_tabHost.ClaudeExePath)),
+            new ImlApiComponentManager(),
+        };
         ShowOwned(new ComponentsWindow(managers, HeadlessController, _cloudAuth));
     }
 
@@ -341,6 +431,26 @@ public partial class MainWindow : Window
 
     private void RemoteAccess_Click(object sender, RoutedEventArgs e)
         => ShowOwned(new RemoteAccessWindow(_settings, _settingsService, _cloudAuth, _relayClient));
+
+    /// <summary>
+    /// Signs this machine's Claude CLI in: the CLI's sign-in page opens in this machine's Edge
+    /// profile and the code it shows is pasted in AuthCodePromptWindow.
+    /// </summary>
+    private async void ClaudeSignIn_Click(object sender, RoutedEventArgs e)
+    {
+        using var login = new NodeLoginManager(new ProductionLoginProcessFactory());
+        var start = await login.StartAsync();
+        if (start.SessionId is not { } sessionId || start.LoginUrl is not { } url)
+        {
+            MessageBox.Show(this, $"Sign-in could not start: {start.Error}", "Claude sign-in", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        var machineId = Core.Mesh.MachineIdentity.LoadOrCreate(HeadlessLifecycleManager.MeshDir).MachineId;
+        OAuthBrowserLauncher.OpenUrlInPersistentProfile(url, OAuthBrowserLauncher.GetMachineProfileDir(machineId));
+        if (await AuthCodePromptWindow.CreateCallback(this)(CancellationToken.None) is not { } code) return;
+        var result = await login.SubmitCode(sessionId, code);
+        MessageBox.Show(this, result.State == LoginState.Ok ? $"Signed in as {result.Email}." : $"Sign-in failed: {result.Error}", "Claude sign-in");
+    }
 
     private void CloudAuth_Click(object sender, RoutedEventArgs e) => ShowOwned(new CloudAuthWindow(_cloudAuth));
 

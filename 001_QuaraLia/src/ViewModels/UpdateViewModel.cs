@@ -29,6 +29,9 @@ public class UpdateViewModel : ViewModelBase, IDisposable
     /// <summary>Status lines meant for the active tab's status bar.</summary>
     public event Action<string>? OnStatusTextChange;
 
+    /// <summary>The download this view model started is ready: its path and version, for the window to apply.</summary>
+    public event Action<string, string>? OnReadyToApply;
+
     public VersionInfo? AvailableUpdate
     {
         get => _available;
@@ -81,8 +84,11 @@ public class UpdateViewModel : ViewModelBase, IDisposable
 
     private void OnUpdateReady(string path)
     {
+        // A download the Components window started is applied there.
+        if (!_isUpdating || _available is not { } info) return;
         IsUpdating = false;
-        OnStatusTextChange?.Invoke("Update ready; it is applied on restart");
+        OnStatusTextChange?.Invoke($"Update v{info.Version} ready");
+        OnReadyToApply?.Invoke(path, info.Version);
     }
 
     private void OnError(string message)
