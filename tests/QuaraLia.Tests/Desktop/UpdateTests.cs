@@ -1,4 +1,4 @@
-using QuaraLia.Core.Abstractions;
+using QuaraLia.Headless;
 using QuaraLia.Services;
 using QuaraLia.Services.Components;
 
@@ -30,25 +30,26 @@ public class UpdateTests
     public void Deferred_update_applies_once_after_a_quiet_window_with_nothing_busy()
     {
         var aggregator = new FakeAggregator { IsAnythingBusy = true };
-        var timers = new FakeTimers();
+        var timers = new ManualPeriodicTimerFactory();
         var applied = new List<(string, string?)>();
         var controller = new DeferredUpdateController(aggregator, timers, (path, version) => applied.Add((path, version)));
 
         controller.Arm("/updates/extract-2.0.0", "2.0.0");
         Assert.True(controller.IsArmed);
-        Assert.Null(timers.Timer); // busy: no quiet window yet
+        Assert.Empty(timers.Created); // busy: no quiet window yet
 
         aggregator.SetBusy(false);
-        Assert.True(timers.Timer!.IsEnabled);
+        var timer = Assert.Single(timers.Created);
+        Assert.True(timer.IsEnabled);
 
         // Work that began within the window postpones the update.
         aggregator.IsAnythingBusy = true;
-        timers.Timer.Fire();
+        timer.Fire();
         Assert.Empty(applied);
 
         aggregator.SetBusy(false);
-        timers.Timer.Fire();
-        timers.Timer.Fire();
+        timer.Fire();
+        timer.Fire();
         Assert.Equal([("/updates/extract-2.0.0", "2.0.0")], applied);
         Assert.False(controller.IsArmed);
         Assert.Equal(0, aggregator.Subscribers);
@@ -58,16 +59,16 @@ public class UpdateTests
     public void Deferred_update_armed_before_the_download_waits_for_the_package()
     {
         var aggregator = new FakeAggregator();
-        var timers = new FakeTimers();
+        var timers = new ManualPeriodicTimerFactory();
         var applied = new List<(string, string?)>();
         var controller = new DeferredUpdateController(aggregator, timers, (path, version) => applied.Add((path, version)));
 
         controller.RequestDefer("2.0.0");
         aggregator.SetBusy(false);
-        Assert.Null(timers.Timer);
+        Assert.Empty(timers.Created);
 
         controller.SetPackage("/updates/extract-2.0.0", null);
-        timers.Timer!.Fire();
+        Assert.Single(timers.Created).Fire();
         Assert.Equal([("/updates/extract-2.0.0", "2.0.0")], applied);
     }
 
@@ -82,25 +83,6 @@ public class UpdateTests
         {
             IsAnythingBusy = busy;
             _changed?.Invoke();
-        }
-    }
-
-    private sealed class FakeTimers : IPeriodicTimerFactory
-    {
-        public FakeTimer? Timer { get; private set; }
-        public IPeriodicTimer Create(TimeSpan interval) => Timer = new FakeTimer { Interval = interval };
-    }
-
-    private sealed class FakeTimer : IPeriodicTimer
-    {
-        public TimeSpan Interval { get; set; }
-        public bool IsEnabled { get; private set; }
-        public event Action? Tick;
-        public void Start() => IsEnabled = true;
-        public void Stop() => IsEnabled = false;
-        public void Fire()
-        {
-            if (IsEnabled) Tick?.Invoke();
         }
     }
 }
