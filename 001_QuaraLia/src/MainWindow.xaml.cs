@@ -318,6 +318,20 @@ public partial class MainWindow : Window
 
     private void Hub_Click(object sender, RoutedEventArgs e) => ShowInWindow("Orchestration hub", new HubPopup(), _tabHost.Hub);
 
+    /// <summary>
+    /// Lists every sub-chat; a double-click opens it (SubChatWindow) and the context menu edits its
+    /// hand-off instructions (EditHandoffInstructionsWindow).
+    /// </summary>
+    private void SubChats_Click(object sender, RoutedEventArgs e)
+    {
+        var list = new System.Windows.Controls.ListBox { ItemsSource = _tabHost.GlobalSubChatItems, DisplayMemberPath = nameof(SubChatItemViewModel.Title) };
+        var editHandoff = new System.Windows.Controls.MenuItem { Header = "Edit hand-off instructions..." };
+        editHandoff.Click += (_, _) => _tabHost.GlobalEditHandoffInstructionsCommand.Execute(list.SelectedItem);
+        list.ContextMenu = new System.Windows.Controls.ContextMenu { Items = { editHandoff } };
+        list.MouseDoubleClick += (_, _) => _tabHost.GlobalOpenSubChatCommand.Execute(list.SelectedItem);
+        ShowInWindow("Sub-chats", list, null);
+    }
+
     private void BackgroundActivity_Click(object sender, RoutedEventArgs e)
         => ShowInWindow("Background activity", new BackgroundActivityPanel { Activities = _tabHost.BackgroundActivity?.Activities }, null);
 
