@@ -34,6 +34,7 @@ public partial class MainWindow : Window
     private readonly RelayClientService _relayClient;
     private readonly DeployScriptMenuController _deployScripts;
     private readonly DeferredUpdateController _deferredUpdate;
+    private readonly ScheduleService _schedules;
     private SshClientService? _sshClient;
     private ReputationStore? _reputation;
 
@@ -87,6 +88,17 @@ public partial class MainWindow : Window
         _pipeApi.SetDevKbService(_devKb);
         _pipeApi.SetVault(_vault);
         _tabHost.PipeApiServer = _pipeApi;
+
+        // The schedules (alarms, Send later), fired through the tabs' chats and handed, before the
+        // first tab exists, to the host, the pipe API and the activity fold. A wait for the usage
+        // limits holds while the active account is rate limited.
+        _schedules = new ScheduleService(unmetConditions: (entry, _) =>
+            entry.WaitForLimitRecovery && _tabHost.ActiveTab?.SharedChatServices?.Usage?.IsRateLimited == true ? ["usage limits"] : []);
+        _schedules.Start(new ScheduleFireHandler(_schedules, ui, new DispatcherPeriodicTimerFactory(),
+            chatId => _tabHost.Tabs.SelectMany(t => t.ChatSessions).FirstOrDefault(s => s.OwnsChatId(chatId)), () => _tabHost));
+        _tabHost.ScheduleService = _schedules;
+        _pipeApi.SetScheduleService(_schedules);
+        _tabHost.ActivityAggregator.SetScheduleService(_schedules);
 
         // The relay client (phone app link), likewise handed to the host for every tab.
         _relayClient = new RelayClientService(_cloudAuth, _tabHost, _chatHistory, ui);
@@ -239,14 +251,16 @@ public partial class MainWindow : Window
         bool hasChat = !string.IsNullOrEmpty(session.CurrentChatId);
         if (!SendLaterGate.CanSendLater(true, session.InputText, false, false, hasChat, true))
         {
-            MessageBox.Show(this, SendLaterGate.DisabledReason(session.InputText, false, false, hasChat, true), "Send later");
+            var reason = SendLaterGate.DisabledReason(session.InputText, false, false, hasChat, true);
+            if (reason.Length > 0) MessageBox.Show(this, reason, "Send later");
             return;
         }
         var dialog = new SendLaterWindow(tab.SharedChatServices?.Usage?.IsRateLimited == true) { Owner = this };
         if (dialog.ShowDialog() != true || dialog.Result is not { } result) return;
         SendLaterScheduling.TryResolve(result, DateTime.UtcNow, out bool waitForLimits, out int? delay);
         await schedules.CreateAsync(session.CurrentChatId, session.InputText, ScheduleMode.OneShot, delay, null,
-            ScheduleTarget.ChatId, session.CurrentChatId, true, null, waitForLimitRecovery: waitForLimits);
+            ScheduleTarget.ChatId, session.CurrentChatId, true, null,
+            waitForLimitRecovery: waitForLimits, quietChatId: session.CurrentChatId);
         session.InputText = "";
     }
 
@@ -503,6 +517,7 @@ public partial class MainWindow : Window
     {
         _tabHost.PipeApiServer = null;
         _tabHost.RelayClient = null;
+        _schedules.Dispose();
         try { _pipeApi.Dispose(); }
         catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Pipe API stop failed: {ex.Message}"); }
         try { _relayClient.Dispose(); }
