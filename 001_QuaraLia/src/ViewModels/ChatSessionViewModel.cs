@@ -15,7 +15,7 @@ namespace QuaraLia.ViewModels;
 /// arrive on reader threads and are marshalled to the UI thread before they touch the messages.
 /// A <see cref="MainViewModel"/> (project tab) holds several of these; the chat view binds to one.
 /// </summary>
-public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNotificationTarget
+public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNotificationTarget, IReconcileTarget
 {
     private readonly ChatClaimCoordinator? _claim;
     private string _currentChatId;
@@ -68,6 +68,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         });
         CliService.OnSystemNotification += n => RunOnUI(() => AppendSystemNotification(n));
         CliService.OnAuthenticationError += () => RunOnUI(() => AuthenticationFailed?.Invoke());
+        CliService.OnBackgroundTasksChanged += tasks => RunOnUI(() => ApplyBackgroundTasks(tasks));
     }
 
     // ---- wiring ----
@@ -189,6 +190,23 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     public ObservableCollection<SubChatItemViewModel> SubChatItems { get; } = new();
 
     public bool HasActiveSubChats => SubChatItems.Any(s => s.IsRunning);
+
+    /// <summary>The work the CLI left running past its turns (sub-agents, scripts, processes).</summary>
+    public ObservableCollection<BackgroundTaskViewModel> BackgroundTasks { get; } = new();
+
+    /// <summary>Folds the CLI's task snapshot in: new tasks join, known ones update, vanished ones end.</summary>
+    private void ApplyBackgroundTasks(IReadOnlyList<CliBackgroundTask> tasks)
+    {
+        foreach (var task in tasks)
+        {
+            var vm = BackgroundTasks.FirstOrDefault(b => b.TaskId == task.TaskId);
+            if (vm == null) BackgroundTasks.Add(vm = new BackgroundTaskViewModel(task));
+            else vm.Update(task);
+            vm.UpdateElapsed();
+        }
+        foreach (var gone in BackgroundTasks.Where(b => tasks.All(t => t.TaskId != b.TaskId)))
+            gone.MarkEndedByListRemoval();
+    }
 
     public bool IsProcessing
     {
@@ -459,13 +477,39 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
 
     public void UpdateTaskIndicator() => OnPropertyChanged(nameof(UnreadTodos));
 
+    private ExperienceMaintenanceService? _maintenance;
+
+    /// <summary>
+    /// Starts the Analyzer's maintenance pass over this project's experience library. Returns
+    /// "started", or why not: "no_workdir", "no_claude", "rate_limited" (5 min between passes).
+    /// </summary>
     public string TriggerMaintenance()
     {
-        var before = Messages.Count;
-        foreach (var m in Messages.Where(m => m.IsSystem && !m.IsArchived).ToList())
-            m.IsArchived = true;
-        SaveChatHistory();
-        return $"Archived {Messages.Count(m => m.IsArchived)} of {before} message(s).";
+        if (string.IsNullOrEmpty(_workingDirectory)) return "no_workdir";
+        var claudeExe = CliService.ClaudeExePath;
+        if (string.IsNullOrEmpty(claudeExe)) return "no_claude";
+        var settings = Services.Settings;
+        if (DateTime.UtcNow - (settings.LastExperienceMaintenanceUtc ?? DateTime.MinValue) < TimeSpan.FromMinutes(5))
+            return "rate_limited";
+        settings.LastExperienceMaintenanceUtc = DateTime.UtcNow;
+
+        if (_maintenance == null)
+        {
+            _maintenance = new ExperienceMaintenanceService();
+            _maintenance.OnCompleted += r => RunOnUI(() => AppendSystemNotification("Experience maintenance: " + r.Report));
+            _maintenance.OnError += e => RunOnUI(() => AppendSystemNotification(e));
+        }
+        _maintenance.Configure(claudeExe, _workingDirectory);
+        static string ReadOrEmpty(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
+        var similarity = Services.VectorMemory is { } vectors
+            ? ExperienceMaintenanceService.BuildSimilarityReport(vectors, _workingDirectory)
+            : "Similarity analysis not available.";
+        _maintenance.StartMaintenance(
+            ExperienceMaintenanceService.LoadAllCases(_workingDirectory),
+            ReadOrEmpty(QuaraLia.Core.Services.Experience.ExperienceBriefs.RulesPath(_workingDirectory)),
+            ReadOrEmpty(QuaraLia.Core.Services.Experience.ExperienceBriefs.IndexPath(_workingDirectory)),
+            similarity);
+        return "started";
     }
 
     // ---- persistence ----
@@ -478,8 +522,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         long nextSeq = Messages.Max(m => m.Seq) + 1;
         foreach (var m in Messages)
             if (m.Seq == 0) m.Seq = nextSeq++;
-        try
-        {
+        // A transient IO failure loses this one save; anything else is a bug and propagates.
+        SafeIo.TryRun(() =>
             Services.ChatHistory.Save(new ChatHistoryEntry
             {
                 LastAssignedSeq = nextSeq - 1,
@@ -490,12 +534,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
                 RunningContextSummary = _runningContextSummary,
                 LastSummarizedIndex = _lastSummarizedIndex,
                 Messages = Messages.Select(ToChatMessage).ToList(),
-            });
-        }
-        catch (Exception ex)
-        {
-            DiagnosticLogger.Log("CHAT_SAVE", $"Saving chat {_currentChatId} failed: {ex.Message}");
-        }
+            }), $"chat {_currentChatId}");
         if (persistTabs) HistorySaved?.Invoke();
     }
 
@@ -527,6 +566,43 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         }
         OnPropertyChanged(nameof(Title));
         _ = _claim?.AcquireAsync(chatId);
+    }
+
+    /// <summary>
+    /// Reconcile tick (GuiReconcileCoordinator): re-reads the stored history, lets unsaved rows
+    /// that it already holds take their stored sequence numbers, and runs the structural anomaly
+    /// inspector over the rows shown against it. Skipped mid-turn, while restoring and once closed.
+    /// </summary>
+    public async Task ReconcileFromCanonAsync()
+    {
+        if (IsProcessing || IsRestoringHistory || IsDisposed) return;
+        var chatId = _currentChatId;
+        var entry = await Task.Run(() => Services.ChatHistory.Load(chatId));
+        // The chat may have moved on while the history was read.
+        if (entry == null || chatId != _currentChatId || IsProcessing || IsDisposed) return;
+
+        var canon = entry.Messages;
+        var existing = Messages.Select(m => (m.Role, m.Timestamp,
+            Key: TextKey(m.Text, m.ToolUses.Select(t => t.ToolUseId)), m.Seq,
+            ToolId: m.ToolUses.FirstOrDefault()?.ToolUseId ?? "")).ToList();
+        var plan = BuildReconcilePlan(existing, canon);
+        foreach (var (room, _, seq, _) in plan.ToAdopt)
+            Messages[room].Seq = seq;
+
+        var anomalies = ChatStructuralAnomalyDetector.Detect(existing, canon, plan, canonIsFullTranscript: true);
+        var rollupDue = ChatAnomalyStats.RecordTick();
+        if (anomalies.Count > 0)
+        {
+            ChatAnomalyStats.RecordHit(anomalies.Count, ChatStructuralAnomalyDetector.WorstLayer(anomalies), anomalies.Any(a => a.Confirmed));
+            foreach (var a in ChatAnomalyStats.RecordDistinct(chatId, anomalies))
+                DiagnosticLogger.Log("RECONCILE_ANOMALY",
+                    $"{chatId}: {a.Kind} layer={a.Layer} count={a.Count} confirmed={a.Confirmed} key=\"{a.TextKeyPreview}\"");
+        }
+        if (rollupDue)
+        {
+            DiagnosticLogger.Log("RECONCILE_ANOMALY", ChatAnomalyStats.FormatRollup());
+            AnomalyStatsPersister.Flush();
+        }
     }
 
     /// <summary>The persisted form of a message (the inverse of MessageVmFactory.FromStored).</summary>
@@ -634,6 +710,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     {
         IsDisposed = true;
         SaveChatHistory();
+        _maintenance?.Dispose();
+        AnomalyStatsPersister.Flush();
         try { CliService.StopSession(); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_STOP", ex.Message); }
         _ = _claim?.ReleaseAsync(_currentChatId);
