@@ -104,6 +104,8 @@ public partial class MainWindow : Window
         _relayClient = new RelayClientService(_cloudAuth, _tabHost, _chatHistory, ui);
         _relayClient.OnError += message => DiagnosticLogger.Log("RELAY", message);
         _tabHost.RelayClient = _relayClient;
+        // Chat sharing through the cloud (File > Share chat).
+        _tabHost.ChatShare = new ChatShareCloudClient(_cloudAuth);
 
         // The machine mesh (other machines of the user), once this machine is enrolled and signed in.
         var enrollment = Core.Mesh.RelayEnrollment.LoadOrNull(HeadlessLifecycleManager.MeshDir);
