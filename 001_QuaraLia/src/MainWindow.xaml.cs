@@ -33,6 +33,8 @@ public partial class MainWindow : Window
     private readonly PipeApiServer _pipeApi;
     private readonly RelayClientService _relayClient;
     private readonly DeployScriptMenuController _deployScripts;
+    private readonly DeferredUpdateController _deferredUpdate;
+    private readonly ScheduleService _schedules;
     private SshClientService? _sshClient;
     private ReputationStore? _reputation;
 
@@ -70,6 +72,12 @@ public partial class MainWindow : Window
         _tabHost.BackgroundActivity ??= new BackgroundActivityService(ui);
         _tabHost.ActivityAggregator = new ActivityAggregator(ui, _tabHost, _tabHost.BackgroundActivity, backlog);
 
+        // The update flow: Help > Install update downloads the offered version, and the download is
+        // applied when ready (ApplyReadyUpdate), or once nothing is busy when the user defers it.
+        _deferredUpdate = new DeferredUpdateController(_tabHost.ActivityAggregator, new DispatcherPeriodicTimerFactory(),
+            (path, version) => _updateService.ApplyUpdate(path, version));
+        _tabHost.Update.OnReadyToApply += (path, version) => ui.Post(() => ApplyReadyUpdate(path, version));
+
         // The local named-pipe API: built and wired here, handed to the host before the first
         // tab exists so every tab and the shared dispatcher see it.
         _pipeApi = new PipeApiServer();
@@ -81,10 +89,23 @@ public partial class MainWindow : Window
         _pipeApi.SetVault(_vault);
         _tabHost.PipeApiServer = _pipeApi;
 
+        // The schedules (alarms, Send later), fired through the tabs' chats and handed, before the
+        // first tab exists, to the host, the pipe API and the activity fold. A wait for the usage
+        // limits holds while the active account is rate limited.
+        _schedules = new ScheduleService(unmetConditions: (entry, _) =>
+            entry.WaitForLimitRecovery && _tabHost.ActiveTab?.SharedChatServices?.Usage?.IsRateLimited == true ? ["usage limits"] : []);
+        _schedules.Start(new ScheduleFireHandler(_schedules, ui, new DispatcherPeriodicTimerFactory(),
+            chatId => _tabHost.Tabs.SelectMany(t => t.ChatSessions).FirstOrDefault(s => s.OwnsChatId(chatId)), () => _tabHost));
+        _tabHost.ScheduleService = _schedules;
+        _pipeApi.SetScheduleService(_schedules);
+        _tabHost.ActivityAggregator.SetScheduleService(_schedules);
+
         // The relay client (phone app link), likewise handed to the host for every tab.
         _relayClient = new RelayClientService(_cloudAuth, _tabHost, _chatHistory, ui);
         _relayClient.OnError += message => DiagnosticLogger.Log("RELAY", message);
         _tabHost.RelayClient = _relayClient;
+        // Chat sharing through the cloud (File > Share chat).
+        _tabHost.ChatShare = new ChatShareCloudClient(_cloudAuth);
 
         // The machine mesh (other machines of the user), once this machine is enrolled and signed in.
         var enrollment = Core.Mesh.RelayEnrollment.LoadOrNull(HeadlessLifecycleManager.MeshDir);
@@ -184,14 +205,65 @@ public partial class MainWindow : Window
         return tab;
     }
 
+    /// <summary>
+    /// Applies a downloaded update. While work runs the user chooses in UpdateBusyDialog: update once
+    /// everything finishes (the deferred-update controller), now (the running work is stopped), or later.
+    /// </summary>
+    private void ApplyReadyUpdate(string path, string version)
+    {
+        _deferredUpdate.Cancel();
+        if (_updateService.ApplyUpdate(path, version) != ApplyUpdateResult.BlockedByActivity) return;
+        switch (UpdateBusyDialog.Show(this, _tabHost.ActivityAggregator?.GetBusyItemNames() ?? [], version))
+        {
+            case UpdateBusyChoice.Defer: _deferredUpdate.Arm(path, version); break;
+            case UpdateBusyChoice.UpdateNow: _updateService.ApplyUpdate(path, version, force: true); break;
+        }
+    }
+
     // ---- menu ----
 
+    /// <summary>
+    /// Opens a project in a tab, chosen in the project list (ProjectSelectionOverlay): a known
+    /// project, a folder, a new project, the documents project or one-time work, on this machine.
+    /// </summary>
     private void NewProjectTab_Click(object sender, RoutedEventArgs e)
     {
-        using var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = "Project folder" };
-        if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-        var tab = FindOrCreateTab(dialog.SelectedPath);
-        if (tab.SubTabs.Count == 0) tab.ActiveSubTab = tab.RestoreChatTab(dialog.SelectedPath);
+        var overlay = new ProjectSelectionOverlay();
+        var window = ShowInWindow("Open project", overlay, null);
+        overlay.Initialize(_projectRegistry, new DocumentsProjectService(_settings, _projectRegistry), _gitService,
+            new NewProjectService(_projectRegistry),
+            () => new NewProjectHostResolution(new Core.Mesh.HostMachineOption { IsLocal = true, IsSelectable = true }),
+            () => Core.Infrastructure.PathHelper.EffectiveNewProjectsRoot(_settings.NewProjectsRoot));
+        overlay.Cancelled += window.Close;
+        overlay.ProjectSelected += path =>
+        {
+            window.Close();
+            var tab = FindOrCreateTab(path);
+            if (tab.SubTabs.Count == 0) tab.ActiveSubTab = tab.RestoreChatTab(path);
+        };
+    }
+
+    /// <summary>
+    /// Schedules the composer's text for the active chat (SendLaterWindow): at a clock time, after a
+    /// wait, or when the limits recover.
+    /// </summary>
+    private async void SendLater_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ActiveTab is not { ScheduleService: { } schedules } tab || tab.ActiveChatSession is not { } session) return;
+        bool hasChat = !string.IsNullOrEmpty(session.CurrentChatId);
+        if (!SendLaterGate.CanSendLater(true, session.InputText, false, false, hasChat, true))
+        {
+            var reason = SendLaterGate.DisabledReason(session.InputText, false, false, hasChat, true);
+            if (reason.Length > 0) MessageBox.Show(this, reason, "Send later");
+            return;
+        }
+        var dialog = new SendLaterWindow(tab.SharedChatServices?.Usage?.IsRateLimited == true) { Owner = this };
+        if (dialog.ShowDialog() != true || dialog.Result is not { } result) return;
+        SendLaterScheduling.TryResolve(result, DateTime.UtcNow, out bool waitForLimits, out int? delay);
+        await schedules.CreateAsync(session.CurrentChatId, session.InputText, ScheduleMode.OneShot, delay, null,
+            ScheduleTarget.ChatId, session.CurrentChatId, true, null,
+            waitForLimitRecovery: waitForLimits, quietChatId: session.CurrentChatId);
+        session.InputText = "";
     }
 
     private void CloseProjectTab_Click(object sender, RoutedEventArgs e)
@@ -222,10 +294,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Shows a control in a plain window of its own, over this one.</summary>
-    private void ShowInWindow(string title, FrameworkElement content, object? dataContext)
+    private Window ShowInWindow(string title, FrameworkElement content, object? dataContext)
     {
         content.DataContext = dataContext;
-        ShowOwned(new Window
+        var window = new Window
         {
             Title = title,
             Content = content,
@@ -233,7 +305,9 @@ public partial class MainWindow : Window
             Height = 560,
             Background = (System.Windows.Media.Brush)FindResource("BackgroundBrush"),
             Foreground = (System.Windows.Media.Brush)FindResource("TextBrush"),
-        });
+        };
+        ShowOwned(window);
+        return window;
     }
 
     private void ChatInfo_Click(object sender, RoutedEventArgs e)
@@ -260,6 +334,20 @@ public partial class MainWindow : Window
 
     private void Hub_Click(object sender, RoutedEventArgs e) => ShowInWindow("Orchestration hub", new HubPopup(), _tabHost.Hub);
 
+    /// <summary>
+    /// Lists every sub-chat; a double-click opens it (SubChatWindow) and the context menu edits its
+    /// hand-off instructions (EditHandoffInstructionsWindow).
+    /// </summary>
+    private void SubChats_Click(object sender, RoutedEventArgs e)
+    {
+        var list = new System.Windows.Controls.ListBox { ItemsSource = _tabHost.GlobalSubChatItems, DisplayMemberPath = nameof(SubChatItemViewModel.Title) };
+        var editHandoff = new System.Windows.Controls.MenuItem { Header = "Edit hand-off instructions..." };
+        editHandoff.Click += (_, _) => _tabHost.GlobalEditHandoffInstructionsCommand.Execute(list.SelectedItem);
+        list.ContextMenu = new System.Windows.Controls.ContextMenu { Items = { editHandoff } };
+        list.MouseDoubleClick += (_, _) => _tabHost.GlobalOpenSubChatCommand.Execute(list.SelectedItem);
+        ShowInWindow("Sub-chats", list, null);
+    }
+
     private void BackgroundActivity_Click(object sender, RoutedEventArgs e)
         => ShowInWindow("Background activity", new BackgroundActivityPanel { Activities = _tabHost.BackgroundActivity?.Activities }, null);
 
@@ -284,6 +372,13 @@ public partial class MainWindow : Window
         new ShareChatWindow(new ShareChatViewModel(client, session.CurrentChatId, session.Title, _tabHost.Digests)) { Owner = this }.ShowDialog();
     }
 
+    private void Storage_Click(object sender, RoutedEventArgs e)
+    {
+        var storage = new StorageManagerViewModel(new StorageCloudClient(_cloudAuth, new S3MediaClient(_cloudAuth)), _cloudAuth);
+        ShowInWindow("Cloud storage", new StorageManagerControl(), storage);
+        _ = storage.RefreshAsync();
+    }
+
     private void ResourceLeaks_Click(object sender, RoutedEventArgs e)
     {
         if (_tabHost.ResourceLeakWatchdog is not { } watchdog) return;
@@ -306,6 +401,26 @@ public partial class MainWindow : Window
             _tabHost.CommitMessageTracker));
     }
 
+    /// <summary>
+    /// Lists the active project's features; a double-click edits that feature's dependencies
+    /// (DependencyEditorWindow), written through the backlog.
+    /// </summary>
+    private void FeatureDependencies_Click(object sender, RoutedEventArgs e)
+    {
+        if (_tabHost.ActiveTab?.Team is not { } team || _tabHost.Backlog is not { } backlog) return;
+        var list = new System.Windows.Controls.ListBox { ItemsSource = team.Features, DisplayMemberPath = nameof(BacklogFeature.Title) };
+        ShowInWindow($"Feature dependencies — {team.ProjectName}", list, null);
+        list.MouseDoubleClick += (_, _) =>
+        {
+            if (list.SelectedItem is not BacklogFeature feature) return;
+            new DependencyEditorWindow(DependencyEditing.BuildCandidates(backlog.GetFeatures(feature.ProjectPath), feature), ids =>
+            {
+                var r = backlog.SetDependencies(feature.Id, ids.ToList());
+                return DependencyEditing.MapResult(new SetDependenciesResult(r.Accepted, r.Changed, r.Reason, r.DependsOn), ids);
+            }) { Owner = this }.ShowDialog();
+        };
+    }
+
     private void GitClient_Click(object sender, RoutedEventArgs e) => ShowOwned(new GitClientWindow(_gitService, _projectRegistry));
 
     private void Alarms_Click(object sender, RoutedEventArgs e)
@@ -326,7 +441,12 @@ public partial class MainWindow : Window
 
     private void Components_Click(object sender, RoutedEventArgs e)
     {
-        var managers = new List<IComponentManager> { new QuaraliaComponentManager(_updateService, (App)Application.Current) };
+        var managers = new List<IComponentManager>
+        {
+            new QuaraliaComponentManager(_updateService, (App)Application.Current),
+            new ClaudeCliComponentManager(new CliUpdateService(_tabHost.ClaudeExePath)),
+            new ImlApiComponentManager(),
+        };
         ShowOwned(new ComponentsWindow(managers, HeadlessController, _cloudAuth));
     }
 
@@ -341,6 +461,26 @@ public partial class MainWindow : Window
 
     private void RemoteAccess_Click(object sender, RoutedEventArgs e)
         => ShowOwned(new RemoteAccessWindow(_settings, _settingsService, _cloudAuth, _relayClient));
+
+    /// <summary>
+    /// Signs this machine's Claude CLI in: the CLI's sign-in page opens in this machine's Edge
+    /// profile and the code it shows is pasted in AuthCodePromptWindow.
+    /// </summary>
+    private async void ClaudeSignIn_Click(object sender, RoutedEventArgs e)
+    {
+        using var login = new NodeLoginManager(new ProductionLoginProcessFactory());
+        var start = await login.StartAsync();
+        if (start.SessionId is not { } sessionId || start.LoginUrl is not { } url)
+        {
+            MessageBox.Show(this, $"Sign-in could not start: {start.Error}", "Claude sign-in", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        var machineId = Core.Mesh.MachineIdentity.LoadOrCreate(HeadlessLifecycleManager.MeshDir).MachineId;
+        OAuthBrowserLauncher.OpenUrlInPersistentProfile(url, OAuthBrowserLauncher.GetMachineProfileDir(machineId));
+        if (await AuthCodePromptWindow.CreateCallback(this)(CancellationToken.None) is not { } code) return;
+        var result = await login.SubmitCode(sessionId, code);
+        MessageBox.Show(this, result.State == LoginState.Ok ? $"Signed in as {result.Email}." : $"Sign-in failed: {result.Error}", "Claude sign-in");
+    }
 
     private void CloudAuth_Click(object sender, RoutedEventArgs e) => ShowOwned(new CloudAuthWindow(_cloudAuth));
 
@@ -379,6 +519,7 @@ public partial class MainWindow : Window
     {
         _tabHost.PipeApiServer = null;
         _tabHost.RelayClient = null;
+        _schedules.Dispose();
         try { _pipeApi.Dispose(); }
         catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Pipe API stop failed: {ex.Message}"); }
         try { _relayClient.Dispose(); }
