@@ -84,7 +84,6 @@ public partial class App
         tabHost.GeneralChat = new GeneralChatService(chatHistory);
         tabHost.CommitMessageTracker = new CommitMessageActivityTracker();
         tabHost.ChatClosureWatchdog = new ChatClosureWatchdog();
-        tabHost.ScheduleService = Own(new ScheduleService());
 
         // The secretary, as the daemon's TryStartSecretary builds it; the settings switch it on and off.
         var journal = new SecretaryJournalService();
@@ -115,15 +114,6 @@ public partial class App
 
         // The cloud sign-in's token is renewed before it runs out (a signed-out check does nothing).
         Own(new CloudTokenRenewalService(cloudAuth, timers)).Start();
-    }
-
-    /// <summary>
-    /// Starts what acts on the restored tabs and on usage: the limit-reset trigger and the schedules.
-    /// </summary>
-    private static void StartTabServices(TabHostViewModel tabHost, IUiDispatcher ui, IPeriodicTimerFactory timers)
-    {
-        tabHost.LimitResetTrigger?.Start();
-        tabHost.ScheduleService?.Start(new ScheduleFireHandler(tabHost.ScheduleService, ui, timers, tabHost.FindSessionByChatId, () => tabHost));
     }
 
     private void DisposeOwnedServices()

@@ -117,7 +117,7 @@ public partial class App : IAppLifetime
         ConfigureUsageService(tabHost, usageService, settingsService, _settings);
         usageService.Configure(_settings, settingsService);
         usageService.Start();
-        StartTabServices(tabHost, ui, timers);
+        tabHost.LimitResetTrigger?.Start();
         updateService.StartPeriodicCheck();
         CheckInstructionDeduplication(_settings.WorkingDirectory);
 

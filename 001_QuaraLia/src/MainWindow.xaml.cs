@@ -87,6 +87,15 @@ public partial class MainWindow : Window
         _pipeApi.SetProjectRegistry(_projectRegistry);
         _pipeApi.SetDevKbService(_devKb);
         _pipeApi.SetVault(_vault);
+        // The shared services App built for the tab host (the LLM stack, token stats, stores, secretary).
+        _pipeApi.SetTokenUsageStats(_tabHost.TokenStats!); _pipeApi.SetCostCalculator(_tabHost.CostCalculator!); _pipeApi.SetUsageRatioService(_tabHost.UsageRatio!);
+        _pipeApi.SetDecisionLog(_tabHost.DecisionLog!); _pipeApi.SetTeamNotifier(_tabHost.TeamNotifier!);
+        _pipeApi.SetTodoStorage(_tabHost.TodoStorageService!); _pipeApi.SetProjectTodoReader(_tabHost.ProjectTodoReader!);
+        _pipeApi.SetCognitRegistry(_tabHost.CognitRegistry!); _pipeApi.SetLlmRoleRouter(_tabHost.LlmRouter!);
+        _pipeApi.SetOpenAiProviderRegistry(_tabHost.ProviderRegistry!); _pipeApi.SetOpenAiCompatibleService(_tabHost.OpenAiCompatibleService!);
+        _pipeApi.SetBuildWarningStorage(_tabHost.BuildWarningStorage!); _pipeApi.SetIgnoredBuildWarningCodes(() => _settings.IgnoredBuildWarningCodes ?? []);
+        _pipeApi.SetPdfSidecar(_tabHost.PdfSidecar!); _pipeApi.SetS3MediaClient(_tabHost.S3MediaClient!);
+        _pipeApi.SetSecretary(_tabHost.Secretary!); _pipeApi.SetStandingInstructionStore(_tabHost.StandingInstructionStore!);
         _tabHost.PipeApiServer = _pipeApi;
 
         // The schedules (alarms, Send later), fired through the tabs' chats and handed, before the
@@ -127,6 +136,8 @@ public partial class MainWindow : Window
         };
         Closing += MainWindow_Closing;
         Closed += (_, _) => StopServers();
+        // A chat's shown rows are reconciled with its stored history when the window comes back to the front.
+        Activated += (_, _) => _ = _tabHost.GuiReconcile.ReconcileActiveTabAsync("activated");
     }
 
     /// <summary>Brings a window back from the taskbar and to the front.</summary>
@@ -371,6 +382,9 @@ public partial class MainWindow : Window
         }
         new ShareChatWindow(new ShareChatViewModel(client, session.CurrentChatId, session.Title, _tabHost.Digests)) { Owner = this }.ShowDialog();
     }
+
+    private void SecretaryDashboard_Click(object sender, RoutedEventArgs e) =>
+        ShowInWindow("Secretary dashboard", new SecretaryDashboardControl(), _tabHost.SecretaryDashboard);
 
     private void Storage_Click(object sender, RoutedEventArgs e)
     {

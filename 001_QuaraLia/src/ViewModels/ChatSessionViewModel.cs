@@ -361,6 +361,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         if (!IsProcessing) return;
         _assembler.HandleCompleted();
         EndTurn(null);
+        // The secretary reads the saved turn (it stays idle while its observation is switched off).
+        if (CurrentChatId is { } chatId) Services.Secretary?.OnTurnCompleted(chatId);
         Services.Notification?.NotifyIfInactive();
     }
 
