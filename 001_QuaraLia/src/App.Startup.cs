@@ -12,11 +12,12 @@ using QuaraLia.ViewModels;
 namespace QuaraLia;
 
 /// <summary>
-/// The start and the exit path: single instance and launch history, splash, settings, the
-/// services the tab host takes, the tab host and its shared services (App.Services.cs), the
-/// main window, tabs restored from settings, dependencies and sign-in, usage, the headless daemon
-/// controller, the machine activity poller and the health-minutes timer; on exit, the launch and
-/// startup marks and the disposals.
+/// The start and the exit path: single instance and launch history, splash, settings, the UI-hang
+/// watchdog, the services the tab host takes, the tab host and its shared services
+/// (App.Services.cs), the main window, the update success marker, tabs restored from settings,
+/// dependencies and sign-in, usage and its discovery pings, the headless daemon controller and
+/// its logon task, the machine activity poller and the health-minutes timer; on exit, the launch
+/// and startup marks and the disposals.
 /// </summary>
 public partial class App : IAppLifetime
 {
@@ -53,12 +54,17 @@ public partial class App : IAppLifetime
         var failedVersion = CheckUpdateRollback();
         _startupTimer.Mark("settings");
 
+        // The UI-hang watchdog watches the UI thread from here on; it is stopped on exit.
+        _uiHangWatchdog = new UiHangWatchdog(_productVersion, _settings, () => _activeContext, Dispatcher,
+            appModalProbe: () => AppModalScope.IsActive);
+        _uiHangWatchdog.Start();
+
         // The services TabHostViewModel takes.
         var ui = new WpfUiDispatcher();
         var timers = new DispatcherPeriodicTimerFactory();
         var notificationService = new NotificationService();
         var gitService = new GitService();
-        var updateService = new UpdateService(ui, this);
+        var updateService = new UpdateService(ui, this) { UpdateChannel = _settings.UpdateChannel ?? "stable" };
         if (!string.IsNullOrEmpty(failedVersion))
             updateService.BlacklistedVersions[failedVersion] = 0;
         var fileIndexService = new FileIndexService();
@@ -84,6 +90,11 @@ public partial class App : IAppLifetime
         {
             ClaudeExePath = depStatus.IsInstalled ? depStatus.ExePath : _settings.ClaudeExePath ?? "claude",
         };
+        // The hang log names the project of the tab in front.
+        tabHost.PropertyChanged += (_, a) =>
+        {
+            if (a.PropertyName is nameof(TabHostViewModel.ActiveTab) or "ActiveTab.ProjectPath") _activeContext = tabHost.ActiveTab?.ProjectPath;
+        };
         _startupTimer.Mark("tab-host");
 
         // The cloud sign-in, the secret vault and the services the tab host shares with its tabs.
@@ -106,6 +117,12 @@ public partial class App : IAppLifetime
         _splash = null;
         window.Show();
         ShutdownMode = ShutdownMode.OnMainWindowClose;
+        // Started by the update script: the success marker tells its health check this version came up.
+        if (Environment.GetCommandLineArgs().Contains("--after-update"))
+        {
+            try { File.WriteAllText(UpdateService.SuccessMarkerPath, _productVersion); }
+            catch (Exception ex) { WriteStartupLog($"Update success marker failed: {ex.Message}"); }
+        }
 
         // Dependencies (Git, the Claude Code CLI) and the Anthropic sign-in.
         var firstTab = tabHost.ActiveTab ?? tabHost.CreateTab();
@@ -117,6 +134,12 @@ public partial class App : IAppLifetime
         ConfigureUsageService(tabHost, usageService, settingsService, _settings);
         usageService.Configure(_settings, settingsService);
         usageService.Start();
+        // Usage discovery pings while the usage data shows dashes; the reset trigger asks it for a
+        // token refresh.
+        _usagePing = UsagePingService.Create(_settings, usageService, new ClaudeCliUsagePingExecutor(() => tabHost.ClaudeExePath));
+        _usagePing.Start();
+        if (tabHost.LimitResetTrigger is { } resetTrigger)
+            resetTrigger.TokenRefreshPingAsync = () => { _usagePing.RequestImmediatePing(); return Task.CompletedTask; };
         tabHost.LimitResetTrigger?.Start();
         updateService.StartPeriodicCheck();
         CheckInstructionDeduplication(_settings.WorkingDirectory);
@@ -136,6 +159,12 @@ public partial class App : IAppLifetime
         window.HeadlessController = _headlessController;
         if (_settings.UseHeadlessControlPlane)
             _ = _headlessController.EnsureStartedAsync();
+        // The logon task that starts the daemon: registered on the beta channel with the control
+        // plane on, removed otherwise.
+        _headlessTaskRegistrar = new HeadlessDaemonTaskRegistrar();
+        _ = HeadlessDaemonTaskGate.ShouldRegister(updateService.UpdateChannel, _settings.UseHeadlessControlPlane)
+            ? _headlessTaskRegistrar.EnsureRegisteredAsync(CancellationToken.None)
+            : _headlessTaskRegistrar.UnregisterAsync(CancellationToken.None);
 
         // Other machines' activity, for the activity chip.
         if (QuaraLia.MainWindow.MeshClient is { } mesh)
@@ -236,6 +265,8 @@ public partial class App : IAppLifetime
     {
         _healthMinutesTimer?.Dispose();
         _healthMinutesTimer = null;
+        _uiHangWatchdog?.Stop();
+        _usagePing?.Stop();
         _chatClosureTickTimer?.Dispose();
         _machineActivityPoller?.Dispose();
         DisposeOwnedServices();

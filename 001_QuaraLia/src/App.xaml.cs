@@ -52,6 +52,8 @@ public partial class App : System.Windows.Application
     private HeadlessRuntimeController? _headlessController;
     private Services.Components.HeadlessSwapCoordinator? _headlessSwapCoordinator;
     private MachineActivityPoller? _machineActivityPoller;
+    private UiHangWatchdog? _uiHangWatchdog;
+    private UsagePingService? _usagePing;
     private volatile string? _activeContext;
     private MachineEnrollmentService? _machineEnrollment;
     private HeadlessDaemonTaskRegistrar? _headlessTaskRegistrar;

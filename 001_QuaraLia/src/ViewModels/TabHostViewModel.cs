@@ -3209,6 +3209,7 @@ namespace QuaraLia.ViewModels
                 // Event-driven rolling-window wake shared with every tab's session over the dispatcher.
                 _hostDispatcher.LimitResetTrigger = this.LimitResetTrigger;
                 this.PipeApiServer?.RegisterOrchestrator(_hostDispatcher);
+                _hostDispatcher.Initialize();
                 _sharedDispatcherWired = true;
             }
             // Every tab gets the same _hostDispatcher. The tab does not own it; DisposeAll
