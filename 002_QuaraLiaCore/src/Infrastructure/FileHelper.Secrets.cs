@@ -9,28 +9,7 @@ public static partial class FileHelper
     /// <see cref="AtomicWriteBytes"/> for a secret: the temp file is created owner-only on Unix, so
     /// the secret is never readable by others, not even between the write and the rename.
     /// </summary>
-    public static void AtomicWriteSecretBytes(string path, byte[] data)
-    {
-        var dir = Path.GetDirectoryName(path);
-        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-        var tempPath = path + $".{Guid.NewGuid():N}.tmp";
-        try
-        {
-            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None };
-            if (!OperatingSystem.IsWindows()) options.UnixCreateMode = OwnerOnly;
-            using (var fs = new FileStream(tempPath, options))
-            {
-                fs.Write(data, 0, data.Length);
-                fs.Flush(flushToDisk: true);
-            }
-            File.Move(tempPath, path, overwrite: true);
-        }
-        catch
-        {
-            try { File.Delete(tempPath); } catch { }
-            throw;
-        }
-    }
+    public static void AtomicWriteSecretBytes(string path, byte[] data) => AtomicWriteBytes(path, data, OwnerOnly);
 
     /// <summary>
     /// Narrows an existing secret file to owner read/write on Unix (Windows relies on the user

@@ -18,7 +18,7 @@ public static partial class FileHelper
     /// Used for binary payloads such as pairing-token blobs.
     /// Creates directories as needed.
     /// </summary>
-    public static void AtomicWriteBytes(string path, byte[] data)
+    public static void AtomicWriteBytes(string path, byte[] data, UnixFileMode? unixCreateMode = null)
     {
         var dir = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
@@ -27,7 +27,10 @@ public static partial class FileHelper
         var tempPath = path + $".{Guid.NewGuid():N}.tmp";
         try
         {
-            using (var fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.None))
+            // On Unix the temp file can be created with a narrower mode (a secret's, owner-only).
+            var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write, Share = FileShare.None };
+            if (unixCreateMode is { } mode && !OperatingSystem.IsWindows()) options.UnixCreateMode = mode;
+            using (var fs = new FileStream(tempPath, options))
             {
                 fs.Write(data, 0, data.Length);
                 // Data is forced to disk before the rename, so the final path never points at a
