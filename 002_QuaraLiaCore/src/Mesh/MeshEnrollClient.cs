@@ -49,11 +49,7 @@ public static class MeshEnrollClient
         var client = http ?? new HttpClient();
         try
         {
-            var descriptor = identity.BuildDescriptor([], false, null, null, null, null, null, null);
-            var json = JsonSerializer.Serialize(
-                new { machineId = identity.MachineId, displayName = identity.DisplayName,
-                      os = descriptor.Os, headlessVersion = descriptor.HeadlessVersion },
-                JsonDefaults.CompactOptions);
+            var json = BuildRequestBody(identity);
 
             using var request = new HttpRequestMessage(HttpMethod.Post, endpoint);
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
@@ -87,6 +83,16 @@ public static class MeshEnrollClient
         {
             if (ownsHttp) client.Dispose();
         }
+    }
+
+    /// <summary>The enrollment request's body: the machine's id, name, OS and daemon version.</summary>
+    internal static string BuildRequestBody(MachineIdentity identity)
+    {
+        var descriptor = identity.BuildDescriptor([], false, null, null, null, null, null, null);
+        return JsonSerializer.Serialize(
+            new { machineId = identity.MachineId, displayName = identity.DisplayName,
+                  os = descriptor.Os, headlessVersion = descriptor.HeadlessVersion },
+            JsonDefaults.CompactOptions);
     }
 
     /// <summary>

@@ -28,11 +28,7 @@ public static class MeshRedeemClient
 
         try
         {
-            var descriptor = identity.BuildDescriptor([], false, null, null, null, null, null, null);
-            var json = JsonSerializer.Serialize(
-                new { machineId = identity.MachineId, displayName = identity.DisplayName,
-                      os = descriptor.Os, headlessVersion = descriptor.HeadlessVersion },
-                JsonDefaults.CompactOptions);
+            var json = MeshEnrollClient.BuildRequestBody(identity);
 
             using var request = new HttpRequestMessage(HttpMethod.Post, endpoint);
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
