@@ -96,6 +96,31 @@ public partial class MainWindow : Window
         _pipeApi.SetBuildWarningStorage(_tabHost.BuildWarningStorage!); _pipeApi.SetIgnoredBuildWarningCodes(() => _settings.IgnoredBuildWarningCodes ?? []);
         _pipeApi.SetPdfSidecar(_tabHost.PdfSidecar!); _pipeApi.SetS3MediaClient(_tabHost.S3MediaClient!);
         _pipeApi.SetSecretary(_tabHost.Secretary!); _pipeApi.SetStandingInstructionStore(_tabHost.StandingInstructionStore!);
+        _pipeApi.SetResourceLeakWatchdog(_tabHost.ResourceLeakWatchdog!);
+        // The tabs' chats, the backlog and the team stores; the sub-chat delegation runs in the tab host.
+        _pipeApi.SetTabHostProvider(() => _tabHost); _pipeApi.SetSessionLookup(_tabHost.FindSessionByChatId);
+        _pipeApi.SetContextWriteSessionRunner((chatId, body) => _tabHost.FindSessionByChatId(chatId) is { } s ? body(new PipeApiServer.ChatSessionWriteAdapter(s)) : null!);
+        _pipeApi.SetBacklog(backlog); _pipeApi.RegisterActivitySource(_tabHost.ActivityAggregator);
+        _pipeApi.SetTeamNotes(_tabHost.SharedTeamDispatcher.TeamNotesService); _pipeApi.SetSubChatHistory(_tabHost.SubChatHistory);
+        _pipeApi.SetDelegateHandler(new SubChatDelegateHandler(() => _tabHost, _chatHistory, _tabHost.SubChatHistory));
+        var teamFeedback = new TeamFeedbackService(backlog);
+        teamFeedback.SubscribeToOrchestrator(_tabHost.SharedTeamDispatcher);
+        _pipeApi.SetTeamFeedback(teamFeedback); _pipeApi.SetTaskSpec(new TaskSpecService());
+        var inbox = new InboxCoordinator(_tabHost.TeamNotifier!);
+        inbox.SetSessionLookup(_tabHost.FindSessionByChatId);
+        _pipeApi.SetInboxCoordinator(inbox);
+        var aliases = new AliasRegistryService();
+        aliases.Load();
+        _pipeApi.SetAliasRegistry(aliases); _pipeApi.SetNotepadStore(new NotepadFileStore()); _pipeApi.SetJsonValidation(new JsonValidationService());
+        // SSH and secret use over the vault; the cloud's feedback reports, mail and storage (media fetched through the cache, as on the daemon).
+        _sshClient = new SshClientService(_vault);
+        _pipeApi.SetSshClient(_sshClient); _pipeApi.SetSecretUseDispatcher(new SecretUseDispatcher(_vault, _sshClient));
+        _pipeApi.SetFeedbackReportService(new FeedbackReportService(_cloudAuth));
+        var mediaCache = new MediaCacheService(_tabHost.S3MediaClient!);
+        Func<Guid, CancellationToken, Task<string>> materializeMedia = async (mediaId, ct) =>
+            await mediaCache.GetOrDownloadAsync(mediaId, ct: ct) ?? throw new InvalidOperationException($"media {mediaId} could not be downloaded.");
+        _pipeApi.SetMailCommands(new MailCommands(new MailCloudClient(_cloudAuth), materializeMedia));
+        _pipeApi.SetStorageCommands(new StorageCommands(new StorageCloudClient(_cloudAuth, _tabHost.S3MediaClient!), materializeMedia));
         _tabHost.PipeApiServer = _pipeApi;
 
         // The schedules (alarms, Send later), fired through the tabs' chats and handed, before the
@@ -122,6 +147,8 @@ public partial class MainWindow : Window
         {
             MeshClient = new MeshClientService(enrollment.RelayUrl, enrollment.ProfileId, _cloudAuth.GetBearerToken, HeadlessLifecycleManager.MeshDir);
             _tabHost.MeshClient = MeshClient;
+            // mesh_call and the machine commands of the pipe go through the mesh; calls to this machine through the pipe itself.
+            _pipeApi.SetMachineCallContext(new DesktopMachineCallContext(MeshClient, _pipeApi));
         }
 
         _deployScripts = new DeployScriptMenuController(new DeployScriptService(), new WpfUserPromptDialogs());

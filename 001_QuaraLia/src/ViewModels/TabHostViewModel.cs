@@ -116,6 +116,7 @@ namespace QuaraLia.ViewModels
         /// </summary>
         internal Core.Services.ExpertiseCompactionService? ExpertiseCompaction => ChangelogClaudeOneShot == null ? null : (_expertiseCompaction ?? (_expertiseCompaction = new Core.Services.ExpertiseCompactionService(ChatExport, ChatImport, Digests, ChangelogClaudeOneShot)));
         internal Core.Services.PipeApiServer? PipeApiServer { get; set; }
+        internal SubChatHistoryService SubChatHistory => _subChatHistoryService;
         internal Services.KnowledgeBaseService? KnowledgeBase { get; set; }
         internal Core.Services.WorkspaceGitScanService? WorkspaceGitScan { get; set; }
         internal Core.Services.ResourceLeakWatchdogService? ResourceLeakWatchdog { get; set; }
@@ -1460,7 +1461,7 @@ namespace QuaraLia.ViewModels
 
         /// <summary>The Hive's sole orchestrator surface, shared by the desktop and every headless node
         /// (PLAN_Hive_ALTER00 P2.1).</summary>
-        private TeamOrchestratorService SharedTeamDispatcher => _hostDispatcher;
+        internal TeamOrchestratorService SharedTeamDispatcher => _hostDispatcher;
 
         /// <summary>Consumer-boundary setter for the runtime's deploy launch path.</summary>
         public void SetDeployChatLauncher(

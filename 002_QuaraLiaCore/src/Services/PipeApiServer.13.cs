@@ -208,7 +208,7 @@ public sealed partial class PipeApiServer : IDisposable
     }
 
     /// <summary>Adapter: wraps IChatSession to implement IContextReadSession and IContextWriteSession.</summary>
-    private sealed class ChatSessionWriteAdapter : IContextWriteSession, IContextReadSession
+    internal sealed class ChatSessionWriteAdapter : IContextWriteSession, IContextReadSession
     {
         private readonly IChatSession _session;
         public ChatSessionWriteAdapter(IChatSession session) => _session = session;

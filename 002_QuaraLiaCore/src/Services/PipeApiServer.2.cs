@@ -124,6 +124,14 @@ public sealed partial class PipeApiServer : IDisposable
         _teamNotes = notes;
     }
 
+    public void SetBacklog(BacklogService backlog) => _backlog = backlog;
+
+    public void SetSessionLookup(Func<string, IChatSession?> lookup) => _sessionLookup = lookup;
+
+    public void SetTabHostProvider(Func<ITabHost?> provider) => _tabHostProvider = provider;
+
+    public void SetDelegateHandler(ISubChatDelegateHandler handler) => _delegateHandler = handler;
+
     public void SetUiDispatcher(IUiDispatcher dispatcher)
     {
         _uiDispatcher = dispatcher;

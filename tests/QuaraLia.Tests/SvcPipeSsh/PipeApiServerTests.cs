@@ -82,6 +82,22 @@ public sealed class PipeApiServerTests : IDisposable
     }
 
     [Fact]
+    public async Task Team_AddBacklogTaskParksItUnplannedWhenNoPlannerIsWired()
+    {
+        _server.SetUiDispatcher(new ImmediateUiDispatcher());
+        _server.SetBacklog(new BacklogService(Sub("team")));
+        var project = Sub("project");
+
+        var added = await Call("team.addBacklogTask", new { projectPath = project, rawIdea = "Add a dark mode toggle", createdByChatId = Guid.NewGuid().ToString() });
+        var tasks = await Call("team.listTasks", new { projectPath = project });
+
+        Assert.False(added.GetProperty("planningStarted").GetBoolean());
+        Assert.False(added.GetProperty("willAutoStart").GetBoolean());
+        Assert.StartsWith("Planned and parked in backlog", added.GetProperty("nextStep").GetString());
+        Assert.Equal(added.GetProperty("id").GetString(), Assert.Single(tasks.EnumerateArray().ToList()).GetProperty("id").GetString());
+    }
+
+    [Fact]
     public async Task Notes_AddCountMarkRead()
     {
         _server.SetTeamNotes(new TeamNotesService(Sub("team-notes")));
