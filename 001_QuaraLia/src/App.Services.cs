@@ -13,16 +13,20 @@ namespace QuaraLia;
 /// The shared services the tab host hands to its dispatcher and to every tab (CreateTab copies
 /// them, the dispatcher's on the first tab only), so they are built before the first tab: the LLM
 /// routing stack, token stats and the limit governors, the per-process stores, the secretary, the
-/// notifiers and the schedules; and the cloud token renewal. Those holding timers or files are
-/// disposed on exit, last built first.
+/// notifiers and the schedules; the watchers (workspace git scan, resource-leak watchdog,
+/// standing-instruction scheduler, sync coordinator); and the cloud token renewal. Those holding
+/// timers or files are disposed on exit, last built first.
 /// </summary>
 public partial class App
 {
     private readonly List<IDisposable> _ownedServices = new();
+    private ResourceLeakWatchdogService? _leakWatchdog;
+    private SecretaryStandingInstructionScheduler? _standingScheduler;
 
     private void WireServices(TabHostViewModel tabHost, SettingsService settingsService, AppSettings settings,
         IUiDispatcher ui, IPeriodicTimerFactory timers, UsageService usageService, ChatHistoryService chatHistory,
-        BacklogService backlog, ProjectRegistryService projectRegistry, CloudAuthService cloudAuth, SecretVaultService vault)
+        BacklogService backlog, ProjectRegistryService projectRegistry, CloudAuthService cloudAuth, SecretVaultService vault,
+        GitService gitService)
     {
         T Own<T>(T service) where T : IDisposable { _ownedServices.Add(service); return service; }
         // One-shot Claude turns for the router's fallbacks, read against the CLI path current at call time.
@@ -57,7 +61,8 @@ public partial class App
         tabHost.CostCalculator = new CostCalculator();
         tabHost.UsageRatio = usageRatio;
         tabHost.LimitGovernor = governor;
-        tabHost.LimitGovernorService = new LimitGovernorService(usageService);
+        var limitState = new LimitGovernorService(usageService);
+        tabHost.LimitGovernorService = limitState;
         tabHost.LimitResetTrigger = new LimitResetTrigger(usageService, () => usageService.ActiveEmail ?? "", usageService, timers, governor.ParkedWindow, tabHost.AnyAutonomousWorkParked);
 
         // The per-process stores and the plain services every tab shares.
@@ -70,7 +75,8 @@ public partial class App
         tabHost.ProjectTodoReader = todoReader;
         tabHost.ChatBriefStorage = chatBriefStorage;
         tabHost.ChatBrief = new ChatBriefService(chatHistory, router, chatBriefStorage, claudeOneShot);
-        tabHost.StandingInstructionStore = new SecretaryStandingInstructionStore();
+        var standingStore = new SecretaryStandingInstructionStore();
+        tabHost.StandingInstructionStore = standingStore;
         tabHost.SecretaryColdCatchUp = coldCatchUp;
         tabHost.LimitInterruptLatch = new LimitInterruptLatchStore();
         tabHost.SubChatPanelStateStorage = new SubChatPanelStateStorageService();
@@ -112,12 +118,52 @@ public partial class App
         teamNotifier.Load();
         tabHost.TeamNotifier = teamNotifier;
 
+        // The standing instructions: each due one gets a secretary pass, whose post goes into the
+        // chat through the team notifier's pending queue (read-only: no Claude turn), as the
+        // daemon's schedules deliver theirs.
+        var standingPass = new SecretaryStandingInstructionPass(standingStore, router,
+            (chatId, count) => chatHistory.LoadTailWithTotal(chatId, count).Messages, chatHistory.GetMaxSeq, null,
+            machineId => tabHost.MeshClient?.Machines.FirstOrDefault(m => m.MachineId == machineId) is { Descriptor: { Length: > 0 } name } ? name : machineId,
+            (chatId, text, createdAt, key, readOnly, projectPath) =>
+                teamNotifier.EnqueuePendingIfAbsent(chatId, text, createdAt, key, triggersClaudeTurn: !readOnly, projectPath));
+        _standingScheduler = new SecretaryStandingInstructionScheduler(timers, standingStore,
+            () => settings.SecretaryStandingInstructionsEnabled, limitState, governor,
+            chatId => ui.Invoke(() => tabHost.FindSessionByChatId(chatId)?.IsProcessing == true),
+            chatId => chatHistory.GetMaxSeq(chatId), standingPass.RunDueAsync);
+        _standingScheduler.Start();
+        tabHost.StandingInstructionScheduler = _standingScheduler;
+
+        // The watchers: the workspace git scan over the registered projects less the blacklisted
+        // folders (Project changes, the all-tabs dirty refresh), and the resource-leak watchdog
+        // over the same projects and the process table (the settings switch it off).
+        tabHost.WorkspaceGitScan = new WorkspaceGitScanService(() => projectRegistry.Projects,
+            path => projectRegistry.GetAutoRegisterBlacklist().Any(b => Core.Infrastructure.PathHelper.PathEqualsSafe(b, path)), gitService);
+        _leakWatchdog = new ResourceLeakWatchdogService(ui, timers, () => projectRegistry.Projects, new DotNetProcessSnapshot());
+        _leakWatchdog.Configure(settings);
+        _leakWatchdog.Start();
+        tabHost.ResourceLeakWatchdog = _leakWatchdog;
+
+        // Session activity pushes the open chat to the cloud (debounced); a full reconcile runs
+        // the whole chat history. Nothing is sent while cloud sync is off in the settings.
+        var chatSync = new ChatSyncEngine(cloudAuth.CreateAuthenticatedRequest, (req, ct) => CloudAuthService.Http.SendAsync(req, ct),
+            CloudAuthService.BaseUrl, chatHistory, Environment.MachineName,
+            System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaraLia"),
+            onError: ex => DiagnosticLogger.Log("CHAT_SYNC", ex.Message));
+        tabHost.SyncCoordinator = Own(new SyncTriggerCoordinator(timers,
+            chatId => settings.CloudSyncEnabled ? chatSync.SyncSingleChatAsync(chatId, CancellationToken.None) : Task.CompletedTask,
+            _ => settings.CloudSyncEnabled ? chatSync.SyncChatHistoryAsync(CancellationToken.None) : Task.CompletedTask));
+
         // The cloud sign-in's token is renewed before it runs out (a signed-out check does nothing).
         Own(new CloudTokenRenewalService(cloudAuth, timers)).Start();
     }
 
     private void DisposeOwnedServices()
     {
+        // The watchdog's timer stops, and the scheduler's running passes drain (bounded, the
+        // process is going away) before the services they call are disposed.
+        _leakWatchdog?.Stop();
+        try { _standingScheduler?.StopAsync().Wait(TimeSpan.FromSeconds(3)); }
+        catch (Exception ex) { WriteStartupLog($"Standing-instruction scheduler stop failed: {ex.Message}"); }
         for (int i = _ownedServices.Count - 1; i >= 0; i--)
         {
             try { _ownedServices[i].Dispose(); }

@@ -88,6 +88,17 @@ namespace QuaraLia.Core.Services
 
         private readonly object _lock = new object();
 
+        /// <summary>
+        /// The app's scan: real path checks, git status through <paramref name="git"/> (its
+        /// counts are exact), the wall clock and the default TTL, timeouts and concurrency.
+        /// </summary>
+        public WorkspaceGitScanService(Func<IReadOnlyList<ProjectInfo>> projectsProvider, Func<string, bool> isBlacklisted, GitService git)
+            : this(projectsProvider, isBlacklisted, Directory.Exists, GitAggregate.FindGitRoot,
+                async (root, _) => { var (branch, dirty, unpushed) = await git.GetStatusAsync(root).ConfigureAwait(false); return (branch, dirty, unpushed, false); },
+                () => DateTime.UtcNow, DefaultCacheTtl, DefaultPerRepoTimeout, DefaultMaxConcurrency)
+        {
+        }
+
         internal WorkspaceGitScanService(
             Func<IReadOnlyList<ProjectInfo>> projectsProvider,
             Func<string, bool> isBlacklisted,
