@@ -84,7 +84,10 @@ public partial class App
         tabHost.BuildWarningStorage = new BuildWarningStorageService();
         tabHost.DocumentsProject = new DocumentsProjectService(settings, projectRegistry);
         tabHost.KnowledgeBase = new KnowledgeBaseService();
-        tabHost.CloudSync = new CloudSyncService();
+        tabHost.TaskSpec = new TaskSpecService();
+        var vectorMemory = new VectorMemoryService();
+        vectorMemory.InitializeAsync();
+        tabHost.VectorMemory = vectorMemory;
         tabHost.PdfSidecar = new PdfSidecarService();
         tabHost.S3MediaClient = new S3MediaClient(cloudAuth);
         tabHost.GeneralChat = new GeneralChatService(chatHistory);
@@ -149,6 +152,7 @@ public partial class App
             CloudAuthService.BaseUrl, chatHistory, Environment.MachineName,
             System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaraLia"),
             onError: ex => DiagnosticLogger.Log("CHAT_SYNC", ex.Message));
+        tabHost.CloudSync = new CloudSyncService(chatSync);
         tabHost.SyncCoordinator = Own(new SyncTriggerCoordinator(timers,
             chatId => settings.CloudSyncEnabled ? chatSync.SyncSingleChatAsync(chatId, CancellationToken.None) : Task.CompletedTask,
             _ => settings.CloudSyncEnabled ? chatSync.SyncChatHistoryAsync(CancellationToken.None) : Task.CompletedTask));

@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         _pipeApi.SetDelegateHandler(new SubChatDelegateHandler(() => _tabHost, _chatHistory, _tabHost.SubChatHistory));
         var teamFeedback = new TeamFeedbackService(backlog);
         teamFeedback.SubscribeToOrchestrator(_tabHost.SharedTeamDispatcher);
-        _pipeApi.SetTeamFeedback(teamFeedback); _pipeApi.SetTaskSpec(new TaskSpecService());
+        _pipeApi.SetTeamFeedback(teamFeedback); _pipeApi.SetTaskSpec(_tabHost.TaskSpec!);
         var inbox = new InboxCoordinator(_tabHost.TeamNotifier!);
         inbox.SetSessionLookup(_tabHost.FindSessionByChatId);
         _pipeApi.SetInboxCoordinator(inbox);

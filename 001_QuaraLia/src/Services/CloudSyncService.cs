@@ -1,15 +1,16 @@
 namespace QuaraLia.Services;
 
 /// <summary>
-/// Cloud chat sync, as the archive's delete path uses it. The desktop's start does not build
-/// one yet (TabHostViewModel.CloudSync stays null), so a deletion is recorded locally only.
+/// Cloud chat sync, as the archive's delete path uses it: a deletion is a tombstone in the chat
+/// sync engine's state, which the next reconcile carries to the cloud.
 /// </summary>
-public sealed class CloudSyncService
+public sealed class CloudSyncService(QuaraLia.Core.Services.ChatSyncEngine chatSync)
 {
-    /// <summary>Records a chat deletion and runs the local delete.</summary>
+    /// <summary>Runs the local delete and records the chat's deletion.</summary>
     public Task RecordChatDeletionAsync(string chatId, Action deleteLocal)
     {
         deleteLocal();
+        chatSync.RecordLocalDeletion(chatId);
         return Task.CompletedTask;
     }
 }

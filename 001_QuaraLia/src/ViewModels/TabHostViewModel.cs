@@ -150,6 +150,8 @@ namespace QuaraLia.ViewModels
         internal Core.Services.SecretaryStandingInstructionScheduler? StandingInstructionScheduler { get; set; }
         internal Core.Services.LimitInterruptLatchStore? LimitInterruptLatch { get; set; }
         internal CloudSyncService? CloudSync { get; set; }
+        internal Core.Services.TaskSpecService? TaskSpec { get; set; }
+        internal Core.Services.VectorMemoryService? VectorMemory { get; set; }
         internal Core.Services.SecretaryColdCatchUpStore? SecretaryColdCatchUp { get; set; }
         internal SecretaryConversationManager? SecretaryConversation { get; set; }
         /// <summary>
@@ -3261,6 +3263,8 @@ namespace QuaraLia.ViewModels
                 sharedServices.StandingInstructionScheduler = StandingInstructionScheduler;
                 sharedServices.LimitInterruptLatch = LimitInterruptLatch;
                 sharedServices.CloudSync = CloudSync;
+                sharedServices.TaskSpec = TaskSpec;
+                sharedServices.VectorMemory = VectorMemory;
                 // The same window-owned tracker instance as the dispatcher's - all must see each
                 // other's claims/releases (O4 liveness invariant).
                 sharedServices.CommitMessageTracker = CommitMessageTracker;
