@@ -94,6 +94,14 @@ public partial class App
         tabHost.CommitMessageTracker = new CommitMessageActivityTracker();
         tabHost.ChatClosureWatchdog = new ChatClosureWatchdog();
 
+        // The team's planner, shared by every tab, as the daemon builds it: a Claude CLI turn in the
+        // feature's project folder, and the coordinator that plans the backlog's new features.
+        var planner = new PlannerService(async (prompt, wd, ct) =>
+            await new ClaudeCliService { ClaudeExePath = tabHost.ClaudeExePath, WorkingDirectory = wd }.RunOneShotAsync(prompt, null, ct)
+            ?? throw new InvalidOperationException("the planner's CLI turn gave no answer."));
+        Own(new PlanningCoordinator(backlog, ui, planner, () => settings.AutoApprovePlans)).Initialize();
+        tabHost.Planner = planner;
+
         // The secretary, as the daemon's TryStartSecretary builds it; the settings switch it on and off.
         var journal = new SecretaryJournalService();
         var writer = new SecretaryDebtWriter(todoReader, backlog, journal, new SecretaryPassStatsStore(), chatId => chatHistory.Load(chatId)?.ProjectPath ?? "");

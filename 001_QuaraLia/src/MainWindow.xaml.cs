@@ -106,6 +106,7 @@ public partial class MainWindow : Window
         var teamFeedback = new TeamFeedbackService(backlog);
         teamFeedback.SubscribeToOrchestrator(_tabHost.SharedTeamDispatcher);
         _pipeApi.SetTeamFeedback(teamFeedback); _pipeApi.SetTaskSpec(_tabHost.TaskSpec!);
+        _pipeApi.SetPlannerProvider(() => _tabHost.Planner); _pipeApi.SetPlanningStarter(_tabHost.Planner!); _pipeApi.RegisterPlanner(_tabHost.Planner!);
         var inbox = new InboxCoordinator(_tabHost.TeamNotifier!);
         inbox.SetSessionLookup(_tabHost.FindSessionByChatId);
         _pipeApi.SetInboxCoordinator(inbox);

@@ -152,6 +152,8 @@ namespace QuaraLia.ViewModels
         internal CloudSyncService? CloudSync { get; set; }
         internal Core.Services.TaskSpecService? TaskSpec { get; set; }
         internal Core.Services.VectorMemoryService? VectorMemory { get; set; }
+        /// <summary>The one planner every tab shares (its coordinator is built and disposed by App).</summary>
+        internal Core.Services.PlannerService? Planner { get; set; }
         internal Core.Services.SecretaryColdCatchUpStore? SecretaryColdCatchUp { get; set; }
         internal SecretaryConversationManager? SecretaryConversation { get; set; }
         /// <summary>
@@ -3240,6 +3242,7 @@ namespace QuaraLia.ViewModels
                 MeshClient = MeshClient,
                 // Consa 02 composition-root cleanup: the window-owned instance shared by every tab.
                 CognitActivity = CognitActivity,
+                Planner = Planner,
             };
             // Pass shared usage stats and server manager to all new tabs via SharedChatServices (Item 20 restructure)
             var sharedServices = tab.SharedChatServices;

@@ -15,7 +15,7 @@ namespace QuaraLia.Core.Services;
 /// <c>{"title", "subTasks":[{"title","description","dependsOn"}]}</c>, or a question for the user
 /// <c>{"question"}</c>, answered later through <see cref="ResumePlanning"/>.
 /// </summary>
-public class PlannerService : IPlanningStarter
+public class PlannerService : IPlanningStarter, IPlanningActivitySource
 {
     private const string LogTag = "PLANNER";
 
@@ -31,6 +31,8 @@ public class PlannerService : IPlanningStarter
     public event Action<string, string, string, List<SubTaskPlan>?>? OnEpicPlanReady;
     public event Action<string, string>? OnPlannerError;
     public event Action<string>? OnPlanEmpty;
+    /// <summary>Raised when a planning or discussion session starts or ends (the activity fold).</summary>
+    public event Action? OnPlanningActivityChanged;
 
     public PlannerService(Func<string, string, CancellationToken, Task<string>> runPlanner, Func<DateTime>? clock = null)
     {
@@ -73,12 +75,12 @@ public class PlannerService : IPlanningStarter
 
     public void StopPlanning(string featureId)
     {
-        if (_planning.TryRemove(featureId, out var s)) s.Cts.Cancel();
+        if (_planning.TryRemove(featureId, out var s)) { s.Cts.Cancel(); OnPlanningActivityChanged?.Invoke(); }
     }
 
     public void StopDiscussion(string featureId)
     {
-        if (_discussions.TryRemove(featureId, out var s)) s.Cts.Cancel();
+        if (_discussions.TryRemove(featureId, out var s)) { s.Cts.Cancel(); OnPlanningActivityChanged?.Invoke(); }
     }
 
     private void Run(BacklogFeature feature, string prompt)
@@ -86,6 +88,7 @@ public class PlannerService : IPlanningStarter
         var session = new Session(Guid.NewGuid().ToString("N")[..12], _clock(), new CancellationTokenSource(), prompt);
         if (_planning.TryGetValue(feature.Id, out var old)) old.Cts.Cancel();
         _planning[feature.Id] = session;
+        OnPlanningActivityChanged?.Invoke();
         var featureId = feature.Id;
         var workingDirectory = feature.ProjectPath;
         _ = Task.Run(async () =>
@@ -108,8 +111,12 @@ public class PlannerService : IPlanningStarter
     }
 
     /// <summary>Ends the session unless a newer one replaced it; true when it was still current.</summary>
-    private bool Finish(string featureId, Session session) =>
-        ((ICollection<KeyValuePair<string, Session>>)_planning).Remove(new KeyValuePair<string, Session>(featureId, session));
+    private bool Finish(string featureId, Session session)
+    {
+        if (!((ICollection<KeyValuePair<string, Session>>)_planning).Remove(new KeyValuePair<string, Session>(featureId, session))) return false;
+        OnPlanningActivityChanged?.Invoke();
+        return true;
+    }
 
     private void HandleReply(string featureId, Session session, string reply)
     {

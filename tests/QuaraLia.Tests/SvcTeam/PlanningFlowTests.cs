@@ -105,4 +105,27 @@ public sealed class PlanningFlowTests : IDisposable
         Assert.Contains("The user answered: CSV", resumedPrompt);
         Assert.False(planned.NeedsUserInput);
     }
+
+    [Fact]
+    public void PlanningSession_RaisesActivityChangedWhenItStartsAndEnds()
+    {
+        var reply = new TaskCompletionSource<string>();
+        var planner = new PlannerService((_, _, _) => reply.Task);
+        var changes = new List<bool>();
+        using var ended = new ManualResetEventSlim();
+        planner.OnPlanningActivityChanged += () =>
+        {
+            bool planning = planner.PlanningFeatureIds.Count > 0;
+            lock (changes) changes.Add(planning);
+            if (!planning) ended.Set();
+        };
+        var feature = _backlog.AddFeature(Project, "export the report", "chat-1");
+
+        planner.StartPlanning(feature);
+        Assert.Equal(new[] { true }, changes);
+        reply.SetResult("{\"title\": \"Export\", \"phases\": [{\"title\": \"Writer\", \"plan\": \"write csv\"}]}");
+
+        Assert.True(ended.Wait(TimeSpan.FromSeconds(10)));
+        lock (changes) Assert.Equal(new[] { true, false }, changes);
+    }
 }

@@ -1,4 +1,4 @@
-namespace QuaraLia.Services;
+namespace QuaraLia.Core.Abstractions;
 
 /// <summary>
 /// A planner whose running planning and discussion chats join the activity fold
