@@ -161,7 +161,7 @@ internal static partial class Program
         using var team = new MeshTeamService(identity, hub, backlog, orchestrator, planner);
         team.Register(router);
 
-        using var snapshot = new MeshSnapshotService(identity, hub, chat, backlog, usage);
+        using var snapshot = new MeshSnapshotService(identity, hub, chat, backlog, usage, orchestrator);
 
         using var subChat = new MeshSubChatService(identity, hub,
             (workingDirectory, allowWriteTools) => new ClaudeCliBackend(

@@ -20,6 +20,7 @@ public sealed class DaemonProcess : IDisposable
     public int Port { get; }
     public string Token { get; } = "";
     public string Output { get { lock (_output) return _output.ToString(); } }
+    public Process Process => _process;
 
     public DaemonProcess() : this("") { }
 
@@ -92,6 +93,13 @@ public sealed class DaemonProcess : IDisposable
         var id = Guid.NewGuid().ToString("N");
         var frame = JsonSerializer.SerializeToUtf8Bytes(new { kind = "command", v = 1, id, method, @params });
         await socket.SendAsync(frame, WebSocketMessageType.Text, true, CancellationToken.None);
+        return await ReceiveAsync(socket, reply => reply.TryGetProperty("kind", out var kind) && kind.GetString() == "result"
+            && reply.GetProperty("id").GetString() == id);
+    }
+
+    /// <summary>Reads frames until one matches <paramref name="match"/> (30 s at most) and returns it.</summary>
+    public static async Task<JsonElement> ReceiveAsync(ClientWebSocket socket, Func<JsonElement, bool> match)
+    {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         while (true)
         {
@@ -104,8 +112,7 @@ public sealed class DaemonProcess : IDisposable
                 buffer.Write(chunk, 0, received.Count);
             } while (!received.EndOfMessage);
             var reply = JsonDocument.Parse(buffer.ToArray()).RootElement;
-            if (reply.TryGetProperty("kind", out var kind) && kind.GetString() == "result"
-                && reply.GetProperty("id").GetString() == id)
+            if (match(reply))
                 return reply;
         }
     }

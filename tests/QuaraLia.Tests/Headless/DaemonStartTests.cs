@@ -90,6 +90,20 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
     }
 }
 
+public sealed class DaemonShutdownTests
+{
+    [Fact]
+    public void SigTerm_StopsTheDaemon_WithExitCodeZero()
+    {
+        using var daemon = new DaemonProcess();
+        using var kill = Process.Start("kill", ["-TERM", daemon.Process.Id.ToString()])!;
+        kill.WaitForExit();
+
+        Assert.True(daemon.Process.WaitForExit(20_000), daemon.Output);
+        Assert.Equal(0, daemon.Process.ExitCode);
+    }
+}
+
 public sealed class DaemonEnrollTests
 {
     [Fact]

@@ -24,6 +24,20 @@ public sealed class DaemonTeamPipelineTests
     }
 
     [Fact]
+    public async Task TeamPipelineEnabled_StateSnapshot_CarriesTheOrchestratorState()
+    {
+        using var daemon = new DaemonProcess(",\"teamPipelineEnabled\":true");
+        using var listener = await daemon.ConnectAsync();
+        await DaemonProcess.CallAsync(listener, "machine.authenticate", new { token = daemon.Token });
+        using var socket = await daemon.ConnectAsync();
+        await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
+
+        await DaemonProcess.CallAsync(socket, "chat.newSession");
+        var snapshot = await DaemonProcess.ReceiveAsync(listener, f => f.TryGetProperty("method", out var m) && m.GetString() == "state.snapshot");
+        Assert.Equal("Stopped", snapshot.GetProperty("payload").GetProperty("orchestratorState").GetString());
+    }
+
+    [Fact]
     public async Task TeamPipelineEnabled_LockHeldByAnotherHost_RunsNoPipelineAndSaysWhy()
     {
         TeamPipelineOwnership? held = null;
