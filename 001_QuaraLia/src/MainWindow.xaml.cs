@@ -151,8 +151,32 @@ public partial class MainWindow : Window
             _pipeApi.SetMachineCallContext(new DesktopMachineCallContext(MeshClient, _pipeApi));
         }
 
-        _deployScripts = new DeployScriptMenuController(new DeployScriptService(), new WpfUserPromptDialogs());
+        var deployScriptStore = new DeployScriptService();
+        Func<IReadOnlyList<KnownProject>> knownProjects = () => _projectRegistry.Projects.Select(p => new KnownProject(p.Name, p.Path, p.GitRemoteUrl)).ToList();
+        _deployScripts = new DeployScriptMenuController(deployScriptStore, new WpfUserPromptDialogs()) { KnownProjectsProvider = knownProjects };
         _deployScripts.PopulateMenu(this, () => _tabHost.ActiveTab);
+
+        // The tab host's hooks: chat links (the Secretary dashboard) switch to the open chat that owns the id;
+        // the AI-script notice (once the scripts are loaded) opens the deploy-script editor; the multi-device
+        // S3 banner reads the mesh roster and this machine's mesh id, and S3 counts as configured once saved.
+        _tabHost.OpenChatById = chatId =>
+        {
+            if (_tabHost.FindSessionByChatId(chatId) is not { } session || _tabHost.Tabs.FirstOrDefault(t => t.ChatSessions.Contains(session)) is not { } tab) return false;
+            _tabHost.ActiveTab = tab;
+            tab.ActiveSubTab = session.LinkedSubTab ?? tab.ActiveSubTab;
+            return true;
+        };
+        _tabHost.OnOpenDeployScriptsRequested = () => _deployScripts.EditDeployScriptsJson(this, () => _tabHost.ActiveTab);
+        _tabHost.RefreshAiScriptTrustNotice(deployScriptStore.LoadDeployScripts(), knownProjects());
+        _tabHost.IsS3Configured = () => _settings.S3Media != null;
+        _tabHost.OwnMachineIdProvider = () => _tabHost.MeshClient?.SelfMachineId;
+        _tabHost.MachinesProvider = async ct =>
+        {
+            if (_tabHost.MeshClient is not { } mesh) return [];
+            await mesh.RefreshMachinesAsync(ct);
+            return mesh.Machines.Select(m => new MachineInfo { MachineName = m.MachineId }).ToList();
+        };
+        Loaded += (_, _) => _ = _tabHost.RefreshMultiDeviceBannerAsync();
 
         Loaded += (_, _) =>
         {
@@ -351,7 +375,12 @@ public partial class MainWindow : Window
     private void ChatInfo_Click(object sender, RoutedEventArgs e)
     {
         if (_tabHost.ActiveTab?.ActiveChatSession is { } session)
-            new ChatInfoWindow(new ChatInfoViewModel(session)) { Owner = this }.ShowDialog();
+            new ChatInfoWindow(new ChatInfoViewModel(session)
+            {
+                OnOpenTask = task => ShowOwned(new TextViewerWindow($"Task — {task.Title}", TaskPreambleFormatter.Build(task))),
+                OnOpenSubChats = () => SubChats_Click(this, e),
+                OnOpenTeam = () => TeamPanel_Click(this, e),
+            }) { Owner = this }.ShowDialog();
     }
 
     private void ChatBrief_Click(object sender, RoutedEventArgs e)

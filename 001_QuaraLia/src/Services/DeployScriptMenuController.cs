@@ -296,7 +296,7 @@ public class DeployScriptMenuController
     /// This opens a modal editor over the raw file. Nothing is written unless Save succeeds, and
     /// Cancel discards the edits.
     /// </summary>
-    private void EditDeployScriptsJson(MainWindow mainWindow, Func<MainViewModel?> getActiveTab)
+    internal void EditDeployScriptsJson(MainWindow mainWindow, Func<MainViewModel?> getActiveTab)
     {
         var rawJson = this._store.LoadRawJson();
 
