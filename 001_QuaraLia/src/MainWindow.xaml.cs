@@ -154,7 +154,9 @@ public partial class MainWindow : Window
 
         var deployScriptStore = new DeployScriptService();
         Func<IReadOnlyList<KnownProject>> knownProjects = () => _projectRegistry.Projects.Select(p => new KnownProject(p.Name, p.Path, p.GitRemoteUrl)).ToList();
-        _deployScripts = new DeployScriptMenuController(deployScriptStore, new WpfUserPromptDialogs()) { KnownProjectsProvider = knownProjects };
+        _deployScripts = new DeployScriptMenuController(deployScriptStore, new WpfUserPromptDialogs(), _tabHost.BuildWarningStorage) { KnownProjectsProvider = knownProjects };
+        // The status bar's inbox: every chat's pending items, each opening its chat.
+        _tabHost.InboxPanel = new InboxPanelViewModel(inbox.ListAllPending, inbox.DismissById) { NavigateToChat = id => _tabHost.OpenChatById?.Invoke(id) };
         _deployScripts.PopulateMenu(this, () => _tabHost.ActiveTab);
 
         // The tab host's hooks: chat links (the Secretary dashboard) switch to the open chat that owns the id;
