@@ -125,6 +125,22 @@ internal static partial class Program
         using var usage = new MeshUsageService();
         usage.Register(router);
 
+        // The token stats on disk, as the desktop's fleet stats page asks every remote machine for them.
+        using var tokenStats = new TokenUsageStatsService { MachineIdProvider = () => identity.MachineId };
+        using var stats = new MeshStatsService(tokenStats, new CostCalculator(), null);
+        stats.Register(router);
+
+        var taskSpec = new TaskSpecService();
+        chat.SetActiveTaskLookup(taskSpec.GetTask);
+        using var task = new MeshTaskService(taskSpec, chat.TryAppendTaskPreamble, chat.TryClearTaskPreamble);
+        task.Register(router);
+
+        using var anomaly = new MeshAnomalyService();
+        anomaly.Register(router);
+
+        using var git = new MeshGitService();
+        git.Register(router);
+
         using var deploy = new MeshDeployService(hub, identity, chat.TryGetWorkingDirectory);
         deploy.Register(router);
 
@@ -163,6 +179,8 @@ internal static partial class Program
 
         using var snapshot = new MeshSnapshotService(identity, hub, chat, backlog, usage, orchestrator);
 
+        var aliases = new AliasRegistryService();
+        aliases.Load();
         using var subChat = new MeshSubChatService(identity, hub,
             (workingDirectory, allowWriteTools) => new ClaudeCliBackend(
                 workingDirectory,
@@ -172,8 +190,17 @@ internal static partial class Program
                 disallowedTools: MeshSubChatSession.CliDisallowedToolsFor(allowWriteTools),
                 systemPrompt: null,
                 appendSystemPrompt: true),
-            new SubChatHistoryService());
+            new SubChatHistoryService(),
+            aliasRegistry: aliases);
         subChat.Register(router);
+
+        // The daemon has no inbox coordinator (no team notifier); the escalation service then leaves
+        // the pending-inbox rows empty and suppresses nothing.
+        new MeshEscalationService(subChat, null!).Register(router);
+
+        var vectorMemory = new VectorMemoryService();
+        _ = vectorMemory.InitializeAsync();
+        new MeshExperienceService(subChat, chat.TryGetContextReadSession, vectorMemory).Register(router);
 
         using var browser = new MeshBrowserService();
         browser.Register(router);

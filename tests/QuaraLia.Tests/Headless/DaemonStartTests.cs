@@ -88,6 +88,38 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
             Assert.DoesNotContain(reply.GetProperty("error").GetProperty("code").GetString(),
                 new[] { "UNKNOWN_METHOD", "UNAUTHORIZED" });
     }
+
+    /// <summary>The stats, task, anomaly, project, escalation and experience services and subchat.find
+    /// answer through the running daemon.</summary>
+    [Fact]
+    public async Task MeshServices_RegisteredInMain_AnswerTheirCommands()
+    {
+        using var socket = await _daemon.ConnectAsync();
+        var auth = await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = _daemon.Token });
+
+        var stats = await DaemonProcess.CallAsync(socket, "stats.byMachine");
+        Assert.True(stats.GetProperty("ok").GetBoolean(), stats.ToString());
+        Assert.Equal(auth.GetProperty("data").GetProperty("machineId").GetString(), stats.GetProperty("data").GetProperty("currentMachineId").GetString());
+
+        var task = await DaemonProcess.CallAsync(socket, "task.get", new { chatId = Guid.NewGuid().ToString() });
+        Assert.True(task.GetProperty("ok").GetBoolean(), task.ToString());
+
+        var anomaly = await DaemonProcess.CallAsync(socket, "anomaly.report", new { });
+        Assert.Contains("runId", anomaly.GetProperty("error").GetProperty("message").GetString());
+
+        var preflight = await DaemonProcess.CallAsync(socket, "project.preflight", new { projectPath = _daemon.Root });
+        Assert.True(preflight.GetProperty("ok").GetBoolean(), preflight.ToString());
+
+        var escalations = await DaemonProcess.CallAsync(socket, "escalation.list");
+        Assert.Equal(0, escalations.GetProperty("data").GetArrayLength());
+
+        var experience = await DaemonProcess.CallAsync(socket, "experience.analyze",
+            new { summary = "s", parentChatId = Guid.NewGuid().ToString() });
+        Assert.Contains("live parent chat session", experience.GetProperty("error").GetProperty("message").GetString());
+
+        var find = await DaemonProcess.CallAsync(socket, "subchat.find", new { alias = "nobody" });
+        Assert.Equal("not-found", find.GetProperty("data").GetProperty("reason").GetString());
+    }
 }
 
 public sealed class DaemonShutdownTests
