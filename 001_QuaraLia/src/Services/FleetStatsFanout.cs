@@ -27,7 +27,7 @@ namespace QuaraLia.Services;
 /// MachineId line per row.
 ///
 /// The machines asked come from the mesh roster (ADR-120); a node's reply
-/// is keyed by the hostMachineId it reports, falling back to the roster id.
+/// is keyed by the currentMachineId it reports, falling back to the roster id.
 /// The display LABEL comes from MeshMachineInfo.Descriptor (the node's
 /// self-declared Windows MachineName). It is structurally incapable of any
 /// curated-name path because it has no dependency on any name-resolution
@@ -220,7 +220,7 @@ public sealed class FleetStatsFanout : IFleetStatsFanout
             {
                 var merged = ParseBuckets(grouping, data, display);
                 // The reply is keyed by the host's self-reported id when it sends one as a string,
-                // and by the roster id otherwise. An empty string sent as hostMachineId is kept as
+                // and by the roster id otherwise. An empty string sent as currentMachineId is kept as
                 // is, because only null falls back.
                 string hostReply = ReadHostMachineId(data) ?? machineId;
                 return (new NodeStatsReply(hostReply, display, merged), null);
@@ -257,10 +257,12 @@ public sealed class FleetStatsFanout : IFleetStatsFanout
         string sourceNode)
     {
         var rows = new List<TokenAttributionRow>();
-        if (data.ValueKind != JsonValueKind.Object || !data.TryGetProperty("buckets", out var buckets)
+        // The handler (MeshStatsService) lists its buckets under "machines" or "accounts".
+        if (data.ValueKind != JsonValueKind.Object
+            || !data.TryGetProperty(grouping == TokenStatsGrouping.ByMachine ? "machines" : "accounts", out var buckets)
             || buckets.ValueKind != JsonValueKind.Array)
         {
-            // A payload with no "buckets" array yields zero rows rather than throwing.
+            // A payload with no bucket array yields zero rows rather than throwing.
             return rows;
         }
 
@@ -315,7 +317,7 @@ public sealed class FleetStatsFanout : IFleetStatsFanout
 
     private static string? ReadHostMachineId(JsonElement data)
     {
-        if (!data.TryGetProperty("hostMachineId", out var el)
+        if (!data.TryGetProperty("currentMachineId", out var el)
             || el.ValueKind != JsonValueKind.String)
         {
             return null;

@@ -1,6 +1,8 @@
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
+using QuaraLia.Services;
+using QuaraLia.ViewModels;
 using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.Mesh;
@@ -8,20 +10,40 @@ namespace QuaraLia.Tests.Mesh;
 public sealed class MeshStatsAnomalyServiceTests : TempDirTest
 {
     [Fact]
-    public async Task StatsByMachine_SumsTheRecordedTurnsPerMachine()
+    public async Task StatsByMachine_ReachesTheDesktopsFleetFanoutAsThatMachinesRows()
     {
-        using var stats = new TokenUsageStatsService(Dir);
+        using var stats = new TokenUsageStatsService(Dir) { MachineIdProvider = () => "m1" };
         stats.Record(new TokenUsageRecord { Timestamp = DateTime.UtcNow, MachineId = "m1", InputTokens = 10, OutputTokens = 5 });
         stats.Record(new TokenUsageRecord { Timestamp = DateTime.UtcNow, MachineId = "m1", InputTokens = 1, OutputTokens = 1 });
         stats.Flush();
         var router = new MeshRouter();
         new MeshStatsService(stats).Register(router);
 
-        var machine = Data(await Send(router, "stats.byMachine")).GetProperty("machines")[0];
+        var (replies, unobserved) = await new FleetStatsFanout(new RouterChannel(router)).PullAsync(
+            TokenStatsGrouping.ByMachine, "", "", DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddDays(1), default);
 
-        Assert.Equal("m1", machine.GetProperty("machineId").GetString());
-        Assert.Equal(2, machine.GetProperty("turnCount").GetInt32());
-        Assert.Equal(11, machine.GetProperty("totalInput").GetInt64());
+        var reply = Assert.Single(replies);
+        var row = Assert.Single(reply.Buckets);
+        Assert.Equal(("m1", "m1", 2, 11L), (reply.HostMachineId, row.GroupLabel, row.TurnCount, row.TotalInput));
+        Assert.Empty(unobserved);
+    }
+
+    /// <summary>A mesh channel whose one remote machine is the router, its answers put through JSON as on the wire.</summary>
+    private sealed class RouterChannel(MeshRouter router) : IMeshClientChannel
+    {
+        public IReadOnlyList<MeshMachineInfo> Machines => [new() { MachineId = "self" }, new() { MachineId = "m1", Descriptor = "box" }];
+        public string? LocalMachineId => "self";
+        public RelayLinkStatus LinkStatus => default;
+        public event Action<MeshEventFrame>? EventReceived { add { } remove { } }
+        public event Action<RelayLinkStatus>? LinkStatusChanged { add { } remove { } }
+        public event Action? MachinesChanged { add { } remove { } }
+
+        public async Task<MeshResultFrame?> SendCommandAsync(string? method, string machineId, object? @params, TimeSpan timeout, CancellationToken ct)
+        {
+            var result = await Send(router, method!, @params);
+            result.Data = Data(result);
+            return result;
+        }
     }
 
     [Fact]
