@@ -1102,7 +1102,7 @@ namespace QuaraLia.Core.Abstractions
             switch (method)
             {
                 case "text.delta": OnTextDelta?.Invoke(HeadlessWireHelpers.Str(p, "text")); break;
-                case "user.message": OnForeignUserMessage?.Invoke(HeadlessWireHelpers.Str(p, "text"), HeadlessWireHelpers.Str(p, "messageId"), HeadlessWireHelpers.Str(p, "kind"), corr ?? ""); break;
+                case "user.message": OnForeignUserMessage?.Invoke(HeadlessWireHelpers.Str(p, "text"), HeadlessWireHelpers.Str(p, "messageId"), HeadlessWireHelpers.Str(p, "role"), corr ?? ""); break;
                 case "thinking.delta": OnThinkingDelta?.Invoke(HeadlessWireHelpers.Str(p, "text")); break;
                 case "text.block.start": OnTextBlockStart?.Invoke(); break;
                 case "tool.use.started": OnToolUseStarted?.Invoke(HeadlessWireHelpers.Str(p, "toolName"), HeadlessWireHelpers.Str(p, "toolUseId"), HeadlessWireHelpers.Str(p, "input")); break;

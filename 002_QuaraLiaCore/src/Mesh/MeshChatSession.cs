@@ -1742,7 +1742,7 @@ public sealed partial class MeshChatSession : IDisposable
                 text,
                 truncated = completedTruncated,
                 isError = result.IsError,
-                sessionId = result.SessionId,
+                cliSessionId = result.SessionId,
                 model = result.Model,
                 // Billable session totals + the latest API call's occupancy.
                 usage = new
