@@ -556,7 +556,7 @@ namespace QuaraLia.Core.Abstractions
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 var resp = _conn.SendCommandAsync("chat.getFileSnapshot", @params, cts.Token).GetAwaiter().GetResult();
                 if (HeadlessWireHelpers.IsOk(resp) && resp.TryGetProperty("data", out var data)
-                    && data.TryGetProperty("snapshot", out var snap) && snap.ValueKind == JsonValueKind.String)
+                    && data.TryGetProperty("content", out var snap) && snap.ValueKind == JsonValueKind.String)
                     return snap.GetString();
                 return null;
             }
@@ -952,9 +952,9 @@ namespace QuaraLia.Core.Abstractions
 
         private void ReadoptFromSnapshot(string meshSessionId, string wd, JsonElement data)
         {
-            // A missing or non-numeric snapshotSeq counts as 0, so every buffered frame with a
+            // A missing or non-numeric seq counts as 0, so every buffered frame with a
             // positive seq is replayed.
-            long snapshotSeq = data.TryGetProperty("snapshotSeq", out var ss) && ss.ValueKind == JsonValueKind.Number && ss.TryGetInt64(out var l) ? l : 0;
+            long snapshotSeq = data.TryGetProperty("seq", out var ss) && ss.ValueKind == JsonValueKind.Number && ss.TryGetInt64(out var l) ? l : 0;
             string? cliSessionId = HeadlessWireHelpers.OptStr(data, "cliSessionId");
             var pendingQuestions = new List<JsonElement>();
             if (data.TryGetProperty("pendingQuestions", out var pq) && pq.ValueKind == JsonValueKind.Array)
@@ -1026,7 +1026,7 @@ namespace QuaraLia.Core.Abstractions
         private static List<(string Method, JsonElement Payload, long Seq, string? Corr)> ReadReplayEvents(JsonElement data)
         {
             var list = new List<(string, JsonElement, long, string?)>();
-            if (!data.TryGetProperty("events", out var arr) || arr.ValueKind != JsonValueKind.Array) return list;
+            if (!data.TryGetProperty("replay", out var arr) || arr.ValueKind != JsonValueKind.Array) return list;
             foreach (var e in arr.EnumerateArray())
             {
                 if (e.ValueKind != JsonValueKind.Object) continue;

@@ -622,7 +622,7 @@ namespace QuaraLia.Core.Abstractions
                 // Blocks the calling thread. A cancellation or any other failure is logged and
                 // becomes null.
                 var result = _conn.SendCommandAsync("chat.getFileSnapshot", params_, cts.Token).GetAwaiter().GetResult();
-                if (HeadlessWireHelpers.IsOk(result) && result.TryGetProperty("data", out var data) && data.TryGetProperty("snapshot", out var snap) && snap.ValueKind == JsonValueKind.String)
+                if (HeadlessWireHelpers.IsOk(result) && result.TryGetProperty("data", out var data) && data.TryGetProperty("content", out var snap) && snap.ValueKind == JsonValueKind.String)
                     return snap.GetString();
                 return null;
             }
