@@ -319,7 +319,7 @@ public sealed class MeshChatService : IDisposable
         // The 120-second token bounds the whole one-shot call.
         using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(120));
         var response = await session.OneShotAsync(text, systemPrompt, model, cts.Token);
-        return new { response };
+        return new { text = response };
     }
 
     private Task<object?> HandleSetModel(MeshCommandFrame command, MeshConnectionContext _)

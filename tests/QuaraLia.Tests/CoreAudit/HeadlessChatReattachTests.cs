@@ -55,11 +55,13 @@ public sealed class HeadlessChatReattachTests : TempDirTest
     public class SnapshotBackend : MeshChatServiceTests.RecordingBackend
     {
         protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.Name == "GetFileSnapshot" ? "before:" + args![0] : base.Invoke(method, args);
+            method!.Name == "GetFileSnapshot" ? "before:" + args![0]
+            : method.Name == "RunOneShotAsync" ? Task.FromResult("answer:" + args![0])
+            : base.Invoke(method, args);
     }
 
     [Fact]
-    public async Task FileSnapshot_ComesBackFromTheDaemonsSession()
+    public async Task FileSnapshotAndOneShot_ComeBackFromTheDaemonsSession()
     {
         var cli = DispatchProxy.Create<ICliChatBackend, SnapshotBackend>();
         var calls = ((MeshChatServiceTests.RecordingBackend)(object)cli).Calls;
@@ -73,6 +75,7 @@ public sealed class HeadlessChatReattachTests : TempDirTest
         for (int i = 0; i < 200 && !calls.Any(c => c.Method == "SendMessage"); i++) await Task.Delay(10);
 
         Assert.Equal("before:a.txt", await Task.Run(() => backend.GetFileSnapshot("a.txt")));
+        Assert.Equal("answer:ping", await backend.RunOneShotAsync("ping"));
     }
 
     [Fact]
