@@ -609,14 +609,14 @@ public sealed class MeshChatService : IDisposable
     {
         if (connection.AuthKind != MeshAuthKind.LoopbackPaired)
             throw new MeshErrorException("UNAUTHORIZED", "chat.listHistory is loopback-only.");
-        if (_history is null) return Task.FromResult<object?>(new { history = Array.Empty<object>() });
+        if (_history is null) return Task.FromResult<object?>(new { chats = Array.Empty<object>() });
         var history = _history.ListAll().Select(s => new
         {
             id = s.Id, title = s.Title, projectPath = s.ProjectPath,
             createdAt = s.CreatedAt.ToString("O"), updatedAt = s.UpdatedAt.ToString("O"),
             messageCount = s.MessageCount,
         }).ToList();
-        return Task.FromResult<object?>(new { history });
+        return Task.FromResult<object?>(new { chats = history });
     }
 
     private Task<object?> HandleLoadHistory(MeshCommandFrame command, MeshConnectionContext connection)
@@ -718,7 +718,7 @@ public sealed class MeshChatService : IDisposable
         {
             // Teammate sessions count too, so a busy teammate makes the host non-idle.
             var inFlight = _sessions.Values.Count(s => s.InFlight);
-            return Task.FromResult<object?>(new { hostIdle = inFlight == 0, inFlight });
+            return Task.FromResult<object?>(new { idle = inFlight == 0, inFlight });
         }
     }
 
