@@ -111,17 +111,17 @@ public sealed class MeshLlmNodeLink : ILlmNodeLink
         {
             // `auto` needs a tools offer to be legal, so both are omitted when there are no tools.
             var hasTools = tools is { Count: > 0 };
-            // timeout_ms tells the far side the same ten-minute budget, which is 600000.
+            // timeoutMs tells the far side the same ten-minute budget, which is 600000.
             var request = new
             {
                 model,
                 messages,
                 tools = hasTools ? tools : null,
-                tool_choice = hasTools ? "auto" : null,
+                toolChoice = hasTools ? "auto" : null,
                 temperature,
-                max_tokens = maxTokens,
+                maxTokens,
                 endpoint = nodeLocalEndpoint,
-                timeout_ms = (long)NodeChatTimeout.TotalMilliseconds,
+                timeoutMs = (long)NodeChatTimeout.TotalMilliseconds,
             };
 
             // The size is measured before sending, so an oversized request fails here with advice
