@@ -97,6 +97,8 @@ internal static partial class Program
         var hub = new MeshEventHub();
         var claudeExePath = config.ClaudeExePath ?? "claude";
         var history = new ChatHistoryService(protector);
+        var s3 = new S3MediaClient(cloudAuth);
+        var mediaCache = new MediaCacheService(s3);
 
         using var chat = MeshChatService.CreateWithCliOptions(identity, hub,
             options => new ClaudeCliBackend(
@@ -107,7 +109,8 @@ internal static partial class Program
                 options.DisallowedTools,
                 ComposeMainChatSystemPrompt(options),
                 options.AppendSystemPrompt),
-            history);
+            history,
+            mediaResolver: new MeshMediaResolver(mediaCache).ResolveAsync);
         chat.Register(router);
 
         using var explorer = new MeshExplorerService(chat.TryGetWorkingDirectory);
@@ -166,9 +169,11 @@ internal static partial class Program
             ?? throw new InvalidOperationException("the planner's CLI turn gave no answer."));
         using var planning = planner is null ? null
             : new PlanningCoordinator(backlog, new ImmediateUiDispatcher(), planner, ReadAutoApprovePlans);
+        var dependencyProbes = new TeamPipelineProbes(claudeExePath);
         var teamPipelineReason = TeamPipelineReasonWire.ToWire(
             !config.TeamPipelineEnabled ? TeamPipelineReason.FlagOff
             : pipelineOwnership is null ? TeamPipelineReason.LockHeldByAnotherHost
+            : !dependencyProbes.Probe().ClaudeCli.Present ? TeamPipelineReason.NoRunnableCli
             : TeamPipelineReason.Eligible);
         TeamOrchestratorService.VerboseDispatchDiagnostics = config.TeamDispatchVerboseDiagnostics;
         orchestrator?.Initialize();
@@ -205,8 +210,6 @@ internal static partial class Program
         using var browser = new MeshBrowserService();
         browser.Register(router);
 
-        var s3 = new S3MediaClient(cloudAuth);
-        var mediaCache = new MediaCacheService(s3);
         Func<Guid, CancellationToken, Task<string>> materializeMedia = async (mediaId, ct) =>
             await mediaCache.GetOrDownloadAsync(mediaId, ct: ct).ConfigureAwait(false)
             ?? throw new InvalidOperationException($"media {mediaId} could not be downloaded.");
@@ -246,6 +249,7 @@ internal static partial class Program
             metricsDiskPath: meshDir,
             activitySource: new DaemonMachineActivitySource(identity, chat.SnapshotLiveActivity),
             capabilitiesProvider: () => capabilities.Current,
+            nodeDependenciesProvider: dependencyProbes.Probe,
             lastRollbackProvider: rollbackEvents.Load,
             selfRotate: relay.RotateTokenAsync);
 

@@ -8,7 +8,8 @@ public sealed class DaemonTeamPipelineTests
     [Fact]
     public async Task TeamPipelineEnabled_TeamAndOrchestratorMethodsReachTheIdleOrchestrator()
     {
-        using var daemon = new DaemonProcess(",\"teamPipelineEnabled\":true");
+        // No Claude CLI at the configured path: the pipeline still runs, and says the CLI is missing.
+        using var daemon = new DaemonProcess(",\"teamPipelineEnabled\":true,\"claudeExePath\":\"/nonexistent/claude\"");
         using var socket = await daemon.ConnectAsync();
         await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
 
@@ -20,7 +21,7 @@ public sealed class DaemonTeamPipelineTests
         Assert.True(orchestrator.GetProperty("ok").GetBoolean(), orchestrator.ToString());
 
         var capabilities = await DaemonProcess.CallAsync(socket, "machine.capabilities");
-        Assert.Equal("eligible", capabilities.GetProperty("data").GetProperty("teamPipelineReason").GetString());
+        Assert.Equal("noRunnableCli", capabilities.GetProperty("data").GetProperty("teamPipelineReason").GetString());
     }
 
     [Fact]
