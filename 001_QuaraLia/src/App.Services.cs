@@ -37,7 +37,10 @@ public partial class App
         var ollama = Own(new OllamaService());
         ollama.Configure(settings.Ollama);
         ollama.StartHealthCheck();
-        var openAi = Own(new OpenAiCompatibleService(vault));
+        // Providers on another machine go through the mesh client (built later, in MainWindow, once
+        // enrolled); one on this machine is served from its host.json.
+        var openAi = Own(new OpenAiCompatibleService(vault, new TabHostMeshLlmNodeLink(tabHost),
+            new LocalLlmHost(Core.Mesh.MachineIdentity.TryLoad(HeadlessLifecycleManager.MeshDir)?.MachineId ?? "", HeadlessLifecycleManager.MeshDir)));
         var providers = new OpenAiProviderRegistry(settingsService, settings);
         var cognits = new CognitRegistry(settingsService, settings, ui);
         var tokenStats = Own(new TokenUsageStatsService { AccountEmailProvider = () => usageService.ActiveEmail, MachineIdProvider = () => tabHost.MeshClient?.SelfMachineId });
@@ -54,6 +57,10 @@ public partial class App
         tabHost.ChangelogClaudeOneShot = claudeOneShot;
         tabHost.SecretaryConversation = new SecretaryConversationManager(cognits, providers, openAi, () => tabHost.ClaudeExePath);
         tabHost.ExecutorAgentService = new ExecutorAgentService(openAi, new ExecutorToolDispatcher(new AbstractToolResolver(), new AbstractToolProcessRunner()));
+        // The team's dev/review turns run on the role's assigned Cognit when it has one
+        // (InProcessCliBackendFactory.Create tries it first), under the live settings' iteration cap.
+        Core.Mesh.InProcessCliBackendFactory.CognitExecutorProvider = () => new Core.Mesh.CognitExecutorDeps(cognits, providers, openAi,
+            _ => DefaultToolset.Create(), SettingsService.GetCognitExecutorMaxIterations(settings), router, claudeOneShot);
 
         // Cost, usage ratio and the limit governors; the reset trigger starts with the usage polling.
         var usageRatio = Own(new UsageRatioService(usageService, tokenStats));
@@ -167,6 +174,25 @@ public partial class App
 
         // The cloud sign-in's token is renewed before it runs out (a signed-out check does nothing).
         Own(new CloudTokenRenewalService(cloudAuth, timers)).Start();
+    }
+
+    /// <summary>
+    /// The LLM node link over the mesh client the tab host holds when a call comes; with none (not
+    /// enrolled, or not built yet) every machine is offline.
+    /// </summary>
+    private sealed class TabHostMeshLlmNodeLink(TabHostViewModel tabHost) : ILlmNodeLink
+    {
+        private Core.Mesh.MeshLlmNodeLink Link => new(tabHost.MeshClient!);
+
+        public bool IsMachineOnline(string machineId) => tabHost.MeshClient is not null && Link.IsMachineOnline(machineId);
+
+        public Task<(List<OpenAiModelInfo> Models, string? Error)> ListModelsAsync(
+            string machineId, string nodeLocalEndpoint, string? apiKey, CancellationToken ct)
+            => Link.ListModelsAsync(machineId, nodeLocalEndpoint, apiKey, ct);
+
+        public IAsyncEnumerable<OpenAiStreamEvent> ChatAsync(string machineId, string nodeLocalEndpoint, string model,
+            List<OpenAiChatMessage> messages, List<OpenAiToolDefinition>? tools, float temperature, int maxTokens, CancellationToken ct)
+            => Link.ChatAsync(machineId, nodeLocalEndpoint, model, messages, tools, temperature, maxTokens, ct);
     }
 
     private void DisposeOwnedServices()

@@ -21,6 +21,9 @@ namespace QuaraLia;
 /// </summary>
 public partial class App : IAppLifetime
 {
+    /// <summary>The headless daemon connection last published by the controller; null while it is down.</summary>
+    private volatile ISharedHeadlessConnection? _headlessConnection;
+
     private async void Application_Startup(object sender, StartupEventArgs e)
     {
         _startupTimer.Mark("startup-entered");
@@ -144,18 +147,26 @@ public partial class App : IAppLifetime
         updateService.StartPeriodicCheck();
         CheckInstructionDeduplication(_settings.WorkingDirectory);
 
-        // The headless daemon and its lifecycle.
+        // The headless daemon and its lifecycle. Each published connection (null when it goes down)
+        // is kept for the CLI backend factory, whose new backends take it, re-points the live CLI
+        // backends (RebindAll) and reaches every tab.
         var lifecycle = new HeadlessLifecycleManager();
+        Core.Mesh.InProcessCliBackendFactory.HeadlessConnectionProvider = () => _headlessConnection;
         _headlessController = new HeadlessRuntimeController(lifecycle, _settings,
             detail => ui.Post(() =>
             {
                 if (HeadlessGiveUpNotice.ShouldSurface(detail) && tabHost.ActiveTab is { } tab)
                     tab.StatusText = HeadlessGiveUpNotice.ComposeBannerMessage(detail);
             }),
-            connection => ui.Post(() =>
+            connection =>
             {
-                foreach (var tab in tabHost.Tabs) tab.SharedHeadlessConnection = connection;
-            }));
+                _headlessConnection = connection;
+                Core.Mesh.InProcessCliBackendFactory.RebindAll(connection);
+                ui.Post(() =>
+                {
+                    foreach (var tab in tabHost.Tabs) tab.SharedHeadlessConnection = connection;
+                });
+            });
         window.HeadlessController = _headlessController;
         if (_settings.UseHeadlessControlPlane)
             _ = _headlessController.EnsureStartedAsync();
