@@ -3240,6 +3240,8 @@ namespace QuaraLia.ViewModels
                 LimitGovernor = LimitGovernor,
                 LimitGovernorService = LimitGovernorService,
                 MeshClient = MeshClient,
+                // The headless daemon connection as last published (later ones reach every tab).
+                SharedHeadlessConnection = Core.Mesh.InProcessCliBackendFactory.HeadlessConnectionProvider?.Invoke(),
                 // Consa 02 composition-root cleanup: the window-owned instance shared by every tab.
                 CognitActivity = CognitActivity,
                 Planner = Planner,
