@@ -6,6 +6,7 @@ using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
+using QuaraLia.Core.Services.Tools;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -153,6 +154,23 @@ internal static partial class Program
         using var secretary = TryStartSecretary(meshDir, history, backlog, claudeExePath);
         if (secretary is not null)
             chat.OnCanonicalTurnCompleted = secretary.OnTurnCompleted;
+
+        // The team's dev turns run on the role's assigned Cognit when it has one (CreateDaemonDevBackend
+        // tries it first): the LLM routing stack as RoleRoutingDiskReader.BuildRouter builds it, over
+        // settings.json and the vault, with a provider on this machine served from host.json's localLlm.
+        var llmSettingsService = new SettingsService();
+        var llmSettings = llmSettingsService.Load();
+        var vault = new SecretVaultService(llmSettingsService, llmSettings);
+        vault.Reload();
+        using var openAi = new OpenAiCompatibleService(vault, localHost: new LocalLlmHost(identity.MachineId, meshDir));
+        using var ollama = new OllamaService();
+        var providers = new OpenAiProviderRegistry(llmSettingsService, llmSettings);
+        var cognits = new CognitRegistry(llmSettingsService, llmSettings, new ImmediateUiDispatcher());
+        var llmRouter = new LlmRoleRouter(openAi, cognits, providers, ollama, new RolePromptService(), tokenStats: tokenStats);
+        InProcessCliBackendFactory.CognitExecutorProvider = () => new CognitExecutorDeps(cognits, providers, openAi,
+            _ => DefaultToolset.Create(), SettingsService.GetCognitExecutorMaxIterations(llmSettings), llmRouter,
+            async (prompt, system, ct) => await new ClaudeCliService { ClaudeExePath = claudeExePath }
+                .RunOneShotAsync(prompt, system, ct).ConfigureAwait(false) ?? "");
 
         // The team pipeline runs only on a node with TeamPipelineEnabled that holds the machine
         // pipeline lock; elsewhere the team.* methods that need it answer METHOD_UNAVAILABLE.
