@@ -18,6 +18,7 @@ public static class AuditToolPolicy
         AuditKind.Performance => null,
         AuditKind.Completeness => ReportOnlyWriteDenyList,
         AuditKind.Legal => ReportOnlyWriteDenyList,
+        AuditKind.Feature => null,
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind,
             "AuditToolPolicy has no decision for this AuditKind — add an explicit case."),
     };

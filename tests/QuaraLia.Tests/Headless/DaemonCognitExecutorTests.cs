@@ -36,7 +36,7 @@ public sealed class DaemonCognitExecutorTests
             InProcessCliBackendFactory.CognitExecutorProvider = () => new CognitExecutorDeps(cognits, providers, openAi,
                 _ => DefaultToolset.Create(), SettingsService.GetCognitExecutorMaxIterations(settings), router);
 
-            using var backend = InProcessCliBackendFactory.CreateDaemonDevBackend("claude", dir, "dev", "m", AuditKind.Bugs);
+            using var backend = InProcessCliBackendFactory.CreateDaemonDevBackend("claude", dir, "dev", "m", AuditKind.Feature);
             Assert.IsType<OpenAiCliBackend>(backend);
         }
         finally
