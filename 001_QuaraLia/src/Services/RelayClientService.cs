@@ -145,7 +145,7 @@ public sealed partial class RelayClientService : IDisposable
         // request is not rejected as busy even if this send fails.
         Interlocked.Exchange(ref _isActiveProcessing, 0);
         _activeProcessingChatId = null;
-        TrySend("chat.error", new { message = error });
+        TrySend("chat.error", new { text = error });
     }
 
     /// <summary>Fire-and-forget Send wrapper: a dead WebSocket must not abort the calling request handler.</summary>

@@ -120,7 +120,7 @@ public sealed class MeshUsageService : IDisposable
 
     private static object Project((double h5, double d7, double day) t)
     {
-        return new { fiveHourUtilization = t.h5, sevenDayUtilization = t.d7, dailyUtilization = t.day };
+        return new { sessionUtilization = t.h5, weeklyUtilization = t.d7, dailyUtilization = t.day };
     }
 
     private static async Task<(double h5, double d7, double day)?> DefaultFetchAsync(string token)

@@ -97,8 +97,8 @@ public class MeshRouterTests
 
         var data = Data(await Send(router, "usage.get"));
 
-        Assert.Equal(0.5, data.GetProperty("fiveHourUtilization").GetDouble());
-        Assert.Equal(0.25, data.GetProperty("sevenDayUtilization").GetDouble());
+        Assert.Equal(0.5, data.GetProperty("sessionUtilization").GetDouble());
+        Assert.Equal(0.25, data.GetProperty("weeklyUtilization").GetDouble());
     }
 
     [Fact]
