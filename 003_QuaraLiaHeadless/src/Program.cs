@@ -251,6 +251,13 @@ internal static partial class Program
         await using var clientLink = new ClientLinkController(meshDir, machineTokenStore);
         new MachineCallController(clientLink, router).RegisterMethods(router);
 
+        // The machines window's sign-in of this node's CLI; after a good login the CLI is probed
+        // again and the capabilities it allows are re-advertised.
+        using var login = new MeshNodeLoginService(new NodeLoginManager(new ProductionLoginProcessFactory(),
+            onLoginSucceeded: async () => CapabilityReadvertiser.Apply(capabilities, relay.RepublishDescriptor,
+                await dependencyProbes.ProbeAsync(CancellationToken.None).ConfigureAwait(false), Capabilities)));
+        login.Register(router);
+
         var installerLaunchGate = new InstallerLaunchCoordinator();
         var bannedStore = new NodeBannedVersionsStore();
         MachineMethods.Register(router, identity, pairing, Capabilities,

@@ -25,8 +25,10 @@ public sealed class DaemonProcess : IDisposable
     public DaemonProcess() : this("") { }
 
     /// <summary><paramref name="hostJsonExtra"/> is appended to host.json's members, e.g. <c>,"teamPipelineEnabled":true</c>;
-    /// <paramref name="beforeStart"/> gets the data root before the daemon starts.</summary>
-    internal DaemonProcess(string hostJsonExtra, Action<string>? beforeStart = null)
+    /// <paramref name="beforeStart"/> gets the data root before the daemon starts; <paramref name="environment"/> is
+    /// set in the daemon's environment.</summary>
+    internal DaemonProcess(string hostJsonExtra, Action<string>? beforeStart = null,
+        IReadOnlyDictionary<string, string>? environment = null)
     {
         Root = Directory.CreateTempSubdirectory("quaralia-headless-").FullName;
         beforeStart?.Invoke(Root);
@@ -38,7 +40,7 @@ public sealed class DaemonProcess : IDisposable
         Directory.CreateDirectory(meshDir);
         File.WriteAllText(Path.Combine(meshDir, "host.json"), $"{{\"port\":{Port}{hostJsonExtra}}}");
 
-        _process = Start(Root);
+        _process = Start(Root, environment, []);
         var ready = new TaskCompletionSource();
         _process.OutputDataReceived += (_, e) =>
         {
@@ -57,7 +59,9 @@ public sealed class DaemonProcess : IDisposable
     }
 
     /// <summary>Starts the daemon dll with the given arguments and data root; output is redirected.</summary>
-    public static Process Start(string root, params string[] args)
+    public static Process Start(string root, params string[] args) => Start(root, null, args);
+
+    internal static Process Start(string root, IReadOnlyDictionary<string, string>? environment, string[] args)
     {
         var dll = Path.Combine(AppContext.BaseDirectory, "QuaraLia.Headless.dll");
         var info = new ProcessStartInfo("dotnet")
@@ -75,6 +79,8 @@ public sealed class DaemonProcess : IDisposable
         info.Environment.Remove("QUARALIA_ENROLL_CODE");
         info.Environment.Remove("QUARALIA_ENROLL_TOKEN");
         info.Environment.Remove("QUARALIA_UNDER_LAUNCHD");
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>())
+            info.Environment[name] = value;
         var process = Process.Start(info)!;
         process.StandardInput.Close();
         return process;
