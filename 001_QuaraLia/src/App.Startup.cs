@@ -79,9 +79,11 @@ public partial class App : IAppLifetime
         var usageService = new UsageService(ui, timers);
         var backlogService = new BacklogService();
         backlogService.Load();
+        _ownedServices.Add(backlogService);
         var teamNotesService = new TeamNotesService();
         var devKbService = new DevKbService();
         var hub = new HubViewModel(new PlaceholderOrchestrationHub(), usageService, ui);
+        _ownedServices.Add(hub);
 
         // The CLI is located before any tab exists, since each tab's CLI service takes the path
         // the host holds when the tab is created.
@@ -177,12 +179,15 @@ public partial class App : IAppLifetime
             ? _headlessTaskRegistrar.EnsureRegisteredAsync(CancellationToken.None)
             : _headlessTaskRegistrar.UnregisterAsync(CancellationToken.None);
 
-        // Other machines' activity, for the activity chip.
+        // Other machines' activity, for the activity chip, polled only while the window is shown
+        // and not minimised.
         if (QuaraLia.MainWindow.MeshClient is { } mesh)
         {
             _machineActivityPoller = new MachineActivityPoller(mesh, ui);
             tabHost.ActivityPoller = _machineActivityPoller;
             _machineActivityPoller.Start();
+            window.StateChanged += (_, _) => _machineActivityPoller?.SetVisibility(window.IsVisible, window.WindowState == WindowState.Minimized);
+            window.IsVisibleChanged += (_, _) => _machineActivityPoller?.SetVisibility(window.IsVisible, window.WindowState == WindowState.Minimized);
         }
 
         // Running: the marker, the ledger's health minutes and the launch survival mark.

@@ -71,6 +71,9 @@ public partial class MainWindow : Window
         var ui = new WpfUiDispatcher();
         _tabHost.BackgroundActivity ??= new BackgroundActivityService(ui);
         _tabHost.ActivityAggregator = new ActivityAggregator(ui, _tabHost, _tabHost.BackgroundActivity, backlog);
+        // Commit-message and Cognit calls join the busy fold through the trackers App built.
+        _tabHost.ActivityAggregator.RegisterCommitMessageSource(_tabHost.CommitMessageTracker!);
+        _tabHost.ActivityAggregator.RegisterCognitSource(_tabHost.CognitActivity!);
 
         // The update flow: Help > Install update downloads the offered version, and the download is
         // applied when ready (ApplyReadyUpdate), or once nothing is busy when the user defers it.
@@ -105,6 +108,7 @@ public partial class MainWindow : Window
         _pipeApi.SetDelegateHandler(new SubChatDelegateHandler(() => _tabHost, _chatHistory, _tabHost.SubChatHistory));
         var teamFeedback = new TeamFeedbackService(backlog);
         teamFeedback.SubscribeToOrchestrator(_tabHost.SharedTeamDispatcher);
+        Closed += (_, _) => teamFeedback.Dispose();
         _pipeApi.SetTeamFeedback(teamFeedback); _pipeApi.SetTaskSpec(_tabHost.TaskSpec!);
         _pipeApi.SetPlannerProvider(() => _tabHost.Planner); _pipeApi.SetPlanningStarter(_tabHost.Planner!); _pipeApi.RegisterPlanner(_tabHost.Planner!);
         var inbox = new InboxCoordinator(_tabHost.TeamNotifier!);
@@ -115,6 +119,7 @@ public partial class MainWindow : Window
         _pipeApi.SetAliasRegistry(aliases); _pipeApi.SetNotepadStore(new NotepadFileStore()); _pipeApi.SetJsonValidation(new JsonValidationService());
         // SSH and secret use over the vault; the cloud's feedback reports, mail and storage (media fetched through the cache, as on the daemon).
         _sshClient = new SshClientService(_vault);
+        _sshClient.SetCloudAuth(_cloudAuth); _sshClient.Load();
         _pipeApi.SetSshClient(_sshClient); _pipeApi.SetSecretUseDispatcher(new SecretUseDispatcher(_vault, _sshClient));
         _pipeApi.SetFeedbackReportService(new FeedbackReportService(_cloudAuth));
         var mediaCache = new MediaCacheService(_tabHost.S3MediaClient!);
@@ -157,11 +162,13 @@ public partial class MainWindow : Window
         _deployScripts = new DeployScriptMenuController(deployScriptStore, new WpfUserPromptDialogs(), _tabHost.BuildWarningStorage) { KnownProjectsProvider = knownProjects };
         // The status bar's inbox: every chat's pending items, each opening its chat.
         _tabHost.InboxPanel = new InboxPanelViewModel(inbox.ListAllPending, inbox.DismissById) { NavigateToChat = id => _tabHost.OpenChatById?.Invoke(id) };
+        _tabHost.InboxPanel.StartAutoRefresh();
         _deployScripts.PopulateMenu(this, () => _tabHost.ActiveTab);
 
         // The tab host's hooks: chat links (the Secretary dashboard) switch to the open chat that owns the id;
-        // the AI-script notice (once the scripts are loaded) opens the deploy-script editor; the multi-device
-        // S3 banner reads the mesh roster and this machine's mesh id, and S3 counts as configured once saved.
+        // the AI-script notice (once the scripts are loaded) opens the deploy-script editor, and the hub's Team panel
+        // button the team panel; the multi-device S3 banner reads the mesh roster and this machine's mesh id, and S3
+        // counts as configured once saved.
         _tabHost.OpenChatById = chatId =>
         {
             if (_tabHost.FindSessionByChatId(chatId) is not { } session || _tabHost.Tabs.FirstOrDefault(t => t.ChatSessions.Contains(session)) is not { } tab) return false;
@@ -170,6 +177,7 @@ public partial class MainWindow : Window
             return true;
         };
         _tabHost.OnOpenDeployScriptsRequested = () => _deployScripts.EditDeployScriptsJson(this, () => _tabHost.ActiveTab);
+        _tabHost.Hub.OpenTeamPanelRequested += () => TeamPanel_Click(this, new RoutedEventArgs());
         _tabHost.RefreshAiScriptTrustNotice(deployScriptStore.LoadDeployScripts(), knownProjects());
         _tabHost.IsS3Configured = () => _settings.S3Media != null;
         _tabHost.OwnMachineIdProvider = () => _tabHost.MeshClient?.SelfMachineId;
@@ -597,6 +605,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Pipe API stop failed: {ex.Message}"); }
         try { _relayClient.Dispose(); }
         catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Relay stop failed: {ex.Message}"); }
+        _sshClient?.Dispose();
         if (MeshClient is { } mesh)
         {
             _tabHost.MeshClient = null;

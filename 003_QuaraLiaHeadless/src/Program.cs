@@ -148,7 +148,7 @@ internal static partial class Program
         using var deploy = new MeshDeployService(hub, identity, chat.TryGetWorkingDirectory);
         deploy.Register(router);
 
-        var backlog = new BacklogService();
+        using var backlog = new BacklogService();
         backlog.Load();
 
         using var secretary = TryStartSecretary(meshDir, history, backlog, claudeExePath);
