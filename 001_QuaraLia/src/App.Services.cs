@@ -89,6 +89,7 @@ public partial class App
         tabHost.SubChatPanelStateStorage = new SubChatPanelStateStorageService();
         tabHost.DecisionLog = new DecisionLogService();
         tabHost.BuildWarningStorage = new BuildWarningStorageService();
+        tabHost.BuildWarningStorage.SetIgnoredBuildWarningCodes(() => settings.IgnoredBuildWarningCodes ?? []);
         tabHost.DocumentsProject = new DocumentsProjectService(settings, projectRegistry);
         tabHost.KnowledgeBase = new KnowledgeBaseService();
         tabHost.TaskSpec = new TaskSpecService();
