@@ -314,10 +314,10 @@ public class ExperienceMaintenanceService : IDisposable
     }
 
     private static List<MaintenanceAction> ToLocal(List<QuaraLia.Core.Services.Experience.MaintenanceAction> actions)
-        => actions.Select(a => new MaintenanceAction((MaintenanceActionType)a.Type, a.SourceCaseId, a.TargetCaseId, a.Content, a.Reason)).ToList();
+        => actions.Select(a => new MaintenanceAction(a.Type, a.SourceCaseId, a.TargetCaseId, a.Content, a.Reason)).ToList();
 
     private static List<QuaraLia.Core.Services.Experience.MaintenanceAction> ToCore(List<MaintenanceAction> actions)
-        => actions.Select(a => new QuaraLia.Core.Services.Experience.MaintenanceAction((QuaraLia.Core.Services.Experience.MaintenanceActionType)a.Type, a.SourceCaseId, a.TargetCaseId, a.Content, a.Reason)).ToList();
+        => actions.Select(a => new QuaraLia.Core.Services.Experience.MaintenanceAction(a.Type, a.SourceCaseId, a.TargetCaseId, a.Content, a.Reason)).ToList();
 
     /// <summary>Apply parsed actions to the library on disk.</summary>
     private void ApplyActions(List<MaintenanceAction> actions)

@@ -1,3 +1,5 @@
+using QuaraLia.Core.Services.Experience;
+
 namespace QuaraLia.Services;
 
 /// <summary>

@@ -1,4 +1,6 @@
+using System.Text.Json;
 namespace QuaraLia.Core.Services.Experience;
-
-/// <summary>The four action kinds the maintenance prompt offers ("merge", "delete", "add_rule", "update_trigger").</summary>
+/// <summary>
+/// Kinds of maintenance step applied to learned cases and rules.
+/// </summary>
 public enum MaintenanceActionType { MergeCases, DeleteCase, AddRule, UpdateTrigger }

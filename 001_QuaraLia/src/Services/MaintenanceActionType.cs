@@ -1,6 +1,0 @@
-using System.Text.Json;
-namespace QuaraLia.Services;
-/// <summary>
-/// Kinds of maintenance step applied to learned cases and rules.
-/// </summary>
-public enum MaintenanceActionType { MergeCases, DeleteCase, AddRule, UpdateTrigger }
