@@ -13,12 +13,6 @@ namespace QuaraLia.ViewModels;
 /// </summary>
 public class MessageViewModel : ViewModelBase, IMessage, IDisposable
 {
-    private static readonly string[] CompletionMarkers =
-    {
-        "готово", "done", "terminé", "fertig", "listo", "pronto", "выводы", "результат",
-        "completed", "finished", "完了", "完成",
-    };
-
     private string _text;
     private string? _completionSummary;
     private string? _thinkingText;
@@ -110,34 +104,17 @@ public class MessageViewModel : ViewModelBase, IMessage, IDisposable
 
     /// <summary>
     /// Moves a trailing "---" block that reads as a completion report into
-    /// <see cref="CompletionSummary"/> and cuts it from <see cref="Text"/> (the same rule as the
+    /// <see cref="CompletionSummary"/> and cuts it from <see cref="Text"/>, by the rule of the
     /// headless history assembler).
     /// </summary>
     public void ExtractCompletionSummary(bool skipIfPreset = false)
     {
         if (skipIfPreset && !string.IsNullOrEmpty(_completionSummary)) return;
-        if (Role != MessageRole.Assistant || string.IsNullOrEmpty(_text)) return;
-
-        var lines = _text.Split('\n');
-        int dividerIdx = -1;
-        for (int i = lines.Length - 1; i >= 0; i--)
-        {
-            var trimmed = lines[i].TrimEnd('\r').Trim();
-            if (trimmed.Length >= 3 && trimmed.All(c => c == '-'))
-            {
-                dividerIdx = i;
-                break;
-            }
-        }
-        if (dividerIdx < 0 || dividerIdx >= lines.Length - 1) return;
-
-        var block = string.Join("\n", lines.Skip(dividerIdx + 1)).Trim();
-        if (block.Length < 5 || block.Length > 3000) return;
-        var lower = block.ToLowerInvariant();
-        if (!CompletionMarkers.Any(marker => lower.Contains(marker))) return;
-
-        CompletionSummary = block;
-        Text = string.Join("\n", lines.Take(dividerIdx)).TrimEnd();
+        var message = new ChatMessage { Role = Role, Text = _text };
+        QuaraLia.Core.Mesh.HeadlessChatHistoryAssembler.ExtractCompletionSummary(message);
+        if (message.CompletionSummary is null) return;
+        CompletionSummary = message.CompletionSummary;
+        Text = message.Text;
     }
 
     public string? ThinkingText

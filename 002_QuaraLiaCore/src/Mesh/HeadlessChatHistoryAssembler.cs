@@ -522,7 +522,7 @@ public class HeadlessChatHistoryAssembler
         "completed", "finished", "完了", "完成",
     };
 
-    private static void ExtractCompletionSummary(ChatMessage m)
+    internal static void ExtractCompletionSummary(ChatMessage m)
     {
         if (m.Role != MessageRole.Assistant || string.IsNullOrEmpty(m.Text))
             return;
