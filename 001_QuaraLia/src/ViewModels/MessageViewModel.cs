@@ -105,7 +105,7 @@ public class MessageViewModel : ViewModelBase, IMessage, IDisposable
     /// <summary>
     /// Moves a trailing "---" block that reads as a completion report into
     /// <see cref="CompletionSummary"/> and cuts it from <see cref="Text"/>, by the rule of the
-    /// headless history assembler).
+    /// headless history assembler.
     /// </summary>
     public void ExtractCompletionSummary(bool skipIfPreset = false)
     {
