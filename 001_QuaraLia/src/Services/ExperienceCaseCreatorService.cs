@@ -5,6 +5,7 @@ using System.Text.Json;
 using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
+using QuaraLia.Core.Services.Experience;
 using QuaraLia.Infrastructure;
 
 namespace QuaraLia.Services;
