@@ -1,32 +1,15 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using QuaraLia.Core.Infrastructure;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
+
+using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.CoreAudit;
 
 public class MeshLlmNodeLinkTests
 {
-    /// <summary>The central mesh channel, carried straight to the node's router as the client link puts params on the wire.</summary>
-    private sealed class RouterChannel(MeshRouter router) : IMeshClientChannel
-    {
-        public IReadOnlyList<MeshMachineInfo> Machines { get; } = [new MeshMachineInfo { MachineId = "node", Online = true }];
-        public string? LocalMachineId => "me";
-        public RelayLinkStatus LinkStatus => RelayLinkStatus.Connected;
-        public event Action<MeshEventFrame>? EventReceived { add { } remove { } }
-        public event Action<RelayLinkStatus>? LinkStatusChanged { add { } remove { } }
-        public event Action? MachinesChanged { add { } remove { } }
-
-        public async Task<MeshResultFrame?> SendCommandAsync(string? method, string machineId, object? @params, TimeSpan timeout, CancellationToken ct) =>
-            await router.DispatchAsync(new MeshCommandFrame
-            {
-                Id = "c1", Method = method!, Params = JsonSerializer.SerializeToElement(@params, JsonDefaults.CompactOptions),
-            }, new MeshConnectionContext { IsAuthenticated = true, AuthKind = MeshAuthKind.Normal });
-    }
-
     [Fact]
     public async Task NodeChat_ReachesTheNodesModelWithTheCallersTokenBudget()
     {
@@ -56,14 +39,5 @@ public class MeshLlmNodeLinkTests
 
         Assert.Contains(events, e => e is OpenAiStreamText { Content: "ok" });
         Assert.Equal(321, upstream.RootElement.GetProperty("max_tokens").GetInt32());
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }

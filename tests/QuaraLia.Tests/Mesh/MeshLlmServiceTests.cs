@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using QuaraLia.Core.Mesh;
 using static QuaraLia.Tests.Mesh.MeshRouterTests;
@@ -44,14 +43,5 @@ public class MeshLlmServiceTests
             connection: new MeshConnectionContext { IsAuthenticated = true, AuthKind = MeshAuthKind.Unspecified });
 
         Assert.Equal("llm.probe is loopback-only.", result.Error!.Message);
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }

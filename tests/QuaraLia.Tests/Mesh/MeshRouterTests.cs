@@ -39,6 +39,34 @@ public class MeshRouterTests
         return frame;
     }
 
+    /// <summary>A free loopback port for a test's own HTTP peer.</summary>
+    internal static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// The central mesh channel from machine "me" to one online node, "node", whose router answers;
+    /// the result comes back through JSON as a client reads it off the wire.
+    /// </summary>
+    internal sealed class RouterChannel(MeshRouter router) : IMeshClientChannel
+    {
+        public IReadOnlyList<MeshMachineInfo> Machines { get; } = [new MeshMachineInfo { MachineId = "node", Online = true }];
+        public string? LocalMachineId => "me";
+        public RelayLinkStatus LinkStatus => RelayLinkStatus.Connected;
+        public event Action<MeshEventFrame>? EventReceived { add { } remove { } }
+        public event Action<RelayLinkStatus>? LinkStatusChanged { add { } remove { } }
+        public event Action? MachinesChanged { add { } remove { } }
+
+        public async Task<MeshResultFrame?> SendCommandAsync(string? method, string machineId, object? @params, TimeSpan timeout, CancellationToken ct) =>
+            JsonSerializer.Deserialize<MeshResultFrame>(
+                JsonSerializer.SerializeToUtf8Bytes(await Send(router, method!, @params), JsonDefaults.CompactOptions), JsonDefaults.ReadOptions);
+    }
+
     [Fact]
     public async Task UnknownMethod_AnswersUnknownMethodErrorFrame()
     {

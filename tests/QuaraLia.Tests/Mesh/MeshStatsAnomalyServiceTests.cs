@@ -28,24 +28,6 @@ public sealed class MeshStatsAnomalyServiceTests : TempDirTest
         Assert.Empty(unobserved);
     }
 
-    /// <summary>A mesh channel whose one remote machine is the router, its answers put through JSON as on the wire.</summary>
-    private sealed class RouterChannel(MeshRouter router) : IMeshClientChannel
-    {
-        public IReadOnlyList<MeshMachineInfo> Machines => [new() { MachineId = "self" }, new() { MachineId = "m1", Descriptor = "box" }];
-        public string? LocalMachineId => "self";
-        public RelayLinkStatus LinkStatus => default;
-        public event Action<MeshEventFrame>? EventReceived { add { } remove { } }
-        public event Action<RelayLinkStatus>? LinkStatusChanged { add { } remove { } }
-        public event Action? MachinesChanged { add { } remove { } }
-
-        public async Task<MeshResultFrame?> SendCommandAsync(string? method, string machineId, object? @params, TimeSpan timeout, CancellationToken ct)
-        {
-            var result = await Send(router, method!, @params);
-            result.Data = Data(result);
-            return result;
-        }
-    }
-
     [Fact]
     public async Task AnomalyReport_RejectsAnUnknownSourceAsInvalidParams()
     {
