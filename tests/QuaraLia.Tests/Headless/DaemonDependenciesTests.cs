@@ -12,7 +12,7 @@ public sealed class DaemonDependenciesTests
         var cliDir = Directory.CreateTempSubdirectory("quaralia-fake-claude-").FullName;
         try
         {
-            var script = WriteFakeClaude(cliDir, "echo '2.1.0 (Claude Code)'");
+            var script = DaemonProcess.WriteFakeClaude(cliDir, "echo '2.1.0 (Claude Code)'");
             using var daemon = new DaemonProcess(
                 $",\"teamPipelineEnabled\":true,\"claudeExePath\":{JsonSerializer.Serialize(script)}");
             using var socket = await daemon.ConnectAsync();
@@ -43,7 +43,7 @@ public sealed class DaemonDependenciesTests
         {
             // The stand-in `claude` keeps the user message it was sent, then ends the turn.
             var received = Path.Combine(cliDir, "received.json");
-            var script = WriteFakeClaude(cliDir, $$$"""
+            var script = DaemonProcess.WriteFakeClaude(cliDir, $$$"""
                 while read line; do
                   case "$line" in *'"type":"user"'*)
                     printf '%s\n' "$line" > '{{{received}}}.tmp' && mv '{{{received}}}.tmp' '{{{received}}}'
@@ -72,13 +72,5 @@ public sealed class DaemonDependenciesTests
         {
             Directory.Delete(cliDir, true);
         }
-    }
-
-    private static string WriteFakeClaude(string dir, string body)
-    {
-        var script = Path.Combine(dir, "claude");
-        File.WriteAllText(script, ("#!/bin/sh\n" + body + "\n").Replace("\r\n", "\n"));
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        return script;
     }
 }

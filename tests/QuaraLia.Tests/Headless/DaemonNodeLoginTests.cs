@@ -16,9 +16,7 @@ public sealed class DaemonNodeLoginTests
             // waits for the code.
             var pidFile = Path.Combine(cliDir, "login.pid");
             var url = "https://claude.ai/oauth/authorize?code=true&client_id=test-client&state=xyz";
-            var script = Path.Combine(cliDir, "claude");
-            File.WriteAllText(script, $$"""
-                #!/bin/sh
+            DaemonProcess.WriteFakeClaude(cliDir, $$"""
                 case "$1" in
                   --version) echo '2.1.0 (Claude Code)';;
                   auth)
@@ -27,9 +25,7 @@ public sealed class DaemonNodeLoginTests
                     echo '{{url}}'
                     read code;;
                 esac
-
                 """);
-            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
             using var daemon = new DaemonProcess("", environment: new Dictionary<string, string>
             {

@@ -130,4 +130,13 @@ public sealed class DaemonProcess : IDisposable
         _process.Dispose();
         try { Directory.Delete(Root, recursive: true); } catch { }
     }
+
+    /// <summary>Writes an executable stand-in <c>claude</c> script with the given shell body into the folder.</summary>
+    internal static string WriteFakeClaude(string dir, string body)
+    {
+        var script = Path.Combine(dir, "claude");
+        File.WriteAllText(script, ("#!/bin/sh\n" + body + "\n").Replace("\r\n", "\n"));
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return script;
+    }
 }

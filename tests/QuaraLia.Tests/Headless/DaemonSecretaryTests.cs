@@ -13,15 +13,12 @@ public sealed class DaemonSecretaryTests
         try
         {
             // A stand-in `claude`: answers one turn with a short stream.
-            var script = Path.Combine(cliDir, "claude");
-            File.WriteAllText(script, """
-                #!/bin/sh
+            var script = DaemonProcess.WriteFakeClaude(cliDir, """
                 read line
                 echo '{"type":"system","subtype":"init","session_id":"fake-1","model":"m","tools":[]}'
                 echo '{"type":"assistant","message":{"content":[{"type":"text","text":"pong"}]}}'
                 echo '{"type":"result","is_error":false,"result":"pong","session_id":"fake-1","usage":{"input_tokens":1,"output_tokens":1}}'
-                """.Replace("\r\n", "\n"));
-            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                """);
 
             using var daemon = new DaemonProcess(
                 $",\"secretaryObservationEnabled\":true,\"claudeExePath\":{JsonSerializer.Serialize(script)}");
