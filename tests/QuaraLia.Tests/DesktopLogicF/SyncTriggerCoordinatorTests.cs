@@ -1,0 +1,64 @@
+using QuaraLia.Core.Abstractions;
+using QuaraLia.Services;
+
+namespace QuaraLia.Tests.DesktopLogicF;
+
+/// <summary>The sync coordinator App.Services builds for the tab host: chat activity debounced into one push.</summary>
+public class SyncTriggerCoordinatorTests
+{
+    private sealed class ManualTimer : IPeriodicTimer, IPeriodicTimerFactory
+    {
+        public TimeSpan Interval { get; set; }
+        public bool IsEnabled { get; private set; }
+        public event Action? Tick;
+        public void Start() => IsEnabled = true;
+        public void Stop() => IsEnabled = false;
+        public void Fire() { if (IsEnabled) Tick?.Invoke(); }
+        public IPeriodicTimer Create(TimeSpan interval) { Interval = interval; return this; }
+    }
+
+    private readonly ManualTimer _timer = new();
+    private readonly List<string> _calls = [];
+
+    private SyncTriggerCoordinator Build(Func<string, Task>? fullReconcile = null) => new(_timer,
+        id => { _calls.Add("push " + id); return Task.CompletedTask; },
+        fullReconcile ?? (r => { _calls.Add("full " + r); return Task.CompletedTask; }),
+        () => { _calls.Add("presence"); return Task.CompletedTask; });
+
+    [Fact]
+    public void Activity_in_one_window_pushes_the_last_chat_once_then_presence()
+    {
+        using var sync = Build();
+
+        sync.NotifyActiveChatActivity("a");
+        sync.NotifyActiveChatActivity("b");
+        _timer.Fire();
+        _timer.Fire();
+
+        Assert.Equal(TimeSpan.FromSeconds(4), _timer.Interval);
+        Assert.Equal(new[] { "push b", "presence" }, _calls);
+    }
+
+    [Fact]
+    public void A_failing_full_reconcile_skips_presence_and_does_not_reach_the_caller()
+    {
+        using var sync = Build(_ => Task.FromException(new HttpRequestException("offline")));
+
+        sync.RequestFullReconcile("signed in");
+
+        Assert.Empty(_calls);
+    }
+
+    [Fact]
+    public void After_dispose_activity_is_ignored()
+    {
+        var sync = Build();
+        sync.Dispose();
+
+        sync.NotifyActiveChatActivity("a");
+        sync.RequestFullReconcile("x");
+
+        Assert.False(_timer.IsEnabled);
+        Assert.Empty(_calls);
+    }
+}
