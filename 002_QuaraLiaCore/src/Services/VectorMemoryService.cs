@@ -38,7 +38,10 @@ public sealed class VectorMemoryService : IVectorMemory
                 foreach (var file in Directory.EnumerateFiles(casesDir, "*.md"))
                 {
                     var text = File.ReadAllText(file);
-                    entries.Add((Path.GetFileNameWithoutExtension(file), text, Terms(text)));
+                    // A case file is named "<case id>-<slug>.md"; a hit carries the index's case id.
+                    var name = Path.GetFileNameWithoutExtension(file);
+                    var caseId = System.Text.RegularExpressions.Regex.Match(name, @"^case-\d+");
+                    entries.Add((caseId.Success ? caseId.Value : name, text, Terms(text)));
                 }
             }
         }

@@ -16,7 +16,7 @@ public sealed class ExperienceMaintenanceServiceTests : IDisposable
         var casesDir = Path.Combine(_dir, "memory", "experience", "cases");
         Directory.CreateDirectory(casesDir);
         File.WriteAllText(Path.Combine(_dir, "memory", "experience", "_index.json"), indexJson);
-        foreach (var (id, text) in cases) File.WriteAllText(Path.Combine(casesDir, id + ".md"), text);
+        foreach (var (id, text) in cases) File.WriteAllText(Path.Combine(casesDir, id + "-slug.md"), text);
     }
 
     [Fact]
