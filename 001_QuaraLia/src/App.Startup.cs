@@ -54,6 +54,7 @@ public partial class App : IAppLifetime
         // Settings.
         var settingsService = new SettingsService();
         _settings = settingsService.Load();
+        CognitMigrator.MigrateIfNeeded(_settings, settingsService);
         var failedVersion = CheckUpdateRollback();
         _startupTimer.Mark("settings");
 

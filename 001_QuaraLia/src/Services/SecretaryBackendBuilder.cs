@@ -240,12 +240,14 @@ public sealed class SecretaryBackendBuilder
                 spec.Llm!, spec.Tools, MaxIterations, spec.Cognit.Temperature, spec.Cognit.MaxTokens);
         }
 
-        // Arguments are positional.
+        // Arguments are positional. SecretaryRole goes last, so the subprocess runs under the same
+        // role name the assignment was resolved from.
         return InProcessCliBackendFactory.Create(
             spec.WorkingDir, spec.ClaudeExePath,
             null,
             false, null,
             spec.SystemPrompt,
-            true);
+            true,
+            SecretaryRole);
     }
 }

@@ -124,7 +124,7 @@ namespace QuaraLia.Services
         // Sub-chats run as in-process players rather than spawned processes.
         private QuaraLia.Core.Abstractions.ICliChatBackend DefaultBackend(string? wd) =>
             QuaraLia.Core.Mesh.InProcessCliBackendFactory.Create(wd, _claudeExePath,
-                null, false, null, null, true);
+                null, false, null, null, true, "subchat");
 
         /// <summary>
         /// No validation here. The values apply to every session started afterwards.

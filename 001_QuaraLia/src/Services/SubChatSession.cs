@@ -205,7 +205,7 @@ public class SubChatSession : IDisposable
     [Obsolete("Use ICliChatBackend and InProcessCliBackendFactory.Create instead. Retained from the pre-MCP-migration era; no internal callers remain.", false)]
     public SubChatSession(string claudeExePath, string workingDirectory)
         : this(InProcessCliBackendFactory.Create(
-            workingDirectory, claudeExePath, null, false, null, null))
+            workingDirectory, claudeExePath, null, false, null, null, true, "subchat"))
     {
     }
 
