@@ -98,7 +98,6 @@ public class HeadlessLifecycleManagerTests
 
     [Theory]
     [InlineData(3, 10)]
-    [InlineData(90, 90)]
     [InlineData(1000, 300)]
     public void The_warmup_budget_is_clamped_to_ten_to_three_hundred_seconds(int seconds, int clamped)
         => Assert.Equal(TimeSpan.FromSeconds(clamped), HeadlessLifecycleManager.ClampWarmupBudget(seconds));

@@ -3,7 +3,8 @@ using Xunit;
 
 namespace QuaraLia.Tests.DesktopLogicC;
 
-// ShutdownTiming wraps each dispose on the exit path; its log lines name the component that hung.
+// ShutdownTiming is meant to wrap each dispose on the exit path so its lines name the component that hung;
+// nothing in the desktop calls it yet (App.OnExit disposes without it).
 public class ShutdownTimingTests
 {
     private static List<string> Capture()
