@@ -26,7 +26,7 @@ public partial class App
     private void WireServices(TabHostViewModel tabHost, SettingsService settingsService, AppSettings settings,
         IUiDispatcher ui, IPeriodicTimerFactory timers, UsageService usageService, ChatHistoryService chatHistory,
         BacklogService backlog, ProjectRegistryService projectRegistry, CloudAuthService cloudAuth, SecretVaultService vault,
-        GitService gitService)
+        GitService gitService, NotificationService notificationService)
     {
         T Own<T>(T service) where T : IDisposable { _ownedServices.Add(service); return service; }
         // One-shot Claude turns for the router's fallbacks, read against the CLI path current at call time.
@@ -128,14 +128,26 @@ public partial class App
         tabHost.Secretary = secretary;
 
         // The completion notifiers deliver into the open chat sessions; their pending queues come back from disk.
+        // A chat not open is revived from its history in a background tab; turn-starting notices are held
+        // while the usage window is exhausted and flushed when the limit state turns Ok again.
+        var reviveHost = new WpfChatReviveHost(tabHost, tabHost.FindSessionByChatId, notificationService);
         var subChatNotifier = Own(new SubChatCompletionNotifierService(ui));
         subChatNotifier.SetSessionLookup(tabHost.FindSessionByChatId);
+        subChatNotifier.SetChatReviveLauncher((chatId, path) => ChatReviveLauncher.ReviveChatAsync(reviveHost, chatId, path!));
+        subChatNotifier.SetChatExistsProbe(chatHistory.Exists);
+        subChatNotifier.SetLimitHoldGate(() => limitState.State != LimitState.Ok);
+        // Delivered escalation notices are dropped from the chat's in-memory inbox, as the inbox coordinator does.
+        subChatNotifier.SetInMemoryRemover((chatId, match) => tabHost.FindSessionByChatId(chatId)?.RemoveQueuedByCorrelation(match) ?? 0);
         subChatNotifier.Load();
         tabHost.SubChatNotifier = subChatNotifier;
         var teamNotifier = Own(new TeamCompletionNotifierService(backlog, ui));
         teamNotifier.SetSessionLookup(tabHost.FindSessionByChatId);
+        teamNotifier.SetChatReviveLauncher((chatId, path) => ChatReviveLauncher.ReviveChatAsync(reviveHost, chatId, path));
+        teamNotifier.SetChatExistsProbe(chatHistory.Exists);
+        teamNotifier.SetLimitHoldGate(() => limitState.State != LimitState.Ok);
         teamNotifier.Load();
         tabHost.TeamNotifier = teamNotifier;
+        limitState.OnLimitStateChanged += state => { if (state == LimitState.Ok) { subChatNotifier.FlushLimitHeld(); teamNotifier.FlushLimitHeld(); } };
 
         // The standing instructions: each due one gets a secretary pass, whose post goes into the
         // chat through the team notifier's pending queue (read-only: no Claude turn), as the

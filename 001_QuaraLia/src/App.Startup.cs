@@ -107,7 +107,7 @@ public partial class App : IAppLifetime
         var vault = new SecretVaultService(settingsService, _settings);
         vault.Load();
         WireServices(tabHost, settingsService, _settings, ui, timers, usageService, chatHistoryService, backlogService,
-            projectRegistry, cloudAuth, vault, gitService);
+            projectRegistry, cloudAuth, vault, gitService, notificationService);
         _startupTimer.Mark("services");
 
         // The main window builds and starts the pipe API and the relay client.

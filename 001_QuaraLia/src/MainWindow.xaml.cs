@@ -113,6 +113,8 @@ public partial class MainWindow : Window
         _pipeApi.SetPlannerProvider(() => _tabHost.Planner); _pipeApi.SetPlanningStarter(_tabHost.Planner!); _pipeApi.RegisterPlanner(_tabHost.Planner!);
         var inbox = new InboxCoordinator(_tabHost.TeamNotifier!);
         inbox.SetSessionLookup(_tabHost.FindSessionByChatId);
+        // The team notifier clears the inbox items of a feature the coordinator no longer needs to act on.
+        _tabHost.TeamNotifier!.SetInboxSuppressor(inbox.SuppressAnswered);
         _pipeApi.SetInboxCoordinator(inbox);
         var aliases = new AliasRegistryService();
         aliases.Load();

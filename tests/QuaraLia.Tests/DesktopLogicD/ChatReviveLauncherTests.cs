@@ -5,7 +5,7 @@ using Xunit;
 
 namespace QuaraLia.Tests.DesktopLogicD;
 
-// WpfChatReviveHost is the desktop's host; nothing calls ReviveChatAsync yet.
+// WpfChatReviveHost is the desktop's host; App.Services hands ReviveChatAsync to both completion notifiers as their revive launcher.
 public class ChatReviveLauncherTests
 {
     private sealed class Target(bool disposed) : IChatNotificationTarget
