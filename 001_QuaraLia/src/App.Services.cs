@@ -148,6 +148,8 @@ public partial class App
         teamNotifier.Load();
         tabHost.TeamNotifier = teamNotifier;
         limitState.OnLimitStateChanged += state => { if (state == LimitState.Ok) { subChatNotifier.FlushLimitHeld(); teamNotifier.FlushLimitHeld(); } };
+        // A chat that becomes active gets the notices queued for it.
+        tabHost.OnActiveChatSessionChangedCallback = chatId => { subChatNotifier.FlushPendingForChat(chatId); teamNotifier.FlushPendingForChat(chatId); };
 
         // The standing instructions: each due one gets a secretary pass, whose post goes into the
         // chat through the team notifier's pending queue (read-only: no Claude turn), as the
