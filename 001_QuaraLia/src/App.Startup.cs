@@ -78,6 +78,8 @@ public partial class App : IAppLifetime
         var projectRegistry = new ProjectRegistryService();
         var contextSnapshotService = new ContextSnapshotService();
         var usageService = new UsageService(ui, timers);
+        // The saved accounts and the active one name the usage snapshots (ActiveEmail).
+        usageService.SetAccounts(_settings.ClaudeAccounts ?? [], _settings.ActiveAccountEmail);
         var backlogService = new BacklogService();
         backlogService.Load();
         _ownedServices.Add(backlogService);

@@ -113,6 +113,13 @@ public partial class MainWindow : Window
         _pipeApi.SetPlannerProvider(() => _tabHost.Planner); _pipeApi.SetPlanningStarter(_tabHost.Planner!); _pipeApi.RegisterPlanner(_tabHost.Planner!);
         var inbox = new InboxCoordinator(_tabHost.TeamNotifier!);
         inbox.SetSessionLookup(_tabHost.FindSessionByChatId);
+        // The sub-chat notifier's pending queue (and the escalations it delivered) is the sub-chat source; the backlog's statuses gate the listings.
+        var subChatNotifier = _tabHost.SubChatNotifier!;
+        inbox.SetSubChatLister(subChatNotifier.ListPending); inbox.SetSubChatAllLister(subChatNotifier.ListAllPending);
+        inbox.SetSubChatRemover(subChatNotifier.RemovePending); inbox.SetSubChatAnyChatRemover(subChatNotifier.RemovePendingAnyChat);
+        inbox.SetSubChatIdRemover(subChatNotifier.RemoveByIds); inbox.SetSubChatIdAnyChatRemover(subChatNotifier.RemoveByIdAnyChat);
+        inbox.SetSubChatInMemoryEscalationRemover(subChatNotifier.DropDeliveredInMemory);
+        inbox.SetBacklogStatusSnapshot(() => backlog.GetFeatures().ToDictionary(f => f.Id, f => f.Status));
         _pipeApi.SetInboxCoordinator(inbox);
         var aliases = new AliasRegistryService();
         aliases.Load();
