@@ -20,6 +20,12 @@ public sealed record InboxItem(
 
     public string PreviewText => Preview;
 
+    /// <summary>Whether delivering the item starts a model turn (the notifier's TriggersClaudeTurn).</summary>
+    public bool TriggersTurn { get; init; }
+
+    /// <summary>The source layer ("team", "subchat"), as the inbox panel reads <see cref="Kind"/>.</summary>
+    public string Layer => Kind;
+
     /// <summary>The first line of the text, cut to a short preview with an ellipsis.</summary>
     public static string MakePreview(string? text)
     {

@@ -113,6 +113,7 @@ public sealed class ScheduleServiceTests : IDisposable
         Assert.Equal(ScheduleStatus.Completed, svc.List().Single().Status);
         var pending = Assert.Single(notifier.ListPending("chat-2"));
         Assert.Equal("run the nightly report", pending.Text);
+        Assert.True(pending.TriggersTurn);
         Assert.Empty(notifier.ListPending("chat-1"));
     }
 }
