@@ -108,9 +108,9 @@ public partial class AlarmsWindow : Window
         }
     }
 
-    /// <summary>Terminal statuses: Completed, Cancelled, Abandoned.</summary>
+    /// <summary>Terminal statuses: Completed, Cancelled, Failed.</summary>
     private static bool IsTerminal(ScheduleStatus status) =>
-        status is ScheduleStatus.Completed or ScheduleStatus.Cancelled or ScheduleStatus.Cancelled;
+        status is ScheduleStatus.Completed or ScheduleStatus.Cancelled or ScheduleStatus.Failed;
 
     private void Enable_Click(object sender, RoutedEventArgs e) => Toggle(sender, true);
 

@@ -27,7 +27,7 @@ internal sealed class DesktopMachineCallContext : IMachineCallContext
     /// <summary>
     /// State is the lower-cased enum name of the mesh status.
     /// </summary>
-    public (string State, string? Status) LinkState =>
+    public (string State, string? LastError) LinkState =>
         (_mesh.Status.ToString().ToLowerInvariant(), _mesh.LastError);
 
     public Task<MeshResultFrame> SendCommandAsync(string method, string machineId, object? @params, TimeSpan timeout, CancellationToken ct)

@@ -537,7 +537,9 @@ public class UpdateService
             resolved.MarkerPath, resolved.RollbackPath,
             resolved.SourceRuntimes, resolved.TargetRuntimes,
             resolved.SourceHeadless, resolved.TargetHeadless,
-            resolved.CleanupPath, resolved.PsTargetExe);
+            resolved.CleanupPath, resolved.PsTargetExe,
+            rollbackLabel: null,
+            deleteSourceOnCleanup: !resolved.IsFolder);
         // CRLF line endings — Windows `if/else` blocks need them to execute
         // cmds reliably; pure-LF scripts silently drop lines after a block.
         scriptContent = scriptContent.Replace("\r\n", "\n").Replace("\n", "\r\n");

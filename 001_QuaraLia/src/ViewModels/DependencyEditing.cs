@@ -84,7 +84,7 @@ public static class DependencyEditing
         FeatureStatus.PlanningFailed => "Planning failed",
         FeatureStatus.AwaitingUser => "Awaiting input",
         FeatureStatus.PlanReady => "Plan ready",
-        FeatureStatus.PlanApproved => "Plan approved",
+        FeatureStatus.PlanApproved => "Backlog",
         FeatureStatus.Queued => "Queued",
         FeatureStatus.InProgress => "In progress",
         FeatureStatus.Done => "Done",

@@ -251,8 +251,10 @@ public sealed class InboxPanelItemViewModel : ViewModelBase
     public string? FullText => _item.Text;
     public string ChatId => _item.ChatId;
     public bool IsUnaddressed => string.IsNullOrEmpty(_item.ChatId);
-    // Core's InboxItem carries no turn-trigger flag or layer, so the source kind alone decides.
-    public bool IsActionable => _item.SourceKind == "Escalation"
+    // Sub-chat CodeTask done + TriggersTurn=false used by Reviewer merges,
+    // so Layer alone can't distinguish.
+    public bool IsActionable => _item.TriggersTurn
+        || _item.SourceKind == "Escalation"
         || _item.SourceKind == "TeamQuestion";
 
     public string SourceLabel => _item.SourceKind switch
@@ -260,7 +262,12 @@ public sealed class InboxPanelItemViewModel : ViewModelBase
         "TeamQuestion" => "Team question",
         "Escalation" => "Reviewer escalation",
         "SubChatCompletion" => "Sub-chat completed",
-        _ => "Notification",
+        _ => _item.Layer switch
+        {
+            "team" => "Team notification",
+            "subchat" => "Sub-chat notification",
+            _ => "Notification",
+        },
     };
 
     public string HeaderText => IsUnaddressed

@@ -10,7 +10,7 @@ public interface IMachineCallContext
 
     (string MachineId, string Name)? TryReadSelfIdentity();
 
-    (string State, string? Status) LinkState { get; }
+    (string State, string? LastError) LinkState { get; }
 
     Task<MeshResultFrame?> SendCommandAsync(string? method, string machineId, object? @params, TimeSpan timeout, CancellationToken ct);
 

@@ -14,11 +14,18 @@ public sealed record InboxItem(
     string CreatedAt,
     bool Handled,
     string ChatId,
-    string Text)
+    string Text,
+    bool TriggersClaudeTurn = false)
 {
     private const int PreviewLength = 160;
 
     public string PreviewText => Preview;
+
+    /// <summary>Whether delivering the item starts a Claude turn (the team notifier's flag).</summary>
+    public bool TriggersTurn => TriggersClaudeTurn;
+
+    /// <summary>The notifier the item comes from (<see cref="Kind"/>: "team", "subchat").</summary>
+    public string Layer => Kind;
 
     /// <summary>The first line of the text, cut to a short preview with an ellipsis.</summary>
     public static string MakePreview(string? text)

@@ -402,7 +402,8 @@ public class TeamCompletionNotifierService : IDisposable
         CreatedAt: p.CreatedAt.ToString("o"),
         Handled: false,
         ChatId: p.ChatId,
-        Text: p.Text);
+        Text: p.Text,
+        TriggersClaudeTurn: p.TriggersClaudeTurn);
 
     /// <summary>
     /// Returns a snapshot of ALL queued (not-yet-delivered) items across every chat, without

@@ -24,7 +24,7 @@ public class DependencyEditingTests
 
         Assert.Equal(new[] { "a", "b" }, candidates.Select(c => c.Id));
         Assert.Equal(new[] { true, false }, candidates.Select(c => c.AlreadySelected));
-        Assert.Equal(new[] { "Awaiting input", "Plan approved" }, candidates.Select(c => c.StatusLabel));
+        Assert.Equal(new[] { "Awaiting input", "Backlog" }, candidates.Select(c => c.StatusLabel));
     }
 
 }
