@@ -136,6 +136,14 @@ public partial class App
         teamNotifier.SetSessionLookup(tabHost.FindSessionByChatId);
         teamNotifier.Load();
         tabHost.TeamNotifier = teamNotifier;
+        // The secretary's deferred commitments: once a commitment's backlog item or todo is done, its debt
+        // goes into its chat through the team notifier's pending queue, or, with the chat gone, into a
+        // secretary todo of its project.
+        secretary.SetDeferredCommitmentMonitor(new DeferredCommitmentMonitor(journal,
+            DeferredCommitmentMonitor.BacklogDoneCheck(backlog), DeferredCommitmentMonitor.TodoClosedOrAbsentCheck(todoStorage),
+            chatHistory.Exists, chatId => chatHistory.Load(chatId)?.ProjectPath,
+            (chatId, text, nowUtc, id, triggerTurn, projectPath) => teamNotifier.EnqueuePendingIfAbsent(chatId, text, nowUtc, id, triggerTurn, projectPath),
+            DeferredCommitmentMonitor.SecretaryTodoFallback(todoReader, chatId => chatHistory.Load(chatId)?.ProjectPath)));
 
         // The standing instructions: each due one gets a secretary pass, whose post goes into the
         // chat through the team notifier's pending queue (read-only: no Claude turn), as the

@@ -171,6 +171,10 @@ public partial class App : IAppLifetime
                 });
             });
         window.HeadlessController = _headlessController;
+        // The machine enrollment over the daemon controller; with the mesh up, the pipe's machine.pairingCode
+        // mints a code for another machine through it.
+        _machineEnrollment = new MachineEnrollmentService(_headlessController, cloudAuth);
+        if (QuaraLia.MainWindow.MeshClient != null) tabHost.PipeApiServer?.SetPairingCodeMinter(_machineEnrollment.MintForAnotherMachineAsync);
         if (_settings.UseHeadlessControlPlane)
             _ = _headlessController.EnsureStartedAsync();
         // The logon task that starts the daemon: registered on the beta channel with the control

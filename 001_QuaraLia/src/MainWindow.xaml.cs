@@ -96,6 +96,8 @@ public partial class MainWindow : Window
         _pipeApi.SetTodoStorage(_tabHost.TodoStorageService!); _pipeApi.SetProjectTodoReader(_tabHost.ProjectTodoReader!);
         _pipeApi.SetCognitRegistry(_tabHost.CognitRegistry!); _pipeApi.SetLlmRoleRouter(_tabHost.LlmRouter!);
         _pipeApi.SetOpenAiProviderRegistry(_tabHost.ProviderRegistry!); _pipeApi.SetOpenAiCompatibleService(_tabHost.OpenAiCompatibleService!);
+        // roles.list shows each role's node breaker (open/reason) through the routing rows' breaker seam.
+        _pipeApi.SetRoleBreakerState(RoleRoutingRows.BreakerSeam(_tabHost.CognitRegistry!, _tabHost.ProviderRegistry!, _tabHost.OpenAiCompatibleService!));
         _pipeApi.SetBuildWarningStorage(_tabHost.BuildWarningStorage!); _pipeApi.SetIgnoredBuildWarningCodes(() => _settings.IgnoredBuildWarningCodes ?? []);
         _pipeApi.SetPdfSidecar(_tabHost.PdfSidecar!); _pipeApi.SetS3MediaClient(_tabHost.S3MediaClient!);
         _pipeApi.SetSecretary(_tabHost.Secretary!); _pipeApi.SetStandingInstructionStore(_tabHost.StandingInstructionStore!);

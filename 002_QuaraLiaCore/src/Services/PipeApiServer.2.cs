@@ -287,7 +287,7 @@ public sealed partial class PipeApiServer : IDisposable
     /// <summary>Wires the Secretary's writable standing-instruction store (Phase 2) — same role as _standingInstructions for the RO store. Falls back to _secretary.StandingInstructions for existing callers that only call SetSecretary.</summary>
     public void SetStandingInstructionStore(SecretaryStandingInstructionStore s) => _standingInstructions = s;
 
-    /// <summary>Wires the mesh handshake's 8-digit pairing-code minter (Mesh group 12) only when the mesh link is connected (null otherwise) — MainWindow passes (link is MeshLinkClient c) ? c.BeginPairing : null. Null-safe: HandleMachinePairingCode reports that pairing is not available, matching the other opt-in services' NotConfigured paths.</summary>
+    /// <summary>Wires the mesh handshake's 8-digit pairing-code minter (Mesh group 12) only when the mesh client is up (null otherwise) — the desktop's start passes its MachineEnrollmentService.MintForAnotherMachineAsync. Null-safe: HandleMachinePairingCode reports that pairing is not available, matching the other opt-in services' NotConfigured paths.</summary>
     public void SetPairingCodeMinter(Func<CancellationToken, Task<(bool Ok, string Code, string? Error, bool Held)>>? minter) => _pairingCodeMinter = minter;
 
     /// <summary>Wires mesh-pipe frames for mesh_call (Mesh group 4): local command dispatch plus this endpoint's state-specific link view.</summary>

@@ -141,9 +141,9 @@ public class SecretaryService : IDisposable
     }
 
     /// <summary>
-    /// Host composition (<c>Program.cs</c>) wires the background finding-materializer here AFTER this
-    /// service is constructed — the monitor needs <see cref="ReplyProfileService"/> and
-    /// <see cref="NotesTaskService"/>, which are built after the secretary. Null stays the default so
+    /// Host composition (the desktop's <c>App.WireServices</c>) wires the background finding-materializer
+    /// here AFTER this service is constructed — the monitor delivers through the team notifier, which
+    /// is built after the secretary. Null stays the default so
     /// every pre-existing test (store/cursor/journal surface) is unaffected.
     /// </summary>
     public void SetDeferredCommitmentMonitor(DeferredCommitmentMonitor? monitor)

@@ -216,4 +216,30 @@ public sealed class PipeApiServerTests : IDisposable
         var messages = (await Call("mail.list")).GetProperty("messages");
         Assert.Equal("Hi", messages[0].GetProperty("subject").GetString());
     }
+
+    [Fact]
+    public async Task RolesList_ShowsTheNodeBreakerOfTheRolesCognit_AsTheDesktopWiresIt()
+    {
+        var settings = new AppSettings
+        {
+            OpenAiProviders = [new OpenAiProvider { Id = "lan", MachineId = "node-1", DefaultModelId = "m" }],
+            Cognits = [new Cognit { Id = "c1", ProviderId = "lan", ModelId = "m" }],
+            RoleAssignments = [new RoleAssignment { Role = "developer", CognitId = "c1" }],
+        };
+        var cognits = new CognitRegistry(null!, settings, new ImmediateUiDispatcher());
+        var providers = new OpenAiProviderRegistry(null!, settings);
+        using var openAi = new OpenAiCompatibleService(null!, testMode: true);
+        using var ollama = new OllamaService();
+        // As MainWindow joins the pipe to the LLM stack.
+        _server.SetCognitRegistry(cognits);
+        _server.SetLlmRoleRouter(new LlmRoleRouter(openAi, cognits, providers, ollama, new RolePromptService()));
+        _server.SetRoleBreakerState(RoleRoutingRows.BreakerSeam(cognits, providers, openAi));
+        openAi.ReportNodeBudgetOverrun("node-1");
+        openAi.ReportNodeBudgetOverrun("node-1");
+
+        var rows = (await Call("roles.list")).GetProperty("roles").EnumerateArray().ToList();
+
+        Assert.True(rows.Single(r => r.GetProperty("Role").GetString() == "developer").GetProperty("BreakerOpen").GetBoolean());
+        Assert.False(rows.Single(r => r.GetProperty("Role").GetString() == "reviewer").GetProperty("BreakerOpen").GetBoolean());
+    }
 }
