@@ -3,6 +3,7 @@ using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using QuaraLia.Core.Services.Tools;
+using QuaraLia.Infrastructure;
 using QuaraLia.Services;
 using QuaraLia.Services.Executor;
 using QuaraLia.ViewModels;
@@ -44,7 +45,7 @@ public partial class App
         var providers = new OpenAiProviderRegistry(settingsService, settings);
         var cognits = new CognitRegistry(settingsService, settings, ui);
         var tokenStats = Own(new TokenUsageStatsService { AccountEmailProvider = () => usageService.ActiveEmail, MachineIdProvider = () => tabHost.MeshClient?.SelfMachineId });
-        _cognitActivityTracker = new CognitActivityTracker();
+        _cognitActivityTracker = new CognitActivityTracker { MachineNameResolver = machineId => tabHost.MeshClient?.Machines.FirstOrDefault(m => m.MachineId == machineId)?.Descriptor };
         var router = new LlmRoleRouter(openAi, cognits, providers, ollama, new RolePromptService(), new CognitCallLedger(), tokenStats, _cognitActivityTracker);
         tabHost.OllamaService = ollama;
         tabHost.OpenAiCompatibleService = openAi;
@@ -225,11 +226,9 @@ public partial class App
         _leakWatchdog?.Stop();
         try { _standingScheduler?.StopAsync().Wait(TimeSpan.FromSeconds(3)); }
         catch (Exception ex) { WriteStartupLog($"Standing-instruction scheduler stop failed: {ex.Message}"); }
+        // Each dispose is timed and logged; one that throws doesn't stop the rest.
         for (int i = _ownedServices.Count - 1; i >= 0; i--)
-        {
-            try { _ownedServices[i].Dispose(); }
-            catch (Exception ex) { WriteStartupLog($"Service dispose failed: {ex.Message}"); }
-        }
+            ShutdownTiming.Time("SHUTDOWN", _ownedServices[i].GetType().Name, _ownedServices[i].Dispose);
         _ownedServices.Clear();
     }
 }

@@ -177,6 +177,10 @@ public partial class App : IAppLifetime
         // mints a code for another machine through it.
         _machineEnrollment = new MachineEnrollmentService(_headlessController, cloudAuth);
         if (QuaraLia.MainWindow.MeshClient != null) tabHost.PipeApiServer?.SetPairingCodeMinter(_machineEnrollment.MintForAnotherMachineAsync);
+        // A sign-in change re-enrolls this machine: a connected daemon restarts onto the new enrollment, a failure is shown.
+        cloudAuth.AuthStateChanged += () => _ = _machineEnrollment.HandleAuthChangedAsync(
+            () => _headlessController.State == HeadlessRuntimeState.Connected, _ => _headlessController.RestartAsync(),
+            detail => ui.Post(() => MessageBox.Show(detail, "QuaraLia", MessageBoxButton.OK, MessageBoxImage.Warning)), CancellationToken.None);
         if (_settings.UseHeadlessControlPlane)
             _ = _headlessController.EnsureStartedAsync();
         // The logon task that starts the daemon: registered on the beta channel with the control
