@@ -432,7 +432,12 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
 
     public void ExecuteDismissSubChatItem(SubChatItemViewModel item)
     {
-        if (item.IsRunning) item.RequestCancel();
+        if (item.IsRunning)
+        {
+            item.RequestCancel();
+            // A cancelled session does not self-terminate: a non-review one is interrupted and destroyed.
+            if (!item.IsReview) { item.Interrupt(null); item.StopSession(); }
+        }
         if (!SubChatItems.Remove(item)) return;
         OnPropertyChanged(nameof(HasActiveSubChats));
         SubChatItemRemoved?.Invoke(item);
