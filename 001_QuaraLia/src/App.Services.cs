@@ -184,6 +184,9 @@ public partial class App
         _leakWatchdog.Configure(settings);
         _leakWatchdog.Start();
         tabHost.ResourceLeakWatchdog = _leakWatchdog;
+        // The experience library's daily exchange with the cloud over the registered projects (a tick skips while signed out).
+        Own(new ExperienceSyncService(cloudAuth, settingsService, ui, () => tabHost.ActiveTab?.WorkingDirectory,
+            () => projectRegistry.Projects.Select(p => p.Path))).StartAutoSync();
 
         // Session activity pushes the open chat to the cloud (debounced); a full reconcile runs
         // the whole chat history. Nothing is sent while cloud sync is off in the settings.
