@@ -33,6 +33,8 @@ public class TeamViewModel : ViewModelBase, IDisposable
         _backlog.OnChanged += OnBacklogChanged;
         _backlog.OnExternalChange += OnBacklogChanged;
         if (dispatcher != null) dispatcher.OnStateChanged += OnDispatcherStateChanged;
+        // A project starting or stopping while the aggregate state stays the same raises only the per-project event.
+        if (dispatcher != null) dispatcher.OnProjectStateChanged += OnDispatcherProjectStateChanged;
         SendToExecutorCommand = new RelayCommand(() => SendToExecutor(hardInterrupt: false), CanSendToExecutor);
         InterruptExecutorCommand = new RelayCommand(() => SendToExecutor(hardInterrupt: true), CanSendToExecutor);
     }
@@ -172,6 +174,7 @@ public class TeamViewModel : ViewModelBase, IDisposable
     private void OnBacklogChanged() => OnUi(Refresh);
 
     private void OnDispatcherStateChanged(OrchestratorState state) => OnUi(() => HasActiveSession = RunningFeatureId() != null);
+    private void OnDispatcherProjectStateChanged(string projectPath, OrchestratorState state) => OnDispatcherStateChanged(state);
 
     private static void OnUi(Action action)
     {
@@ -185,5 +188,6 @@ public class TeamViewModel : ViewModelBase, IDisposable
         _backlog.OnChanged -= OnBacklogChanged;
         _backlog.OnExternalChange -= OnBacklogChanged;
         if (ObserverDispatcher != null) ObserverDispatcher.OnStateChanged -= OnDispatcherStateChanged;
+        if (ObserverDispatcher != null) ObserverDispatcher.OnProjectStateChanged -= OnDispatcherProjectStateChanged;
     }
 }
