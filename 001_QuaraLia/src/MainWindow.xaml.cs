@@ -405,9 +405,28 @@ public partial class MainWindow : Window
             }) { Owner = this }.ShowDialog();
     }
 
+    /// <summary>
+    /// Opens the active chat's brief with the shared brief services and the secretary tab; while the
+    /// window is open, the chat's ended turns count as new messages for it.
+    /// </summary>
     private void ChatBrief_Click(object sender, RoutedEventArgs e)
-        => ShowInWindow("Chat brief", new ChatBriefPanel(),
-            new ChatBriefPanelViewModel(() => _tabHost.ActiveTab?.ActiveChatSession?.CurrentChatId));
+    {
+        Func<string?> chatId = () => _tabHost.ActiveTab?.ActiveChatSession?.CurrentChatId;
+        var brief = new ChatBriefPanelViewModel(chatId);
+        if (_tabHost is { ChatBriefStorage: { } storage, ChatBrief: { } service })
+            brief.WireServices(storage, service, _chatHistory, _settingsService, _settings, _tabHost.SecretaryColdCatchUp,
+                _tabHost.StandingInstructionStore is { } store ? new SecretaryTabViewModel(chatId, store, () => _settings.SecretaryStandingInstructionsEnabled) : null);
+        var session = _tabHost.ActiveTab?.ActiveChatSession;
+        Action<ChatSessionViewModel> turnEnded = _ => brief.OnNewMessagesAvailable();
+        if (session != null) session.TurnEnded += turnEnded;
+        brief.SubscribeToStorageChanges();
+        ShowInWindow("Chat brief", new ChatBriefPanel(), brief).Closed += (_, _) =>
+        {
+            brief.UnsubscribeFromStorageChanges();
+            if (session != null) session.TurnEnded -= turnEnded;
+        };
+        brief.OnActivated();
+    }
 
     private void Archive_Click(object sender, RoutedEventArgs e)
     {
