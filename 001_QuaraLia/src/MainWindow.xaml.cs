@@ -527,7 +527,7 @@ public partial class MainWindow : Window
 
     private void JsonValidator_Click(object sender, RoutedEventArgs e) => ShowOwned(new JsonValidatorWindow(new JsonValidationService()));
 
-    private void SecretVault_Click(object sender, RoutedEventArgs e) => new SecretVaultDialog(_vault) { Owner = this }.ShowDialog();
+    private void SecretVault_Click(object sender, RoutedEventArgs e) => new SecretVaultDialog(_vault) { Owner = this, AuditService = new SecretVaultAuditService() }.ShowDialog();
 
     private void StoreHygiene_Click(object sender, RoutedEventArgs e) => ShowOwned(new StoreHygieneWindow(_chatHistory));
 
@@ -547,7 +547,7 @@ public partial class MainWindow : Window
 
     private void Machines_Click(object sender, RoutedEventArgs e)
     {
-        if (MeshClient is { } mesh) ShowOwned(new ProfileMachinesWindow(mesh, settings: _settings, settingsService: _settingsService));
+        if (MeshClient is { } mesh) ShowOwned(new ProfileMachinesWindow(mesh, settings: _settings, settingsService: _settingsService, acknowledgedMachines: new AcknowledgedMachinesStore()));
         else MessageBox.Show(this, "The local daemon is not connected.", "Machines", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 

@@ -38,7 +38,8 @@ public class MainViewModel : ViewModelBase, IDisposable
         AppSettings settings, GitService gitService, FileIndexService fileIndexService, ChatHistoryService chatHistoryService,
         SubChatHistoryService subChatHistoryService, DraftStorageService draftStorageService, ProjectRegistryService projectRegistry,
         ContextSnapshotService contextSnapshotService, UsageService usageService, BacklogService backlogService,
-        TeamNotesService teamNotesService, TeamOrchestratorService hostDispatcher, DevKbService? devKbService)
+        TeamNotesService teamNotesService, TeamOrchestratorService hostDispatcher, DevKbService? devKbService,
+        SubChatService? subChatService = null)
     {
         _firstCli = cli;
         _settingsService = settingsService;
@@ -61,6 +62,7 @@ public class MainViewModel : ViewModelBase, IDisposable
             ProjectRegistry = projectRegistry,
             ContextSnapshot = contextSnapshotService,
             DevKb = devKbService,
+            SubChat = subChatService,
         };
         Archive = new ArchiveViewModel(chatHistoryService, this);
         Notepad = new NotepadViewModel(new NotepadFileStore());

@@ -1066,7 +1066,7 @@ namespace QuaraLia.ViewModels
         /// spawn gate; built with the dispatcher, handed to every tab, disposed with the host.
         /// </summary>
         internal Services.Orchestration.OrchestrationHubService OrchestrationHub { get; }
-        /// <summary>The ad-hoc sub-chats registry the hub reads.</summary>
+        /// <summary>The ad-hoc sub-chats registry the hub reads; every tab's chat services start sub-chats on it.</summary>
         internal SubChatService SubChats { get; } = new();
 
         private SecretaryDashboardViewModel? _secretaryDashboard;
@@ -3219,7 +3219,7 @@ namespace QuaraLia.ViewModels
             }
             // Every tab gets the same _hostDispatcher. The tab does not own it; DisposeAll
             // disposes it once.
-            var tab = new MainViewModel(cli, _notificationService, _settingsService, _settings, _gitService, _fileIndexService, _chatHistoryService, _subChatHistoryService, _draftStorageService, _projectRegistry, _contextSnapshotService, _usageService, _backlogService, _teamNotesService, _hostDispatcher, _devKbService)
+            var tab = new MainViewModel(cli, _notificationService, _settingsService, _settings, _gitService, _fileIndexService, _chatHistoryService, _subChatHistoryService, _draftStorageService, _projectRegistry, _contextSnapshotService, _usageService, _backlogService, _teamNotesService, _hostDispatcher, _devKbService, SubChats)
             {
                 RelayClient = RelayClient,
                 KnowledgeBase = KnowledgeBase,
