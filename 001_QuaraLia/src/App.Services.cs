@@ -148,6 +148,8 @@ public partial class App
         teamNotifier.SetLimitHoldGate(() => limitState.State != LimitState.Ok);
         teamNotifier.Load();
         tabHost.TeamNotifier = teamNotifier;
+        // The daily check of the user's own feedback reports: one shipped since the last poll is announced through the team notifier.
+        Own(new FeedbackInboxPoller(new FeedbackReportService(cloudAuth), teamNotifier, settingsService, settings, ui, timerFactory: timers)).Start();
         limitState.OnLimitStateChanged += state => { if (state == LimitState.Ok) { subChatNotifier.FlushLimitHeld(); teamNotifier.FlushLimitHeld(); } };
         // A chat that becomes active gets the notices queued for it.
         tabHost.OnActiveChatSessionChangedCallback = chatId => { subChatNotifier.FlushPendingForChat(chatId); teamNotifier.FlushPendingForChat(chatId); };

@@ -61,6 +61,8 @@ public class MainViewModel : ViewModelBase, IDisposable
             ProjectRegistry = projectRegistry,
             ContextSnapshot = contextSnapshotService,
             DevKb = devKbService,
+            // This tab's model failover (probing models with a tool-free turn); the tab host hands the first one to the dispatcher.
+            ModelFailover = new ModelFailoverService(cli.ProbeModelAsync),
         };
         Archive = new ArchiveViewModel(chatHistoryService, this);
         Notepad = new NotepadViewModel(new NotepadFileStore());
