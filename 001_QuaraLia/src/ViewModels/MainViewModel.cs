@@ -63,6 +63,8 @@ public class MainViewModel : ViewModelBase, IDisposable
             ContextSnapshot = contextSnapshotService,
             DevKb = devKbService,
             SubChat = subChatService,
+            // This tab's model failover (probing models with a tool-free turn); the tab host hands the first one to the dispatcher.
+            ModelFailover = new ModelFailoverService(cli.ProbeModelAsync),
         };
         Archive = new ArchiveViewModel(chatHistoryService, this);
         Notepad = new NotepadViewModel(new NotepadFileStore());
