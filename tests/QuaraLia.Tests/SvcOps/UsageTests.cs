@@ -122,7 +122,7 @@ public sealed class UsageTests : IDisposable
         double session = 0, weekly = 0;
         var sessionReset = new DateTime(2026, 2, 1, 5, 0, 0, DateTimeKind.Utc);
         var weeklyReset = new DateTime(2026, 2, 7, 0, 0, 0, DateTimeKind.Utc);
-        var usage = new UsageService(new InlineUi(), new ManualPeriodicTimerFactory(), () => "token",
+        var usage = new UsageService(new ImmediateUiDispatcher(), new ManualPeriodicTimerFactory(), () => "token",
             (_, snap) =>
             {
                 snap.SessionUtilization = session;
@@ -219,17 +219,6 @@ public sealed class UsageTests : IDisposable
         Assert.False(store.Exists(chat));
     }
 
-    private sealed class InlineUi : IUiDispatcher
-    {
-        public void Post(Action action) => action();
-        public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
-        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
-        public void Invoke(Action action) => action();
-        public T Invoke<T>(Func<T> func) => func();
-        public bool TryInvoke(Action action, TimeSpan timeout) { action(); return true; }
-        public bool CheckAccess() => true;
-        public bool IsAvailable => true;
-    }
 
     private sealed class FakeUsage : IUsageReadModel
     {

@@ -17,7 +17,7 @@ public class TeamNotifierHooksTests : IDisposable
     public TeamNotifierHooksTests()
     {
         _backlog = new BacklogService(Path.Combine(_dir, "team"));
-        _notifier = new TeamCompletionNotifierService(_backlog, new InlineUi()) { PersistPathOverride = Path.Combine(_dir, "pending.json") };
+        _notifier = new TeamCompletionNotifierService(_backlog, new ImmediateUiDispatcher()) { PersistPathOverride = Path.Combine(_dir, "pending.json") };
     }
 
     public void Dispose()
@@ -27,17 +27,6 @@ public class TeamNotifierHooksTests : IDisposable
         try { Directory.Delete(_dir, true); } catch { }
     }
 
-    private sealed class InlineUi : IUiDispatcher
-    {
-        public void Post(Action action) => action();
-        public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
-        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
-        public void Invoke(Action action) => action();
-        public T Invoke<T>(Func<T> func) => func();
-        public bool TryInvoke(Action action, TimeSpan timeout) { action(); return true; }
-        public bool CheckAccess() => true;
-        public bool IsAvailable => true;
-    }
 
     private sealed class Target : IChatNotificationTarget
     {
