@@ -167,10 +167,18 @@ internal static partial class Program
         var providers = new OpenAiProviderRegistry(llmSettingsService, llmSettings);
         var cognits = new CognitRegistry(llmSettingsService, llmSettings, new ImmediateUiDispatcher());
         var llmRouter = new LlmRoleRouter(openAi, cognits, providers, ollama, new RolePromptService(), tokenStats: tokenStats);
-        InProcessCliBackendFactory.CognitExecutorProvider = () => new CognitExecutorDeps(cognits, providers, openAi,
-            _ => DefaultToolset.Create(), SettingsService.GetCognitExecutorMaxIterations(llmSettings), llmRouter,
-            async (prompt, system, ct) => await new ClaudeCliService { ClaudeExePath = claudeExePath }
-                .RunOneShotAsync(prompt, system, ct).ConfigureAwait(false) ?? "");
+        // Edits of settings.json reach these registries while the daemon runs: the watcher, and a fresh read before each turn.
+        using var routingReloader = new LiveRoutingReloader(llmSettingsService, cognits, providers, vault, llmSettings);
+        routingReloader.LogRouteInEffect();
+        routingReloader.StartWatching();
+        InProcessCliBackendFactory.CognitExecutorProvider = () =>
+        {
+            routingReloader.EnsureFreshForTurn();
+            return new CognitExecutorDeps(cognits, providers, openAi,
+                _ => DefaultToolset.Create(), routingReloader.CurrentMaxIterations, llmRouter,
+                async (prompt, system, ct) => await new ClaudeCliService { ClaudeExePath = claudeExePath }
+                    .RunOneShotAsync(prompt, system, ct).ConfigureAwait(false) ?? "");
+        };
 
         // The team pipeline runs only on a node with TeamPipelineEnabled that holds the machine
         // pipeline lock; elsewhere the team.* methods that need it answer METHOD_UNAVAILABLE.

@@ -6,11 +6,11 @@ using QuaraLia.Core.Services.Tools;
 namespace QuaraLia.Tests.Headless;
 
 /// <summary>The cognit executor deps as the daemon's Main sets them: a Cognit on the developer role
-/// runs the daemon's dev turn.</summary>
+/// runs the daemon's dev turn, and an edit of settings.json reaches the next turn.</summary>
 public sealed class DaemonCognitExecutorTests
 {
     [Fact]
-    public void DeveloperRoleOnACognit_DaemonDevTurnRunsOnTheCognitExecutor()
+    public void DeveloperRoleOnACognit_DaemonDevTurnRunsOnTheCognitExecutor_UntilSettingsJsonUnassignsIt()
     {
         var dir = Directory.CreateTempSubdirectory("quaralia-cognit-").FullName;
         try
@@ -33,11 +33,22 @@ public sealed class DaemonCognitExecutorTests
             var providers = new OpenAiProviderRegistry(settingsService, settings);
             var cognits = new CognitRegistry(settingsService, settings, new ImmediateUiDispatcher());
             var router = new LlmRoleRouter(openAi, cognits, providers, ollama, new RolePromptService());
-            InProcessCliBackendFactory.CognitExecutorProvider = () => new CognitExecutorDeps(cognits, providers, openAi,
-                _ => DefaultToolset.Create(), SettingsService.GetCognitExecutorMaxIterations(settings), router);
+            using var reloader = new LiveRoutingReloader(settingsService, cognits, providers, vault, settings);
+            InProcessCliBackendFactory.CognitExecutorProvider = () =>
+            {
+                reloader.EnsureFreshForTurn();
+                return new CognitExecutorDeps(cognits, providers, openAi, _ => DefaultToolset.Create(), reloader.CurrentMaxIterations, router);
+            };
 
             using var backend = InProcessCliBackendFactory.CreateDaemonDevBackend("claude", dir, "dev", "m", AuditKind.Feature);
             Assert.IsType<OpenAiCliBackend>(backend);
+
+            // The role unassigned in settings.json while the daemon runs: the next dev turn no longer runs on the Cognit.
+            var edited = settingsService.Load();
+            edited.RoleAssignments = [];
+            settingsService.Save(edited);
+            using var next = InProcessCliBackendFactory.CreateDaemonDevBackend("claude", dir, "dev", "m", AuditKind.Feature);
+            Assert.IsNotType<OpenAiCliBackend>(next);
         }
         finally
         {
