@@ -46,7 +46,12 @@ public partial class App
         var cognits = new CognitRegistry(settingsService, settings, ui);
         var tokenStats = Own(new TokenUsageStatsService { AccountEmailProvider = () => usageService.ActiveEmail, MachineIdProvider = () => tabHost.MeshClient?.SelfMachineId });
         _cognitActivityTracker = new CognitActivityTracker { MachineNameResolver = machineId => tabHost.MeshClient?.Machines.FirstOrDefault(m => m.MachineId == machineId)?.Descriptor };
-        var router = new LlmRoleRouter(openAi, cognits, providers, ollama, new RolePromptService(), new CognitCallLedger(), tokenStats, _cognitActivityTracker);
+        // The router's Cognit call ledger also feeds the learned mesh-node budgets and takes their late answers.
+        var cognitLedger = new CognitCallLedger();
+        var ledgerDurations = new CognitLedgerDurationSource(cognitLedger);
+        RoleBudgets.LearnedBudgetProvider = new AdaptiveRoleBudget(ledgerDurations).LearnedBudget;
+        RoleBudgets.LateAnswerSink = ledgerDurations.Record;
+        var router = new LlmRoleRouter(openAi, cognits, providers, ollama, new RolePromptService(), cognitLedger, tokenStats, _cognitActivityTracker);
         tabHost.OllamaService = ollama;
         tabHost.OpenAiCompatibleService = openAi;
         tabHost.ProviderRegistry = providers;

@@ -92,7 +92,7 @@ internal static partial class Program
         var (token, firstRun) = pairing.GetOrCreate();
 
         var cloudAuth = new CloudAuthService();
-        HeadlessDiagnosticsWiring.Wire(() => cloudAuth.UserEmail);
+        HeadlessDiagnosticsWiring.Wire(new ActiveAccountEmailReader().Read);
 
         var router = new MeshRouter();
         var hub = new MeshEventHub();
