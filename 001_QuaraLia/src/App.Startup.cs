@@ -189,6 +189,8 @@ public partial class App : IAppLifetime
         _ = HeadlessDaemonTaskGate.ShouldRegister(updateService.UpdateChannel, _settings.UseHeadlessControlPlane)
             ? _headlessTaskRegistrar.EnsureRegisteredAsync(CancellationToken.None)
             : _headlessTaskRegistrar.UnregisterAsync(CancellationToken.None);
+        // The Firefox native-messaging bridge (launcher, manifest, registry value) is healed on each launch; a failure is only logged.
+        new NativeMessagingHostRegistrar().EnsureRegistered();
 
         // Other machines' activity, for the activity chip, polled only while the window is shown
         // and not minimised.

@@ -140,13 +140,18 @@ public partial class MainWindow : Window
         _pipeApi.SetStorageCommands(new StorageCommands(new StorageCloudClient(_cloudAuth, _tabHost.S3MediaClient!), materializeMedia));
         _tabHost.PipeApiServer = _pipeApi;
 
+        // Where a notice or a fire with no open chat goes: its creator chat while it exists, else the
+        // general chat of its project, of the active tab's project, or the global one.
+        var targetResolver = new SystemMessageTargetResolver(_tabHost.GeneralChat!, _chatHistory.Exists, () => _tabHost.ActiveTab?.ProjectPath);
+        subChatNotifier.SetTargetResolver(targetResolver); _tabHost.TeamNotifier!.SetTargetResolver(targetResolver);
+
         // The schedules (alarms, Send later), fired through the tabs' chats and handed, before the
         // first tab exists, to the host, the pipe API and the activity fold. A wait for the usage
         // limits holds while the active account is rate limited.
         _schedules = new ScheduleService(unmetConditions: (entry, _) =>
             entry.WaitForLimitRecovery && _tabHost.ActiveTab?.SharedChatServices?.Usage?.IsRateLimited == true ? ["usage limits"] : []);
         _schedules.Start(new ScheduleFireHandler(_schedules, ui, new DispatcherPeriodicTimerFactory(),
-            chatId => _tabHost.Tabs.SelectMany(t => t.ChatSessions).FirstOrDefault(s => s.OwnsChatId(chatId)), () => _tabHost));
+            chatId => _tabHost.Tabs.SelectMany(t => t.ChatSessions).FirstOrDefault(s => s.OwnsChatId(chatId)), () => _tabHost, targetResolver));
         _tabHost.ScheduleService = _schedules;
         _pipeApi.SetScheduleService(_schedules);
         _tabHost.ActivityAggregator.SetScheduleService(_schedules);
@@ -157,6 +162,14 @@ public partial class MainWindow : Window
         _tabHost.RelayClient = _relayClient;
         // Chat sharing through the cloud (File > Share chat).
         _tabHost.ChatShare = new ChatShareCloudClient(_cloudAuth);
+        // Guest links, built after chat share; while signed in, the intake pump brings each guest's
+        // new question into the link's chat through the sub-chat notifier.
+        _tabHost.GuestLinks = new GuestLinkCloudClient(_cloudAuth);
+        var guestIntake = new GuestIntakePump(new GuestLinkCloudClientGateway(_tabHost.GuestLinks), () => DateTime.UtcNow,
+            q => subChatNotifier.NotifyGuestQuestion(q.ChatId, q.GuestName ?? "", q.LinkTitle ?? "", q.Seq, q.Text),
+            isOwnerSignedIn: () => _cloudAuth.IsAuthenticated);
+        guestIntake.Start();
+        Closed += (_, _) => _ = guestIntake.DisposeAsync();
 
         // The machine mesh (other machines of the user), once this machine is enrolled and signed in.
         var enrollment = Core.Mesh.RelayEnrollment.LoadOrNull(HeadlessLifecycleManager.MeshDir);

@@ -235,6 +235,9 @@ internal static partial class Program
 
         using var browser = new MeshBrowserService();
         browser.Register(router);
+        // On macOS the Firefox native-messaging bridge's manifest is healed on each start (the desktop does it on Windows).
+        NativeMessagingHostRegistrar.RegisterAtStartupIfMac(OperatingSystem.IsMacOS(), new NativeMessagingHostRegistrar().EnsureRegistered,
+            message => CoreDiagnostics.Log("NATIVE_HOST", message));
 
         Func<Guid, CancellationToken, Task<string>> materializeMedia = async (mediaId, ct) =>
             await mediaCache.GetOrDownloadAsync(mediaId, ct: ct).ConfigureAwait(false)
