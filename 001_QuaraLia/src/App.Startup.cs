@@ -43,6 +43,8 @@ public partial class App : IAppLifetime
         }
         _confirmedPrimary = true;
         WriteNonTerminalMark(m => m.MarkStarting());
+        // Core's diagnostics go to the desktop's log.
+        Core.CoreDiagnostics.Sink = DiagnosticLogger.Log;
 
         _splash = new SplashController();
         _splash.Show();
