@@ -30,6 +30,8 @@ public partial class App
         GitService gitService, NotificationService notificationService)
     {
         T Own<T>(T service) where T : IDisposable { _ownedServices.Add(service); return service; }
+        // Relative file links in rendered messages open against the active chat's folder.
+        MarkdownFlowDocumentRenderer.WorkingDirectoryProvider = () => tabHost.ActiveTab?.WorkingDirectory ?? "";
         // One-shot Claude turns for the router's fallbacks, read against the CLI path current at call time.
         Func<string, string, CancellationToken, Task<string>> claudeOneShot = async (prompt, system, ct) =>
             await new ClaudeCliService { ClaudeExePath = tabHost.ClaudeExePath }.RunOneShotAsync(prompt, system, ct) ?? "";
