@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
@@ -13,20 +11,9 @@ public class MeshLlmNodeLinkTests
     [Fact]
     public async Task NodeChat_ReachesTheNodesModelWithTheCallersTokenBudget()
     {
-        var port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var serve = Task.Run(async () =>
-        {
-            var ctx = await listener.GetContextAsync();
-            var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
-            var reply = Encoding.UTF8.GetBytes("""{"choices":[{"message":{"role":"assistant","content":"ok"},"finish_reason":"stop"}]}""");
-            ctx.Response.ContentType = "application/json";
-            await ctx.Response.OutputStream.WriteAsync(reply);
-            ctx.Response.Close();
-            return body;
-        });
+        var (listener, port) = StartListener();
+        using var _ = listener;
+        var serve = ServeJsonOnce(listener, _ => """{"choices":[{"message":{"role":"assistant","content":"ok"},"finish_reason":"stop"}]}""");
         var router = new MeshRouter();
         new MeshLlmService(new MeshLlmOptions { BaseUrl = $"http://127.0.0.1:{port}/v1", AllowPrivateNetwork = true }).Register(router);
         var link = new MeshLlmNodeLink(new RouterChannel(router));

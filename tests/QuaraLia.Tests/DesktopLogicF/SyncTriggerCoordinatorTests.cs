@@ -1,26 +1,17 @@
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Services;
+using QuaraLia.Tests.DesktopWatch;
 
 namespace QuaraLia.Tests.DesktopLogicF;
 
 /// <summary>The sync coordinator App.Services builds for the tab host: chat activity debounced into one push.</summary>
 public class SyncTriggerCoordinatorTests
 {
-    private sealed class ManualTimer : IPeriodicTimer, IPeriodicTimerFactory
-    {
-        public TimeSpan Interval { get; set; }
-        public bool IsEnabled { get; private set; }
-        public event Action? Tick;
-        public void Start() => IsEnabled = true;
-        public void Stop() => IsEnabled = false;
-        public void Fire() { if (IsEnabled) Tick?.Invoke(); }
-        public IPeriodicTimer Create(TimeSpan interval) { Interval = interval; return this; }
-    }
-
-    private readonly ManualTimer _timer = new();
+    private readonly WatchServicesTests.ManualTimers _timers = new();
+    private WatchServicesTests.ManualTimer Timer => _timers.Last;
     private readonly List<string> _calls = [];
 
-    private SyncTriggerCoordinator Build(Func<string, Task>? fullReconcile = null) => new(_timer,
+    private SyncTriggerCoordinator Build(Func<string, Task>? fullReconcile = null) => new(_timers,
         id => { _calls.Add("push " + id); return Task.CompletedTask; },
         fullReconcile ?? (r => { _calls.Add("full " + r); return Task.CompletedTask; }),
         () => { _calls.Add("presence"); return Task.CompletedTask; });
@@ -32,10 +23,10 @@ public class SyncTriggerCoordinatorTests
 
         sync.NotifyActiveChatActivity("a");
         sync.NotifyActiveChatActivity("b");
-        _timer.Fire();
-        _timer.Fire();
+        Timer.Fire();
+        Timer.Fire();
 
-        Assert.Equal(TimeSpan.FromSeconds(4), _timer.Interval);
+        Assert.Equal(TimeSpan.FromSeconds(4), Timer.Interval);
         Assert.Equal(new[] { "push b", "presence" }, _calls);
     }
 
@@ -58,7 +49,7 @@ public class SyncTriggerCoordinatorTests
         sync.NotifyActiveChatActivity("a");
         sync.RequestFullReconcile("x");
 
-        Assert.False(_timer.IsEnabled);
+        Assert.False(Timer.IsEnabled);
         Assert.Empty(_calls);
     }
 }

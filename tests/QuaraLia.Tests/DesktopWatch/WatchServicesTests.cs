@@ -93,13 +93,13 @@ public class WatchServicesTests
         }
     }
 
-    private sealed class ManualTimers : IPeriodicTimerFactory
+    internal sealed class ManualTimers : IPeriodicTimerFactory
     {
         public ManualTimer Last { get; private set; } = null!;
         public IPeriodicTimer Create(TimeSpan interval) => Last = new ManualTimer { Interval = interval };
     }
 
-    private sealed class ManualTimer : IPeriodicTimer
+    internal sealed class ManualTimer : IPeriodicTimer
     {
         public TimeSpan Interval { get; set; }
         public bool IsEnabled { get; private set; }

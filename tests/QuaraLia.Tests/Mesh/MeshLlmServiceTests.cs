@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using QuaraLia.Core.Mesh;
 using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
@@ -10,19 +8,10 @@ public class MeshLlmServiceTests
     [Fact]
     public async Task LlmModels_RelaysTheNodeLocalEndpointsModelList()
     {
-        var port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var serve = Task.Run(async () =>
-        {
-            var ctx = await listener.GetContextAsync();
-            var body = Encoding.UTF8.GetBytes(ctx.Request.Url!.AbsolutePath == "/v1/models"
-                ? """{"object":"list","data":[{"id":"qwen3:8b","object":"model"}]}""" : "{}");
-            ctx.Response.ContentType = "application/json";
-            await ctx.Response.OutputStream.WriteAsync(body);
-            ctx.Response.Close();
-        });
+        var (listener, port) = StartListener();
+        using var _ = listener;
+        var serve = ServeJsonOnce(listener, path => path == "/v1/models"
+            ? """{"object":"list","data":[{"id":"qwen3:8b","object":"model"}]}""" : "{}");
         var router = new MeshRouter();
         new MeshLlmService(new MeshLlmOptions { BaseUrl = $"http://127.0.0.1:{port}/v1", AllowPrivateNetwork = true }).Register(router);
 

@@ -49,6 +49,38 @@ public class MeshRouterTests
         return port;
     }
 
+    /// <summary>A loopback listener on a free port; retried, since another process may take the port first.</summary>
+    internal static (System.Net.HttpListener Listener, int Port) StartListener()
+    {
+        for (int attempt = 0; ; attempt++)
+        {
+            var port = FreePort();
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            try
+            {
+                listener.Start();
+                return (listener, port);
+            }
+            catch (System.Net.HttpListenerException) when (attempt < 5)
+            {
+                listener.Close();
+            }
+        }
+    }
+
+    /// <summary>Answers the listener's next request with the JSON <paramref name="reply"/> gives for its path; returns the request body.</summary>
+    internal static Task<string> ServeJsonOnce(System.Net.HttpListener listener, Func<string, string> reply) => Task.Run(async () =>
+    {
+        var ctx = await listener.GetContextAsync();
+        var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+        var bytes = System.Text.Encoding.UTF8.GetBytes(reply(ctx.Request.Url!.AbsolutePath));
+        ctx.Response.ContentType = "application/json";
+        await ctx.Response.OutputStream.WriteAsync(bytes);
+        ctx.Response.Close();
+        return body;
+    });
+
     /// <summary>
     /// The central mesh channel from machine "me" to one online node, "node", whose router answers;
     /// the result comes back through JSON as a client reads it off the wire.

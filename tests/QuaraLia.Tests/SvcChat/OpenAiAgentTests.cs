@@ -5,6 +5,8 @@ using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using QuaraLia.Core.Services.Tools;
 
+using static QuaraLia.Tests.Mesh.MeshRouterTests;
+
 namespace QuaraLia.Tests.SvcChat;
 
 public class OpenAiAgentTests
@@ -110,29 +112,6 @@ public class OpenAiAgentTests
         {
             listener.Stop();
             Directory.Delete(dir, true);
-        }
-    }
-
-    /// <summary>A loopback listener on a free port; retried, since another process may take the port first.</summary>
-    private static (HttpListener Listener, int Port) StartListener()
-    {
-        for (int attempt = 0; ; attempt++)
-        {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            try
-            {
-                listener.Start();
-                return (listener, port);
-            }
-            catch (HttpListenerException) when (attempt < 5)
-            {
-                listener.Close();
-            }
         }
     }
 }

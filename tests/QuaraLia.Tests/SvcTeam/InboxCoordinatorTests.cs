@@ -21,7 +21,7 @@ public sealed class InboxCoordinatorTests : IDisposable
         var open = backlog.AddFeature("/work/proj", "keep going", "chat-1");
         backlog.MarkFeatureStatus(done.Id, FeatureStatus.Done);
         backlog.MarkFeatureStatus(open.Id, FeatureStatus.InProgress);
-        var notifier = new TeamCompletionNotifierService(backlog, new NoUi()) { PersistPathOverride = Path.Combine(_dir, "pending.json") };
+        var notifier = new TeamCompletionNotifierService(backlog, new ScheduleServiceTests.NoUi()) { PersistPathOverride = Path.Combine(_dir, "pending.json") };
         notifier.EnqueuePending("chat-1", "question on the done one", DateTime.UtcNow, new InboxCorrelation(InboxSourceKind.TeamQuestion, done.Id, null));
         notifier.EnqueuePending("chat-1", "question on the open one", DateTime.UtcNow, new InboxCorrelation(InboxSourceKind.TeamQuestion, open.Id, null));
         notifier.EnqueuePending("chat-1", "plain chat note", DateTime.UtcNow);
@@ -31,17 +31,5 @@ public sealed class InboxCoordinatorTests : IDisposable
         inbox.SetBacklogStatusSnapshot(() => backlog.GetFeatures().ToDictionary(f => f.Id, f => f.Status));
 
         Assert.Equal(["question on the open one", "plain chat note"], inbox.ListAllPending().Select(i => i.Text).ToArray());
-    }
-
-    private sealed class NoUi : IUiDispatcher
-    {
-        public void Post(Action action) => action();
-        public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }
-        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
-        public void Invoke(Action action) => action();
-        public T Invoke<T>(Func<T> func) => func();
-        public bool TryInvoke(Action action, TimeSpan timeout) { action(); return true; }
-        public bool CheckAccess() => true;
-        public bool IsAvailable => false;
     }
 }
