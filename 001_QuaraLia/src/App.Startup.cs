@@ -87,8 +87,6 @@ public partial class App : IAppLifetime
         _ownedServices.Add(backlogService);
         var teamNotesService = new TeamNotesService();
         var devKbService = new DevKbService();
-        var hub = new HubViewModel(new PlaceholderOrchestrationHub(), usageService, ui);
-        _ownedServices.Add(hub);
 
         // The CLI is located before any tab exists, since each tab's CLI service takes the path
         // the host holds when the tab is created.
@@ -96,10 +94,11 @@ public partial class App : IAppLifetime
         var depStatus = depService.GetStatus();
         var tabHost = new TabHostViewModel(notificationService, settingsService, _settings, gitService, updateService,
             fileIndexService, chatHistoryService, subChatHistoryService, draftStorageService, projectRegistry,
-            contextSnapshotService, usageService, backlogService, teamNotesService, timers, hub, devKbService)
+            contextSnapshotService, usageService, backlogService, teamNotesService, timers, devKbService)
         {
             ClaudeExePath = depStatus.IsInstalled ? depStatus.ExePath : _settings.ClaudeExePath ?? "claude",
         };
+        _ownedServices.Add(tabHost.Hub);
         // The hang log names the project of the tab in front.
         tabHost.PropertyChanged += (_, a) =>
         {

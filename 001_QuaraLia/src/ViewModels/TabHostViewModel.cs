@@ -1744,7 +1744,7 @@ namespace QuaraLia.ViewModels
         /// fire. The shared dispatcher is built and its hosting decided before any tab can reach
         /// it. The static update hooks are installed last-host-wins.
         /// </summary>
-        public TabHostViewModel(NotificationService notificationService, SettingsService settingsService, AppSettings settings, GitService gitService, UpdateService updateService, FileIndexService fileIndexService, ChatHistoryService chatHistoryService, SubChatHistoryService subChatHistoryService, DraftStorageService draftStorageService, ProjectRegistryService projectRegistry, QuaraLia.ContextSnapshot.ContextSnapshotService contextSnapshotService, UsageService usageService, BacklogService backlogService, TeamNotesService teamNotesService, Core.Abstractions.IPeriodicTimerFactory periodicTimerFactory, HubViewModel hub, DevKbService? devKbService = null)
+        public TabHostViewModel(NotificationService notificationService, SettingsService settingsService, AppSettings settings, GitService gitService, UpdateService updateService, FileIndexService fileIndexService, ChatHistoryService chatHistoryService, SubChatHistoryService subChatHistoryService, DraftStorageService draftStorageService, ProjectRegistryService projectRegistry, QuaraLia.ContextSnapshot.ContextSnapshotService contextSnapshotService, UsageService usageService, BacklogService backlogService, TeamNotesService teamNotesService, Core.Abstractions.IPeriodicTimerFactory periodicTimerFactory, DevKbService? devKbService = null)
         {
             _notificationService = notificationService;
             _settingsService = settingsService;
@@ -1781,7 +1781,6 @@ namespace QuaraLia.ViewModels
             SubscribeTeamPanelRecompute();
             _teamNotesService = teamNotesService;
             _devKbService = devKbService;
-            Hub = hub;
 
             // The single shared dispatcher (owned here so no window teardown disposes it) backs
             // the ALL-PROJECTS strip aggregation every tab's panel shows.
@@ -1806,6 +1805,8 @@ namespace QuaraLia.ViewModels
                     "another host already owns the Team pipeline lock on this machine — desktop starting WITHOUT hosting the pipeline (no second orchestrator).");
             }
             OrchestrationHub = new Services.Orchestration.OrchestrationHubService(_hostDispatcher, SubChats);
+            // The hub panel shows this same hub (OrchestrationHubService is also Core's IOrchestrationHub).
+            Hub = new HubViewModel(OrchestrationHub, usageService, new WpfUiDispatcher());
             // Registered before open-tab tracking, so on each Tabs change the strip resync runs
             // before the open-tab snapshot rebuild.
             Tabs.CollectionChanged += (_, _) => SyncStripSubscriptions();

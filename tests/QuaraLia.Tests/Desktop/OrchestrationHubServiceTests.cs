@@ -1,3 +1,4 @@
+using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using QuaraLia.Services.Orchestration;
@@ -105,5 +106,19 @@ public class OrchestrationHubServiceTests
 
         Assert.Equal(new[] { "s1" }, subChats.Stopped);
         Assert.Equal(new[] { "Feature A" }, hub.Items.Select(i => i.Id));
+    }
+
+    [Fact]
+    public void AsTheHubPanelsHub_AStoppedTeamIsRunAndItsWorkListed()
+    {
+        var team = new FakeTeam { State = OrchestratorState.Stopped };
+        team.Workers.Add((OrchestratorState.Running, "Feature A"));
+        using var service = new OrchestrationHubService(team, new FakeSubChats());
+        QuaraLia.Core.Abstractions.IOrchestrationHub hub = service;
+
+        Assert.Equal(HubState.Idle, hub.State);
+        hub.Run();
+        Assert.Equal(HubState.Running, hub.State);
+        Assert.Equal(("Feature A", "Team", true), hub.ActiveItems.Select(i => (i.Id, i.Kind, i.IsInProgressTeamTask)).Single());
     }
 }

@@ -15,8 +15,9 @@ namespace QuaraLia.Services.Orchestration;
 /// Every control method delegates to the team orchestrator's existing API surface —
 /// <c>Run</c>/<c>SoftPause</c>/<c>HardPause</c>/<c>Resume</c>/<c>NotifyNewWork</c>/
 /// <c>ClearPendingSoftPause</c>. Sub-chats are reached only through the <c>ISubChatSource</c> seam.
+/// The same hub is the <see cref="Core.Abstractions.IOrchestrationHub"/> the hub panel's view model reads.
 /// </summary>
-public sealed class OrchestrationHubService : IOrchestrationHub, IDisposable
+public sealed class OrchestrationHubService : IOrchestrationHub, Core.Abstractions.IOrchestrationHub, IDisposable
 {
     private readonly ITeamOrchestrationSource _team;
     private readonly ISubChatSource _subChats;
@@ -165,6 +166,31 @@ public sealed class OrchestrationHubService : IOrchestrationHub, IDisposable
             Recompute();
         }
     }
+
+    // ---- The same hub under the hub panel's name (Core.Abstractions.IOrchestrationHub) ----
+
+    /// <summary>A stopped team can be run (Idle); a running one waiting for work is WaitingForWork.</summary>
+    Core.Abstractions.HubState Core.Abstractions.IOrchestrationHub.State => State switch
+    {
+        GlobalOrchestrationState.Running => Core.Abstractions.HubState.Running,
+        GlobalOrchestrationState.PausePending => Core.Abstractions.HubState.PausePending,
+        GlobalOrchestrationState.SoftPaused => Core.Abstractions.HubState.SoftPaused,
+        GlobalOrchestrationState.HardPaused => Core.Abstractions.HubState.HardPaused,
+        GlobalOrchestrationState.PausedForLimit => Core.Abstractions.HubState.PausedForLimit,
+        GlobalOrchestrationState.PausedForOffline => Core.Abstractions.HubState.PausedForOffline,
+        GlobalOrchestrationState.Idle => Core.Abstractions.HubState.WaitingForWork,
+        _ => Core.Abstractions.HubState.Idle,
+    };
+    bool Core.Abstractions.IOrchestrationHub.PausedForLimit => State == GlobalOrchestrationState.PausedForLimit;
+    DateTime? Core.Abstractions.IOrchestrationHub.NextResetUtc => null;
+    IReadOnlyList<Core.Abstractions.HubWorkItem> Core.Abstractions.IOrchestrationHub.ActiveItems =>
+        Items.Select(i => new Core.Abstractions.HubWorkItem(i.Id, i.Title, i.Project ?? "", i.Kind.ToString(), i.State, i.Kind == WorkItemKind.Team)).ToList();
+    void Core.Abstractions.IOrchestrationHub.Run() => RunAll();
+    void Core.Abstractions.IOrchestrationHub.SoftPause() => SoftPauseAll();
+    void Core.Abstractions.IOrchestrationHub.CancelPause() => CancelPendingPause();
+    void Core.Abstractions.IOrchestrationHub.HardPause() => HardPauseAll();
+    void Core.Abstractions.IOrchestrationHub.Resume() => ResumeAll();
+    void Core.Abstractions.IOrchestrationHub.Wake() => WakeFromIdle();
 
     // ---- Event handling ----
 
