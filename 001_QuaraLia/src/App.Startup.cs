@@ -174,14 +174,14 @@ public partial class App : IAppLifetime
                 });
             });
         window.HeadlessController = _headlessController;
-        // The machine enrollment over the daemon controller; with the mesh up, the pipe's machine.pairingCode
-        // mints a code for another machine through it.
+        // The machine enrollment over the daemon controller.
         _machineEnrollment = new MachineEnrollmentService(_headlessController, cloudAuth);
-        if (QuaraLia.MainWindow.MeshClient != null) tabHost.PipeApiServer?.SetPairingCodeMinter(_machineEnrollment.MintForAnotherMachineAsync);
-        // A sign-in change re-enrolls this machine: a connected daemon restarts onto the new enrollment, a failure is shown.
+        // A sign-in change re-enrolls this machine: a connected daemon restarts onto the new enrollment, a failure is shown;
+        // a sign-in after start then builds the mesh client and joins its users (JoinMesh).
         cloudAuth.AuthStateChanged += () => _ = _machineEnrollment.HandleAuthChangedAsync(
             () => _headlessController.State == HeadlessRuntimeState.Connected, _ => _headlessController.RestartAsync(),
-            detail => ui.Post(() => MessageBox.Show(detail, "QuaraLia", MessageBoxButton.OK, MessageBoxImage.Warning)), CancellationToken.None);
+            detail => ui.Post(() => MessageBox.Show(detail, "QuaraLia", MessageBoxButton.OK, MessageBoxImage.Warning)), CancellationToken.None)
+            .ContinueWith(_ => ui.Post(() => { if (window.ConnectMesh()) JoinMesh(); }));
         if (_settings.UseHeadlessControlPlane)
             _ = _headlessController.EnsureStartedAsync();
         // The logon task that starts the daemon: registered on the beta channel with the control
@@ -193,10 +193,14 @@ public partial class App : IAppLifetime
         // The Firefox native-messaging bridge (launcher, manifest, registry value) is healed on each launch; a failure is only logged.
         new NativeMessagingHostRegistrar().EnsureRegistered();
 
-        // Other machines' activity, for the activity chip, polled only while the window is shown
-        // and not minimised.
-        if (QuaraLia.MainWindow.MeshClient is { } mesh)
+        // The mesh client's users once it exists (at start, or after a later sign-in): the pipe's machine.pairingCode
+        // mints a code for another machine through the enrollment, and other machines' activity, for the activity
+        // chip, is polled only while the window is shown and not minimised.
+        JoinMesh();
+        void JoinMesh()
         {
+            if (QuaraLia.MainWindow.MeshClient is not { } mesh) return;
+            tabHost.PipeApiServer?.SetPairingCodeMinter(_machineEnrollment!.MintForAnotherMachineAsync);
             _machineActivityPoller = new MachineActivityPoller(mesh, ui);
             tabHost.ActivityPoller = _machineActivityPoller;
             _machineActivityPoller.Start();

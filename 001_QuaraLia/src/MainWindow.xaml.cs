@@ -171,15 +171,7 @@ public partial class MainWindow : Window
         guestIntake.Start();
         Closed += (_, _) => _ = guestIntake.DisposeAsync();
 
-        // The machine mesh (other machines of the user), once this machine is enrolled and signed in.
-        var enrollment = Core.Mesh.RelayEnrollment.LoadOrNull(HeadlessLifecycleManager.MeshDir);
-        if (enrollment != null && _cloudAuth.IsAuthenticated)
-        {
-            MeshClient = new MeshClientService(enrollment.RelayUrl, enrollment.ProfileId, _cloudAuth.GetBearerToken, HeadlessLifecycleManager.MeshDir);
-            _tabHost.MeshClient = MeshClient;
-            // mesh_call and the machine commands of the pipe go through the mesh; calls to this machine through the pipe itself.
-            _pipeApi.SetMachineCallContext(new DesktopMachineCallContext(MeshClient, _pipeApi));
-        }
+        ConnectMesh();
 
         var deployScriptStore = new DeployScriptService();
         Func<IReadOnlyList<KnownProject>> knownProjects = () => _projectRegistry.Projects.Select(p => new KnownProject(p.Name, p.Path, p.GitRemoteUrl)).ToList();
@@ -224,6 +216,22 @@ public partial class MainWindow : Window
         Closed += (_, _) => StopServers();
         // A chat's shown rows are reconciled with its stored history when the window comes back to the front.
         Activated += (_, _) => _ = _tabHost.GuiReconcile.ReconcileActiveTabAsync("activated");
+    }
+
+    /// <summary>
+    /// The machine mesh (other machines of the user), once this machine is enrolled and signed in: built here
+    /// and, after a later sign-in, by App's sign-in handler. True when a client was built.
+    /// </summary>
+    internal bool ConnectMesh()
+    {
+        var enrollment = Core.Mesh.RelayEnrollment.LoadOrNull(HeadlessLifecycleManager.MeshDir);
+        if (MeshClient != null || enrollment == null || !_cloudAuth.IsAuthenticated) return false;
+        MeshClient = new MeshClientService(enrollment.RelayUrl, enrollment.ProfileId, _cloudAuth.GetBearerToken, HeadlessLifecycleManager.MeshDir);
+        _tabHost.MeshClient = MeshClient;
+        // mesh_call and the machine commands of the pipe go through the mesh; calls to this machine through the pipe itself.
+        _pipeApi.SetMachineCallContext(new DesktopMachineCallContext(MeshClient, _pipeApi));
+        if (IsLoaded) MeshClient.Start();
+        return true;
     }
 
     /// <summary>Brings a window back from the taskbar and to the front.</summary>
@@ -579,7 +587,11 @@ public partial class MainWindow : Window
 
     private void Machines_Click(object sender, RoutedEventArgs e)
     {
-        if (MeshClient is { } mesh) ShowOwned(new ProfileMachinesWindow(mesh, settings: _settings, settingsService: _settingsService, acknowledgedMachines: new AcknowledgedMachinesStore()));
+        // The own row's usage and account come from the usage service every tab shares.
+        var usage = _tabHost.ActiveTab?.SharedChatServices?.Usage;
+        if (MeshClient is { } mesh) ShowOwned(new ProfileMachinesWindow(mesh, usage: usage, settings: _settings, settingsService: _settingsService,
+            selfAccountReader: () => usage?.ActiveEmail is { Length: > 0 } email ? MachineAccountFormatter.SignedIn(email) : MachineAccountFormatter.NotSignedIn(),
+            acknowledgedMachines: new AcknowledgedMachinesStore()));
         else MessageBox.Show(this, "The local daemon is not connected.", "Machines", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
