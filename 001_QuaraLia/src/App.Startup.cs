@@ -24,6 +24,9 @@ public partial class App : IAppLifetime
     /// <summary>The headless daemon connection last published by the controller; null while it is down.</summary>
     private volatile ISharedHeadlessConnection? _headlessConnection;
 
+    /// <summary>The main window, whose close choice (ShutdownPlan) decides on exit what happens to the daemon.</summary>
+    private MainWindow? _mainWindow;
+
     private async void Application_Startup(object sender, StartupEventArgs e)
     {
         _startupTimer.Mark("startup-entered");
@@ -117,7 +120,7 @@ public partial class App : IAppLifetime
         // The main window builds and starts the pipe API and the relay client.
         var window = new MainWindow(tabHost, settingsService, _settings, gitService, projectRegistry, chatHistoryService,
             devKbService, updateService, cloudAuth, vault, backlogService);
-        MainWindow = window;
+        MainWindow = _mainWindow = window;
 
         RestoreTabs(tabHost, settingsService, _settings);
         _startupTimer.Mark("tabs-restored");
@@ -318,11 +321,16 @@ public partial class App : IAppLifetime
             TryWriteTerminalMark(m => m.MarkExited());
         }
 
-        // The daemon keeps running for the other hosts; only this process's link to it closes.
+        // The daemon keeps running for the other hosts as the close choice (or, without one, the control-plane
+        // setting outside an update restart) says; "Close everything" also withdraws its logon task and stops it.
         if (_headlessController is { } controller)
         {
-            try { controller.DisposeAsync(keepAlive: true).AsTask().Wait(TimeSpan.FromSeconds(3)); }
+            var plan = _mainWindow?.ShutdownPlan;
+            bool keepAlive = ShutdownDecision.ResolveKeepAlive(plan, _settings?.UseHeadlessControlPlane == true, UpdateService.IsRestartingForUpdate);
+            try { controller.DisposeAsync(keepAlive).AsTask().Wait(TimeSpan.FromSeconds(3)); }
             catch (Exception ex) { WriteStartupLog($"Headless controller dispose failed: {ex.Message}"); }
+            if (plan?.ForceStopManager == true && _headlessTaskRegistrar is { } registrar)
+                ShutdownDecision.StopEverythingAndUnregister(registrar.UnregisterAsync, () => HeadlessLifecycleManager.ForceStopRunningHost(), TimeSpan.FromSeconds(3));
         }
 
         if (_singleInstanceMutex != null)

@@ -37,6 +37,7 @@ public partial class MainWindow : Window
     private readonly ScheduleService _schedules;
     private SshClientService? _sshClient;
     private ReputationStore? _reputation;
+    private ShutdownTrayController? _shutdownTray;
 
     /// <summary>
     /// The desktop's mesh client (to the local daemon), for the views that talk to other machines.
@@ -46,6 +47,9 @@ public partial class MainWindow : Window
 
     /// <summary>Set by App once the headless daemon controller exists (the Components window shows it).</summary>
     internal HeadlessRuntimeController? HeadlessController { get; set; }
+
+    /// <summary>The choice made when closing with work running (ShutdownChoiceWindow); App's exit reads it.</summary>
+    internal ShutdownPlan? ShutdownPlan { get; private set; }
 
     public MainWindow(TabHostViewModel tabHost, SettingsService settingsService, AppSettings settings,
         GitService gitService, ProjectRegistryService projectRegistry, ChatHistoryService chatHistory,
@@ -629,26 +633,54 @@ public partial class MainWindow : Window
 
     // ---- shutdown ----
 
+    private bool AnyChatWorking => _tabHost.Tabs.Any(t => t.ChatSessions.Any(s => s.IsProcessing));
+
     private void MainWindow_Closing(object? sender, CancelEventArgs e)
     {
-        // With chats still working the user chooses whether to close anyway.
-        bool busy = _tabHost.Tabs.Any(t => t.ChatSessions.Any(s => s.IsProcessing));
-        if (busy)
+        // With chats still working the user chooses (ShutdownDecision): close now or once the work has
+        // finished, keeping the manager (the headless daemon) running or closing everything; a close that
+        // waits for the work is not asked again.
+        if (AnyChatWorking && _shutdownTray == null)
         {
             var choice = new ShutdownChoiceWindow("Some chats are still working; closing stops them.", isBusy: true) { Owner = this };
             choice.ShowDialog();
-            if (choice.Result == ShutdownChoice.Cancel)
-            {
-                e.Cancel = true;
-                return;
-            }
+            var plan = ShutdownDecision.Decide(UpdateService.IsUpdateActive, true, choice.Result, choice.Timing);
+            if (plan.Gate == ShutdownGate.BlockedByUpdate)
+                MessageBox.Show(this, "An update is being installed; QuaraLia restarts once it is done.", "QuaraLia");
+            if (plan.Gate is ShutdownGate.Armed or ShutdownGate.ArmedAwaitingManagerStop) ShutdownPlan = plan;
+            if (plan.Gate == ShutdownGate.ArmedAwaitingManagerStop) CloseWhenWorkFinished();
+            e.Cancel = plan.Gate != ShutdownGate.Armed;
+            if (e.Cancel) return;
         }
+        _shutdownTray?.Dispose();
         // Every chat is saved and the open chats are written to settings before the tabs go.
         foreach (var tab in _tabHost.Tabs)
             foreach (var session in tab.ChatSessions)
                 session.SaveChatHistory(persistTabs: false);
         try { _settingsService.Save(_settings); }
         catch (Exception ex) { DiagnosticLogger.Log("SHUTDOWN", $"Saving settings failed: {ex.Message}"); }
+    }
+
+    /// <summary>
+    /// "Close after the current work has finished": the window hides to the tray icon (ShutdownTrayController)
+    /// and closes once no chat is working; the icon's Close now closes at once, its Cancel reopens the window.
+    /// </summary>
+    private void CloseWhenWorkFinished()
+    {
+        Hide();
+        var tray = _shutdownTray = new ShutdownTrayController(Dispatcher);
+        var poll = new DispatcherPeriodicTimerFactory().Create(TimeSpan.FromSeconds(2));
+        poll.Tick += () => { if (!AnyChatWorking) { poll.Stop(); Close(); } };
+        tray.CloseNowRequested += (_, _) => { poll.Stop(); Close(); };
+        tray.CancelRequested += (_, _) =>
+        {
+            poll.Stop();
+            tray.Dispose();
+            _shutdownTray = null;
+            ShutdownPlan = null;
+            RestoreAndActivate(this);
+        };
+        poll.Start();
     }
 
     private void StopServers()
