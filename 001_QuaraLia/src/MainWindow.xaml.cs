@@ -582,6 +582,7 @@ public partial class MainWindow : Window
             new QuaraliaComponentManager(_updateService, (App)Application.Current),
             new ClaudeCliComponentManager(new CliUpdateService(_tabHost.ClaudeExePath)),
             new ImlApiComponentManager(),
+            new HeadlessComponentManager(),
         };
         ShowOwned(new ComponentsWindow(managers, HeadlessController, _cloudAuth));
     }
