@@ -381,6 +381,9 @@ public partial class MainWindow : Window
         if (tab == null) return;
         int index = _tabHost.Tabs.IndexOf(tab);
         _tabHost.Tabs.Remove(tab);
+        // Each chat is closed first (saved, and dropped from the saved open-tab list), so the tab does not reopen at the
+        // next start; the active one goes last, so no other becomes active meanwhile.
+        foreach (var subTab in tab.SubTabs.OrderBy(s => s.IsActive).ToList()) tab.CloseSubTab(subTab);
         tab.Dispose();
         _tabHost.ActiveTab = _tabHost.Tabs.Count == 0 ? null : _tabHost.Tabs[Math.Min(index, _tabHost.Tabs.Count - 1)];
     }
