@@ -49,6 +49,8 @@ namespace QuaraLia
             _sshService = sshService;
             _cloudAuth = cloudAuth;
             InitializeComponent();
+            // The Share buttons bind DataContext.IsCloudAuthenticated.
+            DataContext = this;
             KeysGrid.ItemsSource = Keys;
 
             _cloudAuth.AuthStateChanged += OnCloudAuthStateChanged;
