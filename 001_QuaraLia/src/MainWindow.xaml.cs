@@ -148,6 +148,10 @@ public partial class MainWindow : Window
         // general chat of its project, of the active tab's project, or the global one.
         var targetResolver = new SystemMessageTargetResolver(_tabHost.GeneralChat!, _chatHistory.Exists, () => _tabHost.ActiveTab?.ProjectPath);
         subChatNotifier.SetTargetResolver(targetResolver); _tabHost.TeamNotifier!.SetTargetResolver(targetResolver);
+        // The secretary's work consult, handed to every tab: one message per resolved chat through the team notifier,
+        // skipped while the same consult is still pending there.
+        _tabHost.ConsultSecretaryWork = new SecretaryConsultService(targetResolver, d => _tabHost.TeamNotifier!.NotifyChatConsult(d.ChatId, d.Text, d.ProjectPath, d.CorrelationId)
+            ? ConsultDeliveryOutcome.Delivered : ConsultDeliveryOutcome.SkippedAsDuplicate).Consult;
 
         // The schedules (alarms, Send later), fired through the tabs' chats and handed, before the
         // first tab exists, to the host, the pipe API and the activity fold. A wait for the usage
