@@ -114,6 +114,9 @@ public partial class MainWindow : Window
         _pipeApi.SetDelegateHandler(new SubChatDelegateHandler(() => _tabHost, _chatHistory, _tabHost.SubChatHistory));
         var teamFeedback = new TeamFeedbackService(backlog);
         teamFeedback.SubscribeToOrchestrator(_tabHost.SharedTeamDispatcher);
+        // The team pipeline's task ends are the developer's reputation (the Reputation window lists it).
+        _reputation = new ReputationStore();
+        _tabHost.SharedTeamDispatcher.OnPhaseCompleted += (featureId, phaseId, status) => _ = _reputation.RecordPhaseOutcome("developer", featureId, status);
         Closed += (_, _) => teamFeedback.Dispose();
         _pipeApi.SetTeamFeedback(teamFeedback); _pipeApi.SetTaskSpec(_tabHost.TaskSpec!);
         _pipeApi.SetPlannerProvider(() => _tabHost.Planner); _pipeApi.SetPlanningStarter(_tabHost.Planner!); _pipeApi.RegisterPlanner(_tabHost.Planner!);

@@ -68,4 +68,17 @@ public sealed class ReputationStoreTests : IDisposable
 
         Assert.Equal(expected, (await _store.LoadAsync("x"))!.Profile);
     }
+
+    [Fact]
+    public async Task Team_task_ends_are_counted_and_a_failed_task_is_an_incident()
+    {
+        await _store.RecordPhaseOutcome("developer", "f1", PhaseStatus.Done);
+        await _store.RecordPhaseOutcome("developer", "f2", PhaseStatus.MaxReviewReached);
+        await _store.RecordPhaseOutcome("developer", "f3", PhaseStatus.Failed);
+
+        var record = (await _store.LoadAsync("developer"))!;
+        Assert.Equal((3, 1, 2, 1), (record.TasksTotal, record.TasksSucceeded, record.TasksFailed, record.TasksEscalated));
+        var incident = Assert.Single(record.Incidents);
+        Assert.Equal(("f3", IncidentSeverity.High), (incident.TaskId, incident.Severity));
+    }
 }

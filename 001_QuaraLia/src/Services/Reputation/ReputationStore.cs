@@ -304,6 +304,17 @@ public partial class ReputationStore
     }
 
     /// <summary>
+    /// The team pipeline's task end (the orchestrator's OnPhaseCompleted): Done succeeds, a review cap or a
+    /// hand-off to the user is escalated, and a failed task is also a high incident.
+    /// </summary>
+    public async Task RecordPhaseOutcome(string identity, string taskId, PhaseStatus status)
+    {
+        await RecordTaskOutcome(identity, status == PhaseStatus.Done, status is PhaseStatus.MaxReviewReached or PhaseStatus.Escalated);
+        if (status == PhaseStatus.Failed)
+            await AddIncident(identity, new ReputationIncident(DateTime.UtcNow, "task-failed", IncidentSeverity.High, "The task failed.", taskId));
+    }
+
+    /// <summary>
     /// F-8 / FR2-FR5 enforcement: validate + apply a trust-profile transition under
     /// the per-identity lock. Allowed transitions append a
     /// <see cref="ReputationTransition"/>; forbidden transitions are rejected with
