@@ -454,7 +454,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     /// <summary>Shows a review sub-chat's conversation in its own window.</summary>
     public void ExecuteOpenReviewSubChat(SubChatItemViewModel item)
     {
-        var window = new QuaraLia.Views.SubChatWindow { DataContext = item, Title = item.Title };
+        var window = new QuaraLia.Views.SubChatWindow();
+        window.SetReviewSession(item);
         window.Owner = Application.Current?.MainWindow;
         window.Show();
     }

@@ -45,6 +45,7 @@ namespace QuaraLia.Views
             Title = $"Sub-chat: {title}";
             HeaderText.Text = title;
             DataContext = session;
+            ChatDisplay.Messages = session.Messages;
             CancelButton.Visibility = Visibility.Visible;
             // Session events are marshalled onto the dispatcher because the controls they touch
             // belong to the UI thread.
