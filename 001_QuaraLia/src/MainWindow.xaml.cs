@@ -428,7 +428,8 @@ public partial class MainWindow : Window
         var brief = new ChatBriefPanelViewModel(chatId);
         if (_tabHost is { ChatBriefStorage: { } storage, ChatBrief: { } service })
             brief.WireServices(storage, service, _chatHistory, _settingsService, _settings, _tabHost.SecretaryColdCatchUp,
-                _tabHost.StandingInstructionStore is { } store ? new SecretaryTabViewModel(chatId, store, () => _settings.SecretaryStandingInstructionsEnabled) : null);
+                _tabHost.StandingInstructionStore is { } store ? new SecretaryTabViewModel(chatId, store, () => _settings.SecretaryStandingInstructionsEnabled,
+                    conversationProvider: id => _tabHost.SecretaryConversation?.GetOrCreate(id, _tabHost.ActiveTab?.EffectiveProjectName ?? "", _tabHost.ActiveTab?.WorkingDirectory)) : null);
         var session = _tabHost.ActiveTab?.ActiveChatSession;
         Action<ChatSessionViewModel> turnEnded = _ => brief.OnNewMessagesAvailable();
         if (session != null) session.TurnEnded += turnEnded;

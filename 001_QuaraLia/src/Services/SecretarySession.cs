@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Text.Json;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
@@ -10,9 +11,10 @@ namespace QuaraLia.Services;
 
 /// <summary>
 /// Relays chat to a CLI backend and marshals its streamed events onto the UI thread into Messages.
-/// Teardown runs once, and a stopped session never restarts.
+/// Teardown runs once, and a stopped session never restarts. It is the conversation the chat's
+/// Secretary tab shows (<see cref="ISecretaryConversation"/>).
 /// </summary>
-public sealed class SecretarySession : IDisposable
+public sealed class SecretarySession : IDisposable, ISecretaryConversation
 {
     private ICliChatBackend? _cli;
     private readonly ChatMessageAssembler _assembler;
@@ -41,6 +43,11 @@ public sealed class SecretarySession : IDisposable
     public SecretaryBackendKind Kind { get; }
     public string ActingName { get; }
     public bool IsActive => Volatile.Read(ref _isActive) == 1;
+    public bool IsBusy => IsActive;
+    public bool FellBackToClaude => Kind == SecretaryBackendKind.Claude;
+    public string? ActingCognitDisplayName => ActingName;
+    /// <summary>Raised for <see cref="IsBusy"/> on the UI thread when a turn starts and ends.</summary>
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     // Completion of the CLI-release work started by Stop. Always non-null;
     // replaced by RecordBackendRelease during Stop with a task that finishes
@@ -63,6 +70,14 @@ public sealed class SecretarySession : IDisposable
         WireEvents();
     }
 
+    public Task SendAsync(string text)
+    {
+        Send(text);
+        return Task.CompletedTask;
+    }
+
+    private void RaiseBusyChanged() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsBusy)));
+
     public void Send(string text)
     {
         // Captured because Stop nulls the field; the background send keeps this reference.
@@ -80,6 +95,7 @@ public sealed class SecretarySession : IDisposable
         });
 
         Interlocked.Exchange(ref _isActive, 1);
+        RaiseBusyChanged();
 
         // The send runs off the UI thread; failures are reported through SurfaceSendFailure and
         // never thrown to the caller.
@@ -108,7 +124,7 @@ public sealed class SecretarySession : IDisposable
         {
             // The transcript write may be skipped, but the active flag is still cleared and
             // OnError still raised.
-            app.Dispatcher.Invoke(() => _assembler.HandleError(message));
+            app.Dispatcher.Invoke(() => { _assembler.HandleError(message); RaiseBusyChanged(); });
         }
         catch
         {
@@ -320,6 +336,7 @@ public sealed class SecretarySession : IDisposable
                 _assembler.HandleCompleted();
                 // Cleared only after the assembler has closed the message.
                 Interlocked.Exchange(ref _isActive, 0);
+                RaiseBusyChanged();
                 // Token usage is best-effort. OnCompleted must NOT be skipped
                 // by a token-accounting failure, so each step is isolated.
                 try
@@ -349,6 +366,7 @@ public sealed class SecretarySession : IDisposable
                 if (_disposed != 0) return;
                 _assembler.HandleError(error);
                 Interlocked.Exchange(ref _isActive, 0);
+                RaiseBusyChanged();
                 DiagnosticLogger.Log("SECRETARY_ERROR", "CLI error: " + error);
                 var handler = OnError;
                 // Subscribers get at most 200 characters, while the transcript and log get the
