@@ -446,7 +446,10 @@ public partial class MainWindow : Window
     {
         if (_tabHost.ActiveTab is not { } tab) return;
         tab.Archive.Refresh(tab.ProjectPath);
-        ShowInWindow("Chat archive", new ArchiveControl(), tab.Archive);
+        // Preview shows the chosen chat's messages (the shared preview's archived chat) beside the list.
+        var preview = new ChatControl();
+        preview.SetBinding(ChatControl.MessagesProperty, new System.Windows.Data.Binding("ArchivedChat.Messages") { Source = _tabHost.FilePreview });
+        ShowInWindow("Chat archive", new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Children = { new ArchiveControl(), preview } }, tab.Archive);
     }
 
     private void TeamChat_Click(object sender, RoutedEventArgs e)
