@@ -189,12 +189,15 @@ public partial class MainWindow : Window
         _tabHost.InboxPanel.StartAutoRefresh();
         _deployScripts.PopulateMenu(this, () => _tabHost.ActiveTab);
 
-        // The tab host's hooks: chat links (the Secretary dashboard) switch to the open chat that owns the id;
+        // The tab host's hooks: chat links (the Secretary dashboard) switch to the open chat that owns the id, a
+        // stored chat that is not open being restored into its project's tab first;
         // the AI-script notice (once the scripts are loaded) opens the deploy-script editor, and the hub's Team panel
         // button the team panel; the multi-device S3 banner reads the mesh roster and this machine's mesh id, and S3
         // counts as configured once saved.
         _tabHost.OpenChatById = chatId =>
         {
+            if (_tabHost.FindSessionByChatId(chatId) is null && _chatHistory.Load(chatId) is { ProjectPath: { Length: > 0 } path })
+                FindOrCreateTab(path).RestoreChatTab(path, chatId);
             if (_tabHost.FindSessionByChatId(chatId) is not { } session || _tabHost.Tabs.FirstOrDefault(t => t.ChatSessions.Contains(session)) is not { } tab) return false;
             _tabHost.ActiveTab = tab;
             tab.ActiveSubTab = session.LinkedSubTab ?? tab.ActiveSubTab;

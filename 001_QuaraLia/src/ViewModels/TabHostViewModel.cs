@@ -1083,7 +1083,12 @@ namespace QuaraLia.ViewModels
                     ProjectTodoReader ?? new Core.Services.ProjectTodoReader(TodoStorageService ?? new Core.Services.TodoStorageService()),
                     _projectRegistry, sessionExists: id => FindSessionByChatId(id) != null,
                     historyExists: _chatHistoryService.Exists, UiDispatcher, OpenChatById,
-                    askInChat: (chatId, question, _) => FindSessionByChatId(chatId)?.SendMessage(question));
+                    askInChat: (chatId, question, _) =>
+                    {
+                        // A closed chat is opened from the history first.
+                        if (FindSessionByChatId(chatId) == null) OpenChatById?.Invoke(chatId);
+                        FindSessionByChatId(chatId)?.SendMessage(question);
+                    });
                 _ = _secretaryDashboard.RefreshAsync();
                 return _secretaryDashboard;
             }
