@@ -178,6 +178,7 @@ public partial class App : IAppLifetime
         // The machine enrollment over the daemon controller; with the mesh up, the pipe's machine.pairingCode
         // mints a code for another machine through it.
         _machineEnrollment = new MachineEnrollmentService(_headlessController, cloudAuth);
+        window.MachineEnrollment = _machineEnrollment;
         if (QuaraLia.MainWindow.MeshClient != null) tabHost.PipeApiServer?.SetPairingCodeMinter(_machineEnrollment.MintForAnotherMachineAsync);
         // A sign-in change re-enrolls this machine: a connected daemon restarts onto the new enrollment, a failure is shown.
         cloudAuth.AuthStateChanged += () => _ = _machineEnrollment.HandleAuthChangedAsync(

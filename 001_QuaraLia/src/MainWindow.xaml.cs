@@ -47,6 +47,9 @@ public partial class MainWindow : Window
     /// <summary>Set by App once the headless daemon controller exists (the Components window shows it).</summary>
     internal HeadlessRuntimeController? HeadlessController { get; set; }
 
+    /// <summary>Set by App with its machine enrollment (the Headless admin window enrolls through it).</summary>
+    internal MachineEnrollmentService? MachineEnrollment { get; set; }
+
     public MainWindow(TabHostViewModel tabHost, SettingsService settingsService, AppSettings settings,
         GitService gitService, ProjectRegistryService projectRegistry, ChatHistoryService chatHistory,
         DevKbService devKb, UpdateService updateService, CloudAuthService cloudAuth, SecretVaultService vault,
@@ -578,7 +581,7 @@ public partial class MainWindow : Window
             new ClaudeCliComponentManager(new CliUpdateService(_tabHost.ClaudeExePath)),
             new ImlApiComponentManager(),
         };
-        ShowOwned(new ComponentsWindow(managers, HeadlessController, _cloudAuth));
+        ShowOwned(new ComponentsWindow(managers, HeadlessController, _cloudAuth, MachineEnrollment));
     }
 
     private void Infrastructure_Click(object sender, RoutedEventArgs e)
