@@ -593,8 +593,13 @@ public partial class MainWindow : Window
         else MessageBox.Show(this, "The local daemon is not connected.", "Machines", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
+    /// <summary>Remote access; its "Open Settings" (shown while signed out) opens the cloud sign-in.</summary>
     private void RemoteAccess_Click(object sender, RoutedEventArgs e)
-        => ShowOwned(new RemoteAccessWindow(_settings, _settingsService, _cloudAuth, _relayClient));
+    {
+        var window = new RemoteAccessWindow(_settings, _settingsService, _cloudAuth, _relayClient);
+        window.Closed += (_, _) => { if (window.OpenSettingsRequested) CloudAuth_Click(sender, e); };
+        ShowOwned(window);
+    }
 
     /// <summary>
     /// Signs this machine's Claude CLI in: the CLI's sign-in page opens in this machine's Edge
