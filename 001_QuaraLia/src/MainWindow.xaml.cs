@@ -516,8 +516,14 @@ public partial class MainWindow : Window
     private void ResourceLeaks_Click(object sender, RoutedEventArgs e)
     {
         if (_tabHost.ResourceLeakWatchdog is not { } watchdog) return;
-        ShowOwned(new ResourceLeakDetailsWindow(watchdog.CurrentFindings, watchdog.IncompleteScans, watchdog.AnyScanIncomplete,
-            _settings, _settingsService));
+        // The watchdog's findings and the stored build warnings whose code is not ignored, read again after "Ignore code".
+        Func<IReadOnlyList<ResourceLeakFinding>> findings = () => watchdog.CurrentFindings.Concat(
+            (_tabHost.BuildWarningStorage?.LoadAll() ?? []).SelectMany(kv => kv.Value)
+                .Where(w => !BuildWarningFilter.IsIgnored(w.Code, _settings.IgnoredBuildWarningCodes ?? []))
+                .Select(w => new ResourceLeakFinding { Signal = ResourceLeakSignal.BuildWarning, ProjectPath = w.ProjectPath,
+                    ProjectName = w.ProjectName, Code = w.Code, Detail = w.Text })).ToList();
+        ShowOwned(new ResourceLeakDetailsWindow(findings(), watchdog.IncompleteScans, watchdog.AnyScanIncomplete,
+            _settings, _settingsService, findings));
     }
 
     private void Orchestrator_Click(object sender, RoutedEventArgs e)

@@ -242,4 +242,20 @@ public sealed class PipeApiServerTests : IDisposable
         Assert.True(rows.Single(r => r.GetProperty("Role").GetString() == "developer").GetProperty("BreakerOpen").GetBoolean());
         Assert.False(rows.Single(r => r.GetProperty("Role").GetString() == "reviewer").GetProperty("BreakerOpen").GetBoolean());
     }
+
+    [Fact]
+    public async Task FindingsList_LeavesOutStoredBuildWarningsWhoseCodeIsIgnored()
+    {
+        var store = new BuildWarningStorageService(Sub("build-warnings"));
+        var project = Sub("project");
+        store.Record(project, [new ParsedBuildWarning("CS0168", "unused variable", project, "", ""), new ParsedBuildWarning("CS8618", "non-nullable field", project, "", "")]);
+        // As MainWindow joins the pipe to the stored build warnings and the settings' ignore list.
+        _server.SetBuildWarningStorage(store);
+        _server.SetIgnoredBuildWarningCodes(() => ["CS86*"]);
+
+        var rows = (await Call("findings.list")).EnumerateArray().ToList();
+
+        Assert.Equal("CS0168", Assert.Single(rows).GetProperty("code").GetString());
+    }
+
 }
