@@ -37,6 +37,8 @@ public partial class MainWindow : Window
     private readonly ScheduleService _schedules;
     private SshClientService? _sshClient;
     private ReputationStore? _reputation;
+    private readonly Dictionary<string, Window> _commitWindows = new(StringComparer.OrdinalIgnoreCase);
+    private TeamPanelWindow? _teamPanel;
 
     /// <summary>
     /// The desktop's mesh client (to the local daemon), for the views that talk to other machines.
@@ -529,7 +531,12 @@ public partial class MainWindow : Window
     private void Orchestrator_Click(object sender, RoutedEventArgs e)
         => ShowOwned(new OrchestratorWindow(_tabHost.Hub, _tabHost.ActivityAggregator!, this));
 
-    private void TeamPanel_Click(object sender, RoutedEventArgs e) => ShowOwned(new TeamPanelWindow(_tabHost));
+    /// <summary>Shows the one team panel window (closing it only hides it) and the panel itself.</summary>
+    private void TeamPanel_Click(object sender, RoutedEventArgs e)
+    {
+        _tabHost.ShowTeamPanelCommand.Execute(null);
+        RestoreAndActivate(_teamPanel ??= new TeamPanelWindow(_tabHost) { Owner = this });
+    }
 
     private void ProjectChanges_Click(object sender, RoutedEventArgs e)
     {
@@ -538,7 +545,16 @@ public partial class MainWindow : Window
             _tabHost.ActiveTab?.ProjectPath,
             path => _gitService.FetchAsync(path),
             () => (false, 0, 0),
-            _tabHost.CommitMessageTracker));
+            _tabHost.CommitMessageTracker)
+        {
+            // One CommitWindow per repository: a second Commit click brings the open one forward.
+            ExternalCommitWindowLookup = root => _commitWindows.GetValueOrDefault(root),
+            CommitWindowOpened = (root, window) =>
+            {
+                _commitWindows[root] = window;
+                window.Closed += (_, _) => _commitWindows.Remove(root);
+            },
+        });
     }
 
     /// <summary>
@@ -652,6 +668,8 @@ public partial class MainWindow : Window
                 return;
             }
         }
+        // The team panel window closes with this one instead of hiding the panel.
+        if (_teamPanel != null) _teamPanel.AllowClose = true;
         // Every chat is saved and the open chats are written to settings before the tabs go.
         foreach (var tab in _tabHost.Tabs)
             foreach (var session in tab.ChatSessions)
