@@ -610,6 +610,7 @@ namespace QuaraLia.ViewModels
                     _activeTab.IsActiveTab = true;
                 }
                 OnPropertyChanged(nameof(ActiveTab));
+                FocusTeamDispatcher();
                 RaiseAllStatusBarProperties();
                 RefreshGeneralSection();
                 // Rebuilt after the assignment because BoardShows picks the focused board by
@@ -640,6 +641,9 @@ namespace QuaraLia.ViewModels
                 ApplyPanelTabContentLifecycle();
             }
         }
+
+        /// <summary>The shared team dispatcher focuses the active tab's project (no project unfocuses it).</summary>
+        private void FocusTeamDispatcher() => _hostDispatcher.Configure(ClaudeExePath, _activeTab?.ProjectPath, _settings);
 
         internal async Task RenewActiveChatClaimAsync()
         {
@@ -3556,6 +3560,7 @@ namespace QuaraLia.ViewModels
         {
             // Drops events from a tab that is no longer active but still raised one.
             if (sender != _activeTab) return;
+            if (e.PropertyName == nameof(MainViewModel.ProjectPath)) FocusTeamDispatcher();
             switch (e.PropertyName)
             {
                 // Rebind the shared panel when the focused tab's bound session is replaced in place.

@@ -258,4 +258,18 @@ public sealed class PipeApiServerTests : IDisposable
         Assert.Equal("CS0168", Assert.Single(rows).GetProperty("code").GetString());
     }
 
+    [Fact]
+    public async Task Orchestrator_CommandsByPathReachTheOrchestratorOnceItFocusesThatProject()
+    {
+        _server.SetUiDispatcher(new ImmediateUiDispatcher());
+        using var backlog = new BacklogService(Sub("team"));
+        using var orchestrator = new TeamOrchestratorService(backlog, new GitService());
+        _server.RegisterOrchestrator(orchestrator);
+        var project = Sub("project");
+
+        // The desktop's tab host focuses the active tab's project.
+        orchestrator.Configure("claude", project);
+
+        Assert.True((await Call("orchestrator.status", new { projectPath = project })).GetProperty("ok").GetBoolean());
+    }
 }
