@@ -179,6 +179,7 @@ public partial class App : IAppLifetime
         window.HeadlessController = _headlessController;
         // The machine enrollment over the daemon controller.
         _machineEnrollment = new MachineEnrollmentService(_headlessController, cloudAuth);
+        window.MachineEnrollment = _machineEnrollment;
         // A sign-in change re-enrolls this machine: a connected daemon restarts onto the new enrollment, a failure is shown;
         // a sign-in after start then builds the mesh client and joins its users (JoinMesh).
         cloudAuth.AuthStateChanged += () => _ = _machineEnrollment.HandleAuthChangedAsync(

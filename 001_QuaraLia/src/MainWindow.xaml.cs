@@ -38,6 +38,8 @@ public partial class MainWindow : Window
     private SshClientService? _sshClient;
     private ReputationStore? _reputation;
     private ShutdownTrayController? _shutdownTray;
+    private readonly Dictionary<string, Window> _commitWindows = new(StringComparer.OrdinalIgnoreCase);
+    private TeamPanelWindow? _teamPanel;
 
     /// <summary>
     /// The desktop's mesh client (to the local daemon), for the views that talk to other machines.
@@ -50,6 +52,8 @@ public partial class MainWindow : Window
 
     /// <summary>The choice made when closing with work running (ShutdownChoiceWindow); App's exit reads it.</summary>
     internal ShutdownPlan? ShutdownPlan { get; private set; }
+    /// <summary>Set by App with its machine enrollment (the Headless admin window enrolls through it).</summary>
+    internal MachineEnrollmentService? MachineEnrollment { get; set; }
 
     public MainWindow(TabHostViewModel tabHost, SettingsService settingsService, AppSettings settings,
         GitService gitService, ProjectRegistryService projectRegistry, ChatHistoryService chatHistory,
@@ -192,12 +196,15 @@ public partial class MainWindow : Window
         _tabHost.InboxPanel.StartAutoRefresh();
         _deployScripts.PopulateMenu(this, () => _tabHost.ActiveTab);
 
-        // The tab host's hooks: chat links (the Secretary dashboard) switch to the open chat that owns the id;
+        // The tab host's hooks: chat links (the Secretary dashboard) switch to the open chat that owns the id, a
+        // stored chat that is not open being restored into its project's tab first;
         // the AI-script notice (once the scripts are loaded) opens the deploy-script editor, and the hub's Team panel
         // button the team panel; the multi-device S3 banner reads the mesh roster and this machine's mesh id, and S3
         // counts as configured once saved.
         _tabHost.OpenChatById = chatId =>
         {
+            if (_tabHost.FindSessionByChatId(chatId) is null && _chatHistory.Load(chatId) is { ProjectPath: { Length: > 0 } path })
+                FindOrCreateTab(path).RestoreChatTab(path, chatId);
             if (_tabHost.FindSessionByChatId(chatId) is not { } session || _tabHost.Tabs.FirstOrDefault(t => t.ChatSessions.Contains(session)) is not { } tab) return false;
             _tabHost.ActiveTab = tab;
             tab.ActiveSubTab = session.LinkedSubTab ?? tab.ActiveSubTab;
@@ -450,7 +457,8 @@ public partial class MainWindow : Window
         var brief = new ChatBriefPanelViewModel(chatId);
         if (_tabHost is { ChatBriefStorage: { } storage, ChatBrief: { } service })
             brief.WireServices(storage, service, _chatHistory, _settingsService, _settings, _tabHost.SecretaryColdCatchUp,
-                _tabHost.StandingInstructionStore is { } store ? new SecretaryTabViewModel(chatId, store, () => _settings.SecretaryStandingInstructionsEnabled) : null);
+                _tabHost.StandingInstructionStore is { } store ? new SecretaryTabViewModel(chatId, store, () => _settings.SecretaryStandingInstructionsEnabled,
+                    conversationProvider: id => _tabHost.SecretaryConversation?.GetOrCreate(id, _tabHost.ActiveTab?.EffectiveProjectName ?? "", _tabHost.ActiveTab?.WorkingDirectory)) : null);
         var session = _tabHost.ActiveTab?.ActiveChatSession;
         Action<ChatSessionViewModel> turnEnded = _ => brief.OnNewMessagesAvailable();
         if (session != null) session.TurnEnded += turnEnded;
@@ -467,7 +475,10 @@ public partial class MainWindow : Window
     {
         if (_tabHost.ActiveTab is not { } tab) return;
         tab.Archive.Refresh(tab.ProjectPath);
-        ShowInWindow("Chat archive", new ArchiveControl(), tab.Archive);
+        // Preview shows the chosen chat's messages (the shared preview's archived chat) beside the list.
+        var preview = new ChatControl();
+        preview.SetBinding(ChatControl.MessagesProperty, new System.Windows.Data.Binding("ArchivedChat.Messages") { Source = _tabHost.FilePreview });
+        ShowInWindow("Chat archive", new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Children = { new ArchiveControl(), preview } }, tab.Archive);
     }
 
     private void TeamChat_Click(object sender, RoutedEventArgs e)
@@ -528,14 +539,25 @@ public partial class MainWindow : Window
     private void ResourceLeaks_Click(object sender, RoutedEventArgs e)
     {
         if (_tabHost.ResourceLeakWatchdog is not { } watchdog) return;
-        ShowOwned(new ResourceLeakDetailsWindow(watchdog.CurrentFindings, watchdog.IncompleteScans, watchdog.AnyScanIncomplete,
-            _settings, _settingsService));
+        // The watchdog's findings and the stored build warnings whose code is not ignored, read again after "Ignore code".
+        Func<IReadOnlyList<ResourceLeakFinding>> findings = () => watchdog.CurrentFindings.Concat(
+            (_tabHost.BuildWarningStorage?.LoadAll() ?? []).SelectMany(kv => kv.Value)
+                .Where(w => !BuildWarningFilter.IsIgnored(w.Code, _settings.IgnoredBuildWarningCodes ?? []))
+                .Select(w => new ResourceLeakFinding { Signal = ResourceLeakSignal.BuildWarning, ProjectPath = w.ProjectPath,
+                    ProjectName = w.ProjectName, Code = w.Code, Detail = w.Text })).ToList();
+        ShowOwned(new ResourceLeakDetailsWindow(findings(), watchdog.IncompleteScans, watchdog.AnyScanIncomplete,
+            _settings, _settingsService, findings));
     }
 
     private void Orchestrator_Click(object sender, RoutedEventArgs e)
         => ShowOwned(new OrchestratorWindow(_tabHost.Hub, _tabHost.ActivityAggregator!, this));
 
-    private void TeamPanel_Click(object sender, RoutedEventArgs e) => ShowOwned(new TeamPanelWindow(_tabHost));
+    /// <summary>Shows the one team panel window (closing it only hides it) and the panel itself.</summary>
+    private void TeamPanel_Click(object sender, RoutedEventArgs e)
+    {
+        _tabHost.ShowTeamPanelCommand.Execute(null);
+        RestoreAndActivate(_teamPanel ??= new TeamPanelWindow(_tabHost) { Owner = this });
+    }
 
     private void ProjectChanges_Click(object sender, RoutedEventArgs e)
     {
@@ -544,7 +566,16 @@ public partial class MainWindow : Window
             _tabHost.ActiveTab?.ProjectPath,
             path => _gitService.FetchAsync(path),
             () => (false, 0, 0),
-            _tabHost.CommitMessageTracker));
+            _tabHost.CommitMessageTracker)
+        {
+            // One CommitWindow per repository: a second Commit click brings the open one forward.
+            ExternalCommitWindowLookup = root => _commitWindows.GetValueOrDefault(root),
+            CommitWindowOpened = (root, window) =>
+            {
+                _commitWindows[root] = window;
+                window.Closed += (_, _) => _commitWindows.Remove(root);
+            },
+        });
     }
 
     /// <summary>
@@ -594,7 +625,7 @@ public partial class MainWindow : Window
             new ImlApiComponentManager(),
             new HeadlessComponentManager(),
         };
-        ShowOwned(new ComponentsWindow(managers, HeadlessController, _cloudAuth));
+        ShowOwned(new ComponentsWindow(managers, HeadlessController, _cloudAuth, MachineEnrollment));
     }
 
     private void Infrastructure_Click(object sender, RoutedEventArgs e)
@@ -610,8 +641,13 @@ public partial class MainWindow : Window
         else MessageBox.Show(this, "The local daemon is not connected.", "Machines", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
+    /// <summary>Remote access; its "Open Settings" (shown while signed out) opens the cloud sign-in.</summary>
     private void RemoteAccess_Click(object sender, RoutedEventArgs e)
-        => ShowOwned(new RemoteAccessWindow(_settings, _settingsService, _cloudAuth, _relayClient));
+    {
+        var window = new RemoteAccessWindow(_settings, _settingsService, _cloudAuth, _relayClient);
+        window.Closed += (_, _) => { if (window.OpenSettingsRequested) CloudAuth_Click(sender, e); };
+        ShowOwned(window);
+    }
 
     /// <summary>
     /// Signs this machine's Claude CLI in: the CLI's sign-in page opens in this machine's Edge
@@ -664,6 +700,8 @@ public partial class MainWindow : Window
             if (e.Cancel) return;
         }
         _shutdownTray?.Dispose();
+        // The team panel window closes with this one instead of hiding the panel.
+        if (_teamPanel != null) _teamPanel.AllowClose = true;
         // Every chat is saved and the open chats are written to settings before the tabs go.
         foreach (var tab in _tabHost.Tabs)
             foreach (var session in tab.ChatSessions)
