@@ -64,7 +64,12 @@ public partial class App
         tabHost.ToolRegistry = DefaultToolset.Create();
         tabHost.ChangelogClaudeOneShot = claudeOneShot;
         tabHost.SecretaryConversation = new SecretaryConversationManager(cognits, providers, openAi, () => tabHost.ClaudeExePath);
-        tabHost.ExecutorAgentService = new ExecutorAgentService(openAi, new ExecutorToolDispatcher(new AbstractToolResolver(), new AbstractToolProcessRunner()));
+        // Executors ask the manager for what their tools deny through escalation requests (the app data's escalation queue).
+        var escalations = new Services.Escalation.EscalationQueue(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaraLia"));
+        _ = escalations.LoadAsync();
+        var executorTools = new ExecutorToolDispatcher(new AbstractToolResolver(), new AbstractToolProcessRunner());
+        executorTools.RegisterTool(new EscalationRequestTool(escalations));
+        tabHost.ExecutorAgentService = new ExecutorAgentService(openAi, executorTools);
         // The team's dev/review turns run on the role's assigned Cognit when it has one
         // (InProcessCliBackendFactory.Create tries it first), under the live settings' iteration cap.
         Core.Mesh.InProcessCliBackendFactory.CognitExecutorProvider = () => new Core.Mesh.CognitExecutorDeps(cognits, providers, openAi,

@@ -384,6 +384,26 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
+    /// <summary>
+    /// The chat view's message actions (its Loaded repeats on every tab switch, so each handler is
+    /// attached once): reply and quote go into the active chat's composer, a message is saved to the
+    /// notepad, and a bookmark or heart is saved with the chat.
+    /// </summary>
+    private void ChatControl_Loaded(object sender, RoutedEventArgs e)
+    {
+        var chat = (ChatControl)sender;
+        chat.ReplyRequested -= ChatReply; chat.ReplyRequested += ChatReply;
+        chat.InsertQuoteRequested -= ChatQuote; chat.InsertQuoteRequested += ChatQuote;
+        chat.SaveToNotepadRequested -= ChatSaveToNotepad; chat.SaveToNotepadRequested += ChatSaveToNotepad;
+        chat.BookmarkToggled -= ChatMarkToggled; chat.BookmarkToggled += ChatMarkToggled;
+        chat.HeartToggled -= ChatMarkToggled; chat.HeartToggled += ChatMarkToggled;
+    }
+
+    private void ChatReply(MessageViewModel message) => _tabHost.ActiveTab?.ActiveChatSession?.QuoteIntoInput(message, message.Text, 500);
+    private void ChatQuote(MessageViewModel message, string text) => _tabHost.ActiveTab?.ActiveChatSession?.QuoteIntoInput(message, text, null);
+    private void ChatSaveToNotepad(MessageViewModel message) => _tabHost.ActiveTab?.SaveToNotepad(message);
+    private void ChatMarkToggled() => _tabHost.ActiveTab?.ActiveChatSession?.SaveChatHistory();
+
     private void ShowOwned(Window window)
     {
         window.Owner = this;
@@ -521,7 +541,7 @@ public partial class MainWindow : Window
         ShowOwned(new ProjectChangesWindow(scan, _gitService, _tabHost.ClaudeExePath, _settingsService,
             _tabHost.ActiveTab?.ProjectPath,
             path => _gitService.FetchAsync(path),
-            () => (false, 0, 0),
+            () => _tabHost.ActiveTab?.ActiveChatSession?.ReviewStatus ?? (false, 0, 0),
             _tabHost.CommitMessageTracker));
     }
 

@@ -55,6 +55,7 @@ internal class ChatSessionServices
     public ToolRegistry? ToolRegistry { get; set; }
     public OpenAiProviderRegistry? ProviderRegistry { get; set; }
     public LlmRoleRouter? LlmRouter { get; set; }
+    public QuaraLia.Services.Executor.ExecutorAgentService? ExecutorAgent { get; set; }
 
     public TokenUsageStatsService? TokenStats { get; set; }
 

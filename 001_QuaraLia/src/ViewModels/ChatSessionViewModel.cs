@@ -6,6 +6,7 @@ using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using QuaraLia.Infrastructure;
+using QuaraLia.Models;
 using QuaraLia.Services;
 
 namespace QuaraLia.ViewModels;
@@ -37,6 +38,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     private int _unreadTodos;
     private DateTime _createdAt = DateTime.Now;
     private string? _title;
+    private string? _teamRole;
 
     internal ChatSessionViewModel(IChatBackend cliService, ChatSessionServices services, string workingDirectory, string? chatId = null)
     {
@@ -45,6 +47,9 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         _workingDirectory = workingDirectory ?? "";
         _currentChatId = string.IsNullOrEmpty(chatId) ? Guid.NewGuid().ToString() : chatId;
         _assembler = new ChatMessageAssembler(Messages);
+        // The reviewer and tester start as the settings have them; the pipe's settings.set toggles them per chat.
+        UseReviewer = services.Settings.ReviewerEnabled;
+        UseTester = services.Settings.TesterEnabled;
         if (services.ChatClaim != null)
             _claim = new ChatClaimCoordinator(services.ChatClaim, s => ClaimStatus = s, RunOnUI);
 
@@ -59,13 +64,22 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         CliService.OnCompleted += r => RunOnUI(CompleteTurn);
         CliService.OnError += e => RunOnUI(() => FailTurn(e));
         CliService.OnSessionStarted += (model, _, _) => RunOnUI(() => ModelName = model);
-        CliService.OnControlRequest += (requestId, toolName, toolUseId, _) => RunOnUI(() =>
+        CliService.OnControlRequest += (requestId, toolName, toolUseId, input) =>
         {
-            _pendingControlRequestId = requestId;
-            _pendingControlToolUseId = toolUseId;
-            HasPendingControlRequest = true;
-            AppendSystemNotification($"{toolName} asks for permission.");
-        });
+            var detached = input.Clone();
+            RunOnUI(() =>
+            {
+                _pendingControlRequestId = requestId;
+                _pendingControlToolUseId = toolUseId;
+                PendingControlToolName = toolName;
+                // AskUserQuestion is answered on its question card; any other tool is allowed or denied.
+                if (toolName == "AskUserQuestion") ShowQuestionCard(detached);
+                else AppendSystemNotification($"{toolName} asks for permission.");
+                HasPendingControlRequest = true;
+            });
+        };
+        CliService.OnFileChanged += path => RunOnUI(() => _turnChangedFiles.Add(path));
+        Services.Usage.OnRateLimitChanged += OnRateLimitChanged;
         CliService.OnSystemNotification += n => RunOnUI(() => AppendSystemNotification(n));
         CliService.OnAuthenticationError += () => RunOnUI(() => AuthenticationFailed?.Invoke());
         CliService.OnBackgroundTasksChanged += tasks => RunOnUI(() => ApplyBackgroundTasks(tasks));
@@ -231,12 +245,19 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     public bool HasPendingControlRequest
     {
         get => _hasPendingControlRequest;
-        private set => SetProperty(ref _hasPendingControlRequest, value);
+        private set
+        {
+            if (SetProperty(ref _hasPendingControlRequest, value)) OnPropertyChanged(nameof(HasPendingPermission));
+        }
     }
 
-    /// <summary>Where the chat's action bar stands: a turn running, a permission to confirm, a review round running, or ready.</summary>
-    internal CtaState Cta => IsProcessing ? CtaState.Processing
+    /// <summary>
+    /// Where the chat's action bar stands: a question to answer or a permission to confirm (the turn
+    /// waits on them), a turn running, a review round running, or ready.
+    /// </summary>
+    internal CtaState Cta => HasPendingQuestion ? CtaState.AnswerQuestion
         : HasPendingControlRequest ? CtaState.ConfirmOperation
+        : IsProcessing ? CtaState.Processing
         : SubChatItems.Any(s => s.Type == SubChatItemType.Review && s.IsRunning) ? CtaState.Reviewing
         : CtaState.Ready;
 
@@ -256,7 +277,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     public bool UseReviewer { get; set; }
     public bool UseTester { get; set; }
     public bool AutoConfirmEnabled { get; set; }
-    public bool IsExecutorSession { get; init; }
+    /// <summary>A team role's chat (its stored TeamRole): it runs as an executor, as on the daemon.</summary>
+    public bool IsExecutorSession => _teamRole != null;
     /// <summary>True while the chat's todo list is on screen.</summary>
     public bool IsTodoSurfaceVisible { get; set; }
     public int UnreadTodos => _unreadTodos;
@@ -277,14 +299,17 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         if (systemTrigger) Messages.Add(new MessageViewModel(MessageRole.SystemTrigger, sentText));
         else _assembler.AddUserMessage(sentText);
         InputText = "";
-        _assembler.BeginAssistantMessage(ModelName);
+        _turnChangedFiles.Clear();
+        var provider = OpenAiMainProvider;
+        // On an OpenAI-compatible provider the bridge begins the reply at its first event.
+        if (provider == null || UsesExecutorAgent) _assembler.BeginAssistantMessage(ModelName);
         IsProcessing = true;
         Services.OnActiveChatActivity?.Invoke(_currentChatId);
 
         bool sent;
         try
         {
-            sent = CliService.SendMessage(sentText, systemTrigger: systemTrigger);
+            sent = provider != null ? SendToOpenAi(provider, sentText) : CliService.SendMessage(sentText, systemTrigger: systemTrigger);
         }
         catch (Exception ex)
         {
@@ -321,14 +346,27 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         AppendSystemNotification($"Deploy script \"{scriptName}\" (started {startedAtUtc.ToLocalTime():HH:mm}) failed:\n```\n{tail.TrimEnd()}\n```");
     }
 
+    /// <summary>Puts a quote of a message (the message replied to, or its selected part) at the head of the composer.</summary>
+    public void QuoteIntoInput(MessageViewModel message, string text, int? maxChars)
+        => InputText = new QuotedMessage { Author = message.AuthorName ?? message.Role.ToString(), Text = text, Timestamp = message.Timestamp }
+            .FormatForPrompt(maxChars) + InputText;
+
     /// <summary>Answers the pending permission request (allow or deny).</summary>
     public void RespondToControlRequest(bool allow)
     {
         if (_pendingControlRequestId == null) return;
         CliService.SendControlResponse(_pendingControlRequestId, allow ? "allow" : "deny",
             toolUseId: _pendingControlToolUseId, errorMessage: allow ? null : "Denied by the user");
+        ClearPendingControlRequest();
+    }
+
+    private void ClearPendingControlRequest()
+    {
         _pendingControlRequestId = null;
         _pendingControlToolUseId = null;
+        if (_questionReply != null) _questionReply.HasQuestionGroup = false;
+        _questionReply = null;
+        PendingQuestion = null;
         HasPendingControlRequest = false;
     }
 
@@ -336,6 +374,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     public void CancelProcessing(bool suppressAutoCompactResume = false, bool discardEscalation = true)
     {
         if (!IsProcessing) return;
+        _openAiCts?.Cancel();
         try { CliService.Cancel(isUserCancel: true); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_CANCEL", ex.Message); }
         _assembler.HandleCompleted();
@@ -359,11 +398,31 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     {
         // A completion after the turn was cancelled has nothing left to end.
         if (!IsProcessing) return;
+        var reply = _assembler.Current;
         _assembler.HandleCompleted();
+        if (reply != null) RunReplyDetectors(reply);
         EndTurn(null);
         // The secretary reads the saved turn (it stays idle while its observation is switched off).
         if (CurrentChatId is { } chatId) Services.Secretary?.OnTurnCompleted(chatId);
         Services.Notification?.NotifyIfInactive();
+        StartReviewIfDue();
+    }
+
+    /// <summary>
+    /// Reads the finished reply's blocks: each experience-analyze block starts a post-analysis and
+    /// each team-task block becomes a feature of this project's backlog; the blocks leave the shown text.
+    /// </summary>
+    private void RunReplyDetectors(MessageViewModel reply)
+    {
+        static string Clean(string text) => FeatureProposalDetector.Extract(ExperienceCaseDetector.Extract(text).CleanedText).Cleaned;
+        var (text, triggers) = ExperienceCaseDetector.Extract(reply.Text);
+        var (cleaned, proposals) = FeatureProposalDetector.Extract(text);
+        if (triggers.Count == 0 && proposals.Count == 0) return;
+        reply.Text = cleaned;
+        foreach (var block in reply.ContentParts) block.Text = Clean(block.Text);
+        foreach (var trigger in triggers) TriggerPostAnalysis(trigger.Summary, trigger.ErrorCount, trigger.TaskType);
+        foreach (var proposal in proposals) Services.Backlog.AddFeature(_workingDirectory, proposal.RawIdea, _currentChatId, proposal.Priority);
+        if (proposals.Count > 0) AppendSystemNotification($"{proposals.Count} team task(s) added to the backlog.");
     }
 
     private void FailTurn(string error)
@@ -381,6 +440,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     private void EndTurn(string? note)
     {
         if (note != null) AppendSystemNotification(note);
+        // A request the ended turn left open has nobody waiting on it any more.
+        if (HasPendingControlRequest) { _heldAnswer.Disarm(); ClearPendingControlRequest(); }
         IsProcessing = false;
         if (LinkedSubTab != null) LinkedSubTab.Title = Title;
         SaveChatHistory();
@@ -469,8 +530,34 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         OnPropertyChanged(nameof(UnreadTodos));
     }
 
+    private ExperienceCaseCreatorService? _caseCreator;
+
+    /// <summary>
+    /// Starts the post-analysis (ExperienceCaseCreatorService) of the conversation so far: it decides
+    /// whether it makes an experience case of this project and writes it. One runs at a time.
+    /// </summary>
     public void TriggerPostAnalysis(string summary, int errorCount = 0, string taskType = "general")
-        => DiagnosticLogger.Log("POST_ANALYSIS", $"{_currentChatId}: {taskType}, {errorCount} error(s): {summary}");
+    {
+        DiagnosticLogger.Log("POST_ANALYSIS", $"{_currentChatId}: {taskType}, {errorCount} error(s): {summary}");
+        var claudeExe = CliService.ClaudeExePath;
+        if (string.IsNullOrEmpty(_workingDirectory) || string.IsNullOrEmpty(claudeExe)) return;
+        if (_caseCreator == null)
+        {
+            _caseCreator = new ExperienceCaseCreatorService();
+            _caseCreator.OnCompleted += r => RunOnUI(() =>
+            {
+                if (r.CaseId != null) AppendSystemNotification($"Experience case {r.CaseId} created: {r.CaseFilePath}");
+            });
+            _caseCreator.OnError += e => RunOnUI(() => AppendSystemNotification(e));
+        }
+        _caseCreator.Configure(claudeExe, _workingDirectory);
+        var conversation = string.Join("\n\n", Messages.Where(m => m.IsUser || m.IsAssistant).TakeLast(10)
+            .Select(m => $"{(m.IsUser ? "User" : "Assistant")}: {m.Text}"));
+        var index = QuaraLia.Core.Services.Experience.ExperienceBriefs.IndexPath(_workingDirectory);
+        var similar = Services.VectorMemory?.Search(_workingDirectory, summary, 5).Select(r => $"[{r.SourceId}] {r.Text}") ?? [];
+        _caseCreator.StartAnalysis($"{summary} (task type: {taskType}, errors: {errorCount})", conversation,
+            File.Exists(index) ? File.ReadAllText(index) : "", string.Join("\n\n", similar));
+    }
 
     /// <summary>Set when the project context changed since the digest was last built.</summary>
     public bool ContextDigestDirty { get; set; }
@@ -543,6 +630,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
                 Id = _currentChatId,
                 Title = Title,
                 ProjectPath = string.IsNullOrEmpty(_workingDirectory) ? null : _workingDirectory,
+                TeamRole = _teamRole,
                 CreatedAt = _createdAt,
                 RunningContextSummary = _runningContextSummary,
                 LastSummarizedIndex = _lastSummarizedIndex,
@@ -566,6 +654,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
             Messages.Clear();
             _createdAt = entry.CreatedAt == default ? DateTime.Now : entry.CreatedAt;
             _title = entry.Title;
+            _teamRole = entry.TeamRole;
             _runningContextSummary = entry.RunningContextSummary ?? "";
             _lastSummarizedIndex = entry.LastSummarizedIndex;
             if (!string.IsNullOrEmpty(entry.ProjectPath) && string.IsNullOrEmpty(_workingDirectory))
@@ -632,6 +721,7 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         OriginalText = vm.OriginalText,
         IsArchived = vm.IsArchived,
         IsLiked = vm.IsLiked,
+        IsBookmarked = vm.IsBookmarked,
         MediaRefs = vm.MediaRefs,
         ToolUses = vm.ToolUses.Select(ToToolUseInfo).ToList(),
         ThinkingEvents = vm.HasThinkingEvents ? vm.ThinkingEvents.ToList() : null,
@@ -723,7 +813,13 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
     {
         IsDisposed = true;
         SaveChatHistory();
+        Services.Usage.OnRateLimitChanged -= OnRateLimitChanged;
         _maintenance?.Dispose();
+        _caseCreator?.Dispose();
+        _activeReview?.Dispose();
+        _activeTest?.Dispose();
+        _openAiCts?.Cancel();
+        _openAiBridge?.Dispose();
         AnomalyStatsPersister.Flush();
         try { CliService.StopSession(); }
         catch (Exception ex) { DiagnosticLogger.Log("CHAT_STOP", ex.Message); }

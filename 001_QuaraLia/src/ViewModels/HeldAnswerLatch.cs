@@ -1,6 +1,8 @@
 #nullable enable
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
 
 namespace QuaraLia.ViewModels;
 
@@ -22,6 +24,21 @@ internal sealed class HeldAnswerLatch
         ToolUseId = toolUseId;
         UpdatedInputJson = updatedInputJson;
         DisplayLines = displayLines;
+    }
+
+    /// <summary>
+    /// Sets the payload of an AskUserQuestion answer: the CLI's questions array as it came, and one
+    /// answer per question keyed by its text (several chosen labels joined by ", "), as the CLI reads
+    /// its updatedInput; each question with its answer is also a display line.
+    /// </summary>
+    public void SetAnswer(string requestId, string toolUseId, string questionsArrayJson,
+        IReadOnlyList<(string Question, IReadOnlyList<string> Labels)> answers)
+    {
+        var byQuestion = new Dictionary<string, string>();
+        foreach (var (question, labels) in answers) byQuestion[question] = string.Join(", ", labels);
+        SetPayload(requestId, toolUseId,
+            "{\"questions\":" + questionsArrayJson + ",\"answers\":" + JsonSerializer.Serialize(byQuestion) + "}",
+            byQuestion.Select(a => $"{a.Key} → {a.Value}").ToList());
     }
 
     public void Arm() => Pending = true;

@@ -26,6 +26,7 @@ internal static class MessageVmFactory
         if (msg.IsArchived)
             vm.IsArchived = true;
         vm.IsLiked = msg.IsLiked;
+        vm.IsBookmarked = msg.IsBookmarked;
         if (msg.MediaRefs is { Count: > 0 })
             vm.MediaRefs = [.. msg.MediaRefs];
         if (string.IsNullOrEmpty(msg.CompletionSummary) && msg.Role == MessageRole.Assistant &&

@@ -268,6 +268,14 @@ public class MainViewModel : ViewModelBase, IDisposable
         }
     }
 
+    /// <summary>Saves a chat message as a new note and shows the notepad.</summary>
+    public void SaveToNotepad(MessageViewModel message)
+    {
+        new NotepadFileStore().CreateIdea(null, message.Text);
+        Notepad?.LoadNotes();
+        OnRequestShowNotepadPanel?.Invoke();
+    }
+
     /// <summary>Opens an archived chat in the shared preview panel.</summary>
     public void OpenArchivedChatPreview(string chatId, string title, string? projectPath)
         => OpenArchivedChatInPreview?.Invoke(chatId, title, projectPath);

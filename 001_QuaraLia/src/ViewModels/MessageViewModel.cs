@@ -56,6 +56,10 @@ public class MessageViewModel : ViewModelBase, IMessage, IDisposable
     public string? AuthorName { get; set; }
     public List<MediaAttachmentRef>? MediaRefs { get; set; }
 
+    /// <summary>The files the message carries (its media), as the chat view shows them.</summary>
+    public List<FileAttachment> Attachments => MediaRefs?.Select(r => new FileAttachment
+        { FilePath = r.LocalPath, FileName = r.FileName, IsScreenshot = r.IsScreenshot, MediaId = r.MediaId }).ToList() ?? [];
+
     /// <summary>Displayed text; grows while the reply streams.</summary>
     public string Text
     {

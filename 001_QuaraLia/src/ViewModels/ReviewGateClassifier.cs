@@ -21,3 +21,16 @@ public readonly record struct ReviewGateDecision(
     /// </summary>
     public bool ShouldWait => Action is ReviewGateAction.WaitPaused or ReviewGateAction.WaitLimit;
 }
+
+/// <summary>
+/// Decides whether a review round may start: a review the user paused waits for the resume, one
+/// on an account at its usage limit waits for the limit's reset (a forced resume passes the limit
+/// as not reached); otherwise it starts.
+/// </summary>
+public static class ReviewGateClassifier
+{
+    public static ReviewGateDecision Classify(bool userPaused, bool usageLimited, DateTime? limitResetsAt) =>
+        userPaused ? ReviewGateDecision.WaitPaused("The review is paused; resume it to go on.")
+        : usageLimited ? ReviewGateDecision.WaitLimit("The review waits for the usage limit to reset.", limitResetsAt)
+        : ReviewGateDecision.Start();
+}

@@ -3255,6 +3255,7 @@ namespace QuaraLia.ViewModels
                 sharedServices.LlmRouter = LlmRouter;
                 sharedServices.OpenAiService = OpenAiCompatibleService;
                 sharedServices.ToolRegistry = ToolRegistry;
+                sharedServices.ExecutorAgent = ExecutorAgentService;
                 sharedServices.ProviderRegistry = ProviderRegistry;
                 sharedServices.TokenStats = TokenStats;
                 sharedServices.BackgroundActivity = BackgroundActivity;

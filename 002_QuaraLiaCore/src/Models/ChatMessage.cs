@@ -21,6 +21,7 @@ public class ChatMessage
 
     public bool IsArchived { get; set; }
     public bool IsLiked { get; set; }
+    public bool IsBookmarked { get; set; }
 
     /// <summary>Marks the placeholder that stands for messages trimmed by sync; null on real messages.</summary>
     public bool? IsSyncTrimMarker { get; set; }

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace QuaraLia.Tests.DesktopLogicD;
 
-// Nothing in the desktop calls ShouldNotify yet; a review tab's end_turn notice is meant to pass it first.
+// A chat's review tab notifies at its end only when ShouldNotify passes (ChatSessionViewModel.EndReview).
 public class ReviewCompletionGateTests
 {
     [Theory]

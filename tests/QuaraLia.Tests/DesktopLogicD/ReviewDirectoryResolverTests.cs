@@ -3,7 +3,7 @@ using Xunit;
 
 namespace QuaraLia.Tests.DesktopLogicD;
 
-// Nothing in the desktop calls ResolveReviewDirectory yet; a review start is meant to pick its directory with it.
+// A chat's review start picks its directory with it (ChatSessionViewModel.StartReviewIfDue).
 public class ReviewDirectoryResolverTests
 {
     [Fact]

@@ -5,7 +5,7 @@ using QuaraLia.Services;
 namespace QuaraLia.Tests.DesktopLogicF;
 
 /// <summary>The post-analysis case creator: the Analyzer's output turned into a case file and an index entry
-/// under the working directory (no desktop caller builds it yet); here over a temp dir.</summary>
+/// under the working directory (a chat's TriggerPostAnalysis runs it); here over a temp dir.</summary>
 public sealed class ExperienceCaseCreatorServiceTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ql-casecreator-").FullName;
