@@ -3265,6 +3265,7 @@ namespace QuaraLia.ViewModels
                 sharedServices.LlmRouter = LlmRouter;
                 sharedServices.OpenAiService = OpenAiCompatibleService;
                 sharedServices.ToolRegistry = ToolRegistry;
+                sharedServices.ExecutorAgent = ExecutorAgentService;
                 sharedServices.ProviderRegistry = ProviderRegistry;
                 sharedServices.TokenStats = TokenStats;
                 sharedServices.BackgroundActivity = BackgroundActivity;
