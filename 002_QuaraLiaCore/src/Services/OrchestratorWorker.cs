@@ -34,7 +34,6 @@ public sealed class OrchestratorWorker : IDisposable
     private CancellationTokenSource? _sessionCts;
     private QuaraLia.Core.Abstractions.ICliChatBackend? _session;
     private SessionPhase _activePhase;
-    private string _activeTaskText = "";
     private string _currentStep = "";
     private AppSettings? _settings;
     private string _claudeExePath = "claude";
@@ -154,9 +153,9 @@ public sealed class OrchestratorWorker : IDisposable
     /// <summary>This worker never parks work on the reserved budget, so a grant finds nothing to release.</summary>
     public ReservedBudgetReleaseOutcome GrantReservedBudgetReleaseAndResume() => ReservedBudgetReleaseOutcome.NothingParked;
 
-    public (OrchestratorState state, bool hasActive, bool softPending, bool limitPaused, string activeTaskText, SessionPhase activePhase, string currentStepName) GetSessionSnapshot()
+    public (OrchestratorState State, bool SessionRunning, bool Paused, bool SoftPausePending, string FeatureId, SessionPhase Phase, string ProjectPath) GetSessionSnapshot()
     {
-        lock (_lock) return (_state, _activeFeatureId != null, _softPauseRequested, IsPausedForLimit, _activeTaskText, _activePhase, _currentStep);
+        lock (_lock) return (_state, _activeFeatureId != null, IsPausedForLimit, _softPauseRequested, _activeFeatureId, _activePhase, ConfiguredWorkingDirectory);
     }
 
     public void Configure(string claudeExePath, string projectPath, AppSettings settings)
@@ -440,7 +439,6 @@ public sealed class OrchestratorWorker : IDisposable
         lock (_lock)
         {
             _activeFeatureId = feature.Id;
-            _activeTaskText = string.IsNullOrEmpty(feature.Title) ? TeamTaskLimits.OneLineTitle(feature) : feature.Title;
         }
         OnActiveTaskChanged?.Invoke(feature.Id);
         _backlog.ModifyFeature(feature.Id, f =>
@@ -459,7 +457,7 @@ public sealed class OrchestratorWorker : IDisposable
         }
         finally
         {
-            lock (_lock) { _activeFeatureId = null; _activeTaskText = ""; _currentStep = ""; }
+            lock (_lock) { _activeFeatureId = null; _currentStep = ""; }
             OnActiveTaskChanged?.Invoke(null);
             Health(Array.Empty<SessionHealthInfo>());
         }

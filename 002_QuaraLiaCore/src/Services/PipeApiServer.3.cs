@@ -319,12 +319,12 @@ public sealed partial class PipeApiServer : IDisposable
         {
             var projectSessions = orchestrators
                 .SelectMany(o => o.GetAllSessionSnapshots())
-                .Where(s => PathKeyEquals(s.Item7, projectPath))
+                .Where(s => PathKeyEquals(s.ProjectPath, projectPath))
                 .ToList();
             // Only the first matching session decides the state. A session with a null state
             // counts as no worker for the project.
             orchestratorState = projectSessions.Count > 0
-                ? projectSessions[0].Item1 ?? NoWorkerForProjectState
+                ? projectSessions[0].State ?? NoWorkerForProjectState
                 : NoWorkerForProjectState;
         }
 
@@ -492,26 +492,26 @@ public sealed partial class PipeApiServer : IDisposable
                 return new { state = "NotAvailable", isRunning = false, isPaused = false, projects = Array.Empty<object>() };
 
             // One row per project; a running session wins over an idle one for the same project.
-            var sessions = new List<(string, bool, bool, bool, string, string, string)>();
+            var sessions = new List<(string State, bool SessionRunning, bool Paused, bool SoftPausePending, string FeatureId, string Phase, string ProjectPath)>();
             foreach (var session in orchestrators.SelectMany(o => o.GetAllSessionSnapshots()))
             {
                 // A later session replaces an earlier one only when it is running and the kept one
                 // is not. Among sessions in the same state, the first seen is kept.
-                var index = sessions.FindIndex(d => PathKeyEquals(d.Item7, session.Item7));
+                var index = sessions.FindIndex(d => PathKeyEquals(d.ProjectPath, session.ProjectPath));
                 if (index < 0)
                     sessions.Add(session);
-                else if (session.Item2 && !sessions[index].Item2)
+                else if (session.SessionRunning && !sessions[index].SessionRunning)
                     sessions[index] = session;
             }
 
             var projects = sessions.Select(s => new
             {
-                projectPath = s.Item7,
-                state = s.Item1,
-                isRunning = s.Item2,
-                isPaused = s.Item3,
-                currentTaskId = s.Item5,
-                currentTaskTitle = s.Item6,
+                projectPath = s.ProjectPath,
+                state = s.State,
+                isRunning = s.SessionRunning,
+                isPaused = s.Paused,
+                currentTaskId = s.FeatureId,
+                currentTaskTitle = s.FeatureId == null ? null : _backlog?.GetFeatureById(s.FeatureId)?.Title,
             }).ToArray();
 
             // The overall state comes from the orchestrators themselves, not from the merged

@@ -223,7 +223,7 @@ namespace QuaraLia.Core.Services
             var activeSessions = new List<(string State, bool SessionRunning, bool Paused, bool SoftPausePending, string? FeatureId, string Phase, string? ProjectPath)>();
             // Snapshots are visited in orchestrator order, then in each orchestrator's snapshot
             // order. The first entry seen for a path wins unless a later rule replaces it.
-            foreach ((string State, bool SessionRunning, bool Paused, bool SoftPausePending, string? FeatureId, string Phase, string? ProjectPath) orch in orchestrators.SelectMany(o => o.GetAllSessionSnapshots()))
+            foreach (var orch in orchestrators.SelectMany(o => o.GetAllSessionSnapshots()))
             {
                 var existing = activeSessions.FindIndex(s => PathKeyEquals(s.ProjectPath, orch.ProjectPath));
                 if (existing < 0)
@@ -251,7 +251,7 @@ namespace QuaraLia.Core.Services
             }).ToArray();
             // GetSessionSnapshot, not GetAllSessionSnapshots: the top level shows a single session
             // even when orchestrators[0] runs several.
-            (OrchestratorState State, bool SessionRunning, bool Paused, bool SoftPausePending, string? FeatureId, SessionPhase Phase, string? ProjectPath) orch0 = orchestrators[0].GetSessionSnapshot();
+            var orch0 = orchestrators[0].GetSessionSnapshot();
             return new
             {
                 state = orch0.State.ToString(),
@@ -278,7 +278,7 @@ namespace QuaraLia.Core.Services
             for (int i = 0; i < orchestrators.Count; i++)
             {
                 var projectPath = orchestrators[i].ConfiguredWorkingDirectory;
-                foreach ((string State, bool SessionRunning, bool Paused, bool SoftPausePending, string? FeatureId, string Phase, string? ProjectPath) w in orchestrators[i].GetAllSessionSnapshots())
+                foreach (var w in orchestrators[i].GetAllSessionSnapshots())
                 {
                     workerRows.Add(new
                     {
@@ -301,7 +301,7 @@ namespace QuaraLia.Core.Services
         internal static List<string> OrchestratorTailSnapshotLines(TeamOrchestratorService orch)
         {
             return orch.GetAllSessionSnapshots()
-                .Select(((string State, bool SessionRunning, bool Paused, bool SoftPausePending, string? FeatureId, string Phase, string? ProjectPath) s) => (string)($"project={s.ProjectPath ?? "<none>"} state={s.State} phase={s.Phase} " +
+                .Select(s => (string)($"project={s.ProjectPath ?? "<none>"} state={s.State} phase={s.Phase} " +
                           $"feature={s.FeatureId ?? "-"} running={s.SessionRunning} paused={s.Paused}"))
                 .ToList();
         }

@@ -608,18 +608,18 @@ public class TeamOrchestratorService : IDisposable, QuaraLia.Core.Abstractions.I
     public int GetQueuedCount() => _backlogService.GetFeatures().Count(f => f.Status == FeatureStatus.Queued && !f.IsEpic);
 
     /// <summary>Focused worker's session phase + response flags, for enriching OnHealthSnapshot items.</summary>
-    public (OrchestratorState state, bool hasActive, bool softPending, bool limitPaused, string activeTaskText, SessionPhase activePhase, string currentStepName) GetSessionSnapshot()
+    public (OrchestratorState State, bool SessionRunning, bool Paused, bool SoftPausePending, string FeatureId, SessionPhase Phase, string ProjectPath) GetSessionSnapshot()
         => (FocusedWorker ?? _primary).GetSessionSnapshot();
 
     /// <summary>
-    /// Per-worker (state, hasActive, softPending, limitPaused, activeTaskText, activePhase,
-    /// currentStepName) snapshot for every project worker, including the focused one.
+    /// Per-worker (State, SessionRunning, Paused for the limit, SoftPausePending, active FeatureId,
+    /// Phase, the worker's ProjectPath) snapshot for every project worker, including the focused one.
     /// </summary>
-    public List<(string state, bool hasActive, bool softPending, bool limitPaused, string activeTaskText, string activePhase, string currentStepName)>
+    public List<(string State, bool SessionRunning, bool Paused, bool SoftPausePending, string FeatureId, string Phase, string ProjectPath)>
         GetAllSessionSnapshots()
         => WorkerSnapshot().Select(w => {
             var s = w.GetSessionSnapshot();
-            return (s.state.ToString(), s.hasActive, s.softPending, s.limitPaused, s.activeTaskText, s.activePhase.ToString(), s.currentStepName);
+            return (s.State.ToString(), s.SessionRunning, s.Paused, s.SoftPausePending, s.FeatureId, s.Phase.ToString(), s.ProjectPath);
         }).ToList();
 
     /// <summary>

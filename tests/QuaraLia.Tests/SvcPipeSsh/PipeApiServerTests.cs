@@ -98,6 +98,43 @@ public sealed class PipeApiServerTests : IDisposable
     }
 
     [Fact]
+    public async Task Orchestrator_ReportsARunningWorkerUnderItsFolderAndFeature()
+    {
+        _server.SetUiDispatcher(new ImmediateUiDispatcher());
+        using var backlog = new BacklogService(Sub("team"));
+        backlog.Load();
+        _server.SetBacklog(backlog);
+        var project = Sub("project");
+        var id = backlog.AddFeature(project, "add csv export", "chat-1").Id;
+        backlog.ModifyFeature(id, f => { f.Title = "CSV export"; f.Phases.Add(BacklogPhase.CreateNew(1, "Writer", "write it")); f.Status = FeatureStatus.Queued; });
+        using var release = new ManualResetEventSlim();
+        using var orchestrator = new TeamOrchestratorService(backlog, new GitService())
+        {
+            CliBackendFactory = (_, _, _, _) => new SvcTeam.TeamOrchestratorTests.ScriptedBackend(_ => { release.Wait(); return "done"; }),
+        };
+        _server.RegisterOrchestrator(orchestrator);
+        try
+        {
+            orchestrator.StartOrResumeProject(project);
+            var until = DateTime.UtcNow.AddSeconds(15);
+            while (DateTime.UtcNow < until && !orchestrator.HasActiveSession) Thread.Sleep(20);
+
+            var row = (await Call("orchestrator.getActiveSession")).GetProperty("activeSessions").EnumerateArray()
+                .Single(r => r.GetProperty("isSessionRunning").GetBoolean());
+            var project0 = (await Call("team.status")).GetProperty("projects").EnumerateArray()
+                .Single(r => r.GetProperty("isRunning").GetBoolean());
+
+            Assert.Equal((id, project), (row.GetProperty("currentFeatureId").GetString(), row.GetProperty("projectPath").GetString()));
+            Assert.Equal((id, "CSV export", project), (project0.GetProperty("currentTaskId").GetString(),
+                project0.GetProperty("currentTaskTitle").GetString(), project0.GetProperty("projectPath").GetString()));
+        }
+        finally
+        {
+            release.Set();
+        }
+    }
+
+    [Fact]
     public async Task Notes_AddCountMarkRead()
     {
         _server.SetTeamNotes(new TeamNotesService(Sub("team-notes")));

@@ -26,7 +26,7 @@ public sealed class TeamOrchestratorTests : IDisposable
     }
 
     /// <summary>A CLI session that answers each message with the next scripted reply and completes the turn.</summary>
-    private sealed class ScriptedBackend : ICliChatBackend
+    internal sealed class ScriptedBackend : ICliChatBackend
     {
         private readonly Func<string, string> _reply;
         public ScriptedBackend(Func<string, string> reply) => _reply = reply;
