@@ -781,7 +781,7 @@ public sealed partial class PipeApiServer : IDisposable
     }
 
     private static bool PathKeyEquals(string a, string b)
-        => PathHelper.CanonicalPathKeySafe(a) == PathHelper.CanonicalPathKeySafe(b);
+        => a != null && b != null && PathHelper.CanonicalPathKeySafe(a) == PathHelper.CanonicalPathKeySafe(b);
 
     /// <summary>
     /// Precedence runs as follows: any Running state wins, then pausing or paused states, then

@@ -135,6 +135,19 @@ public sealed class PipeApiServerTests : IDisposable
     }
 
     [Fact]
+    public async Task OrchestratorProjectStatus_AnswersForAProjectNoWorkerHolds()
+    {
+        _server.SetUiDispatcher(new ImmediateUiDispatcher());
+        using var backlog = new BacklogService(Sub("team"));
+        using var orchestrator = new TeamOrchestratorService(backlog, new GitService());
+        _server.RegisterOrchestrator(orchestrator);
+
+        var status = await Call("orchestrator.projectStatus", new { projectPath = Sub("project") });
+
+        Assert.Equal(JsonValueKind.Null, status.GetProperty("projectFreeze").ValueKind);
+    }
+
+    [Fact]
     public async Task Notes_AddCountMarkRead()
     {
         _server.SetTeamNotes(new TeamNotesService(Sub("team-notes")));
