@@ -290,9 +290,9 @@ public sealed partial class PipeApiServer : IDisposable
     /// </summary>
     internal static DateTime? ParseOptionalDate(JsonElement p, string propertyName)
     {
-        // A missing property, JSON null or empty string all mean "no bound". Any other non-string
-        // kind, such as a number, is rejected.
-        if (!p.TryGetProperty(propertyName, out var dateEl) || dateEl.ValueKind == JsonValueKind.Null)
+        // No params, a missing property, JSON null or empty string all mean "no bound". Any other
+        // non-string kind, such as a number, is rejected.
+        if (p.ValueKind != JsonValueKind.Object || !p.TryGetProperty(propertyName, out var dateEl) || dateEl.ValueKind == JsonValueKind.Null)
             return null;
 
         if (dateEl.ValueKind != JsonValueKind.String)

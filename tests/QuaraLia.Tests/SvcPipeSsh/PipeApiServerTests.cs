@@ -148,6 +148,17 @@ public sealed class PipeApiServerTests : IDisposable
     }
 
     [Fact]
+    public async Task StatsByMachine_WithoutParamsCoversTheWholeWindow()
+    {
+        using var stats = new TokenUsageStatsService(Sub("stats"));
+        _server.SetTokenUsageStats(stats);
+
+        var data = JsonSerializer.SerializeToElement(await _server.DispatchLocalCommandAsync("stats.byMachine", null));
+
+        Assert.Equal(JsonValueKind.Array, data.GetProperty("summaries").ValueKind);
+    }
+
+    [Fact]
     public async Task Notes_AddCountMarkRead()
     {
         _server.SetTeamNotes(new TeamNotesService(Sub("team-notes")));
