@@ -143,15 +143,18 @@ public static class ContextReadCore
         var messages = session.ContextMessages;
 
         var candidates = new List<(int uaIndex, string role, string text, bool isArchived)>(messages.Count);
+        int uaIndex = -1;
         for (int i = 0; i < messages.Count; i++)
         {
             var m = messages[i];
-            // System and Tool messages and empty texts are never searched. Archived messages are
-            // searched and flagged.
-            if (m.Role is MessageRole.System or MessageRole.Tool) continue;
+            // Only User and Assistant messages are searched, and each is reported by its index among
+            // them (the uaIndex context.read takes). Empty texts are never searched. Archived
+            // messages are searched and flagged.
+            if (m.Role is not (MessageRole.User or MessageRole.Assistant)) continue;
+            uaIndex++;
             var text = m.Text;
             if (string.IsNullOrEmpty(text)) continue;
-            candidates.Add((i, m.Role.ToString(), text, m.IsArchived));
+            candidates.Add((uaIndex, m.Role.ToString(), text, m.IsArchived));
         }
 
         var terms = query.Split(' ', StringSplitOptions.RemoveEmptyEntries);

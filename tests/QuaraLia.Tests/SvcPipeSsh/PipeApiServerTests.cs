@@ -159,6 +159,20 @@ public sealed class PipeApiServerTests : IDisposable
     }
 
     [Fact]
+    public async Task ContextSearch_ReportsTheUserAssistantIndexThatContextReadTakes()
+    {
+        var chatId = Guid.NewGuid().ToString();
+        _server.SetContextReadSessionLookup(_ => new ContextSessionSnapshot(
+            [new ContextMessageSnapshot(MessageRole.System, "preamble", false), new ContextMessageSnapshot(MessageRole.User, "deploy it", false),
+             new ContextMessageSnapshot(MessageRole.Assistant, "staging deploy done", false)], null!, 0, null!, chatId));
+
+        var hit = (await Call("context.search", new { chatId, query = "staging" })).GetProperty("results")[0];
+        var read = await Call("context.read", new { chatId, uaIndex = hit.GetProperty("uaIndex").GetInt32() });
+
+        Assert.Equal("staging deploy done", read.GetProperty("text").GetString());
+    }
+
+    [Fact]
     public async Task Notes_AddCountMarkRead()
     {
         _server.SetTeamNotes(new TeamNotesService(Sub("team-notes")));
