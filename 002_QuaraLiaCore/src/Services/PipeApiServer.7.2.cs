@@ -56,7 +56,7 @@ public sealed partial class PipeApiServer : IDisposable {
         }
 
         // Legacy servers from settings
-        var legacyServers = settings.Servers.Select(s => new {
+        var legacyServers = (settings.Servers ?? []).Select(s => new {
             type = "legacy",
             name = SanitizePipeField(s.Name),
             host = SanitizePipeField(s.Host),

@@ -173,6 +173,16 @@ public sealed class PipeApiServerTests : IDisposable
     }
 
     [Fact]
+    public async Task SshList_AnswersOnDefaultSettings()
+    {
+        _server.SetSettings(new SettingsService(Sub("settings")), new AppSettings());
+
+        var list = await Call("ssh.list");
+
+        Assert.Equal(0, list.GetProperty("legacyServers").GetArrayLength());
+    }
+
+    [Fact]
     public async Task Notes_AddCountMarkRead()
     {
         _server.SetTeamNotes(new TeamNotesService(Sub("team-notes")));
