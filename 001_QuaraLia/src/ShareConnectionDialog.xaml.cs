@@ -88,7 +88,7 @@ public partial class ShareConnectionDialog : Window
         ShareBtn.IsEnabled = false;
         try
         {
-            await _sshService.ShareConnectionAsync(_connectionId, email, CancellationToken.None);
+            await _sshService.ShareConnectionAsync(email, _connectionId, CancellationToken.None);
             EmailBox.Text = "";
             await LoadRecipientsAsync();
         }
