@@ -124,6 +124,7 @@ public partial class App
         var secretary = Own(new SecretaryService(chatHistory, new SecretaryCursorStore(), journal,
             new SecretaryClassifier(router, new RolePromptService(), claudeOneShot),
             observationEnabled: () => settings.SecretaryObservationEnabled,
+            setObservationEnabled: enabled => { settings.SecretaryObservationEnabled = enabled; settingsService.Save(settings); },
             debtWriter: writer,
             completeMaterializedItem: writer.TryCompleteMaterializedItem,
             coldStore: coldCatchUp,
