@@ -58,6 +58,7 @@ public partial class App : System.Windows.Application
     private MachineEnrollmentService? _machineEnrollment;
     private HeadlessDaemonTaskRegistrar? _headlessTaskRegistrar;
     private CognitActivityTracker? _cognitActivityTracker;
+    private CognitMilestoneMonitor? _cognitMilestoneMonitor;
     private CognitCallLedgerSeam? _cognitMilestoneSeam;
     private System.Threading.Timer? _chatClosureTickTimer;
     private Mutex? _singleInstanceMutex;
