@@ -98,6 +98,91 @@ public sealed class PipeApiServerTests : IDisposable
     }
 
     [Fact]
+    public async Task Orchestrator_ReportsARunningWorkerUnderItsFolderAndFeature()
+    {
+        _server.SetUiDispatcher(new ImmediateUiDispatcher());
+        using var backlog = new BacklogService(Sub("team"));
+        backlog.Load();
+        _server.SetBacklog(backlog);
+        var project = Sub("project");
+        var id = backlog.AddFeature(project, "add csv export", "chat-1").Id;
+        backlog.ModifyFeature(id, f => { f.Title = "CSV export"; f.Phases.Add(BacklogPhase.CreateNew(1, "Writer", "write it")); f.Status = FeatureStatus.Queued; });
+        using var release = new ManualResetEventSlim();
+        using var orchestrator = new TeamOrchestratorService(backlog, new GitService())
+        {
+            CliBackendFactory = (_, _, _, _) => new SvcTeam.TeamOrchestratorTests.ScriptedBackend(_ => { release.Wait(); return "done"; }),
+        };
+        _server.RegisterOrchestrator(orchestrator);
+        try
+        {
+            orchestrator.StartOrResumeProject(project);
+            var until = DateTime.UtcNow.AddSeconds(15);
+            while (DateTime.UtcNow < until && !orchestrator.HasActiveSession) Thread.Sleep(20);
+
+            var row = (await Call("orchestrator.getActiveSession")).GetProperty("activeSessions").EnumerateArray()
+                .Single(r => r.GetProperty("isSessionRunning").GetBoolean());
+            var project0 = (await Call("team.status")).GetProperty("projects").EnumerateArray()
+                .Single(r => r.GetProperty("isRunning").GetBoolean());
+
+            Assert.Equal((id, project), (row.GetProperty("currentFeatureId").GetString(), row.GetProperty("projectPath").GetString()));
+            Assert.Equal((id, "CSV export", project), (project0.GetProperty("currentTaskId").GetString(),
+                project0.GetProperty("currentTaskTitle").GetString(), project0.GetProperty("projectPath").GetString()));
+        }
+        finally
+        {
+            release.Set();
+        }
+    }
+
+    [Fact]
+    public async Task OrchestratorProjectStatus_AnswersForAProjectNoWorkerHolds()
+    {
+        _server.SetUiDispatcher(new ImmediateUiDispatcher());
+        using var backlog = new BacklogService(Sub("team"));
+        using var orchestrator = new TeamOrchestratorService(backlog, new GitService());
+        _server.RegisterOrchestrator(orchestrator);
+
+        var status = await Call("orchestrator.projectStatus", new { projectPath = Sub("project") });
+
+        Assert.Equal(JsonValueKind.Null, status.GetProperty("projectFreeze").ValueKind);
+    }
+
+    [Fact]
+    public async Task StatsByMachine_WithoutParamsCoversTheWholeWindow()
+    {
+        using var stats = new TokenUsageStatsService(Sub("stats"));
+        _server.SetTokenUsageStats(stats);
+
+        var data = JsonSerializer.SerializeToElement(await _server.DispatchLocalCommandAsync("stats.byMachine", null));
+
+        Assert.Equal(JsonValueKind.Array, data.GetProperty("summaries").ValueKind);
+    }
+
+    [Fact]
+    public async Task ContextSearch_ReportsTheUserAssistantIndexThatContextReadTakes()
+    {
+        var chatId = Guid.NewGuid().ToString();
+        _server.SetContextReadSessionLookup(_ => new ContextSessionSnapshot(
+            [new ContextMessageSnapshot(MessageRole.System, "preamble", false), new ContextMessageSnapshot(MessageRole.User, "deploy it", false),
+             new ContextMessageSnapshot(MessageRole.Assistant, "staging deploy done", false)], null!, 0, null!, chatId));
+
+        var hit = (await Call("context.search", new { chatId, query = "staging" })).GetProperty("results")[0];
+        var read = await Call("context.read", new { chatId, uaIndex = hit.GetProperty("uaIndex").GetInt32() });
+
+        Assert.Equal("staging deploy done", read.GetProperty("text").GetString());
+    }
+
+    [Fact]
+    public async Task SshList_AnswersOnDefaultSettings()
+    {
+        _server.SetSettings(new SettingsService(Sub("settings")), new AppSettings());
+
+        var list = await Call("ssh.list");
+
+        Assert.Equal(0, list.GetProperty("legacyServers").GetArrayLength());
+    }
+
+    [Fact]
     public async Task Notes_AddCountMarkRead()
     {
         _server.SetTeamNotes(new TeamNotesService(Sub("team-notes")));
