@@ -30,6 +30,10 @@ public sealed class HostConfig
     /// <summary>Relay endpoint advertised by this node.</summary>
     public RelayConfig Relay { get; set; } = new();
 
+    /// <summary>Base address of the cloud API (mail, media, chat sync), e.g. <c>http://127.0.0.1:N/api</c>;
+    /// absent, each cloud client keeps its own address.</summary>
+    public string? CloudBaseUrl { get; set; }
+
     /// <summary>Local LLM runner settings.</summary>
     public LocalLlmConfig LocalLlm { get; set; } = new();
 

@@ -98,7 +98,10 @@ internal static partial class Program
         var hub = new MeshEventHub();
         var claudeExePath = config.ClaudeExePath ?? "claude";
         var history = new ChatHistoryService(protector);
-        var s3 = new S3MediaClient(cloudAuth);
+        // host.json's cloudBaseUrl, when set, is the base of the cloud clients and of the startup chat sync.
+        var cloudBase = config.CloudBaseUrl;
+        Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>> cloudSend = (req, ct) => CloudAuthService.Http.SendAsync(req, ct);
+        var s3 = cloudBase is null ? new S3MediaClient(cloudAuth) : new S3MediaClient(cloudAuth.CreateAuthenticatedRequest, cloudSend, cloudBase);
         var mediaCache = new MediaCacheService(s3);
 
         using var chat = MeshChatService.CreateWithCliOptions(identity, hub,
@@ -243,10 +246,12 @@ internal static partial class Program
             await mediaCache.GetOrDownloadAsync(mediaId, ct: ct).ConfigureAwait(false)
             ?? throw new InvalidOperationException($"media {mediaId} could not be downloaded.");
 
-        using var mail = new MeshMailService(new MailCommands(new MailCloudClient(cloudAuth), materializeMedia));
+        using var mail = new MeshMailService(new MailCommands(cloudBase is null ? new MailCloudClient(cloudAuth)
+            : new MailCloudClient(cloudAuth.CreateAuthenticatedRequest, cloudSend, cloudBase), materializeMedia));
         mail.Register(router);
 
-        using var storage = new MeshStorageService(new StorageCommands(new StorageCloudClient(cloudAuth, s3), materializeMedia));
+        using var storage = new MeshStorageService(new StorageCommands(cloudBase is null ? new StorageCloudClient(cloudAuth, s3)
+            : new StorageCloudClient(cloudAuth.CreateAuthenticatedRequest, cloudSend, cloudBase, s3), materializeMedia));
         storage.Register(router);
 
         using var llm = TryRegisterLocalLlm(config, router);
@@ -335,7 +340,7 @@ internal static partial class Program
                 new ChatSyncEngine(
                     MachineTokenAuthBuilder(machineToken),
                     (req, ct) => CloudAuthService.Http.SendAsync(req, ct),
-                    "https://cloud.meshrelay.example/api/sync",
+                    cloudBase is null ? "https://cloud.meshrelay.example/api/sync" : cloudBase.TrimEnd('/') + "/sync",
                     history,
                     identity.DisplayName,
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuaraLia"),

@@ -156,3 +156,32 @@ public sealed class DaemonEnrollTests
         }
     }
 }
+
+public sealed class DaemonCloudBaseUrlTests
+{
+    /// <summary>host.json's cloudBaseUrl is where the signed-in daemon's mail and storage commands go.</summary>
+    [Fact]
+    public async Task CloudBaseUrl_IsWhereMailAndStorageGo()
+    {
+        var (listener, port) = QuaraLia.Tests.Mesh.MeshRouterTests.StartListener();
+        using var cloud = listener;
+        using var daemon = new DaemonProcess($",\"cloudBaseUrl\":\"http://127.0.0.1:{port}/api\"", root =>
+        {
+            Directory.CreateDirectory(Path.Combine(root, "config", "QuaraLia"));
+            File.WriteAllText(Path.Combine(root, "config", "QuaraLia", "cloud-auth.json"),
+                $"{{\"jwtToken\":\"h.p.s\",\"tokenExpiresAt\":\"2999-01-01T00:00:00Z\",\"relayKey\":\"{Guid.NewGuid()}\"}}");
+        });
+        using var socket = await daemon.ConnectAsync();
+        await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
+
+        _ = QuaraLia.Tests.Mesh.MeshRouterTests.ServeJsonOnce(listener, path => path == "/api/mail/address" ? "{\"address\":\"me@cloud\"}" : "{}");
+        var address = await DaemonProcess.CallAsync(socket, "mail.address");
+        Assert.True(address.GetProperty("ok").GetBoolean(), address.ToString());
+        Assert.Equal("me@cloud", address.GetProperty("data").GetProperty("address").GetString());
+
+        _ = QuaraLia.Tests.Mesh.MeshRouterTests.ServeJsonOnce(listener, path => path == "/api/media/usage" ? "{\"usedBytes\":42}" : "{}");
+        var usage = await DaemonProcess.CallAsync(socket, "storage.usage");
+        Assert.True(usage.GetProperty("ok").GetBoolean(), usage.ToString());
+        Assert.Equal(42, usage.GetProperty("data").GetProperty("usedBytes").GetInt64());
+    }
+}
