@@ -6,7 +6,8 @@ namespace QuaraLia.Core.Mesh;
 
 /// <summary>
 /// Mesh-side <c>usage.get</c> handler: an OAuth usage probe (~/.claude/.credentials.json,
-/// api.anthropic.com/api/oauth/usage) with a 60 s cache for remote surfaces.
+/// api.anthropic.com/api/oauth/usage, or under ANTHROPIC_BASE_URL when set, as the CLI does) with a 60 s
+/// cache for remote surfaces.
 /// Returns 0/0/0 when credentials/network are unavailable.
 /// </summary>
 public sealed class MeshUsageService : IDisposable
@@ -127,7 +128,9 @@ public sealed class MeshUsageService : IDisposable
     {
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.anthropic.com/api/oauth/usage");
+            var baseUrl = Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL");
+            using var request = new HttpRequestMessage(HttpMethod.Get,
+                (string.IsNullOrEmpty(baseUrl) ? "https://api.anthropic.com" : baseUrl.TrimEnd('/')) + "/api/oauth/usage");
             request.Headers.TryAddWithoutValidation("Accept", "application/json");
             request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
             request.Headers.TryAddWithoutValidation("anthropic-beta", "oauth-2025-04-20");

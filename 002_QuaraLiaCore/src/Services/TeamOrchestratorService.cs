@@ -2263,8 +2263,9 @@ public class TeamOrchestratorService : IDisposable, QuaraLia.Core.Abstractions.I
         if (probe != null) return await probe();
         try {
             // Any HTTP response counts as reachable, whatever its status. Only a transport failure
-            // or the 5 s client timeout counts as offline.
-            using var request = new HttpRequestMessage(HttpMethod.Head, "https://api.anthropic.com");
+            // or the 5 s client timeout counts as offline. The CLI's ANTHROPIC_BASE_URL, when set, is probed instead.
+            var baseUrl = Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL");
+            using var request = new HttpRequestMessage(HttpMethod.Head, string.IsNullOrEmpty(baseUrl) ? "https://api.anthropic.com" : baseUrl);
             using var response = await s_connectivityHttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
             return true;
         } catch {

@@ -5,6 +5,11 @@ using QuaraLia.Core.Mesh;
 
 namespace QuaraLia.Tests.Mesh;
 
+/// <summary>ANTHROPIC_BASE_URL is process-wide: the tests that set it run one at a time.</summary>
+[CollectionDefinition("AnthropicBaseUrl")]
+public sealed class AnthropicBaseUrlCollection { }
+
+[Collection("AnthropicBaseUrl")]
 public class MeshRouterTests
 {
     private static readonly MeshConnectionContext Paired = new() { IsAuthenticated = true, AuthKind = MeshAuthKind.Normal };
@@ -80,6 +85,14 @@ public class MeshRouterTests
         ctx.Response.Close();
         return body;
     });
+
+    /// <summary>Points ANTHROPIC_BASE_URL at a loopback port until disposed (tests of the "AnthropicBaseUrl" collection).</summary>
+    internal sealed class AnthropicBaseUrl : IDisposable
+    {
+        private readonly string? _old = Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL");
+        public AnthropicBaseUrl(int port) => Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", $"http://127.0.0.1:{port}");
+        public void Dispose() => Environment.SetEnvironmentVariable("ANTHROPIC_BASE_URL", _old);
+    }
 
     /// <summary>
     /// The central mesh channel from machine "me" to one online node, "node", whose router answers;
@@ -159,6 +172,22 @@ public class MeshRouterTests
 
         Assert.Equal(0.5, data.GetProperty("sessionUtilization").GetDouble());
         Assert.Equal(0.25, data.GetProperty("weeklyUtilization").GetDouble());
+    }
+
+    [Fact]
+    public async Task UsageGet_FetchesFromAnthropicBaseUrlWhenSet()
+    {
+        var (listener, port) = StartListener();
+        using var _ = listener;
+        using var baseUrl = new AnthropicBaseUrl(port);
+        var router = new MeshRouter();
+        using var usage = new MeshUsageService(() => "token");
+        usage.Register(router);
+        var served = ServeJsonOnce(listener, path => path == "/api/oauth/usage" ? "{\"five_hour\": {\"utilization\": 42}}" : "{}");
+
+        var data = Data(await Send(router, "usage.get"));
+
+        Assert.Equal(42, data.GetProperty("sessionUtilization").GetDouble());
     }
 
     [Fact]

@@ -2,9 +2,11 @@ using System.Text.Json;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
+using QuaraLia.Tests.Mesh;
 
 namespace QuaraLia.Tests.SvcTeam;
 
+[Collection("AnthropicBaseUrl")]
 public sealed class TeamOrchestratorTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "ql-orch-" + Guid.NewGuid().ToString("N"));
@@ -127,6 +129,20 @@ public sealed class TeamOrchestratorTests : IDisposable
         Assert.Equal(2, devPrompts.Count);
         Assert.Contains("quote the separator too", devPrompts[1]);
         Assert.NotNull(done.CompletedAt);
+    }
+
+    [Fact]
+    public void ConnectivityProbe_AsksAnthropicBaseUrlWhenSet()
+    {
+        var (listener, port) = MeshRouterTests.StartListener();
+        using var _ = listener;
+        using var baseUrl = new MeshRouterTests.AnthropicBaseUrl(port);
+        using var orchestrator = new TeamOrchestratorService(_backlog, new GitService());
+        var served = MeshRouterTests.ServeJsonOnce(listener, path => "{}");
+
+        orchestrator.TestTickConnectivity();
+
+        Assert.True(served.Wait(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]
