@@ -2,9 +2,10 @@
 // It serves, on loopback, the Anthropic Messages API that the `claude` CLI calls when ANTHROPIC_BASE_URL points
 // here (POST /v1/messages, streaming and not, and /v1/messages/count_tokens), the OpenAI-compatible endpoint of
 // host.json's localLlm section (GET /v1/models, POST /v1/chat/completions, streaming and not) and the OAuth usage
-// endpoint `usage.get` reads (GET /api/oauth/usage). Every reply echoes the last user text of its request; the
-// usage figures are the tokens this process has served in each window over a token budget. Every request is
-// logged on the console; one with no route answers 404 in the Anthropic error shape.
+// endpoint `usage.get` reads (GET /api/oauth/usage), and answers the probes of / and /api/hello that the CLI and the
+// team's online check send. Every reply echoes the last user text of its request; the usage figures are the tokens
+// this process has served in each window over a token budget. Every request is logged on the console; one with no
+// route answers 404 in the Anthropic error shape.
 //   dotnet run --project stubs/LlmStandIn -- --urls http://127.0.0.1:48100
 // Budgets (tokens): --FiveHourTokenBudget (default 5000000), --DailyTokenBudget (20000000),
 // --SevenDayTokenBudget (50000000).
@@ -82,8 +83,9 @@ app.MapPost("/v1/messages", async ctx =>
     await SendEventAsync(ctx, "message_stop", new JsonObject { ["type"] = "message_stop" });
 });
 
-// The CLI's reachability check before a turn.
+// The CLI's reachability check before a turn, and the team's online probe (any answer counts as online).
 app.MapMethods("/api/hello", ["GET", "HEAD"], () => Results.Json(new { message = "hello" }));
+app.MapMethods("/", ["GET", "HEAD"], () => Results.Json(new { message = "LLM stand-in" }));
 
 app.MapPost("/v1/messages/count_tokens", async ctx =>
 {
@@ -93,7 +95,7 @@ app.MapPost("/v1/messages/count_tokens", async ctx =>
 
 // ── OpenAI-compatible endpoint ──
 
-// Each entry carries both the OpenAI and the Anthropic fields of a model; the list is the models asked for so far.
+// Each entry carries both the OpenAI and the Anthropic fields of a model: "stand-in" and the models asked for so far.
 app.MapGet("/v1/models", () =>
 {
     var created = DateTimeOffset.UtcNow;
@@ -261,6 +263,6 @@ sealed class Traffic(long fiveHourBudget, long dailyBudget, long sevenDayBudget)
 
     public List<string> Models()
     {
-        lock (_lock) return _served.Select(s => s.Model).Distinct().DefaultIfEmpty("stand-in").ToList();
+        lock (_lock) return _served.Select(s => s.Model).Prepend("stand-in").Distinct().ToList();
     }
 }
