@@ -1593,7 +1593,10 @@ public sealed partial class MeshChatSession : IDisposable
             if (notifySecretaryAfterFlush) _secretaryTurnPending = false;
             entry = BuildPersistLocked();
         }
-        if (entry != null) PersistDetachedEntry(entry);
+        // A timer thread has no caller to take the save's exception (a chat id that cannot name a
+        // file, a full disk): it is logged, as the context-write save does.
+        try { if (entry != null) PersistDetachedEntry(entry); }
+        catch (Exception ex) { CoreDiagnostics.Log("MESH", $"Session {SessionId} debounced persist failed: {ex.Message}"); }
 
         if (notifySecretaryAfterFlush)
         {

@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Text.Json;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
+using QuaraLia.Core.Services;
 using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.Mesh;
@@ -64,5 +65,21 @@ public sealed class MeshChatServiceTests : TempDirTest
         var response = calls.Last(c => c.Method == "SendControlResponse").Args;
         Assert.Equal(("req-1", "allow"), ((string)response[0]!, (string)response[1]!));
         Assert.Contains("sqlite", (string)response[2]!);
+    }
+
+    [Fact]
+    public async Task ChatIdThatNamesNoFile_TheDebouncedSaveFailsButTheHostLives()
+    {
+        var backend = DispatchProxy.Create<ICliChatBackend, RecordingBackend>();
+        var router = new MeshRouter();
+        using var chat = MeshChatService.CreateWithCliOptions(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(), _ => backend,
+            new ChatHistoryService(null, Path.Combine(Dir, "history")));
+        chat.Register(router);
+
+        var sessionId = Data(await Send(router, "chat.newSession", new { workingDirectory = Dir, chatId = "my chat!" })).GetProperty("sessionId").GetString();
+        await Send(router, "chat.send", new { sessionId, text = "hi" });
+        await Task.Delay(1500); // past the 750 ms debounce: the save runs, and throws, on the timer's thread
+
+        Assert.True((await Send(router, "chat.listSessions")).Ok);
     }
 }
