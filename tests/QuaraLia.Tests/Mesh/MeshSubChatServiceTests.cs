@@ -35,4 +35,22 @@ public sealed class MeshSubChatServiceTests : TempDirTest
         Assert.Equal([("r1", "allow"), ("r2", "deny")], responses);
         Assert.Contains(id!, listed);
     }
+
+    [Fact]
+    public async Task ReadHistory_ReadsAStoppedSubChatByItsId()
+    {
+        var backend = DispatchProxy.Create<ICliChatBackend, RecordingBackend>();
+        var router = new MeshRouter();
+        using var subChats = new MeshSubChatService(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(), (_, _) => backend,
+            new SubChatHistoryService(Path.Combine(Dir, "history"), new PlainSecretProtector()));
+        subChats.Register(router);
+        var id = Data(await Send(router, "subchat.delegate", new { brief = "list the TODOs", workingDirectory = Dir, parentChatId = Guid.NewGuid().ToString() }))
+            .GetProperty("subChatId").GetString();
+        await Send(router, "subchat.stop", new { subChatId = id });
+
+        var history = await Send(router, "subchat.readHistory", new { sessionId = id });
+
+        Assert.True(history.Ok, history.Error?.Message);
+        Assert.Contains("list the TODOs", Data(history).ToString());
+    }
 }
