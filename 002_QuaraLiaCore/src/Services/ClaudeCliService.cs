@@ -42,10 +42,29 @@ public sealed class ClaudeCliService
     private bool _sawPartialMessages;
     private string? _currentModel;
     private int _lastCallInput, _lastCallCacheRead, _lastCallCacheCreation, _lastCallOutput;
+    private string? _modelOverride;
+    // Results the CLI still owes for turns interrupted by Cancel; each is dropped when it comes.
+    private int _interruptedResults;
 
     public string ClaudeExePath { get; set; } = "claude";
     public string WorkingDirectory { get; set; } = Environment.CurrentDirectory;
-    public string? ModelOverride { get; set; }
+    /// <summary>The model of the next start; a change reaches a running child as a <c>set_model</c> control request.</summary>
+    public string? ModelOverride
+    {
+        get => _modelOverride;
+        set
+        {
+            if (_modelOverride == value) return;
+            _modelOverride = value;
+            if (!string.IsNullOrWhiteSpace(value) && IsProcessRunning)
+                WriteLine(JsonSerializer.Serialize(new
+                {
+                    type = "control_request",
+                    request_id = "set-model-" + Guid.NewGuid().ToString("N"),
+                    request = new { subtype = "set_model", model = value },
+                }));
+        }
+    }
     /// <summary>Extra system prompt; appended to the CLI's own unless <see cref="AppendSystemPrompt"/> is false.</summary>
     public string? SystemPrompt { get; set; }
     public bool AppendSystemPrompt { get; set; } = true;
@@ -217,6 +236,7 @@ public sealed class ClaudeCliService
 
     private void DisposeProcess()
     {
+        _interruptedResults = 0;
         _stallTimer?.Dispose();
         _stallTimer = null;
         var p = _process;
@@ -366,7 +386,10 @@ public sealed class ClaudeCliService
         }
     }
 
-    /// <summary>Interrupts the running turn; the CLI answers with an error result that ends it.</summary>
+    /// <summary>
+    /// Interrupts the running turn, which ends here: the error result the CLI answers with later is
+    /// dropped, so it never stands for the next turn's reply.
+    /// </summary>
     public void Cancel()
     {
         if (!IsProcessRunning) return;
@@ -376,6 +399,8 @@ public sealed class ClaudeCliService
             request_id = "interrupt-" + Guid.NewGuid().ToString("N"),
             request = new { subtype = "interrupt" },
         });
+        lock (_lock)
+            if (_turnInProgress) { _interruptedResults++; _turnInProgress = false; }
         if (!WriteLine(request)) StopSession();
     }
 
@@ -751,7 +776,11 @@ public sealed class ClaudeCliService
 
     private void HandleResult(JsonElement root)
     {
-        _turnInProgress = false;
+        lock (_lock)
+        {
+            if (_interruptedResults > 0) { _interruptedResults--; return; }
+            _turnInProgress = false;
+        }
         _stalled = false;
         SessionId = Str(root, "session_id") ?? SessionId;
         var isError = root.TryGetProperty("is_error", out var ie) && ie.ValueKind == JsonValueKind.True;

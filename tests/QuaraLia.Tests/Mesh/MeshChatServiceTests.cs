@@ -82,4 +82,65 @@ public sealed class MeshChatServiceTests : TempDirTest
 
         Assert.True((await Send(router, "chat.listSessions")).Ok);
     }
+
+    /// <summary>A stand-in `claude` that logs its stdin lines to stdin.txt; it answers an interrupt with an error
+    /// result and every user message after the first with "pong".</summary>
+    private string FakeClaude()
+    {
+        var script = Path.Combine(Dir, "claude");
+        File.WriteAllText(script, """
+            #!/bin/sh
+            n=0
+            while read -r line; do
+              echo "$line" >> "$(dirname "$0")/stdin.txt"
+              case "$line" in
+                *'"interrupt"'*) echo '{"type":"result","subtype":"error_during_execution","is_error":true,"session_id":"f1"}' ;;
+                *'"type":"user"'*) n=$((n+1)); [ $n -gt 1 ] && echo '{"type":"result","is_error":false,"result":"pong","session_id":"f1"}' ;;
+              esac
+            done
+            """.Replace("\r\n", "\n"));
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return script;
+    }
+
+    [Fact]
+    public async Task SetModel_ReachesTheRunningCli()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var script = FakeClaude();
+        var router = new MeshRouter();
+        using var chat = MeshChatService.CreateWithCliOptions(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(),
+            o => new ClaudeCliBackend(o.WorkingDirectory, script));
+        chat.Register(router);
+        var sessionId = Data(await Send(router, "chat.newSession", new { workingDirectory = Dir })).GetProperty("sessionId").GetString();
+        await Send(router, "chat.send", new { sessionId, text = "hi" });
+
+        Assert.True((await Send(router, "chat.setModel", new { sessionId, model = "opus" })).Ok);
+
+        var stdin = Path.Combine(Dir, "stdin.txt");
+        for (int i = 0; i < 100 && !(File.Exists(stdin) && File.ReadAllText(stdin).Contains("set_model")); i++) await Task.Delay(50);
+        Assert.Contains("\"subtype\":\"set_model\",\"model\":\"opus\"", File.ReadAllText(stdin));
+    }
+
+    [Fact]
+    public async Task AfterCancel_TheInterruptedTurnsResultDoesNotAnswerTheNextSend()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var script = FakeClaude();
+        var hub = new MeshEventHub();
+        var (events, subscription) = Subscribe(hub);
+        using var _ = subscription;
+        var router = new MeshRouter();
+        using var chat = MeshChatService.CreateWithCliOptions(new MachineIdentity { MachineId = "m1" }, hub,
+            o => new ClaudeCliBackend(o.WorkingDirectory, script));
+        chat.Register(router);
+        var sessionId = Data(await Send(router, "chat.newSession", new { workingDirectory = Dir })).GetProperty("sessionId").GetString();
+
+        await Send(router, "chat.send", new { sessionId, text = "long task" });
+        await Send(router, "chat.cancel", new { sessionId });
+        await Send(router, "chat.send", new { sessionId, text = "next" });
+
+        var completed = await NextEvent(events, "message.completed");
+        Assert.Equal("pong", JsonSerializer.SerializeToElement(completed.Payload).GetProperty("text").GetString());
+    }
 }
