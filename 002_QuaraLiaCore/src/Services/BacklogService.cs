@@ -413,11 +413,15 @@ public class BacklogService : IDisposable
         return true;
     });
 
-    /// <summary>Removes the feature (and its epic children) when <paramref name="canDelete"/> allows it.</summary>
+    /// <summary>
+    /// Removes the feature (and its epic children) when <paramref name="canDelete"/> allows it; false
+    /// when the id is unknown, an InvalidOperationException when <paramref name="canDelete"/> refuses.
+    /// </summary>
     public bool DeleteFeature(string id, Func<BacklogFeature, bool> canDelete) => Mutate(() =>
     {
         var feature = FindLocked(id);
-        if (feature == null || !canDelete(feature)) return false;
+        if (feature == null) return false;
+        if (!canDelete(feature)) throw new InvalidOperationException($"Feature '{id}' is {feature.Status} and cannot be deleted.");
         _features.RemoveAll(f => f.Id == id || f.ParentId == id);
         _planningActive.Remove(id);
         RenumberLocked(feature.ProjectPath);

@@ -191,7 +191,8 @@ public sealed class OrchestratorWorker : IDisposable
     {
         lock (_lock)
         {
-            if (_disposed || _runCts != null) return;
+            // Like NotifyNewWork and StartReady: a worker with no project folder has nothing to run in.
+            if (_disposed || _runCts != null || string.IsNullOrEmpty(ConfiguredWorkingDirectory)) return;
             _runCts = new CancellationTokenSource();
             _softPauseRequested = false;
         }

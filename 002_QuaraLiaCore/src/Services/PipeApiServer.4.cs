@@ -361,7 +361,7 @@ public sealed partial class PipeApiServer : IDisposable
         // Queued and InProgress tasks are never archived here; a Planning task is
         // archived only when no planner session of ours owns it.
         var archived = backlog.ArchiveFeature(id, f =>
-            !(f.Status is FeatureStatus.Planning or FeatureStatus.InProgress)
+            !(f.Status is FeatureStatus.Queued or FeatureStatus.InProgress or FeatureStatus.Planning)
             || (f.Status == FeatureStatus.Planning && !isPlanning(f.Id)));
         if (!archived)
             throw new ArgumentException($"Feature '{id}' not found");

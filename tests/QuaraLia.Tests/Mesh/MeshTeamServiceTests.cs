@@ -1,4 +1,5 @@
 using QuaraLia.Core.Mesh;
+using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
@@ -20,5 +21,40 @@ public sealed class MeshTeamServiceTests : TempDirTest
         Assert.False(added.GetProperty("willAutoStart").GetBoolean());
         Assert.Contains("orchestrator on the mesh", added.GetProperty("decisionReason").GetString());
         Assert.Contains(tasks.GetProperty("features").EnumerateArray(), f => f.GetProperty("id").GetString() == added.GetProperty("taskId").GetString());
+    }
+
+    private (MeshRouter Router, BacklogService Backlog, MeshTeamService Team, string Id) QueuedTask()
+    {
+        var backlog = new BacklogService(Path.Combine(Dir, "team"));
+        var id = backlog.AddFeature(Dir, "Add a dark mode toggle", null).Id;
+        backlog.ModifyFeature(id, f => f.Status = FeatureStatus.Queued);
+        var router = new MeshRouter();
+        var team = new MeshTeamService(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(), backlog);
+        team.Register(router);
+        return (router, backlog, team, id);
+    }
+
+    [Fact]
+    public async Task ArchiveTask_RefusesAQueuedTask()
+    {
+        var (router, backlog, team, id) = QueuedTask();
+        using var _ = team;
+
+        var archived = await Send(router, "team.archiveTask", new { id });
+
+        Assert.False(archived.Ok);
+        Assert.NotNull(backlog.GetFeatureById(id));
+    }
+
+    [Fact]
+    public async Task DeleteTask_OnAQueuedTask_SaysWhyItIsRefused()
+    {
+        var (router, backlog, team, id) = QueuedTask();
+        using var _ = team;
+
+        var deleted = await Send(router, "team.deleteTask", new { featureId = id });
+
+        Assert.Contains("Queued", deleted.Error?.Message);
+        Assert.NotNull(backlog.GetFeatureById(id));
     }
 }

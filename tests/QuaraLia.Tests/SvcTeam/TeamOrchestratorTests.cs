@@ -1,7 +1,9 @@
 using System.Text.Json;
 using QuaraLia.Core.Abstractions;
+using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
+using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.SvcTeam;
 
@@ -155,5 +157,47 @@ public sealed class TeamOrchestratorTests : IDisposable
         Assert.True(orchestrator.ExtendPhaseReview(id, stuck.Phases[0].Id).Ok);
 
         Assert.Equal(FeatureStatus.Done, WaitFor(id, f => f.Status == FeatureStatus.Done).Status);
+    }
+
+    private string QueuedPhase()
+    {
+        var id = _backlog.AddFeature(_project, "add csv export", "chat-1").Id;
+        _backlog.ModifyFeature(id, f =>
+        {
+            f.Phases.Add(BacklogPhase.CreateNew(1, "Writer", "write the csv writer"));
+            f.Status = FeatureStatus.Queued;
+        });
+        return id;
+    }
+
+    private TeamOrchestratorService ApprovingOrchestrator(Action? onSession = null) => new(_backlog, new GitService())
+    {
+        CliBackendFactory = (wd, systemPrompt, model, kind) =>
+        {
+            onSession?.Invoke();
+            return new ScriptedBackend(_ => systemPrompt.Contains("reviewer") ? "{\"verdict\": \"approve\"}" : "implemented the writer");
+        },
+    };
+
+    private static (MeshRouter, MeshTeamService) Team(BacklogService backlog, TeamOrchestratorService orchestrator)
+    {
+        var router = new MeshRouter();
+        var team = new MeshTeamService(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(), backlog, orchestrator);
+        team.Register(router);
+        return (router, team);
+    }
+
+    [Fact]
+    public async Task OrchestratorStart_WithNoFocusedProject_RunsNoSession()
+    {
+        QueuedPhase();
+        using var started = new ManualResetEventSlim();
+        using var orchestrator = ApprovingOrchestrator(started.Set);
+        var (router, team) = Team(_backlog, orchestrator);
+        using var _ = team;
+
+        await Send(router, "orchestrator.start");
+
+        Assert.False(started.Wait(1000));
     }
 }
