@@ -51,6 +51,8 @@ public class BacklogService : IDisposable
 
     private string BacklogPath => Path.Combine(_directory, "backlog.json");
     private string ArchivePath => Path.Combine(_directory, "archive.json");
+    /// <summary>Where the team worker writes its phase sessions' history files (a feature's SessionHistoryPaths).</summary>
+    public string SessionHistoryDirectory => Path.Combine(_directory, "sessions");
 
     // ─────────────────────────── load / save ───────────────────────────
 

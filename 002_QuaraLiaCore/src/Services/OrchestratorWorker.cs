@@ -616,6 +616,7 @@ public sealed class OrchestratorWorker : IDisposable
             backend.OnFileChanged += path => { lock (_lock) _sessionChangedFiles.Add(path); };
         }
         backend.OnAuthenticationError += () => OnAuthenticationError?.Invoke();
+        var historyPath = StartSessionHistory(feature, phase, role, prompt);
         try
         {
             (string Text, string? Error, bool Interrupted) turn;
@@ -630,12 +631,38 @@ public sealed class OrchestratorWorker : IDisposable
                 turn = await reviewer.ReviewAsync(prompt, cts.Token).ConfigureAwait(false);
                 reviewer.DetachEvents();
             }
+            AppendSessionHistory(historyPath, new { ts = DateTime.UtcNow, role = "assistant", text = turn.Text, error = turn.Error, interrupted = turn.Interrupted });
             return new SessionResult(turn.Text, turn.Error, turn.Interrupted);
         }
         finally
         {
             lock (_lock) { _sessionCts = null; _session = null; }
             try { backend.Dispose(); } catch { }
+        }
+    }
+
+    /// <summary>
+    /// Opens the role session's history file, <c>{featureId}_{phaseId}_{time}_{role}.jsonl</c> (the prefix the
+    /// phase rows and team.dumpTranscript select by), with the prompt, and adds it to the feature's SessionHistoryPaths.
+    /// </summary>
+    private string StartSessionHistory(BacklogFeature feature, BacklogPhase phase, string role, string prompt)
+    {
+        var path = Path.Combine(_backlog.SessionHistoryDirectory, $"{feature.Id}_{phase.Id}_{DateTime.UtcNow:yyyyMMdd-HHmmssfff}_{role}.jsonl");
+        AppendSessionHistory(path, new { ts = DateTime.UtcNow, role = "user", text = prompt });
+        _backlog.ModifyFeature(feature.Id, f => f.SessionHistoryPaths.Add(path));
+        return path;
+    }
+
+    private void AppendSessionHistory(string path, object record)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.AppendAllText(path, System.Text.Json.JsonSerializer.Serialize(record, JsonDefaults.CompactOptions) + "\n");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Log($"session history {Path.GetFileName(path)} not written: {ex.Message}");
         }
     }
 

@@ -200,4 +200,20 @@ public sealed class TeamOrchestratorTests : IDisposable
 
         Assert.False(started.Wait(1000));
     }
+
+    [Fact]
+    public async Task DumpTranscript_CarriesTheTasksPhaseSessions()
+    {
+        var id = QueuedPhase();
+        using var orchestrator = ApprovingOrchestrator();
+        orchestrator.StartOrResumeProject(_project);
+        WaitFor(id, f => f.Status == FeatureStatus.Done);
+        var (router, team) = Team(_backlog, orchestrator);
+        using var _ = team;
+
+        var dump = Data(await Send(router, "team.dumpTranscript", new { id }));
+
+        Assert.Equal(2, dump.GetProperty("fileCount").GetInt32());
+        Assert.Contains("implemented the writer", dump.ToString());
+    }
 }
