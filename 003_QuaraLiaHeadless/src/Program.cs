@@ -132,6 +132,7 @@ internal static partial class Program
         // The token stats on disk, as the desktop's fleet stats page asks every remote machine for them.
         using var tokenStats = new TokenUsageStatsService { MachineIdProvider = () => identity.MachineId };
         using var stats = new MeshStatsService(tokenStats, new CostCalculator(), null);
+        chat.TokenStats = tokenStats;
         stats.Register(router);
 
         var taskSpec = new TaskSpecService();
@@ -186,13 +187,17 @@ internal static partial class Program
         using var orchestrator = pipelineOwnership is null ? null : new TeamOrchestratorService(backlog, new GitService())
         {
             SettingsService = new SettingsService(),
+            TokenStats = tokenStats,
             CliBackendFactory = (wd, sp, model, kind) =>
                 InProcessCliBackendFactory.CreateDaemonDevBackend(claudeExePath, wd, sp, model, kind),
         };
         var planner = orchestrator is null ? null : new PlannerService(async (prompt, wd, ct) =>
-            await new ClaudeCliService { ClaudeExePath = claudeExePath, WorkingDirectory = wd }
-                .RunOneShotAsync(prompt, null, ct).ConfigureAwait(false)
-            ?? throw new InvalidOperationException("the planner's CLI turn gave no answer."));
+        {
+            var cli = new ClaudeCliService { ClaudeExePath = claudeExePath, WorkingDirectory = wd };
+            cli.OnOneShotCompleted += r => tokenStats.Record(null, "Planner", wd, Path.GetFileName(wd), r.Model, r, TokenUsageRecordType.TeamPlan);
+            return await cli.RunOneShotAsync(prompt, null, ct).ConfigureAwait(false)
+                ?? throw new InvalidOperationException("the planner's CLI turn gave no answer.");
+        });
         using var planning = planner is null ? null
             : new PlanningCoordinator(backlog, new ImmediateUiDispatcher(), planner, ReadAutoApprovePlans);
         var dependencyProbes = new TeamPipelineProbes(claudeExePath);

@@ -42,6 +42,9 @@ public sealed class MeshChatService : IDisposable
     /// <summary>Fires with the chat id after a mesh session's turn lands in the canonical store.</summary>
     public Action<string>? OnCanonicalTurnCompleted { get; set; }
 
+    /// <summary>Where each finished turn's token usage is recorded (a UserTurn of the chat); none when null.</summary>
+    public TokenUsageStatsService? TokenStats { get; set; }
+
     /// <summary>
     /// This adapter passes only the working directory to the factory, so other option fields from
     /// the params are not used. It supplies no history store, so chat.send cannot lazy-adopt and
@@ -771,6 +774,7 @@ public sealed class MeshChatService : IDisposable
             null, canonicalChatId, _history, options.TeamRole, null,
             cid => OnCanonicalTurnCompleted?.Invoke(cid),
             _composePreamble, _markFeedbackRead);
+        RecordTurnUsage(backend, canonicalChatId ?? id, options.WorkingDirectory);
         MeshChatSession? dedupeWinner = null;
         bool insertWon = false;
         Exception? dedupeError = null;
@@ -814,6 +818,10 @@ public sealed class MeshChatService : IDisposable
         // two failure branches above.
         throw dedupeError!;
     }
+
+    /// <summary>Each turn the session's CLI finishes is recorded in <see cref="TokenStats"/> as a UserTurn of the chat.</summary>
+    private void RecordTurnUsage(ICliChatBackend backend, string chatId, string? workingDirectory) =>
+        backend.OnCompleted += r => TokenStats?.Record(chatId, null, workingDirectory ?? "", Path.GetFileName(workingDirectory), r.Model, r);
 
     private MeshChatSession? TryAdoptPersisted(string sessionId) =>
         BuildOrReuseSeededSession(sessionId, true, false, null, out _);
@@ -877,6 +885,7 @@ public sealed class MeshChatService : IDisposable
                 null, chatId, _history, null, entry.CreatedAt == default ? default(DateTime?) : entry.CreatedAt,
                 cid => OnCanonicalTurnCompleted?.Invoke(cid),
                 _composePreamble, _markFeedbackRead);
+            RecordTurnUsage(backend, chatId, workingDirectory);
             // Seeding and the pending preamble are set before the session enters the registry.
             // Finders take the same lock, so none of them sees a half-seeded session.
             session.SeedAdoptedTranscript(entry);

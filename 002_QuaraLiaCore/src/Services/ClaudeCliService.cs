@@ -88,6 +88,8 @@ public sealed class ClaudeCliService
     /// <summary>(tool name, tool use id, result content).</summary>
     public event Action<string, string, string>? OnToolResult;
     public event Action<ResultData>? OnCompleted;
+    /// <summary>The token usage of each <see cref="RunOneShotAsync(string, string?, string?, CancellationToken)"/> turn.</summary>
+    public event Action<ResultData>? OnOneShotCompleted;
     public event Action<string>? OnError;
     /// <summary>(request id, tool name, tool use id, tool input); answer with <see cref="SendControlResponse"/>.</summary>
     public event Action<string, string, string, JsonElement>? OnControlRequest;
@@ -451,7 +453,7 @@ public sealed class ClaudeCliService
             var output = await ClaudeCliOneShotRunner.RunAsync(ClaudeExePath, BuildOneShotArguments(systemPrompt, modelCliValue ?? ModelOverride),
                 prompt, Directory.Exists(WorkingDirectory) ? WorkingDirectory : Environment.CurrentDirectory,
                 OneShotTimeoutSeconds, "one-shot", ct).ConfigureAwait(false);
-            return output.Trim();
+            return ReadOneShotResult(output);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -468,11 +470,35 @@ public sealed class ClaudeCliService
 
     internal static List<string> BuildOneShotArguments(string? systemPrompt, string? model)
     {
-        var args = new List<string> { "-p", "--output-format", "text", "--max-turns", ClaudeCliOneShotRunner.ToolFreeMaxTurns };
+        var args = new List<string> { "-p", "--output-format", "json", "--max-turns", ClaudeCliOneShotRunner.ToolFreeMaxTurns };
         args.AddRange(ClaudeCliOneShotRunner.NoToolsArgs);
         if (!string.IsNullOrWhiteSpace(model)) args.AddRange(new[] { "--model", model! });
         if (!string.IsNullOrWhiteSpace(systemPrompt)) args.AddRange(new[] { "--system-prompt", systemPrompt! });
         return args;
+    }
+
+    /// <summary>
+    /// The answer of a one-shot's json result, whose token usage is raised as <see cref="OnOneShotCompleted"/>;
+    /// output that is not such a result (a wrapper that prints plain text) is the answer itself.
+    /// </summary>
+    private string ReadOneShotResult(string output)
+    {
+        JsonDocument doc;
+        try { doc = JsonDocument.Parse(output); }
+        catch (JsonException) { return output.Trim(); }
+        using (doc)
+        {
+            var root = doc.RootElement;
+            if (Str(root, "type") != "result") return output.Trim();
+            var usage = root.TryGetProperty("usage", out var u) ? u : default;
+            var model = root.TryGetProperty("modelUsage", out var mu) && mu.ValueKind == JsonValueKind.Object
+                ? mu.EnumerateObject().Select(m => m.Name).FirstOrDefault() : null;
+            var text = Str(root, "result") ?? "";
+            OnOneShotCompleted?.Invoke(new ResultData(Str(root, "session_id"), model, Int(usage, "input_tokens"),
+                Int(usage, "output_tokens"), Int(usage, "cache_read_input_tokens"), Int(usage, "cache_creation_input_tokens"),
+                0, 0, 0, 0, 0, IsError: false, RetryTokenDelta: null, ResultText: text));
+            return text.Trim();
+        }
     }
 
     /// <summary>

@@ -616,6 +616,8 @@ public sealed class OrchestratorWorker : IDisposable
             backend.OnFileChanged += path => { lock (_lock) _sessionChangedFiles.Add(path); };
         }
         backend.OnAuthenticationError += () => OnAuthenticationError?.Invoke();
+        backend.OnCompleted += r => TokenStats?.Record(feature.CreatedByChatId, phase.Title, ConfiguredWorkingDirectory,
+            Path.GetFileName(ConfiguredWorkingDirectory), r.Model, r, isDev ? TokenUsageRecordType.TeamDev : TokenUsageRecordType.TeamReview);
         var historyPath = StartSessionHistory(feature, phase, role, prompt);
         try
         {

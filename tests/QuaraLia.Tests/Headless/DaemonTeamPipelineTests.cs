@@ -1,3 +1,4 @@
+using System.Text.Json;
 using QuaraLia.Core.Mesh;
 
 namespace QuaraLia.Tests.Headless;
@@ -57,6 +58,39 @@ public sealed class DaemonTeamPipelineTests
         finally
         {
             held?.Dispose();
+        }
+    }
+
+    [Fact]
+    public async Task PlannerTurn_IsRecordedInTheTokenStats()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var cliDir = Directory.CreateTempSubdirectory("quaralia-fake-claude-").FullName;
+        try
+        {
+            // A stand-in `claude` answering the planner's one-shot with the CLI's json result and its usage.
+            var script = DaemonProcess.WriteFakeClaude(cliDir, """
+                cat > /dev/null
+                echo '{"type":"result","is_error":false,"result":"{\"title\":\"T\",\"phases\":[{\"title\":\"P\",\"plan\":\"do it\"}]}","usage":{"input_tokens":7,"output_tokens":3},"modelUsage":{"m":{}}}'
+                """);
+            using var daemon = new DaemonProcess($",\"teamPipelineEnabled\":true,\"claudeExePath\":{JsonSerializer.Serialize(script)}");
+            using var socket = await daemon.ConnectAsync();
+            await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
+
+            await DaemonProcess.CallAsync(socket, "team.addTask", new { projectPath = cliDir, rawIdea = "Add a dark mode toggle" });
+
+            var input = 0;
+            for (var i = 0; i < 90 && input == 0; i++) // the stats reach the disk 5 s after the start, then every 30 s
+            {
+                await Task.Delay(500);
+                var machines = (await DaemonProcess.CallAsync(socket, "stats.byMachine")).GetProperty("data").GetProperty("machines");
+                input = machines.EnumerateArray().Sum(m => m.GetProperty("totalInput").GetInt32());
+            }
+            Assert.Equal(7, input);
+        }
+        finally
+        {
+            Directory.Delete(cliDir, true);
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Text.Json;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
+using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
@@ -142,5 +143,24 @@ public sealed class MeshChatServiceTests : TempDirTest
 
         var completed = await NextEvent(events, "message.completed");
         Assert.Equal("pong", JsonSerializer.SerializeToElement(completed.Payload).GetProperty("text").GetString());
+    }
+
+    [Fact]
+    public async Task FinishedTurn_IsRecordedAsTheChatsUserTurn()
+    {
+        var backend = DispatchProxy.Create<ICliChatBackend, RecordingBackend>();
+        var router = new MeshRouter();
+        using var stats = new TokenUsageStatsService(Path.Combine(Dir, "stats"));
+        using var chat = MeshChatService.CreateWithCliOptions(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(), _ => backend);
+        chat.TokenStats = stats;
+        chat.Register(router);
+        await Send(router, "chat.newSession", new { workingDirectory = Dir, chatId = "c-1" });
+
+        var complete = (Action<ResultData>)((RecordingBackend)(object)backend).Calls.Last(c => c.Method == "add_OnCompleted").Args[0]!;
+        complete(new ResultData("cli-1", "m", 40, 9, 0, 0, 0, 0, 0, 0, 0, false, null, "done"));
+        stats.Flush();
+
+        var record = Assert.Single(stats.LoadAll());
+        Assert.Equal(("c-1", TokenUsageRecordType.UserTurn, 40, 9), (record.ChatId, record.RecordType, record.InputTokens, record.OutputTokens));
     }
 }

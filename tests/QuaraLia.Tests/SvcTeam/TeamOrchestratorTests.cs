@@ -216,4 +216,18 @@ public sealed class TeamOrchestratorTests : IDisposable
         Assert.Equal(2, dump.GetProperty("fileCount").GetInt32());
         Assert.Contains("implemented the writer", dump.ToString());
     }
+
+    [Fact]
+    public void PhaseSessions_RecordTheirTokenUsageAsTeamDevAndTeamReview()
+    {
+        var id = QueuedPhase();
+        using var stats = new TokenUsageStatsService(Path.Combine(_dir, "stats"));
+        using var orchestrator = ApprovingOrchestrator();
+        orchestrator.TokenStats = stats;
+        orchestrator.StartOrResumeProject(_project);
+        WaitFor(id, f => f.Status == FeatureStatus.Done);
+        stats.Flush();
+
+        Assert.Equal(new[] { TokenUsageRecordType.TeamDev, TokenUsageRecordType.TeamReview }, stats.LoadAll().Select(r => r.RecordType));
+    }
 }
