@@ -51,6 +51,8 @@ public class BacklogService : IDisposable
 
     private string BacklogPath => Path.Combine(_directory, "backlog.json");
     private string ArchivePath => Path.Combine(_directory, "archive.json");
+    /// <summary>Where the team worker writes its phase sessions' history files (a feature's SessionHistoryPaths).</summary>
+    public string SessionHistoryDirectory => Path.Combine(_directory, "sessions");
 
     // ─────────────────────────── load / save ───────────────────────────
 
@@ -413,11 +415,15 @@ public class BacklogService : IDisposable
         return true;
     });
 
-    /// <summary>Removes the feature (and its epic children) when <paramref name="canDelete"/> allows it.</summary>
+    /// <summary>
+    /// Removes the feature (and its epic children) when <paramref name="canDelete"/> allows it; false
+    /// when the id is unknown, an InvalidOperationException when <paramref name="canDelete"/> refuses.
+    /// </summary>
     public bool DeleteFeature(string id, Func<BacklogFeature, bool> canDelete) => Mutate(() =>
     {
         var feature = FindLocked(id);
-        if (feature == null || !canDelete(feature)) return false;
+        if (feature == null) return false;
+        if (!canDelete(feature)) throw new InvalidOperationException($"Feature '{id}' is {feature.Status} and cannot be deleted.");
         _features.RemoveAll(f => f.Id == id || f.ParentId == id);
         _planningActive.Remove(id);
         RenumberLocked(feature.ProjectPath);

@@ -42,10 +42,29 @@ public sealed class ClaudeCliService
     private bool _sawPartialMessages;
     private string? _currentModel;
     private int _lastCallInput, _lastCallCacheRead, _lastCallCacheCreation, _lastCallOutput;
+    private string? _modelOverride;
+    // Results the CLI still owes for turns interrupted by Cancel; each is dropped when it comes.
+    private int _interruptedResults;
 
     public string ClaudeExePath { get; set; } = "claude";
     public string WorkingDirectory { get; set; } = Environment.CurrentDirectory;
-    public string? ModelOverride { get; set; }
+    /// <summary>The model of the next start; a change reaches a running child as a <c>set_model</c> control request.</summary>
+    public string? ModelOverride
+    {
+        get => _modelOverride;
+        set
+        {
+            if (_modelOverride == value) return;
+            _modelOverride = value;
+            if (!string.IsNullOrWhiteSpace(value) && IsProcessRunning)
+                WriteLine(JsonSerializer.Serialize(new
+                {
+                    type = "control_request",
+                    request_id = "set-model-" + Guid.NewGuid().ToString("N"),
+                    request = new { subtype = "set_model", model = value },
+                }));
+        }
+    }
     /// <summary>Extra system prompt; appended to the CLI's own unless <see cref="AppendSystemPrompt"/> is false.</summary>
     public string? SystemPrompt { get; set; }
     public bool AppendSystemPrompt { get; set; } = true;
@@ -69,6 +88,8 @@ public sealed class ClaudeCliService
     /// <summary>(tool name, tool use id, result content).</summary>
     public event Action<string, string, string>? OnToolResult;
     public event Action<ResultData>? OnCompleted;
+    /// <summary>The token usage of each <see cref="RunOneShotAsync(string, string?, string?, CancellationToken)"/> turn.</summary>
+    public event Action<ResultData>? OnOneShotCompleted;
     public event Action<string>? OnError;
     /// <summary>(request id, tool name, tool use id, tool input); answer with <see cref="SendControlResponse"/>.</summary>
     public event Action<string, string, string, JsonElement>? OnControlRequest;
@@ -217,6 +238,7 @@ public sealed class ClaudeCliService
 
     private void DisposeProcess()
     {
+        _interruptedResults = 0;
         _stallTimer?.Dispose();
         _stallTimer = null;
         var p = _process;
@@ -366,7 +388,10 @@ public sealed class ClaudeCliService
         }
     }
 
-    /// <summary>Interrupts the running turn; the CLI answers with an error result that ends it.</summary>
+    /// <summary>
+    /// Interrupts the running turn, which ends here: the error result the CLI answers with later is
+    /// dropped, so it never stands for the next turn's reply.
+    /// </summary>
     public void Cancel()
     {
         if (!IsProcessRunning) return;
@@ -376,6 +401,8 @@ public sealed class ClaudeCliService
             request_id = "interrupt-" + Guid.NewGuid().ToString("N"),
             request = new { subtype = "interrupt" },
         });
+        lock (_lock)
+            if (_turnInProgress) { _interruptedResults++; _turnInProgress = false; }
         if (!WriteLine(request)) StopSession();
     }
 
@@ -426,7 +453,7 @@ public sealed class ClaudeCliService
             var output = await ClaudeCliOneShotRunner.RunAsync(ClaudeExePath, BuildOneShotArguments(systemPrompt, modelCliValue ?? ModelOverride),
                 prompt, Directory.Exists(WorkingDirectory) ? WorkingDirectory : Environment.CurrentDirectory,
                 OneShotTimeoutSeconds, "one-shot", ct).ConfigureAwait(false);
-            return output.Trim();
+            return ReadOneShotResult(output);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -443,11 +470,35 @@ public sealed class ClaudeCliService
 
     internal static List<string> BuildOneShotArguments(string? systemPrompt, string? model)
     {
-        var args = new List<string> { "-p", "--output-format", "text", "--max-turns", ClaudeCliOneShotRunner.ToolFreeMaxTurns };
+        var args = new List<string> { "-p", "--output-format", "json", "--max-turns", ClaudeCliOneShotRunner.ToolFreeMaxTurns };
         args.AddRange(ClaudeCliOneShotRunner.NoToolsArgs);
         if (!string.IsNullOrWhiteSpace(model)) args.AddRange(new[] { "--model", model! });
         if (!string.IsNullOrWhiteSpace(systemPrompt)) args.AddRange(new[] { "--system-prompt", systemPrompt! });
         return args;
+    }
+
+    /// <summary>
+    /// The answer of a one-shot's json result, whose token usage is raised as <see cref="OnOneShotCompleted"/>;
+    /// output that is not such a result (a wrapper that prints plain text) is the answer itself.
+    /// </summary>
+    private string ReadOneShotResult(string output)
+    {
+        JsonDocument doc;
+        try { doc = JsonDocument.Parse(output); }
+        catch (JsonException) { return output.Trim(); }
+        using (doc)
+        {
+            var root = doc.RootElement;
+            if (Str(root, "type") != "result") return output.Trim();
+            var usage = root.TryGetProperty("usage", out var u) ? u : default;
+            var model = root.TryGetProperty("modelUsage", out var mu) && mu.ValueKind == JsonValueKind.Object
+                ? mu.EnumerateObject().Select(m => m.Name).FirstOrDefault() : null;
+            var text = Str(root, "result") ?? "";
+            OnOneShotCompleted?.Invoke(new ResultData(Str(root, "session_id"), model, Int(usage, "input_tokens"),
+                Int(usage, "output_tokens"), Int(usage, "cache_read_input_tokens"), Int(usage, "cache_creation_input_tokens"),
+                0, 0, 0, 0, 0, IsError: false, RetryTokenDelta: null, ResultText: text));
+            return text.Trim();
+        }
     }
 
     /// <summary>
@@ -751,7 +802,11 @@ public sealed class ClaudeCliService
 
     private void HandleResult(JsonElement root)
     {
-        _turnInProgress = false;
+        lock (_lock)
+        {
+            if (_interruptedResults > 0) { _interruptedResults--; return; }
+            _turnInProgress = false;
+        }
         _stalled = false;
         SessionId = Str(root, "session_id") ?? SessionId;
         var isError = root.TryGetProperty("is_error", out var ie) && ie.ValueKind == JsonValueKind.True;

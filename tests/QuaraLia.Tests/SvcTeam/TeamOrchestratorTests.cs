@@ -1,8 +1,10 @@
 using System.Text.Json;
 using QuaraLia.Core.Abstractions;
+using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using QuaraLia.Tests.Mesh;
+using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.SvcTeam;
 
@@ -171,5 +173,77 @@ public sealed class TeamOrchestratorTests : IDisposable
         Assert.True(orchestrator.ExtendPhaseReview(id, stuck.Phases[0].Id).Ok);
 
         Assert.Equal(FeatureStatus.Done, WaitFor(id, f => f.Status == FeatureStatus.Done).Status);
+    }
+
+    private string QueuedPhase()
+    {
+        var id = _backlog.AddFeature(_project, "add csv export", "chat-1").Id;
+        _backlog.ModifyFeature(id, f =>
+        {
+            f.Phases.Add(BacklogPhase.CreateNew(1, "Writer", "write the csv writer"));
+            f.Status = FeatureStatus.Queued;
+        });
+        return id;
+    }
+
+    private TeamOrchestratorService ApprovingOrchestrator(Action? onSession = null) => new(_backlog, new GitService())
+    {
+        CliBackendFactory = (wd, systemPrompt, model, kind) =>
+        {
+            onSession?.Invoke();
+            return new ScriptedBackend(_ => systemPrompt.Contains("reviewer") ? "{\"verdict\": \"approve\"}" : "implemented the writer");
+        },
+    };
+
+    private static (MeshRouter, MeshTeamService) Team(BacklogService backlog, TeamOrchestratorService orchestrator)
+    {
+        var router = new MeshRouter();
+        var team = new MeshTeamService(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(), backlog, orchestrator);
+        team.Register(router);
+        return (router, team);
+    }
+
+    [Fact]
+    public async Task OrchestratorStart_WithNoFocusedProject_RunsNoSession()
+    {
+        QueuedPhase();
+        using var started = new ManualResetEventSlim();
+        using var orchestrator = ApprovingOrchestrator(started.Set);
+        var (router, team) = Team(_backlog, orchestrator);
+        using var _ = team;
+
+        await Send(router, "orchestrator.start");
+
+        Assert.False(started.Wait(1000));
+    }
+
+    [Fact]
+    public async Task DumpTranscript_CarriesTheTasksPhaseSessions()
+    {
+        var id = QueuedPhase();
+        using var orchestrator = ApprovingOrchestrator();
+        orchestrator.StartOrResumeProject(_project);
+        WaitFor(id, f => f.Status == FeatureStatus.Done);
+        var (router, team) = Team(_backlog, orchestrator);
+        using var _ = team;
+
+        var dump = Data(await Send(router, "team.dumpTranscript", new { id }));
+
+        Assert.Equal(2, dump.GetProperty("fileCount").GetInt32());
+        Assert.Contains("implemented the writer", dump.ToString());
+    }
+
+    [Fact]
+    public void PhaseSessions_RecordTheirTokenUsageAsTeamDevAndTeamReview()
+    {
+        var id = QueuedPhase();
+        using var stats = new TokenUsageStatsService(Path.Combine(_dir, "stats"));
+        using var orchestrator = ApprovingOrchestrator();
+        orchestrator.TokenStats = stats;
+        orchestrator.StartOrResumeProject(_project);
+        WaitFor(id, f => f.Status == FeatureStatus.Done);
+        stats.Flush();
+
+        Assert.Equal(new[] { TokenUsageRecordType.TeamDev, TokenUsageRecordType.TeamReview }, stats.LoadAll().Select(r => r.RecordType));
     }
 }
