@@ -171,6 +171,9 @@ internal static partial class Program
         using var routingReloader = new LiveRoutingReloader(llmSettingsService, cognits, providers, vault, llmSettings);
         routingReloader.LogRouteInEffect();
         routingReloader.StartWatching();
+        // llm.probe (loopback only) probes the role routes over these same registries.
+        using var llmProbe = new LlmProbeMeshService(cognits, providers, openAi);
+        llmProbe.Register(router);
         InProcessCliBackendFactory.CognitExecutorProvider = () =>
         {
             routingReloader.EnsureFreshForTurn();

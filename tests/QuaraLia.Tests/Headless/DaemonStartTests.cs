@@ -78,6 +78,7 @@ public sealed class DaemonStartTests : IClassFixture<DaemonProcess>
     [InlineData("storage.usage")]
     [InlineData("machine.relayStatus")]
     [InlineData("machine.list")]
+    [InlineData("llm.probe")]
     public async Task RegisteredService_AnswersItsCommand(string method)
     {
         using var socket = await _daemon.ConnectAsync();
