@@ -160,6 +160,9 @@ public partial class MainWindow : Window
         _relayClient = new RelayClientService(_cloudAuth, _tabHost, _chatHistory, ui);
         _relayClient.OnError += message => DiagnosticLogger.Log("RELAY", message);
         _tabHost.RelayClient = _relayClient;
+        // schedule.* over the relay, on these schedules; this host fires them into its own chats and its
+        // team notifier's pending queue, so it holds the pending-queue write authority.
+        new Core.Mesh.MeshScheduleService(_schedules, () => true, _tabHost.TeamNotifier!).Register(_relayClient.MeshRouter);
         // Chat sharing through the cloud (File > Share chat).
         _tabHost.ChatShare = new ChatShareCloudClient(_cloudAuth);
         // Guest links, built after chat share; while signed in, the intake pump brings each guest's

@@ -120,6 +120,9 @@ public sealed partial class RelayClientService
 
     public bool IsConnected => _ws?.State == WebSocketState.Open;
 
+    /// <summary>The mesh router the forwarded commands run on; the host registers its own mesh services on it.</summary>
+    internal MeshRouter MeshRouter => _meshRouter;
+
     private static bool IsValidChatId(string chatId) => ChatHistoryService.IsValidId(chatId);
 
     private static bool CanDeleteFeature(BacklogFeature f) => f.Status != FeatureStatus.InProgress;

@@ -374,6 +374,15 @@ public sealed partial class RelayClientService : IDisposable
                     HandleUsageGet(id);
                     break;
 
+                // --- Schedule handlers (MeshScheduleService, registered on the mesh router by the host) ---
+
+                case "schedule.create":
+                case "schedule.list":
+                case "schedule.update":
+                case "schedule.cancel":
+                    ForwardToMesh(id, type, payload);
+                    break;
+
                 // --- Anomaly reporting handler ---
                 case "anomaly.report":
                     HandleAnomalyReport(id, payload);

@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Threading.Channels;
 using QuaraLia.Core.Abstractions;
+using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 using QuaraLia.Services;
@@ -37,6 +38,27 @@ public class RelayClientServiceTests
             Assert.Equal("r1", payload.GetProperty("requestId").GetString());
             Assert.True(payload.GetProperty("success").GetBoolean());
             Assert.Equal("chat1", payload.GetProperty("data").GetProperty("sessions")[0].GetProperty("id").GetString());
+        }
+        finally { Directory.Delete(dir, recursive: true); }
+    }
+
+    [Fact]
+    public async Task A_schedule_command_is_answered_by_the_schedule_service_on_its_mesh_router()
+    {
+        var dir = Directory.CreateTempSubdirectory("relay-test").FullName;
+        try
+        {
+            using var relay = new RelayClientService(new CloudAuthService(Path.Combine(dir, "auth.json")), new NoTabs(), new ChatHistoryService(historyDir: dir), new ImmediateUiDispatcher());
+            new MeshScheduleService(new ScheduleService(Path.Combine(dir, "schedules.json")), () => true,
+                new TeamCompletionNotifierService(new BacklogService(Path.Combine(dir, "team")), new ImmediateUiDispatcher())).Register(relay.MeshRouter);
+
+            var handle = typeof(RelayClientService).GetMethod("HandleIncomingMessage", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            await (Task)handle.Invoke(relay, ["{\"type\":\"schedule.list\",\"id\":\"r2\"}"])!;
+
+            var outgoing = (Channel<string>)typeof(RelayClientService).GetField("_sendChannel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(relay)!;
+            var payload = JsonDocument.Parse(await outgoing.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10))).RootElement.GetProperty("payload");
+            Assert.True(payload.GetProperty("success").GetBoolean(), payload.ToString());
+            Assert.Equal(0, payload.GetProperty("data").GetProperty("schedules").GetArrayLength());
         }
         finally { Directory.Delete(dir, recursive: true); }
     }
