@@ -15,9 +15,12 @@ public static class PathHelper
     public static string DefaultDocumentsProjectPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaraLia Documents");
 
-    /// <summary>The folder new projects go in when none is configured: "QuaraLia Projects" in the user's Documents folder.</summary>
+    /// <summary>
+    /// The folder new projects go in when none is configured: "QuaraLia Projects" in the user's Documents folder,
+    /// named even where that folder does not exist yet, so the path is always absolute.
+    /// </summary>
     public static string DefaultNewProjectsRoot =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "QuaraLia Projects");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "QuaraLia Projects");
 
     /// <summary>The configured new-projects folder, or the default when none is set.</summary>
     public static string EffectiveNewProjectsRoot(string? configured) =>

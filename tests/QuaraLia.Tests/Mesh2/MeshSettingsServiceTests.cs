@@ -21,6 +21,14 @@ public sealed class MeshSettingsServiceTests : TempDirTest
         Assert.True(File.Exists(Path.Combine(Dir, "settings.json")));
     }
 
+    [Fact]
+    public async Task Get_ReportsTheDefaultNewProjectsRootAsAnAbsolutePath()
+    {
+        var root = Data(await Send(_router, "settings.get")).GetProperty("newProjectsRoot").GetString();
+
+        Assert.True(Path.IsPathFullyQualified(root), root);
+    }
+
     [Theory]
     [InlineData("RemoteAccessEnabled", true)]
     [InlineData("ReviewAutoRetries", 51)]
