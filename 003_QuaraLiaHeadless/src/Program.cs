@@ -272,6 +272,13 @@ internal static partial class Program
                 await dependencyProbes.ProbeAsync(CancellationToken.None).ConfigureAwait(false), Capabilities)));
         login.Register(router);
 
+        // The machines window's install or update of this node's Claude CLI (npm), and at start the
+        // one-shot self-install when host.json's autoInstallClaudeCli is on; each re-advertises after.
+        var cliInstaller = new NpmClaudeCliInstaller();
+        Action<NodeDependencyReport, string?, Func<string, string>?> applyDependencies = (report, note, reason) =>
+            CapabilityReadvertiser.Apply(capabilities, relay.RepublishDescriptor, report, Capabilities, note, reason);
+        RegisterInstallDependency(router, cliInstaller, dependencyProbes, applyDependencies);
+
         var installerLaunchGate = new InstallerLaunchCoordinator();
         var bannedStore = new NodeBannedVersionsStore();
         MachineMethods.Register(router, identity, pairing, Capabilities,
@@ -322,6 +329,7 @@ internal static partial class Program
 
         relay.StartFromConfigIfEnrolled();
         clientLink.StartFromConfigIfEnrolled();
+        StartCliBootstrapInstall(config, cliInstaller, dependencyProbes, applyDependencies, server.ShutdownToken);
 
         using var liveness = TryStartDaemonLivenessGuard(
             server, () => relay.Link?.Status == RelayLinkStatus.Connected, meshDir);

@@ -34,6 +34,68 @@ public sealed class DaemonDependenciesTests
         }
     }
 
+    /// <summary>A PATH holding only a stand-in `npm`, whose `install -g @anthropic-ai/claude-code` puts a `claude` beside it.</summary>
+    private static string FakeNpmOnlyPath()
+    {
+        var dir = Directory.CreateTempSubdirectory("quaralia-fake-npm-").FullName;
+        var npm = Path.Combine(dir, "npm");
+        File.WriteAllText(npm, """
+            #!/bin/sh
+            [ "$*" = "install -g @anthropic-ai/claude-code" ] || exit 1
+            printf '#!/bin/sh\necho "2.1.0 (Claude Code)"\n' > "${0%/*}/claude"
+            /bin/chmod +x "${0%/*}/claude"
+            """.Replace("\r\n", "\n"));
+        File.SetUnixFileMode(npm, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return dir;
+    }
+
+    [Fact]
+    public async Task NodeInstallDependency_InstallsTheCliWithNpm_AndNodeDependenciesThenFindsIt()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var binDir = FakeNpmOnlyPath();
+        try
+        {
+            using var daemon = new DaemonProcess(",\"autoInstallClaudeCli\":false", environment: new Dictionary<string, string> { ["PATH"] = binDir });
+            using var socket = await daemon.ConnectAsync();
+            await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
+
+            var installed = await DaemonProcess.CallAsync(socket, "node.installDependency", new { dependency = "claudeCli", action = "install" });
+            Assert.Equal("Installed", installed.GetProperty("data").GetProperty("outcome").GetString());
+            var deps = (await DaemonProcess.CallAsync(socket, "node.dependencies")).GetProperty("data");
+            Assert.True(deps.GetProperty("claudeCli").GetProperty("present").GetBoolean(), deps.ToString());
+        }
+        finally
+        {
+            Directory.Delete(binDir, true);
+        }
+    }
+
+    [Fact]
+    public async Task AutoInstallClaudeCli_WithNoCliAtStart_InstallsItWithNpm()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var binDir = FakeNpmOnlyPath();
+        try
+        {
+            using var daemon = new DaemonProcess("", environment: new Dictionary<string, string> { ["PATH"] = binDir });
+            using var socket = await daemon.ConnectAsync();
+            await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
+
+            var present = false;
+            for (var i = 0; i < 100 && !present; i++)
+            {
+                await Task.Delay(200);
+                present = (await DaemonProcess.CallAsync(socket, "node.dependencies")).GetProperty("data").GetProperty("claudeCli").GetProperty("present").GetBoolean();
+            }
+            Assert.True(present, daemon.Output);
+        }
+        finally
+        {
+            Directory.Delete(binDir, true);
+        }
+    }
+
     [Fact]
     public async Task ChatSend_AMediaRefWithALoopbackLocalPath_ReachesTheCliAsAnImage()
     {
