@@ -293,7 +293,11 @@ internal static partial class Program
             nodeVersion: HeadlessServer.OwnVersion,
             metricsCollector: MachineMetricsCollectorFactory.Create(),
             metricsDiskPath: meshDir,
-            activitySource: new DaemonMachineActivitySource(identity, chat.SnapshotLiveActivity),
+            // One team-phase item per running team worker, labelled by its task's title.
+            activitySource: new DaemonMachineActivitySource(identity, chat.SnapshotLiveActivity, orchestrator is null ? null
+                : () => orchestrator.GetWorkerActivityLockFree()
+                    .Where(w => w.State == OrchestratorState.Running && !string.IsNullOrEmpty(w.FeatureId))
+                    .Select(w => backlog.GetFeatureById(w.FeatureId)?.Title is { Length: > 0 } title ? title : w.FeatureId).ToList()),
             capabilitiesProvider: () => capabilities.Current,
             nodeDependenciesProvider: dependencyProbes.Probe,
             lastRollbackProvider: rollbackEvents.Load,

@@ -1,4 +1,7 @@
+using System.Text.Json;
 using QuaraLia.Core.Mesh;
+using QuaraLia.Core.Models;
+using QuaraLia.Core.Services;
 
 namespace QuaraLia.Tests.Headless;
 
@@ -22,6 +25,46 @@ public sealed class DaemonTeamPipelineTests
 
         var capabilities = await DaemonProcess.CallAsync(socket, "machine.capabilities");
         Assert.Equal("noRunnableCli", capabilities.GetProperty("data").GetProperty("teamPipelineReason").GetString());
+    }
+
+    [Fact]
+    public async Task TeamPipelineEnabled_ARunningTeamWorker_IsListedByMachineActivity()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var project = Directory.CreateTempSubdirectory("quaralia-team-project-").FullName;
+        try
+        {
+            // A stand-in `claude` that answers --version and never ends a turn, so the dev phase stays running.
+            var script = DaemonProcess.WriteFakeClaude(project, "[ \"$1\" = --version ] && echo '2.1.0 (Claude Code)' && exit 0\nsleep 120");
+            using var daemon = new DaemonProcess($",\"teamPipelineEnabled\":true,\"claudeExePath\":{JsonSerializer.Serialize(script)}", root =>
+            {
+                using var backlog = new BacklogService(Path.Combine(root, "config", "QuaraLia", "team"));
+                backlog.Load();
+                var id = backlog.AddFeature(project, "add csv export", "chat-1").Id;
+                backlog.ModifyFeature(id, f =>
+                {
+                    f.Title = "CSV export";
+                    f.Phases.Add(BacklogPhase.CreateNew(1, "Writer", "write the csv writer"));
+                    f.Status = FeatureStatus.Queued;
+                });
+            });
+            using var socket = await daemon.ConnectAsync();
+            await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
+
+            await DaemonProcess.CallAsync(socket, "team.pauseResume", new { action = "start", projectPath = project });
+            var labels = new List<string?>();
+            for (var i = 0; i < 100 && !labels.Contains("CSV export"); i++)
+            {
+                await Task.Delay(200);
+                labels = (await DaemonProcess.CallAsync(socket, "machine.activity")).GetProperty("data").GetProperty("items")
+                    .EnumerateArray().Select(item => item.GetProperty("label").GetString()).ToList();
+            }
+            Assert.Contains("CSV export", labels);
+        }
+        finally
+        {
+            Directory.Delete(project, true);
+        }
     }
 
     [Fact]
