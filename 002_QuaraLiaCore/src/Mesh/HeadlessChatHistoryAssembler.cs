@@ -474,8 +474,9 @@ public class HeadlessChatHistoryAssembler
 
     /// <summary>
     /// Build persisted ChatHistoryEntry from current messages + metadata — now uses seeded Title/ProjectPath when present.
+    /// A team session's role is recorded as the entry's TeamRole.
     /// </summary>
-    public ChatHistoryEntry BuildEntry(string canonicalChatId, string projectPath)
+    public ChatHistoryEntry BuildEntry(string canonicalChatId, string projectPath, string? teamRole = null)
     {
         lock (_gate)
         {
@@ -500,6 +501,7 @@ public class HeadlessChatHistoryAssembler
                 Id = canonicalChatId,
                 Title = title,
                 ProjectPath = _seededEntryMeta ? _seededProjectPath ?? projectPath : projectPath,
+                TeamRole = teamRole,
                 CreatedAt = _messages.Count > 0 ? _messages[0].Timestamp : default,
                 RunningContextSummary = CurrentSummaryLocked(),
                 LastSummarizedIndex = CurrentLastIndexLocked(),

@@ -1609,7 +1609,7 @@ public sealed partial class MeshChatSession : IDisposable
     }
 
     private ChatHistoryEntry? BuildPersistLocked()
-        => _assembler?.BuildEntry(CanonicalChatId, WorkingDirectory);
+        => _assembler?.BuildEntry(CanonicalChatId, WorkingDirectory, TeamRole);
 
     private void PersistDetachedEntry(ChatHistoryEntry entry)
     {

@@ -388,9 +388,13 @@ public sealed class ClaudeCliService
         SessionId = sessionId;
     }
 
-    /// <summary>Forgets the CLI session id (after a compaction) so the next start writes a fresh session.</summary>
+    /// <summary>
+    /// Forgets the CLI session id (after a compaction) and stops an idle child, so the next message starts a
+    /// fresh CLI conversation; a turn in flight is not interrupted.
+    /// </summary>
     public void ClearSessionForContextRebuild()
     {
+        if (!_turnInProgress) StopSession();
         SessionId = null;
     }
 

@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Text.Json;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
+using QuaraLia.Core.Services;
 using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.Mesh;
@@ -39,6 +40,57 @@ public sealed class MeshChatServiceTests : TempDirTest
         var calls = ((RecordingBackend)(object)backend).Calls;
         Assert.Contains(calls, c => c.Method == "SendMessage" && ((string)c.Args[0]!).Contains("hello there"));
         Assert.Contains(listed.EnumerateArray(), s => s.GetProperty("id").GetString() == sessionId);
+    }
+
+    [Fact]
+    public async Task TeamSession_IsSavedWithItsTeamRole()
+    {
+        var history = new ChatHistoryService(historyDir: Path.Combine(Dir, "history"));
+        var router = new MeshRouter();
+        var chatId = Guid.NewGuid().ToString();
+        using (var chat = MeshChatService.CreateWithCliOptions(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(),
+            _ => DispatchProxy.Create<ICliChatBackend, RecordingBackend>(), history))
+        {
+            chat.Register(router);
+            var sessionId = Data(await Send(router, "chat.newSession", new { workingDirectory = Dir, chatId, teamRole = "dev" })).GetProperty("sessionId").GetString();
+            await Send(router, "chat.send", new { sessionId, text = "implement the phase" });
+        }
+
+        Assert.Equal("dev", history.Load(chatId)?.TeamRole);
+    }
+
+    [Fact]
+    public async Task RebuildContext_OnASessionWithoutChatId_StartsAFreshCliConversation()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        // A stand-in `claude`: logs the arguments of each start and answers every message in one conversation.
+        var script = Path.Combine(Dir, "claude");
+        File.WriteAllText(script, """
+            #!/bin/sh
+            echo "$@" >> "$(dirname "$0")/starts.txt"
+            while read line; do
+              echo '{"type":"result","is_error":false,"result":"ok","session_id":"conv-1","usage":{"input_tokens":1,"output_tokens":1}}'
+            done
+            """.Replace("\r\n", "\n"));
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var hub = new MeshEventHub();
+        var (events, subscription) = Subscribe(hub);
+        using var _ = subscription;
+        var router = new MeshRouter();
+        using var chat = MeshChatService.CreateWithCliOptions(new MachineIdentity { MachineId = "m1" }, hub,
+            o => new ClaudeCliBackend(o.WorkingDirectory, script, dangerouslySkipPermissions: true));
+        chat.Register(router);
+        var sessionId = Data(await Send(router, "chat.newSession", new { workingDirectory = Dir })).GetProperty("sessionId").GetString();
+
+        await Send(router, "chat.send", new { sessionId, text = "one" });
+        await NextEvent(events, "message.completed");
+        await Send(router, "chat.rebuildContext", new { sessionId });
+        await Send(router, "chat.send", new { sessionId, text = "two" });
+        await NextEvent(events, "message.completed");
+
+        var starts = File.ReadAllLines(Path.Combine(Dir, "starts.txt"));
+        Assert.Equal(2, starts.Length);
+        Assert.DoesNotContain("--resume", starts[1]);
     }
 
     [Fact]
