@@ -503,7 +503,7 @@ public class BacklogService : IDisposable
     public bool PromoteProposal(string id) => Mutate(() =>
     {
         var f = FindLocked(id);
-        if (f == null || !f.NeedsTriage) return false;
+        if (f == null || !f.NeedsTriage || f.Status != FeatureStatus.Planning) return false;
         f.NeedsTriage = false;
         f.UpdatedAt = DateTime.UtcNow;
         return true;

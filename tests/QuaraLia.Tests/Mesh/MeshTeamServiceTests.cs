@@ -21,4 +21,20 @@ public sealed class MeshTeamServiceTests : TempDirTest
         Assert.Contains("orchestrator on the mesh", added.GetProperty("decisionReason").GetString());
         Assert.Contains(tasks.GetProperty("features").EnumerateArray(), f => f.GetProperty("id").GetString() == added.GetProperty("taskId").GetString());
     }
+
+    [Fact]
+    public async Task PromoteProposal_OfAProposalAlreadyCancelled_IsNotPromoted()
+    {
+        var backlog = new BacklogService(Path.Combine(Dir, "team"));
+        var id = backlog.AddFeature(Dir, "Add CSV export", "chat-1", needsTriage: true).Id;
+        Assert.True(backlog.CancelUntriagedProposal(id, "stale"));
+        var router = new MeshRouter();
+        using var team = new MeshTeamService(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(), backlog);
+        team.Register(router);
+
+        var promoted = Data(await Send(router, "team.promoteProposal", new { id }));
+
+        Assert.False(promoted.GetProperty("promoted").GetBoolean());
+        Assert.True(backlog.GetFeatureById(id)!.NeedsTriage);
+    }
 }
