@@ -120,7 +120,8 @@ public partial class App
 
         // The secretary, as the daemon's TryStartSecretary builds it; the settings switch it on and off.
         var journal = new SecretaryJournalService();
-        var writer = new SecretaryDebtWriter(todoReader, backlog, journal, new SecretaryPassStatsStore(), chatId => chatHistory.Load(chatId)?.ProjectPath ?? "");
+        var writer = new SecretaryDebtWriter(todoReader, backlog, journal, new SecretaryPassStatsStore(), chatId => chatHistory.Load(chatId)?.ProjectPath ?? "",
+            enableTodoMaterialization: true, enableBacklogMaterialization: true);
         var secretary = Own(new SecretaryService(chatHistory, new SecretaryCursorStore(), journal,
             new SecretaryClassifier(router, new RolePromptService(), claudeOneShot),
             observationEnabled: () => settings.SecretaryObservationEnabled,

@@ -140,8 +140,11 @@ internal static partial class Program
                 async (prompt, system, ct) => await new ClaudeCliService { ClaudeExePath = claudeExePath }
                     .RunOneShotAsync(prompt, system, ct).ConfigureAwait(false) ?? "");
             var journal = new SecretaryJournalService();
+            // Findings become secretary todos and backlog proposals, which the staleness recheck and
+            // team.promoteProposal act on.
             var writer = new SecretaryDebtWriter(new ProjectTodoReader(new TodoStorageService()), backlog, journal,
-                new SecretaryPassStatsStore(), chatId => history.Load(chatId)?.ProjectPath ?? "");
+                new SecretaryPassStatsStore(), chatId => history.Load(chatId)?.ProjectPath ?? "",
+                enableTodoMaterialization: true, enableBacklogMaterialization: true);
             var secretary = new SecretaryService(history, new SecretaryCursorStore(), journal, classifier,
                 observationEnabled: () => HostConfig.ReadSecretaryObservationEnabled(meshDir),
                 debtWriter: writer,
