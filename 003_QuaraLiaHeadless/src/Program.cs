@@ -175,6 +175,9 @@ internal static partial class Program
         using var routingReloader = new LiveRoutingReloader(llmSettingsService, cognits, providers, vault, llmSettings);
         routingReloader.LogRouteInEffect();
         routingReloader.StartWatching();
+        // llm.probe (loopback only) probes the role routes over these same registries.
+        using var llmProbe = new LlmProbeMeshService(cognits, providers, openAi);
+        llmProbe.Register(router);
         InProcessCliBackendFactory.CognitExecutorProvider = () =>
         {
             routingReloader.EnsureFreshForTurn();
@@ -279,6 +282,13 @@ internal static partial class Program
                 await dependencyProbes.ProbeAsync(CancellationToken.None).ConfigureAwait(false), Capabilities)));
         login.Register(router);
 
+        // The machines window's install or update of this node's Claude CLI (npm), and at start the
+        // one-shot self-install when host.json's autoInstallClaudeCli is on; each re-advertises after.
+        var cliInstaller = new NpmClaudeCliInstaller();
+        Action<NodeDependencyReport, string?, Func<string, string>?> applyDependencies = (report, note, reason) =>
+            CapabilityReadvertiser.Apply(capabilities, relay.RepublishDescriptor, report, Capabilities, note, reason);
+        RegisterInstallDependency(router, cliInstaller, dependencyProbes, applyDependencies);
+
         var installerLaunchGate = new InstallerLaunchCoordinator();
         var bannedStore = new NodeBannedVersionsStore();
         MachineMethods.Register(router, identity, pairing, Capabilities,
@@ -293,7 +303,11 @@ internal static partial class Program
             nodeVersion: HeadlessServer.OwnVersion,
             metricsCollector: MachineMetricsCollectorFactory.Create(),
             metricsDiskPath: meshDir,
-            activitySource: new DaemonMachineActivitySource(identity, chat.SnapshotLiveActivity),
+            // One team-phase item per running team worker, labelled by its task's title.
+            activitySource: new DaemonMachineActivitySource(identity, chat.SnapshotLiveActivity, orchestrator is null ? null
+                : () => orchestrator.GetWorkerActivityLockFree()
+                    .Where(w => w.State == OrchestratorState.Running && !string.IsNullOrEmpty(w.FeatureId))
+                    .Select(w => backlog.GetFeatureById(w.FeatureId)?.Title is { Length: > 0 } title ? title : w.FeatureId).ToList()),
             capabilitiesProvider: () => capabilities.Current,
             nodeDependenciesProvider: dependencyProbes.Probe,
             lastRollbackProvider: rollbackEvents.Load,
@@ -329,6 +343,7 @@ internal static partial class Program
 
         relay.StartFromConfigIfEnrolled();
         clientLink.StartFromConfigIfEnrolled();
+        StartCliBootstrapInstall(config, cliInstaller, dependencyProbes, applyDependencies, server.ShutdownToken);
 
         using var liveness = TryStartDaemonLivenessGuard(
             server, () => relay.Link?.Status == RelayLinkStatus.Connected, meshDir);

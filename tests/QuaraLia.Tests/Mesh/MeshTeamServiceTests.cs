@@ -57,4 +57,20 @@ public sealed class MeshTeamServiceTests : TempDirTest
         Assert.Contains("Queued", deleted.Error?.Message);
         Assert.NotNull(backlog.GetFeatureById(id));
     }
+
+    [Fact]
+    public async Task PromoteProposal_OfAProposalAlreadyCancelled_IsNotPromoted()
+    {
+        var backlog = new BacklogService(Path.Combine(Dir, "team"));
+        var id = backlog.AddFeature(Dir, "Add CSV export", "chat-1", needsTriage: true).Id;
+        Assert.True(backlog.CancelUntriagedProposal(id, "stale"));
+        var router = new MeshRouter();
+        using var team = new MeshTeamService(new MachineIdentity { MachineId = "m1" }, new MeshEventHub(), backlog);
+        team.Register(router);
+
+        var promoted = Data(await Send(router, "team.promoteProposal", new { id }));
+
+        Assert.False(promoted.GetProperty("promoted").GetBoolean());
+        Assert.True(backlog.GetFeatureById(id)!.NeedsTriage);
+    }
 }
