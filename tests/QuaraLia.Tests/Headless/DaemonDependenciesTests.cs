@@ -56,7 +56,7 @@ public sealed class DaemonDependenciesTests
         var binDir = FakeNpmOnlyPath();
         try
         {
-            using var daemon = new DaemonProcess(",\"autoInstallClaudeCli\":false", environment: new Dictionary<string, string> { ["PATH"] = binDir });
+            using var daemon = new DaemonProcess("", environment: new Dictionary<string, string> { ["PATH"] = binDir });
             using var socket = await daemon.ConnectAsync();
             await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
 
@@ -78,7 +78,7 @@ public sealed class DaemonDependenciesTests
         var binDir = FakeNpmOnlyPath();
         try
         {
-            using var daemon = new DaemonProcess("", environment: new Dictionary<string, string> { ["PATH"] = binDir });
+            using var daemon = new DaemonProcess(",\"autoInstallClaudeCli\":true", environment: new Dictionary<string, string> { ["PATH"] = binDir });
             using var socket = await daemon.ConnectAsync();
             await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
 

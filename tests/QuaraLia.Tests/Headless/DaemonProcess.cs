@@ -24,7 +24,8 @@ public sealed class DaemonProcess : IDisposable
 
     public DaemonProcess() : this("") { }
 
-    /// <summary><paramref name="hostJsonExtra"/> is appended to host.json's members, e.g. <c>,"teamPipelineEnabled":true</c>;
+    /// <summary><paramref name="hostJsonExtra"/> is appended to host.json's members (after <c>"autoInstallClaudeCli":false</c>, so no
+    /// test installs the CLI unless it asks), e.g. <c>,"teamPipelineEnabled":true</c>;
     /// <paramref name="beforeStart"/> gets the data root before the daemon starts; <paramref name="environment"/> is
     /// set in the daemon's environment.</summary>
     internal DaemonProcess(string hostJsonExtra, Action<string>? beforeStart = null,
@@ -38,7 +39,7 @@ public sealed class DaemonProcess : IDisposable
         probe.Stop();
         var meshDir = Path.Combine(Root, "config", "QuaraLia", "mesh");
         Directory.CreateDirectory(meshDir);
-        File.WriteAllText(Path.Combine(meshDir, "host.json"), $"{{\"port\":{Port}{hostJsonExtra}}}");
+        File.WriteAllText(Path.Combine(meshDir, "host.json"), $"{{\"port\":{Port},\"autoInstallClaudeCli\":false{hostJsonExtra}}}");
 
         _process = Start(Root, environment, []);
         var ready = new TaskCompletionSource();

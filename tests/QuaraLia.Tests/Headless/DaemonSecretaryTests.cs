@@ -15,7 +15,7 @@ public sealed class DaemonSecretaryTests
             // A stand-in `claude`: answers one turn with a short stream; as the secretary's one-shot
             // classifier it finds one backlog item.
             var script = DaemonProcess.WriteFakeClaude(cliDir, """
-                case "$*" in *"--output-format text"*)
+                case "$*" in *"--output-format json"*)
                   echo '[{"type":"backlog","debtText":"Add a CSV export of the report","confidence":0.9}]'
                   exit 0;;
                 esac

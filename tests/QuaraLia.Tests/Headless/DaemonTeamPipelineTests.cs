@@ -12,7 +12,7 @@ public sealed class DaemonTeamPipelineTests
     public async Task TeamPipelineEnabled_TeamAndOrchestratorMethodsReachTheIdleOrchestrator()
     {
         // No Claude CLI at the configured path (and no self-install): the pipeline still runs, and says the CLI is missing.
-        using var daemon = new DaemonProcess(",\"teamPipelineEnabled\":true,\"autoInstallClaudeCli\":false,\"claudeExePath\":\"/nonexistent/claude\"");
+        using var daemon = new DaemonProcess(",\"teamPipelineEnabled\":true,\"claudeExePath\":\"/nonexistent/claude\"");
         using var socket = await daemon.ConnectAsync();
         await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
 

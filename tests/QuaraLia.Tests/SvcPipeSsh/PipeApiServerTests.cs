@@ -130,7 +130,10 @@ public sealed class PipeApiServerTests : IDisposable
         }
         finally
         {
+            // The worker stops after the held turn, before the temp folder goes.
+            orchestrator.StopProject(project);
             release.Set();
+            for (var until = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < until && orchestrator.HasActiveSession;) Thread.Sleep(20);
         }
     }
 
