@@ -18,12 +18,13 @@ public class SecretaryClassifierTests
     internal sealed class Call
     {
         public string? Prompt;
+        public string? System;
         public IReadOnlyList<SecretaryFinding> Findings;
 
         public Call(string modelReply)
         {
             var classifier = new SecretaryClassifier(new FallbackOnlyRouter(), new RolePromptService(),
-                (prompt, system, ct) => { Prompt = prompt; return Task.FromResult(modelReply); });
+                (prompt, system, ct) => { Prompt = prompt; System = system; return Task.FromResult(modelReply); });
             var request = new SecretaryClassifyRequest("chat-1", 10, 14, new[]
             {
                 new ChatMessage { Role = MessageRole.User, Text = "after the release, add csv export", Seq = 11 },
@@ -52,6 +53,17 @@ public class SecretaryClassifierTests
         Assert.False(string.IsNullOrEmpty(call.Findings[0].DedupKey));
         Assert.Equal((SecretaryPreconditionKind.BacklogDone, "f42"), (call.Findings[1].PreconditionKind, call.Findings[1].PreconditionRef));
         Assert.Equal("spec approved", call.Findings[2].RetirementSignal);
+    }
+
+    [Fact]
+    public void RolePrompt_IsSent_AndNamesEachTypeTheParserReads()
+    {
+        var types = new[] { "user-todo", "backlog", "answer-draft", "deferred-commitment" };
+        var call = Classify("[" + string.Join(",", types.Select(t => $"{{\"type\": \"{t}\", \"debtText\": \"x\"}}")) + "]");
+
+        Assert.All(types.Concat(new[] { "debtText", "retirementSignal", "preconditionKind", "backlog-done", "todo-closed" }),
+            name => Assert.Contains($"\"{name}\"", call.System));
+        Assert.Equal(4, call.Findings.Select(f => f.Type).Distinct().Count());
     }
 
     [Theory]
