@@ -163,11 +163,13 @@ public partial class App
         teamNotifier.Load();
         tabHost.TeamNotifier = teamNotifier;
         // Cognit milestones and auto-retires over the router's call ledger: an inbox alert through the
-        // team notifier, and a failing Cognit's role slot freed in settings.json.
+        // team notifier, and a failing Cognit's role slot freed in settings.json and in the live registry the
+        // router reads (whose next settings save would otherwise write the slot back).
         var settingsDir = System.IO.Path.GetDirectoryName(settingsService.SettingsFilePath)!;
         _cognitMilestoneSeam = Own(new CognitCallLedgerSeam(cognitLedger, new CognitMilestoneMarkerStore(settingsDir)));
         _cognitMilestoneMonitor = Own(new CognitMilestoneMonitor(_cognitMilestoneSeam, teamNotifier,
-            cognitId => cognits.GetRolesForCognit(cognitId).FirstOrDefault(), settingsDir));
+            cognitId => cognits.GetRolesForCognit(cognitId).FirstOrDefault(), settingsDir,
+            retire: (dir, role) => { RoleAssignmentDaemonWriter.Apply(dir, role, null, true); cognits.SetRoleAssignment(role, null); }));
         // The daily check of the user's own feedback reports: one shipped since the last poll is announced through the team notifier.
         Own(new FeedbackInboxPoller(new FeedbackReportService(cloudAuth), teamNotifier, settingsService, settings, ui, timerFactory: timers)).Start();
         limitState.OnLimitStateChanged += state => { if (state == LimitState.Ok) { subChatNotifier.FlushLimitHeld(); teamNotifier.FlushLimitHeld(); } };
