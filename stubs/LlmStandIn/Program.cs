@@ -96,12 +96,13 @@ app.MapPost("/v1/messages/count_tokens", async ctx =>
 // ── OpenAI-compatible endpoint ──
 
 // Each entry carries both the OpenAI and the Anthropic fields of a model: "stand-in" and the models asked for so far.
+// No "type": the daemon's model list (llm.probe, providers) keeps only entries with no type or type "chat".
 app.MapGet("/v1/models", () =>
 {
     var created = DateTimeOffset.UtcNow;
     var data = traffic.Models().Select(m => new
     {
-        id = m, @object = "model", type = "model", display_name = m, owned_by = "stand-in",
+        id = m, @object = "model", display_name = m, owned_by = "stand-in",
         created = created.ToUnixTimeSeconds(), created_at = created.ToString("o"),
     }).ToList();
     return Results.Json(new { @object = "list", data, has_more = false, first_id = data.FirstOrDefault()?.id, last_id = data.LastOrDefault()?.id });
