@@ -121,6 +121,7 @@ public partial class App : IAppLifetime
         var window = new MainWindow(tabHost, settingsService, _settings, gitService, projectRegistry, chatHistoryService,
             devKbService, updateService, cloudAuth, vault, backlogService);
         MainWindow = _mainWindow = window;
+        window.Usage = usageService;
 
         RestoreTabs(tabHost, settingsService, _settings);
         _startupTimer.Mark("tabs-restored");

@@ -54,6 +54,8 @@ public partial class MainWindow : Window
     internal ShutdownPlan? ShutdownPlan { get; private set; }
     /// <summary>Set by App with its machine enrollment (the Headless admin window enrolls through it).</summary>
     internal MachineEnrollmentService? MachineEnrollment { get; set; }
+    /// <summary>Set by App with the usage service every tab shares (the Machines window's own row reads it).</summary>
+    internal UsageService? Usage { get; set; }
 
     public MainWindow(TabHostViewModel tabHost, SettingsService settingsService, AppSettings settings,
         GitService gitService, ProjectRegistryService projectRegistry, ChatHistoryService chatHistory,
@@ -512,16 +514,29 @@ public partial class MainWindow : Window
     private void Hub_Click(object sender, RoutedEventArgs e) => ShowInWindow("Orchestration hub", new HubPopup(), _tabHost.Hub);
 
     /// <summary>
-    /// Lists every sub-chat; a double-click opens it (SubChatWindow) and the context menu edits its
-    /// hand-off instructions (EditHandoffInstructionsWindow).
+    /// Lists every sub-chat; a double-click opens it (SubChatWindow; a review in its review window, which holds
+    /// the review's controls) and the context menu edits its hand-off instructions (EditHandoffInstructionsWindow),
+    /// dismisses, stops or investigates it, or goes to its chat.
     /// </summary>
     private void SubChats_Click(object sender, RoutedEventArgs e)
     {
         var list = new System.Windows.Controls.ListBox { ItemsSource = _tabHost.GlobalSubChatItems, DisplayMemberPath = nameof(SubChatItemViewModel.Title) };
-        var editHandoff = new System.Windows.Controls.MenuItem { Header = "Edit hand-off instructions..." };
-        editHandoff.Click += (_, _) => _tabHost.GlobalEditHandoffInstructionsCommand.Execute(list.SelectedItem);
-        list.ContextMenu = new System.Windows.Controls.ContextMenu { Items = { editHandoff } };
-        list.MouseDoubleClick += (_, _) => _tabHost.GlobalOpenSubChatCommand.Execute(list.SelectedItem);
+        System.Windows.Controls.MenuItem Entry(string header, RelayCommand command)
+        {
+            var entry = new System.Windows.Controls.MenuItem { Header = header };
+            entry.Click += (_, _) => command.Execute(list.SelectedItem);
+            return entry;
+        }
+        list.ContextMenu = new System.Windows.Controls.ContextMenu { Items =
+        {
+            Entry("Edit hand-off instructions...", _tabHost.GlobalEditHandoffInstructionsCommand),
+            Entry("Dismiss", _tabHost.GlobalDismissSubChatItemCommand),
+            Entry("Stop", _tabHost.GlobalStopSubChatItemCommand),
+            Entry("Investigate", _tabHost.GlobalInvestigateSubChatCommand),
+            Entry("Go to its chat", _tabHost.NavigateToSubChatCommand),
+        } };
+        list.MouseDoubleClick += (_, _) => (list.SelectedItem is SubChatItemViewModel { IsReview: true }
+            ? _tabHost.GlobalOpenReviewSubChatCommand : _tabHost.GlobalOpenSubChatCommand).Execute(list.SelectedItem);
         ShowInWindow("Sub-chats", list, null);
     }
 
@@ -656,8 +671,8 @@ public partial class MainWindow : Window
 
     private void Machines_Click(object sender, RoutedEventArgs e)
     {
-        // The own row's usage and account come from the usage service every tab shares.
-        var usage = _tabHost.ActiveTab?.SharedChatServices?.Usage;
+        // The own row's usage and account come from the usage service App builds and every tab shares.
+        var usage = Usage;
         if (MeshClient is { } mesh) ShowOwned(new ProfileMachinesWindow(mesh, usage: usage, settings: _settings, settingsService: _settingsService,
             selfAccountReader: () => usage?.ActiveEmail is { Length: > 0 } email ? MachineAccountFormatter.SignedIn(email) : MachineAccountFormatter.NotSignedIn(),
             acknowledgedMachines: new AcknowledgedMachinesStore()));
