@@ -2,6 +2,7 @@ using QuaraLia.Services;
 
 namespace QuaraLia.Tests.DesktopServices;
 
+[Collection("FakeCliScripts")]
 public class ClaudeCliUsagePingExecutorTests
 {
     [Theory]

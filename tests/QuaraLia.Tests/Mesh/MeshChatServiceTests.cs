@@ -8,6 +8,7 @@ using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.Mesh;
 
+[Collection("FakeCliScripts")]
 public sealed class MeshChatServiceTests : TempDirTest
 {
     /// <summary>The CLI backend seen from the session: every call succeeds and is recorded.</summary>

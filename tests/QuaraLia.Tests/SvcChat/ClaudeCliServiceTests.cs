@@ -4,6 +4,12 @@ using QuaraLia.Core.Services;
 
 namespace QuaraLia.Tests.SvcChat;
 
+// Tests that write a stand-in CLI script and run it at once. A process forked elsewhere in the run can still
+// hold the script open for writing, and the start then fails with "Text file busy"; so these run alone.
+[CollectionDefinition("FakeCliScripts", DisableParallelization = true)]
+public sealed class FakeCliScriptsCollection { }
+
+[Collection("FakeCliScripts")]
 public class ClaudeCliServiceTests
 {
     [Fact]
