@@ -28,9 +28,7 @@ internal static partial class Program
             var result = await installer.InstallAsync(HeadlessFileLog.Echo, connection.ConnectionAborted).ConfigureAwait(false);
             var after = await probes.ProbeAsync(CancellationToken.None).ConfigureAwait(false);
             // As after the boot-time self-install: a CLI that now runs leaves the pipeline pending a restart.
-            apply(after, null, result.Outcome != NodeDependencyOutcome.Installed ? null : cur =>
-                cur == TeamPipelineReasonWire.ToWire(TeamPipelineReason.NoRunnableCli)
-                    ? TeamPipelineReasonWire.ToWire(TeamPipelineReason.CliInstalledRestartPending) : cur);
+            apply(after, null, result.Outcome != NodeDependencyOutcome.Installed ? null : DaemonCliBootstrapInstaller.RestartPendingReason);
             var outcome = result.Outcome == NodeDependencyOutcome.Installed && action == "update" ? NodeDependencyOutcome.Updated : result.Outcome;
             return new { outcome = outcome.ToString(), version = after.ClaudeCli.Version, message = result.Message };
         }));

@@ -294,8 +294,8 @@ static class Cloud
 
     private sealed record SignInBody(string? Email, string? DisplayName);
     private sealed record RenewBody(string? Token);
-    private sealed record MailSendBody(string? To, string? Subject, string? Body, string? ReplyToUid);
+    private sealed record MailSendBody(string? To, string? Subject, string? Body);
     private sealed record UploadInitBody(string? ChatId, long Size, string? FileName, string? ContentType);
     private sealed record ChatPushBody(string? ChatId, string? OwnerMachine, string? LastWriterMachine, string? ContentJson,
-        string? ContentHash, string? Title, string? ProjectName, bool AwaitingUser, DateTime ClientUpdatedAt);
+        string? ContentHash, string? Title);
 }

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -24,9 +25,9 @@ sealed class Store(string folder)
     public Dictionary<string, (Peer Client, string Id, string MachineId)> Pending { get; } = new();
     public Dictionary<Guid, MediaItem> Media { get; } = new();
 
-    public static string NewToken() => Base64Url(RandomNumberGenerator.GetBytes(32));
+    public static string NewToken() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
-    public string Sign(string text) => Base64Url(HMACSHA256.HashData(_key, Encoding.UTF8.GetBytes(text)));
+    public string Sign(string text) => Base64Url.EncodeToString(HMACSHA256.HashData(_key, Encoding.UTF8.GetBytes(text)));
 
     /// <summary>The account of <paramref name="email"/>; its profile id follows from the address, so each sign-in
     /// with the same address lands in the same profile.</summary>
@@ -50,8 +51,8 @@ sealed class Store(string folder)
     {
         var now = DateTimeOffset.UtcNow;
         var expires = now + SessionLifetime;
-        var header = Base64Url(Encoding.UTF8.GetBytes("""{"alg":"HS256","typ":"JWT"}"""));
-        var payload = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new
+        var header = Base64Url.EncodeToString(Encoding.UTF8.GetBytes("""{"alg":"HS256","typ":"JWT"}"""));
+        var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new
         {
             nameid = account.ProfileId, sub = account.ProfileId, email = account.Email, name = account.DisplayName,
             iat = now.ToUnixTimeSeconds(), exp = expires.ToUnixTimeSeconds(),
@@ -66,7 +67,7 @@ sealed class Store(string folder)
         if (parts is not { Length: 3 } || !CryptographicOperations.FixedTimeEquals(
                 Encoding.UTF8.GetBytes(Sign(parts[0] + "." + parts[1])), Encoding.UTF8.GetBytes(parts[2])))
             return null;
-        var claims = JsonNode.Parse(Convert.FromBase64String(FromBase64Url(parts[1])))!;
+        var claims = JsonNode.Parse(Base64Url.DecodeFromChars(parts[1]))!;
         if ((long)claims["exp"]! < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return null;
         return Accounts.GetValueOrDefault((string)claims["sub"]!);
     }
@@ -93,14 +94,6 @@ sealed class Store(string folder)
     public static IResult Error(int status, string error) => Results.Json(new { error }, statusCode: status);
 
     public static string Origin(HttpContext ctx) => $"{ctx.Request.Scheme}://{ctx.Request.Host}";
-
-    private static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private static string FromBase64Url(string text)
-    {
-        var s = text.Replace('-', '+').Replace('_', '/');
-        return s + new string('=', (4 - s.Length % 4) % 4);
-    }
 }
 
 sealed record Caller(Account Account, Machine? Machine);

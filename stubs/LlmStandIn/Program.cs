@@ -23,7 +23,6 @@ var traffic = new Traffic(
 
 app.Use(async (ctx, next) =>
 {
-    ctx.Request.EnableBuffering();
     await next();
     var line = $"{DateTime.Now:HH:mm:ss} {ctx.Request.Method} {ctx.Request.Path}{ctx.Request.QueryString} -> {ctx.Response.StatusCode}";
     if (ctx.Items["note"] is string note) line += " " + note;

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using QuaraLia.Core.Abstractions;
 using QuaraLia.Infrastructure;
 using QuaraLia.Models;
 
@@ -52,21 +53,19 @@ public partial class ChatSessionViewModel
     /// <summary>Builds the question card from the tool's input (<c>questions</c>: question, options, multiSelect).</summary>
     private void ShowQuestionCard(JsonElement input)
     {
-        static string Text(JsonElement e, string name) =>
-            e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
         var questions = input.ValueKind == JsonValueKind.Object && input.TryGetProperty("questions", out var q)
             && q.ValueKind == JsonValueKind.Array ? q : JsonDocument.Parse("[]").RootElement;
         _pendingQuestionsJson = questions.GetRawText();
         var cards = new List<QuestionDisplayModel>();
         foreach (var question in questions.EnumerateArray())
         {
-            var card = new QuestionDisplayModel { Question = Text(question, "question") };
+            var card = new QuestionDisplayModel { Question = HeadlessWireHelpers.Str(question, "question") };
             bool multiSelect = question.ValueKind == JsonValueKind.Object
                 && question.TryGetProperty("multiSelect", out var m) && m.ValueKind == JsonValueKind.True;
             if (question.ValueKind == JsonValueKind.Object && question.TryGetProperty("options", out var options) && options.ValueKind == JsonValueKind.Array)
                 foreach (var o in options.EnumerateArray())
                 {
-                    var option = new QuestionOptionViewModel(Text(o, "label"), Text(o, "description"));
+                    var option = new QuestionOptionViewModel(HeadlessWireHelpers.Str(o, "label"), HeadlessWireHelpers.Str(o, "description"));
                     // One choice per question unless it allows several.
                     option.SelectCommand = new RelayCommand(() =>
                     {

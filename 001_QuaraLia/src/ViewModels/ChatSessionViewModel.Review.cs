@@ -18,7 +18,6 @@ public partial class ChatSessionViewModel
 {
     /// <summary>Review rounds before the loop stops with the findings still open (as the team's worker).</summary>
     private const int DefaultReviewRounds = 3;
-    private static readonly HashSet<string> FileWriteTools = new(StringComparer.Ordinal) { "Edit", "Write", "MultiEdit", "NotebookEdit" };
     private readonly HashSet<string> _turnChangedFiles = new(StringComparer.OrdinalIgnoreCase);
     private ActiveReview? _activeReview;
     private ActiveTest? _activeTest;
@@ -97,7 +96,7 @@ public partial class ChatSessionViewModel
         var diff = await Services.Git.RunGitAsync("diff HEAD", directory) ?? "";
         if (review.IsDisposed) return;
         // The reviewer reads and judges; it writes nothing.
-        var backend = InProcessCliBackendFactory.Create(directory, CliService.ClaudeExePath, null, true, FileWriteTools.ToList(), ReviewService.SystemPrompt);
+        var backend = InProcessCliBackendFactory.Create(directory, CliService.ClaudeExePath, null, true, AuditToolPolicy.ReportOnlyWriteDenyList, ReviewService.SystemPrompt);
         var reviewer = review.ReviewService = new ReviewService(backend);
         var message = review.CurrentReviewerMessage = new MessageViewModel(MessageRole.Assistant, "") { AuthorName = "Reviewer" };
         item.ReviewMessages!.Add(message);
@@ -143,7 +142,7 @@ public partial class ChatSessionViewModel
         var fix = review.FixSession = Services.SubChat.StartReviewFix(
             $"A code review of the recent changes asks for these fixes:\n\n{feedback}\n\nChanged files:\n{string.Join("\n", review.ChangedFilesSnapshot)}\n"
             + SubChatService.ReviewFeedbackGuardInstruction, _currentChatId, $"Review fix {review.CompletedReviewerRuns}");
-        Action<string> onTool = name => { if (FileWriteTools.Contains(name)) review.IncrementFileWriteCount(); };
+        Action<string> onTool = name => { if (AuditToolPolicy.ReportOnlyWriteDenyList.Contains(name)) review.IncrementFileWriteCount(); };
         Action<string> onEscalation = question => RunOnUI(() => { item.EscalationMessage = question; item.NeedsEscalation = true; });
         Action<string> onError = error => RunOnUI(() => EndReview(review, "The review fix failed: " + error, SubChatItemStatus.Failed));
         Action onCompleted = () => RunOnUI(() =>
@@ -176,13 +175,19 @@ public partial class ChatSessionViewModel
         var item = review.SubChatItem!;
         review.IsCancelled = status == SubChatItemStatus.Interrupted;
         review.ReviewCycleCompleted = true;
-        if (status == SubChatItemStatus.Completed) item.Complete(outcome);
-        else if (status == SubChatItemStatus.Failed) item.Fail(outcome);
-        else item.Interrupt(outcome);
+        EndItem(item, outcome, status);
         var writes = review.FileWriteToolUseCount;
         review.Dispose();
         AppendSystemNotification(outcome);
         if (ReviewCompletionGate.ShouldNotify(writes, item.HandoffInstructions ?? "")) Services.Notification?.NotifyIfInactive();
+    }
+
+    /// <summary>Ends the sub-chat item with the outcome: completed, failed, or interrupted for any other status.</summary>
+    private static void EndItem(SubChatItemViewModel item, string outcome, SubChatItemStatus status)
+    {
+        if (status == SubChatItemStatus.Completed) item.Complete(outcome);
+        else if (status == SubChatItemStatus.Failed) item.Fail(outcome);
+        else item.Interrupt(outcome);
     }
 
     /// <summary>Runs the tester (QaTesterService) over the approved change on a sub-chat item of its own.</summary>
@@ -201,9 +206,7 @@ public partial class ChatSessionViewModel
         void End(string outcome, SubChatItemStatus status)
         {
             if (test.IsDisposed) return;
-            if (status == SubChatItemStatus.Completed) item.Complete(outcome);
-            else if (status == SubChatItemStatus.Failed) item.Fail(outcome);
-            else item.Interrupt(outcome);
+            EndItem(item, outcome, status);
             test.Dispose();
             AppendSystemNotification(outcome);
         }

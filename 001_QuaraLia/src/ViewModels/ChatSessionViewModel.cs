@@ -554,10 +554,9 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
         _caseCreator.Configure(claudeExe, _workingDirectory);
         var conversation = string.Join("\n\n", Messages.Where(m => m.IsUser || m.IsAssistant).TakeLast(10)
             .Select(m => $"{(m.IsUser ? "User" : "Assistant")}: {m.Text}"));
-        var index = QuaraLia.Core.Services.Experience.ExperienceBriefs.IndexPath(_workingDirectory);
         var similar = Services.VectorMemory?.Search(_workingDirectory, summary, 5).Select(r => $"[{r.SourceId}] {r.Text}") ?? [];
         _caseCreator.StartAnalysis($"{summary} (task type: {taskType}, errors: {errorCount})", conversation,
-            File.Exists(index) ? File.ReadAllText(index) : "", string.Join("\n\n", similar));
+            ReadOrEmpty(QuaraLia.Core.Services.Experience.ExperienceBriefs.IndexPath(_workingDirectory)), string.Join("\n\n", similar));
     }
 
     /// <summary>Set when the project context changed since the digest was last built.</summary>
@@ -601,7 +600,6 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
             _maintenance.OnError += e => RunOnUI(() => AppendSystemNotification(e));
         }
         _maintenance.Configure(claudeExe, _workingDirectory);
-        static string ReadOrEmpty(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
         var similarity = Services.VectorMemory is { } vectors
             ? ExperienceMaintenanceService.BuildSimilarityReport(vectors, _workingDirectory)
             : "Similarity analysis not available.";
@@ -612,6 +610,8 @@ public partial class ChatSessionViewModel : ViewModelBase, IChatSession, IChatNo
             similarity);
         return "started";
     }
+
+    private static string ReadOrEmpty(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
 
     // ---- persistence ----
 

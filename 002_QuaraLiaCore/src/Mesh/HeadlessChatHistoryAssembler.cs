@@ -476,7 +476,7 @@ public class HeadlessChatHistoryAssembler
     /// Build persisted ChatHistoryEntry from current messages + metadata — now uses seeded Title/ProjectPath when present.
     /// A team session's role is recorded as the entry's TeamRole.
     /// </summary>
-    public ChatHistoryEntry BuildEntry(string canonicalChatId, string projectPath, string? teamRole = null)
+    public ChatHistoryEntry BuildEntry(string canonicalChatId, string projectPath, string? teamRole)
     {
         lock (_gate)
         {

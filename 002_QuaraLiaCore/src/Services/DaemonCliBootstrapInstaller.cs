@@ -34,6 +34,15 @@ public sealed class DaemonCliBootstrapInstaller
         _log = log;
     }
 
+    /// <summary>
+    /// The reason mapper applied after a successful install: only the NoRunnableCli reason is
+    /// rewritten to CliInstalledRestartPending; any other current reason is kept.
+    /// </summary>
+    internal static string RestartPendingReason(string cur) =>
+        cur == TeamPipelineReasonWire.ToWire(TeamPipelineReason.NoRunnableCli)
+            ? TeamPipelineReasonWire.ToWire(TeamPipelineReason.CliInstalledRestartPending)
+            : cur;
+
     public async Task RunAsync(CancellationToken ct)
     {
         // Both early exits come before any install, reprobe or apply.
@@ -76,12 +85,7 @@ public sealed class DaemonCliBootstrapInstaller
             _log?.Invoke(NodeDependencyProbe.ShouldAdvertiseChat(after)
                 ? "cli-install: Claude CLI installed and usable — re-advertising chat; pipeline pending restart."
                 : "cli-install: Claude CLI installed but not signed in — chat still withheld (run `claude` to sign in); pipeline dependency fixed, restart pending.");
-            // On success only the NoRunnableCli reason is rewritten to CliInstalledRestartPending;
-            // any other current reason is kept.
-            _apply(after, null, cur =>
-                cur == TeamPipelineReasonWire.ToWire(TeamPipelineReason.NoRunnableCli)
-                    ? TeamPipelineReasonWire.ToWire(TeamPipelineReason.CliInstalledRestartPending)
-                    : cur);
+            _apply(after, null, RestartPendingReason);
         }
         else
         {

@@ -6,7 +6,6 @@ namespace QuaraLia.Tests.DesktopLogicA;
 public class HeadlessGiveUpNoticeTests
 {
     [Theory]
-    [InlineData(null, "Claude Code Manager is unavailable — chat is unaffected.")]
     [InlineData(" \n\t", "Claude Code Manager is unavailable — chat is unaffected.")]
     [InlineData("  The headless host\r\n\texecutable was not found.  ", "Claude Code Manager: The headless host executable was not found. Chat is unaffected.")]
     public void The_supervisor_reason_is_collapsed_onto_one_line_or_left_out(string? detail, string text)

@@ -3,8 +3,7 @@ using Xunit;
 
 namespace QuaraLia.Tests.DesktopLogicC;
 
-// ShutdownTiming is meant to wrap each dispose on the exit path so its lines name the component that hung;
-// nothing in the desktop calls it yet (App.OnExit disposes without it).
+// ShutdownTiming wraps each dispose on the exit path (App.DisposeOwnedServices) so its lines name the component that hung.
 public class ShutdownTimingTests
 {
     private static List<string> Capture()

@@ -3,7 +3,7 @@ using QuaraLia.Services;
 
 namespace QuaraLia.Tests.DesktopLogicF;
 
-/// <summary>CognitMigrator: a v4 profile's Ollama RoleModels map moved onto cognits (no desktop caller runs it yet).</summary>
+/// <summary>CognitMigrator: a v4 profile's Ollama RoleModels map moved onto cognits (App.Startup runs it once after the settings load).</summary>
 public class CognitMigratorTests
 {
     [Fact]

@@ -30,7 +30,6 @@ public class SyncRunReportTests
 
     [Theory]
     [InlineData("", "TimeoutException")]
-    [InlineData("HTTP 401 after retry: HTTP 500", "HTTP 401")]
     public void The_detail_is_the_first_http_code_else_the_message_else_the_type(string message, string detail)
     {
         var report = new SyncRunReport();

@@ -1,14 +1,14 @@
 using QuaraLia.Core.Abstractions;
+using QuaraLia.Headless;
 using QuaraLia.Services;
-using QuaraLia.Tests.DesktopWatch;
 
 namespace QuaraLia.Tests.DesktopLogicF;
 
 /// <summary>The sync coordinator App.Services builds for the tab host: chat activity debounced into one push.</summary>
 public class SyncTriggerCoordinatorTests
 {
-    private readonly WatchServicesTests.ManualTimers _timers = new();
-    private WatchServicesTests.ManualTimer Timer => _timers.Last;
+    private readonly ManualPeriodicTimerFactory _timers = new();
+    private ManualPeriodicTimer Timer => _timers.Created[^1];
     private readonly List<string> _calls = [];
 
     private SyncTriggerCoordinator Build(Func<string, Task>? fullReconcile = null) => new(_timers,

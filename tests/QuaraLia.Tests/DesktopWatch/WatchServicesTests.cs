@@ -2,6 +2,7 @@ using System.Diagnostics;
 using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
+using QuaraLia.Headless;
 
 namespace QuaraLia.Tests.DesktopWatch;
 
@@ -17,7 +18,7 @@ public class WatchServicesTests
         using var tail = Process.Start(new ProcessStartInfo("/usr/bin/tail", "-f /dev/null") { UseShellExecute = false })!;
         try
         {
-            var watchdog = new ResourceLeakWatchdogService(new ImmediateUiDispatcher(), new ManualTimers(),
+            var watchdog = new ResourceLeakWatchdogService(new ImmediateUiDispatcher(), new ManualPeriodicTimerFactory(),
                 () => Array.Empty<ProjectInfo>(), new DotNetProcessSnapshot(), () => DateTime.UtcNow.AddHours(1));
             await watchdog.ScanNowAsync();
 
@@ -38,14 +39,14 @@ public class WatchServicesTests
             var store = new SecretaryStandingInstructionStore(dir);
             store.SetInstruction("c0ffee01", "/p", "Summarise when the build breaks", 5);
             store.SetEnabled("c0ffee01", true);
-            var timers = new ManualTimers();
+            var timers = new ManualPeriodicTimerFactory();
             var ran = new List<string>();
             var scheduler = new SecretaryStandingInstructionScheduler(timers, store, () => true,
                 new OpenLimit(), new OpenBudget(), _ => false, _ => 7,
                 (inst, _) => { ran.Add(inst.ChatId); return Task.CompletedTask; });
             scheduler.Start();
 
-            timers.Last.Fire();
+            timers.Created[^1].Fire();
             scheduler.TestWaitForLastTick();
             await scheduler.TestDrainInFlightAsync();
 
@@ -91,22 +92,6 @@ public class WatchServicesTests
             foreach (var f in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)) File.SetAttributes(f, FileAttributes.Normal);
             Directory.Delete(root, true);
         }
-    }
-
-    internal sealed class ManualTimers : IPeriodicTimerFactory
-    {
-        public ManualTimer Last { get; private set; } = null!;
-        public IPeriodicTimer Create(TimeSpan interval) => Last = new ManualTimer { Interval = interval };
-    }
-
-    internal sealed class ManualTimer : IPeriodicTimer
-    {
-        public TimeSpan Interval { get; set; }
-        public bool IsEnabled { get; private set; }
-        public event Action? Tick;
-        public void Start() => IsEnabled = true;
-        public void Stop() => IsEnabled = false;
-        public void Fire() { if (IsEnabled) Tick?.Invoke(); }
     }
 
     private sealed class OpenLimit : QuaraLia.Core.Abstractions.ILimitGovernor

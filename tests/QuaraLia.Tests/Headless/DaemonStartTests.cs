@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http;
 using System.Text.Json;
+using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.Headless;
 
@@ -164,7 +165,7 @@ public sealed class DaemonCloudBaseUrlTests
     [Fact]
     public async Task CloudBaseUrl_IsWhereMailAndStorageGo()
     {
-        var (listener, port) = QuaraLia.Tests.Mesh.MeshRouterTests.StartListener();
+        var (listener, port) = StartListener();
         using var cloud = listener;
         using var daemon = new DaemonProcess($",\"cloudBaseUrl\":\"http://127.0.0.1:{port}/api\"", root =>
         {
@@ -175,12 +176,12 @@ public sealed class DaemonCloudBaseUrlTests
         using var socket = await daemon.ConnectAsync();
         await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });
 
-        _ = QuaraLia.Tests.Mesh.MeshRouterTests.ServeJsonOnce(listener, path => path == "/api/mail/address" ? "{\"address\":\"me@cloud\"}" : "{}");
+        _ = ServeJsonOnce(listener, path => path == "/api/mail/address" ? "{\"address\":\"me@cloud\"}" : "{}");
         var address = await DaemonProcess.CallAsync(socket, "mail.address");
         Assert.True(address.GetProperty("ok").GetBoolean(), address.ToString());
         Assert.Equal("me@cloud", address.GetProperty("data").GetProperty("address").GetString());
 
-        _ = QuaraLia.Tests.Mesh.MeshRouterTests.ServeJsonOnce(listener, path => path == "/api/media/usage" ? "{\"usedBytes\":42}" : "{}");
+        _ = ServeJsonOnce(listener, path => path == "/api/media/usage" ? "{\"usedBytes\":42}" : "{}");
         var usage = await DaemonProcess.CallAsync(socket, "storage.usage");
         Assert.True(usage.GetProperty("ok").GetBoolean(), usage.ToString());
         Assert.Equal(42, usage.GetProperty("data").GetProperty("usedBytes").GetInt64());

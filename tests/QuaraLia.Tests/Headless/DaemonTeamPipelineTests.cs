@@ -1,6 +1,5 @@
 using System.Text.Json;
 using QuaraLia.Core.Mesh;
-using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
 
 namespace QuaraLia.Tests.Headless;
@@ -40,13 +39,7 @@ public sealed class DaemonTeamPipelineTests
             {
                 using var backlog = new BacklogService(Path.Combine(root, "config", "QuaraLia", "team"));
                 backlog.Load();
-                var id = backlog.AddFeature(project, "add csv export", "chat-1").Id;
-                backlog.ModifyFeature(id, f =>
-                {
-                    f.Title = "CSV export";
-                    f.Phases.Add(BacklogPhase.CreateNew(1, "Writer", "write the csv writer"));
-                    f.Status = FeatureStatus.Queued;
-                });
+                SvcTeam.TeamOrchestratorTests.QueuedPhase(backlog, project);
             });
             using var socket = await daemon.ConnectAsync();
             await DaemonProcess.CallAsync(socket, "machine.authenticate", new { token = daemon.Token });

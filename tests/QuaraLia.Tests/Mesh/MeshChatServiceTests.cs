@@ -4,6 +4,7 @@ using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
+using QuaraLia.Tests.Headless;
 using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.Mesh;
@@ -66,15 +67,12 @@ public sealed class MeshChatServiceTests : TempDirTest
     {
         if (OperatingSystem.IsWindows()) return;
         // A stand-in `claude`: logs the arguments of each start and answers every message in one conversation.
-        var script = Path.Combine(Dir, "claude");
-        File.WriteAllText(script, """
-            #!/bin/sh
+        var script = DaemonProcess.WriteFakeClaude(Dir, """
             echo "$@" >> "$(dirname "$0")/starts.txt"
             while read line; do
               echo '{"type":"result","is_error":false,"result":"ok","session_id":"conv-1","usage":{"input_tokens":1,"output_tokens":1}}'
             done
-            """.Replace("\r\n", "\n"));
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            """);
         var hub = new MeshEventHub();
         var (events, subscription) = Subscribe(hub);
         using var _ = subscription;
@@ -140,9 +138,7 @@ public sealed class MeshChatServiceTests : TempDirTest
     /// result and every user message after the first with "pong".</summary>
     private string FakeClaude()
     {
-        var script = Path.Combine(Dir, "claude");
-        File.WriteAllText(script, """
-            #!/bin/sh
+        return DaemonProcess.WriteFakeClaude(Dir, """
             n=0
             while read -r line; do
               echo "$line" >> "$(dirname "$0")/stdin.txt"
@@ -151,9 +147,7 @@ public sealed class MeshChatServiceTests : TempDirTest
                 *'"type":"user"'*) n=$((n+1)); [ $n -gt 1 ] && echo '{"type":"result","is_error":false,"result":"pong","session_id":"f1"}' ;;
               esac
             done
-            """.Replace("\r\n", "\n"));
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        return script;
+            """);
     }
 
     [Fact]

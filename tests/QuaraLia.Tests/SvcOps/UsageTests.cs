@@ -219,7 +219,6 @@ public sealed class UsageTests : IDisposable
         Assert.False(store.Exists(chat));
     }
 
-
     private sealed class FakeUsage : IUsageReadModel
     {
         public double SessionUtilization { get; set; }

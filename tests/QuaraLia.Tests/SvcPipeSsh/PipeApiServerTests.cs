@@ -105,8 +105,7 @@ public sealed class PipeApiServerTests : IDisposable
         backlog.Load();
         _server.SetBacklog(backlog);
         var project = Sub("project");
-        var id = backlog.AddFeature(project, "add csv export", "chat-1").Id;
-        backlog.ModifyFeature(id, f => { f.Title = "CSV export"; f.Phases.Add(BacklogPhase.CreateNew(1, "Writer", "write it")); f.Status = FeatureStatus.Queued; });
+        var id = SvcTeam.TeamOrchestratorTests.QueuedPhase(backlog, project);
         using var release = new ManualResetEventSlim();
         using var orchestrator = new TeamOrchestratorService(backlog, new GitService())
         {

@@ -21,7 +21,7 @@ public sealed class InboxCoordinatorTests : IDisposable
         var open = backlog.AddFeature("/work/proj", "keep going", "chat-1");
         backlog.MarkFeatureStatus(done.Id, FeatureStatus.Done);
         backlog.MarkFeatureStatus(open.Id, FeatureStatus.InProgress);
-        var notifier = new TeamCompletionNotifierService(backlog, new ScheduleServiceTests.NoUi()) { PersistPathOverride = Path.Combine(_dir, "pending.json") };
+        var notifier = new TeamCompletionNotifierService(backlog, new ImmediateUiDispatcher()) { PersistPathOverride = Path.Combine(_dir, "pending.json") };
         notifier.EnqueuePending("chat-1", "question on the done one", DateTime.UtcNow, new InboxCorrelation(InboxSourceKind.TeamQuestion, done.Id, null));
         notifier.EnqueuePending("chat-1", "question on the open one", DateTime.UtcNow, new InboxCorrelation(InboxSourceKind.TeamQuestion, open.Id, null));
         notifier.EnqueuePending("chat-1", "plain chat note", DateTime.UtcNow);

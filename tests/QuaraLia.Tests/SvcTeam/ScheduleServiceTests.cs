@@ -82,8 +82,7 @@ public sealed class ScheduleServiceTests : IDisposable
         Assert.Equal(ScheduleStatus.Disabled, svc.List().Single().Status);
     }
 
-    /// <summary>Runs every action inline and reports no UI dispatcher.</summary>
-    internal sealed class NoUi : IUiDispatcher
+    private sealed class NoUi : IUiDispatcher
     {
         public void Post(Action action) => action();
         public Task InvokeAsync(Action action) { action(); return Task.CompletedTask; }

@@ -27,7 +27,6 @@ public class TeamNotifierHooksTests : IDisposable
         try { Directory.Delete(_dir, true); } catch { }
     }
 
-
     private sealed class Target : IChatNotificationTarget
     {
         public List<string> Got { get; } = new();

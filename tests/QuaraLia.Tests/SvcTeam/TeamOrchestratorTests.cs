@@ -3,7 +3,6 @@ using QuaraLia.Core.Abstractions;
 using QuaraLia.Core.Mesh;
 using QuaraLia.Core.Models;
 using QuaraLia.Core.Services;
-using QuaraLia.Tests.Mesh;
 using static QuaraLia.Tests.Mesh.MeshRouterTests;
 
 namespace QuaraLia.Tests.SvcTeam;
@@ -136,11 +135,11 @@ public sealed class TeamOrchestratorTests : IDisposable
     [Fact]
     public void ConnectivityProbe_AsksAnthropicBaseUrlWhenSet()
     {
-        var (listener, port) = MeshRouterTests.StartListener();
+        var (listener, port) = StartListener();
         using var _ = listener;
-        using var baseUrl = new MeshRouterTests.AnthropicBaseUrl(port);
+        using var baseUrl = new AnthropicBaseUrl(port);
         using var orchestrator = new TeamOrchestratorService(_backlog, new GitService());
-        var served = MeshRouterTests.ServeJsonOnce(listener, path => "{}");
+        var served = ServeJsonOnce(listener, path => "{}");
 
         orchestrator.TestTickConnectivity();
 
@@ -175,11 +174,12 @@ public sealed class TeamOrchestratorTests : IDisposable
         Assert.Equal(FeatureStatus.Done, WaitFor(id, f => f.Status == FeatureStatus.Done).Status);
     }
 
-    private string QueuedPhase()
+    internal static string QueuedPhase(BacklogService backlog, string project)
     {
-        var id = _backlog.AddFeature(_project, "add csv export", "chat-1").Id;
-        _backlog.ModifyFeature(id, f =>
+        var id = backlog.AddFeature(project, "add csv export", "chat-1").Id;
+        backlog.ModifyFeature(id, f =>
         {
+            f.Title = "CSV export";
             f.Phases.Add(BacklogPhase.CreateNew(1, "Writer", "write the csv writer"));
             f.Status = FeatureStatus.Queued;
         });
@@ -206,7 +206,7 @@ public sealed class TeamOrchestratorTests : IDisposable
     [Fact]
     public async Task OrchestratorStart_WithNoFocusedProject_RunsNoSession()
     {
-        QueuedPhase();
+        QueuedPhase(_backlog, _project);
         using var started = new ManualResetEventSlim();
         using var orchestrator = ApprovingOrchestrator(started.Set);
         var (router, team) = Team(_backlog, orchestrator);
@@ -220,7 +220,7 @@ public sealed class TeamOrchestratorTests : IDisposable
     [Fact]
     public async Task DumpTranscript_CarriesTheTasksPhaseSessions()
     {
-        var id = QueuedPhase();
+        var id = QueuedPhase(_backlog, _project);
         using var orchestrator = ApprovingOrchestrator();
         orchestrator.StartOrResumeProject(_project);
         WaitFor(id, f => f.Status == FeatureStatus.Done);
@@ -236,7 +236,7 @@ public sealed class TeamOrchestratorTests : IDisposable
     [Fact]
     public void PhaseSessions_RecordTheirTokenUsageAsTeamDevAndTeamReview()
     {
-        var id = QueuedPhase();
+        var id = QueuedPhase(_backlog, _project);
         using var stats = new TokenUsageStatsService(Path.Combine(_dir, "stats"));
         using var orchestrator = ApprovingOrchestrator();
         orchestrator.TokenStats = stats;

@@ -22,8 +22,7 @@ public class HeadlessComponentManager : IComponentManager
         var exePath = HeadlessLifecycleManager.StableSiblingExePath;
         if (!File.Exists(exePath)) return Task.FromResult<string?>(null);
         // Build metadata is dropped, e.g. "1.4.2+abc" becomes "1.4.2".
-        var pv = FileVersionInfo.GetVersionInfo(exePath).ProductVersion?.Split('+')[0];
-        return Task.FromResult<string?>(string.IsNullOrEmpty(pv) ? null : pv);
+        return Task.FromResult<string?>(Core.Mesh.HeadlessVersion.Normalize(FileVersionInfo.GetVersionInfo(exePath).ProductVersion));
     }
 
     public Task<string?> GetLatestVersionAsync(CancellationToken ct) => GetInstalledVersionAsync(ct);
