@@ -615,11 +615,12 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
         if (sender is not CheckBox cb) return;
         if (cb.DataContext is not GitFileChange file) return;
 
-        try { await _active.StagingSemaphore.WaitAsync(_cts.Token); }
+        var ctx = _active;
+        try { await ctx.StagingSemaphore.WaitAsync(_cts.Token); }
         catch (OperationCanceledException) { return; }
         try
         {
-            var ok = await _gitService.StageFileAsync(file.RelativePath, _active.WorkingDirectory);
+            var ok = await _gitService.StageFileAsync(file.RelativePath, ctx.WorkingDirectory);
             // The model changes only after git succeeds. On failure the checkbox is reset to the
             // model's value, with re-entry suppressed.
             if (ok)
@@ -640,7 +641,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             try { cb.IsChecked = file.IsStaged; } finally { _isRevertingCheckbox = false; }
             StatusText.Text = "Stage error: " + ex.Message;
         }
-        finally { try { _active.StagingSemaphore.Release(); } catch (ObjectDisposedException) { } }
+        finally { try { ctx.StagingSemaphore.Release(); } catch (ObjectDisposedException) { } }
     }
 
     private async void FileCheckBox_Unchecked(object sender, RoutedEventArgs e)
@@ -649,11 +650,12 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
         if (sender is not CheckBox cb) return;
         if (cb.DataContext is not GitFileChange file) return;
 
-        try { await _active.StagingSemaphore.WaitAsync(_cts.Token); }
+        var ctx = _active;
+        try { await ctx.StagingSemaphore.WaitAsync(_cts.Token); }
         catch (OperationCanceledException) { return; }
         try
         {
-            var ok = await _gitService.UnstageFileAsync(file.RelativePath, _active.WorkingDirectory);
+            var ok = await _gitService.UnstageFileAsync(file.RelativePath, ctx.WorkingDirectory);
             if (ok)
             {
                 file.IsStaged = false;
@@ -672,7 +674,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             try { cb.IsChecked = file.IsStaged; } finally { _isRevertingCheckbox = false; }
             StatusText.Text = "Unstage error: " + ex.Message;
         }
-        finally { try { _active.StagingSemaphore.Release(); } catch (ObjectDisposedException) { } }
+        finally { try { ctx.StagingSemaphore.Release(); } catch (ObjectDisposedException) { } }
     }
 
     private async void SelectAll_Click(object sender, RoutedEventArgs e)
@@ -684,20 +686,21 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             SelectAllButton.IsEnabled = false;
             DeselectAllButton.IsEnabled = false;
 
-            try { await _active.StagingSemaphore.WaitAsync(_cts.Token); }
+            var ctx = _active;
+            try { await ctx.StagingSemaphore.WaitAsync(_cts.Token); }
             catch (OperationCanceledException) { return; }
             int failCount;
             try
             {
                 // The unstaged list is taken under the lock so it matches the files git will be
                 // asked to stage.
-                var unstaged = _active.Files.Where(f => !f.IsStaged).Select(f => f.RelativePath).ToList();
-                failCount = await _gitService.StageFilesAsync(unstaged, _active.WorkingDirectory);
+                var unstaged = ctx.Files.Where(f => !f.IsStaged).Select(f => f.RelativePath).ToList();
+                failCount = await _gitService.StageFilesAsync(unstaged, ctx.WorkingDirectory);
             }
-            finally { try { _active.StagingSemaphore.Release(); } catch (ObjectDisposedException) { } }
+            finally { try { ctx.StagingSemaphore.Release(); } catch (ObjectDisposedException) { } }
             // Reloads from git instead of flipping flags, so files that failed to stage keep their
             // real state.
-            await LoadChangedFilesAsync(_active);
+            await LoadChangedFilesAsync(ctx);
             if (failCount > 0)
                 StatusText.Text = $"Warning: {failCount} file(s) failed to stage.";
         }
@@ -723,16 +726,17 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             SelectAllButton.IsEnabled = false;
             DeselectAllButton.IsEnabled = false;
 
-            try { await _active.StagingSemaphore.WaitAsync(_cts.Token); }
+            var ctx = _active;
+            try { await ctx.StagingSemaphore.WaitAsync(_cts.Token); }
             catch (OperationCanceledException) { return; }
             int failCount;
             try
             {
-                var staged = _active.Files.Where(f => f.IsStaged).Select(f => f.RelativePath).ToList();
-                failCount = await _gitService.UnstageFilesAsync(staged, _active.WorkingDirectory);
+                var staged = ctx.Files.Where(f => f.IsStaged).Select(f => f.RelativePath).ToList();
+                failCount = await _gitService.UnstageFilesAsync(staged, ctx.WorkingDirectory);
             }
-            finally { try { _active.StagingSemaphore.Release(); } catch (ObjectDisposedException) { } }
-            await LoadChangedFilesAsync(_active);
+            finally { try { ctx.StagingSemaphore.Release(); } catch (ObjectDisposedException) { } }
+            await LoadChangedFilesAsync(ctx);
             if (failCount > 0)
                 StatusText.Text = $"Warning: {failCount} file(s) failed to unstage.";
         }

@@ -720,9 +720,10 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
         if (_isLoading || _isRevertingCheckbox || _isBatchOperation || _isCommitting || _isAllInOneRunning) return;
         if (sender is CheckBox cb && cb.DataContext is GitFileChange file)
         {
+            var ctx = _active;
             try
             {
-                await _active.StagingSemaphore.WaitAsync(_cts.Token);
+                await ctx.StagingSemaphore.WaitAsync(_cts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -730,7 +731,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             }
             try
             {
-                if (!await _gitService.StageFileAsync(file.RelativePath, _active.WorkingDirectory))
+                if (!await _gitService.StageFileAsync(file.RelativePath, ctx.WorkingDirectory))
                 {
                     _isRevertingCheckbox = true;
                     // The binding is OneWay, so the box is set back to the model's IsStaged by
@@ -757,7 +758,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             {
                 // Disposal during window teardown would make Release throw, so that exception is
                 // swallowed here.
-                try { _active.StagingSemaphore.Release(); } catch (ObjectDisposedException) { }
+                try { ctx.StagingSemaphore.Release(); } catch (ObjectDisposedException) { }
             }
         }
     }
@@ -767,9 +768,10 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
         if (_isLoading || _isRevertingCheckbox || _isBatchOperation || _isCommitting || _isAllInOneRunning) return;
         if (sender is CheckBox cb && cb.DataContext is GitFileChange file)
         {
+            var ctx = _active;
             try
             {
-                await _active.StagingSemaphore.WaitAsync(_cts.Token);
+                await ctx.StagingSemaphore.WaitAsync(_cts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -777,7 +779,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             }
             try
             {
-                if (!await _gitService.UnstageFileAsync(file.RelativePath, _active.WorkingDirectory))
+                if (!await _gitService.UnstageFileAsync(file.RelativePath, ctx.WorkingDirectory))
                 {
                     _isRevertingCheckbox = true;
                     try { cb.IsChecked = file.IsStaged; }
@@ -800,7 +802,7 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             }
             finally
             {
-                try { _active.StagingSemaphore.Release(); } catch (ObjectDisposedException) { }
+                try { ctx.StagingSemaphore.Release(); } catch (ObjectDisposedException) { }
             }
         }
     }
@@ -814,9 +816,10 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             SelectAllButton.IsEnabled = false;
             DeselectAllButton.IsEnabled = false;
             int failCount;
+            var ctx = _active;
             try
             {
-                await _active.StagingSemaphore.WaitAsync(_cts.Token);
+                await ctx.StagingSemaphore.WaitAsync(_cts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -826,16 +829,16 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             {
                 // The paths are snapshotted under the semaphore, before the await, so a list
                 // reload during staging cannot change which files are passed.
-                var unstagedPaths = _active.Files.Where(f => !f.IsStaged).Select(f => f.RelativePath).ToList();
-                failCount = await _gitService.StageFilesAsync(unstagedPaths, _active.WorkingDirectory);
+                var unstagedPaths = ctx.Files.Where(f => !f.IsStaged).Select(f => f.RelativePath).ToList();
+                failCount = await _gitService.StageFilesAsync(unstagedPaths, ctx.WorkingDirectory);
             }
             finally
             {
-                try { _active.StagingSemaphore.Release(); } catch (ObjectDisposedException) { }
+                try { ctx.StagingSemaphore.Release(); } catch (ObjectDisposedException) { }
             }
             // The list is reloaded after releasing the semaphore. Each file's staged state then
             // comes from git rather than from the per-file flags.
-            await LoadChangedFilesAsync(_active);
+            await LoadChangedFilesAsync(ctx);
             if (failCount > 0) StatusText.Text = $"Warning: {failCount} file(s) failed to stage.";
         }
         catch (OperationCanceledException) { }
@@ -857,9 +860,10 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             SelectAllButton.IsEnabled = false;
             DeselectAllButton.IsEnabled = false;
             int failCount;
+            var ctx = _active;
             try
             {
-                await _active.StagingSemaphore.WaitAsync(_cts.Token);
+                await ctx.StagingSemaphore.WaitAsync(_cts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -867,14 +871,14 @@ public partial class CommitWindow : Window, IRepoGitOps, ICommitMessageGenerator
             }
             try
             {
-                var stagedPaths = _active.Files.Where(f => f.IsStaged).Select(f => f.RelativePath).ToList();
-                failCount = await _gitService.UnstageFilesAsync(stagedPaths, _active.WorkingDirectory);
+                var stagedPaths = ctx.Files.Where(f => f.IsStaged).Select(f => f.RelativePath).ToList();
+                failCount = await _gitService.UnstageFilesAsync(stagedPaths, ctx.WorkingDirectory);
             }
             finally
             {
-                try { _active.StagingSemaphore.Release(); } catch (ObjectDisposedException) { }
+                try { ctx.StagingSemaphore.Release(); } catch (ObjectDisposedException) { }
             }
-            await LoadChangedFilesAsync(_active);
+            await LoadChangedFilesAsync(ctx);
             if (failCount > 0) StatusText.Text = $"Warning: {failCount} file(s) failed to unstage.";
         }
         catch (OperationCanceledException) { }
