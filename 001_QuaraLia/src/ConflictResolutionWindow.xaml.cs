@@ -206,7 +206,7 @@ public partial class ConflictResolutionWindow : Window
             item.IsBinary = await _gitService.IsConflictBinaryAsync(_workingDirectory, item.RelativePath);
             // Each await may finish after the window closed or was cancelled. UI updates are
             // skipped then, because the controls may be gone.
-            if (!IsLoaded || _cts.IsCancellationRequested) return;
+            if (!IsLoaded || _cts.IsCancellationRequested || !ReferenceEquals(_current, item)) return;
             ApplyBinaryUiState(item);
 
             // Even for binary files we still show *something* in Ours/Theirs panes — a placeholder is
@@ -241,7 +241,7 @@ public partial class ConflictResolutionWindow : Window
             // Stages are fetched in sequence with a check between them, so a close between the two
             // calls stops before the second.
             var theirs = await _gitService.GetConflictStageAsync(_workingDirectory, item.RelativePath, 3) ?? "";
-            if (!IsLoaded || _cts.IsCancellationRequested) return;
+            if (!IsLoaded || _cts.IsCancellationRequested || !ReferenceEquals(_current, item)) return;
             item.Ours = ours;
             item.Theirs = theirs;
             OursBox.Text = ours;
@@ -349,7 +349,7 @@ public partial class ConflictResolutionWindow : Window
             // Trailing whitespace and newlines are trimmed first so the single EOL below is the
             // only one. For example, "x\n\n" becomes "x" and then "x\n" when a side ended with
             // '\n'.
-            output = StripCodeFences(output, item.RelativePath).TrimEnd('\r', '\n', ' ', '\t');
+            output = StripCodeFences(output.TrimEnd('\r', '\n', ' ', '\t'), item.RelativePath).TrimEnd('\r', '\n', ' ', '\t');
 
             if (wantsCrlf)
             {
