@@ -245,7 +245,7 @@ public class CachedHeightVirtualizingPanel : VirtualizingPanel, IScrollInfo
         if (index < 0 || index >= itemsOwner.Items.Count) return _estimatedItemHeight;
         // O(1) dictionary lookup by item.
         object item = itemsOwner.Items[index];
-        return _heightCache.TryGetValue(item, out var h) ? h : _estimatedItemHeight;
+        return item != null && _heightCache.TryGetValue(item, out var h) ? h : _estimatedItemHeight;
     }
 
     private void RecomputeEstimatedItemHeight(ItemsControl itemsOwner) =>
@@ -393,7 +393,8 @@ public class CachedHeightVirtualizingPanel : VirtualizingPanel, IScrollInfo
                 if (idx >= 0 && idx < itemsOwner.Items.Count)
                 {
                     object item = itemsOwner.Items[idx];
-                    _heightCache[item] = child.DesiredSize.Height;
+                    if (item != null)
+                        _heightCache[item] = child.DesiredSize.Height;
                 }
 
                 if (child.DesiredSize.Width > _maxWidth) _maxWidth = child.DesiredSize.Width;
@@ -523,7 +524,7 @@ public class CachedHeightVirtualizingPanel : VirtualizingPanel, IScrollInfo
         double newHeight = e.NewSize.Height;
 
         // Get the OLD height: from cache, or fall back to estimate for never-measured items
-        double oldHeight = _heightCache.TryGetValue(item, out var cached) ? cached : _estimatedItemHeight;
+        double oldHeight = item != null && _heightCache.TryGetValue(item, out var cached) ? cached : _estimatedItemHeight;
 
         // Only react to meaningful changes (skip near-zero rounding noise)
         if (Math.Abs(newHeight - oldHeight) < 0.5) return;
@@ -536,7 +537,8 @@ public class CachedHeightVirtualizingPanel : VirtualizingPanel, IScrollInfo
         if (itemOffset < _verticalOffset)
             _verticalOffset = Math.Max(0, _verticalOffset + (newHeight - oldHeight));
 
-        _heightCache[item] = newHeight;
+        if (item != null)
+            _heightCache[item] = newHeight;
 
         InvalidateMeasure();
         ScrollOwner?.InvalidateScrollInfo();
