@@ -69,7 +69,7 @@ internal static class ToolPathValidator
                     var fullPath = System.IO.Path.GetFullPath(path, safeRoot);
                     // Case-insensitive, matching Windows path comparison. The trailing separator
                     // from BuildSafeRoot is what keeps sibling folders out.
-                    if (!fullPath.StartsWith(safeRoot, StringComparison.OrdinalIgnoreCase))
+                    if (!(fullPath + System.IO.Path.DirectorySeparatorChar).StartsWith(safeRoot, StringComparison.OrdinalIgnoreCase))
                         return false;
                     if (HasReparsePointInPath(fullPath, safeRoot))
                         return false;
@@ -91,7 +91,8 @@ internal static class ToolPathValidator
         // Path.GetFullPath(path, safeRoot) which normalises `..` segments,
         // but the pattern can embed `..` independently — e.g.
         // pattern="../../etc/passwd" walks up and escapes the sandbox.
-        // Reject any pattern carrying a literal `..` segment.
+        // Reject any pattern carrying a literal `..` segment, and a rooted Glob
+        // pattern, which searches outside the root whatever the path says.
         if (toolName.Equals("Glob", StringComparison.OrdinalIgnoreCase)
             || toolName.Equals("Grep", StringComparison.OrdinalIgnoreCase))
         {
@@ -102,7 +103,8 @@ internal static class ToolPathValidator
             if (input.TryGetProperty(patternKey, out var patternProp))
             {
                 var pattern = patternProp.GetString();
-                if (pattern is not null && ContainsTraversal(pattern))
+                if (pattern is not null && (ContainsTraversal(pattern)
+                    || (patternKey == "pattern" && System.IO.Path.IsPathRooted(pattern))))
                     return false;
             }
         }
@@ -126,7 +128,9 @@ internal static class ToolPathValidator
         try
         {
             // File.Exists is false for a missing leaf, so a file not yet created passes this step.
-            if (System.IO.File.Exists(fullPath))
+            if (System.IO.File.Exists(fullPath)
+                || (System.IO.Directory.Exists(fullPath)
+                    && fullPath.TrimEnd(System.IO.Path.DirectorySeparatorChar).Length >= safeRoot.Length))
             {
                 var fileAttrs = System.IO.File.GetAttributes(fullPath);
                 if ((fileAttrs & System.IO.FileAttributes.ReparsePoint) != 0)

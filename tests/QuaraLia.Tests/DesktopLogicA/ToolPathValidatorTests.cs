@@ -38,6 +38,7 @@ public class ToolPathValidatorTests : IDisposable
         Assert.False(Safe("Read", """{"path":"a.txt"}"""));
         Assert.True(Safe("Glob", """{"pattern":"src/a..b/*.cs"}"""));
         Assert.False(Safe("Glob", """{"pattern":"../../etc/passwd"}"""));
+        Assert.False(Safe("Glob", """{"pattern":"/etc/*"}"""));
         // Grep's file pattern is "glob"; its "pattern" is a regex where ".." is no traversal.
         Assert.False(Safe("Grep", """{"path":"src","glob":"src/../x"}"""));
         Assert.True(Safe("grep", """{"pattern":"..","glob":"*.cs"}"""));
@@ -50,6 +51,15 @@ public class ToolPathValidatorTests : IDisposable
         Directory.CreateSymbolicLink(Path.Combine(_dir, "work", "link"), Path.Combine(_dir, "outside"));
 
         Assert.False(Safe("Read", """{"file_path":"link/secret.txt"}"""));
+    }
+
+    [Fact]
+    public void A_glob_whose_path_is_a_symlinked_folder_under_the_root_is_refused()
+    {
+        Directory.CreateDirectory(Path.Combine(_dir, "outside"));
+        Directory.CreateSymbolicLink(Path.Combine(_dir, "work", "link"), Path.Combine(_dir, "outside"));
+
+        Assert.False(Safe("Glob", """{"path":"link","pattern":"*.txt"}"""));
     }
 
     [Theory]
