@@ -362,7 +362,8 @@ public sealed class ActivityAggregator : IActivityAggregator, QuaraLia.Core.Abst
         _backstopTimer.Start();
     }
 
-    private bool ComputeBusy() => ComputeBusyNames().Count > 0;
+    private bool ComputeBusy() => ComputeBusyNames().Count > 0
+        || (_schedules?.GetActiveScriptRuns().Any() ?? false);
 
     private List<string> ComputeBusyNames()
     {
