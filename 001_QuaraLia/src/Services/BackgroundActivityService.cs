@@ -52,7 +52,12 @@ public class BackgroundActivityService
         lock (_lock) { _store.Add(activity); }
         // The UI collection is changed only on the dispatcher thread, since WPF bindings require
         // it.
-        OnUI(() => Activities.Add(activity));
+        OnUI(() =>
+        {
+            // Skip the add if the activity was already completed before this ran.
+            lock (_lock) { if (!_store.Contains(activity)) return; }
+            Activities.Add(activity);
+        });
         return activity.Id;
     }
 
