@@ -26,6 +26,11 @@ public class DeployScriptService
     private readonly string _deployScriptsPath;
 
     /// <summary>
+    /// True when the last LoadDeployScripts call could not read or parse tasks.json.
+    /// </summary>
+    private bool _lastLoadFailed;
+
+    /// <summary>
     /// Creates a service that manages deploy scripts.
     /// </summary>
     /// <param name="tasksDirOverride">
@@ -62,6 +67,7 @@ public class DeployScriptService
     {
         // On first use the defaults are written out before returning, so later loads read them
         // from disk.
+        _lastLoadFailed = false;
         if (!File.Exists(_deployScriptsPath))
         {
             var defaults = GetDefaultDeployScripts();
@@ -79,6 +85,7 @@ public class DeployScriptService
         catch
         {
             // Unreadable or malformed JSON yields an empty list and leaves the file as it is.
+            _lastLoadFailed = true;
             return new();
         }
 
@@ -257,6 +264,8 @@ public class DeployScriptService
     public int MergeDeployScripts(List<DeployScriptDefinition> newScripts)
     {
         var existing = LoadDeployScripts();
+        if (_lastLoadFailed)
+            throw new InvalidDataException("tasks.json could not be read or parsed; it was left unchanged.");
         // Keys match case-insensitively, so "Build|Api" and "build|api" count as the same script.
         var existingKeys = new HashSet<string>(
             existing.Select(t => t.Name + "|" + t.Project),
