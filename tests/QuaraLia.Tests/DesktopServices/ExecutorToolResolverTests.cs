@@ -11,7 +11,7 @@ public sealed class ExecutorToolResolverTests : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(_root, ".quaralia"));
         File.WriteAllText(Path.Combine(_root, ".quaralia", "tools.json"),
-            """{"test.single":"dotnet test --filter {filter}","format.file":"dotnet format --include {file:path}","nuke":"rm -rf ."}""");
+            """{"test.single":"dotnet test --filter {filter}","format.file":"dotnet format --include {file:path}","nuke":"rm -rf .","local":"tools/dotnet build"}""");
     }
 
     public void Dispose() => Directory.Delete(_root, recursive: true);
@@ -45,6 +45,7 @@ public sealed class ExecutorToolResolverTests : IDisposable
     [InlineData("format.file", "file", "../outside.cs")]      // leaves the sandbox
     [InlineData("format.file", "file", ".git/config")]        // .git is forbidden
     [InlineData("nuke", null, null)]                          // project file maps to a disallowed program
+    [InlineData("local", null, null)]                         // a repo file named like an allowed program
     public void Unsafe_calls_are_denied_as_security_events(string tool, string? key, string? value)
     {
         var r = Resolve(tool, key, value);

@@ -183,8 +183,10 @@ public partial class AbstractToolResolver
 
     private static bool IsAllowedExecutable(string fileName)
     {
-        // Comparing the stem means "npm.cmd" and "dotnet.exe" match the list, but so does a path
-        // ending in an allowed name.
+        // Comparing the stem means "npm.cmd" and "dotnet.exe" match the list; a name with any
+        // directory part is refused.
+        if (fileName.IndexOfAny(new[] { '/', '\\' }) >= 0 || Path.IsPathRooted(fileName))
+            return false;
         var stem = Path.GetFileNameWithoutExtension(fileName);
         return AllowedProjectLocalExecutables.Contains(stem);
     }
