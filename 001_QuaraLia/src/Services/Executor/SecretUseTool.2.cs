@@ -33,11 +33,11 @@ public sealed class SecretUseTool : IExecutorTool
     {
         // An empty string is rejected like a missing or null value.
         if (!args.TryGetProperty("name", out var nameEl) ||
-            nameEl.GetString() is not { Length: > 0 } secretName)
+            (nameEl.ValueKind == JsonValueKind.String ? nameEl.GetString() : null) is not { Length: > 0 } secretName)
             return ExecutorToolResult.Error("missing required parameter: name");
 
         if (!args.TryGetProperty("action", out var actionEl) ||
-            actionEl.GetString() is not { Length: > 0 } action)
+            (actionEl.ValueKind == JsonValueKind.String ? actionEl.GetString() : null) is not { Length: > 0 } action)
             return ExecutorToolResult.Error("missing required parameter: action");
 
         // default(JsonElement) has ValueKind Undefined, so a missing args property falls through
