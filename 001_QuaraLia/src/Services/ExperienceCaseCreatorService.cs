@@ -595,8 +595,9 @@ public class ExperienceCaseCreatorService : IDisposable
     }
 
     /// <summary>
-    /// A missing, unreadable or non-array index is treated as empty. In that case numbering starts
-    /// again at case-001, and the saved index holds only the new entry.
+    /// A missing index is treated as empty. In that case numbering starts at case-001, and the
+    /// saved index holds only the new entry. An unreadable or non-array index throws, so no case
+    /// is written and the existing index is kept.
     /// </summary>
     private static List<JsonElement> LoadIndex(string indexPath)
     {
@@ -605,11 +606,16 @@ public class ExperienceCaseCreatorService : IDisposable
         {
             var json = File.ReadAllText(indexPath);
             using var doc = JsonDocument.Parse(json);
-            if (doc.RootElement.ValueKind != JsonValueKind.Array) return new List<JsonElement>();
+            if (doc.RootElement.ValueKind != JsonValueKind.Array)
+                throw new InvalidDataException("Index root is not a JSON array");
             // Clone elements since they reference the document memory
             return doc.RootElement.EnumerateArray().Select(e => e.Clone()).ToList();
         }
-        catch { return new List<JsonElement>(); }
+        catch (Exception ex)
+        {
+            DiagnosticLogger.Log("EXPERIENCE_CREATOR", $"Failed to load index: {ex.Message}");
+            throw;
+        }
     }
 
     // ========================================================

@@ -42,6 +42,18 @@ public sealed class ExperienceCaseCreatorServiceTests : IDisposable
         Assert.Equal("cases/case-008-retry-loop.md", entry.GetProperty("file").GetString());
     }
 
+    [Fact]
+    public void A_malformed_index_is_kept_and_the_case_is_skipped()
+    {
+        Directory.CreateDirectory(Experience);
+        File.WriteAllText(Path.Combine(Experience, "_index.json"), """[{"id":"case-007"},""");
+
+        var result = _creator.ProcessOutput(Create("{}", "---\nversion: 3\n---\n# Retry loop"));
+
+        Assert.Equal(CaseVerdict.Skip, result.Verdict);
+        Assert.Equal("""[{"id":"case-007"},""", File.ReadAllText(Path.Combine(Experience, "_index.json")));
+    }
+
     [Theory]
     [InlineData("CASE_VERDICT: CREATE ... on reflection CASE_VERDICT: SKIP", CaseVerdict.Skip)]
     [InlineData("case_verdict: skip ... then CASE_VERDICT: CREATE", CaseVerdict.Create)]
