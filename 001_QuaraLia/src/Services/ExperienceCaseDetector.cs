@@ -31,16 +31,17 @@ public static partial class ExperienceCaseDetector
             {
                 using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
-                var summary = root.TryGetProperty("summary", out var s) ? s.GetString() : null;
+                var summary = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("summary", out var s)
+                    && s.ValueKind == JsonValueKind.String ? s.GetString() : null;
                 // A block without a usable summary stays in the reply and yields no trigger.
                 if (string.IsNullOrWhiteSpace(summary)) return match.Value;
-                // A non-numeric errorCount falls back to 0; a number that is fractional or beyond
-                // int range makes GetInt32 throw, and that is not a JsonException.
+                // A non-numeric errorCount, or a number that is fractional or beyond
+                // int range, falls back to 0.
                 var errorCount = root.TryGetProperty("errorCount", out var ec) && ec.ValueKind == JsonValueKind.Number
-                    ? ec.GetInt32() : 0;
-                // A non-string taskType makes GetString throw, which the JsonException handler
-                // does not catch.
-                var taskType = root.TryGetProperty("taskType", out var tt) ? tt.GetString() ?? "general" : "general";
+                    && ec.TryGetInt32(out var n) ? n : 0;
+                // A non-string taskType falls back to "general".
+                var taskType = root.TryGetProperty("taskType", out var tt) && tt.ValueKind == JsonValueKind.String
+                    ? tt.GetString() ?? "general" : "general";
                 triggers.Add(new AnalysisTrigger(summary, errorCount, taskType));
             }
             catch (JsonException)

@@ -24,6 +24,16 @@ public class ExperienceCaseDetectorTests
     }
 
     [Fact]
+    public void A_fractional_errorCount_and_a_numeric_taskType_fall_back_to_the_defaults()
+    {
+        var text = $"{Fence}experience-analyze\n{{\"summary\":\"flaky test\",\"errorCount\":2.5,\"taskType\":7}}\n{Fence}";
+
+        var (_, triggers) = ExperienceCaseDetector.Extract(text);
+
+        Assert.Equal(new ExperienceCaseDetector.AnalysisTrigger("flaky test", 0, "general"), Assert.Single(triggers));
+    }
+
+    [Fact]
     public void Blocks_without_a_summary_or_with_broken_json_stay_and_the_text_comes_back_untouched()
     {
         var text = $"  Note\n{Fence}experience-analyze\n{{\"errorCount\":1}}\n{Fence}\n"
