@@ -266,7 +266,7 @@ public class ExperienceMaintenanceService : IDisposable
                     var pat = patProp.GetString();
                     // The Glob pattern is not resolved against safeRoot, so any ".." in it is
                     // denied outright.
-                    if (pat != null && pat.Contains("..")) allowed = false;
+                    if (pat != null && (pat.Contains("..") || Path.IsPathRooted(pat))) allowed = false;
                 }
             }
             cli.SendControlResponse(requestId, allowed ? "allow" : "deny", null, toolUseId);
