@@ -28,6 +28,9 @@ public class RustCompletionProvider : ICompletionProvider
         while (start >= 0 && IsIdentifierChar(text[start]))
             start--;
         start++;
+        // A leading '!' is a logical-not operator, not part of the word.
+        while (start < caretPosition && text[start] == '!')
+            start++;
 
         // Returns (-1, "") when the caret sits right after a non-identifier character.
         if (start >= caretPosition)
