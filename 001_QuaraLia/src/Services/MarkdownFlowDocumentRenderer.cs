@@ -1242,7 +1242,7 @@ namespace QuaraLia.Services
                     // code content inside fenced block - emit as is
                     if (sb.Length > 0 && sb[^1] != '\n')
                         sb.Append("\r\n");
-                    sb.Append(line);
+                    sb.Append(line.Length == 0 ? "\r\n" : line);
                     i++;
                     continue;
                 }
