@@ -244,7 +244,6 @@ public sealed partial class RelayClientService
                 }
 
                 var provider = _sessionCliProvider;
-                var sessionCli = provider != null ? await provider(targetChatId).ConfigureAwait(false) : null;
 
                 // RunContinuationsAsynchronously keeps the awaiting code below from running inline
                 // on the CLI thread that raises OnCompleted or OnError. The result means aborted:
@@ -253,11 +252,27 @@ public sealed partial class RelayClientService
                 var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 CancellationTokenRegistration? disposeReg = null;
                 CancellationTokenRegistration? projectSwitchReg = null;
-                var ct = Volatile.Read(ref _cts);
-                if (ct != null) disposeReg = ct.Token.Register(() => tcs.TrySetResult(true));
-                // Bug #1481 level C: per-send token cancelled on project switch
-                var projectSwitchCts = _targetedSendCts;
-                projectSwitchReg = projectSwitchCts.Token.Register(() => tcs.TrySetResult(true));
+                QuaraLia.Core.Abstractions.IChatBackend? sessionCli;
+                try
+                {
+                    sessionCli = provider != null ? await provider(targetChatId).ConfigureAwait(false) : null;
+                    var ct = Volatile.Read(ref _cts);
+                    if (ct != null) disposeReg = ct.Token.Register(() => tcs.TrySetResult(true));
+                    // Bug #1481 level C: per-send token cancelled on project switch
+                    var projectSwitchCts = _targetedSendCts;
+                    projectSwitchReg = projectSwitchCts.Token.Register(() => tcs.TrySetResult(true));
+                }
+                catch (Exception ex)
+                {
+                    disposeReg?.Dispose();
+                    projectSwitchReg?.Dispose();
+                    try { sessionLock.Release(); } catch (ObjectDisposedException) { }
+                    CleanupAttachmentTempFiles(base64Attachments);
+                    var setupError = string.IsNullOrWhiteSpace(ex.Message) ? "Send failed" : ex.Message;
+                    TrySend("chat.error", new { text = setupError, msgId, chatId = targetChatId });
+                    TrySend("chat.messageReverted", new { text, msgId, chatId = targetChatId });
+                    return;
+                }
 
                 // Event handler references for cleanup on unsubscribe
                 Action<string>? hText = null, hThink = null, hFile = null, hErr = null;

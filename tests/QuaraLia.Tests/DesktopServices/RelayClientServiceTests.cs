@@ -62,4 +62,34 @@ public class RelayClientServiceTests
         }
         finally { Directory.Delete(dir, recursive: true); }
     }
+
+    [Fact]
+    public async Task A_send_to_a_chat_whose_session_lookup_throws_leaves_the_chat_free_for_the_next_send()
+    {
+        var dir = Directory.CreateTempSubdirectory("relay-test").FullName;
+        try
+        {
+            using var relay = new RelayClientService(new CloudAuthService(Path.Combine(dir, "auth.json")), new NoTabs(), new ChatHistoryService(historyDir: dir), new ImmediateUiDispatcher());
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(RelayClientService).GetField("_activeCli", flags)!.SetValue(relay, new Func<IChatBackend?>(() => new InProcessChatBackend(new ClaudeCliService())));
+            var firstLookup = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            typeof(RelayClientService).GetField("_sessionCliProvider", flags)!.SetValue(relay, new Func<string, Task<IChatBackend?>>(_ =>
+                firstLookup.TrySetResult() ? throw new InvalidOperationException("Collection was modified") : Task.FromResult<IChatBackend?>(null)));
+            var delivered = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            typeof(RelayClientService).GetField("_sendToSessionAction", flags)!.SetValue(relay,
+                new Func<string, string, List<FileAttachment>?, List<MediaAttachmentRef>?, Task<(string? error, bool queued)>>((_, text, _, _) =>
+                {
+                    delivered.TrySetResult(text);
+                    return Task.FromResult<(string? error, bool queued)>((null, false));
+                }));
+
+            var handle = typeof(RelayClientService).GetMethod("HandleIncomingMessage", flags)!;
+            await (Task)handle.Invoke(relay, ["{\"type\":\"chat.send\",\"id\":\"r3\",\"payload\":{\"text\":\"first\",\"msgId\":\"m1\",\"chatId\":\"chat1\"}}"])!;
+            await firstLookup.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            await (Task)handle.Invoke(relay, ["{\"type\":\"chat.send\",\"id\":\"r4\",\"payload\":{\"text\":\"second\",\"msgId\":\"m2\",\"chatId\":\"chat1\"}}"])!;
+
+            Assert.Equal("second", await delivered.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+        finally { Directory.Delete(dir, recursive: true); }
+    }
 }
