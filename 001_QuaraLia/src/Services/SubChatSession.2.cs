@@ -247,6 +247,7 @@ public class SubChatSession : IDisposable
         {
             if (!cli.SendMessage(text))
             {
+                try { Cleanup(); } catch (Exception cleanupEx) { DiagnosticLogger.Log("SUBCHAT_CLEANUP_ERROR", cleanupEx.Message); }
                 Interlocked.Exchange(ref _isActive, 0);
                 Interlocked.Exchange(ref _hasEscalated, 0);  // Safety net: callers check HasEscalated, so don't leave it stale
                 DiagnosticLogger.Log("SUBCHAT_ERROR", "Send failed: CLI process did not accept the message");
@@ -258,6 +259,7 @@ public class SubChatSession : IDisposable
         {
             Interlocked.Exchange(ref _isActive, 0);
             Interlocked.Exchange(ref _hasEscalated, 0);  // Safety net: callers check HasEscalated, so don't leave it stale
+            try { Cleanup(); } catch (Exception cleanupEx) { DiagnosticLogger.Log("SUBCHAT_CLEANUP_ERROR", cleanupEx.Message); }
             DiagnosticLogger.Log("SUBCHAT_ERROR", $"Send failed: {ex}");
             try { app.Dispatcher.Invoke(() => _assembler.HandleError(TruncateErrorMessage(ex.Message))); } catch { /* dispatcher shutting down */ }
             OnError?.Invoke("Send failed: " + TruncateErrorMessage(ex.Message));

@@ -336,10 +336,12 @@ public class SubChatSession : IDisposable
 
         try
         {
-            // Unlike Start, a failed send keeps _cli and does not stop the backend.
+            // Unlike Start, a failed send releases the backend but keeps _cli, so a later Start can
+            // run again.
             var started = cli.SendMessage(text, null, true);
             if (!started)
             {
+                try { Cleanup(); } catch (Exception cleanupEx) { DiagnosticLogger.Log("SUBCHAT_CLEANUP_ERROR", cleanupEx.Message); }
                 Interlocked.Exchange(ref _isActive, 0);
                 Interlocked.Exchange(ref _hasEscalated, 0);
                 DiagnosticLogger.Log("SUBCHAT_ERROR", "Send failed: CLI process did not accept the message");
@@ -351,6 +353,7 @@ public class SubChatSession : IDisposable
         {
             Interlocked.Exchange(ref _isActive, 0);
             Interlocked.Exchange(ref _hasEscalated, 0);
+            try { Cleanup(); } catch (Exception cleanupEx) { DiagnosticLogger.Log("SUBCHAT_CLEANUP_ERROR", cleanupEx.Message); }
             DiagnosticLogger.Log("SUBCHAT_ERROR", $"Send failed: {ex}");
             try { dispatcher.Dispatcher.Invoke(() => _assembler.HandleError(TruncateErrorMessage(ex.Message))); } catch { }
             OnError?.Invoke("Send failed: " + TruncateErrorMessage(ex.Message));
