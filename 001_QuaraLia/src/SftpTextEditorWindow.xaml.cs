@@ -142,13 +142,15 @@ public partial class SftpTextEditorWindow : Window
         {
             SaveButton.IsEnabled = false;
             var useSudo = SudoCheckBox.IsChecked ?? false;
+            var content = Editor.Text;
             await _sshService.SftpWriteFileAsync(_connection.Id, _remotePath,
-                Editor.Text, useSudo, _cts.Token);
-            _originalContent = Editor.Text;
+                content, useSudo, _cts.Token);
+            _originalContent = content;
             // The size comes from the UTF-8 byte count, not the character count, so that it
             // matches the written text. For example, "é" is one character but two bytes.
             _fileSize = Encoding.UTF8.GetByteCount(_originalContent);
-            _isModified = false;
+            _isModified = Editor.Text != content;
+            SaveButton.IsEnabled = _isModified;
             StatusFileSize.Text = FileHelper.FormatSize(_fileSize);
             UpdateTitle();
             // A failure in the caller's callback must not turn a completed save into a reported
@@ -505,7 +507,8 @@ public partial class SftpTextEditorWindow : Window
         if (_matches.Count > 0)
         {
             _currentMatchIndex = 0;
-            HighlightCurrentMatch();
+            if (!Editor.IsKeyboardFocusWithin)
+                HighlightCurrentMatch();
         }
         UpdateMatchCounter();
     }
@@ -518,6 +521,7 @@ public partial class SftpTextEditorWindow : Window
         // and going back from the first reaches the last.
         if (_currentMatchIndex >= _matches.Count) _currentMatchIndex = 0;
         if (_currentMatchIndex < 0) _currentMatchIndex = _matches.Count - 1;
+        Editor.Focus();
         HighlightCurrentMatch();
         UpdateMatchCounter();
     }
@@ -529,7 +533,6 @@ public partial class SftpTextEditorWindow : Window
         // Selects the search term's length. With OrdinalIgnoreCase this equals the length of the
         // matched text.
         var len = SearchBox.Text.Length;
-        Editor.Focus();
         Editor.SelectionStart = pos;
         Editor.SelectionLength = len;
     }
