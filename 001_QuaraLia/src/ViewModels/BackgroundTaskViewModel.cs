@@ -175,8 +175,8 @@ public class BackgroundTaskViewModel : ViewModelBase
         }
     }
 
-    /// <summary>Completed AND has an actual summary to send.</summary>
-    public bool ShowSendToClaude => IsCompleted && HasOutput;
+    /// <summary>Completed, not yet sent, AND has an actual summary to send.</summary>
+    public bool ShowSendToClaude => IsCompleted && HasOutput && !IsSent;
 
     /// <summary>Synthesizes the Completed transition when the task disappears from the list, exactly once.</summary>
     public void MarkEndedByListRemoval()
