@@ -289,6 +289,7 @@ namespace QuaraLia.ViewModels
                 if (SetProperty(ref _isGeneratingBrief, value))
                 {
                     OnPropertyChanged(nameof(CanRefreshBrief));
+                    RefreshBriefCommand.RaiseCanExecuteChanged();
                 }
             }
         }
@@ -386,6 +387,7 @@ namespace QuaraLia.ViewModels
             OnPropertyChanged(nameof(IsBriefTabSelected));
             OnPropertyChanged(nameof(IsSecretaryTabSelected));
             OnPropertyChanged(nameof(CanRefreshBrief));
+            RefreshBriefCommand.RaiseCanExecuteChanged();
             UpdateBriefTarget();
         }
 
@@ -838,6 +840,7 @@ namespace QuaraLia.ViewModels
                 RaiseBriefPresenceChanged();
                 OnPropertyChanged(nameof(HasFreshnessInfo));
                 OnPropertyChanged(nameof(CanRefreshBrief));
+                RefreshBriefCommand.RaiseCanExecuteChanged();
             }
         }
 
