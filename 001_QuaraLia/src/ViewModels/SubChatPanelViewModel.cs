@@ -31,7 +31,8 @@ public class SubChatPanelViewModel : ViewModelBase
 
     private SubChatItemViewModel _selectedItem;
     private bool _isCollapsed;
-    private double _height = 220;
+    private const double DefaultHeight = 220;
+    private double _height = DefaultHeight;
 
     public SubChatPanelViewModel(SubChatPanelStateStorageService storage)
     {
@@ -167,13 +168,18 @@ public class SubChatPanelViewModel : ViewModelBase
         if (_source != null)
             _source.CollectionChanged += OnSourceChanged;
 
-        LoadState();
-
         // Persist is a no-op while _loading is set, so nothing raised during this rebuild is
         // written to storage.
         _loading = true;
         // A new binding always starts with no selection.
-        try { RebuildAndResolve(resetToMainChat: true); }
+        try
+        {
+            var state = LoadState();
+            IsCollapsed = state.Collapsed;
+            // A tab with no saved state loads a height of 0, which means the default height.
+            Height = state.Height > 0 ? state.Height : DefaultHeight;
+            RebuildAndResolve(resetToMainChat: true);
+        }
         finally { _loading = false; }
     }
 
