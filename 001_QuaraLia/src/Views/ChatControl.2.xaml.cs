@@ -82,7 +82,16 @@ namespace QuaraLia.Views
             _scrollHighlightThrottle = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
             _scrollHighlightThrottle.Tick += (_, _) => { _scrollHighlightThrottle.Stop(); ApplyHighlights(); };
             DataContextChanged += OnDataContextChanged;
-            Loaded += (_, _) => { EnsureScrollViewer(); ResubscribeMessages(); };
+            Loaded += (_, _) =>
+            {
+                if (_subscribedViewModel is not null)
+                    _subscribedViewModel.PropertyChanged -= OnViewModelPropertyChanged;
+                _subscribedViewModel = DataContext as ChatSessionViewModel;
+                if (_subscribedViewModel is not null)
+                    _subscribedViewModel.PropertyChanged += OnViewModelPropertyChanged;
+                EnsureScrollViewer();
+                ResubscribeMessages();
+            };
             // Unloading removes every handler attached to the view model, the messages and the
             // scroll viewer, so the control does not keep them alive or react while detached.
             Unloaded += (_, _) =>
@@ -90,6 +99,7 @@ namespace QuaraLia.Views
                 CloseSearch();
                 EndReassert();
                 if (_chatScrollViewer is not null) _chatScrollViewer.ScrollChanged -= ChatScrollViewer_ScrollChanged;
+                _chatScrollViewer = null;
                 if (Messages is INotifyCollectionChanged incc) incc.CollectionChanged -= Messages_CollectionChanged;
                 UnsubscribeAllMessages();
                 if (_subscribedViewModel is not null)
