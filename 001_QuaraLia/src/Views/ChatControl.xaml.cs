@@ -109,6 +109,8 @@ namespace QuaraLia.Views
         // attempt lands on an element whose rendered size isn't known yet.
         private bool _bringHitRetryScheduled;
         private bool _isSearchOpen;
+        // Set while a background re-search runs, so the current hit and scroll position are kept.
+        private bool _searchRefreshInPlace;
         private readonly DispatcherTimer _searchDebounceTimer;
         // Coalesces re-searches while messages are added or their text changes.
         private readonly DispatcherTimer _streamingSearchDebounceTimer;
@@ -136,7 +138,15 @@ namespace QuaraLia.Views
                 _streamingSearchDebounceTimer.Stop();
                 if (_isSearchOpen)
                 {
-                    ExecuteSearch();
+                    _searchRefreshInPlace = true;
+                    try
+                    {
+                        ExecuteSearch();
+                    }
+                    finally
+                    {
+                        _searchRefreshInPlace = false;
+                    }
                 }
             };
             _scrollHighlightThrottle = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
@@ -172,6 +182,7 @@ namespace QuaraLia.Views
                 {
                     _chatScrollViewer.ScrollChanged -= ChatScrollViewer_ScrollChanged;
                 }
+                _chatScrollViewer = null;
                 if (Messages != null)
                 {
                     Messages.CollectionChanged -= Messages_CollectionChanged;
@@ -1141,6 +1152,7 @@ namespace QuaraLia.Views
             _renderedTextCache.Clear();
             _countAdjustments.Clear();
             _currentMatchIndex = 0;
+            var previousHit = _currentGlobalHitIndex;
             _currentGlobalHitIndex = 0;
             _totalMatchCount = 0;
 
@@ -1185,7 +1197,7 @@ namespace QuaraLia.Views
 
             if (_searchMatches.Count > 0)
             {
-                NavigateToMatch(0);
+                NavigateToMatch(_searchRefreshInPlace ? Math.Min(previousHit, _totalMatchCount - 1) : 0);
             }
             else
             {
@@ -1275,13 +1287,14 @@ namespace QuaraLia.Views
             MatchCountText.Text = $"{(_currentGlobalHitIndex + 1)} of {_totalMatchCount} hits";
 
             var currentIndex = Messages?.IndexOf(currentMessage) ?? -1;
-            // Scrolling is skipped only when the hit stays in the same message and that message is
-            // already in the viewport. This lets hit-to-hit steps inside a visible message leave
-            // the scroll position alone.
+            // Scrolling is skipped when the hit stays in the same message and that message is
+            // already in the viewport, or when a background re-search refreshes the results. This
+            // lets hit-to-hit steps inside a visible message leave the scroll position alone.
             var currentOnScreen = currentMessage == prevMessage &&
                                   currentIndex >= 0 &&
                                   IsContainerInViewport(currentIndex);
-            if (!currentOnScreen)
+            var keepView = _searchRefreshInPlace;
+            if (!currentOnScreen && !keepView)
             {
                 ScrollToMessage(currentMessage);
             }
@@ -1294,7 +1307,10 @@ namespace QuaraLia.Views
             Dispatcher.InvokeAsync(() =>
             {
                 ApplyHighlights();
-                BringCurrentHitIntoView();
+                if (!keepView)
+                {
+                    BringCurrentHitIntoView();
+                }
             }, DispatcherPriority.Loaded);
         }
 
