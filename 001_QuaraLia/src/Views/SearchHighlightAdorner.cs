@@ -106,7 +106,7 @@ public class SearchHighlightAdorner : Adorner
             try
             {
                 var startRect = tb.GetRectFromCharacterIndex(start);
-                var endRect = tb.GetRectFromCharacterIndex(end, trailingEdge: true);
+                var endRect = tb.GetRectFromCharacterIndex(end - 1, trailingEdge: true);
 
                 if (startRect == Rect.Empty || endRect == Rect.Empty) continue;
 
@@ -141,7 +141,7 @@ public class SearchHighlightAdorner : Adorner
                         if (segEnd <= segStart) continue;
 
                         var segStartRect = tb.GetRectFromCharacterIndex(segStart);
-                        var segEndRect = tb.GetRectFromCharacterIndex(segEnd, trailingEdge: true);
+                        var segEndRect = tb.GetRectFromCharacterIndex(segEnd - 1, trailingEdge: true);
                         if (segStartRect == Rect.Empty || segEndRect == Rect.Empty) continue;
 
                         var rect = new Rect(
