@@ -445,7 +445,7 @@ namespace QuaraLia.Views
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Alt+F4 is intercepted so the keyboard close only hides the window.
-            if (e.Key == Key.F4 && (Keyboard.Modifiers & ModifierKeys.Alt) != 0)
+            if ((e.Key == Key.F4 || (e.Key == Key.System && e.SystemKey == Key.F4)) && (Keyboard.Modifiers & ModifierKeys.Alt) != 0)
             {
                 e.Handled = true;
                 CollapseButton_Click(this, new RoutedEventArgs());
