@@ -62,7 +62,15 @@ namespace QuaraLia
             {
                 // Both lists load in parallel. Each has its own guard flag, so they don't block
                 // each other.
-                await Task.WhenAll(RefreshConnectionsAsync(), RefreshKeysAsync());
+                try
+                {
+                    await Task.WhenAll(RefreshConnectionsAsync(), RefreshKeysAsync());
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(this, $"Failed to load connections:\n\n{ex.Message}",
+                        "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             };
         }
 
@@ -227,7 +235,17 @@ namespace QuaraLia
 
             var server = serverDialog.Server;
 
-            var keys = await _sshService.GetKeysAsync();
+            List<SshKey> keys;
+            try
+            {
+                keys = await _sshService.GetKeysAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, $"Failed to load SSH keys:\n\n{ex.Message}",
+                    "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             var authMethod = SshAuthMethod.Password;
             string? password = null;
             string? selectedKeyId = null;
@@ -379,11 +397,10 @@ namespace QuaraLia
 
             // The display item lacks the fields the SFTP window needs, so the full connection is
             // reloaded by Id. A null result means it vanished and the user has already been told.
-            var fullConn = await GetFullConnectionAsync(item);
-            if (fullConn == null) return;
-
             try
             {
+                var fullConn = await GetFullConnectionAsync(item);
+                if (fullConn == null) return;
                 new SftpBrowserWindow(_sshService, fullConn) { Owner = this }.Show();
             }
             catch (Exception ex)
@@ -409,7 +426,15 @@ namespace QuaraLia
 
         private async void RefreshConnections_Click(object sender, RoutedEventArgs e)
         {
-            await RefreshConnectionsAsync();
+            try
+            {
+                await RefreshConnectionsAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, $"Failed to load connections:\n\n{ex.Message}",
+                    "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private async void ImportKey_Click(object sender, RoutedEventArgs e)
