@@ -269,10 +269,11 @@ namespace QuaraLia.Core.Abstractions
                 // turn is left alone.
                 lock (_lock) { if (_undeliveredTurn != null && _undeliveredTurn.FrameId == frameId) _undeliveredTurn = null; }
             }
-            catch (HeadlessTimeoutException)
+            catch (Exception e) when (e is HeadlessTimeoutException || !_conn.IsConnected)
             {
-                // A timeout stashes the turn for resend on the next restored connection and marks
-                // the stream stalled. A superseded generation stashes nothing.
+                // A timeout, or a fault while the connection is down, stashes the turn for resend
+                // on the next restored connection and marks the stream stalled. A superseded
+                // generation stashes nothing.
                 lock (_lock) { if (generation != _currentSendGeneration) return; _undeliveredTurn = new UndeliveredTurn(text, mediaRefs, cliText, systemTrigger, frameId, idem); _streamStalled = true; }
                 CoreDiagnostics.Log("MESH", "Headless host is not responding - reconnecting... (chat.send timed out; turn stashed for resend).");
                 RaiseStreamStalled(0);
@@ -307,7 +308,7 @@ namespace QuaraLia.Core.Abstractions
                 lock (_lock) { if (generation == _currentSendGeneration) { if (_undeliveredTurn == turn) _undeliveredTurn = null; if (_streamStalled) { _streamStalled = false; endStalled = true; } } }
                 if (endStalled) RaiseStreamResumed();   // chapter 19 §19.13
             }
-            catch (HeadlessTimeoutException)
+            catch (Exception e) when (e is HeadlessTimeoutException || !_conn.IsConnected)
             {
                 // The turn stays stashed; the next restored connection retries it.
                 return;
@@ -755,7 +756,7 @@ namespace QuaraLia.Core.Abstractions
                     RaiseError(msg);
                 }
             }
-            catch (HeadlessTimeoutException) { throw; }
+            catch (Exception e) when (e is HeadlessTimeoutException || !_conn.IsConnected) { throw; }
             catch (Exception ex)
             {
                 HandleSendCommandFault("chat.send", ex);

@@ -15,6 +15,8 @@ public sealed class HeadlessChatReattachTests : TempDirTest
         private readonly MeshRouter _router;
         private readonly MeshConnectionContext _context = new() { IsAuthenticated = true, AuthKind = MeshAuthKind.LoopbackPaired };
         private volatile bool _down;
+        /// <summary>The next chat.send drops the link and fails with a transport error.</summary>
+        public bool DropOnChatSend;
         public readonly TaskCompletionSource LostWhileDown = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public RouterConnection(MeshRouter router, MeshEventHub hub)
@@ -40,6 +42,7 @@ public sealed class HeadlessChatReattachTests : TempDirTest
 
         public async Task<JsonElement> SendCommandAsync(string method, JsonElement? @params, CancellationToken ct = default, string? frameId = null, string? idem = null)
         {
+            if (DropOnChatSend && method == "chat.send") { DropOnChatSend = false; Drop(); throw new IOException("dropped"); }
             var result = await _router.DispatchAsync(new MeshCommandFrame
             {
                 Id = frameId ?? Guid.NewGuid().ToString("N"), Method = method, Params = @params, Idem = idem,
@@ -106,5 +109,29 @@ public sealed class HeadlessChatReattachTests : TempDirTest
         await second.Task.WaitAsync(TimeSpan.FromSeconds(5));
 
         Assert.Equal(new[] { "a.txt", "b.txt" }, changed);
+    }
+
+    [Fact]
+    public async Task SendThatFailsAsTheLinkDrops_IsDeliveredOnceTheLinkIsBack()
+    {
+        var cli = DispatchProxy.Create<ICliChatBackend, MeshChatServiceTests.RecordingBackend>();
+        var calls = ((MeshChatServiceTests.RecordingBackend)(object)cli).Calls;
+        var router = new MeshRouter();
+        var hub = new MeshEventHub();
+        using var chat = MeshChatService.CreateWithCliOptions(new MachineIdentity { MachineId = "m1" }, hub, _ => cli);
+        chat.Register(router);
+        var connection = new RouterConnection(router, hub) { DropOnChatSend = true };
+        using var backend = new HeadlessChatBackend(connection, Dir, "claude", null, null);
+        // The drop raises the first stall, the stashed turn the second.
+        int stalls = 0;
+        var stashed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        backend.OnStreamStalled += _ => { if (Interlocked.Increment(ref stalls) == 2) stashed.TrySetResult(); };
+
+        Assert.True(backend.SendMessage("hello"));
+        await stashed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        connection.Restore();
+        for (int i = 0; i < 500 && !calls.Any(c => c.Method == "SendMessage"); i++) await Task.Delay(10);
+
+        Assert.Contains(calls, c => c.Method == "SendMessage" && ((string)c.Args[0]!).Contains("hello"));
     }
 }
