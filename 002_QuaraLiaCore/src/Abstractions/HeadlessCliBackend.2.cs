@@ -261,6 +261,7 @@ namespace QuaraLia.Core.Abstractions
             {
                 _restoreCliSessionId = cliSessionId;
                 _cliSessionId = cliSessionId;
+                _cliSessionWorkingDirectory = _workingDirectory;
             }
         }
 

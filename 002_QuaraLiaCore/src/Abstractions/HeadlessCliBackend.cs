@@ -441,9 +441,10 @@ namespace QuaraLia.Core.Abstractions
             lock (_lock)
             {
                 _restoreCliSessionId = cliSessionId;
-                // Only the resume key and the reported id change here. The wd binding is set
-                // later, by message.completed.
+                // The reported id is bound to the current wd, so a stop or drop before the first
+                // reply still re-arms the resume. message.completed rebinds it later.
                 _cliSessionId = cliSessionId;
+                _cliSessionWorkingDirectory = _workingDirectory;
             }
         }
 

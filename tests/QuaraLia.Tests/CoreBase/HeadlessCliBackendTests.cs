@@ -21,7 +21,7 @@ public class HeadlessCliBackendTests
         public Task<JsonElement> SendCommandAsync(string method, JsonElement? @params, CancellationToken ct = default, string? frameId = null, string? idem = null)
         {
             Commands.Enqueue((method, @params?.GetRawText()));
-            var reply = method == "chat.newSession" ? "{\"ok\":true,\"data\":{\"sessionId\":\"s1\"}}" : "{\"ok\":true}";
+            var reply = method is "chat.newSession" or "session.resume" ? "{\"ok\":true,\"data\":{\"sessionId\":\"s1\"}}" : "{\"ok\":true}";
             return Task.FromResult(JsonDocument.Parse(reply).RootElement);
         }
 
@@ -58,6 +58,23 @@ public class HeadlessCliBackendTests
         Assert.Equal(("cli-9", "m", 12, 3, 7, false), (result.SessionId, result.Model, result.InputTokens, result.OutputTokens, result.LastCallInputTokens, result.IsError));
         Assert.Equal("Hi", result.ResultText);
         Assert.Equal("cli-9", backend.CliSessionId);
+    }
+
+    [Fact]
+    public async Task RestoredSession_StoppedBeforeItsFirstReply_IsResumedAgainByTheNextSend()
+    {
+        var daemon = new FakeDaemon();
+        using var backend = new HeadlessCliBackend(daemon, "/work/proj");
+        backend.RestoreSession("cli-7");
+
+        Assert.True(backend.SendMessage("hello"));
+        for (int i = 0; i < 200 && !daemon.Commands.Any(c => c.Method == "chat.send"); i++) await Task.Delay(10);
+        await backend.StopSessionAsync();
+        Assert.True(backend.SendMessage("again"));
+        for (int i = 0; i < 200 && daemon.Commands.Count(c => c.Method == "chat.send") < 2; i++) await Task.Delay(10);
+
+        Assert.Equal(new[] { "session.resume", "chat.send", "chat.endSession", "session.resume", "chat.send" }, daemon.Commands.Select(c => c.Method));
+        Assert.Contains("\"cliSessionId\":\"cli-7\"", daemon.Commands.ElementAt(3).Params);
     }
 
     [Fact]
