@@ -100,7 +100,10 @@ public static class Win32Path
             // Strip the '\\?\' long-path prefix before comparing against a
             // Path.GetFullPath-normalized value (which never carries it).
             const string longPathPrefix = @"\\?\";
-            if (final.StartsWith(longPathPrefix, StringComparison.Ordinal))
+            const string uncPrefix = @"\\?\UNC\";
+            if (final.StartsWith(uncPrefix, StringComparison.Ordinal))
+                final = @"\\" + final.Substring(uncPrefix.Length);
+            else if (final.StartsWith(longPathPrefix, StringComparison.Ordinal))
                 final = final.Substring(longPathPrefix.Length);
 
             return final;
