@@ -454,6 +454,7 @@ public class HeadlessChatHistoryAssembler
             MediaRefs = mediaRefs != null && mediaRefs.Count > 0
                 ? mediaRefs.Select(r => new MediaAttachmentRef
                 {
+                    LocalPath = r.LocalPath,
                     MediaId = r.MediaId,
                     FileName = r.FileName,
                     IsScreenshot = r.IsScreenshot,
