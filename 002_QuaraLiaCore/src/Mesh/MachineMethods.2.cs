@@ -42,7 +42,7 @@ public static class MachineMethods
             conn.IsAuthenticated = true;
             conn.ClientId = command.From;
             return Task.FromResult<object?>(new { machineId = identity.MachineId });
-        }, authRequired: true);
+        }, authRequired: false);
 
         // The descriptor just reports identity/capability facts.
         router.Register("machine.describe", (_, _) =>
