@@ -377,7 +377,7 @@ public sealed class MeshStatsService : IDisposable
         {
             recordType = recordType.ToString(),
             model,
-            estimatedTokens = count,
+            estimatedTokens = p95,
             p95Tokens = p95,
             p95CostEur = costEur95,
             p95SessionPercent = ratioSvc?.GetSessionPercent(p95),

@@ -29,6 +29,21 @@ public sealed class MeshStatsAnomalyServiceTests : TempDirTest
     }
 
     [Fact]
+    public async Task EstimateNextStep_ReportsTheP95TokenCountAsTheEstimate()
+    {
+        using var stats = new TokenUsageStatsService(Dir) { MachineIdProvider = () => "m1" };
+        stats.Record(new TokenUsageRecord { Timestamp = DateTime.UtcNow, RecordType = TokenUsageRecordType.UserTurn, InputTokens = 100, OutputTokens = 20 });
+        stats.Record(new TokenUsageRecord { Timestamp = DateTime.UtcNow, RecordType = TokenUsageRecordType.UserTurn, InputTokens = 300, OutputTokens = 50 });
+        stats.Flush();
+        var router = new MeshRouter();
+        new MeshStatsService(stats).Register(router);
+
+        var data = Data(await Send(router, "stats.estimateNextStep", new { recordType = "UserTurn" }));
+
+        Assert.Equal(350, data.GetProperty("estimatedTokens").GetInt64());
+    }
+
+    [Fact]
     public async Task AnomalyReport_RejectsAnUnknownSourceAsInvalidParams()
     {
         var router = new MeshRouter();
