@@ -73,7 +73,9 @@ public static class Win32Path
 
             var path = sb.ToString();
             // Strip the \\?\ prefix that the Win32 API returns for resolved paths
-            if (path.StartsWith(@"\\?\", StringComparison.Ordinal))
+            if (path.StartsWith(@"\\?\UNC\", StringComparison.Ordinal))
+                path = @"\\" + path[8..];
+            else if (path.StartsWith(@"\\?\", StringComparison.Ordinal))
                 path = path[4..];
             return path;
         }
