@@ -74,7 +74,7 @@ public class AliasRegistryService
                 throw new InvalidOperationException(
                     $"Alias store is temporarily unreadable; '{key}' was not assigned.");
             // Memory is refreshed from disk even when the duplicate check below throws.
-            _aliases = disk;
+            _aliases = new Dictionary<string, AliasRecord>(disk, StringComparer.OrdinalIgnoreCase);
             if (disk.ContainsKey(key))
                 throw new InvalidOperationException($"Alias '{key}' is already assigned to {disk[key].Kind} '{disk[key].Id}'");
 
@@ -87,9 +87,10 @@ public class AliasRegistryService
                 Id = id,
                 CreatedAt = DateTime.UtcNow
             };
-            // Save failures are logged, not thrown. Assign still returns normally with the alias
-            // present in memory.
+            // Save failures are logged and rethrown. Memory then keeps the map last read from
+            // disk, without the new alias.
             WriteLocked(disk);
+            _aliases = disk;
         }
     }
 
@@ -223,6 +224,7 @@ public class AliasRegistryService
         catch (Exception ex)
         {
             CoreDiagnostics.Log("ALIAS_SAVE", "Failed: " + ex.Message);
+            throw;
         }
     }
 

@@ -214,6 +214,16 @@ public sealed class PipeApiServerTests : IDisposable
     }
 
     [Fact]
+    public async Task Alias_AssignThatCannotBeSavedFailsAndIsNotKept()
+    {
+        // A directory in the store's place: the store reads as empty but cannot be written.
+        _server.SetAliasRegistry(new AliasRegistryService { PersistPathOverride = Sub("aliases.json") });
+
+        await Assert.ThrowsAnyAsync<Exception>(() => Call("alias.assign", new { alias = "nightly", kind = "chat", id = "c-1" }));
+        Assert.Equal("not-found", (await Call("alias.resolve", new { alias = "nightly" })).GetProperty("status").GetString());
+    }
+
+    [Fact]
     public async Task Todo_ListsAProjectsOpenItemsAcrossTabs()
     {
         var storage = new TodoStorageService(Sub("todos"));
