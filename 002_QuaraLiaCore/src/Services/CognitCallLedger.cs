@@ -36,6 +36,9 @@ public sealed class CognitCallLedger
 
     private readonly string _dir;
 
+    /// <summary>Returned by <see cref="ReadDay"/> when the file exists but could not be read.</summary>
+    private static readonly CognitCallDayFile Unavailable = new();
+
     /// <summary>The default store location, beside <c>secretary-jobs</c> / <c>cognits.json</c>.</summary>
     public static string DefaultStoreDir => Path.Combine(AppPaths.StateRoot, "QuaraLia", "secretary", "cognit-calls");
 
@@ -82,6 +85,11 @@ public sealed class CognitCallLedger
             // If the file could not be parsed, ReadDay has already copied it aside and returned an
             // empty day. The write below then replaces the day with only this record.
             var doc = ReadDay(path);
+            if (ReferenceEquals(doc, Unavailable))
+            {
+                CoreDiagnostics.Log("COGNIT_LEDGER", "Save skipped: day file unavailable");
+                return false;
+            }
             doc.Calls.Add(record);
             // Trimming runs before every write, so a saved file never exceeds MaxRecordsPerDay. If
             // the added record is older than all 20,000 others, the record itself is the one
@@ -219,7 +227,7 @@ public sealed class CognitCallLedger
                 // many days, that cost applies to each file it hits.
                 if (attempt == 0) { Thread.Sleep(100); continue; }   // one retry, then give up WITHOUT a backup
                 CoreDiagnostics.Log("COGNIT_LEDGER", "Read unavailable (transient, no backup taken): " + ex.Message);
-                return new CognitCallDayFile();
+                return Unavailable;
             }
             catch (Exception ex)
             {
