@@ -79,7 +79,12 @@ public sealed class CognitMilestoneMarkerStore
 
             // The read-modify-write happens inside the lock so that two processes marking
             // different cognits cannot overwrite each other's entries.
-            var map = ReadMap(path);
+            var map = ReadMap(path, nullOnTransient: true);
+            if (map is null)
+            {
+                CoreDiagnostics.Log(DiagCategory, "Mark skipped: markers file temporarily unreadable");
+                return;
+            }
             if (!map.Markers.TryGetValue(cognitId, out var marker))
             {
                 marker = new CognitMilestoneMarker();
@@ -111,10 +116,12 @@ public sealed class CognitMilestoneMarkerStore
     /// as corrupt — so a brief cross-process delete/rename window can't destroy
     /// live markers.
     /// </summary>
-    private static CognitMilestoneMarkerMap ReadMap(string path)
+    private static CognitMilestoneMarkerMap ReadMap(string path) => ReadMap(path, nullOnTransient: false)!;
+
+    private static CognitMilestoneMarkerMap? ReadMap(string path, bool nullOnTransient)
     {
         // Runs at most twice: the first IO fault sleeps 100 ms and retries, and the second returns
-        // an empty map.
+        // an empty map, or null when nullOnTransient is set.
         for (int attempt = 0; ; attempt++)
         {
             try
@@ -135,7 +142,7 @@ public sealed class CognitMilestoneMarkerStore
                     continue;
                 }
                 CoreDiagnostics.Log(DiagCategory, $"Read unavailable (transient, no backup taken): {ex.Message}");
-                return new CognitMilestoneMarkerMap();
+                return nullOnTransient ? null : new CognitMilestoneMarkerMap();
             }
             catch (Exception ex)
             {
