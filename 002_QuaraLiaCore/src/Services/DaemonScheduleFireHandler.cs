@@ -77,8 +77,9 @@ public sealed class DaemonScheduleFireHandler : IScheduleFireHandler
                 idempotencyKey, triggersClaudeTurn: true,
                 projectPath: entry.WorkingDirectory))
         {
-            // The fire completes only after the enqueue has succeeded.
-            _svc.CompleteFire(entry, expectedGeneration, repeated: false);
+            // The fire completes only after the enqueue has succeeded. A recurring entry is armed
+            // again, unless this delivers a script's completion prompt, which ends the schedule.
+            _svc.CompleteFire(entry, expectedGeneration, repeated: entry.Mode == ScheduleMode.Recurring && promptOverride is null);
         }
         else
         {

@@ -116,4 +116,26 @@ public sealed class ScheduleServiceTests : IDisposable
         Assert.True(pending.TriggersTurn);
         Assert.Empty(notifier.ListPending("chat-1"));
     }
+
+    [Fact]
+    public async Task DaemonFire_QueuesARecurringPromptAndArmsTheNextInterval()
+    {
+        using var backlog = new BacklogService(Path.Combine(_dir, "team"));
+        var notifier = new TeamCompletionNotifierService(backlog, new NoUi())
+        {
+            PersistPathOverride = Path.Combine(_dir, "pending.json"),
+        };
+        using var svc = Open();
+        svc.Start(new DaemonScheduleFireHandler(svc, notifier));
+        await svc.CreateAsync("chat-1", "check the build", ScheduleMode.Recurring, 0, 300,
+            ScheduleTarget.ChatId, "chat-2", true, null);
+
+        svc.Tick();
+        WaitFor(() => svc.List().Single().Status != ScheduleStatus.Running);
+
+        var armed = svc.List().Single();
+        Assert.Equal(ScheduleStatus.Scheduled, armed.Status);
+        Assert.Equal(_now.AddSeconds(300), armed.NextFireAt);
+        Assert.Single(notifier.ListPending("chat-2"));
+    }
 }
