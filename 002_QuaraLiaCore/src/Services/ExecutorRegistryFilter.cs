@@ -39,7 +39,8 @@ public static class ExecutorRegistryFilter
         // Trailing separators are trimmed so a root given with or without one yields the same
         // keys. For example, root /home/a/proj gives "/home/a/proj`" and "/home/a/proj/", which do
         // not match /home/a/project2.
-        var normalizedRoot = Path.GetFullPath(projectRoot ?? "")
+        if (string.IsNullOrEmpty(projectRoot)) return null;
+        var normalizedRoot = Path.GetFullPath(projectRoot)
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         var backtickedRoot = normalizedRoot + "`";
 
