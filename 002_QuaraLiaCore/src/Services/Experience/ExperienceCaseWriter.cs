@@ -198,7 +198,7 @@ public sealed class ExperienceCaseWriter {
 						.Where(t => t.Length > 0)
 						.ToArray();
 				}
-			} catch (JsonException ex) {
+			} catch (Exception ex) when (ex is JsonException or InvalidOperationException) {
 				// Malformed meta is not fatal; the case is still written with the defaults above.
 				CoreDiagnostics.Log("EXPERIENCE_CREATOR", $"Failed to parse meta JSON: {ex.Message}");
 			}
