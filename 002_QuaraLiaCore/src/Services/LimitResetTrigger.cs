@@ -451,7 +451,16 @@ public sealed class LimitResetTrigger
             await InvokeTokenRefreshSeam(seam).ConfigureAwait(false);
         }
         // The probe rides the real fetch path.
-        await _usage.RefreshAsync().ConfigureAwait(false);
+        var probeThrew = false;
+        try
+        {
+            await _usage.RefreshAsync().ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            probeThrew = true;
+            CoreDiagnostics.Log("LIMIT_RESET", "probe threw: " + ex.Message);
+        }
         if ((_activeEmailProvider() ?? "") != email)
         {
             CoreDiagnostics.Log(
@@ -460,7 +469,7 @@ public sealed class LimitResetTrigger
             return;
         }
         var finishedAt = _utcNow();
-        var clean = SafeProbeSucceeded();
+        var clean = !probeThrew && SafeProbeSucceeded();
         int backoffWhole;
         DateTime nextProbe;
         lock (_stateGate)
