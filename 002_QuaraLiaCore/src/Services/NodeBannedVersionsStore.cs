@@ -130,9 +130,9 @@ public sealed class NodeBannedVersionsStore
             doc.Versions = doc.Versions?.Where(v => v is not null).ToList() ?? new List<string>();
             return doc;
         }
-        catch
+        catch (Exception ex) when (ex is not (IOException or UnauthorizedAccessException))
         {
-            // Corrupt or unreadable — start fresh.
+            // Corrupt — start fresh. Read errors propagate so callers do not overwrite the list.
             return new NodeBannedVersionsFile();
         }
     }
