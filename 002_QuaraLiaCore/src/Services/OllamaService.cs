@@ -257,10 +257,11 @@ public partial class OllamaService : IDisposable
 
         // The reply is newline-delimited JSON. Blank or unparsable lines are skipped, and the
         // stream ends on a chunk with Done set or at end of stream.
-        while (!reader.EndOfStream && !ct.IsCancellationRequested)
+        while (!ct.IsCancellationRequested)
         {
             var line = await reader.ReadLineAsync(ct);
-            // Both checks are made before each read; cancellation also interrupts a pending
+            if (line == null) break;
+            // Cancellation is checked before each read and also interrupts a pending
             // ReadLineAsync through ct.
             if (string.IsNullOrEmpty(line)) continue;
 
@@ -330,9 +331,10 @@ public partial class OllamaService : IDisposable
         using var stream = await response.Content.ReadAsStreamAsync(ct);
         using var reader = new StreamReader(stream);
 
-        while (!reader.EndOfStream && !ct.IsCancellationRequested)
+        while (!ct.IsCancellationRequested)
         {
             var line = await reader.ReadLineAsync(ct);
+            if (line == null) break;
             if (string.IsNullOrEmpty(line)) continue;
 
             OllamaStreamChunk? chunk;
