@@ -286,7 +286,9 @@ public sealed partial class PipeApiServer : IDisposable
                     if (fi.Length <= caplen)
                     {
                         // Whole file fits within the cap.
-                        txt = File.ReadAllText(path);
+                        using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        using (var sr = new StreamReader(fs, Encoding.UTF8))
+                            txt = sr.ReadToEnd();
                         truncatedByCaplen = false;
                         // Clamping to caplen keeps one file's charge within its per-file share, so
                         // totalRead never passes totalCap because of the decoded byte count.

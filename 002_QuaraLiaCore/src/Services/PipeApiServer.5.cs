@@ -525,10 +525,12 @@ public sealed partial class PipeApiServer : IDisposable
                 int byteCost;
                 if (info.Length <= cap)
                 {
-                    content = File.ReadAllText(path);
+                    using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (var sr = new StreamReader(fs, Encoding.UTF8))
+                        content = sr.ReadToEnd();
                     truncated = false;
                     // byteCost is the UTF-8 size of the decoded text, which can differ from the
-                    // file length because ReadAllText detects the encoding and drops a byte-order
+                    // file length because the reader detects the encoding and drops a byte-order
                     // mark. Clamping to cap keeps remaining from going below zero, since cap never
                     // exceeds remaining.
                     byteCost = Math.Min(Encoding.UTF8.GetByteCount(content), cap);
