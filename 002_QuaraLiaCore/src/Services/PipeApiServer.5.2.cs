@@ -383,8 +383,8 @@ public sealed partial class PipeApiServer : IDisposable
 
         try
         {
-            // A missing or unreadable file leaves raw null, and the stats start empty; the write
-            // below then replaces the file with only this batch's cases.
+            // A missing file leaves raw null, and the stats start empty; the write below then
+            // creates the file with only this batch's cases. An unreadable file drops the batch.
             string? raw = null;
             if (File.Exists(statsPath))
             {
@@ -392,6 +392,7 @@ public sealed partial class PipeApiServer : IDisposable
                 catch (IOException ex)
                 {
                     CoreDiagnostics.Log("EXPERIENCE_STATS", $"Failed to read _stats.json: {ex.Message}");
+                    return;
                 }
             }
 
