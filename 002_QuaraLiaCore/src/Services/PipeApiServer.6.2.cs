@@ -371,7 +371,7 @@ public sealed partial class PipeApiServer : IDisposable
                 totalReviewRounds = r.TotalReviewRounds,
                 totalTestRounds = r.TotalTestRounds,
                 durationMinutes = r.DurationMinutes,
-                issuesCount = r.ChangedFilesCount,
+                issuesCount = r.Issues.Count(),
                 issues = r.Issues,
                 isRead = r.IsRead,
                 effectiveOutcome = TeamFeedbackService.EffectiveOutcome(r).ToString(),
