@@ -369,10 +369,11 @@ public sealed partial class PipeApiServer : IDisposable
                 catch (IOException ex)
                 {
                     CoreDiagnostics.Log("EXPERIENCE_STATS", $"Failed to read _stats.json: {ex.Message}");
+                    return;
                 }
             }
-            // An unreadable or corrupt file starts from an empty map, so the next write replaces
-            // it with only the cases updated in this call.
+            // A corrupt file starts from an empty map, so the next write replaces it with only
+            // the cases updated in this call. An unreadable file drops the update instead.
             var stats = new Dictionary<string, JsonElement>();
             if (raw != null)
             {
