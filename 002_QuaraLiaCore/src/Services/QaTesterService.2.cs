@@ -464,14 +464,18 @@ public class QaTesterService
             // Unquoted Windows paths may contain spaces, so each path component is cut at its
             // first space and compared; "program files (x86)/.../msedge.exe --headless" yields
             // "msedge.exe".
+            var edgeDir = "";
             foreach (var component in binaryName.Replace('\\', '/').Split('/'))
             {
                 var stripped = component.Contains(' ') ? component[..component.IndexOf(' ')] : component;
                 if (stripped is "msedge.exe" or "msedge")
                 {
-                    binaryName = stripped;
+                    // The Edge binary counts only when it starts the command or sits in an existing directory.
+                    if (edgeDir.Length == 0 || Directory.Exists(edgeDir))
+                        binaryName = stripped;
                     break;
                 }
+                edgeDir += component + "/";
             }
         }
 
@@ -652,6 +656,9 @@ public class QaTesterService
                         lower.Contains(" -xdelete") || lower.Contains(" -xpatch") ||
                         lower.Contains(" --request post") || lower.Contains(" --request put") ||
                         lower.Contains(" --request delete") || lower.Contains(" --request patch") ||
+                        tokens.Select((t, i) => t.StartsWith("--request=") ? t["--request=".Length..]
+                            : (t is "-x" or "--request") && i + 1 < tokens.Length ? tokens[i + 1] : "")
+                            .Any(m => m.Trim('"', '\'') is "post" or "put" or "delete" or "patch") ||
                         lower.Contains(" --json") ||
                         tokens.Any(t => t.StartsWith("-o") && t != "-o" && t.Length > 2) ||  // -o short flag with filename (e.g., -o-)
                         tokens.Any(t => t == "-o") ||
