@@ -516,6 +516,8 @@ public class QaTesterService
                     .ToArray();
                 // Only allow --screenshot to a path under temp (safe artifact location)
                 var screenshotArg = parts.FirstOrDefault(p => p.StartsWith("--screenshot="));
+                if (parts.Count(p => p.StartsWith("--screenshot=")) > 1)
+                    return true; // more than one screenshot path is not allowed
                 if (screenshotArg != null)
                 {
                     // Tokens were trimmed only at their ends, so --screenshot="c:/temp/qa.png"
@@ -631,6 +633,11 @@ public class QaTesterService
                     // Block git show with ref:path arguments
                     if (cmdLower.StartsWith("git show") && command.Contains(':'))
                         return true;
+                    // Block linters and formatters from rewriting source files
+                    if ((cmdLower.StartsWith("npx eslint") || cmdLower.StartsWith("npx prettier"))
+                        && cmdLower.Split(' ', StringSplitOptions.RemoveEmptyEntries).Any(t => t == "--fix" || t.StartsWith("--fix=") || t == "--write"
+                            || (cmdLower.StartsWith("npx prettier") && t == "-w")))
+                        return true;
                     // Any dotnet command carrying /p:, /property: or --logger is denied. dotnet
                     // run is also denied when it names a project with --project or --project=.
                     if (cmdLower.StartsWith("dotnet"))
@@ -639,6 +646,10 @@ public class QaTesterService
                         if (command.Contains("/p:", StringComparison.OrdinalIgnoreCase)
                             || command.Contains("/property:", StringComparison.OrdinalIgnoreCase)
                             || command.Contains("--logger", StringComparison.OrdinalIgnoreCase)
+                            || cmdLower.Split(' ', StringSplitOptions.RemoveEmptyEntries).Any(t => t.StartsWith("-p:") || t.StartsWith("-property:") || t.StartsWith("--property:")
+                                || t == "-l" || t.StartsWith("-l:") || t.StartsWith("-logger")
+                                || t.StartsWith("-fl") || t.StartsWith("-filelogger")
+                                || t == "-bl" || t.StartsWith("-bl:") || t.StartsWith("-binarylogger"))
                             || (cmdLower.StartsWith("dotnet run") && cmdLower.Split(' ', StringSplitOptions.RemoveEmptyEntries).Any(t => t == "--project" || t.StartsWith("--project="))))
                             return true; // loggers can write arbitrary files
                     }
@@ -659,7 +670,7 @@ public class QaTesterService
                         // For -d, -F, -T: check the RAW (original-case) parts so attached values
                         // like -dpayload, -d@file, -F@file, -T@file are caught correctly.
                         if (rawCurlParts.Any(t => t.StartsWith('-') && !t.StartsWith("--") && t.Length > 2
-                            && t.Skip(1).Any(c => c is 'F' or 'T')))
+                            && t.Skip(1).Any(c => c is 'F' or 'T' or 'c')))
                             return true; // combined short flags like -gFfile or -sTglob
                         // The long-option checks search the whole command without case and with a
                         // leading space. They match those words anywhere after the first token,
@@ -682,12 +693,19 @@ public class QaTesterService
                             || cmd.Contains(" --request put", StringComparison.OrdinalIgnoreCase)
                             || cmd.Contains(" --request delete", StringComparison.OrdinalIgnoreCase)
                             || cmd.Contains(" --request patch", StringComparison.OrdinalIgnoreCase)
+                            || curlParts.Select((t, i) => t.StartsWith("--request=") ? t["--request=".Length..]
+                                : (t is "-x" or "--request") && i + 1 < curlParts.Length ? curlParts[i + 1] : "")
+                                .Any(m => m.Trim('"', '\'') is "post" or "put" or "delete" or "patch")
                             // --json is a curl 7.78+ alias for `-d '<json>' -H 'Content-Type:…' -H 'Accept:…'`
                             || cmd.Contains(" --json", StringComparison.OrdinalIgnoreCase)
                             || curlParts.Any(t => t.StartsWith("-o") && t != "-o" && t.Length > 2)
                             || curlParts.Any(t => t == "-o")
                             || cmd.Contains(" --output", StringComparison.OrdinalIgnoreCase)
                             || cmd.Contains(" --remote-name", StringComparison.OrdinalIgnoreCase)
+                            || rawCurlParts.Any(t => t == "-c")
+                            || cmd.Contains(" --cookie-jar", StringComparison.OrdinalIgnoreCase)
+                            || cmd.Contains(" --dump-header", StringComparison.OrdinalIgnoreCase)
+                            || cmd.Contains(" --stderr", StringComparison.OrdinalIgnoreCase)
                             || curlParts.Any(t => t == "--trace" || t.StartsWith("--trace=") || t.StartsWith("--trace-ascii")))
                             return true; // can write arbitrary files
                     }
