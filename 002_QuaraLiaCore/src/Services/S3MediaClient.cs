@@ -37,8 +37,9 @@ public sealed class S3MediaClient
         PooledConnectionLifetime = TimeSpan.FromMinutes(2),
     })
     {
-        // This bounds each upload POST, each S3 download leg and each probe leg as a whole, not
-        // single reads.
+        // This bounds each upload POST, each S3 download leg and each probe leg up to the response
+        // headers, not single reads. The default send stops waiting at the headers, so the capped
+        // body read that follows is bounded only by the caller's token.
         Timeout = TimeSpan.FromMinutes(10),
     };
 
@@ -50,8 +51,8 @@ public sealed class S3MediaClient
         AllowAutoRedirect = false,
     })
     {
-        // Two minutes bounds only the cloud render leg. The S3 leg that follows goes through the
-        // ten-minute client above.
+        // Two minutes bounds only the cloud render leg up to its response headers. The S3 leg that
+        // follows goes through the ten-minute client above.
         Timeout = TimeSpan.FromMinutes(2),
     };
 
@@ -89,8 +90,8 @@ public sealed class S3MediaClient
         _authBuilder = authBuilder;
         _send = send;
         _baseUrl = baseUrl.TrimEnd('/');
-        _s3Send = s3Send ?? ((req, ct) => _defaultS3Http.SendAsync(req, ct));
-        _renderSend = renderSend ?? ((req, ct) => _defaultRenderHttp.SendAsync(req, ct));
+        _s3Send = s3Send ?? ((req, ct) => _defaultS3Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct));
+        _renderSend = renderSend ?? ((req, ct) => _defaultRenderHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct));
         // Attempt 1 = 300 ms, attempt 2 = 900 ms.
         _retryDelay = retryDelay ?? ((attempt, ct) =>
             Task.Delay(TimeSpan.FromMilliseconds(attempt <= 1 ? 300 : 900), ct));
