@@ -63,7 +63,7 @@ public sealed class SecretUseDispatcher
     };
 
     private static readonly Regex BlockedSshRegex = new(
-        @"(?:find\s+.*-delete|xargs\s+.*rm|mv\s+.*/dev/null)",
+        @"(?:find\s+.*-delete|xargs\s+.*rm|mv\s+.*/dev/null|\brm\s+(?:\S+\s+)*-(?:[a-z]*r|-recursive))",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly string[] BlockedShellOperators =

@@ -169,9 +169,10 @@ public sealed class SecretUseDispatcher
     private static readonly object _knownHostsLock = new();
 
     // Regex-based blocked patterns that cannot be expressed as simple string
-    // Contains checks. Covers GNU find delete variants and xargs-based file deletion.
+    // Contains checks. Covers GNU find delete variants, xargs-based file deletion and a
+    // recursive rm whatever the order or case of its option letters.
     private static readonly System.Text.RegularExpressions.Regex BlockedSshRegex = new(
-        @"(?:find\s+.*-delete|xargs\s+.*rm|mv\s+.*/dev/null)",
+        @"(?:find\s+.*-delete|xargs\s+.*rm|mv\s+.*/dev/null|\brm\s+(?:\S+\s+)*-(?:[a-z]*r|-recursive))",
         System.Text.RegularExpressions.RegexOptions.Compiled |
         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
