@@ -98,7 +98,7 @@ public sealed class SecretUseDispatcher
     };
 
     // Load the persisted known_hosts store. Returns a fresh (empty) dictionary
-    // if the file does not exist, is corrupt, or cannot be read.
+    // if the file does not exist; throws if it is corrupt or cannot be read.
     private static Dictionary<string, string> LoadKnownHosts()
     {
         try
@@ -116,7 +116,7 @@ public sealed class SecretUseDispatcher
         }
         catch
         {
-            return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            throw;
         }
     }
 
@@ -137,6 +137,7 @@ public sealed class SecretUseDispatcher
             {
                 // The file is reloaded inside the lock on every handshake, so a pin written by an
                 // earlier connection is always seen before deciding first use.
+                e.CanTrust = false;
                 var dict = LoadKnownHosts();
                 if (dict.TryGetValue(key, out var pinned))
                 {
