@@ -56,12 +56,19 @@ public class SecretVaultService
                     var json = File.ReadAllText(VaultPath);
                     _vault = JsonSerializer.Deserialize<VaultData>(json, JsonDefaults.Options) ?? new VaultData();
                 }
-                catch (Exception ex)
+                catch (JsonException ex)
                 {
-                    // Unlike Reload, any failure here, I/O included, resets to an empty vault. The
+                    // Like Reload, a parse failure resets to an empty vault. The
                     // next Save then overwrites the file on disk.
                     CoreDiagnostics.Log("VAULT_LOAD_ERROR", $"Failed to parse vault.json, starting empty: {ex.Message}");
                     _vault = new VaultData();
+                }
+                catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
+                {
+                    // I/O error (lock, antivirus, network blip): keep existing state and skip purge
+                    // and migration so the file on disk is not written over.
+                    CoreDiagnostics.Log("VAULT_LOAD_IO_ERROR", $"Load I/O error, keeping existing vault: {ex.Message}");
+                    return;
                 }
             }
 
