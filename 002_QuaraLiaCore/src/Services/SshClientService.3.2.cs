@@ -1011,6 +1011,8 @@ public partial class SshClientService : IDisposable
 
         var (client, keyFile) = CreateSftpClient(conn);
 
+        var localFileOpened = false;
+
         try
 
         {
@@ -1034,6 +1036,8 @@ public partial class SshClientService : IDisposable
                 using var sftpStream = client.OpenRead(remotePath);
 
                 using var fileOut = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None);
+
+                localFileOpened = true;
 
 
 
@@ -1079,7 +1083,7 @@ public partial class SshClientService : IDisposable
 
             // Clean up partial file
 
-            try { File.Delete(localPath); } catch { }
+            if (localFileOpened) { try { File.Delete(localPath); } catch { } }
 
             throw;
 
