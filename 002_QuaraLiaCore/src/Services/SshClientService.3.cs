@@ -739,6 +739,7 @@ public partial class SshClientService : IDisposable
     public async Task SftpDownloadFileAsync(string connectionId, string remotePath, string localPath, IProgress<double>? progress = null, CancellationToken ct = default)
     {
         ValidatePath(remotePath);
+        var localFileOpened = false;
         var conn = GetConnectionOrThrow(connectionId);
         var (client, keyFile) = CreateSftpClient(conn);
         try
@@ -752,6 +753,7 @@ public partial class SshClientService : IDisposable
                 using var stream = client.OpenRead(remotePath);
                 // FileMode.Create truncates an existing local file.
                 using var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.None);
+                localFileOpened = true;
                 var buffer = new byte[81920];
                 long totalRead = 0;
                 int bytesRead;
@@ -772,7 +774,7 @@ public partial class SshClientService : IDisposable
         {
             // Deleting the partial file is best-effort, and errors from it are swallowed so the
             // original exception is rethrown.
-            try { File.Delete(localPath); } catch { }
+            try { if (localFileOpened) File.Delete(localPath); } catch { }
             throw;
         }
         finally
