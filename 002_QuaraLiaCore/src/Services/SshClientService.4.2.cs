@@ -671,7 +671,7 @@ public partial class SshClientService : IDisposable
                     decryptedPassphrase = DecryptWithPassword(key.EncryptedPassphrase, syncPassword, out _);
                 }
 
-                var encryptedPrivate = EncryptWithPassword(key.EncryptedPrivateKey!, syncPassword);
+                var encryptedPrivate = key.EncryptedPrivateKey!;
 
                 var payload = new
                 {
@@ -780,7 +780,7 @@ public partial class SshClientService : IDisposable
                     decryptedPassphrase = DecryptWithPassword(key.EncryptedPassphrase, syncPassword, out _);
                 }
 
-                var encryptedPrivate = EncryptWithPassword(key.EncryptedPrivateKey!, syncPassword);
+                var encryptedPrivate = key.EncryptedPrivateKey!;
 
                 var payload = new
                 {
