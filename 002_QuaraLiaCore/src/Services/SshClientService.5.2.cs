@@ -83,10 +83,10 @@ public partial class SshClientService : IDisposable
         // fire-and-forget behaviour.
         Task.Run(async () =>
         {
-            try { await PushKeyToServerAsync(new SshKey { Id = keyId }, ct); } catch (OperationCanceledException) { } catch (Exception) { }
-            // The placeholder entry is removed once the push ends, whether it succeeded, failed or
-            // was cancelled.
-            lock (_lock) { _keys.RemoveAll(k => k.Id == keyId); }
+            SshKey? key;
+            lock (_lock) { key = _keys.FirstOrDefault(k => k.Id == keyId); }
+            // The local entry stays in the list whether the push succeeded, failed or was cancelled.
+            if (key != null) { try { await PushKeyToServerAsync(key, ct); } catch (OperationCanceledException) { } catch (Exception) { } }
         }).ContinueWith(t => { }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
@@ -95,8 +95,9 @@ public partial class SshClientService : IDisposable
         if (!TryGetSyncToken(out var ct)) return;
         Task.Run(async () =>
         {
-            try { await PushConnectionToServerAsync(new SshConnection { Id = connectionId }, ct); } catch (OperationCanceledException) { } catch (Exception) { }
-            lock (_lock) { _connections.RemoveAll(c => c.Id == connectionId); }
+            SshConnection? connection;
+            lock (_lock) { connection = _connections.FirstOrDefault(c => c.Id == connectionId); }
+            if (connection != null) { try { await PushConnectionToServerAsync(connection, ct); } catch (OperationCanceledException) { } catch (Exception) { } }
         }).ContinueWith(t => { }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
