@@ -310,9 +310,9 @@ public partial class SshClientService : IDisposable
                         localConn.Port = serverConn.Port;
                         localConn.Username = serverConn.Username;
                         localConn.AuthMethod = ParseAuthMethod(serverConn.AuthMethod);
-                        // The server time is stored so that localChanged stays false after this
+                        // The sync time is stored so that localChanged stays false after this
                         // pull.
-                        localConn.UpdatedAt = serverUpdatedAt;
+                        localConn.UpdatedAt = now;
 
                         if (localConn.AuthMethod == SshAuthMethod.Password && string.IsNullOrEmpty(localConn.PasswordSecretName))
                         {

@@ -255,7 +255,7 @@ public partial class SshClientService : IDisposable
                         k.PublicKey = serverKey.PublicKey;
                         k.KeyType = serverKey.KeyType;
                         k.Fingerprint = serverKey.Fingerprint;
-                        k.UpdatedAt = serverUpdatedAt;
+                        k.UpdatedAt = now;
 
                         if (!string.IsNullOrEmpty(privatePayload))
                         {

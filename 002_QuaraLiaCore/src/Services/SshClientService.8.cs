@@ -341,10 +341,9 @@ public partial class SshClientService : IDisposable
                         stored.Port = server_conn.Port;
                         stored.Username = server_conn.Username;
                         stored.AuthMethod = ParseAuthMethod(server_conn.AuthMethod);
-                        // UpdatedAt takes the server time rather than now. This applied change
-                        // then does not count as a local edit next run, as long as that time is
-                        // not later than saved_at.
-                        stored.UpdatedAt = conn_server_updated_at3;
+                        // UpdatedAt takes the sync time rather than the server time, so this
+                        // applied change does not count as a local edit next run.
+                        stored.UpdatedAt = saved_at;
                         // Switching to Password auth requires manual password setup; flag it.
                         if (stored.AuthMethod == SshAuthMethod.Password && string.IsNullOrEmpty(stored.PasswordSecretName))
                         {

@@ -231,7 +231,7 @@ public partial class SshClientService : IDisposable
                         myKey.PublicKey = serverKey.PublicKey;
                         myKey.KeyType = serverKey.KeyType;
                         myKey.Fingerprint = serverKey.Fingerprint;
-                        myKey.UpdatedAt = serverUpdatedAt;
+                        myKey.UpdatedAt = now;
 
                         // The vault secret is replaced only when the server returned a private
                         // key. Otherwise only the metadata is updated.
