@@ -372,8 +372,10 @@ public partial class SshClientService : IDisposable
         {
             return JsonSerializer.Deserialize<List<SshConnection>>(File.ReadAllText(ConnectionsPath), JsonDefaults.Options) ?? new();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            System.Diagnostics.Trace.TraceWarning($"[SshClient] Failed to load SSH connections: {ex.Message}");
+            PreserveUnreadableFile(ConnectionsPath);
             return new List<SshConnection>();
         }
     }
@@ -385,9 +387,24 @@ public partial class SshClientService : IDisposable
         {
             return JsonSerializer.Deserialize<List<SshKey>>(File.ReadAllText(KeysPath), JsonDefaults.Options) ?? new();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            System.Diagnostics.Trace.TraceWarning($"[SshClient] Failed to load SSH keys: {ex.Message}");
+            PreserveUnreadableFile(KeysPath);
             return new List<SshKey>();
+        }
+    }
+
+    // Keeps a copy of a file that could not be loaded, so a later save cannot erase its contents.
+    private static void PreserveUnreadableFile(string path)
+    {
+        try
+        {
+            File.Copy(path, $"{path}.unreadable-{DateTime.UtcNow:yyyyMMddHHmmssfff}", overwrite: false);
+        }
+        catch (Exception ex)
+        {
+            System.Diagnostics.Trace.TraceWarning($"[SshClient] Failed to preserve unreadable file '{path}': {ex.Message}");
         }
     }
 

@@ -75,4 +75,16 @@ public sealed class SshClientServiceTests : IDisposable
         Assert.Equal("box", Assert.Single(await NewService().GetConnectionsAsync()).Name);
         Assert.Equal(conn.Id, (await ssh.GetConnectionsAsync())[0].Id);
     }
+
+    [Fact]
+    public async Task Connections_AnUnreadableFileIsKeptAsideBeforeTheNextSave()
+    {
+        File.WriteAllText(SshClientService.ConnectionsPath, "[{\"name\":\"box\",");
+        var ssh = NewService();
+
+        await ssh.CreateConnectionAsync(new SshConnection { Name = "new", Host = "127.0.0.1", Port = 22, Username = "deploy", AuthMethod = SshAuthMethod.Password }, "pw");
+
+        var kept = Assert.Single(Directory.GetFiles(_dir, "ssh-connections.json.unreadable-*"));
+        Assert.Equal("[{\"name\":\"box\",", File.ReadAllText(kept));
+    }
 }
