@@ -67,8 +67,8 @@ public sealed class StorageCommands
         // the wire as data.
         Gate(u.Ok, u.NotPremium, u.Reason);
         var kind = u.StorageKind;
-        bool unlimited = !string.Equals(kind, NoStorageKind, System.StringComparison.OrdinalIgnoreCase);
-        return new { usedBytes = u.UsedBytes, limitBytes = u.LimitBytes, storageKind = kind, isAtStorageQuota = unlimited && !u.LimitBytes.HasValue, isStorageUnlimited = unlimited };
+        bool unlimited = !string.Equals(kind, NoStorageKind, System.StringComparison.OrdinalIgnoreCase) && !u.LimitBytes.HasValue;
+        return new { usedBytes = u.UsedBytes, limitBytes = u.LimitBytes, storageKind = kind, isAtStorageQuota = u.LimitBytes.HasValue && u.UsedBytes >= u.LimitBytes, isStorageUnlimited = unlimited };
     }
 
     // storage.list  { prefix?, type?, from?, to?, sort?, cursor?, pageSize? } → { items: [StorageObject], nextCursor|null }
