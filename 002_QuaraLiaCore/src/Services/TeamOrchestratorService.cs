@@ -2052,6 +2052,7 @@ public class TeamOrchestratorService : IDisposable, QuaraLia.Core.Abstractions.I
             if (t != null) tasks.Add(t);
         }
         TestLastResumeCompletion = tasks.Count == 0 ? Task.CompletedTask : Task.WhenAll(tasks);
+        TryStartWaitingProjects();
     }
 
     public void ResumePausedWorkers() {
