@@ -81,7 +81,9 @@ public class TokenUsageStatsService : IDisposable
                 {
                     // Each flush reads the whole day file, appends and rewrites it, so write cost
                     // grows with the number of records already stored for that day.
-                    var existing = LoadFile(path);
+                    var existing = File.Exists(path)
+                        ? JsonSerializer.Deserialize<List<TokenUsageRecord>>(File.ReadAllText(path), JsonDefaults.ReadOptions) ?? new()
+                        : new List<TokenUsageRecord>();
                     existing.AddRange(group);
 
                     var json = JsonSerializer.Serialize(existing, JsonDefaults.Options);
@@ -233,8 +235,8 @@ public class TokenUsageStatsService : IDisposable
 
     private static List<TokenUsageRecord> LoadFile(string path)
     {
-        // A missing, unreadable or malformed file reads as empty. Flush then overwrites such a
-        // file with only the new records, so its earlier contents are lost.
+        // A missing, unreadable or malformed file reads as empty. Flush reads the day file
+        // itself, so a read failure there keeps the existing file untouched.
         if (!File.Exists(path)) return new();
         try
         {
