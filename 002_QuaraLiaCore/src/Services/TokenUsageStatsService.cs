@@ -110,7 +110,9 @@ public class TokenUsageStatsService : IDisposable
                 var filePath = Path.Combine(StatsDir, group.Key + ".json");
                 try
                 {
-                    var existing = LoadFile(filePath);
+                    var existing = File.Exists(filePath)
+                        ? JsonSerializer.Deserialize<List<TokenUsageRecord>>(File.ReadAllText(filePath), JsonDefaults.ReadOptions) ?? new()
+                        : new List<TokenUsageRecord>();
                     existing.AddRange(group);
                     var json = JsonSerializer.Serialize(existing, JsonDefaults.Options);
 

@@ -46,6 +46,21 @@ public sealed class UsageTests : IDisposable
     }
 
     [Fact]
+    public void AFlushLeavesADayFileItCannotReadAsItWas()
+    {
+        Directory.CreateDirectory(_dir);
+        var dayFile = Path.Combine(_dir, "2026-03-04.json");
+        File.WriteAllText(dayFile, "[{\"inputTokens\":");
+        using (var stats = new TokenUsageStatsService(_dir))
+        {
+            stats.Record(Rec(new DateTime(2026, 3, 4, 10, 0, 0, DateTimeKind.Utc), "m-1", 7));
+            stats.Flush();
+        }
+
+        Assert.Equal("[{\"inputTokens\":", File.ReadAllText(dayFile));
+    }
+
+    [Fact]
     public void ByMachineSortsLargestFirstAndPutsUnattributedLast()
     {
         using var stats = new TokenUsageStatsService(_dir);
