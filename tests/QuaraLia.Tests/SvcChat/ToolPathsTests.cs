@@ -21,6 +21,26 @@ public class ToolPathsTests
     }
 
     [Fact]
+    public async Task GlobTool_ListsNothingAboveTheProjectForAParentPattern()
+    {
+        var dir = Directory.CreateTempSubdirectory("svcchat-glob-").FullName;
+        try
+        {
+            var project = Directory.CreateDirectory(Path.Combine(dir, "project")).FullName;
+            File.WriteAllText(Path.Combine(dir, "outside.txt"), "x");
+            var args = JsonDocument.Parse("""{"pattern":"../*.txt"}""").RootElement;
+
+            var result = await new GlobTool().ExecuteAsync(args, new ToolExecutionContext(project, false), CancellationToken.None);
+
+            Assert.DoesNotContain("outside.txt", result.Content);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public async Task WriteTool_RefusesTheGitFolder()
     {
         var dir = Directory.CreateTempSubdirectory("svcchat-write-").FullName;

@@ -72,7 +72,9 @@ public sealed class GlobTool : ITool
             // fullPaths holds every non-excluded match and serves as the total for the truncation
             // note.
             var fullPaths = result.Files
-                .Select(f => Path.Combine(root, f.Path))
+                .Select(f => Path.GetFullPath(Path.Combine(root, f.Path)))
+                // Keep only matches the path guard allows after '..' segments are resolved.
+                .Where(p => ToolPaths.GuardPath(p, ctx, out _) is null)
                 // Drop excluded entries before the 200-file cap so a broad pattern like **/* doesn't
                 // spend the cap on them and hide the files actually being searched for.
                 .Where(p => !ToolPaths.ContainsExcludedSegment(p, root))

@@ -66,7 +66,8 @@ public sealed class GrepTool : ITool
         {
             var matcher = new Matcher();
             matcher.AddInclude(string.IsNullOrWhiteSpace(glob) ? "**/*" : glob);
-            files = matcher.GetResultsInFullPath(root).Where(p => !ToolPaths.ContainsExcludedSegment(p, root));
+            // A '..' in the glob can lead out of the project, so each match must pass the path guard too.
+            files = matcher.GetResultsInFullPath(root).Where(p => ToolPaths.GuardPath(p, ctx, out _) is null && !ToolPaths.ContainsExcludedSegment(p, root));
         }
         else return ToolExecutionResult.Error("Path does not exist: " + root);
 
