@@ -406,7 +406,7 @@ public sealed class UsageRatioService : IUsageRatioProvider, IDisposable
             _previousFetchTime[email] = now;
 
             if (addedAny)
-                handler = OnRatioUpdated;
+                handler = OnRatioUpdated ?? (() => { });
         }
 
         if (handler != null)

@@ -376,7 +376,7 @@ public sealed class UsageRatioService : IUsageRatioProvider, IDisposable
             _previousFetchTime[email] = now;
 
             if (added)
-                handler = OnRatioUpdated;
+                handler = OnRatioUpdated ?? (() => { });
         }
 
         // Saving and the event run outside the lock, and only when a sample was added.
