@@ -7,17 +7,17 @@ public partial class SshClientService : IDisposable
 {
     private async Task SyncConnectionsAsync(SshSyncState syncState, CancellationToken ct)
     {
-        var server_connections = await PullConnectionsFromServerAsync(ct);
+        var serverConnections = await PullConnectionsFromServerAsync(ct);
         // A failed pull must stop the sync rather than be treated as an empty list. Otherwise the
         // cleanup at the end would see every tracked server id as missing and delete those
         // connections locally.
-        if (server_connections == null)
+        if (serverConnections == null)
         {
             CoreDiagnostics.Log("SSH_SYNC", "ABORT connection sync: pull from server failed");
             throw new HttpRequestException("Failed to pull SSH connections from server");
         }
 
-        CoreDiagnostics.Log("SSH_SYNC", $"Connections from server: {server_connections.Count}");
+        CoreDiagnostics.Log("SSH_SYNC", $"Connections from server: {serverConnections.Count}");
 
         if (ct.IsCancellationRequested)
         {
@@ -33,58 +33,58 @@ public partial class SshClientService : IDisposable
         }
 
         // If two local connections carry the same server id, the later one wins here.
-        var locals_by_server_id = new Dictionary<int, SshConnection>();
+        var localConnByServerId = new Dictionary<int, SshConnection>();
         foreach (var local in locals)
         {
-            if (local.ServerSshConnectionId is { } server_id)
-                locals_by_server_id[server_id] = local;
+            if (local.ServerSshConnectionId is { } serverId)
+                localConnByServerId[serverId] = local;
         }
 
         // DistinctBy keeps the first record per id. Without it, ToDictionary throws on a duplicate
         // server id.
-        var servers_by_id = server_connections
+        var serverConnById = serverConnections
             .DistinctBy(sc => sc.Id)
             .ToDictionary(sc => sc.Id);
 
         // Build lookup of server-side connection IDs tracked in our sync state
-        var sync_state_server_ids = new HashSet<int>();
+        var trackedServerIds = new HashSet<int>();
         // This set reflects the sync state from before this run. Entries added by the push and
         // import loops below are not in it.
-        foreach (var entry in syncState.Entries)
+        foreach (var pair in syncState.Entries)
         {
-            var (_, _entry) = entry;
-            if (_entry.Type == SshSyncEntryType.Connection && _entry.ServerConnectionId is { } sid)
-                sync_state_server_ids.Add(sid);
+            var (_, entry) = pair;
+            if (entry.Type == SshSyncEntryType.Connection && entry.ServerConnectionId is { } sid)
+                trackedServerIds.Add(sid);
         }
 
         // All entries written in this run share this one time, and it is taken before any push or
         // import. Any edit made after it gets a later UpdatedAt and is seen as a local change next
         // run.
-        var saved_at = DateTime.UtcNow;
+        var now = DateTime.UtcNow;
 
         // Push local new connections to the server
-        foreach (var local_conn in locals.Where(c => !c.ServerSshConnectionId.HasValue))
+        foreach (var localConn in locals.Where(c => !c.ServerSshConnectionId.HasValue))
         {
             ct.ThrowIfCancellationRequested();
-            var updates = new SshConnection { Id = local_conn.Id };
-            if (await PushConnectionToServerAsync(updates, ct) is { } pushed_at)
+            var updates = new SshConnection { Id = localConn.Id };
+            if (await PushConnectionToServerAsync(updates, ct) is { } pushedAt)
             {
-                int? pushed_server_id;
+                int? pushedServerId;
                 lock (_lock)
                 {
                     // The snapshot predates the push, so the assigned server id is read from the
                     // live list. If it is absent, no entry is written and the connection is pushed
                     // as new again next run.
-                    pushed_server_id = _connections.FirstOrDefault(c => c.Id == local_conn.Id)?.ServerSshConnectionId;
+                    pushedServerId = _connections.FirstOrDefault(c => c.Id == localConn.Id)?.ServerSshConnectionId;
                 }
 
-                if (pushed_server_id is { } new_server_id)
+                if (pushedServerId is { } newServerId)
                 {
-                    syncState.Entries[local_conn.Id] = new SshSyncEntry
+                    syncState.Entries[localConn.Id] = new SshSyncEntry
                     {
-                        ServerConnectionId = new_server_id,
-                        LastSyncedAt = saved_at,
-                        LastServerUpdatedAt = pushed_at,
+                        ServerConnectionId = newServerId,
+                        LastSyncedAt = now,
+                        LastServerUpdatedAt = pushedAt,
                         Type = SshSyncEntryType.Connection
                     };
                 }
@@ -92,54 +92,54 @@ public partial class SshClientService : IDisposable
         }
 
         // Pull and merge server connections
-        foreach (var server_conn in server_connections)
+        foreach (var serverConn in serverConnections)
         {
             ct.ThrowIfCancellationRequested();
 
             // Server records already linked locally are skipped, and so are records tracked in the
             // sync state. A tracked record with no local copy was deleted locally, and the cleanup
             // pass deletes it from the server instead of importing it again.
-            if (locals_by_server_id.ContainsKey(server_conn.Id) || sync_state_server_ids.Contains(server_conn.Id))
+            if (localConnByServerId.ContainsKey(serverConn.Id) || trackedServerIds.Contains(serverConn.Id))
                 continue;
 
             // Any failure skips only this server record. No entry is written, so it is tried again
             // next sync.
             try
             {
-                ValidateHost(server_conn.Host);
-                ValidateUsername(server_conn.Username);
+                ValidateHost(serverConn.Host);
+                ValidateUsername(serverConn.Username);
                 // An out-of-range port skips the record silently, without raising.
-                if (server_conn.Port < 1 || server_conn.Port > 65535)
+                if (serverConn.Port < 1 || serverConn.Port > 65535)
                     continue;
 
-                string? local_key_id = null;
-                if (server_conn.SshKeyId.HasValue)
+                string? localKeyId = null;
+                if (serverConn.SshKeyId.HasValue)
                 {
                     lock (_lock)
                     {
-                        var local_key = _keys.FirstOrDefault(k => k.ServerSshKeyId == server_conn.SshKeyId);
-                        local_key_id = local_key?.Id;
+                        var localKey = _keys.FirstOrDefault(k => k.ServerSshKeyId == serverConn.SshKeyId);
+                        localKeyId = localKey?.Id;
                     }
 
                     // Warn when a connection references a key that doesn't
                     // exist locally (e.g. the server-side SshKeyId is stale or the key
                     // was deleted). Without this, connections silently lose key auth.
-                    if (local_key_id == null)
+                    if (localKeyId == null)
                     {
-                        OnSyncError?.Invoke($"Connection '{server_conn.Name}' has no matching local SSH key — re-sync keys to fix");
+                        OnSyncError?.Invoke($"Connection '{serverConn.Name}' has no matching local SSH key — re-sync keys to fix");
                     }
                 }
 
-                var auth_method = ParseAuthMethod(server_conn.AuthMethod);
+                var authMethod = ParseAuthMethod(serverConn.AuthMethod);
                 var created = new SshConnection
                 {
-                    Name = SanitizeSyncName(server_conn.Name),
-                    Host = server_conn.Host,
-                    Port = server_conn.Port,
-                    Username = server_conn.Username,
-                    AuthMethod = auth_method,
-                    SshKeyId = local_key_id,
-                    KnownHostFingerprint = server_conn.KnownHostFingerprint
+                    Name = SanitizeSyncName(serverConn.Name),
+                    Host = serverConn.Host,
+                    Port = serverConn.Port,
+                    Username = serverConn.Username,
+                    AuthMethod = authMethod,
+                    SshKeyId = localKeyId,
+                    KnownHostFingerprint = serverConn.KnownHostFingerprint
                 };
 
                 // Password-based connections can't sync passwords — the vault is per-device
@@ -147,31 +147,31 @@ public partial class SshClientService : IDisposable
                 // user opens Edit, which will prompt for a password and clear the flag.
                 // Similarly for Auto connections missing a key — the server says "auto"
                 // but no matching local key was found.
-                if (auth_method == SshAuthMethod.Password || (auth_method == SshAuthMethod.Key && string.IsNullOrWhiteSpace(local_key_id)))
+                if (authMethod == SshAuthMethod.Password || (authMethod == SshAuthMethod.Key && string.IsNullOrWhiteSpace(localKeyId)))
                 {
                     bool preliminary;
                     string json;
                     lock (_lock)
                     {
                         created.Id = Guid.NewGuid().ToString("N");
-                        created.CreatedAt = server_conn.CreatedAt != default ? server_conn.CreatedAt : DateTime.UtcNow;
+                        created.CreatedAt = serverConn.CreatedAt != default ? serverConn.CreatedAt : DateTime.UtcNow;
                         // UpdatedAt falls back to the server CreatedAt, which may itself be
                         // default.
-                        created.UpdatedAt = server_conn.UpdatedAt != default ? server_conn.UpdatedAt : server_conn.CreatedAt;
-                        created.ServerSshConnectionId = server_conn.Id;
-                        created.ServerSshKeyId = server_conn.SshKeyId;
+                        created.UpdatedAt = serverConn.UpdatedAt != default ? serverConn.UpdatedAt : serverConn.CreatedAt;
+                        created.ServerSshConnectionId = serverConn.Id;
+                        created.ServerSshKeyId = serverConn.SshKeyId;
 
                         // Set ownership from cloud auth so Sharing works for server-pulled connections
-                        var cloud_auth = _cloudAuth;
-                        if (cloud_auth is { IsAuthenticated: true })
+                        var cloudAuth = _cloudAuth;
+                        if (cloudAuth is { IsAuthenticated: true })
                         {
                             if (created.OwnerUserId == null)
-                                created.OwnerUserId = cloud_auth.UserId;
+                                created.OwnerUserId = cloudAuth.UserId;
                             if (created.OwnerEmail == null)
-                                created.OwnerEmail = cloud_auth.UserEmail;
+                                created.OwnerEmail = cloudAuth.UserEmail;
                         }
 
-                        preliminary = ApplyPulledConnectionCredentials(created, auth_method, server_conn.Id, local_key_id);
+                        preliminary = ApplyPulledConnectionCredentials(created, authMethod, serverConn.Id, localKeyId);
 
                         // Insert under lock to prevent TOCTTOU with other pullers
                         var cloned = CloneConnection(created, true);
@@ -184,13 +184,13 @@ public partial class SshClientService : IDisposable
 
                     if (preliminary)
                     {
-                        if (auth_method == SshAuthMethod.Password)
+                        if (authMethod == SshAuthMethod.Password)
                         {
-                            OnSyncError?.Invoke($"Connection '{server_conn.Name}' synced without password — please set the password via Edit.");
+                            OnSyncError?.Invoke($"Connection '{serverConn.Name}' synced without password — please set the password via Edit.");
                         }
                         else
                         {
-                            OnSyncError?.Invoke($"Connection '{server_conn.Name}' synced without SSH key — will resolve on next sync, or set key via Edit.");
+                            OnSyncError?.Invoke($"Connection '{serverConn.Name}' synced without SSH key — will resolve on next sync, or set key via Edit.");
                         }
                     }
                 }
@@ -198,37 +198,37 @@ public partial class SshClientService : IDisposable
                 {
                     created = await CreateConnectionAsync(created);
 
-                    string? legacy_id = null;
+                    string? json = null;
                     lock (_lock)
                     {
                         var stored = _connections.FirstOrDefault(c => c.Id == created.Id);
                         if (stored != null)
                         {
-                            stored.ServerSshConnectionId = server_conn.Id;
-                            stored.ServerSshKeyId = server_conn.SshKeyId;
-                            stored.CreatedAt = server_conn.CreatedAt != default ? server_conn.CreatedAt : stored.CreatedAt;
-                            stored.UpdatedAt = server_conn.UpdatedAt != default ? server_conn.UpdatedAt : server_conn.CreatedAt;
+                            stored.ServerSshConnectionId = serverConn.Id;
+                            stored.ServerSshKeyId = serverConn.SshKeyId;
+                            stored.CreatedAt = serverConn.CreatedAt != default ? serverConn.CreatedAt : stored.CreatedAt;
+                            stored.UpdatedAt = serverConn.UpdatedAt != default ? serverConn.UpdatedAt : serverConn.CreatedAt;
                             // A fingerprint already stored locally is kept over the server's.
                             if (stored.KnownHostFingerprint == null)
                             {
-                                stored.KnownHostFingerprint = server_conn.KnownHostFingerprint;
+                                stored.KnownHostFingerprint = serverConn.KnownHostFingerprint;
                             }
-                            SerializeConnections(out legacy_id);
+                            SerializeConnections(out json);
                         }
                     }
-                    if (legacy_id != null) FlushJson(ConnectionsPath, legacy_id);
+                    if (json != null) FlushJson(ConnectionsPath, json);
                 }
 
-                var server_updated_at = server_conn.UpdatedAt != default ? server_conn.UpdatedAt : server_conn.CreatedAt;
+                var serverUpdatedAt = serverConn.UpdatedAt != default ? serverConn.UpdatedAt : serverConn.CreatedAt;
                 // The server names a key that has no local match. LastServerUpdatedAt is then
                 // stored as DateTime.MinValue, so any real server timestamp compares as newer next
                 // run. The reconcile path then retries the key lookup.
-                var sshkeyid = server_conn.SshKeyId != null && local_key_id == null;
+                var keyUnresolved = serverConn.SshKeyId != null && localKeyId == null;
                 syncState.Entries[created.Id] = new SshSyncEntry
                 {
-                    ServerConnectionId = server_conn.Id,
-                    LastSyncedAt = saved_at,
-                    LastServerUpdatedAt = sshkeyid ? DateTime.MinValue : server_updated_at,
+                    ServerConnectionId = serverConn.Id,
+                    LastSyncedAt = now,
+                    LastServerUpdatedAt = keyUnresolved ? DateTime.MinValue : serverUpdatedAt,
                     Type = SshSyncEntryType.Connection
                 };
             }
@@ -239,124 +239,124 @@ public partial class SshClientService : IDisposable
         }
 
         // Reconcile existing connections against server
-        foreach (var pair in locals_by_server_id)
+        foreach (var pair in localConnByServerId)
         {
-            var server_id = pair.Key;
-            var local_conn = pair.Value;
+            var serverId = pair.Key;
+            var localConn = pair.Value;
             ct.ThrowIfCancellationRequested();
 
-            if (!servers_by_id.TryGetValue(server_id, out var server_conn))
+            if (!serverConnById.TryGetValue(serverId, out var serverConn))
                 continue;
 
-            var conn_server_updated_at3 = server_conn.UpdatedAt != default ? server_conn.UpdatedAt : server_conn.CreatedAt;
-            DateTime local_updated_at;
+            var serverUpdatedAt = serverConn.UpdatedAt != default ? serverConn.UpdatedAt : serverConn.CreatedAt;
+            DateTime localUpdatedAt;
             lock (_lock)
             {
                 // The live UpdatedAt is used so that edits made since the snapshot count. The
                 // snapshot value is the fallback if the connection was removed meanwhile.
-                local_updated_at = SafeToUtc(_connections.FirstOrDefault(c => c.Id == local_conn.Id)?.UpdatedAt ?? local_conn.UpdatedAt);
+                localUpdatedAt = SafeToUtc(_connections.FirstOrDefault(c => c.Id == localConn.Id)?.UpdatedAt ?? localConn.UpdatedAt);
             }
             // With no sync entry, both baselines fall to MinValue. For example, local 10:00 and
             // server 09:00 are both "changed", so the pair lands in the conflict branch and the
             // local copy is pushed.
-            var sync_entry = syncState.Entries.GetValueOrDefault(local_conn.Id);
-            var dump_state_entry = SafeToUtc(sync_entry?.LastServerUpdatedAt ?? DateTime.MinValue);
-            var base_advended_at = SafeToUtc(sync_entry?.LastSyncedAt ?? DateTime.MinValue);
+            var lastSynced = syncState.Entries.GetValueOrDefault(localConn.Id);
+            var lastServerKnown = SafeToUtc(lastSynced?.LastServerUpdatedAt ?? DateTime.MinValue);
+            var lastSyncedAt = SafeToUtc(lastSynced?.LastSyncedAt ?? DateTime.MinValue);
 
-            var local_changed = local_updated_at > base_advended_at;
-            var server_changed = conn_server_updated_at3 > dump_state_entry;
+            var localChanged = localUpdatedAt > lastSyncedAt;
+            var serverChanged = serverUpdatedAt > lastServerKnown;
 
             // Neither side changed, so only the baselines are refreshed.
-            if (!local_changed && !server_changed)
+            if (!localChanged && !serverChanged)
             {
-                syncState.Entries[local_conn.Id] = new SshSyncEntry
+                syncState.Entries[localConn.Id] = new SshSyncEntry
                 {
-                    ServerConnectionId = server_id,
-                    LastSyncedAt = saved_at,
-                    LastServerUpdatedAt = conn_server_updated_at3,
+                    ServerConnectionId = serverId,
+                    LastSyncedAt = now,
+                    LastServerUpdatedAt = serverUpdatedAt,
                     Type = SshSyncEntryType.Connection
                 };
                 continue;
             }
 
-            if (local_changed && !server_changed)
+            if (localChanged && !serverChanged)
             {
-                var updates = new SshConnection { Id = local_conn.Id };
+                var updates = new SshConnection { Id = localConn.Id };
                 // If the push fails, the old entry stays, so the local change is pushed again next
                 // run.
-                if (await PushConnectionToServerAsync(updates, ct) is { } pushed_at)
+                if (await PushConnectionToServerAsync(updates, ct) is { } pushedAt)
                 {
-                    syncState.Entries[local_conn.Id] = new SshSyncEntry
+                    syncState.Entries[localConn.Id] = new SshSyncEntry
                     {
-                        ServerConnectionId = server_id,
-                        LastSyncedAt = saved_at,
-                        LastServerUpdatedAt = pushed_at,
+                        ServerConnectionId = serverId,
+                        LastSyncedAt = now,
+                        LastServerUpdatedAt = pushedAt,
                         Type = SshSyncEntryType.Connection
                     };
                 }
             }
-            else if (server_changed && !local_changed)
+            else if (serverChanged && !localChanged)
             {
                 try
                 {
                     // Validate server host and port before applying changes
-                    ValidateHost(server_conn.Host);
-                    ValidateUsername(server_conn.Username);
-                    if (server_conn.Port < 1 || server_conn.Port > 65535)
-                        throw new ArgumentOutOfRangeException(nameof(server_conn.Port));
+                    ValidateHost(serverConn.Host);
+                    ValidateUsername(serverConn.Username);
+                    if (serverConn.Port < 1 || serverConn.Port > 65535)
+                        throw new ArgumentOutOfRangeException(nameof(serverConn.Port));
                 }
                 catch (Exception)
                 {
                     // Invalid server record — keep the local config and mark the server state as seen.
-                    syncState.Entries[local_conn.Id] = new SshSyncEntry
+                    syncState.Entries[localConn.Id] = new SshSyncEntry
                     {
-                        ServerConnectionId = server_id,
-                        LastSyncedAt = saved_at,
-                        LastServerUpdatedAt = conn_server_updated_at3,
+                        ServerConnectionId = serverId,
+                        LastSyncedAt = now,
+                        LastServerUpdatedAt = serverUpdatedAt,
                         Type = SshSyncEntryType.Connection
                     };
                     continue;
                 }
 
-                string? dirty_state = null;
+                string? json = null;
                 bool keyUnresolved = false;
                 lock (_lock)
                 {
-                    var stored = _connections.FirstOrDefault(c => c.Id == local_conn.Id);
+                    var stored = _connections.FirstOrDefault(c => c.Id == localConn.Id);
                     if (stored != null)
                     {
                         // If the host has changed, the old fingerprint is no longer valid
-                        if (!string.Equals(stored.Host, server_conn.Host, StringComparison.OrdinalIgnoreCase)
-                            || stored.Port != server_conn.Port)
+                        if (!string.Equals(stored.Host, serverConn.Host, StringComparison.OrdinalIgnoreCase)
+                            || stored.Port != serverConn.Port)
                         {
                             stored.KnownHostFingerprint = null;
                         }
-                        else if (stored.KnownHostFingerprint == null && server_conn.KnownHostFingerprint != null)
+                        else if (stored.KnownHostFingerprint == null && serverConn.KnownHostFingerprint != null)
                         {
-                            stored.KnownHostFingerprint = server_conn.KnownHostFingerprint;
+                            stored.KnownHostFingerprint = serverConn.KnownHostFingerprint;
                         }
 
-                        stored.Name = SanitizeSyncName(server_conn.Name);
-                        stored.Host = server_conn.Host;
-                        stored.Port = server_conn.Port;
-                        stored.Username = server_conn.Username;
-                        stored.AuthMethod = ParseAuthMethod(server_conn.AuthMethod);
+                        stored.Name = SanitizeSyncName(serverConn.Name);
+                        stored.Host = serverConn.Host;
+                        stored.Port = serverConn.Port;
+                        stored.Username = serverConn.Username;
+                        stored.AuthMethod = ParseAuthMethod(serverConn.AuthMethod);
                         // UpdatedAt takes the sync time rather than the server time, so this
                         // applied change does not count as a local edit next run.
-                        stored.UpdatedAt = saved_at;
+                        stored.UpdatedAt = now;
                         // Switching to Password auth requires manual password setup; flag it.
                         if (stored.AuthMethod == SshAuthMethod.Password && string.IsNullOrEmpty(stored.PasswordSecretName))
                         {
                             stored.NeedsCredentialSetup = true;
                             stored.SyncWarning = "Auth method changed to password — please set the password via Edit.";
                         }
-                        if (server_conn.SshKeyId.HasValue)
+                        if (serverConn.SshKeyId.HasValue)
                         {
-                            stored.ServerSshKeyId = server_conn.SshKeyId;
-                            var local_key = _keys.FirstOrDefault(k => k.ServerSshKeyId == server_conn.SshKeyId);
-                            if (local_key != null)
+                            stored.ServerSshKeyId = serverConn.SshKeyId;
+                            var localKey = _keys.FirstOrDefault(k => k.ServerSshKeyId == serverConn.SshKeyId);
+                            if (localKey != null)
                             {
-                                stored.SshKeyId = local_key.Id;
+                                stored.SshKeyId = localKey.Id;
                                 // Key successfully resolved — clear the "needs setup"
                                 // cloud warning that was set when the key was missing, but
                                 // only for key-based connections (not password).
@@ -378,17 +378,17 @@ public partial class SshClientService : IDisposable
                             stored.ServerSshKeyId = null;
                             stored.SshKeyId = null;
                         }
-                        SerializeConnections(out dirty_state);
+                        SerializeConnections(out json);
                     }
                 }
-                if (dirty_state != null) FlushJson(ConnectionsPath, dirty_state);
+                if (json != null) FlushJson(ConnectionsPath, json);
                 // If the key wasn't found, reset the server timestamp so the
                 // next sync cycle retries (the user might have fixed their keys by then).
-                syncState.Entries[local_conn.Id] = new SshSyncEntry
+                syncState.Entries[localConn.Id] = new SshSyncEntry
                 {
-                    ServerConnectionId = server_id,
-                    LastSyncedAt = saved_at,
-                    LastServerUpdatedAt = keyUnresolved ? DateTime.MinValue : conn_server_updated_at3,
+                    ServerConnectionId = serverId,
+                    LastSyncedAt = now,
+                    LastServerUpdatedAt = keyUnresolved ? DateTime.MinValue : serverUpdatedAt,
                     Type = SshSyncEntryType.Connection
                 };
             }
@@ -396,17 +396,17 @@ public partial class SshClientService : IDisposable
             {
                 // Full server details go only to the diagnostics log; the user message omits them.
                 // If the push fails, the entry is unchanged and the conflict recurs next run.
-                var conflict = $"Sync conflict on connection '{local_conn.Name}' — local changes kept, server changes discarded (server: host={server_conn.Host}, port={server_conn.Port}, user={server_conn.Username}, updated={conn_server_updated_at3:O})";
+                var conflict = $"Sync conflict on connection '{localConn.Name}' — local changes kept, server changes discarded (server: host={serverConn.Host}, port={serverConn.Port}, user={serverConn.Username}, updated={serverUpdatedAt:O})";
                 CoreDiagnostics.Log("SSH_SYNC", $"CONFLICT: {conflict}");
-                OnSyncError?.Invoke($"Sync conflict on connection '{local_conn.Name}' — local changes kept, server changes discarded");
-                var updates = new SshConnection { Id = local_conn.Id };
-                if (await PushConnectionToServerAsync(updates, ct) is { } push_win)
+                OnSyncError?.Invoke($"Sync conflict on connection '{localConn.Name}' — local changes kept, server changes discarded");
+                var updates = new SshConnection { Id = localConn.Id };
+                if (await PushConnectionToServerAsync(updates, ct) is { } pushUpdatedAt)
                 {
-                    syncState.Entries[local_conn.Id] = new SshSyncEntry
+                    syncState.Entries[localConn.Id] = new SshSyncEntry
                     {
-                        ServerConnectionId = server_id,
-                        LastSyncedAt = saved_at,
-                        LastServerUpdatedAt = push_win,
+                        ServerConnectionId = serverId,
+                        LastSyncedAt = now,
+                        LastServerUpdatedAt = pushUpdatedAt,
                         Type = SshSyncEntryType.Connection
                     };
                 }
@@ -414,32 +414,32 @@ public partial class SshClientService : IDisposable
         }
 
         // Cleanup stale tracked connections
-        foreach (var (local_id, tracked) in syncState.Entries.Where(e => e.Value.Type == SshSyncEntryType.Connection).ToList())
+        foreach (var (localId, tracked) in syncState.Entries.Where(e => e.Value.Type == SshSyncEntryType.Connection).ToList())
         {
             ct.ThrowIfCancellationRequested();
             // Entries without a server id have nothing to reconcile here.
-            if (tracked.ServerConnectionId is not { } tracked_server_id)
+            if (tracked.ServerConnectionId is not { } trackedServerId)
                 continue;
 
             bool localEntryExists;
             lock (_lock)
             {
-                localEntryExists = _connections.Any(c => c.Id == local_id);
+                localEntryExists = _connections.Any(c => c.Id == localId);
             }
             if (localEntryExists)
                 continue;
 
             // The connection is gone on both sides, so only the tracking entry is dropped.
-            if (!servers_by_id.ContainsKey(tracked_server_id))
+            if (!serverConnById.ContainsKey(trackedServerId))
             {
-                syncState.Entries.Remove(local_id);
+                syncState.Entries.Remove(localId);
                 continue;
             }
 
             // Here the local copy is gone but the server still has the record. The entry is kept
             // if the delete fails, so the delete is retried next run.
-            if (await DeleteConnectionFromServerAsync(tracked_server_id, ct))
-                syncState.Entries.Remove(local_id);
+            if (await DeleteConnectionFromServerAsync(trackedServerId, ct))
+                syncState.Entries.Remove(localId);
         }
 
         // Cleanup stale local connection entries
@@ -450,7 +450,7 @@ public partial class SshClientService : IDisposable
             // this pull, and that id was tracked in the sync state before this run. A link that
             // was never tracked is left alone, because it cannot be told apart from one not yet
             // synced.
-            if (lc.ServerSshConnectionId is not { } srvId || servers_by_id.ContainsKey(srvId) || !sync_state_server_ids.Contains(srvId))
+            if (lc.ServerSshConnectionId is not { } srvId || serverConnById.ContainsKey(srvId) || !trackedServerIds.Contains(srvId))
                 continue;
 
             // Local connection exists but WAS in sync state → server deleted it

@@ -69,7 +69,7 @@ public partial class SshClientService : IDisposable
             ct.ThrowIfCancellationRequested();
             var push = new SshKey { Id = localKey.Id };
             var payload = await PushKeyToServerAsync(push, ct);
-            if (payload is { } serverKeyIdPushResult)
+            if (payload is { } pushedAt)
             {
                 int? serverKeyIdOrNull;
                 // The snapshot clone still has a null ServerSshKeyId, so the link is read from the
@@ -77,12 +77,12 @@ public partial class SshClientService : IDisposable
                 // next tick.
                 lock (_lock)
                     serverKeyIdOrNull = _keys.FirstOrDefault(k => k.Id == localKey.Id)?.ServerSshKeyId;
-                if (serverKeyIdOrNull is { } serverKeyId2)
+                if (serverKeyIdOrNull is { } serverKeyId)
                     syncState.Entries[localKey.Id] = new SshSyncEntry
                     {
-                        ServerKeyId = serverKeyId2,
+                        ServerKeyId = serverKeyId,
                         LastSyncedAt = now,
-                        LastServerUpdatedAt = serverKeyIdPushResult,
+                        LastServerUpdatedAt = pushedAt,
                         Type = SshSyncEntryType.Key,
                     };
             }
@@ -217,7 +217,7 @@ public partial class SshClientService : IDisposable
                                 TaskContinuationOptions.OnlyOnFaulted);
                 }
 
-                string? replaceSavedKeysJson2 = null;
+                string? replaceSavedKeysJson = null;
                 string? privateSecretName = null;
                 string? passphraseSecretKeyText = null;
                 string? stalePassphraseSecretName = null;
@@ -257,7 +257,7 @@ public partial class SshClientService : IDisposable
                             myKey.PassphraseSecretName = null;
                         }
 
-                        SerializeKeys(out replaceSavedKeysJson2);
+                        SerializeKeys(out replaceSavedKeysJson);
                     }
                 }
 
@@ -302,8 +302,8 @@ public partial class SshClientService : IDisposable
                         _vault.Remove(oldPassphraseSecret.Id);
                 }
 
-                if (replaceSavedKeysJson2 != null)
-                    FlushJson(KeysPath, replaceSavedKeysJson2);
+                if (replaceSavedKeysJson != null)
+                    FlushJson(KeysPath, replaceSavedKeysJson);
 
                 // LastServerUpdatedAt moves forward only if a private key secret exists in the
                 // vault. Otherwise the previous value is kept so the server stays dirty and the

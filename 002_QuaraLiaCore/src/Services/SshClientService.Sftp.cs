@@ -479,7 +479,7 @@ public partial class SshClientService : IDisposable
                     var attrs = client.GetAttributes(path);
                     if (attrs.IsDirectory)
                     {
-                        // BUG-07: report directory removal failures (e.g. non-empty
+                        // Report directory removal failures (e.g. non-empty
                         // directories) with a clearer message.
                         try
                         {

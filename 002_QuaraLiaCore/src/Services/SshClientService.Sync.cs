@@ -197,7 +197,7 @@ public partial class SshClientService : IDisposable
             // Phase 1: Keys (must sync first — connections reference key IDs)
             await SyncKeysAsync(syncState, ct);
 
-            // GAP-C1: Critical — if sync state save fails after key sync, we MUST NOT
+            // Critical — if sync state save fails after key sync, we MUST NOT
             // proceed to connection sync. Otherwise keys exist locally but have no
             // ServerSshKeyId mapping, causing connections to fall back to "delete+recreate"
             // on next sync → duplicate keys on the server.
@@ -222,7 +222,7 @@ public partial class SshClientService : IDisposable
             }
             finally
             {
-                // GAP-C1: Save state after phase 2 regardless of failure, so partial progress
+                // Save state after phase 2 regardless of failure, so partial progress
                 // (e.g., 1 of 3 connections synced) isn't lost on next run.
                 // Loss of this save means next startup tries to re-sync those same connections.
                 try
@@ -246,7 +246,7 @@ public partial class SshClientService : IDisposable
         }
         finally
         {
-            // GAP-H5: ObjectDisposedException possible if Dispose called while sync in progress
+            // ObjectDisposedException possible if Dispose called while sync in progress
             try { _syncSemaphore.Release(); } catch (ObjectDisposedException) { /* disposed */ }
         }
     }
@@ -264,7 +264,7 @@ public partial class SshClientService : IDisposable
         try { _disposeCts.Cancel(); } catch { }
         try { _disposeCts.Dispose(); } catch { }
         try { _syncSemaphore.Dispose(); } catch (ObjectDisposedException) { }
-        // GAP-H1: Dispose TOFU-related semaphores to avoid resource leak
+        // Dispose TOFU-related semaphores to avoid resource leak
         foreach (var key in _tofuLocks.Keys.ToList())
         {
             if (_tofuLocks.TryRemove(key, out var sem))

@@ -155,12 +155,12 @@ public partial class SshClientService : IDisposable
                 // The file is written outside the lock, so disk I/O does not hold up other users
                 // of _keys.
                 if (json != null) FlushJson(KeysPath, json);
-                var keyUpdatedAt2 = serverKey.UpdatedAt != default ? serverKey.UpdatedAt : serverKey.CreatedAt;
+                var serverUpdatedAt = serverKey.UpdatedAt != default ? serverKey.UpdatedAt : serverKey.CreatedAt;
                 syncState.Entries[created.Id] = new SshSyncEntry
                 {
                     ServerKeyId = serverKey.Id,
                     LastSyncedAt = now,
-                    LastServerUpdatedAt = keyUpdatedAt2,
+                    LastServerUpdatedAt = serverUpdatedAt,
                     Type = SshSyncEntryType.Key
                 };
             }
@@ -214,14 +214,14 @@ public partial class SshClientService : IDisposable
             if (localChanged && !serverChanged)
             {
                 var pushId = new SshKey { Id = localKey.Id };
-                var serverUpdatedAt2 = await PushKeyToServerAsync(pushId, ct);
-                if (serverUpdatedAt2 != null)
+                var pushUpdatedAt = await PushKeyToServerAsync(pushId, ct);
+                if (pushUpdatedAt != null)
                 {
                     syncState.Entries[localKey.Id] = new SshSyncEntry
                     {
                         ServerKeyId = serverId,
                         LastSyncedAt = now,
-                        LastServerUpdatedAt = serverUpdatedAt2.Value,
+                        LastServerUpdatedAt = pushUpdatedAt.Value,
                         Type = SshSyncEntryType.Key
                     };
                 }
