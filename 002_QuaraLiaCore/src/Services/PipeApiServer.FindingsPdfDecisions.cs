@@ -14,7 +14,7 @@ namespace QuaraLia.Core.Services;
 
 public sealed partial class PipeApiServer : IDisposable
 {
-    // ────────────────────────── findings.* (N-REQ-75/82) ──────────────────────────
+    // ────────────────────────── findings.* ──────────────────────────
 
     /// <summary>Pipe method findings.list. Params: projectPath (optional — all tracked projects when absent), kind (optional —
     /// "buildWarning" or a leak signal kind; all kinds when absent), includeIgnored (optional — by default build-warning codes
@@ -63,7 +63,7 @@ public sealed partial class PipeApiServer : IDisposable
             }
         }
 
-        // Transient watchdog findings — no archive entry holds these (N-REQ-68).
+        // Transient watchdog findings — no archive entry holds these.
         foreach (var f in _leakWatchdog?.CurrentFindings ?? Array.Empty<ResourceLeakFinding>())
         {
             if (f.Signal == ResourceLeakSignal.BuildWarning)
@@ -161,7 +161,7 @@ public sealed partial class PipeApiServer : IDisposable
 
     /// <summary>Pipe method findings.mark. Required params: id (from findings.list), and hidden (or accepted — hidden wins
     /// when both are given). Optional: projectPath. Only persisted rows (build-warning archive entries) are mutable;
-    /// transient leak findings have no persistence (N-REQ-68), so marking them errors.</summary>
+    /// transient leak findings have no persistence, so marking them errors.</summary>
     internal Task<object?> HandleFindingsMark(JsonElement p)
     {
         var store = _buildWarningStorage ?? throw new InvalidOperationException("BuildWarningStorageService not configured");
@@ -176,7 +176,7 @@ public sealed partial class PipeApiServer : IDisposable
         var entry = projectPath == null ? null : store.Load(projectPath).FirstOrDefault(f => string.Equals(f.DedupKey, key, StringComparison.Ordinal));
         if (entry == null)
         {
-            // Transient watchdog findings carry no archive entry and therefore cannot be marked (N-REQ-68) — surface a clear
+            // Transient watchdog findings carry no archive entry and therefore cannot be marked — surface a clear
             // error rather than pretending the mark applied. A row never seen in the archive and absent from the watchdog list
             // errors the same way (unknown id), just with a more specific reason for the known-transient case.
             var watchdog = _leakWatchdog;  // volatile read once
@@ -211,7 +211,7 @@ public sealed partial class PipeApiServer : IDisposable
         });
     }
 
-    // Watchdog-only key for a leak finding (N-REQ-82), fields joined with U+0001. Never persisted, so its exact shape only
+    // Watchdog-only key for a leak finding, fields joined with U+0001. Never persisted, so its exact shape only
     // needs to round-trip through EncodeFindingId/DecodeFindingId within one process's lifetime.
     private static string LeakFindingKey(ResourceLeakFinding f)
         => string.Join('\u0001',
@@ -278,7 +278,7 @@ public sealed partial class PipeApiServer : IDisposable
     private static bool PathsEqual(string a, string b)
         => string.Equals((a ?? "").TrimEnd('/', '\\'), (b ?? "").TrimEnd('/', '\\'), StringComparison.OrdinalIgnoreCase);
 
-    // ────────────────────────── pdf.* (FEATURE_pdf-sidecar) ──────────────────────────
+    // ────────────────────────── pdf.* ──────────────────────────
 
     /// <summary>pipe-API <c>pdf.info</c>: extract-on-demand (if not already cached/mid-extraction) and return the sidecar's
     /// page count, text-layer presence, graphics pages, and the sidecar/outline file paths.</summary>
@@ -476,7 +476,7 @@ public sealed partial class PipeApiServer : IDisposable
             changedFilesCount = r.ChangedFilesCount,
             issues = r.Issues,
             isRead = r.IsRead,
-            // Derived for old reports with no persisted Outcome (FEATURE_team-feedback-handles-empty-runs N-REQ-10).
+            // Derived for old reports with no persisted Outcome.
             outcome = Services.TeamFeedbackService.EffectiveOutcome(r).ToString(),
         }).ToArray());
     }
@@ -627,7 +627,7 @@ public sealed partial class PipeApiServer : IDisposable
     }
 
     /// <summary>Pipe method decision.list: full decision.log dump for a project (or all tracked projects when no projectPath).
-    /// Params: projectPath, includeArchived (optional). N-REQ-54, N-REQ-73.</summary>
+    /// Params: projectPath, includeArchived (optional).</summary>
     internal Task<object?> HandleDecisionList(JsonElement p)
     {
         var projectPath = GetString(p, "projectPath");
@@ -657,7 +657,7 @@ public sealed partial class PipeApiServer : IDisposable
         });
     }
 
-    /// <summary>Pipe method providers.list (N-REQ-37) — the registry backing the /provider client command</summary>
+    /// <summary>Pipe method providers.list — the registry backing the /provider client command</summary>
     internal Task<object?> HandleProvidersList(JsonElement p)
     {
         var svc = _providerRegistry ?? throw new InvalidOperationException("OpenAiProviderRegistry not configured");

@@ -133,7 +133,7 @@ namespace QuaraLia.Core.Services
             return new { featureId, found };
         }
 
-        // ---- v2.1.396 ProjectRuntimeState operator-control commands (MT-TEAM-ADV-001) ----
+        // ---- ProjectRuntimeState operator-control commands ----
         // Per-project hard/soft pause, resume and stop, plus a per-project status probe. Thin
         // adapters over the TeamOrchestratorService primitives; mode is the wire default hard.
 
@@ -216,7 +216,7 @@ namespace QuaraLia.Core.Services
             if (orchestrators.Count == 0)
                 throw new InvalidOperationException("Orchestrator not available");
             // Top-level state/sessionId/isSoftPause* stay pinned to orchestrators[0]
-            // for MT-TEAM Phase 1 byte compatibility. When N>1
+            // for byte compatibility with the single-orchestrator reply. When N>1
             // independent orchestrators are live in this desktop process, fold every
             // host snapshot into activeSessions[], keyed by projectPath. Per
             // path keep the snapshot that has isSessionRunning=true.
@@ -271,7 +271,7 @@ namespace QuaraLia.Core.Services
         /// </summary>
         internal static object? OrchestratorListWorkersCore(IReadOnlyList<TeamOrchestratorService> orchestrators)
         {
-            // v2.0 dev-MT: an operator-facing snapshot of EVERY live orchestrator worker (SP5), so a
+            // An operator-facing snapshot of EVERY live orchestrator worker, so a
             // single-slot cap no longer hides the 2nd/3rd parallel sessions. Host-global (the shared
             // worker cap spans all projects).
             var workerRows = new List<object>();
@@ -328,7 +328,7 @@ namespace QuaraLia.Core.Services
             };
         }
 
-        /// <summary>v2.1.397 #4: the most recent operator control action on this orchestrator,
+        /// <summary>The most recent operator control action on this orchestrator,
         /// serialized for the command responses — verb + source + utc round-trip timestamp + the
         /// project it targeted. Null when no control action was handled since the orchestrator was
         /// constructed.</summary>
@@ -357,13 +357,13 @@ namespace QuaraLia.Core.Services
 
         private Task<object?> HandleOrchestratorResume(JsonElement p) => InvokeOrchestratorResolved(p, orch => OrchestratorResumeCore(orch, "pipe:HandleOrchestratorResume"));
 
-        // ---- v2.1.396 ProjectRuntimeState operator-control handlers (MT-TEAM-ADV-001) ----
+        // ---- ProjectRuntimeState operator-control handlers ----
         // Bind through InvokeSharedDispatcher: unlike the orchestrator_start/stop/soft_pause/
         // hard_pause/resume/status family (which resolve STRICTLY via InvokeOrchestratorResolved), a call
         // whose projectPath matches no configured orchestrator is still delivered when only one is
         // registered, and with several goes to the one that knows the project —
         // so pausing/resuming/stopping a project that is still queued waiting for a worker slot is
-        // delivered, instead of being rejected as "No orchestrator for projectPath" (KI-44).
+        // delivered, instead of being rejected as "No orchestrator for projectPath".
         private async Task<object?> InvokeSharedDispatcher(string? projectPath, Func<TeamOrchestratorService, object?> action)
         {
             var dispatcher = _uiDispatcher;
@@ -446,7 +446,7 @@ namespace QuaraLia.Core.Services
             var projectPath = GetString(p, "projectPath");
             if (string.IsNullOrWhiteSpace(projectPath))
                 throw new ArgumentException("projectPath is required");
-            // SP13 (v2.1.396 code review): on a host with several registered orchestrators a path
+            // On a host with several registered orchestrators a path
             // that matches NONE is a likely caller bug and is rejected, except in the
             // single-orchestrator case (keeps the classic fallback on the usual one-registry setups).
             return InvokeSharedDispatcher(projectPath, orch => OrchestratorStopProjectCore(orch, projectPath, "pipe:HandleOrchestratorStopProject"));
@@ -460,7 +460,7 @@ namespace QuaraLia.Core.Services
             return InvokeSharedDispatcher(projectPath, orch => OrchestratorProjectStatusCore(orch, projectPath));
         }
 
-        internal async Task<object?> HandleOrchestratorGetActiveSession(JsonElement a)
+        internal async Task<object?> HandleOrchestratorGetActiveSession(JsonElement p)
         {
             var dispatcher = _uiDispatcher;
             if (dispatcher == null || !dispatcher.IsAvailable)
@@ -483,7 +483,7 @@ namespace QuaraLia.Core.Services
             return await InvokeOrchestratorResolved(p, orch => OrchestratorHardResetStuckCore(orch, featureId));
         }
 
-        internal async Task<object?> HandleOrchestratorListWorkers(JsonElement a)
+        internal async Task<object?> HandleOrchestratorListWorkers(JsonElement p)
         {
             var dispatcher = _uiDispatcher;
             if (dispatcher == null || !dispatcher.IsAvailable)
@@ -614,7 +614,7 @@ namespace QuaraLia.Core.Services
             });
         }
 
-        private async Task<object?> HandleSubChatList(JsonElement a)
+        private async Task<object?> HandleSubChatList(JsonElement p)
         {
             var dispatcher = _uiDispatcher;
             if (dispatcher == null || !dispatcher.IsAvailable)
@@ -643,7 +643,7 @@ namespace QuaraLia.Core.Services
             });
         }
 
-        internal async Task<object?> HandleEscalationList(JsonElement a)
+        internal async Task<object?> HandleEscalationList(JsonElement p)
         {
             var dispatcher = _uiDispatcher;
             if (dispatcher == null || !dispatcher.IsAvailable)

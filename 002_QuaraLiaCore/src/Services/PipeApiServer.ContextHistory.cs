@@ -519,8 +519,8 @@ public sealed partial class PipeApiServer : IDisposable
             // Forward paging starts from the oldest message, and an offset past the end yields an
             // empty page.
             var lo = Math.Min(offset, filtered2.Count);
-            var hi2 = Math.Min(lo + count, filtered2.Count);
-            pageSlice = hi2 > lo ? filtered2.GetRange(lo, hi2 - lo) : new();
+            var hi = Math.Min(lo + count, filtered2.Count);
+            pageSlice = hi > lo ? filtered2.GetRange(lo, hi - lo) : new();
         }
 
         var slice = pageSlice.Select(x => new
@@ -697,7 +697,7 @@ public sealed partial class PipeApiServer : IDisposable
         if (contextChars > 2000) contextChars = 2000;
 
         // Search only the tail window (last 200 messages), loaded from disk on the thread pool.
-        var (messages, total2) = await Task.Run(() => chatHistory.LoadTailWithTotal(chatId, 200));
+        var (messages, totalOnDisk) = await Task.Run(() => chatHistory.LoadTailWithTotal(chatId, 200));
         // An empty tail can mean a missing file or a chat with no messages. Exists is consulted
         // only in that case, so an existing empty chat returns zero matches instead of an error.
         if (messages.Count == 0 && !chatHistory.Exists(chatId))
@@ -756,10 +756,10 @@ public sealed partial class PipeApiServer : IDisposable
             if (hi < text.Length) section = section + "...";
 
             // The tail position is converted to an absolute chat index the same way as in
-            // history.read, as total2 - searchCount + i.
+            // history.read, as totalOnDisk - searchCount + i.
             matches.Add(new
             {
-                index = (int)(total2 - searchCount + i), // absolute chat index
+                index = (int)(totalOnDisk - searchCount + i), // absolute chat index
                 role = msg.Role.ToString().ToLowerInvariant(),
                 matchOffset = firstAt,
                 text = section,
@@ -774,8 +774,8 @@ public sealed partial class PipeApiServer : IDisposable
             query,
             matchCount = matches.Count,
             searchedMessages = searchCount,
-            totalOnDisk = (int)total2,
-            tailFallback = searchCount < total2,
+            totalOnDisk = (int)totalOnDisk,
+            tailFallback = searchCount < totalOnDisk,
             results = matches,
         };
     }

@@ -43,8 +43,8 @@ public sealed partial class PipeApiServer : IDisposable
         var minSimilarity = 0.0f;
         // A missing or non-numeric minSimilarity keeps the 0 default, which admits every result.
         // Out-of-range values are clamped to 0..1.
-        if (p.TryGetProperty("minSimilarity", out var msp) && msp.TryGetSingle(out var msv))
-            minSimilarity = Math.Clamp(msv, 0f, 1f);
+        if (p.TryGetProperty("minSimilarity", out var minSimilarityProp) && minSimilarityProp.TryGetSingle(out var minSimilarityValue))
+            minSimilarity = Math.Clamp(minSimilarityValue, 0f, 1f);
 
         // ── Fetch vector memory + working directory ───────────────────────────
         IVectorMemory vm;

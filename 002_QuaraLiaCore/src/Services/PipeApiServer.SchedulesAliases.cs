@@ -45,7 +45,7 @@ public sealed partial class PipeApiServer : IDisposable {
 
     // ── ssh.* handler ────────────────────────────────────────────────────────
 
-    private async Task<object?> HandleSshList(JsonElement a) {
+    private async Task<object?> HandleSshList(JsonElement p) {
         var settings = _settings;
         if (settings == null) {
             return new {

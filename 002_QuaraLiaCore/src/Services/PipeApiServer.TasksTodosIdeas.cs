@@ -105,9 +105,9 @@ public sealed partial class PipeApiServer : IDisposable
                 }
 
                 // Runs after checkChecklist, so a name sent in both lists ends up unchecked.
-                if (p.TryGetProperty("uncheckChecklist", out var ucProp2) && ucProp2.ValueKind == JsonValueKind.Array)
+                if (p.TryGetProperty("uncheckChecklist", out var uncheckProp) && uncheckProp.ValueKind == JsonValueKind.Array)
                 {
-                    var items = ucProp2.EnumerateArray()
+                    var items = uncheckProp.EnumerateArray()
                         .Where(e => e.ValueKind == JsonValueKind.String)
                         .Select(e => e.GetString()!)
                         .ToHashSet(StringComparer.OrdinalIgnoreCase);

@@ -77,7 +77,7 @@ public sealed partial class PipeApiServer : IDisposable
 
     /// <summary>
     /// Snapshot of all live per-window orchestrators, so transport threads (pipe handlers, bot pollers)
-    /// can enumerate them while register/unregister mutates the registry on UI threads or elsewhere (Md finding #2).
+    /// can enumerate them while register/unregister mutates the registry on UI threads or elsewhere.
     /// Takes the SAME _orchestratorsLock the registry CRUD uses and copies into a fresh list.
     /// </summary>
     private List<TeamOrchestratorService> SnapshotOrchestrators()
@@ -284,7 +284,7 @@ public sealed partial class PipeApiServer : IDisposable
     /// <summary>Wires the software Secretary's action service; null until MainWindow constructs and passes it, HandleSecretary* returns "not available" then.</summary>
     public void SetSecretary(SecretaryService s) => _secretary = s;
 
-    /// <summary>Wires the Secretary's writable standing-instruction store (Phase 2) — same role as _standingInstructions for the RO store. Falls back to _secretary.StandingInstructions for existing callers that only call SetSecretary.</summary>
+    /// <summary>Wires the Secretary's writable standing-instruction store — same role as _standingInstructions for the RO store. Falls back to _secretary.StandingInstructions for existing callers that only call SetSecretary.</summary>
     public void SetStandingInstructionStore(SecretaryStandingInstructionStore s) => _standingInstructions = s;
 
     /// <summary>Wires the mesh handshake's 8-digit pairing-code minter (Mesh group 12) only when the mesh client is up (null otherwise) — the desktop's start passes its MachineEnrollmentService.MintForAnotherMachineAsync. Null-safe: HandleMachinePairingCode reports that pairing is not available, matching the other opt-in services' NotConfigured paths.</summary>

@@ -260,7 +260,7 @@ public sealed partial class PipeApiServer : IDisposable
     /// team.getNeedingInput — the "what needs me?" one-shot: the tasks waiting on the operator,
     /// as reported by <see cref="BacklogService.GetFeaturesNeedingUserInput"/>. Pure read: no UI changes.
     /// </summary>
-    private async Task<object> HandleTeamGetNeedingInput(JsonElement a)
+    private async Task<object> HandleTeamGetNeedingInput(JsonElement p)
     {
         var backlog = _backlog ?? throw new InvalidOperationException("BacklogService not available");
         var uiDispatcher = _uiDispatcher;

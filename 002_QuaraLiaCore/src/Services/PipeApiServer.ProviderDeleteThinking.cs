@@ -20,10 +20,9 @@ public sealed partial class PipeApiServer : IDisposable {
         // harmless.
         if (registry.GetById(id) is null) return new { deleted = false };
 
-        var cogIts = _cognitRegistry;
         // The Cognit ids are collected before RemoveByProvider drops them. Otherwise the response
         // could not list them. With no Cognit registry the list is empty.
-        var chatsWithId = cogIts?.GetAll()
+        var removedCognitIds = _cognitRegistry?.GetAll()
             .Where(c => c.ProviderId == id)
             .Select(c => c.Id)
             .ToList() ?? [];
@@ -31,7 +30,7 @@ public sealed partial class PipeApiServer : IDisposable {
         // Capture the Cognit role assignments that referenced this provider
         // BEFORE the registry is mutated, so the caller knows which roles
         // were cleared.
-        var usedRoles = chatsWithId.SelectMany(cid => _cognitRegistry!.GetRolesForCognit(cid)).Distinct().ToList();
+        var clearedRoles = removedCognitIds.SelectMany(cid => _cognitRegistry!.GetRolesForCognit(cid)).Distinct().ToList();
 
         // Both removals run in one dispatcher callback, after the ids and roles have been
         // captured.
@@ -39,7 +38,7 @@ public sealed partial class PipeApiServer : IDisposable {
             registry.Remove(id);
             _cognitRegistry?.RemoveByProvider(id);
         });
-        return new { deleted = true, removedCognitIds = chatsWithId, clearedRoles = usedRoles };
+        return new { deleted = true, removedCognitIds, clearedRoles };
     }
 
     /// <summary>
