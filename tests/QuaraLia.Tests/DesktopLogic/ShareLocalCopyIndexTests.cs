@@ -4,12 +4,12 @@ using Xunit;
 namespace QuaraLia.Tests.DesktopLogic;
 
 /// <summary>The index lives under the process-wide state root, so these tests run one at a time.</summary>
-[CollectionDefinition("DesktopLogicEStateRoot", DisableParallelization = true)]
-public sealed class DesktopLogicEStateRootCollection { }
+[CollectionDefinition("DesktopLogicStateRoot", DisableParallelization = true)]
+public sealed class DesktopLogicStateRootCollection { }
 
 // Nothing in the desktop calls ShareLocalCopyIndex yet: opening a shared chat is to Resolve its
 // grant's local copy and Record the copy it makes.
-[Collection("DesktopLogicEStateRoot")]
+[Collection("DesktopLogicStateRoot")]
 public sealed class ShareLocalCopyIndexTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "ql-share-" + Guid.NewGuid().ToString("N"));
