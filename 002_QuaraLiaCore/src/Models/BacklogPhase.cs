@@ -161,8 +161,7 @@ public class BacklogPhase
         var hash = SHA256.HashData(bytes);
         // Convert.ToHexString emits uppercase, hence the lowercasing. Eight hex characters are the
         // first 4 bytes of the digest, and the same inputs always give the same id.
-        var hex = Convert.ToHexString(hash)[..8].ToLowerInvariant();
-        return hex;
+        return Convert.ToHexString(hash)[..8].ToLowerInvariant();
     }
 
     /// <summary>

@@ -104,8 +104,7 @@ public static class AnomalyReportCommand
         var start = startedUtc ?? DateTime.UtcNow;
 
         var store = ResolveStore();
-        var isNewWindow = store.MergeRun(runId, start, absolute, previous, source);
-        return isNewWindow;
+        return store.MergeRun(runId, start, absolute, previous, source);
     }
 
     /// <summary>

@@ -65,9 +65,9 @@ public sealed class ExpertiseDigestService
             // Counting bytes rather than chars matters here: 100,000 characters that are 3 bytes
             // each come to 300,000 bytes, which is over the per-document cap.
             int bytes = Encoding.UTF8.GetByteCount(doc.Text ?? "");
-            if (bytes > 262144)
+            if (bytes > MaxDocumentTextBytes)
             {
-                throw new InvalidOperationException($"Cannot save expertise digest for chat '{normalized}': document '{doc.FileName}' text is {bytes} bytes, " + $"which exceeds the per-document cap of {262144} bytes.");
+                throw new InvalidOperationException($"Cannot save expertise digest for chat '{normalized}': document '{doc.FileName}' text is {bytes} bytes, " + $"which exceeds the per-document cap of {MaxDocumentTextBytes} bytes.");
             }
 
             total += bytes;
@@ -75,13 +75,13 @@ public sealed class ExpertiseDigestService
 
         // All validation runs before anything is touched. A rejected digest leaves both the file
         // and the caller's object unchanged.
-        if (total > 2097152)
+        if (total > MaxTotalDocumentTextBytes)
         {
-            throw new InvalidOperationException($"Cannot save expertise digest for chat '{normalized}': total document text is {total} bytes, which exceeds " + $"the envelope cap of {2097152} bytes.");
+            throw new InvalidOperationException($"Cannot save expertise digest for chat '{normalized}': total document text is {total} bytes, which exceeds " + $"the envelope cap of {MaxTotalDocumentTextBytes} bytes.");
         }
 
         // Stamped onto the caller's instance, so the caller sees the saved Version and UpdatedUtc.
-        digest.Version = 1;
+        digest.Version = CurrentVersion;
         digest.UpdatedUtc = DateTime.UtcNow;
         lock (_lock)
         {
@@ -130,9 +130,9 @@ public sealed class ExpertiseDigestService
                 throw new InvalidDataException("Expertise digest file '" + path + "' deserialized to null (corrupt or empty).");
             }
 
-            if (result.Version != 1)
+            if (result.Version != CurrentVersion)
             {
-                throw new NotSupportedException($"Cannot load expertise digest '{path}': version {result.Version}; this build supports version {1} only.");
+                throw new NotSupportedException($"Cannot load expertise digest '{path}': version {result.Version}; this build supports version {CurrentVersion} only.");
             }
 
             return result;

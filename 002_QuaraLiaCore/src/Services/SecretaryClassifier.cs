@@ -400,9 +400,9 @@ public sealed class SecretaryClassifier
             var debtText = StripStalenessFences((item.Proposal.DebtText ?? "").Trim());
             // Each debt text is clipped to 3000 chars before the budget check, so one proposal's
             // debt adds at most 3000 to the total.
-            if (debtText.Length > 3000)
+            if (debtText.Length > MaxStalenessDebtChars)
             {
-                debtText = ClipChars(debtText, 3000);
+                debtText = ClipChars(debtText, MaxStalenessDebtChars);
                 truncated = true;
             }
             // The budget counts only debt and candidate texts, not headers. The check is skipped
@@ -441,9 +441,9 @@ public sealed class SecretaryClassifier
                 if (c >= MaxStalenessCandidatesPerProposal) { truncated = true; break; }
 
                 var candText = StripStalenessFences((cand.RawIdea ?? "").Trim());
-                if (candText.Length > 3000)
+                if (candText.Length > MaxStalenessCandidateChars)
                 {
-                    candText = ClipChars(candText, 3000);
+                    candText = ClipChars(candText, MaxStalenessCandidateChars);
                     truncated = true;
                 }
                 // The first candidate of a kept proposal is added even past the budget. In the

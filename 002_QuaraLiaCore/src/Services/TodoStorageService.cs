@@ -78,8 +78,7 @@ public class TodoStorageService
             {
                 var json = File.ReadAllText(path);
                 var doc = JsonSerializer.Deserialize<TodoFile>(json, JsonDefaults.ReadOptions);
-                var items = doc?.Items ?? [];
-                return items;
+                return doc?.Items ?? [];
             }
             catch (Exception ex)
             {

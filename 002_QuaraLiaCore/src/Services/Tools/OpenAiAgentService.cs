@@ -112,7 +112,7 @@ public sealed class OpenAiAgentService
     /// <c>TranscriptTokenBudget</c> (estimated tokens; see
     /// <see cref="DefaultContextWindowTokens"/>).
     /// </summary>
-    internal int TranscriptCharBudget = 400_000;
+    internal int TranscriptCharBudget = DefaultTranscriptCharBudget;
     internal long TranscriptTokenBudget = DefaultContextWindowTokens;
 
     /// <summary>Anti-thrash tuning for <see cref="CompactTranscriptAsync"/>:
