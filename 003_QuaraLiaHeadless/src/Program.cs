@@ -66,7 +66,7 @@ internal static partial class Program
             "QuaraLia", "mesh");
         Directory.CreateDirectory(meshDir);
 
-        var config = HostConfig.LoadOrCreate(meshDir, out var configCreated);
+        var config = HostConfig.LoadOrCreate(meshDir, out var configFromDisk);
         var identity = MachineIdentity.LoadOrCreate(meshDir);
 
         ILocalSecretProtector protector = LocalSecretProtector.CreateDefault();
@@ -76,7 +76,7 @@ internal static partial class Program
             var code = ResolveEnrollCode(args);
             if (string.IsNullOrEmpty(code))
                 return await RunEnrollAsync(config, identity, protector, meshDir).ConfigureAwait(false);
-            return await RunRedeemAsync(config, identity, protector, meshDir, code, configCreated).ConfigureAwait(false);
+            return await RunRedeemAsync(config, identity, protector, meshDir, code, configFromDisk).ConfigureAwait(false);
         }
 
         using var guardian = TryStartStartupGuardian();
@@ -267,7 +267,7 @@ internal static partial class Program
         var machineTokenStore = new MachineTokenStore(meshDir, protector);
         var capabilities = new AdvertisedCapabilities(Capabilities, teamPipelineReason: teamPipelineReason);
         await using var relay = new RelayLinkController(identity, router, hub, Capabilities, meshDir,
-            machineTokenStore, config, configCreated, onConnected: snapshot.PushNow,
+            machineTokenStore, config, configFromDisk, onConnected: snapshot.PushNow,
             capabilitiesSource: capabilities, teamPipeline: orchestrator is not null, teamPipelineReason: teamPipelineReason,
             lastRollbackProvider: rollbackEvents.Load);
         relay.RegisterMethods(router);

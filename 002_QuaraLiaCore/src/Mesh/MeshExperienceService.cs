@@ -79,10 +79,10 @@ public sealed class MeshExperienceService
         }
 
         var conversationContext = BuildConversationContext(session);
-        var rulesContent = TryReadFile(ExperienceBriefs.IndexPath(workDir));
+        var indexContent = TryReadFile(ExperienceBriefs.IndexPath(workDir));
         var similarCases = BuildSimilarCases(workDir, summary);
         var prompt = ExperienceBriefs.BuildPrompt(
-            summary, conversationContext, rulesContent, similarCases, today: null);
+            summary, conversationContext, indexContent, similarCases, today: null);
 
         // The handler fires off the SubChat's lifecycle, not ours.
         var childChatId = _subChat.Launch(prompt, workDir, allowWriteTools: true,

@@ -412,13 +412,13 @@ public class LlmRoleRouter
                     }
                     throw;
                 }
-                catch (NodeTransportUnavailableException ntux)
+                catch (NodeTransportUnavailableException ex)
                 {
                     // Remembered so the final row reads MeshNodeOffline rather than Fallback or
                     // Error.
                     nodeTransportDown = true;
-                    lastError = $"the cognit '{cognit.ModelId}' is unreachable (node offline / breaker open): {ntux.ProviderError}";
-                    CoreDiagnostics.Log("LLM_ROUTER", $"OpenAI provider unreachable for role '{role}': {ntux.ProviderError}");
+                    lastError = $"the cognit '{cognit.ModelId}' is unreachable (node offline / breaker open): {ex.ProviderError}";
+                    CoreDiagnostics.Log("LLM_ROUTER", $"OpenAI provider unreachable for role '{role}': {ex.ProviderError}");
                 }
                 catch (Exception ex)
                 {

@@ -180,7 +180,7 @@ public class OpenAiCompatibleService : IDisposable
         _vault ?? throw new InvalidOperationException("Secret vault is unavailable on a test-mode service — use ChatStreamOverride to script transport behaviour.");
 
     /// <summary>
-    /// Creates an HTTP handler with DNS re-resolution and SSRF protection (AC1).
+    /// Creates an HTTP handler with DNS re-resolution and SSRF protection.
     /// PooledConnectionLifetime = 10 min ensures DNS is re-resolved periodically.
     /// ConnectCallback resolves hostname and checks all IPs against private ranges.
     /// </summary>
@@ -333,7 +333,7 @@ public class OpenAiCompatibleService : IDisposable
     private readonly SecretVaultService _vault;
     private readonly bool _isTestMode;
 
-    // AICM AC3: optional node-mesh link. When provider.MachineId is set, all
+    // Optional node-mesh link. When provider.MachineId is set, all
     // HTTP calls relay through this link instead of reaching provider.ApiEndpoint
     // directly.
     private readonly ILlmNodeLink? _nodeLink;
@@ -436,7 +436,7 @@ public class OpenAiCompatibleService : IDisposable
     /// <summary>
     /// Validates that an endpoint URL is safe for server-side requests.
     /// By default blocks private hosts and non-HTTPS schemes.
-    /// AC5 SSRF guard: scheme allow-list + blocklist of private ranges.
+    /// SSRF guard: scheme allow-list + blocklist of private ranges.
     /// </summary>
     public static string? ValidateEndpoint(string? endpoint, bool allowPrivateNetwork = false)
     {
@@ -451,7 +451,7 @@ public class OpenAiCompatibleService : IDisposable
         if (!Uri.TryCreate(endpoint, UriKind.Absolute, out var uri))
             return null;
 
-        // AC5: block URLs with embedded credentials (user:pass@host) — standard SSRF trick
+        // Block URLs with embedded credentials (user:pass@host) — standard SSRF trick
         if (!string.IsNullOrEmpty(uri.UserInfo))
             return null;
 
@@ -464,7 +464,7 @@ public class OpenAiCompatibleService : IDisposable
         if (!schemeHttp && !schemeHttps)
             return null;
 
-        // AC5: fail fast on private hosts by string matching; the ConnectCallback
+        // Fail fast on private hosts by string matching; the ConnectCallback
         // DNS re-resolve still checks the actual addresses.
         bool isPrivateHost = PrivateNetworkGuard.IsPrivateHost(uri.Host);
 
@@ -651,7 +651,7 @@ public class OpenAiCompatibleService : IDisposable
         OpenAiProvider provider, CancellationToken ct = default, bool bypassCache = false,
         bool userInitiated = false)
     {
-        // AICM AC3: when the provider targets a mesh node, relay through node-link
+        // When the provider targets a mesh node, relay through node-link
         // instead of hitting provider.ApiEndpoint directly.
         if (!string.IsNullOrEmpty(provider.MachineId))
         {
@@ -1026,7 +1026,7 @@ public class OpenAiCompatibleService : IDisposable
             yield break;
         }
 
-        // AICM AC3: route via node relay when the provider targets a mesh node.
+        // Route via node relay when the provider targets a mesh node.
         if (!string.IsNullOrEmpty(provider.MachineId))
         {
             var nodeMachineId = provider.MachineId!;
@@ -1055,7 +1055,7 @@ public class OpenAiCompatibleService : IDisposable
                 // the provider MaxTokens, and to 8192 when that is out of range too.
                 int localMaxTokens = maxTokensOverride is > 0 and <= 200_000
                     ? maxTokensOverride.Value
-                    : (provider.MaxTokens is var ptm && ptm > 0 && ptm <= 200_000 ? provider.MaxTokens : DefaultMaxTokens);
+                    : (provider.MaxTokens is var localProviderMaxTokens && localProviderMaxTokens > 0 && localProviderMaxTokens <= 200_000 ? provider.MaxTokens : DefaultMaxTokens);
 
                 bool observed = false;
                 await foreach (var selfEvent in ChatStreamDirectAsync(
@@ -1132,7 +1132,7 @@ public class OpenAiCompatibleService : IDisposable
 
             int effectiveMaxTokens = maxTokensOverride is > 0 and <= 200_000
                 ? maxTokensOverride.Value
-                : (provider.MaxTokens is var ptm2 && ptm2 > 0 && ptm2 <= 200_000 ? provider.MaxTokens : DefaultMaxTokens);
+                : (provider.MaxTokens is var providerMaxTokens && providerMaxTokens > 0 && providerMaxTokens <= 200_000 ? provider.MaxTokens : DefaultMaxTokens);
 
             // Only the first event decides reachability. transportErrorMessage keeps the message
             // of the last error event, so an error followed by more events is still classified.

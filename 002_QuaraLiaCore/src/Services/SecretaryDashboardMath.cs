@@ -153,8 +153,8 @@ public static class SecretaryDashboardActions
     /// </summary>
     public static string FormatAge(DateTime createdAtUtc, DateTime nowUtc, TimeZoneInfo? zone = null)
     {
-        createdAtUtc = Utcish(createdAtUtc);
-        nowUtc = Utcish(nowUtc);
+        createdAtUtc = AsUtc(createdAtUtc);
+        nowUtc = AsUtc(nowUtc);
         var tz = zone ?? TimeZoneInfo.Local;
         DateTime LocalDay(DateTime t) => TimeZoneInfo.ConvertTimeFromUtc(
             DateTime.SpecifyKind(t, DateTimeKind.Utc), tz).Date;
@@ -172,14 +172,14 @@ public static class SecretaryDashboardActions
 
     /// <summary>A task is stale once it is older than 14 days.</summary>
     public static bool IsStale(DateTime createdAtUtc, DateTime nowUtc)
-        => Utcish(nowUtc) - Utcish(createdAtUtc) > TimeSpan.FromDays(14);
+        => AsUtc(nowUtc) - AsUtc(createdAtUtc) > TimeSpan.FromDays(14);
 
     /// <summary>
     /// A built snapshot is stale once it is older than one minute relative to the supplied
     /// current time. UTC-normalised like the sibling math.
     /// </summary>
     public static bool IsSnapshotStale(DateTime builtAtUtc, DateTime nowUtc)
-        => Utcish(nowUtc) - Utcish(builtAtUtc) > TimeSpan.FromMinutes(1);
+        => AsUtc(nowUtc) - AsUtc(builtAtUtc) > TimeSpan.FromMinutes(1);
 
     /// <summary>
     /// Whether a periodic tick should rebuild: only while the screen is on screen, no refresh is
@@ -187,7 +187,7 @@ public static class SecretaryDashboardActions
     /// </summary>
     public static bool ShouldAutoRefresh(bool isOnScreen, bool isRefreshing, DateTime? lastBuiltAtUtc,
         DateTime nowUtc)
-        => isOnScreen && !isRefreshing && (lastBuiltAtUtc is not { } built || Utcish(nowUtc) - Utcish(built) >= TimeSpan.FromMinutes(1));
+        => isOnScreen && !isRefreshing && (lastBuiltAtUtc is not { } built || AsUtc(nowUtc) - AsUtc(built) >= TimeSpan.FromMinutes(1));
 
     /// <summary>Manual refresh may proceed from any screen state unless a refresh is already running.</summary>
     public static bool CanManualRefresh(bool isRefreshing) => !isRefreshing;
@@ -195,6 +195,6 @@ public static class SecretaryDashboardActions
     /// <summary>
     /// Only Local is converted. Unspecified is relabelled as UTC without shifting the clock value.
     /// </summary>
-    private static DateTime Utcish(DateTime t)
+    private static DateTime AsUtc(DateTime t)
         => t.Kind != DateTimeKind.Local ? DateTime.SpecifyKind(t, DateTimeKind.Utc) : t.ToUniversalTime();
 }

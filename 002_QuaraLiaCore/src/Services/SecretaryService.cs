@@ -185,7 +185,7 @@ public class SecretaryService : IDisposable
     public bool CanSetObservationEnabled => _setObservationEnabled != null;
 
     /// <summary>
-    /// Single-flight bookkeeping (phase-2 release-audit fix #1). Each in-flight per-chat pass
+    /// Single-flight bookkeeping. Each in-flight per-chat pass
     /// carries a "rerun requested" flag: a trigger that arrives while a pass is running does NOT
     /// start a second concurrent pass against the same not-yet-advanced cursor — it sets the flag;
     /// the running pass loops once more for the newest delta (which by then contains everything
@@ -276,7 +276,7 @@ public class SecretaryService : IDisposable
             catch (OperationCanceledException)
             {
                 // Cancellation is a normal cooperative stop — it must not masquerade as a
-                // classifier fault in SECRETARY diagnostics (adversarial-audit fix over T2).
+                // classifier fault in SECRETARY diagnostics.
             }
             catch (Exception ex)
             {
@@ -306,7 +306,7 @@ public class SecretaryService : IDisposable
             return Array.Empty<SecretaryFinding>();
         }
 
-        // Phase-3 (v2.1.101–v2.1.148): the background finding-materializer runs FIRST on every
+        // The background finding-materializer runs FIRST on every
         // turn-completion pass — independent of anything below (its own delta + cursor, per-PROFILE
         // catch-up that stays live while an observed chat is open, no model path, runs even when the
         // writer is off). One bounded slice per observation-enabled profile, carried delta-first and
@@ -418,7 +418,7 @@ public class SecretaryService : IDisposable
             return Array.Empty<SecretaryFinding>();
         }
 
-        // T2 input budget: a crossed cursor may exceed the bound — but ONLY the writer path
+        // Input budget: a crossed cursor may exceed the bound — but ONLY the writer path
         // (cold catch-up) may skip. The plain no-writer path (test profiles without an INPUT
         // dir) preserves the pre-v0.8 always-classify contract exactly.
         var chars = 0;
@@ -464,8 +464,8 @@ public class SecretaryService : IDisposable
         }
         finally
         {
-            // Cancellation (host-close) DISCARDS the pass: no cursor advance on a cancelled pass
-            // (phase-2 release-audit fix #3 of 2), so the window is reclassified next time.
+            // Cancellation (host-close) DISCARDS the pass: no cursor advance on a cancelled pass,
+            // so the window is reclassified next time.
             if (!ct.IsCancellationRequested)
             {
                 // A classifier fault that is not a cancellation also lands here with the token
@@ -513,7 +513,7 @@ public class SecretaryService : IDisposable
             {
                 // Static-bar drop: the journal already logged the typed 'finding dropped'
                 // reason. Surfaced here too so a healthy-pipeline drop cannot masquerade as a
-                // clean "nothing said" pass (adversarial-audit fix #2 of 2).
+                // clean "nothing said" pass.
                 dropped++;
                 continue;
             }
@@ -565,7 +565,7 @@ public class SecretaryService : IDisposable
         catch (Exception ex)
         {
             // Fail-quiet: the debt already sits in the journal and the unified view surfaces it —
-            // materialization is the INFORMER arm, never the source of the debt itself (§0.4).
+            // materialization is the INFORMER arm, never the source of the debt itself.
             CoreDiagnostics.Log("SECRETARY", $"debt writer failed chat={chatId}: {ex.Message}");
         }
     }
@@ -683,7 +683,7 @@ public class SecretaryService : IDisposable
         var ordered = delta.Where(m => m is not null).OrderBy(m => m.Seq).ToList();
         var slices = new List<(long FromSeq, long ToSeq, List<ChatMessage> Msgs)>();
         var curr = new List<ChatMessage>();
-        var cho = 0;
+        var sliceChars = 0;
         long sliceFrom = cursor;
         foreach (var m in ordered)
         {
@@ -692,7 +692,7 @@ public class SecretaryService : IDisposable
             // budget still forms its own slice and is sent whole. With a budget crossed by 120
             // chars but not by 90, messages of 60, 30 and 30 chars become the slices [60, 30] and
             // [30].
-            if (curr.Count > 0 && _debtWriter!.ExceedsInputBudget(cho + mc))
+            if (curr.Count > 0 && _debtWriter!.ExceedsInputBudget(sliceChars + mc))
             {
                 slices.Add((sliceFrom, curr[^1].Seq, curr));
                 // Slices chain on exclusive lower bounds like the cursor. The first starts at the
@@ -700,10 +700,10 @@ public class SecretaryService : IDisposable
                 // (a, b] cover the delta with no gap or overlap.
                 sliceFrom = curr[^1].Seq;
                 curr = new List<ChatMessage>();
-                cho = 0;
+                sliceChars = 0;
             }
             curr.Add(m);
-            cho += mc;
+            sliceChars += mc;
         }
         if (curr.Count > 0)
             slices.Add((sliceFrom, curr[^1].Seq, curr));

@@ -5,7 +5,7 @@ using System.IO;
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// STORE-STEP-3. Accounting and guarded retirement of the on-disk store's
+/// Accounting and guarded retirement of the on-disk store's
 /// file classes. Remnants are retired PER MONOLITH, and only when that
 /// monolith loads fully live; seg-*.dat is live-list-gated, and every delete
 /// is age-gated.
@@ -53,14 +53,14 @@ public sealed class StoreHygieneService
     /// </summary>
     public StoreAccountingReport Analyze()
     {
-        var live = new Acc();
-        var seg = new Acc();
-        var idx = new Acc();
-        var bak = new Acc();
-        var migrated = new Acc();
-        var tmp = new Acc();
-        var owner = new Acc();
-        var unknown = new Acc();
+        var live = new Accumulator();
+        var seg = new Accumulator();
+        var idx = new Accumulator();
+        var bak = new Accumulator();
+        var migrated = new Accumulator();
+        var tmp = new Accumulator();
+        var owner = new Accumulator();
+        var unknown = new Accumulator();
 
         if (Directory.Exists(_historyDir))
         {
@@ -148,7 +148,7 @@ public sealed class StoreHygieneService
 
         // GrandTotal.Count mixes file counts with directory counts, because seg, owner and some
         // unknown entries count directories.
-        var grand = new Acc();
+        var grand = new Accumulator();
         grand.Absorb(live);
         grand.Absorb(seg);
         grand.Absorb(idx);
@@ -197,7 +197,7 @@ public sealed class StoreHygieneService
     }
 
     /// <summary>
-    /// STORE-STEP-3 guarded sweep.
+    /// Guarded sweep.
     /// Monolith remnants (seg-032.dat.bak / .migrated next to seg-032.chat)
     /// are grouped PER MONOLITH: a group's remnants are deleted only when that
     /// monolith loads fully live via ChatHistoryService.Load, or, for
@@ -533,7 +533,7 @@ public sealed class StoreHygieneService
         catch { return null; }
     }
 
-    private static void ClassifyFile(string file, Acc live, Acc idx, Acc bak, Acc migrated, Acc tmp, Acc unknown)
+    private static void ClassifyFile(string file, Accumulator live, Accumulator idx, Accumulator bak, Accumulator migrated, Accumulator tmp, Accumulator unknown)
     {
         long len = SafeLength(file);
         string ext = Path.GetExtension(file);
@@ -610,12 +610,12 @@ public sealed class StoreHygieneService
     /// <summary>
     /// A running count and byte total for one file class. Absorb adds another class into a total.
     /// </summary>
-    private sealed class Acc
+    private sealed class Accumulator
     {
         public int Count;
         public long Bytes;
         public void Add(long bytes) { Count++; Bytes += bytes; }
-        public void Absorb(Acc other) { Count += other.Count; Bytes += other.Bytes; }
+        public void Absorb(Accumulator other) { Count += other.Count; Bytes += other.Bytes; }
         public StoreClassStat ToStat() => new(Count, Bytes);
     }
 }
