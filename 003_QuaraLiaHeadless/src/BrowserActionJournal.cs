@@ -8,13 +8,13 @@ using QuaraLia.Core.Mesh;
 namespace QuaraLia.Headless;
 
 /// <summary>
-/// The browser-action journal (§update.md U23) — the human-legible mirror of every
+/// The browser-action journal — the human-legible mirror of every
 /// browser tool action, written by whichever host owns the live CDP WebView.
 ///
 /// <para>
 /// <b>Availability decision (recorded):</b> <c>browser.*</c> runs in the QuaraLia
-/// window process, so a headless relay has no live CDP host, and the U2 doctrine
-/// says never to recreate one. The journal is therefore a <b>host-owned</b> effect
+/// window process, so a headless relay has no live CDP host, and it must
+/// never recreate one. The journal is therefore a <b>host-owned</b> effect
 /// mirror applied from the command's own wire <i>output</i>. Nothing here re-runs a
 /// browser operation: the <c>method</c>/params and outcome already completed
 /// upstream, and the row written below is a disposable mirror.
@@ -26,13 +26,13 @@ namespace QuaraLia.Headless;
 /// </para>
 ///
 /// <para>
-/// <b>Privacy boundary (§U23 #6):</b> the journal stores action PARAMS verbatim —
+/// <b>Privacy boundary:</b> the journal stores action PARAMS verbatim —
 /// sign-in navigations may carry credentials in their params. The file is local to
 /// the user, never posted anywhere, and capped by size-based 1-level rotation.
 /// </para>
 ///
 /// <para>
-/// <b>Crash-safe append (§U23 #7).</b> The append is a single write of one complete
+/// <b>Crash-safe append.</b> The append is a single write of one complete
 /// record line — no compound rename, so no compound-rename hazard. A journal write
 /// failure is logged once and swallowed, because a broken mirror must not deny the
 /// agent a response for an action that already ran.
@@ -219,7 +219,7 @@ internal static class BrowserActionJournal
             // A failed rotation must not fail the append either — the append still
             // proceeds and the file may exceed the cap until rotation succeeds — but
             // it is LOUD once: an invisible rotation failure is exactly the class of
-            // mirror fault this feature refuses (§U23 #7).
+            // mirror fault this feature refuses.
             if (Interlocked.Exchange(ref _rotateFailureLogged, 1) == 0)
             {
                 CoreDiagnostics.Log(

@@ -6,7 +6,7 @@ using QuaraLia.Core.Mesh;
 namespace QuaraLia.Headless;
 
 /// <summary>
-/// The one shared value holder for the mesh-client link's reads — §U0.7.4's
+/// The one shared value holder for the mesh-client link's reads — the
 /// single-owner rule ("no parallel connection/journal/cache") means the daemon's
 /// link-state and machine-list answers must have exactly one writer: this
 /// controller, which owns the long-lived <see cref="MeshClientLink"/>.

@@ -50,7 +50,7 @@ public sealed class HeadlessServer : IAsyncDisposable
         ?? "";
 
     /// <summary>One mesh WebSocket message (UTF-8 JSON). Larger payloads belong
-    /// in S3, referenced by key (§6.7) — never inline.</summary>
+    /// in S3, referenced by key — never inline.</summary>
     public const int MaxFrameBytes = 5 * 1024 * 1024;
 
     private readonly int _port;
@@ -79,7 +79,7 @@ public sealed class HeadlessServer : IAsyncDisposable
             version = OwnVersion,
         }));
 
-        // Mesh WebSocket endpoint — commands and results, multiplexed by Id (§6.5).
+        // Mesh WebSocket endpoint — commands and results, multiplexed by Id.
         app.Map("/ws", async context =>
         {
             if (!context.WebSockets.IsWebSocketRequest)
@@ -169,7 +169,7 @@ public sealed class HeadlessServer : IAsyncDisposable
         };
         using var subscription = events?.Subscribe(connection,
             frame => SendFrameAsync(frame),
-            // §6.7: overflow prunes and closes PROMPTLY via Abort().
+            // Overflow prunes and closes PROMPTLY via Abort().
             () =>
             {
                 CoreDiagnostics.Log("MESH", $"Aborting connection {connection.ConnectionId}: event queue overflowed (§6.7)");
@@ -335,7 +335,7 @@ public sealed class HeadlessServer : IAsyncDisposable
         // A null Id becomes empty, so later failure frames and dispatch never see null.
         command.Id ??= "";
 
-        // Version handling (§3.5): a peer outside the served range is refused here.
+        // Version handling: a peer outside the served range is refused here.
         if (command.V > 1 || command.V < 1)
             return (null, MeshResultFrame.Failure(command.Id, "INVALID_PARAMS",
                 $"Unsupported protocol version {command.V}; this node serves 1..1."));

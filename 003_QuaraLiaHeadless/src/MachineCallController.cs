@@ -5,7 +5,7 @@ namespace QuaraLia.Headless;
 
 /// <summary>
 /// Owns the daemon's <c>machine.call</c>/<c>machine.list</c> method
-/// implementations (§4.5), built on <see cref="ClientLinkController"/>'s
+/// implementations, built on <see cref="ClientLinkController"/>'s
 /// machine roster and <c>SendMachineCallAsync</c>. <see cref="RegisterMethods"/>
 /// registers them on the shared <see cref="MeshRouter"/>.
 /// </summary>

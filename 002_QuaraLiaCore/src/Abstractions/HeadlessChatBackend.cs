@@ -48,18 +48,18 @@ namespace QuaraLia.Core.Abstractions
         public event Action<string>? OnSystemNotification;
         public event Action? OnAuthenticationError;
         public event Action<string, string, List<string>>? OnSessionStarted;
-        // Chapter 19 §19.13 — watchdog timeout seam; headless owns the dispatch gate so it
+        // Watchdog timeout seam; headless owns the dispatch gate so it
         // must fire these directly rather than deferring to a wrapped backend.
         public event Action<int>? OnStreamStalled;
         /// <summary>
-        /// Chapter 19 §19.13 — the stall raised through <see cref="OnStreamStalled"/> has ended.
+        /// The stall raised through <see cref="OnStreamStalled"/> has ended.
         /// </summary>
         public event Action? OnStreamResumed;
-        public event Action<string, string, string, string>? OnForeignUserMessage;   // text, messageId, kind, corr (§19.15.4B.2)
+        public event Action<string, string, string, string>? OnForeignUserMessage;   // text, messageId, kind, corr
 
         /// <summary>Frame id of a local send, raised as the send is issued.</summary>
         public event Action<string>? OnLocalUserMessageSent;
-        public event Action<string>? OnTurnUndelivered;                               // text — chapter 18 §18.6c
+        public event Action<string>? OnTurnUndelivered;                               // text
 
         // ── Wire-only power data the headless host derives; not mirrored natively
         // because the native in-process backend exposed no event for it either. ──
@@ -84,7 +84,7 @@ namespace QuaraLia.Core.Abstractions
         private string? _modelOverride;
         private string _workingDirectory;
         private readonly string _claudeExePath;
-        private string? _meshSessionId;        // the §19.17 BINARY session id
+        private string? _meshSessionId;        // the BINARY session id
         private string? _sessionWorkingDirectory;
         private string? _cliSessionId;         // adoption anchor
         private string? _cliSessionWorkingDirectory;  // wd _cliSessionId is valid for
@@ -93,12 +93,12 @@ namespace QuaraLia.Core.Abstractions
         private string? _effortLevel;
         private IReadOnlyList<MediaAttachmentRef>? _pendingMediaRefs;
 
-        // Reattach bookkeeping (§19.17 "reattach by session identity" — binary).
-        // Re-SELECTIVE (§19.7): replay seqs already delivered must be dropped.
+        // Reattach bookkeeping ("reattach by session identity" — binary).
+        // Re-SELECTIVE: replay seqs already delivered must be dropped.
         private long _lastSeenSeq;
         private string? _droppedMeshSessionId;
         private string? _droppedSessionWorkingDirectory;
-        // Reattach DRIVER state (§19.17 reattach ordering).
+        // Reattach DRIVER state (reattach ordering).
         private Task? _reattachTask;
         private bool _reattachActive;                 // driver running
         private bool _reattachRestartPending;         // a new drop arrived mid-reattach
@@ -110,7 +110,7 @@ namespace QuaraLia.Core.Abstractions
         private UndeliveredTurn? _undeliveredTurn;
         private bool _resendInFlight;
         private long _currentSendGeneration;
-        // §MESHIMBIOS-384: cancel raised while _meshSessionId is null must be buffered
+        // A cancel raised while _meshSessionId is null must be buffered
         // and replayed post-establish; isUser distinguishes a user interrupt.
         private bool _cancelPending;
         private bool _cancelPendingIsUser;
@@ -119,13 +119,13 @@ namespace QuaraLia.Core.Abstractions
         // while a session is being established. Guarded by _lock.
         private int _sendEstablishInFlight;
 
-        // Chapter 19 §19.20 mid-stream replay BUFFER-THEN-SWAP: set around a reattach
+        // Mid-stream replay BUFFER-THEN-SWAP: set around a reattach
         // so OnClientEvent buffers live frames for the same session until the snapshot
         // has been applied.
         private bool _reattachBuffering;
         private string? _reattachSessionId;
 
-        // Chapter 19 §19.13 — stall latch: set when a drop or a timed-out send raised
+        // Stall latch: set when a drop or a timed-out send raised
         // OnStreamStalled, cleared when OnStreamResumed or the error is raised.
         private bool _streamStalled;
         // Once-per-drop latch for the drop stall / fault error; re-armed by RearmDropErrorLatch.
@@ -147,7 +147,7 @@ namespace QuaraLia.Core.Abstractions
         private readonly List<HeadlessEventFrame> _reattachBuffer = new();
 
         /// <param name="conn">The socket to the local daemon. The SHARED app-wide
-        /// connection (<see cref="DaemonHub.Connection"/>) since Chapter 19 §19.17; its
+        /// connection (<see cref="DaemonHub.Connection"/>); its
         /// lifetime belongs to the hub, which is why <see cref="Dispose"/> must never
         /// close it.</param>
         public HeadlessChatBackend(
@@ -180,14 +180,14 @@ namespace QuaraLia.Core.Abstractions
         public string WorkingDirectory { get { lock (_lock) return _workingDirectory; }
                            set { lock (_lock) _workingDirectory = value; } }
         public string? SessionId { get { lock (_lock) return _cliSessionId; } }   // getter only; restore routes via RestoreSession
-        public string? MeshSessionId { get { lock (_lock) return _meshSessionId; } }     // the §19.17 BINARY session id
+        public string? MeshSessionId { get { lock (_lock) return _meshSessionId; } }     // the BINARY session id
         /// <summary>
         /// True only with a bound session on a live connection; a dropped session awaiting reattach
         /// reports false.
         /// </summary>
         public bool IsProcessRunning { get { lock (_lock) return _meshSessionId != null && _conn.IsConnected; } }  // "a live session" — no daemon child process now
         public bool IsLocalDaemon => true;                   // local-daemon headless host
-        /// <summary>Chapter 19 §19.20 — OWNS the canonical chat file while its session is
+        /// <summary>OWNS the canonical chat file while its session is
         /// LIVE and reachable. <see cref="ISessionBackend.OwnsCanonicalStore"/>.</summary>
         public bool OwnsCanonicalStore
         {
@@ -285,7 +285,7 @@ namespace QuaraLia.Core.Abstractions
             }
         }
 
-        // Chapter 19 §19.9: resend a stashed turn; a failure other than a timeout drops it
+        // Resend a stashed turn; a failure other than a timeout drops it
         // and surfaces the error if the turn was still shown as stalled.
         private async Task ResendUndeliveredAsync(UndeliveredTurn turn)
         {
@@ -306,7 +306,7 @@ namespace QuaraLia.Core.Abstractions
                 // The stash and stall are cleared only if no newer send, Cancel or stop happened
                 // meanwhile.
                 lock (_lock) { if (generation == _currentSendGeneration) { if (_undeliveredTurn == turn) _undeliveredTurn = null; if (_streamStalled) { _streamStalled = false; endStalled = true; } } }
-                if (endStalled) RaiseStreamResumed();   // chapter 19 §19.13
+                if (endStalled) RaiseStreamResumed();
             }
             catch (Exception e) when (e is HeadlessTimeoutException || !_conn.IsConnected)
             {
@@ -336,7 +336,7 @@ namespace QuaraLia.Core.Abstractions
             lock (_lock)
             {
                 sid = _meshSessionId;
-                // §MESHIMBIOS-384: _meshSessionId is null while EnsureSessionAsync blocks on the daemon handshake or while a dropped
+                // _meshSessionId is null while EnsureSessionAsync blocks on the daemon handshake or while a dropped
                 // session awaits reattach; buffer the cancel so the post-establish / post-reattach replay can fire it.
                 if (sid == null && (_sendEstablishInFlight > 0 || _droppedMeshSessionId != null))
                 {
@@ -349,7 +349,7 @@ namespace QuaraLia.Core.Abstractions
                 // resends abandon.
                 _undeliveredTurn = null;
                 _currentSendGeneration++;
-                stallEnd = _streamStalled; _streamStalled = false;  // chapter 19 §19.13
+                stallEnd = _streamStalled; _streamStalled = false;
             }
             if (stallEnd) RaiseStreamResumed();
             if (sid != null) FireSessionCommand("chat.cancel", sid);
@@ -361,7 +361,7 @@ namespace QuaraLia.Core.Abstractions
             catch (Exception ex) { RaiseError($"Headless handoff establish failed: {ex.Message}"); }
         }
 
-        /// <summary>Chapter 18 §18.6c — rebind the chat lane onto a fresh shared connection.
+        /// <summary>Rebind the chat lane onto a fresh shared connection.
         /// Clears the binary session identity so <see cref="EnsureSessionAsync"/> establishes
         /// anew, resuming by the retained anchor.</summary>
         internal void RebindConnection(ISharedHeadlessConnection newConn)
@@ -397,7 +397,7 @@ namespace QuaraLia.Core.Abstractions
                 _reattachRestartPending = false;
                 _streamStalled = false;
                 _cancelPending = false;
-                // The prior binary session id dies with the old wire. Chapter 19 §19.20: rebind must
+                // The prior binary session id dies with the old wire. Rebind must
                 // RE-ESTABLISH the adoption anchor — a still-valid _cliSessionId for this wd becomes the resume id.
                 if (_restoreCliSessionId == null && _cliSessionId != null
                     && _cliSessionWorkingDirectory == _workingDirectory)
@@ -420,8 +420,8 @@ namespace QuaraLia.Core.Abstractions
 
             if (isQuestion)
             {
-                // AskUserQuestion answer envelope rides as its own binary command (§5.1
-                // chat.answerQuestion) — not nested in chat.controlResponse's responseJson.
+                // AskUserQuestion answer envelope rides as its own binary command
+                // (chat.answerQuestion) — not nested in chat.controlResponse's responseJson.
                 var answers = HeadlessWireHelpers.ExtractAnswers(updatedInputJson);
                 var @params = HeadlessWireHelpers.BuildParams(w =>
                 {
@@ -493,7 +493,7 @@ namespace QuaraLia.Core.Abstractions
                 // resume anchor is deliberately kept.
                 _currentSendGeneration++;
                 _cancelPending = false;   // a stale cancel flag must not survive into the next session lifecycle
-                // §19.23 — NO adoption-anchor clear: the anchor stays the resume identity.
+                // NO adoption-anchor clear: the anchor stays the resume identity.
             }
             // With nothing bound, no chat.endSession is sent.
             if (sid == null) return;
@@ -596,7 +596,7 @@ namespace QuaraLia.Core.Abstractions
                 // this backend.
                 _ = SendCommandSafeAsync("chat.endSession", @params);
             }
-            // §18.6c — the chat lane does NOT own the connection's lifetime; the hub does.
+            // The chat lane does NOT own the connection's lifetime; the hub does.
         }
 
         // ═══════════════════════════════════════════════════════════════
@@ -674,9 +674,9 @@ namespace QuaraLia.Core.Abstractions
             finally { _sessionGate.Release(); }
         }
 
-        /// <summary>Chapter 19 §19.17: create / adopt / resume the BINARY session. Order:
+        /// <summary>Create / adopt / resume the BINARY session. Order:
         /// restore by id&rarr;<c>session.resume</c>; else a stable CHAT id&rarr;<c>chat.adoptPersisted</c>;
-        /// else <c>chat.newSession</c>. A daemon that predates §19.17 does not know
+        /// else <c>chat.newSession</c>. An older daemon does not know
         /// <c>chat.adoptPersisted</c> (honest <c>unknown_method</c>); we fall back once to
         /// <c>chat.newSession</c> and log it — a stale-build diagnostic, never a silent path.</summary>
         private async Task<string> CreateMeshSessionAsync(string wd, string? restore, CancellationToken ct)
@@ -777,7 +777,7 @@ namespace QuaraLia.Core.Abstractions
                 // With nothing bound there is nothing to reattach. The cursor is kept only while
                 // an earlier dropped session still awaits reattach, because its replay floor
                 // depends on it.
-                if (sid == null) { if (_droppedMeshSessionId == null) _lastSeenSeq = 0; return; }   // MESHIMBIOS-382 TG-1 (option c)
+                if (sid == null) { if (_droppedMeshSessionId == null) _lastSeenSeq = 0; return; }
                 // The dropped id is remembered and the bound id cleared. A send during the outage
                 // then waits on the reattach instead of using a dead session.
                 _droppedMeshSessionId = sid;
@@ -789,7 +789,7 @@ namespace QuaraLia.Core.Abstractions
             // RebindConnection and OnConnectionRestored re-arm it.
             if (Interlocked.Exchange(ref _dropErrorRaised, 1) == 0)   // raise the stall once per drop
             {
-                lock (_lock) _streamStalled = true;   // chapter 19 §19.13 — "connection lost" stall edge
+                lock (_lock) _streamStalled = true;   // "connection lost" stall edge
                 RaiseStreamStalled(0);
             }
         }
@@ -810,7 +810,7 @@ namespace QuaraLia.Core.Abstractions
                 // anchor.
                 if (sid != null && wd == _workingDirectory)
                 {
-                    _reattachBuffering = true; _reattachSessionId = sid;   // chapter 19 §19.20 mid-stream replay buffer
+                    _reattachBuffering = true; _reattachSessionId = sid;   // mid-stream replay buffer
                     // Only one driver runs at a time. A restore that arrives while it is running
                     // records restart parameters, and the latest restore wins. Buffering starts
                     // before the driver so frames arriving during the snapshot fetch are held.
@@ -824,10 +824,10 @@ namespace QuaraLia.Core.Abstractions
                 _droppedMeshSessionId = null; _droppedSessionWorkingDirectory = null;
                 _lastSeenSeq = 0;
                 _cancelPending = false;   // _cancelPendingIsUser is not reset
-                // §19.23 — NO adoption-anchor clear on a drop; _canonicalChatId/_restoreCliSessionId are the conversation identity.
+                // NO adoption-anchor clear on a drop; _canonicalChatId/_restoreCliSessionId are the conversation identity.
                 if (_cliSessionId != null && _cliSessionWorkingDirectory == _workingDirectory)
                     _restoreCliSessionId = _cliSessionId;
-                if (_streamStalled)   // chapter 19 §19.13 — resend a stashed turn, else surface the interruption
+                if (_streamStalled)   // resend a stashed turn, else surface the interruption
                 {
                     // A stalled turn that was stashed is resent. A stall with nothing stashed ends
                     // with an error instead of a resume.
@@ -865,12 +865,12 @@ namespace QuaraLia.Core.Abstractions
         }
 
         // ═══════════════════════════════════════════════════════════════
-        // Reattach (§19.17 "reattach by session identity", post-19 binary)
+        // Reattach by session identity (binary)
         // ═══════════════════════════════════════════════════════════════
 
         private async Task ReattachDriverAsync(string meshSessionId, string wd, long sinceSeq)
         {
-            // Multi-drop loop (chapter 19 §19.17 reattach ordering).
+            // Multi-drop loop (reattach ordering).
             while (true)
             {
                 await ReattachAsync(meshSessionId, wd, sinceSeq).ConfigureAwait(false);
@@ -902,8 +902,8 @@ namespace QuaraLia.Core.Abstractions
                 }
                 if (resumed) { if (endStalled) RaiseStreamResumed(); return; }
 
-                // chapter 19 §19.17 reattach ordering: REPLAY only the missed tail
-                // since the last seq we actually saw (§19.7); if that fails, retry
+                // Reattach ordering: REPLAY only the missed tail
+                // since the last seq we actually saw; if that fails, retry
                 // with no floor.
                 JsonElement? snap;
                 // The first request asks for the missed tail after the last seen seq. If it yields
@@ -930,7 +930,7 @@ namespace QuaraLia.Core.Abstractions
             }
         }
 
-        // Chapter 19 §19.20 — ends reattach buffering and hands back the frames it held. Call under _lock.
+        // Ends reattach buffering and hands back the frames it held. Call under _lock.
         private void EndReattachBuffering_NoLock(out List<HeadlessEventFrame> buffered)
         {
             // The frames are copied before the buffer is cleared. The caller gets its own list.
@@ -984,7 +984,7 @@ namespace QuaraLia.Core.Abstractions
                     // for them goes out as chat.answerQuestion rather than chat.controlResponse.
                     foreach (var q in pendingQuestions) { var rid = HeadlessWireHelpers.Str(q, "questionId"); if (!string.IsNullOrEmpty(rid)) _questionRequestIds.Add(rid); }
                 }
-                // Chapter 19 §19.20 DISPATCH ORDER: snapshot apply → replay events → buffered-frame replay → pending-question surfacing.
+                // DISPATCH ORDER: snapshot apply → replay events → buffered-frame replay → pending-question surfacing.
                 foreach (var rf in replayEvents) DispatchEvent(rf.Method, rf.Payload, rf.Seq, rf.Corr);
                 lock (_lock)
                 {
@@ -1057,7 +1057,7 @@ namespace QuaraLia.Core.Abstractions
                 _lastSeenSeq = 0;
                 _cancelPending = false;   // _cancelPendingIsUser is not reset
                 EndReattachBuffering_NoLock(out _);   // discard — the next send re-establishes
-                // §19.23 — NO anchor clear; a still-valid _cliSessionId for this wd becomes the resume id.
+                // NO anchor clear; a still-valid _cliSessionId for this wd becomes the resume id.
                 if (_cliSessionId != null && _cliSessionWorkingDirectory == wd)
                     _restoreCliSessionId = _cliSessionId;
                 // As on restore, a stashed turn is resent; otherwise the stall ends with an error.
@@ -1074,7 +1074,7 @@ namespace QuaraLia.Core.Abstractions
         private void OnClientEvent(HeadlessEventFrame frame)
         {
             if (_disposed) return;
-            // Chapter 18 §18.8 binding contract: dispatch order IS daemon seq order.
+            // Binding contract: dispatch order IS daemon seq order.
             bool preflightEnded = false;
             // The dispatch gate makes the shell see frames one at a time in daemon seq order.
             // Handlers run while it is held, so a slow handler delays every later frame.
@@ -1084,9 +1084,9 @@ namespace QuaraLia.Core.Abstractions
                 {
                     // This check comes before the bound-session check because _meshSessionId is
                     // null throughout a reattach.
-                    if (_reattachBuffering && frame.SessionId == _reattachSessionId) { _reattachBuffer.Add(frame); return; }   // chapter 19 §19.20 mid-stream replay buffer
+                    if (_reattachBuffering && frame.SessionId == _reattachSessionId) { _reattachBuffer.Add(frame); return; }   // mid-stream replay buffer
                     if (_meshSessionId == null || frame.SessionId != _meshSessionId) return;               // only events for THIS bound session
-                    // §19.9 — any frame other than user.message proves the session is alive: drop the stashed turn and end the stall.
+                    // Any frame other than user.message proves the session is alive: drop the stashed turn and end the stall.
                     if (_undeliveredTurn != null && frame.Method != "user.message") { _undeliveredTurn = null; if (_streamStalled) { _streamStalled = false; preflightEnded = true; } }
                 }
                 DispatchEvent(frame.Method, frame.Payload, frame.Seq, frame.Corr);
@@ -1099,7 +1099,7 @@ namespace QuaraLia.Core.Abstractions
         {
             // The cursor only advances. Replayed and buffered frames pass through here too, so it
             // tracks the highest seq ever dispatched.
-            lock (_lock) { if (seq > _lastSeenSeq) _lastSeenSeq = seq; }   // RE-SELECTIVE cursor (§19.7)
+            lock (_lock) { if (seq > _lastSeenSeq) _lastSeenSeq = seq; }   // RE-SELECTIVE cursor
             switch (method)
             {
                 case "text.delta": OnTextDelta?.Invoke(HeadlessWireHelpers.Str(p, "text")); break;
@@ -1142,7 +1142,7 @@ namespace QuaraLia.Core.Abstractions
         {
             // The anchor is recorded with the working directory of the session that produced it.
             // Later resumes use it only while that directory is still current.
-            string? cliSid = HeadlessWireHelpers.OptStr(p, "cliSessionId");   // adoption anchor (MESHIMBIOS-232)
+            string? cliSid = HeadlessWireHelpers.OptStr(p, "cliSessionId");   // adoption anchor
             if (cliSid != null)
                 lock (_lock) { _cliSessionId = cliSid; _cliSessionWorkingDirectory = _sessionWorkingDirectory; }
             string? model = HeadlessWireHelpers.OptStr(p, "model");
@@ -1150,7 +1150,7 @@ namespace QuaraLia.Core.Abstractions
             bool hadError = p.TryGetProperty("isError", out var ie) && ie.ValueKind == JsonValueKind.True;
             string text = HeadlessWireHelpers.Str(p, "text");
             int input = 0, output = 0, cacheRead = 0, cacheCreate = 0, ctxWindow = 0;
-            int lastIn = 0, lastCacheRead = 0, lastCacheCreate = 0, lastOut = 0;   // chapter 18 §18.7 context gauge — final API call's context footprint
+            int lastIn = 0, lastCacheRead = 0, lastCacheCreate = 0, lastOut = 0;   // context gauge — final API call's context footprint
             if (p.TryGetProperty("usage", out var u) && u.ValueKind == JsonValueKind.Object)
             {
                 input = HeadlessWireHelpers.Int(u, "inputTokens"); output = HeadlessWireHelpers.Int(u, "outputTokens");

@@ -157,12 +157,12 @@ public static class FleetBudgetPolicy
             groups.Add(BuildGroup(members[0].AccountKey, isAccountUnknown: true, members, false));
         }
 
-        // Q1 — the one-chat-one-machine multi-account answer: any non-local group with
+        // The one-chat-one-machine multi-account answer: any non-local group with
         // drivable budget and a selectable machine.
         var anyOtherKnown = groups.Any(
             g => !g.IsLocalAccount && g.Verdict == FleetUsageVerdict.HasBudget && g.HasSelectableMachine);
 
-        // Q2 — the sharper question: another KNOWN (named) account has drivable budget.
+        // The sharper question: another KNOWN (named) account has drivable budget.
         var anyKnown = localKeyKnown && groups.Any(
             g => !g.IsLocalAccount
                  && !g.IsAccountUnknown

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// `tx-simulation.md` §5.4 — the headless CLIENT for the machine plane: connect to the
+/// The headless CLIENT for the machine plane: connect to the
 /// already-running resident headless server (`host.json`), `machine.authenticate`, then multiplex
 /// commands/events. OUTBOUND connection, so no inbound listener. Faults are SURFACED as
 /// <see cref="ConnectOutcome"/> / <see cref="HeadlessConnectionLostException"/> / <see cref="HeadlessTimeoutException"/>.
@@ -52,7 +52,7 @@ public sealed class HeadlessControlPlaneClient : IAsyncDisposable, IDisposable
     /// interprets by <c>method</c> + <c>payload</c>.</summary>
     public event Action<HeadlessEventFrame>? OnEvent;
 
-    /// <summary>Unexpected end of the link (the §5.4 "loss of the connection = HARD error" trigger).</summary>
+    /// <summary>Unexpected end of the link (the "loss of the connection = HARD error" trigger).</summary>
     public event Action<Exception?>? OnDisconnected;
 
     public bool IsConnected => _connected;
@@ -73,7 +73,7 @@ public sealed class HeadlessControlPlaneClient : IAsyncDisposable, IDisposable
     }
 
     /// <summary>The well-known mesh dir — shared by the port-resolution default delegate and the
-    /// token-store resolution (§5.4).</summary>
+    /// token-store resolution.</summary>
     private static string MeshDir => Path.Combine(
         Infrastructure.AppPaths.StateRoot, "QuaraLia", "mesh");
 
@@ -124,7 +124,7 @@ public sealed class HeadlessControlPlaneClient : IAsyncDisposable, IDisposable
     }
 
     /// <summary>
-    /// §5.4 lifecycle: outbound connect → `machine.authenticate` → start the receive loop. Returns
+    /// Lifecycle: outbound connect → `machine.authenticate` → start the receive loop. Returns
     /// <c>Connected</c> only after `machine.authenticate` succeeds ON THIS CONNECTION (state belongs
     /// to the connection).
     /// </summary>
@@ -181,7 +181,7 @@ public sealed class HeadlessControlPlaneClient : IAsyncDisposable, IDisposable
             // fail.
             if (!auth.TryGetProperty("ok", out JsonElement okEl) || okEl.ValueKind != JsonValueKind.True)
             {
-                // Classify before closing. Rate-limited stays retryable per §5.4.
+                // Classify before closing. Rate-limited stays retryable.
                 ConnectOutcome outcome = ClassifyAuthFailure(auth);
                 try
                 {
@@ -517,7 +517,7 @@ public sealed class HeadlessControlPlaneClient : IAsyncDisposable, IDisposable
     }
 }
 
-/// <summary>§5.4 default transport — real outbound WebSocket to the resident headless server, behind
+/// <summary>Default transport — real outbound WebSocket to the resident headless server, behind
 /// the <c>IControlPlaneTransport</c> seam.</summary>
 internal sealed class ClientWebSocketTransport : IControlPlaneTransport, IAsyncDisposable
 {

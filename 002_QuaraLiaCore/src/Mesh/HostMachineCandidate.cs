@@ -2,8 +2,8 @@ namespace QuaraLia.Core.Mesh;
 
 /// <summary>
 /// A remote machine's host-relevant facts, as an immutable snapshot — lifted
-/// into QuaraLia.Core so <see cref="HostMachinePolicy"/> (Slice 2 of
-/// device-agnostic-chat-moves) has no UI-assembly dependency, matching the
+/// into QuaraLia.Core so <see cref="HostMachinePolicy"/>
+/// has no UI-assembly dependency, matching the
 /// eng-DNA ("business logic owns data, UI renders") the rest of this
 /// codebase's extracted helpers follow.
 /// </summary>

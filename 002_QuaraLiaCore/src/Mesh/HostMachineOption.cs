@@ -1,8 +1,7 @@
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// One rendered option in the per-chat target picker
-/// (device-agnostic-chat-moves Slice 1's destination model). Immutable
+/// One rendered option in the per-chat target picker. Immutable
 /// snapshot, built fresh by <see cref="HostMachinePolicy.BuildOptions"/> on
 /// every open — never mutated in place.
 /// </summary>
@@ -10,7 +9,7 @@ public sealed record HostMachineOption
 {
 	/// <summary>
 	/// Stable id: a bare machine UUID for a frontend-machine option (the
-	/// shape Slice 2's stamp consumes); for a work-area option, its
+	/// shape the stamp consumes); for a work-area option, its
 	/// "{machineId}_0" work-area id (root area always _0) so the send-time
 	/// ValidateWorkArea seam reads it. The renderer splits the prefix back
 	/// for machine-recent/machine-capacity joins.

@@ -2,7 +2,7 @@ namespace QuaraLia.Core.Mesh;
 
 /// <summary>
 /// Pure classification and option-building rules for the per-chat host
-/// machine picker (umbrella device-agnostic-chat-moves Slice 2). An
+/// machine picker. An
 /// orchestration machine is unconditionally QuaraLia-capable by construction
 /// (it ships QuaraLia), so the floor QuaraLia ships with IS the compatibility
 /// baseline; there is no version parity rule, no skill-version level, no

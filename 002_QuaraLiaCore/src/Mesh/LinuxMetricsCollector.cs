@@ -1,12 +1,12 @@
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// Real headless (Linux) <c>machine.metrics</c> collector — tasks.md §1.7, slice 2.
-/// CPU is a delta of two <c>/proc/stat</c> aggregate-line samples <c>window</c> apart (clamped per
-/// §D5, rounded to 1 dp) — never an instantaneous value; memory comes
-/// from <c>/proc/meminfo</c>'s <c>MemTotal</c> − <c>MemAvailable</c> (§1.7.1 FR-5, ADR-006 D4, not
+/// Real headless (Linux) <c>machine.metrics</c> collector.
+/// CPU is a delta of two <c>/proc/stat</c> aggregate-line samples <c>window</c> apart (clamped,
+/// rounded to 1 dp) — never an instantaneous value; memory comes
+/// from <c>/proc/meminfo</c>'s <c>MemTotal</c> − <c>MemAvailable</c> (not
 /// <c>MemFree</c>); disk via the shared <see cref="MachineMetricsDisk"/>; uptime from
-/// <c>/proc/uptime</c>. Each figure independently nullable on read failure (FR-6). All inputs are
+/// <c>/proc/uptime</c>. Each figure independently nullable on read failure. All inputs are
 /// fixed paths on the node's own filesystem — nothing is derived from the caller.
 /// </summary>
 public sealed class LinuxMetricsCollector : MachineMetricsCollectorBase
@@ -17,7 +17,7 @@ public sealed class LinuxMetricsCollector : MachineMetricsCollectorBase
 
     protected override async Task<double?> CollectCpuAsync(TimeSpan window, CancellationToken ct)
     {
-        // window <= 2_500ms at every call site (FR-12), so blocking in-task is safe.
+        // window <= 2_500ms at every call site, so blocking in-task is safe.
         var first = MachineMetricsParsers.ParseProcStat(await File.ReadAllTextAsync(ProcStat, ct).ConfigureAwait(false));
         // If the first sample does not parse, return null before the wait, so a broken stat file
         // costs no window.
@@ -39,7 +39,7 @@ public sealed class LinuxMetricsCollector : MachineMetricsCollectorBase
 
     protected override Task<DiskReading?> CollectDiskAsync(string diskPath, CancellationToken ct)
     {
-        // MachineMetricsDisk already catches its own failures and returns null (FR-6).
+        // MachineMetricsDisk already catches its own failures and returns null.
         return Task.FromResult(MachineMetricsDisk.ReadFor(diskPath));
     }
 

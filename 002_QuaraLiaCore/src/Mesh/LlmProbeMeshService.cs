@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// ADR-016's on-demand, loopback-only LLM probe command. This is the only
+/// The on-demand, loopback-only LLM probe command. This is the only
 /// path that turns a catalog assertion into a runtime probe result.
 /// </summary>
 public sealed class LlmProbeMeshService : IDisposable

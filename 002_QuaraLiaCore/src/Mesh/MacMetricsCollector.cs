@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// Mac metrics (RSA point 3): CPU via top, memory via sysctl/vm_stat, disk via DriveInfo, uptime via sysctl.
+/// Mac metrics: CPU via top, memory via sysctl/vm_stat, disk via DriveInfo, uptime via sysctl.
 /// </summary>
 public sealed class MacMetricsCollector : MachineMetricsCollectorBase
 {

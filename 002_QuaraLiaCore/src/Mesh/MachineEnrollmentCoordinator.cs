@@ -3,7 +3,7 @@ using System.Net.Http;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// Capability-routing front door for enrolment (ADR-019 R2, tasks.md §1.4a): one persisted profile
+/// Capability-routing front door for enrolment: one persisted profile
 /// serves BOTH a profile JWT (enrol) and a pairing code (redeem), so
 /// the machine classifies the credential's SHAPE FIRST—JWT ⇒ enrol, pairing code ⇒ redeem—and
 /// dispatches to EXACTLY ONE endpoint, never probing the other. https + host-exact is evaluated
@@ -26,7 +26,7 @@ public static class MachineEnrollmentCoordinator
         if (ct.IsCancellationRequested) return EnrollResult.Fail("enrollment cancelled.");
 
         // Shared precondition: a malformed profileBase fails the whole operation BEFORE we touch
-        // either endpoint, since the endpoint path differs per credential kind (R2.e).
+        // either endpoint, since the endpoint path differs per credential kind.
         if (!RelayEnrollment.TryBuildEndpoint(relayUrl, "/api/mesh/enroll", out _, out var err))
             return EnrollResult.Fail(err);
 
@@ -52,7 +52,7 @@ public static class MachineEnrollmentCoordinator
         else
         {
             // Pairing code (or any non-JWT credential) ⇒ POST /api/mesh/redeem with X-Pairing-Code.
-            // SERVER-AUTHORITATIVE (ADR-019 R2.c): the machine never predicts success; an IDEMPOTENT
+            // SERVER-AUTHORITATIVE: the machine never predicts success; an IDEMPOTENT
             // redeem that finds the machine already bound still returns {accepted:true,
             // alreadyEnrolled:true} and the client already applies the credential + returns success
             // (MeshRedeemClient -> JoinResult.Accepted+AlreadyJoined -> EnrollResult.Ok), so
@@ -66,10 +66,10 @@ public static class MachineEnrollmentCoordinator
     }
 
     /// <summary>
-    /// Skip-if-already-enrolled (R2.d / TA1): true only when the persisted relay's profile EXACTLY
+    /// Skip-if-already-enrolled: true only when the persisted relay's profile EXACTLY
     /// matches the profile the operator named. A LEGACY relay profile has an empty
     /// <see cref="RelayEnrollment.ProfileId"/> and therefore NEVER matches, which is what triggers
-    /// the forced re-enrol under the correct (ADR-019) credential. Keyed purely on the persisted
+    /// the forced re-enrol under the correct credential. Keyed purely on the persisted
     /// profile id—not on which endpoint/credential was used.
     /// </summary>
     public static bool AlreadyEnrolledUnder(RelayEnrollment? current, string profileId) =>

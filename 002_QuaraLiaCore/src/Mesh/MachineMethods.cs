@@ -3,10 +3,10 @@ using System.Text.Json;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// The two methods every machine must answer (spec ADR-009 D1, D3): authenticate (the
-/// bootstrap) and <c>describe</c> (slice-2 groundwork — the console's fill step uses it to
+/// The two methods every machine must answer: authenticate (the
+/// bootstrap) and <c>describe</c> (the console's fill step uses it to
 /// auto-fill a card from a simple reply). Per-command loopback-only is enforced upstream
-/// (ADR-015 dispatch re-check); these handlers rely on that, plus the
+/// (dispatch re-check); these handlers rely on that, plus the
 /// pairing token for the ONE remote-reachable method.
 /// </summary>
 public static class MachineMethods
@@ -30,21 +30,21 @@ public static class MachineMethods
         QuaraLia.Core.Services.NodeDependencyReport? nodeDependencies = null,
         string? degradedNote = null,
         IMachineActivitySource? activitySource = null,
-        // ADR-017 A4: when supplied, describe/capabilities resolve LIVE per request
+        // When supplied, describe/capabilities resolve LIVE per request
         // (fresh runtime-probe results appear without restart), superseding the captured values.
         Func<AdvertisedCapabilities.Snapshot>? capabilitiesProvider = null,
         string? teamPipelineReason = null,
         Func<ProjectInventorySnapshot>? projectsProvider = null,
-        // §1.7 task 2 (Decision A): node.dependencies resolves LIVE per request when supplied,
+        // node.dependencies resolves LIVE per request when supplied,
         // reusing the SAME <see cref="TeamPipelineProbes"/> composite the live machine.capabilities
-        // path already uses — the console (§1.8) probes within seconds of a node's Online pip flipping
-        // green, so a frozen join-time startup snapshot would show the prereq banner (§1.6.3) pre-stamp.
+        // path already uses — the console probes within seconds of a node's Online pip flipping
+        // green, so a frozen join-time startup snapshot would show the prereq banner pre-stamp.
         Func<QuaraLia.Core.Services.NodeDependencyReport>? nodeDependenciesProvider = null,
-        // ADR-016 updater-durability: supplies the node's OWN last automatic rollback (read live
+        // Updater durability: supplies the node's OWN last automatic rollback (read live
         // from its local headless-update.log at the moment of describe). Consulted only on a
         // live describe; never read from a caller, and null/omitted off the wire when absent.
         Func<QuaraLia.Core.Services.NodeRollbackEvent?>? lastRollbackProvider = null,
-        // ADR-012 D3-b / ADR-027: the node self-rotates ITS OWN token against its own persisted
+        // The node self-rotates ITS OWN token against its own persisted
         // enrollment. No parameters, no from/to, no claims here — the node acts only on itself.
         Func<CancellationToken, Task<RotateOutcome>>? selfRotate = null)
     {
@@ -79,7 +79,7 @@ public static class MachineMethods
 
         router.Register("machine.describe", new MeshCommandHandler((_, _) =>
         {
-            // ADR-017 A4: resolve the probe-driven fields live when a provider is wired.
+            // Resolve the probe-driven fields live when a provider is wired.
             var caps = capabilities;
             var note = degradedNote;
             var reason = teamPipelineReason;
@@ -93,7 +93,7 @@ public static class MachineMethods
                 note = snap.DegradedNote;
                 reason = snap.TeamPipelineReason;
             }
-            // Project inventory (ADR-017 Q4 amended FR-23): resolved live per
+            // Project inventory: resolved live per
             // describe, exactly like capabilities — a node started without a configured root
             // returns an empty list, never a describe failure.
             IReadOnlyList<MeshProjectDescriptor>? projects = null;
@@ -110,8 +110,8 @@ public static class MachineMethods
                 }
                 catch (Exception ex)
                 {
-                    // §1.7 slice 2: a scan fault (e.g. an "open" root deleted mid-run, which FR-5
-                    // explicitly requires to stay OBSERVABLE) must never fail the whole describe —
+                    // A scan fault (e.g. an "open" root deleted mid-run, which is
+                    // explicitly required to stay OBSERVABLE) must never fail the whole describe —
                     // the node still answers "Team Pipeline ready: yes"; only the projects list goes
                     // empty, with an explanatory note, never a silent empty list.
                     projects = null;
@@ -123,7 +123,7 @@ public static class MachineMethods
                     CoreDiagnostics.Log("MESH", "machine.describe project inventory read failed: " + ex.Message);
                 }
             }
-            // ADR-016 updater-durability: live, never cached—read the node's own freshest
+            // Updater durability: live, never cached—read the node's own freshest
             // rollback entry at describe time. Null on a node that never rolled back, or whose
             // provider fails.
             QuaraLia.Core.Services.NodeRollbackEvent? lastRollback = null;
@@ -140,7 +140,7 @@ public static class MachineMethods
             return Task.FromResult<object?>(identity.BuildDescriptor(caps, teamPipeline, note, reason, projects, scannedRoot, projectsNote, lastRollback));
         }));
 
-        // Slice-2 groundwork (FR-7): standalone capability read for a card that already has its
+        // Standalone capability read for a card that already has its
         // descriptor and only needs the live capability set afterwards.
         router.Register("machine.capabilities", new MeshCommandHandler((_, _) =>
         {
@@ -159,7 +159,7 @@ public static class MachineMethods
             return Task.FromResult<object?>(new { capabilities = caps, teamPipeline, teamPipelineReason = reason, nodeVersion });
         }));
 
-        // Slice-2 groundwork (FR-8, ADR-017 D10): the node's own TeamPipeline prerequisite
+        // The node's own TeamPipeline prerequisite
         // verdicts, surfaced on the card as chips. A live provider supersedes the captured
         // report when supplied.
         if (nodeDependencies != null || nodeDependenciesProvider != null)
@@ -173,7 +173,7 @@ public static class MachineMethods
         // Registered only when the host wired an updater at all.
         if (updater != null)
         {
-            // §1.7 task 3 / mesh-spec FR-18: the node checks ITS OWN fixed, locally configured update
+            // The node checks ITS OWN fixed, locally configured update
             // manifest and acts on its own decision. Params-less on purpose—nothing the caller
             // supplies can influence this (no path/url/version/command over the wire).
             router.Register("machine.update", new MeshCommandHandler(async (command, connection) =>
@@ -191,10 +191,10 @@ public static class MachineMethods
             }));
         }
 
-        // Machine metrics (§1.7 task 4): node-measured resource / activity figures — CPU load,
+        // Machine metrics: node-measured resource / activity figures — CPU load,
         // RAM used, free/total disk on the node's own state root, and machine uptime. Params-less
         // on purpose: the node measures ITS OWN machine and chooses its own disk path; nothing the
-        // caller supplies (path, cadence, window) is honoured (FR-6/FR-7). Registered only when
+        // caller supplies (path, cadence, window) is honoured. Registered only when
         // the host wired a platform collector at all.
         if (metricsCollector != null)
         {
@@ -210,7 +210,7 @@ public static class MachineMethods
             }));
         }
 
-        // Live node activity (live-team-activity spec D2/D4/D7-a): a node-local collector replaces the
+        // Live node activity: a node-local collector replaces the
         // console's hard-coded idle. Params-less on purpose — the node reports its own truth from its
         // own APIs and filesystem; nothing the caller supplies is honoured.
         if (activitySource != null)
@@ -224,7 +224,7 @@ public static class MachineMethods
             }));
         }
 
-        // ADR-012 D3-b / ADR-027: the node self-rotates ITS OWN token. Params-less on purpose.
+        // The node self-rotates ITS OWN token. Params-less on purpose.
         // The node consults only the rotation delegate its host wired, never a caller scope.
         if (selfRotate != null)
         {

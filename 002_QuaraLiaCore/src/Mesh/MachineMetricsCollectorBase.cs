@@ -6,7 +6,7 @@ namespace QuaraLia.Core.Mesh;
 
 /// <summary>
 /// Orchestrates the four metric probes with an overall budget so a slow CPU sample
-/// never delays the whole report (RSA point 3 / HARDNESS §14). Each field the platform
+/// never delays the whole report. Each field the platform
 /// cannot answer ends up in <see cref="MachineMetricsSnapshot.Unavailable"/>; the report
 /// itself never fails. Subclasses own the platform-specific probes.
 /// </summary>
@@ -14,7 +14,7 @@ public abstract class MachineMetricsCollectorBase : IMachineMetricsCollector
 {
     /// <summary>
     /// User-mode CPU sample over <paramref name="window"/> (a stats delta, never an
-    /// instantaneous point sample; RSA §31).
+    /// instantaneous point sample).
     /// Null when unanswerable.
     /// </summary>
     protected abstract Task<double?> CollectCpuAsync(TimeSpan window, CancellationToken ct);

@@ -5,12 +5,12 @@ namespace QuaraLia.Core.Mesh;
 
 /// <summary>
 /// Cross-platform free/total bytes for the drive that holds a path, via
-/// <see cref="DriveInfo"/> (RSA point 3: "disques (WMI/statfs/df équivalent)").
+/// <see cref="DriveInfo"/>.
 ///
 /// WHERE: <c>DriveInfo</c> free space is the bytes available to the *current* user
 /// (it accounts for per-user quotas), which for an QuaraLia user is the number that
 /// actually decides whether a store / pack job fits — that is exactly the signal
-/// <c>storage_low</c> anomalies wait on. The hardness work (STOP-TURN 5.b) flags the
+/// <c>storage_low</c> anomalies wait on. The hardness work flags the
 /// wrong-root hazard for storage: reporting *system* free space instead would mask a
 /// per-user quota and clear a storage alert while the user is still blocked.
 ///

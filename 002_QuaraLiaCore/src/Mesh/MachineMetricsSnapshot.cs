@@ -3,11 +3,11 @@ using System.Collections.Generic;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// Flat SANITIZED machine-metrics payload (RSA point 3): CPU, RAM and disk(s) — answered
+/// Flat SANITIZED machine-metrics payload: CPU, RAM and disk(s) — answered
 /// best-effort per OS, with anything the platform cannot answer named in
-/// <see cref="Unavailable"/> instead of faking a 0 (RSA point 12: null is an honest
+/// <see cref="Unavailable"/> instead of faking a 0 (null is an honest
 /// "unknown"). Lives under the front's authority so anomaly rules (CPU/RAM/disk
-/// thresholds) can evaluate it — the front owns health and anomalies (RSA T3.4).
+/// thresholds) can evaluate it — the front owns health and anomalies.
 /// </summary>
 public sealed class MachineMetricsSnapshot
 {

@@ -5,9 +5,9 @@ using System.Text.Json.Serialization;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// Durable machine identity (ADR-009 D3): minted once, persisted next to the mesh token
+/// Durable machine identity: minted once, persisted next to the mesh token
 /// store, reused on every restart. <c>PairingTokenStore.SaveAllowlistEntry</c> keys
-/// trusted clients by this value; the operator-console mints it in the join link (§1.9).
+/// trusted clients by this value; the operator-console mints it in the join link.
 /// Deliberately a new <c>m-&lt;12hex&gt;</c> form, not the legacy <c>Environment.MachineName</c>
 /// fallback — two lab machines sharing a DNS name must stay distinct.
 /// </summary>
@@ -53,8 +53,8 @@ public sealed class MachineIdentity
     }
 
     /// <summary>
-    /// Read the already-minted identity WITHOUT minting a new one if the file is absent (tasks.md
-    /// §1.4b / TA2d): the enrolment success reply needs the machine id for reconciliation, but
+    /// Read the already-minted identity WITHOUT minting a new one if the file is absent: the
+    /// enrolment success reply needs the machine id for reconciliation, but
     /// enrolment may run on a machine that never minted its identity, so the minting path stays
     /// owned by <see cref="LoadOrCreate"/> and this stays side-effect-free.
     /// </summary>
@@ -124,32 +124,32 @@ public sealed class MachineDescriptor
     public string HeadlessVersion { get; set; } = "";
     public MeshProtocolRange Protocol { get; set; } = new();
     public List<string> Capabilities { get; set; } = [];
-    /// <summary>Legacy TeamPipeline Roadmap readiness (ADR-010 D5): <c>team.run</c> and <c>plan.route</c>
+    /// <summary>Legacy TeamPipeline Roadmap readiness: <c>team.run</c> and <c>plan.route</c>
     /// are present on the wire. The card reports this as "Team Pipeline ready: yes/no".</summary>
     public bool TeamPipeline { get; set; }
     /// <summary>Stable <see cref="QuaraLia.Core.Mesh.TeamPipelineReason"/> wire code for the console tooltip.</summary>
     public string TeamPipelineReason { get; set; } = TeamPipelineReasonWire.ToWire(QuaraLia.Core.Mesh.TeamPipelineReason.Unknown);
-    /// <summary>Non-null degradation note from the extended capability probe (ADR-017 D7/D10);
+    /// <summary>Non-null degradation note from the extended capability probe;
     /// omitted off the wire when null.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? DegradedNote { get; set; }
     /// <summary>Project/repo directories discovered one level under the configured scan root
-    /// (ADR-017 Q4 amendment of the mesh spec's FR-23 — SUPERSEDING its arbitrary-path prohibition).
+    /// (SUPERSEDING the mesh spec's earlier arbitrary-path prohibition).
     /// Console shape in <c>../../docs/multi-machine-mesh.md</c>.</summary>
     public List<MeshProjectDescriptor> Projects { get; set; } = [];
     /// <summary>The root that was scanned, or omitted off the wire when no scan ran
-    /// (no root configured, or rejected by ADR-012 D6 containment).</summary>
+    /// (no root configured, or rejected by path containment).</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? ScannedRoot { get; set; }
     /// <summary>Non-null explanation when <see cref="Projects"/> is empty by design or by
-    /// failure — never a silent empty list. §1.7 slice 2: a configured scan root that no longer
+    /// failure — never a silent empty list. A configured scan root that no longer
     /// exists surfaces here as its own note, not a bare empty list or a <c>describe</c> failure.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? ProjectsNote { get; set; }
     /// <summary>The node's most recent <c>Rollback</c> entry from its own
-    /// <c>headless-update.log</c> (ADR-016 updater-durability), or omitted off the wire when the
+    /// <c>headless-update.log</c>, or omitted off the wire when the
     /// node has never rolled back or its log is absent. This is an observed "Rolled back" signal,
-    /// never an owner pause (ADR-031 W8). Supplementary presentational data only — never a
+    /// never an owner pause. Supplementary presentational data only — never a
     /// protocol/readiness input, exactly like <see cref="ScannedRoot"/>/<see cref="ProjectsNote"/>.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public QuaraLia.Core.Services.NodeRollbackEvent? LastRollback { get; set; }
@@ -168,14 +168,14 @@ public sealed class MeshProtocolRange
 }
 
 /// <summary>
-/// One project/repo directory on the node, one level under its configured scan root
-/// (ADR-017 Q4). Presence of <see cref="IsRepo"/>&#160;= Git metadata only — never implies any
-/// app/stack convention (spec FR-23).
+/// One project/repo directory on the node, one level under its configured scan root.
+/// Presence of <see cref="IsRepo"/>&#160;= Git metadata only — never implies any
+/// app/stack convention.
 /// </summary>
 public sealed class MeshProjectDescriptor
 {
     /// <summary>Full absolute path on the node — display/identity only, never used to build a
-    /// write target (node-authoritative paths stay owner-bound per ADR-012 D8).</summary>
+    /// write target (node-authoritative paths stay owner-bound).</summary>
     public string Path { get; set; } = "";
     public string Name { get; set; } = "";
     public bool IsRepo { get; set; }

@@ -9,7 +9,7 @@ namespace QuaraLia.Core.Mesh;
 /// <summary>
 /// Persists the transport material for the long-lived machine channel (docs/MESH.md §Machine):
 /// the provider-issued OPAQUE machine token (<c>channel_token</c> from
-/// <c>/machine/enroll</c>) is the RSA T6 login/persistent credential — the connect
+/// <c>/machine/enroll</c>) is the login/persistent credential — the connect
 /// handshake authenticates with it (<c>MachineTokenAuth</c>) and resumes it via
 /// <c>/machine/resume</c>.
 ///

@@ -7,15 +7,15 @@ using QuaraLia.Core.Services;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// T3.4 (HARDNESS.md §1+12) — <c>anomaly.report</c>: the WORKER-side report channel.
+/// <c>anomaly.report</c>: the WORKER-side report channel.
 /// The provider's detectors (WorkerUnavailable / ExecutionFailed / MissingCapability,
 /// see AnomalyDetector.EvaluateWorker) need failure data only the worker can see, so
 /// the front asks the worker for what it recorded. Read-only handler (non-mutating +
-/// Group-only by registration — the always-allow read family, §12.4 lines 486-490).
+/// Group-only by registration — the always-allow read family).
 ///
 /// The payload is <see cref="AnomalyReportCommand"/>'s provider-neutral envelope
 /// (owner OR other machine of the group): the worker resolves the bare
-/// user@domain identity itself against its own user anchors (§12.3).
+/// user@domain identity itself against its own user anchors.
 /// </summary>
 public sealed class MeshAnomalyService : IDisposable
 {

@@ -17,9 +17,9 @@ using QuaraLia.Core.Services;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// One headless conversation (§7). Owns an <see cref="ICliChatBackend"/> and turns its internal events into
+/// One headless conversation. Owns an <see cref="ICliChatBackend"/> and turns its internal events into
 /// uniform <see cref="MeshEventFrame"/>s, stamped at publish time so a replay window is always in seq order.
-/// The session also keeps routing state of its own (§7.1 pull snapshots, §7.2 questions) so a lost push can
+/// The session also keeps routing state of its own (pull snapshots, questions) so a lost push can
 /// always be recovered with a `chat.snapshot` pull.
 ///
 /// One consumer queue → one turn at a time. A `send` that arrives while a turn (queued or self-started) is
@@ -31,7 +31,7 @@ namespace QuaraLia.Core.Mesh;
 /// </summary>
 public sealed partial class MeshChatSession : IDisposable
 {
-    // One-shot replay limits (§7.1): ≥1000 events (else count-driven), ring ≥30 min (else age-driven).
+    // One-shot replay limits: ≥1000 events (else count-driven), ring ≥30 min (else age-driven).
     public const int ReplayMinEvents = 1000;
 
     // Defensive only: the CLI may deliver a tool_input far past the old per-event 4 KB cap (pathological
@@ -40,18 +40,18 @@ public sealed partial class MeshChatSession : IDisposable
     public const int ToolPayloadCap = 16384;
     public static readonly TimeSpan ReplayMinAge = TimeSpan.FromMinutes(30);
 
-    public const int DeltaCoalesceWindowMs = 50;  // §7: a partial text.delta is flushed at most 50 ms later
+    public const int DeltaCoalesceWindowMs = 50;  // a partial text.delta is flushed at most 50 ms later
     public const int DeltaCoalesceCharThreshold = 4096; // …or once the buffer reaches 4 KB
 
-    // Frame-size guards (§7.1): completing/recent messages carrying more than this snapshot pull to a
+    // Frame-size guards: completing/recent messages carrying more than this snapshot pull to a
     // 2 MB sibling text with truncated:true — the canonical .chat-history.json keeps the full text.
     internal static readonly TimeSpan DeltaCoalesceWindow = TimeSpan.FromMilliseconds(DeltaCoalesceWindowMs);
-    public const int CompletedTextByteCap = 1 * 1024 * 1024; // §7 message.completed / user.message text fit
-    public const int SnapshotMessageByteBudget = 2 * 1024 * 1024; // §7.1 snapshot messages/replay sibling fit
-    public const int SnapshotReplayByteBudget = 2 * 1024 * 1024; // §7.1 pre-envelope replay frame ceiling
+    public const int CompletedTextByteCap = 1 * 1024 * 1024; // message.completed / user.message text fit
+    public const int SnapshotMessageByteBudget = 2 * 1024 * 1024; // snapshot messages/replay sibling fit
+    public const int SnapshotReplayByteBudget = 2 * 1024 * 1024; // pre-envelope replay frame ceiling
     public const int PersistDebounceMs = 750;
 
-    // §10 role for a system-trigger prompt journalled over the wire — the shape a local-session resume
+    // Role for a system-trigger prompt journalled over the wire — the shape a local-session resume
     // already produces (the canonical transcript's role string).
     private static readonly string SystemTriggerRole = MessageRole.SystemTrigger.ToString().ToLowerInvariant();
 
@@ -70,7 +70,7 @@ public sealed partial class MeshChatSession : IDisposable
     private readonly List<(MeshEventFrame frame, DateTime utc, int bytes)> _replay = new();
     private readonly List<SnapshotMessage> _messages = new();
     private readonly StringBuilder _turnText = new();
-    private readonly StringBuilder _deltaBuffer = new();   // §7 coalescing buffer, flushed as one text.delta
+    private readonly StringBuilder _deltaBuffer = new();   // coalescing buffer, flushed as one text.delta
     private readonly System.Threading.Timer _deltaFlushTimer;
     /// <summary>
     /// Command ids of queued turns; the head supplies the corr of frames that inherit one.
@@ -103,7 +103,7 @@ public sealed partial class MeshChatSession : IDisposable
     private string? _pendingComposedPreamble;
     private bool _disposed;
 
-    // Pending question (§7.2): requestId = the control_request id; toolUseId = the tool_use block the
+    // Pending question: requestId = the control_request id; toolUseId = the tool_use block the
     // agent blocked on (needed to key the control_response correctly).
     private PendingQuestion? _pendingQuestion;
     private const int MaxParkedControlRequests = 32;
@@ -194,7 +194,7 @@ public sealed partial class MeshChatSession : IDisposable
 
     /// <summary>
     /// The composite-relationship role ("manager" | "executor") — null for the primary process's own sessions.
-    /// Recorded on the canonical transcript (data-model §6 <c>teamRole</c>).
+    /// Recorded on the canonical transcript (<c>teamRole</c>).
     /// </summary>
     public string? TeamRole { get; }
 
@@ -209,7 +209,7 @@ public sealed partial class MeshChatSession : IDisposable
         get { lock (_lock) return _messages.Count; }
     }
 
-    // Pre-serialized size feeds the §7.1 replay byte ceiling without re-serializing on every Snapshot pull.
+    // Pre-serialized size feeds the replay byte ceiling without re-serializing on every Snapshot pull.
     private sealed class SnapshotMessage
     {
         public SnapshotMessage(string role, string text, string ts, int size)
@@ -400,8 +400,7 @@ public sealed partial class MeshChatSession : IDisposable
             // timeout it throws a retryable error, before the user message is added.
             WaitOutReseedStop();
 
-            // A context-shrink turn's deferred reseed is performed at this join, before the message is built
-            // (context-summarization-contract §4a).
+            // A context-shrink turn's deferred reseed is performed at this join, before the message is built.
             if (TryClaimDeferredReseed())
             {
                 if (TryReseedFromCanon())
@@ -429,7 +428,7 @@ public sealed partial class MeshChatSession : IDisposable
                 }
                 // The next frame stamped gets seq _seq + 1. From here until the turn completes,
                 // TrimReplay keeps every frame at or after it.
-                _turnStartSeq = _seq + 1; // this turn's entire window stays replayable until it completes (§7.1)
+                _turnStartSeq = _seq + 1; // this turn's entire window stays replayable until it completes
                 _corrQueue.Enqueue(commandId);
             }
 
@@ -522,7 +521,7 @@ public sealed partial class MeshChatSession : IDisposable
         }
     }
 
-    /// <summary>True when this session holds the question, current or already answered (first-wins, §7.2).</summary>
+    /// <summary>True when this session holds the question, current or already answered (first-wins).</summary>
     public bool OwnsQuestion(string questionId)
     {
         lock (_lock) return _pendingQuestion?.RequestId == questionId || _answeredQuestionIds.Contains(questionId);
@@ -530,7 +529,7 @@ public sealed partial class MeshChatSession : IDisposable
 
     /// <summary>
     /// Answers the pending question. The CLI's native AskUserQuestion keeps its nested `questions`/`answers`
-    /// shape in the `answers` payload clients already speak: one string answer per question text (§7.2).
+    /// shape in the `answers` payload clients already speak: one string answer per question text.
     /// `singleAnswer` (the flattened form) serves a single-question call: it answers a 1-question request and
     /// repeats across a multi-question one.
     /// </summary>
@@ -589,7 +588,7 @@ public sealed partial class MeshChatSession : IDisposable
         }
         else
         {
-            // Failed to reach the CLI: the question stays pending (retry-able per §7.2), unless the CLI
+            // Failed to reach the CLI: the question stays pending (retry-able), unless the CLI
             // already died or a replacement question is parked — then the question is gone.
             var processAlive = _backend.IsProcessAlive;
             lock (_lock)
@@ -728,7 +727,7 @@ public sealed partial class MeshChatSession : IDisposable
     }
 
     /// <summary>
-    /// One isolated one-shot CLI turn (§7.1), passed straight through to the backend — ephemeral, never
+    /// One isolated one-shot CLI turn, passed straight through to the backend — ephemeral, never
     /// part of the conversation.
     /// </summary>
     public Task<string> OneShotAsync(string prompt, string? systemPrompt, string? model, CancellationToken ct)
@@ -936,7 +935,7 @@ public sealed partial class MeshChatSession : IDisposable
     }
 
     /// <summary>
-    /// The idle-point summarization driver (§4.2) — invoked right after a headless turn completes. At most one
+    /// The idle-point summarization driver — invoked right after a headless turn completes. At most one
     /// outstanding pass per session; a failure just skips the pass.
     /// </summary>
     private void MaybeRunSummarization()
@@ -996,7 +995,7 @@ public sealed partial class MeshChatSession : IDisposable
                 return false;
             }
 
-            // Defense in depth (context-summarization-contract §2): sanitize and clamp to the char cap
+            // Defense in depth: sanitize and clamp to the char cap
             // before apply.
             var clampedSummary = SmartSummarizer.SanitizeAndClampSummary(resultText);
 
@@ -1107,7 +1106,7 @@ public sealed partial class MeshChatSession : IDisposable
     }
 
     // ---------------------------------------------------------------------
-    // Deferred context reseed (context-summarization-contract §4)
+    // Deferred context reseed
     // ---------------------------------------------------------------------
     //
     // A summarization pass only arms this flag; the user's NEXT send claims it and performs the reseed
@@ -1206,7 +1205,7 @@ public sealed partial class MeshChatSession : IDisposable
     }
 
     /// <summary>
-    /// The per-message join (context-summarization-contract §4a): a send claims the pending flag before it
+    /// The per-message join: a send claims the pending flag before it
     /// builds its own preamble, so that preamble is built against the fresh binding.
     /// </summary>
     private bool TryClaimDeferredReseed()
@@ -1261,7 +1260,7 @@ public sealed partial class MeshChatSession : IDisposable
     public void ClearFileSnapshots() => _backend.ClearFileSnapshots();
 
     /// <summary>
-    /// Detailed snapshot (§7.1). `sinceSeq` must fall inside the replay window (younger than or equal to the
+    /// Detailed snapshot. `sinceSeq` must fall inside the replay window (younger than or equal to the
     /// oldest event the ring still holds); otherwise the caller needs a full snapshot.
     /// </summary>
     public object Snapshot(long? sinceSeq)
@@ -1295,7 +1294,7 @@ public sealed partial class MeshChatSession : IDisposable
 
             // Message list: the newest messages that fit SnapshotMessageByteBudget; the transcript always
             // keeps its latest message even when one text alone exceeds the budget — that one comes back
-            // as a 2 MB sibling text with truncated:true (§7.1). Sizes are pre-serialized at append time.
+            // as a 2 MB sibling text with truncated:true. Sizes are pre-serialized at append time.
             var start = _messages.Count;
             long messagesBytes = 0;
             while (start > 0)
@@ -1384,7 +1383,7 @@ public sealed partial class MeshChatSession : IDisposable
         return SessionId; // nothing to derive from yet (fresh session) — falls back to the handle.
     }
 
-    /// <summary>UTC of the newest user message (data-model §7-style <c>lastUserAt</c>); null if none.</summary>
+    /// <summary>UTC of the newest user message (<c>lastUserAt</c>); null if none.</summary>
     public string? LastUserAt
     {
         get
@@ -1398,7 +1397,7 @@ public sealed partial class MeshChatSession : IDisposable
         }
     }
 
-    /// <summary>UTC of the newest message of any role (§7 <c>lastActivityAt</c>); null on a fresh session.</summary>
+    /// <summary>UTC of the newest message of any role (<c>lastActivityAt</c>); null on a fresh session.</summary>
     public string? LastActivityAt
     {
         get { lock (_lock) return _messages.Count > 0 ? _messages[^1].Ts : null; }
@@ -1737,7 +1736,7 @@ public sealed partial class MeshChatSession : IDisposable
             var wireText = _turnText.Length > 0 ? _turnText.ToString() : result.ResultText ?? "";
             _turnText.Clear();
             _messages.Add(MakeMessage("assistant", wireText, Iso(_clock())));
-            // Largest payload in the protocol: the size guard reaches this path too (§7).
+            // Largest payload in the protocol: the size guard reaches this path too.
             var text = FitToWireBudget(wireText, CompletedTextByteCap, out var completedTruncated);
             Emit("message.completed", new
             {
@@ -1792,7 +1791,7 @@ public sealed partial class MeshChatSession : IDisposable
             }
         }
 
-        // Idle-point callback (§4.2): summarization runs between what just completed and the next send,
+        // Idle-point callback: summarization runs between what just completed and the next send,
         // never inside the turn accounting above.
         MaybeRunSummarization();
 
@@ -1916,7 +1915,7 @@ public sealed partial class MeshChatSession : IDisposable
 
     /// <summary>
     /// The <c>user.message</c> event (1 MiB text cap, truncated when over). chat.send messages carry their
-    /// dispatch id as <c>corr</c>; §10 system-trigger prompts ride the same event tagged with their role
+    /// dispatch id as <c>corr</c>; system-trigger prompts ride the same event tagged with their role
     /// (<see cref="SystemTriggerRole"/>).
     /// </summary>
     private void EmitUserMessage(SnapshotMessage message, string? commandId)

@@ -14,7 +14,7 @@ namespace QuaraLia.Core.Mesh;
 /// </summary>
 public sealed class MeshClientLinkOptions
 {
-    /// <summary>Phase 1 backoff between connect attempts when not pending
+    /// <summary>Backoff between connect attempts when not pending
     /// approval. Schedule is <c>[5s, 10s, 30s, 60s]</c> by default, held at
     /// the last value forever — a 60-second offline cadence is what the
     /// operator expects once the broker has been unreachable for a while.</summary>
@@ -26,7 +26,7 @@ public sealed class MeshClientLinkOptions
         TimeSpan.FromSeconds(60),
     };
 
-    /// <summary>Phase 4 backoff when the broker emitted <c>mesh.machine
+    /// <summary>Backoff when the broker emitted <c>mesh.machine
     /// .pending_approval</c>. Default <c>[1m, 2m, 5m]</c> — a slower cadence
     /// than the connection backoff because polling for a freshly-pending
     /// line is mostly waiting on a human to run

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// A <c>command</c> frame (plan §4.5): the caller's request for one method, answered by a
+/// A <c>command</c> frame: the caller's request for one method, answered by a
 /// <see cref="MeshResultFrame"/> carrying the same <see cref="Id"/>. Side-effect commands carry an
 /// <see cref="Idem"/> key so a retry is answered from the router's idempotency cache.
 /// </summary>

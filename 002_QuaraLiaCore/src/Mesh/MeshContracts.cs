@@ -5,14 +5,14 @@ namespace QuaraLia.Core.Mesh;
 /// <summary>
 /// Core-side command dispatcher contract (kept free of ASP.NET) bridging the
 /// <see cref="ControlPlaneServer"/> to the oneshot spawn path: the
-/// Admin-side GatewayMeshModule's M2 methods implement it, registered once at startup so
-/// both WS and relay transports dispatch identically (plan §4.5/§10.1). The connection
-/// context is passed through explicitly — NO Core-global connection state (gate blocker 5).
+/// Admin-side GatewayMeshModule's methods implement it, registered once at startup so
+/// both WS and relay transports dispatch identically. The connection
+/// context is passed through explicitly — NO Core-global connection state.
 /// </summary>
 public delegate Task<object?> MeshCommandHandler(MeshCommandFrame command,
     MeshConnectionContext connection);
 
-/// <summary>Frame `type` discriminators (plan §4.5).</summary>
+/// <summary>Frame `type` discriminators.</summary>
 public static class MeshFrameKind
 {
     /// <summary>

@@ -6,7 +6,7 @@ using QuaraLia.Core.Infrastructure;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// Spec §13.2 — serves deploy.listScripts / deploy.run / deploy.cancel over the mesh.
+/// Serves deploy.listScripts / deploy.run / deploy.cancel over the mesh.
 /// Scripts are looked up by name in this machine's tasks.json; anything not listed there
 /// is rejected. Output is streamed back as deploy.output / deploy.completed events.
 /// </summary>

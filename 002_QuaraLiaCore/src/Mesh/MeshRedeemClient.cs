@@ -6,7 +6,7 @@ using QuaraLia.Core.Infrastructure;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// Enrols this machine with a one-time pairing code (ADR-019): POST /api/mesh/redeem with the code
+/// Enrols this machine with a one-time pairing code: POST /api/mesh/redeem with the code
 /// in X-Pairing-Code. The relay is authoritative: it answers <c>{accepted, alreadyEnrolled, token,
 /// profileId}</c>, and an accepted answer's token and profile are stored exactly as
 /// <see cref="MeshEnrollClient"/> stores them; a refusal is surfaced verbatim.

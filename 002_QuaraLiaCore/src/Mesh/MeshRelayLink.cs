@@ -114,7 +114,7 @@ public sealed class MeshRelayLink : IAsyncDisposable
         {
             return;
         }
-        // hardening-led F3: only one connect loop per link, ever. Start() ignores repeat calls until
+        // Only one connect loop per link, ever. Start() ignores repeat calls until
         // the in-flight loop exits, so StartRelayLinkAsync racing a watcher tick cannot double-spawn a
         // second RunConnectLoopAsync.
         if (!_loopGuard.Wait(0))
@@ -397,7 +397,7 @@ public sealed class MeshRelayLink : IAsyncDisposable
             {
                 // Cancel in-flight dispatches FIRST, then drain bounded: a wedged worker must never hold a
                 // fresh connection behind a stale pump.
-                // hardening-led M2: guard the Cancel like the sibling cancels — it runs on the socket's
+                // Guard the Cancel like the sibling cancels — it runs on the socket's
                 // teardown path; if it throws we still drain, so per-connection workers never accumulate.
                 try
                 {
@@ -452,7 +452,7 @@ public sealed class MeshRelayLink : IAsyncDisposable
                     CoreDiagnostics.Log("MESH", "Relay socket closed by server.");
                     return;
                 }
-                // hardening-led F4: refuse to grow the accumulator past 5 MB and drop the in-flight
+                // Refuse to grow the accumulator past 5 MB and drop the in-flight
                 // buffer immediately, so a peer cannot OOM this process by streaming an unbounded
                 // message. Keep draining frames to EndOfMessage so the connection stays usable, then
                 // reject the oversized message once complete.
@@ -516,7 +516,7 @@ public sealed class MeshRelayLink : IAsyncDisposable
         {
             return;
         }
-        // hardening-led F1: a null Id must never reach the pump as null; default it to empty and run
+        // A null Id must never reach the pump as null; default it to empty and run
         // the command through the pump.
         frame.Id ??= "";
         pump.Post(frame, connection);

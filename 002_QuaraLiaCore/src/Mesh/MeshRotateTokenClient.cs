@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// One-shot machine-token rotation against the relay (§18.11): presents the OLD token, gets a new one.
+/// One-shot machine-token rotation against the relay: presents the OLD token, gets a new one.
 /// A 401 means the token was ALREADY rotated, which this machine never asked for, so the token may have
 /// been stolen and the machine must re-pair instead of adopting a new one.
 /// </summary>

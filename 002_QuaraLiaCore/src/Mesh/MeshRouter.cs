@@ -4,14 +4,14 @@ namespace QuaraLia.Core.Mesh;
 /// Routes mesh command frames to registered handlers. Unknown methods are an explicit failure.
 ///
 /// Adds per-connection authorization (<see cref="MeshConnectionContext"/>), a bounded result
-/// idempotency cache (§6.6), and a response-id guard.
+/// idempotency cache, and a response-id guard.
 /// </summary>
 public sealed class MeshRouter
 {
     public const int ProtocolMin = 1;
     public const int ProtocolMax = 1;
 
-    /// Bounded idempotency cache limits (§6.6): TTL + max entries.
+    /// Bounded idempotency cache limits: TTL + max entries.
     public static readonly TimeSpan IdemTtl = TimeSpan.FromMinutes(5);
     public const int IdemMaxEntries = 2048;
 

@@ -8,7 +8,7 @@ namespace QuaraLia.Core.Mesh;
 
 /// <summary>
 /// v1.3.72 — Mesh dispatcher for schedule.create/list/update/cancel.
-/// v1.5.65 (HUB-8A): exposes deterministic wait-status projection on schedule.list.
+/// v1.5.65: exposes deterministic wait-status projection on schedule.list.
 /// v2.1.47: allowWriteTools per schedule, chatId/newChat target.
 /// v2.1.48: alias for friendly human-readable labels.
 /// v2.1.50: optional command working directory for script schedules.
@@ -184,7 +184,7 @@ public sealed class MeshScheduleService : IDisposable
     /// </summary>
     private Task<object> HandleList(MeshCommandFrame command, MeshConnectionContext ctx)
     {
-        // v2.1.58 (HUB-23.R): optional `createdByChatId` string filter. Absent/null => no filter.
+        // v2.1.58: optional `createdByChatId` string filter. Absent/null => no filter.
         var createdByChatId = GetString(command.Params, "createdByChatId");
         var all = _svc.List(createdByChatId);
         // One instant is shared by the whole projection, so every entry's wait status is computed
@@ -206,7 +206,7 @@ public sealed class MeshScheduleService : IDisposable
         var id = GetString(command.Params, "id")
             ?? throw new MeshErrorException("INVALID_PARAMS", "id is required");
 
-        // v1.5.65 (HUB-8B): validate target/nextFireAt types up-front so wrong-type input
+        // v1.5.65: validate target/nextFireAt types up-front so wrong-type input
         // returns INVALID_PARAMS instead of being silently dropped by ScheduleService.Update.
         ScheduleTarget? target = null;
         var targetStr = GetStrictNullableString(command.Params, "target", "target must be a string ('subchat', 'newChat', or 'chatId')");

@@ -1,7 +1,7 @@
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// One scan of the node's project root (ADR-017 Q4): the projects found one level under
+/// One scan of the node's project root: the projects found one level under
 /// <see cref="ScannedRoot"/>, and a note when the scan found nothing or could not run.
 /// </summary>
 public sealed record ProjectInventorySnapshot(

@@ -1,7 +1,7 @@
 namespace QuaraLia.Core.Mesh;
 
 /// <summary>
-/// The result of a §18.11 machine-key rotation: success = the relay accepted the new key;
+/// The result of a machine-key rotation: success = the relay accepted the new key;
 /// failure = did not rotate; <see cref="AlreadyRotated"/> = the key had already been rotated elsewhere
 /// (possible theft), kept apart so callers can tell the two failure reasons apart.
 /// </summary>

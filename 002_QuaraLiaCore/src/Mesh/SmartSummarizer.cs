@@ -17,7 +17,7 @@ public static class SmartSummarizer
     public const int MaxMessagesPerPass = 40;
     /// <summary>Cap of one message's text inside the prompt.</summary>
     public const int MaxMessageChars = 2000;
-    /// <summary>Cap of the summary kept (§2).</summary>
+    /// <summary>Cap of the summary kept.</summary>
     public const int MaxSummaryChars = 6000;
 
     public sealed record UaMessage(string Role, string Text);

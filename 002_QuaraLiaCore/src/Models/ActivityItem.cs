@@ -1,7 +1,7 @@
 namespace QuaraLia.Core.Models;
 
 /// <summary>
-/// GPUI-794: A single agent activity row displayed beneath a user/machine card.
+/// A single agent activity row displayed beneath a user/machine card.
 /// </summary>
 /// <param name="Kind">Activity source — currently only <see cref="ActivityKind.Claude"/>.</param>
 /// <param name="Label">Human-readable label (e.g. "Claude — refactor UserAccountsViewModel").</param>

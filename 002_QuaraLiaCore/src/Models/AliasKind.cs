@@ -1,9 +1,9 @@
 namespace QuaraLia.Core.Models;
 
 /// <summary>
-/// How an Alias fires. Unit 97 §4.1: the three first-class kinds the team decided
+/// How an Alias fires: the three first-class kinds the team decided
 /// to ship INSTEAD of four generic Binding Kinds. <see cref="Schedule"/>
-/// dispatcher-fires a cron/interval at a target (the existing FEAT-21A Schedule);
+/// dispatcher-fires a cron/interval at a target (the existing Schedule);
 /// <see cref="Chat"/> serves "Roadmap orchestrate"-class commands deterministically
 /// without a worker spawn; <see cref="SubChat"/> defers to a later unit.
 ///

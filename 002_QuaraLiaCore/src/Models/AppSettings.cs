@@ -29,13 +29,13 @@ public class AppSettings
     public bool AutoConfirmPlanMode { get; set; }
     public bool ContextSnapshotEnabled { get; set; }
     /// <summary>
-    /// Phase 4 feature flag — when true, new sessions are driven by the UI-less
+    /// Feature flag — when true, new sessions are driven by the UI-less
     /// headless control plane (claude -p per-turn subprocess brokered by
     /// ChatSessionController) instead of the Node.js agent + PowerShell
-    /// ConPTY adapter. Defaults to false while Phase 4 is still under
-    /// construction — flipping this before the option-B pipeline has real
+    /// ConPTY adapter. Defaults to false while the headless control plane is still under
+    /// construction — flipping this before the headless pipeline has real
     /// parity silently degrades every chat. Keep false in user-facing
-    /// builds until Phase 4 has actually landed end-to-end.
+    /// builds until it has actually landed end-to-end.
     /// </summary>
     public bool UseHeadlessControlPlane { get; set; }
     public string? SshKeyPath { get; set; }
@@ -92,7 +92,7 @@ public class AppSettings
     /// <summary>
     /// Opt-in flag: when true, this QuaraLia instance uploads crash-free CLI
     /// versions to SELLEVEX so other users can adopt them when a new release starts
-    /// crashing (phase: auto-downgrade, step 4). Toggled in Admin &gt; Crash
+    /// crashing. Toggled in Admin &gt; Crash
     /// Statistics --- only the company admin works AS uploader, but the flag
     /// lives here so the machine behaviour is visible in settings.json.
     /// </summary>

@@ -1,6 +1,6 @@
 namespace QuaraLia.Core.Models;
 
-/// <summary>Why an engine-routed answerable paused for the user's typed input (unit 13).</summary>
+/// <summary>Why an engine-routed answerable paused for the user's typed input.</summary>
 public enum AwaitingUserReason
 {
     /// <summary>

@@ -2,7 +2,7 @@ namespace QuaraLia.Core.Models;
 
 /// <summary>
 /// Shared envelope for a project's cross-build warning-trend store
-/// (docs/BUILD-WARNING-TREND-DESIGN.md §4) — the build-warning sibling of
+/// — the build-warning sibling of
 /// <see cref="GateFindingFile"/>, same schema-versioned-envelope shape.
 /// Written to <c>AppContext.BaseDirectory\.builds\{project}\build-warnings.json</c>
 /// after every build. Unlike the gate stores this is PERSISTENT across builds

@@ -1,7 +1,7 @@
 namespace QuaraLia.Core.Models;
 
 /// <summary>
-/// FEAT-21A — condition under which a cron schedule run is considered complete and its
+/// Condition under which a cron schedule run is considered complete and its
 /// Schedule may disable.
 /// </summary>
 public enum CompletionCondition

@@ -1,7 +1,7 @@
 namespace QuaraLia.Core.Models;
 
 /// <summary>
-/// GPUI-794: Snapshot of a single machine's agent activity as captured by
+/// Snapshot of a single machine's agent activity as captured by
 /// <see cref="IMachineActivitySampler"/>. Carried up to the UI by
 /// <c>UserAccountsSnapshot</c> — never persisted.
 ///

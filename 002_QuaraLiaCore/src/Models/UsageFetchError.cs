@@ -25,5 +25,5 @@ public enum UsageFetchError
     /// Not an error condition: no usage data exists yet because no request has been made this
     /// session.
     /// </summary>
-    AuthAwaitingFirstRequest, // FEAT-04: OAuth no calls for this session yet, API not accessed
+    AuthAwaitingFirstRequest, // OAuth no calls for this session yet, API not accessed
 }

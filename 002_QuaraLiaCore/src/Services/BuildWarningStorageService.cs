@@ -23,7 +23,7 @@ namespace QuaraLia.Core.Services;
 public class BuildWarningStorageService
 {
     /// <summary>Default (and normal max) per-project cap. 500 is effectively unbounded for
-    /// QuaraLia (#62); tests construct the store with a small cap to exercise eviction.</summary>
+    /// QuaraLia; tests construct the store with a small cap to exercise eviction.</summary>
     private const int DefaultMaxPerProject = 500;
 
     private readonly string _dir;
@@ -155,7 +155,7 @@ public class BuildWarningStorageService
     }
 
     /// <summary>
-    /// Cross-project warning-badge source (IMBA BUG #63 pattern): one directory sweep per
+    /// Cross-project warning-badge source: one directory sweep per
     /// call, returning only the projects that have at least one finding, keyed by the
     /// canonical project path stored IN the file (NOT the enumerated filename — the
     /// RegisterProject filename-vs-canonical-path lesson). Corrupt-named backups skipped.
@@ -311,7 +311,7 @@ public class BuildWarningStorageService
         return Convert.ToHexString(bytes).ToLowerInvariant();
     }
 
-    /// <summary>Canonical key for the per-project bucket FILE name (BW#9): see
+    /// <summary>Canonical key for the per-project bucket FILE name: see
     /// <see cref="ChatIssueStorageService.CanonicalizeBucketKey"/>. Backtick-bearing style dirs are the
     /// observed multi-file split in this store; without this the same project's warnings fragment across
     /// two buckets and the Warnings page reads an arbitrary one, so warnings vanish after a switch.</summary>

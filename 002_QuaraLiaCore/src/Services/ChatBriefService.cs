@@ -8,7 +8,7 @@ namespace QuaraLia.Core.Services;
 /// Thrown by <see cref="ChatBriefService.GenerateAsync"/> when the LLM call SUCCEEDED
 /// (tokens spent) but persisting the result to disk failed — disk full / file locked /
 /// AV quarantine. Carries the generated brief so a caller that must not lose the paid
-/// result (the OnStop double-checkpoint, P0#12) can act on it while still failing.
+/// result (the OnStop double-checkpoint) can act on it while still failing.
 /// </summary>
 public class ChatBriefSaveException : Exception
 {
@@ -28,7 +28,7 @@ public class ChatBriefSaveException : Exception
 /// via the hybrid LLM router. Transport-free: no network, UI, or cancellation-source
 /// construction inside; the caller owns the CancellationTokenSource and passes its Token.
 ///
-/// WHY: notifier = project secretary (roadmap Part B§4) — the brief is the secretary's
+/// WHY: notifier = project secretary — the brief is the secretary's
 /// primary deliverable: a cached, self-contained summary of what the chat is doing,
 /// decided, questioned, and expects from the user.
 /// </summary>
@@ -88,7 +88,7 @@ public class ChatBriefService
     /// <param name="claudeOneShot">The CLI salvage path (see
     /// <see cref="LlmRoleRouter.GenerateWithFallbackAsync"/>). Optional: the app wires
     /// ChatService.AskClaudeOneShotAsync — a CLI call is a third fallback pass, so a transient
-    /// API outage is source-labelled instead of fatal (issue "chat-clear notification failed").
+    /// API outage is source-labelled instead of fatal.
     /// When wired, the result's Model is normally "claude-cli" (router LastUsedCli) rather than
     /// the policy target.</param>
     public ChatBriefService(
@@ -132,7 +132,7 @@ public class ChatBriefService
     /// Generates a project brief for the given chat. Returns the persisted brief,
     /// or null when the history is empty/null or the LLM call fails (fail-soft).
     ///
-    /// WHY: T2-3 will trigger this in debounced/explicit/lifecycle moments. The service
+    /// WHY: this is triggered in debounced/explicit/lifecycle moments. The service
     /// is transport-free — the caller constructs the CancellationTokenSource and passes Token.
     /// </summary>
     public async Task<ChatBrief?> GenerateAsync(string chatId, CancellationToken ct = default)
@@ -232,7 +232,7 @@ public class ChatBriefService
         {
             // The LLM call already happened (tokens spent): generation SUCCEEDED but persistence
             // failed (disk full / locked / AV quarantine). Log AND rethrow so the caller fails —
-            // but carry the brief itself (P0#12): callers that cannot afford to lose a billed
+            // but carry the brief itself: callers that cannot afford to lose a billed
             // one-shot (the session-end path) must preserve it, or the regenerate-on-stop marker
             // pass re-pays for the same chat on every launch.
             CoreDiagnostics.Log("CHATBRIEF", $"Generated brief for {chatId} could not be saved: {ex.Message}");
@@ -250,7 +250,7 @@ public class ChatBriefService
     /// Builds the user prompt from recent chat history. Takes the last ~200 seqs but resolves
     /// them against the FULL chat (cross-file): a brief regenerated right after a project
     /// register/rename must still cover the pre-rename messages — scoping here by raw project
-    /// path would build a new-path-only brief and drop the whole old history (P0#12, 2nd opinion).
+    /// path would build a new-path-only brief and drop the whole old history.
     /// </summary>
     private async Task<string?> BuildPromptAsync(string chatId, long maxSeq)
     {

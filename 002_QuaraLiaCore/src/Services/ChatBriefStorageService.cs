@@ -30,7 +30,7 @@ public class ChatBriefStorageService
 
     /// <summary>
     /// Grace window before a chat-brief file whose chat is no longer in mobile-chats.json is
-    /// purged (#65). Prevents a brief in-flight at the moment its chat was unregistered
+    /// purged. Prevents a brief in-flight at the moment its chat was unregistered
     /// (<see cref="ChatBriefService"/> still writing) from being swept.
     /// </summary>
     public const int OrphanGraceDays = 7;
@@ -223,7 +223,7 @@ public class ChatBriefStorageService
     }
 
     /// <summary>
-    /// Purges chat-brief files whose chatId is absent from <paramref name="aliveChatIds"/> (#65).
+    /// Purges chat-brief files whose chatId is absent from <paramref name="aliveChatIds"/>.
     /// A grace window (<see cref="OrphanGraceDays"/> days, judged on file mtime) protects a brief
     /// whose generation was mid-flight at the moment its chat was unregistered — the service
     /// still WRITES after the registry purge, and an unconditional sweep would re-create the

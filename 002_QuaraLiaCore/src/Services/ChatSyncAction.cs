@@ -1,6 +1,6 @@
 namespace QuaraLia.Core.Services;
 
-/// <summary>FEAT-22: Sync action for per-chat timestamp comparison.</summary>
+/// <summary>Sync action for per-chat timestamp comparison.</summary>
 public enum ChatSyncAction
 {
     /// <summary>

@@ -11,7 +11,7 @@ namespace QuaraLia.Core.Services;
 /// Sits in front of RAG as a lightweight reminder.
 /// Storage: %LOCALAPPDATA%/QuaraLia/decision-log/decisions.json
 /// Cross-process: CrossProcessStoreLock — see the same contract in
-/// SecretaryJournalService (WP_135 item 1). Writers block on the lock; readers only try it and
+/// SecretaryJournalService. Writers block on the lock; readers only try it and
 /// serve the in-memory copy when it is busy.
 /// </summary>
 public class DecisionLogService
@@ -54,19 +54,19 @@ public class DecisionLogService
         Load();
     }
 
-    /// <summary><see cref="CrossProcessStoreLock.Unsynchronized"/> (WP_135 item 3).</summary>
+    /// <summary><see cref="CrossProcessStoreLock.Unsynchronized"/>.</summary>
     public bool Unsynchronized => _storeLock.Unsynchronized;
 
     /// <summary>
     /// Add a decision entry. Auto-archives oldest if over MaxActiveEntries. Returns the created entry,
-    /// OR null if it could not be durably recorded (WP_135 item 1: lock-contended / persist-failed) —
+    /// OR null if it could not be durably recorded (lock-contended / persist-failed) —
     /// callers must treat null as "not logged", never as a logged decision.
     /// </summary>
     public DecisionEntry? AddEntry(string projectPath, string? chatId, string decision,
         string? reason, List<string>? tags, int ttlDays = 30)
     {
         // Canonicalize project path so preamble matching and search survive
-        // relative/short path forms (WP_121 Bug 3).
+        // relative/short path forms.
         var normalizedPath = Path.GetFullPath(projectPath);
         var entry = new DecisionEntry
         {
@@ -87,7 +87,7 @@ public class DecisionLogService
             // write, so no other process can write between them.
             using var gate = _storeLock.Acquire();
             // Unverified in-memory copy: writing it back wipes every other
-            // process's history beyond retry (WP_135 item 1).
+            // process's history beyond retry.
             if (!ReloadLocked())
             {
                 CoreDiagnostics.Log("DECISION_LOG",
@@ -320,7 +320,7 @@ public class DecisionLogService
     {
         lock (_lock)
         {
-            // Tmp files from a crash, unconditionally and right where they appear (WP_137 item 3).
+            // Tmp files from a crash, unconditionally and right where they appear.
             FileHelper.SweepAbandonedTemps(_path);
             // The result is ignored, so an unreadable file still lets construction finish with the
             // list as it stands.
@@ -350,7 +350,7 @@ public class DecisionLogService
         => JsonSerializer.Serialize(_entries, JsonDefaults.Options);
 
     /// <summary>The single failure-checked durable write (FileHelper owns the atomic replace).
-    /// False on any persist failure (WP_135 item 1).</summary>
+    /// False on any persist failure.</summary>
     private bool PersistJson(string json)
     {
         try
@@ -367,7 +367,7 @@ public class DecisionLogService
 
     /// <summary>
     /// Re-read `_entries` from disk, keeping the in-memory copy on a transient read failure
-    /// (WP_135 item 3: it must never parse as corruption). Returns false when there is no
+    /// (it must never parse as corruption). Returns false when there is no
     /// verified read — callers writing then must not proceed over an unverified copy.
     /// </summary>
     private bool ReloadLocked()

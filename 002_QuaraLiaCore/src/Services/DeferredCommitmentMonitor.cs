@@ -3,7 +3,7 @@ using QuaraLia.Core.Models;
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// Secretary. Watches the journal's OPEN DEFERRED-COMMITMENT ledger (WP_139, docs/wp/139.md) and,
+/// Secretary. Watches the journal's OPEN DEFERRED-COMMITMENT ledger and,
 /// the moment a registered commitment's precondition holds, re-injects its debt text into the source
 /// chat as a clearly-marked system notice — turning "Обещал к v1.N" plus a checked-off TODO into an
 /// observed event instead of a silence.
@@ -70,7 +70,7 @@ public sealed class DeferredCommitmentMonitor
 
     /// <summary>The deterministic delivery id for a commitment — `secdc-{commitmentId}`. Used as the
     /// durable source id / dedupe key on delivery and underlies the per-commitment delivered-ref that
-    /// keeps the sweep from re-delivering one satisfied commitment (WP_139).</summary>
+    /// keeps the sweep from re-delivering one satisfied commitment.</summary>
     public static string DeterministicDeliveryId(string commitmentId) => "secdc-" + commitmentId;
 
     /// <summary>
@@ -127,7 +127,7 @@ public sealed class DeferredCommitmentMonitor
                 else
                 {
                     // Birth chat is gone: deliver as a secretary-owned todo in the project inbox so the
-                    // commitment still reaches the user (WP_139.9) instead of silently aging out.
+                    // commitment still reaches the user instead of silently aging out.
                     HandleChatGone(f);
                 }
             }
@@ -233,7 +233,7 @@ public sealed class DeferredCommitmentMonitor
     }
 
     /// <summary>
-    /// Chat-gone fallback (WP_139.9): when the commitment's birth chat no longer exists, the event would
+    /// Chat-gone fallback: when the commitment's birth chat no longer exists, the event would
     /// otherwise be lost. Deliver it as a secretary-owned TODO in the birth chat's project inbox — the
     /// channel that remains when the source chat is gone. Returns the todo id (which the monitor folds into
     /// the durable delivered-ref), or null when the source chat is unknown or its project path is not yet
@@ -265,11 +265,11 @@ public sealed class DeferredCommitmentMonitor
         };
 
     /// <summary>
-    /// WP_149.4 write-authority gate. The deferred-commitment monitor runs in EVERY process's periodic
-    /// sweep (the WP_126.9 StateOnly/writer split), but the secretary-TODO fallback is a
+    /// Write-authority gate. The deferred-commitment monitor runs in EVERY process's periodic
+    /// sweep (the StateOnly/writer split), but the secretary-TODO fallback is a
     /// ProjectTodoWriter mutation: in a non-write-owner process it would spawn a
     /// conflict-renamed todo copy, and its <c>ChatTabService.SecretaryTabFallback</c> step can promote
-    /// <c>StatusOnly</c>→<c>Normal</c> as a write side-effect (WP_149.2). Only the write-owner
+    /// <c>StatusOnly</c>→<c>Normal</c> as a write side-effect. Only the write-owner
     /// process may attempt it — a non-owner defers (returns null <b>without</b> consuming the
     /// inner provider, so its project-path resolver is not invoked either), leaving the ref
     /// unsatisfied for retry once that process becomes the owner. The inner delegate must be

@@ -5,7 +5,7 @@ using QuaraLia.Core.Models;
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// The pure dependency-graph logic of v2.4.0 (see docs/planning/implementation.md §5.2 and the
+/// The pure dependency-graph logic of v2.4.0 (see the
 /// task dependency graph article): edge validity, cycle rejection on add, and the two orderings
 /// the workflow uses — a stable topological order (the sort picker path) and the transitive
 /// dependents of a retired task (pending dependents cancel). Stateless and side-effect free; the

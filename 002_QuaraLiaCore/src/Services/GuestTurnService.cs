@@ -5,7 +5,7 @@ namespace QuaraLia.Core.Services;
 
 /// <summary>
 /// Answers one inbound guest question by running a real, file-capable turn on the project's
-/// own chat (arc docs/plans/2026-07-24-GuestMode.md §R5/SELLEVEX-9). Kept separate from the host
+/// own chat. Kept separate from the host
 /// so the orchestration is unit-testable and the documented
 /// TakeSnapshot→ask→ComputeChanges
 /// (→DeliverAnswerToOwnerChat→DeliverChangeToOwnerChat)→DropSnapshot ordering is pinned by
@@ -59,9 +59,9 @@ public sealed class GuestTurnService
     public Func<GuestQuestion, CancellationToken, Task<string?>> AnswerProvider => AnswerAsync;
 
     /// <summary>
-    /// Answers one inbound guest question with a real, file-capable turn (arc
-    /// docs/plans/2026-07-24-GuestMode.md §R5/SELLEVEX-9). Degrades to a read+web turn with no
-    /// snapshot when the project isn't a git repo (R4): the guest still gets an answer, just
+    /// Answers one inbound guest question with a real, file-capable turn.
+    /// Degrades to a read+web turn with no
+    /// snapshot when the project isn't a git repo: the guest still gets an answer, just
     /// without file writes — the <see cref="GuestSubChatToolPolicy"/> snapshot-live predicate
     /// reports false in that case.
     /// </summary>
@@ -83,9 +83,9 @@ public sealed class GuestTurnService
         // Returning here happens before any snapshot exists, so there is nothing to drop.
         if (string.IsNullOrWhiteSpace(projectDir)) return null;
 
-        // Baseline snapshot BEFORE the prompt (R5). A non-git project (or a corrupt .git/config,
+        // Baseline snapshot BEFORE the prompt. A non-git project (or a corrupt .git/config,
         // or any other baseline failure) just means no write baseline — degrade to read+web,
-        // don't fail the whole turn (R4).
+        // don't fail the whole turn.
         GuestSnapshot? snapshot;
         try { snapshot = await _takeSnapshot(q, ct).ConfigureAwait(false); }
         catch (Exception ex)
@@ -199,7 +199,7 @@ public sealed class GuestTurnService
                 // question always maps to the same key.
                 _deliverAnswerToOwnerChat(q, answer, answerIdempotencyKey);
 
-                // R6: if the turn snapshotted AND recorded written files, fetch the diff and
+                // If the turn snapshotted AND recorded written files, fetch the diff and
                 // deliver a change card.
                 if (snapshot is not null)
                 {

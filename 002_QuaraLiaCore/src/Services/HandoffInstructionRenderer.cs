@@ -1,7 +1,7 @@
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// Normalises and renders the CEO's optional handoff instruction (RH-2).
+/// Normalises and renders the CEO's optional handoff instruction.
 /// Separated from the delivery composition so the normalisation rules are unit-testable
 /// on their own.
 /// </summary>

@@ -16,7 +16,7 @@ public readonly record struct HeadlessSubChatActivityRow(
     bool IsRunning);
 
 /// <summary>
-/// Headless host's <see cref="IProjectActivitySource"/> wiring (SELLEVEX-6), kept out of the
+/// Headless host's <see cref="IProjectActivitySource"/> wiring, kept out of the
 /// host's composition root so its three projections (live chats, sub-chats, team workers)
 /// are reachable from tests.
 /// </summary>
@@ -72,7 +72,7 @@ public sealed class HeadlessProjectActivitySource : IProjectActivitySource
         {
             // Sessions that are not in flight are skipped, so only current work is listed.
             if (!session.InFlight) continue;
-            // SELLEVEX-6: team-internal sessions are not the CEO's own conversation, so they are
+            // Team-internal sessions are not the CEO's own conversation, so they are
             // not listed here.
             if (session.IsTeamInternal) continue;
             yield return new ActivityEntry(

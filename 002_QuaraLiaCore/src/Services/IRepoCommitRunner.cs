@@ -3,7 +3,7 @@ using QuaraLia.Core.Models;
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// Extracted from Admin's RepoCommitDialog commit+push pipeline (unit 16, Q2 migration):
+/// Extracted from Admin's RepoCommitDialog commit+push pipeline:
 /// stage-all → verify-staged-non-empty → AI commit message → commit → (optional) push.
 ///
 /// Input is a <see cref="RepoCommitRequest"/> (replacing Admin's <c>(RepoEntry repo, Project project)</c>

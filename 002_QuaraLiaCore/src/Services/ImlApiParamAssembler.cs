@@ -8,9 +8,9 @@ using System.Text.Json;
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// <b>PLN-4076</b>. The single source of truth for the <c>api-call --param</c> payload contract.
+/// The single source of truth for the <c>api-call --param</c> payload contract.
 ///
-/// <para><b>Why this exists (T-28).</b> A shell can split an unquoted JSON value at the first space
+/// <para><b>Why this exists.</b> A shell can split an unquoted JSON value at the first space
 /// or strip its quotes, so a payload that lost its quotes reaches the assembler as stray trailing
 /// arguments. Every carrier below resolves to the same base JSON object, and a stray bare value is
 /// rejected loudly instead of being silently dropped.</para>

@@ -7,7 +7,7 @@ using QuaraLia.Core.Models;
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// Read-time multicast facade over the inbox sources (PLN-4046 T-3).
+/// Read-time multicast facade over the inbox sources.
 ///
 /// The sources stay physically independent — the teams-notifier file, the
 /// sub-chat file and the in-memory queue each keep their own write path. This
@@ -37,7 +37,7 @@ public sealed class InboxCoordinator
     private volatile Func<string, IReadOnlyCollection<string>, int>? _subChatIdRemover;
     private volatile Func<IReadOnlyCollection<string>, int>? _subChatIdAnyChatRemover;
     private volatile Func<IReadOnlyList<InboxItem>>? _subChatAllLister;
-    // PLN-4054 T-2 (PLN-4052 GOAL-1) — FEATURE-STATUS READ GATE. Late-bound snapshot of the
+    // FEATURE-STATUS READ GATE. Late-bound snapshot of the
     // backlog → its CURRENT lifecycle status. Applied to EVERY inbound listing (ListPending +
     // ListAllPending) so the inbound of a DONE / CANCELLED feature is EXCLUDED at READ time, even
     // when the row itself never got a supersede marker. Read-time only, never a destructive delete.
@@ -53,7 +53,7 @@ public sealed class InboxCoordinator
         _teamNotifier = teamNotifier;
     }
 
-    /// <summary>PLN-4052 GOAL-2: late-binds the NON-destructive ALL-chat sub-chat remover used by
+    /// <summary>Late-binds the NON-destructive ALL-chat sub-chat remover used by
     /// <see cref="SuppressAnswered"/>. The predicate it receives is scoped to the answered
     /// escalation session and question.</summary>
     public void SetSubChatAnyChatRemover(Func<Func<InboxCorrelation, bool>, int>? remover)
@@ -61,7 +61,7 @@ public sealed class InboxCoordinator
         _subChatAnyChatRemover = remover;
     }
 
-    /// <summary>PLN-4054-ext T-1 — late-binds the destructive in-memory peer of the AnyChat
+    /// <summary>Late-binds the destructive in-memory peer of the AnyChat
     /// file sweep. The file sweep cannot reach a pending escalation that still lives in the
     /// child's in-memory sub-chat queue, so this explicit, escalation-scoped operation does.</summary>
     public void SetSubChatInMemoryEscalationRemover(Func<string, Func<InboxCorrelation, bool>, int>? remover)
@@ -75,7 +75,7 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// Late-binds the in-memory session lookup (PLN-4046 T-2). Null ⇒ no in-memory
+    /// Late-binds the in-memory session lookup. Null ⇒ no in-memory
     /// source ⇒ the coordinator degrades to the two file sources.
     /// </summary>
     public void SetSessionLookup(Func<string, IChatSession?>? lookup)
@@ -84,7 +84,7 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// Late-binds the ALL-chat sub-chat lister (PLN-4047 T-7) used by
+    /// Late-binds the ALL-chat sub-chat lister used by
     /// <see cref="ListAllPending"/> to lift the list-read's own-chatId scoping.
     /// </summary>
     public void SetSubChatAllLister(Func<IReadOnlyList<InboxItem>>? lister)
@@ -93,7 +93,7 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// Late-binds the sub-chat source lister (PLN-4046 T-3). Null ⇒ the sub-chat source does
+    /// Late-binds the sub-chat source lister. Null ⇒ the sub-chat source does
     /// not exist ⇒ it never appears in a listing.
     /// </summary>
     public void SetSubChatLister(Func<string, IReadOnlyList<InboxItem>>? lister)
@@ -102,8 +102,8 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// Late-binds the ALL-chat sub-chat id remover used by the dismiss-by-id path
-    /// (PLN-4047 T-7). A caller's view spans its own sub-chat AND sub-chats opened by
+    /// Late-binds the ALL-chat sub-chat id remover used by the dismiss-by-id path.
+    /// A caller's view spans its own sub-chat AND sub-chats opened by
     /// agents it spawned, so the id predicate cannot be chat-scoped. The chat-bound
     /// cancel keeps <see cref="SetSubChatIdRemover"/>.
     /// </summary>
@@ -113,7 +113,7 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// Late-binds the sub-chat id-shaped remover (PLN-4047 T-7) — drops the
+    /// Late-binds the sub-chat id-shaped remover — drops the
     /// sub-chat queue entries whose durable <c>id</c> is in the supplied set.
     /// </summary>
     public void SetSubChatIdRemover(Func<string, IReadOnlyCollection<string>, int>? remover)
@@ -122,7 +122,7 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// Late-binds the backlog-status snapshot the READ GATE uses (PLN-4054 T-2). Null ⇒ no gate ⇒
+    /// Late-binds the backlog-status snapshot the READ GATE uses. Null ⇒ no gate ⇒
     /// fail-open (every inbound row passes through unchanged).
     /// </summary>
     public void SetBacklogStatusSnapshot(Func<IReadOnlyDictionary<string, FeatureStatus>?>? snapshot)
@@ -131,7 +131,7 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// PLN-4054 T-2 (PLN-4052 GOAL-1) — the READ GATE predicate. True ⇒ the feature's CURRENT
+    /// The READ GATE predicate. True ⇒ the feature's CURRENT
     /// lifecycle status excludes its inbound from a READ.
     /// • Only <c>Done</c> / <c>Cancelled</c> are answered/completed/superseded — nothing is still
     ///   active on the feature, so its whole inbound is stale → excluded.
@@ -160,7 +160,7 @@ public sealed class InboxCoordinator
     };
 
     /// <summary>
-    /// PLN-4054 T-2 — applies the READ GATE to a materialised inbound list: removes every row whose
+    /// Applies the READ GATE to a materialised inbound list: removes every row whose
     /// <c>featureId</c> maps to a SUPPRESSING status, and every row whose <c>featureId</c> has no
     /// snapshot entry. A row with NO <c>featureId</c> (chat ask0, unaddressed escalation) is ALWAYS
     /// kept — it is not tied to a backlog feature. Fails open on a null snapshot or any throw: the
@@ -216,7 +216,7 @@ public sealed class InboxCoordinator
         var merged = new List<InboxItem>();
         try { merged.AddRange(_teamNotifier.ListAllPending()); }
         catch (Exception ex) { CoreDiagnostics.Log(Tag, $"Team-notifier list-all failed: {ex.Message}"); }
-        // T-7: the disk-sweep — ALL chats' sub-chat inbox-files.
+        // The disk-sweep — ALL chats' sub-chat inbox-files.
         Func<IReadOnlyList<InboxItem>>? allLister = _subChatAllLister;
         if (allLister is not null)
         {
@@ -227,13 +227,13 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// PLN-4052 IG-1 read filter: ONLY items whose <see cref="InboxItem.ChatId"/> is empty —
+    /// Read filter: ONLY items whose <see cref="InboxItem.ChatId"/> is empty —
     /// escalations not addressed to any chat, across EVERY chat's sources.
     /// </summary>
     public IReadOnlyList<InboxItem> ListUnaddressed() => [.. ListAllPending().Where(static i => string.IsNullOrEmpty(i.ChatId))];
 
     /// <summary>
-    /// PLN-4052 IG-1 dismiss-by-id across the notifier and sub-chat sources, with an empty chatId so
+    /// Dismiss-by-id across the notifier and sub-chat sources, with an empty chatId so
     /// ONLY unaddressed (ChatId-empty) items are targeted.
     /// </summary>
     public int DismissUnaddressed(string id)
@@ -258,7 +258,7 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// PLN-4047 T-3: DELETES an item by its <c>id</c> across the notifier source (any chat) AND the
+    /// DELETES an item by its <c>id</c> across the notifier source (any chat) AND the
     /// sub-chat queue (any chat).
     /// </summary>
     public int DismissById(string id)
@@ -317,7 +317,7 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// Cancels queued INBOUND items by id across every source (F-5). Sources that no
+    /// Cancels queued INBOUND items by id across every source. Sources that no
     /// longer hold an id no-op; a missing chat session only skips the in-memory source.
     /// </summary>
     public int CancelByIds(string chatId, IReadOnlyCollection<string> ids)
@@ -355,8 +355,8 @@ public sealed class InboxCoordinator
     }
 
     /// <summary>
-    /// Suppresses inbound items already answered (T-4, PLN-4046 post-Gate
-    /// follow-up), so an escalation answered later drops out of the pending
+    /// Suppresses inbound items already answered,
+    /// so an escalation answered later drops out of the pending
     /// surface on every source, not only the owner's in-memory queue.
     ///
     /// For the chat's notifier, sub-chat and in-memory sources the match is
@@ -393,7 +393,7 @@ public sealed class InboxCoordinator
             catch (Exception ex) { CoreDiagnostics.Log(Tag, $"Sub-chat suppression failed for chatId={chatId}: {ex.Message}"); }
         }
 
-        // PLN-4052 GOAL-2: the AnyChat file sweep. A caller-OWNED escalation whose durable
+        // The AnyChat file sweep. A caller-OWNED escalation whose durable
         // inbox-file row lives under a DIFFERENT chat's dir (the callee opened in a new chat) must
         // suppress here too — fired on EVERY owner answer, keyed on the escalation session id and
         // question id.

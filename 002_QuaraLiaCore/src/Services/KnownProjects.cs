@@ -6,11 +6,10 @@ namespace QuaraLia.Core.Services;
 
 /// <summary>
 /// An entry in the known-projects registry. The registry holds every project a user has ever
-/// registered — across every filter preset — so switching presets never forgets a project. See
-/// docs/planning/implementation.md §9.4.2.
+/// registered — across every filter preset — so switching presets never forgets a project.
 /// </summary>
 /// <param name="Name">Display name shown in the project selector — the directory basename at registration.</param>
-/// <param name="Path">Absolute path to the project. The stable identity of the entry — no Guid (§9.4.2).</param>
+/// <param name="Path">Absolute path to the project. The stable identity of the entry — no Guid.</param>
 /// <param name="GitRemoteUrl">The <c>origin</c> remote, shown as a tooltip in the Manage Projects dialog.</param>
 public record KnownProject(string Name, string Path, string? GitRemoteUrl);
 

@@ -5,7 +5,7 @@ namespace QuaraLia.Core.Services;
 /// channel/source: which verb, the effective project it routed to, when, and
 /// which channel drove it. Same-process read — backs the NextTurn "if the user
 /// concurs" wording and the crash-reconcile reason; peers/disk never asserted
-/// byte-true (ADR-158a-4 sends only the wire flag).
+/// byte-true (only the wire flag is sent).
 /// </summary>
 public readonly record struct LastControlAction(
     string? Verb,

@@ -152,7 +152,7 @@ public sealed class LimitGovernor : ILimitGovernor
      */
     static readonly TimeSpan PredictiveWindow = TimeSpan.FromDays(7);
 
-    /// <summary>LHB-2: the dual-bucket spend gate consulted before any discretionary spend with a known record type.</summary>
+    /// <summary>The dual-bucket spend gate consulted before any discretionary spend with a known record type.</summary>
     public LimitGateResult CheckGate(TokenUsageRecordType type)
     {
         // The pure threshold gate is the single home of the baseline pause decision.

@@ -2,7 +2,7 @@ namespace QuaraLia.Core.Services;
 
 /// <summary>
 /// Logical API-provider tags for the profile layer's provider ladder. Promoted out of
-/// Admin's <c>ModelLadder.LlmProvider</c> (extraction of TASK-19 Sprint A' per K1 vote).
+/// Admin's <c>ModelLadder.LlmProvider</c>.
 /// Carries all three tags the previous host type did; only <see cref="Claude"/> wires an
 /// adapter today.
 /// </summary>

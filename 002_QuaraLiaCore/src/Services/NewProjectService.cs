@@ -31,7 +31,7 @@ public class NewProjectService
     /// <summary>
     /// Failure is a normal outcome here (a user-triggered call that can
     /// legitimately fail), so it is a result rather than an exception, following
-    /// the same recommendation the throw-contract audit (E3) made about
+    /// the same recommendation the throw-contract audit made about
     /// <see cref="ProjectInitializationService"/>. A git-init failure still leaves
     /// the folder on disk — the folder stands either way, and the caller can
     /// retry just the git step from there without rebuilding.
@@ -78,7 +78,7 @@ public class NewProjectService
             catch (Exception ex)
             {
                 // GitExecutor.RunAsync throws rather than returning (False, msg)
-                // on some failures — E3's decision, out of scope to change here:
+                // on some failures — the throw-contract audit's decision, out of scope to change here:
                 // it rethrows OperationCanceledException and raises TimeoutException
                 // without returning normally. The folder still stands and can be
                 // retried directly, so degrade the same way as the non-throwing

@@ -125,7 +125,7 @@ public sealed class NodeBannedVersionsStore
             if (string.IsNullOrWhiteSpace(text)) return new NodeBannedVersionsFile();
             var doc = JsonSerializer.Deserialize<NodeBannedVersionsFile>(text, JsonDefaults.ReadOptions);
             if (doc is null) return new NodeBannedVersionsFile();
-            // WI#2396: an explicit JSON null for Versions overrides the property
+            // An explicit JSON null for Versions overrides the property
             // initializer and would make every LINQ over this list throw.
             doc.Versions = doc.Versions?.Where(v => v is not null).ToList() ?? new List<string>();
             return doc;
@@ -148,7 +148,7 @@ public sealed class NodeBannedVersionsStore
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // WI#2396: the ban-list write failed (transient AV/backup lock) —
+            // The ban-list write failed (transient AV/backup lock) —
             // log it and report false; a later RecordFailed will retry the
             // full file.
             CoreDiagnostics.Log(

@@ -65,7 +65,7 @@ public sealed class NodeCircuitBreaker
     /// </summary>
     public bool ShouldShortCircuit(string machineId)
     {
-        // WI#2339: invariant — an unidentified endpoint is never subject to
+        // Invariant: an unidentified endpoint is never subject to
         // breaker gating. Guarded at this boundary as defense in depth.
         if (string.IsNullOrEmpty(machineId))
             return false;
@@ -134,7 +134,7 @@ public sealed class NodeCircuitBreaker
     /// </summary>
     public (bool Open, string? Reason) Peek(string machineId)
     {
-        // WI#2339: invariant — an unidentified endpoint has no breaker entry;
+        // Invariant: an unidentified endpoint has no breaker entry;
         // never subject to breaker gating. Mirrors ShouldShortCircuit's guard.
         if (string.IsNullOrEmpty(machineId))
             return (false, null);
@@ -166,7 +166,7 @@ public sealed class NodeCircuitBreaker
     /// </summary>
     public void RecordTransportFailure(string machineId)
     {
-        // WI#2339: a nullOrEmpty machineId means "caller has no attribution
+        // A nullOrEmpty machineId means "caller has no attribution
         // for this endpoint" — recording against it would poison the
         // breaker entry for the "" key. Guarded at the record boundary as
         // defense in depth — unknown identity is a no-op.

@@ -2,7 +2,7 @@ namespace QuaraLia.Core.Services;
 
 /// <summary>
 /// CLI-native orchestrator state machine. Lives in Core so Core's IDispatcherEngine
-/// (TASK-9/10) and the orchestration service share one vocabulary.
+/// and the orchestration service share one vocabulary.
 /// </summary>
 public enum OrchestratorState
 {

@@ -5,7 +5,7 @@ namespace QuaraLia.Core.Services;
 
 /// <summary>
 /// Pure correlation logic for the <see cref="ResourceLeakSignal.OrphanedProcess"/>
-/// signal (ADR-0051). Kept pure + static-free for one reason: it needs to be
+/// signal. Kept pure + static-free for one reason: it needs to be
 /// unit-testable without spawning anything, and without a per-OS branch leaking
 /// into the test — the per-OS differences all live in
 /// <see cref="DotNetProcessSnapshot"/>, not here.
@@ -17,7 +17,7 @@ public sealed class OrphanProcessDetector
     /// <list type="bullet">
     ///   <item>its immediate parent is no longer running, OR the pid recorded as
     ///         its parent was recycled after this child started (the exact Windows
-    ///         pid-reuse false-negative risk called out in ADR-0051 Context); and</item>
+    ///         pid-reuse false-negative risk); and</item>
     ///   <item>its start time is known and it has outlived its kind's expected age,
     ///         see <see cref="OrphanWatchSet.MinimumAgeFor"/>; and</item>
     ///   <item>it matches <see cref="OrphanWatchSet"/>.</item>
@@ -91,7 +91,7 @@ public sealed class OrphanProcessDetector
 
         // A pid is present — but is it the SAME parent, or has Windows recycled
         // that pid for an unrelated, newer process? Compare start times when both
-        // are known (see ADR-0051 §4 — the exact false-negative risk).
+        // are known (the exact false-negative risk).
         if (startByPid.TryGetValue(entry.ParentPid, out var parentStart) &&
             entry.StartTimeUtc is { } childStart)
         {
@@ -109,7 +109,7 @@ public sealed class OrphanProcessDetector
     public static int AggregateCount(IReadOnlyList<ResourceLeakFinding> findings)
         => findings.Count(f => f.Signal == ResourceLeakSignal.OrphanedProcess);
 
-    /// <summary>Total CPU-seconds burned across all orphans — the feature's reason to exist (ADR-0051).</summary>
+    /// <summary>Total CPU-seconds burned across all orphans — the feature's reason to exist.</summary>
     public static double TotalCpuSeconds(IReadOnlyList<ResourceLeakFinding> findings)
         => findings
             .Where(f => f.Signal == ResourceLeakSignal.OrphanedProcess)

@@ -13,7 +13,7 @@ namespace QuaraLia.Core.Services;
 /// nothing about UI: on <c>overloaded_error</c> it only <b>flags</b> itself
 /// (<see cref="IsStorming"/>); the UI layer subscribes/polls and surfaces the banner.
 /// That keeps <c>QuaraLia.Core</c> headless and testable. Streak state is held only
-/// in-memory (latest gate decisions are never persisted — see ADR-0011).
+/// in-memory (latest gate decisions are never persisted).
 /// </para>
 /// </summary>
 public sealed class OverloadMonitor
@@ -25,7 +25,7 @@ public sealed class OverloadMonitor
     /// <see cref="IsStormingAt"/>). <c>elapsed &gt; <see cref="CooldownWindow"/></c> is strict,
     /// so an event arriving at <c>lastOverloadUtc + 60s</c> exactly still extends the same storm
     /// and only one at <c>+60s + 1 tick</c> starts a fresh count. No background
-    /// ticker — ADR-0017 forbids polling/ticker work, so the reset is deferred to the
+    /// ticker — polling/ticker work is forbidden, so the reset is deferred to the
     /// next observation and stays correct without a clock thread.
     /// </summary>
     public static readonly TimeSpan CooldownWindow = TimeSpan.FromSeconds(60);
@@ -60,7 +60,7 @@ public sealed class OverloadMonitor
     }
 
     /// <summary>
-    /// Record an API-attempt outcome for circuit-breaker accounting (ADR-0044).
+    /// Record an API-attempt outcome for circuit-breaker accounting.
     /// The method's contract is "is this outcome an Anthropic overload"
     /// (<see cref="IsOverload"/>): 500/529 — or an <c>overloaded</c> error — extends the
     /// current streak (starting a new one if the last overload is older than

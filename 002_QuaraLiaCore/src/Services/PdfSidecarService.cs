@@ -56,7 +56,7 @@ public sealed class PdfSidecarService
 
     // Content hashes whose extraction failed this session (e.g. a PdfPig pathology on a
     // malformed PDF): a re-run on every later turn that references the same file is the
-    // exact retry storm the OverloadMonitor circuit breaker guards against (ADR-0044),
+    // exact retry storm the OverloadMonitor circuit breaker guards against,
     // so a hash in here is treated as a permanent miss and the sidecar hint is skipped.
     // Cancellations deliberately do NOT enter the set — a cancelled extraction (abort,
     // edit-regenerate) says nothing about the file and must stay retryable.
@@ -90,7 +90,7 @@ public sealed class PdfSidecarService
     /// </summary>
     public PdfSidecarService(string? cacheDir = null, TimeSpan? timeout = null)
     {
-        // Default lives under the OS app-data root (same AppPaths story as DeliveryPaths, ADR-0018).
+        // Default lives under the OS app-data root (same AppPaths story as DeliveryPaths).
         var appDataRoot = Path.Combine(AppPaths.LocalStateRoot, "QuaraLia");
         _cacheDir = cacheDir ?? Path.Combine(appDataRoot, "media-cache");
         _timeout = timeout ?? TimeSpan.FromSeconds(30);
@@ -106,7 +106,7 @@ public sealed class PdfSidecarService
     /// A hash that failed once this session (e.g. PdfPig pathologies on a malformed
     /// PDF) returns null immediately and is never re-extracted — re-running on every
     /// turn that references the same file is the exact storm shape the
-    /// OverloadMonitor circuit breaker guards against (ADR-0044). A modified file
+    /// OverloadMonitor circuit breaker guards against. A modified file
     /// is a different hash and retries normally.
     /// </remarks>
     public async Task<PdfSidecarInfo?> EnsureExtractedAsync(string pdfPath, CancellationToken ct = default)

@@ -14,15 +14,15 @@ namespace QuaraLia.Core.Services;
 public sealed class PlanningCoordinator : IDisposable
 {
     private readonly BacklogService _backlog;
-    private readonly IUiDispatcher _ui;              // the UI thread owns all mutations (A.3 / P0.1)
-    private readonly IPlanningStarter _planner;        // UI-free port onto the planner (P3.5)
+    private readonly IUiDispatcher _ui;              // the UI thread owns all mutations
+    private readonly IPlanningStarter _planner;        // UI-free port onto the planner
 
     private readonly Func<bool> _autoApprovePlans;   // reads AppSettings.AutoApprovePlans from the app shell
     private readonly Action? _notifyUser;
 
     private int _initialized;                          // Interlocked guard for Initialize's idempotency
 
-    // Diagnostics PON-f48fe0a7 fix B: sweeps were driven only by OnChanged + a 60s stall timer,
+    // Sweeps were driven only by OnChanged + a 60s stall timer,
     // so a broken planning queue waited out the full minute (or relied on an unrelated OnChanged).
     // Now backlog mutations schedule a debounced sweep (collapsing the burst of saves one poll can
     // trigger into one callback) and a short safety timer keeps the 60s stall-sweep heartbeat.
@@ -42,16 +42,16 @@ public sealed class PlanningCoordinator : IDisposable
     /// </summary>
     private volatile bool _disposed;
 
-    // Diagnostics PON-f48fe0a7 (2026-07-04): sequential-planning gate observability — the
+    // Sequential-planning gate observability — the
     // features currently held back by dependencies WITH NO PLAN YET, mapped to the waiting
     // hold fingerprint (the comma-joined held IDs). Logged when the queue first forms
     // or when the set changes — not on every sweep tick.
     private readonly Dictionary<string, string> _loggedPlanningHolds = new(StringComparer.Ordinal);
 
-    // Diagnostics PON-f1be3633 (2026-07-07): orphan-Planning recovery moved to a
+    // Orphan-Planning recovery moved to a
     // standalone, testable type so its one-per-sweep legacy refix, Hold / Pause /
     // dependency guards, and session-window DISAMBIGUATION are pinned by tests
-    // instead of discovered in the wild (the PON-e1411b9c.12 "11th failure" shape).
+    // instead of discovered in the wild.
     // The fix itself is the invariant:
     //
     // AuraFrameOrphanedAt is set ONLY when the planner has NO session — never while
@@ -76,7 +76,7 @@ public sealed class PlanningCoordinator : IDisposable
         IPlanningStarter planner,
         Func<bool> autoApprovePlans,
         System.Action? notifyUser = null,
-        // Queue-Time Planning Gate 3 (2026-07-18): the queue's settled save context.
+        // Queue-time planning gate: the queue's settled save context.
         // Supplied by WorkflowFacade; null = never gated (autonomous contexts and
         // pre-gate tests keep the historical behavior).
         Func<bool>? canPlanNow = null)
@@ -88,7 +88,7 @@ public sealed class PlanningCoordinator : IDisposable
         _notifyUser = notifyUser;
         _reconciler = new PlanningOrphanReconciler(
             _backlog,
-            isLivePlanner: IsPlanningAnywhere,  // in-memory session OR MCP session claim (P1.3)
+            isLivePlanner: IsPlanningAnywhere,  // in-memory session OR MCP session claim
             // Re-drive planning onto an existing Planning feature whose session is gone.
             redispatch: f =>
             {
@@ -128,7 +128,7 @@ public sealed class PlanningCoordinator : IDisposable
         // return.
         if (Interlocked.CompareExchange(ref _initialized, 1, 0) != 0) return; // already initialized
 
-        // Diagnostics PON-f48fe0a7 fix B: backlog mutations schedule a debounced sweep on the
+        // Backlog mutations schedule a debounced sweep on the
         // UI dispatcher loop (the sweep mutates UI-owned state, so it must run there — and it
         // is BFS-gated per featureId, so the extra pass is cheap).
         _backlog.OnChanged += ScheduleSweep;
@@ -163,7 +163,7 @@ public sealed class PlanningCoordinator : IDisposable
         // debounce timer stays stopped until ScheduleSweep starts it.
         _sweepSafetyTimer.Start();
 
-        // Close the start→dispose race (PON-0292eaf9): a Dispose that ran concurrently with
+        // Close the start→dispose race: a Dispose that ran concurrently with
         // Initialize could miss the timers (still null); retire them
         // here so a disposed coordinator never keeps mutating.
         if (_disposed)
@@ -183,7 +183,7 @@ public sealed class PlanningCoordinator : IDisposable
         }
     }
 
-    // ── Debounced planning sweep (PON-f48fe0a7 fix B) ──────────────────────
+    // ── Debounced planning sweep ──────────────────────
 
     private void ScheduleSweep()
     {
@@ -240,7 +240,7 @@ public sealed class PlanningCoordinator : IDisposable
                 // The claim goes in before StartPlanning, so IsPlanningAnywhere already reports
                 // this feature while its session boots. That keeps later sweeps from starting a
                 // second session for it.
-                _backlog.MarkPlanningActive(feature.Id); // pre-claim: forming → Planning (P0.3)
+                _backlog.MarkPlanningActive(feature.Id); // pre-claim: forming → Planning
                 try
                 {
                     string dependencyContext =
@@ -249,8 +249,8 @@ public sealed class PlanningCoordinator : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    // A synchronous throw from StartPlanning (e.g. the EmberMcp launch failure
-                    // reported in diagnostic PON-2c1fa9c3 — too-long command line, spaced PATH)
+                    // A synchronous throw from StartPlanning (e.g. an EmberMcp launch failure
+                    // from a too-long command line or a spaced PATH)
                     // used to strand the feature in Planning forever. Clean up the claim and
                     // surface a visible failure instead.
                     CoreDiagnostics.Log("PLANNING",
@@ -266,7 +266,7 @@ public sealed class PlanningCoordinator : IDisposable
     }
 
     /// <summary>
-    /// Sequential-planning diagnostics (PON-f48fe0a7): every feature whose
+    /// Sequential-planning diagnostics: every feature whose
     /// dependencies are unresolved WITH NO PLAN YET lands in no sweep bucket by
     /// design — but "no plan yet" is exactly why its dependency is still
     /// Backlog, so the hold releases by itself once the dependency is planned.
@@ -310,7 +310,7 @@ public sealed class PlanningCoordinator : IDisposable
     /// recovered by the orphan reconciler, per project path, followed by the orphaned-session
     /// sweep. Runs on the safety heartbeat.
     ///
-    /// Isolation (PON-793e609d, 2026-06-27): the orphan sweep must run on the
+    /// Isolation: the orphan sweep must run on the
     /// backlog the coordinator was constructed with — the per-poller backlog —
     /// not the app-global one.
     /// </summary>
@@ -321,7 +321,7 @@ public sealed class PlanningCoordinator : IDisposable
         _ui.InvokeAsync(() =>
         {
             if (_disposed) return; // sweep job queued before Dispose must not touch torn-down state
-            // Re-entrancy guard (PON-5ee88ffc): a sweep already in progress is not started twice.
+            // Re-entrancy guard: a sweep already in progress is not started twice.
             if (_orphanSweepRunning) return;
             // The finally below must reset this flag even when a reconciler step throws. A flag
             // left true would turn every later orphan sweep into a no-op.
@@ -349,7 +349,7 @@ public sealed class PlanningCoordinator : IDisposable
     /// <summary>
     /// Planner asked the user something — store the question on the backlog so the UI can surface it.
     ///
-    /// Diagnostic PON-cb22098e (2026-07-02): the EmberFrame session ID is persisted alongside the status
+    /// The EmberFrame session ID is persisted alongside the status
     /// flip so a shutdown-stopped session can be re-driven with --resume after restart.
     /// </summary>
     private void HandlePlannerQuestion(string featureId, string question)
@@ -391,7 +391,7 @@ public sealed class PlanningCoordinator : IDisposable
             bool backlogOnly = false;
             _backlog.ModifyFeature(featureId, f =>
             {
-                backlogOnly = f.BacklogOnly; // mint-time flag read under the same lock as the rest of the decision (Plan Review P3.1.4 follow-up)
+                backlogOnly = f.BacklogOnly; // mint-time flag read under the same lock as the rest of the decision
                 if (!string.IsNullOrEmpty(title))
                     f.Title = title;
                 PlanningPolicy.ApplyPlanPhases(f, phases);
@@ -407,9 +407,9 @@ public sealed class PlanningCoordinator : IDisposable
                 // Reset so that a later empty plan for this feature gets the full retry allowance
                 // again.
                 f.PlanningEmptyAttempts = 0;
-                if (sessionId is not null) // Diagnostics PON-aacff20e: resolved id wins over the stale placeholder
+                if (sessionId is not null) // resolved id wins over the stale placeholder
                     f.PlannerSessionId = sessionId;
-                // Plan Review P3.1.4 (FR7/FR10): a (re-)plan invalidates any prior
+                // A (re-)plan invalidates any prior
                 // review verdict — the operator submits again; the dismiss flag is
                 // cleared so the reviewer sees this new plan.
                 f.PlanReviewVerdict = null;
@@ -447,7 +447,7 @@ public sealed class PlanningCoordinator : IDisposable
                     f.Title = epicTitle; // refined epic title — the card's title
                 f.IsEpic = true;
                 f.PendingSubTasks = subTasks;
-                // Diagnostics PON-4fbb903f.5: never START the
+                // Never START the
                 // epic itself. The epic card is a parent grouping only.
                 // Stale phases are dropped so GetNextPhase can never
                 // resurface a pre-fix epic's ghost task.
@@ -455,9 +455,9 @@ public sealed class PlanningCoordinator : IDisposable
                 f.NeedsUserInput = false;
                 f.PlannerQuestion = null;
                 f.PlanningEmptyAttempts = 0;
-                if (sessionId is not null) // Diagnostics PON-aacff20e
+                if (sessionId is not null)
                     f.PlannerSessionId = sessionId;
-                // Plan Review P3.1.4 (FR7/FR10): a (re-)plan invalidates any prior
+                // A (re-)plan invalidates any prior
                 // review verdict.
                 f.PlanReviewVerdict = null;
                 f.PlanReviewComments = null;
@@ -524,10 +524,10 @@ public sealed class PlanningCoordinator : IDisposable
                 _backlog.ModifyFeature(featureId, f =>
                 {
                     f.PlanningEmptyAttempts += 1;
-                    f.Status = FeatureStatus.Planning; // P0.3: + _planningActive below
+                    f.Status = FeatureStatus.Planning; // + _planningActive below
                     f.NeedsUserInput = false; // Clear AwaitingUser gate so the row's run-state accent leads with Planning, not stale Awaiting
                     f.PlannerQuestion = null;
-                    f.PlannerSessionId = null; // Diagnostics PON-411ff64c: a retried plan is FRESH — no --resume of an identity-consumed window
+                    f.PlannerSessionId = null; // a retried plan is FRESH — no --resume of an identity-consumed window
                 });
                 _planner.StopPlanning(featureId); // Clear planner session before retry
                 // Re-read the feature after the save above.

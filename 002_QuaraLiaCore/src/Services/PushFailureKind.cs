@@ -3,7 +3,7 @@ namespace QuaraLia.Core.Services;
 /// <summary>
 /// Classifies a failed `git push` (see GitHelper.ClassifyPushFailure) so the caller can show a
 /// targeted recovery message instead of a generic error — pulled out of RepoCommitDialog's
-/// inline HandlePushRejectionAsync (TASK-11). NonFastForward adds a force-push path there;
+/// inline HandlePushRejectionAsync. NonFastForward adds a force-push path there;
 /// it is not retried automatically (rewriting shared history needs consent).
 /// </summary>
 public enum PushFailureKind

@@ -70,7 +70,7 @@ public sealed class RepoCommitRunner : IRepoCommitRunner
         var diff = await _git.GetStagedDiffAsync(dir, ct);
         if (diff is null)
         {
-            // Distinct from an empty staged set (B163): the probe could not say.
+            // Distinct from an empty staged set: the probe could not say.
             // Acting on the unknown would be worse than stopping.
             return new RepoCommitResult
             {

@@ -4,15 +4,15 @@ using QuaraLia.Core.Models;
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// The desktop rollback target ladder (009-desktop-canary-update US7,
-/// FR-019), evaluated after retry-in-place is exhausted policy-wide:
+/// The desktop rollback target ladder,
+/// evaluated after retry-in-place is exhausted policy-wide:
 /// newest healthy version older than the one that failed first, else the last
 /// activated `Stable`-channel manifest's version, else a proposed full
 /// reinstall when a setup installer exists for the failed version.
 ///
-/// Candidates the current incident has already attempted (§9.3 rollback
+/// Candidates the current incident has already attempted (rollback
 /// attempt tracking) and versions the release-server banned list enforces
-/// (§12.5) are both skipped and never selected twice.
+/// are both skipped and never selected twice.
 /// </summary>
 public static class RollbackTargetSelector
 {

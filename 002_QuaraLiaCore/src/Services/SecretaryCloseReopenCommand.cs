@@ -5,8 +5,8 @@ namespace QuaraLia.Core.Services;
 
 /// <summary>
 /// Pure (file-IO-only, WebView-free) parse/dispatch logic for the two OPER-facing
-/// secretary commands secretary.close + secretary.reopen, JOIN-SECRETARY-ONLY-CLOSE
-///ADMIT #6. Extracted from HubServer.HandleSecretaryCommand (the #33/#34
+/// secretary commands secretary.close + secretary.reopen.
+/// Extracted from HubServer.HandleSecretaryCommand (the
 /// wake/prepare/authorize/claim/lease pattern) so the params-parse + outcome/reason
 /// guards are testable without an HttpListener. HubServer.HandleSecretaryCommand
 /// delegates every secretary.close/secretary.reopen command here.

@@ -3,7 +3,7 @@ using QuaraLia.Core.Infrastructure;
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// The one-time pre-fix backfill (PM-on-AQ-198): at the first launch AFTER the cold-catch-up
+/// The one-time pre-fix backfill: at the first launch AFTER the cold-catch-up
 /// durable-fetch fix, reconstruct the [pre-mirror-cursor, cold-span-start) range that the broken
 /// mirror cursor (which the mirror had advanced over WITHOUT fetching its content) left silently
 /// BURNED on every existing installation — the watermark counted it as settled, but nothing
@@ -13,7 +13,7 @@ namespace QuaraLia.Core.Services;
 /// and the EXISTING cold-gap store — genuine messages inside a backfilled range CONTINUE their
 /// existing attempt, they are NEVER reset.
 ///
-/// Invariants (CAND-S3 baseline):
+/// Invariants:
 /// - ONE artifact per source chat — an existing cold-span (re-seeded or genuinely missing) absorbs
 ///   the backfill.
 /// - The backfilled range is INCLUSIVE of the message AT the pre-mirror cursor (the mark binds
@@ -25,7 +25,7 @@ namespace QuaraLia.Core.Services;
 /// - Stable across N launches — pending dedups by attempt id, the journal latest-entry-per-id
 ///   replays, last-wins store.
 /// - Marker written on disk ONLY after the write provably reached disk — the store's reload
-///   verification AND post-write durability (AQ-028, inherited from SeedPreFixBurnedSpans) are both
+///   verification AND post-write durability (inherited from SeedPreFixBurnedSpans) are both
 ///   required; a write that never reaches disk leaves NO marker and the backfill retries on the
 ///   next launch.
 ///

@@ -1,7 +1,7 @@
 namespace QuaraLia.Core.Services;
 
 // Deterministischer Release-Tick-Kandidaten-Ranker.
-// Pure: keine Config-Lesung, kein Registry-Zugriff (Lehre L-20260717150000).
+// Pure: keine Config-Lesung, kein Registry-Zugriff.
 public static class SelectiveReleasePolicy
 {
     public static ReleaseCandidate? SelectOne(IReadOnlyList<ReleaseCandidate> candidates)

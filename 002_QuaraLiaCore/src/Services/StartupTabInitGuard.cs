@@ -3,7 +3,7 @@ namespace QuaraLia.Core.Services;
 using QuaraLia.Core.Models;
 
 /// <summary>
-/// DATA-C2: the single wrapped entry point for constructing a restored tab at
+/// The single wrapped entry point for constructing a restored tab at
 /// startup. `new PersistentMcpTabController(session, tab, settings)` does
 /// synchronous disk I/O (transcript LoadAll, storage-entry LoadAll +
 /// ReconcileWithOnDisk + SaveAll); we've seen one tab's repeated load/save AV'd
@@ -41,7 +41,7 @@ public static class StartupTabInitGuard
             // Clear ChatId too, not just the runtime controller/UI half: a thin
             // or locked transcript re-throws the same way on a LATER cold launch
             // every time (CreateProjectChatController -> ResumeChat ->
-            // thin-skip -> fatal LoadAll) -- the original B2b poison-launch
+            // thin-skip -> fatal LoadAll) -- the original poison-launch
             // loop. Clearing it forces reuse-by-name, so a future launch binds
             // to whatever chat is now current for this project instead of
             // immediately re-hitting the same corrupt file. The next user

@@ -5,10 +5,10 @@ using QuaraLia.Core.Models;
 namespace QuaraLia.Core.Services;
 
 /// <summary>
-/// Settles §4's persistence half for ADR-163: purges team-note bodies that are both
+/// Purges team-note bodies that are both
 /// <see cref="TeamNote.IsRead"/> and older than a retention window, from the shared
 /// notes store (planning/sync). A personal-discuss note can grow large (tool_use/
-/// thinking inlined, ADR-161), and belief in the store survives restart only while
+/// thinking inlined), and belief in the store survives restart only while
 /// the record lives — so as records age past the window they leave the store for
 /// good. The cutoff is computed from UTC; <see cref="TeamNote.Timestamp"/> is always
 /// UTC on write (<see cref="TeamNotesService"/>), never from local time.
@@ -65,7 +65,7 @@ public static class TeamNotesRetention
     }
 
     /// <summary>
-    /// Driver that settles §4 on disk: for every <c>*.json</c> under
+    /// Driver that applies the retention on disk: for every <c>*.json</c> under
     /// <paramref name="notesDir"/> (a <c>team_&lt;guid&gt;.notes</c> directory), reads
     /// the note list and — if anything is removable — rewrites the file keeping only
     /// survivors via atomic temp+Move. The whole check-and-rewrite runs under the
@@ -102,7 +102,7 @@ public static class TeamNotesRetention
                 // Read (unlocked) to decide whether the file has anything removable —
                 // most files won't, and they're never rewritten. If something is
                 // removable, re-read UNDER the per-file lock: the discuss handler
-                // (ADR-158a-2) could have appended a reply between this unlocked read
+                // could have appended a reply between this unlocked read
                 // and the rewrite, and a rewrite from the stale snapshot would drop
                 // it. The locked re-read is authoritative.
                 var snapshot = JsonSerializer.Deserialize<List<TeamNote>>(File.ReadAllText(file), JsonDefaults.ReadOptions);

@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace QuaraLia.Core.Services.ComputerUse;
 
 /// <summary>
-/// GPUI-737: Pure functions for parsing VNRecognizeTextRequest JSON output into
+/// Pure functions for parsing VNRecognizeTextRequest JSON output into
 /// structured OCR results with per-word bounding-box coordinates.
 /// Extracted here so the parsing logic is unit-testable on Windows CI without
 /// requiring a physical macOS device.

@@ -1,7 +1,7 @@
 using System.Text.Json;
 namespace QuaraLia.Core.Services.Tools;
 /// <summary>
-/// Wave 8 / Task 8.2: one entry in the bounded registry. `ParametersSchemaJson`
+/// One entry in the bounded registry. `ParametersSchemaJson`
 /// is the model-facing JSON schema fragment for arguments; `ExecuteAsync`
 /// receives the already-parsed argument object plus a scoped context.
 /// </summary>
