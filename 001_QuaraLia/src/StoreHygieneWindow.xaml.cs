@@ -261,12 +261,12 @@ namespace QuaraLia
                 // Plan and apply are computed separately, so counts can differ. For example, 10
                 // planned and 8 removed reports 2 left in place. A result of zero or less adds no
                 // sentence.
-                int recomputaDelta = plan.Deleted.Count - result.Deleted.Count;
+                int noLongerQualifiedCount = plan.Deleted.Count - result.Deleted.Count;
                 SweepStatus.Text =
                     $"Sweep applied: removed {result.Deleted.Count} file(s), " +
                     $"reclaimed {FileHelper.FormatSize(result.ReclaimedBytes)}. " +
                     $"Skipped: {result.Skipped.Count}." +
-                    (recomputaDelta > 0 ? $" {recomputaDelta} planned file(s) no longer qualified and were left in place." : "");
+                    (noLongerQualifiedCount > 0 ? $" {noLongerQualifiedCount} planned file(s) no longer qualified and were left in place." : "");
 
                 await RunAnalyzeAsync();
             }

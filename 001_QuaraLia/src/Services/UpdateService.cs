@@ -359,9 +359,9 @@ public class UpdateService
 
                     Log($"Extracted {extractedCount} files");
                 }
-                catch (Exception zex)
+                catch (Exception ex)
                 {
-                    Log($"Extraction FAILED: {zex.Message}");
+                    Log($"Extraction FAILED: {ex.Message}");
                     if (Directory.Exists(extractDir)) Directory.Delete(extractDir, true);
                     throw;
                 }

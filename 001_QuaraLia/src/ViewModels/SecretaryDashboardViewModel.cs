@@ -336,19 +336,19 @@ public sealed class DashboardProjectRowViewModel : ViewModelBase
     {
         DisplayName = row.DisplayName;
 
-        var wih = row.WhatIsHappening;
-        NowLines = wih.Now.Select(l => new DashboardActivityLineViewModel(l, openChatById)).ToList();
-        (NowText, NowMoreText) = FormatNow(wih);
-        QueuedLines = wih.Queued.Select(l => new DashboardActivityLineViewModel(l, openChatById)).ToList();
-        QueuedLabel = "Queued (" + FormatCount(wih.QueuedTotal) + ")";
+        var whatIsHappening = row.WhatIsHappening;
+        NowLines = whatIsHappening.Now.Select(l => new DashboardActivityLineViewModel(l, openChatById)).ToList();
+        (NowText, NowMoreText) = FormatNow(whatIsHappening);
+        QueuedLines = whatIsHappening.Queued.Select(l => new DashboardActivityLineViewModel(l, openChatById)).ToList();
+        QueuedLabel = "Queued (" + FormatCount(whatIsHappening.QueuedTotal) + ")";
         // A section is hidden only for a known zero; an unknown total still shows its header.
-        HasQueued = SectionRenders(wih.QueuedTotal);
-        ClosedLines = wih.Closed.Select(l => new DashboardActivityLineViewModel(l, openChatById)).ToList();
-        ClosedLabel = "Closed in the last 24 hours (" + FormatCount(wih.ClosedTotal) + ")";
-        HasClosed = SectionRenders(wih.ClosedTotal);
-        StuckLines = wih.Stuck.Select(l => new DashboardActivityLineViewModel(l, openChatById)).ToList();
-        StuckLabel = "Stuck (" + FormatCount(wih.StuckTotal) + ")";
-        HasStuck = SectionRenders(wih.StuckTotal);
+        HasQueued = SectionRenders(whatIsHappening.QueuedTotal);
+        ClosedLines = whatIsHappening.Closed.Select(l => new DashboardActivityLineViewModel(l, openChatById)).ToList();
+        ClosedLabel = "Closed in the last 24 hours (" + FormatCount(whatIsHappening.ClosedTotal) + ")";
+        HasClosed = SectionRenders(whatIsHappening.ClosedTotal);
+        StuckLines = whatIsHappening.Stuck.Select(l => new DashboardActivityLineViewModel(l, openChatById)).ToList();
+        StuckLabel = "Stuck (" + FormatCount(whatIsHappening.StuckTotal) + ")";
+        HasStuck = SectionRenders(whatIsHappening.StuckTotal);
 
         _todoCount = row.OpenTodoCount;
 
@@ -444,17 +444,17 @@ public sealed class DashboardProjectRowViewModel : ViewModelBase
     // "N more" suffix shown after the capped lines: nothing when the Now
     // total is unknown (an unknown total implies no shown/total overflow the
     // UI can compute either) or nothing is hidden.
-    private static (string Now, string More) FormatNow(DashboardWhatIsHappening wih)
+    private static (string Now, string More) FormatNow(DashboardWhatIsHappening whatIsHappening)
     {
-        if (!wih.NowTotal.IsKnown)
+        if (!whatIsHappening.NowTotal.IsKnown)
             return ("unknown", "");
         // A known zero shows "Idle". A known positive total leaves NowText empty, so only the
         // lines render.
-        if (wih.NowTotal.Value == 0)
+        if (whatIsHappening.NowTotal.Value == 0)
             return ("Idle", "");
         // Example: NowTotal 5 with 3 capped lines gives "and 2 more". When the list holds as many
         // lines as the total, or more, there is no suffix.
-        var overflow = wih.NowTotal.Value - wih.Now.Count;
+        var overflow = whatIsHappening.NowTotal.Value - whatIsHappening.Now.Count;
         return ("", overflow > 0 ? $"and {overflow} more" : "");
     }
 }
