@@ -67,12 +67,12 @@ public partial class ProfileMachinesWindow : Window
     // Identity-retry cooldown in milliseconds (injectable for tests).
     internal int IdentityRetryCooldownMs { get; set; } = 30000;
 
-    // Trusted basis only -- no roster-fallback identity (design §2: a plaintext
+    // Trusted basis only -- no roster-fallback identity (a plaintext
     // relay roster entry is copyable). Refresh() re-reads it after the retry
     // cooldown while it is still unknown.
     private string? _selfMachineId;
 
-    // Reachability gate (design §4): a real descriptor-only roster entry with
+    // Reachability gate: a real descriptor-only roster entry with
     // a legitimately-unreadable identity must disable Forget rather than
     // enabling it for a row the leader-side gate would then refuse anyway.
     private bool _selfRowPresent;

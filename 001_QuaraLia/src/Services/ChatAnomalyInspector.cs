@@ -238,8 +238,7 @@ internal static class ChatStructuralAnomalyDetector
         {
             canonTriples = BuildCanonTriples(canon, plan.CanonKeys);
         }
-        var anomalies = Detect(live, canonTriples, canonIsFullTranscript);
-        return anomalies;
+        return Detect(live, canonTriples, canonIsFullTranscript);
     }
 
     private static bool HasRepeatedLiveKey(

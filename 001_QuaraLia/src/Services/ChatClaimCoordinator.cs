@@ -4,7 +4,7 @@ using QuaraLia.Core.Services;
 namespace QuaraLia.Services;
 
 /// <summary>
-/// Drives the single-writer claim (TASK-725). Held by <b>one</b> resumed
+/// Drives the single-writer claim. Held by <b>one</b> resumed
 /// <c>ChatSessionViewModel</c> while that chat is open; it acquires on resume and
 /// renews on a cadence, publishing each result so the chat card reflects it. Never a
 /// send gate — on any shortfall it publishes a degraded local stub and the chat keeps

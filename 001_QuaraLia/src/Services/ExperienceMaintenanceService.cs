@@ -13,10 +13,9 @@ namespace QuaraLia.Services;
 /// "Rules: 0"). The Analyzer reads the corpus itself with its Read/
 /// Glob/Grep tools and proposes structured actions; the writing logic
 /// is UI-independent and lives in
-/// <see cref="ExperienceMaintenanceWriter"/> in Core so it is testable
-/// (#246).
+/// <see cref="ExperienceMaintenanceWriter"/> in Core so it is testable.
 ///
-/// Security (CLAUDE.md #6): tool control-requests are gated by path
+/// Security: tool control-requests are gated by path
 /// scope — Read/Glob/Grep only within the experience-library
 /// directory — all other tools are denied.
 /// </summary>
@@ -81,7 +80,7 @@ public class ExperienceMaintenanceService : IDisposable
         bool workingDirMissing = false;
         lock (_builderLock)
         {
-            // Single-flight guard (CLAUDE.md P9): skip entirely when busy.
+            // Single-flight guard: skip entirely when busy.
             if (_isActive) return;
 
             // _isActive stays false on this path, so a later call can retry once a directory is
@@ -189,7 +188,7 @@ public class ExperienceMaintenanceService : IDisposable
             ClaudeCliService? analyzer;
             lock (_builderLock)
             {
-                // Single-flight (CLAUDE.md P9): claim terminal state.
+                // Single-flight: claim terminal state.
                 if (!_isActive) return;
                 fullText = _responseBuilder.ToString();
                 _isActive = false;
@@ -397,7 +396,7 @@ public class ExperienceMaintenanceService : IDisposable
         return sb.ToString();
     }
 
-    // ── Loading (P6: in-memory, no file lock) ────────────────────
+    // ── Loading (in-memory, no file lock) ────────────────────
 
     /// <summary>
     /// Concatenate all case files for the Analyzer's input.

@@ -14,19 +14,19 @@ using QuaraLia.ViewModels;
 namespace QuaraLia.Services;
 
 /// <summary>
-/// The concrete fleet-stats fan-out over the mesh (ADR-125 §Decision;
-/// PRD-125 FS-A1 "the mesh acquisition step").
+/// The concrete fleet-stats fan-out over the mesh (the mesh acquisition
+/// step).
 ///
 /// Sends the read-only <c>stats.byAccount</c> / <c>stats.byMachine</c> RPC
-/// (FR-125-04) to every remote machine in parallel via
-/// <see cref="IMeshClientChannel.SendCommandAsync"/> (ADR-125 §Decision:
-/// "the existing mechanism unmodified"). Per-node sub-tallies arrive as
+/// to every remote machine in parallel via
+/// <see cref="IMeshClientChannel.SendCommandAsync"/> (the existing
+/// mechanism, unmodified). Per-node sub-tallies arrive as
 /// the LOCAL <see cref="NodeStatsReply"/> shape, which the page then merges
-/// row-by-row (Q1=B) into its per-account / per-machine shape:
+/// row-by-row into its per-account / per-machine shape:
 /// by-account pools by email across machines; by-machine keeps one
 /// MachineId line per row.
 ///
-/// The machines asked come from the mesh roster (ADR-120); a node's reply
+/// The machines asked come from the mesh roster; a node's reply
 /// is keyed by the currentMachineId it reports, falling back to the roster id.
 /// The display LABEL comes from MeshMachineInfo.Descriptor (the node's
 /// self-declared Windows MachineName). It is structurally incapable of any
@@ -177,7 +177,7 @@ public sealed class FleetStatsFanout : IFleetStatsFanout
             {
                 // Our own CancellationToken fires (window closed / refresh
                 // cancelled a still-open pull) — the machine didn't answer in
-                // time. Transport-tier ⇒ Timeout (ADR-125 fault→reason map).
+                // time. Transport-tier ⇒ Timeout.
                 return (null, new NodeUnobserved(machineId, display, UnobservedReason.Timeout));
             }
             catch (InvalidOperationException)
@@ -201,7 +201,7 @@ public sealed class FleetStatsFanout : IFleetStatsFanout
             if (!result.Ok)
             {
                 // A node that doesn't speak the verb (docking app vs CLI
-                // install (FR-125-05 r2)) → MethodUnavailable, distinct
+                // install) → MethodUnavailable, distinct
                 // from "couldn't be observed".
                 var reason = IsUnknownVerb(result.Error?.Code)
                     ? UnobservedReason.MethodUnavailable

@@ -1,6 +1,6 @@
 namespace QuaraLia.Services;
 /// <summary>
-/// Wave 5 / Task 5.2: single source of truth for "is QuaraLia busy right now"
+/// Single source of truth for "is QuaraLia busy right now"
 /// — chat run, sub-chats, pending tools, editor AI ops, agent waves,
 /// orchestration pause, or a background task. Used by the CTA dot, the
 /// close-confirmation dialog and the updater. Recomputes on a short timer

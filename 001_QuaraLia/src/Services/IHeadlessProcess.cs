@@ -1,6 +1,6 @@
 namespace QuaraLia.Services;
 /// <summary>
-/// Wave 10B P1: the narrow view of a spawned headless child that the OS
+/// The narrow view of a spawned headless child that the OS
 /// <see cref="JobObject"/> needs. Behind an interface so a test can inject
 /// a fake and assert <c>Assign</c> was called — the Job is Windows-only
 /// and can't be asserted on a Mac.

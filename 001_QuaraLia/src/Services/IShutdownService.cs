@@ -1,6 +1,6 @@
 namespace QuaraLia.Services;
 /// <summary>
-/// Wave 5 / Task 5.4: the single shutdown authority. Every path that ends (or
+/// The single shutdown authority. Every path that ends (or
 /// hides) the app — close-X, tray Exit, Ctrl+Q, WM_ENDSESSION, updater handoff,
 /// self-restart — runs through here.
 /// </summary>

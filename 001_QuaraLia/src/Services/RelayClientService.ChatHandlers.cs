@@ -147,7 +147,7 @@ public sealed partial class RelayClientService
             }
         }
 
-        // Bug #1467 Variant B: validate targetChatId syntax before use; reject malformed names
+        // Validate targetChatId syntax before use; reject malformed names
         if (!string.IsNullOrEmpty(targetChatId) && !IsValidChatId(targetChatId))
         {
             SendResponse(id, false, null, "Invalid chatId");
@@ -164,7 +164,7 @@ public sealed partial class RelayClientService
             // chat.error plus chat.messageReverted, carrying msgId.
             SendResponse(id, true, null, null);
 
-            // Echo user message via Send() so it reaches Android via _clients (bug #1072)
+            // Echo user message via Send() so it reaches Android via _clients
             var targetedAttachNames = new List<string>();
             if (attachments != null)
                 targetedAttachNames.AddRange(attachments.Select(a => a.Name));
@@ -258,7 +258,7 @@ public sealed partial class RelayClientService
                     sessionCli = provider != null ? await provider(targetChatId).ConfigureAwait(false) : null;
                     var ct = Volatile.Read(ref _cts);
                     if (ct != null) disposeReg = ct.Token.Register(() => tcs.TrySetResult(true));
-                    // Bug #1481 level C: per-send token cancelled on project switch
+                    // Per-send token cancelled on project switch
                     var projectSwitchCts = _targetedSendCts;
                     projectSwitchReg = projectSwitchCts.Token.Register(() => tcs.TrySetResult(true));
                 }
@@ -288,9 +288,9 @@ public sealed partial class RelayClientService
                     hThink = t => TrySend("chat.thinkingDelta", new { text = t, chatId = sid });
                     hTool = (name, uid, input) => TrySend("chat.toolUse", new { name, uid, input, chatId = sid });
                     hToolRes = (name, uid, content) => TrySend("chat.toolResult", new { name, uid, content, chatId = sid });
-                    // Bug #824: text block start forwarding
+                    // Text block start forwarding
                     hBlockStart = () => TrySend("chat.textBlockStart", new { chatId = sid });
-                    // Bug #1290 §5: messageStarted forwarding
+                    // messageStarted forwarding
                     hMsgStart = (model, inp, cRead, cCreate) => TrySend("chat.messageStarted", new { model, inputTokens = inp, cacheRead = cRead, cacheCreate = cCreate, chatId = sid });
                     hFile = path =>
                     {
@@ -334,7 +334,7 @@ public sealed partial class RelayClientService
                     if (error != null)
                     {
                         TrySend("chat.error", new { text = error, msgId, chatId = targetChatId });
-                        // Revert the optimistically rendered ghost bubble — message never reached the session (#2061)
+                        // Revert the optimistically rendered ghost bubble — message never reached the session
                         TrySend("chat.messageReverted", new { text, msgId, chatId = targetChatId });
                         tcs.TrySetResult(true);
                         return;
@@ -509,7 +509,7 @@ public sealed partial class RelayClientService
                 _activeProcessingChatId = null;
             }
             // Signal completion so the relay client resets its UI state.
-            // Bug #1081 end-state: for targeted cancels we must tag the chatId here so
+            // For targeted cancels we must tag the chatId here so
             // the relay can release its echo-hold and dispatch queued peer messages.
             if (!string.IsNullOrEmpty(targetChatId))
             {
@@ -567,7 +567,7 @@ public sealed partial class RelayClientService
         {
             // Sessions with a TeamRole are excluded, so only plain chats are listed.
             var sessions = store.ListAll()
-                .Where(s => s.TeamRole == null) // Bug #2976: same filter as TeamHistoryHandler.EnrichSummary
+                .Where(s => s.TeamRole == null) // Same filter as TeamHistoryHandler.EnrichSummary
                 .Select(s => new
                 {
                     id = s.Id,

@@ -48,7 +48,7 @@ public class SubChatCompletionNotifierService : IDisposable
         "This is delivered only so the question is not lost: read it, and re-delegate " +
         "the work if it still matters. Original notice follows.\n\n";
 
-    // M7: the pending file could grow without bound; cap it.  Overflow drops the oldest entries.
+    // The pending file could grow without bound; cap it.  Overflow drops the oldest entries.
     private const int MaxPendingTotal = 500;
     /// <summary>
     /// A sub-cap inside the global 500: unaddressed notices can take at most 100 slots.
@@ -77,7 +77,7 @@ public class SubChatCompletionNotifierService : IDisposable
     internal string? PersistPathOverride;
 
     /// <summary>
-    /// Test seam (#3111 M15 / L6): when non-null, replaces real chat delivery so drain/ordering
+    /// Test seam: when non-null, replaces real chat delivery so drain/ordering
     /// scenarios run with no UI Dispatcher / ChatSessionViewModel.  Receives (chatId, text) in
     /// delivery order.
     /// </summary>
@@ -97,7 +97,7 @@ public class SubChatCompletionNotifierService : IDisposable
     private readonly HashSet<string> _deliveredGuestChangeIds = new(StringComparer.Ordinal);
 
     /// <summary>
-    /// YIELD-1 (#3126): sub-chats torn down with question cards possibly still unanswered — sessionId
+    /// Sub-chats torn down with question cards possibly still unanswered — sessionId
     /// → the <see cref="_noticeSeq"/> watermark of the teardown.  A notice is dropped only if it
     /// carries a watermark at or below it, so a re-delegation reusing the id (fresh watermark) is
     /// never swallowed.  Bounded (<see cref="MaxDeadSubChats"/>, FIFO).  All access under <see cref="_lock"/>.
@@ -119,7 +119,7 @@ public class SubChatCompletionNotifierService : IDisposable
     private const int MaxEscalationDeliveryChats = 512;
 
     /// <summary>
-    /// YIELD-3 (#3126): monotonic number stamped on every notice; compared against a torn-down
+    /// Monotonic number stamped on every notice; compared against a torn-down
     /// sub-chat's watermark. All access under <see cref="_lock"/>.
     /// </summary>
     private long _noticeSeq;
@@ -128,7 +128,7 @@ public class SubChatCompletionNotifierService : IDisposable
     private volatile Func<string, IChatNotificationTarget>? _sessionLookup;
 
     /// <summary>
-    /// In-memory escalation-notice drain (durability-audit H-3): given the chat an escalation
+    /// In-memory escalation-notice drain: given the chat an escalation
     /// notice was DELIVERED into (recorded at <see cref="RecordEscalationDelivery"/> just before
     /// the system message was appended) plus a correlation predicate, removes matching InboxItems
     /// from that chat's in-memory inbox and returns how many.  Injected by the composition root —
@@ -148,7 +148,7 @@ public class SubChatCompletionNotifierService : IDisposable
     private volatile Func<string, bool>? _chatExistsInHistory;
 
     /// <summary>
-    /// #3096: the USAGE exhaustion gate. While it reports true, completion notifications are HELD in
+    /// The USAGE exhaustion gate. While it reports true, completion notifications are HELD in
     /// the durable queue (<see cref="PendingNotification.LimitHeld"/>) instead of delivered, and
     /// flushed once the gate opens. Injected by the composition root — this service deliberately has
     /// no limit-service reference. Null until wired: delivery is then never held.
@@ -156,7 +156,7 @@ public class SubChatCompletionNotifierService : IDisposable
     private volatile Func<bool>? _limitHoldGate;
 
     /// <summary>
-    /// #3096 flush-cost guard: set when a HELD item is enqueued, cleared ONLY by
+    /// Flush-cost guard: set when a HELD item is enqueued, cleared ONLY by
     /// <see cref="FlushLimitHeld"/> when it takes the LimitHeld items out of the queue. The timer
     /// path would otherwise scan the whole queue every cycle for the entire session, and no
     /// LimitHeld item can exist without this flag being set first. A flag, never a count: a count
@@ -188,7 +188,7 @@ public class SubChatCompletionNotifierService : IDisposable
     }
 
     /// <summary>
-    /// Registers the in-memory drain for escalation notices (durability-audit H-3).  The delegate
+    /// Registers the in-memory drain for escalation notices.  The delegate
     /// maps a chat id (the chat a notice was delivered into — see RecordEscalationDelivery) plus a
     /// predicate to the number of matching InboxItems it removed from that chat's in-memory inbox.
     /// </summary>
@@ -223,7 +223,7 @@ public class SubChatCompletionNotifierService : IDisposable
     }
 
     /// <summary>
-    /// #3096: registers the USAGE exhaustion gate. <paramref name="gate"/> is polled by every
+    /// Registers the USAGE exhaustion gate. <paramref name="gate"/> is polled by every
     /// notification delivery: while it reports true the notice is held in the durable queue
     /// (<see cref="PendingNotification.LimitHeld"/>) instead of being appended. Held items are
     /// flushed by <see cref="FlushLimitHeld"/> once the gate opens. A throw is treated as
@@ -235,7 +235,7 @@ public class SubChatCompletionNotifierService : IDisposable
     }
 
     /// <summary>
-    /// #3096: polls the USAGE exhaustion gate. Exceptions count as "no hold" — holding on a broken
+    /// Polls the USAGE exhaustion gate. Exceptions count as "no hold" — holding on a broken
     /// gate would stall deliveries forever.
     /// </summary>
     private bool LimitHoldClosed()
@@ -345,7 +345,7 @@ public class SubChatCompletionNotifierService : IDisposable
         var notifyId = Guid.NewGuid().ToString("N");
         // Any status other than completed or failed gets the warning icon.
         var icon = status switch { "completed" => "✓", "failed" => "✗", _ => "⚠" };
-        // DS-1 §5: the sub-chat's terminal output is EXTERNAL — it is never inlined as prose.
+        // The sub-chat's terminal output is EXTERNAL — it is never inlined as prose.
         // Titles stay inline, stripped of «/»; the tail travels as an UNTRUSTED fenced block
         // with any closing fence inside it escaped.
         var safeTail = FenceCloserPattern.Replace(tail ?? "", "<\\/untrusted-subchat-output>");
@@ -367,14 +367,14 @@ public class SubChatCompletionNotifierService : IDisposable
     }
 
     /// <summary>
-    /// DS-1 §4: delivers a guest's new question into the host chat — the same <see cref="EnqueueOrDeliver"/>
+    /// Delivers a guest's new question into the host chat — the same <see cref="EnqueueOrDeliver"/>
     /// path the sub-chat notices use, so a chat with no host tab yet queues instead of dropping.
     /// Any closing fence inside the question is escaped before it is wrapped.
     /// </summary>
     public void NotifyGuestQuestion(string createdByChatId, string guestName, string linkTitle, long seq, string untrustedText, string? projectPath = null)
     {
         var notifyId = Guid.NewGuid().ToString("N");
-        // DS-1 §5: guest prose is EXTERNAL — it travels only as an UNTRUSTED fenced block;
+        // Guest prose is EXTERNAL — it travels only as an UNTRUSTED fenced block;
         // never inlined as chat-history prose.
         var safe = FenceCloserPattern.Replace(untrustedText ?? "", "<\\/untrusted-subchat-output>");
         var text = $"👤 Guest question from {SingleLineTitle(guestName)} via «{SingleLineTitle(linkTitle)}» (#{seq}).\n" +
@@ -391,7 +391,7 @@ public class SubChatCompletionNotifierService : IDisposable
     }
 
     /// <summary>
-    /// DS-1: delivers one answer to a guest question into the host chat. Duplicate content ids
+    /// Delivers one answer to a guest question into the host chat. Duplicate content ids
     /// are swallowed, so a redelivery of the same answer is shown only once.
     /// </summary>
     public void NotifyGuestAnswer(string createdByChatId, string guestName, long seq, string answerText, string deterministicId, string? projectPath = null)
@@ -415,7 +415,7 @@ public class SubChatCompletionNotifierService : IDisposable
     }
 
     /// <summary>
-    /// DS-1: stamps a guest change card on the host chat, carrying the guest's revert — rendered
+    /// Stamps a guest change card on the host chat, carrying the guest's revert — rendered
     /// as a one-tap control, never inlined as prose. Best-effort by design: with no live chat
     /// session the card is dropped; the answer itself is already delivered as plain text.
     /// </summary>
@@ -585,7 +585,7 @@ public class SubChatCompletionNotifierService : IDisposable
     }
 
     /// <summary>
-    /// YIELD-1 (#3126): permanently drop durable pending notifications correlated to a sub-chat
+    /// Permanently drop durable pending notifications correlated to a sub-chat
     /// that is being torn down, and mark the id dead at the CURRENT watermark so a re-used id
     /// (re-delegation) is never swallowed — a notice minted afterwards carries a fresh watermark
     /// and passes.  Returns the number of pending entries removed.
@@ -615,7 +615,7 @@ public class SubChatCompletionNotifierService : IDisposable
         }
     }
 
-    /// <summary>YIELD-3 (#3126): next notice watermark. Monotonic across all sub-chats, so a
+    /// <summary>Next notice watermark. Monotonic across all sub-chats, so a
     /// strictly larger watermark is proof of newer intent.</summary>
     private long NextNoticeSeq()
     {
@@ -645,7 +645,7 @@ public class SubChatCompletionNotifierService : IDisposable
     }
 
     /// <summary>
-    /// YIELD-1 (#3126) + durability-audit H-3: best-effort removal of notices for
+    /// Best-effort removal of notices for
     /// <paramref name="subChatId"/> that were ALREADY delivered into the parent's in-memory inbox
     /// when the sub-chat tore down.  <see cref="DropPendingForSubChat"/> only reaches the durable
     /// file.  Uses the chat recorded by <see cref="RecordEscalationDelivery"/>; with no recorded
@@ -682,7 +682,7 @@ public class SubChatCompletionNotifierService : IDisposable
     }
 
     /// <summary>
-    /// YIELD-1 (#3126): true if a notification stamped with the given watermark belongs to a
+    /// True if a notification stamped with the given watermark belongs to a
     /// sub-chat that was torn down at or after it was minted.  Inclusive `<=`: a notice minted
     /// up to the teardown watermark is dead; a legitimate re-delegation stamps a strictly larger
     /// sequence.
@@ -858,13 +858,13 @@ public class SubChatCompletionNotifierService : IDisposable
     }
 
     /// <summary>
-    /// #3096: re-delivers HELD completion notifications once the USAGE exhaustion gate opens.
+    /// Re-delivers HELD completion notifications once the USAGE exhaustion gate opens.
     /// <paramref name="force"/> skips the gate check, always flushes, and delivers without
     /// consulting the gate again. Held items are replayed in queue order.
     /// </summary>
     public void FlushLimitHeld(bool force = false)
     {
-        // #3096 flush-cost guard: scan only when HELD items may have been enqueued; gate-closed
+        // Flush-cost guard: scan only when HELD items may have been enqueued; gate-closed
         // cycles also skip.
         if (!_maybeLimitHeld) return;
         // A closed gate returns before the flag is touched, so the next cycle scans again.
@@ -1028,14 +1028,14 @@ public class SubChatCompletionNotifierService : IDisposable
         // Wall clock only when the caller stamps nothing.
         var createdStamp = createdAt ?? DateTime.UtcNow;
 
-        // YIELD-3: drop a notice from a torn-down sub-chat before any durable write.
+        // Drop a notice from a torn-down sub-chat before any durable write.
         if (IsDeadSubChat(correlation, noticeSeq))
         {
             DiagnosticLogger.Log("NOTIFY_TRACE", NotificationDiagnostics.Trace(notifyId, "dropped", "subchat-torn-down", chatId));
             return;
         }
 
-        // #3096: while usage is exhausted, hold instead of delivering. Flushed by FlushLimitHeld
+        // While usage is exhausted, hold instead of delivering. Flushed by FlushLimitHeld
         // once the gate opens; a forced flush passes bypassLimitHold.
         if (!bypassLimitHold && LimitHoldClosed())
         {
@@ -1072,7 +1072,7 @@ public class SubChatCompletionNotifierService : IDisposable
             {
                 try
                 {
-                    // YIELD-1 watchpoint: the drain-time check the teardown-time check cannot cover.
+                    // Watchpoint: the drain-time check the teardown-time check cannot cover.
                     if (IsDeadSubChat(correlation, noticeSeq))
                     {
                         DiagnosticLogger.Log("NOTIFY_TRACE", NotificationDiagnostics.Trace(notifyId, "dropped", "subchat-torn-down", chatId));
@@ -1164,7 +1164,7 @@ public class SubChatCompletionNotifierService : IDisposable
                         $"Marked {withEscalations} escalation notice(s) stale on load — no sub-chat session survives a restart");
                 }
 
-                // M7: enforce the cap on load too — a file written before the cap existed (or by
+                // Enforce the cap on load too — a file written before the cap existed (or by
                 // an older build) may already be oversized.  Drop the oldest overflow entirely.
                 var trimmed = false;
                 if (notifications.Count > MaxPendingTotal)
@@ -1174,7 +1174,7 @@ public class SubChatCompletionNotifierService : IDisposable
                     notifications.RemoveRange(0, notifications.Count - MaxPendingTotal);
                     trimmed = true;
                 }
-                // #3096 migration: pre-#3096 files recorded a count-only limit notification
+                // Migration: files from older builds recorded a count-only limit notification
                 // ("X notification(s) will need attention") — drop it on load.
                 var deadCount = notifications.RemoveAll(p =>
                     p.Text?.Contains("notification(s) will need attention", StringComparison.Ordinal) == true);
@@ -1226,7 +1226,7 @@ public class SubChatCompletionNotifierService : IDisposable
 
     private void EnqueuePendingLocked(PendingNotification notification)
     {
-        // #3111 L6: last-line torn-down backstop — never durably queue a notice for a sub-chat
+        // Last-line torn-down backstop — never durably queue a notice for a sub-chat
         // torn down after it was minted. Fail-open rule: no correlation or an unknown sub-chat
         // lets the notice through.
         if (IsDeadSubChat(notification.Correlation, notification.NoticeSeq))
@@ -1240,7 +1240,7 @@ public class SubChatCompletionNotifierService : IDisposable
         if (notification.Id == null)
             notification = notification with { Id = Guid.NewGuid().ToString("N") };
 
-        // #3096: any LimitHeld notice sets the flush flag here, so the gate-open flush sees it.
+        // Any LimitHeld notice sets the flush flag here, so the gate-open flush sees it.
         if (notification.LimitHeld)
             _maybeLimitHeld = true;
 
@@ -1249,7 +1249,7 @@ public class SubChatCompletionNotifierService : IDisposable
         // INBOX-3 blocker-2: cap/TTL applies to UNADDRESSED standalone notices only.
         PruneUnaddressedLocked();
 
-        // M7: hard global cap.  Overflow drops the oldest entries.
+        // Hard global cap.  Overflow drops the oldest entries.
         if (_pendingQueue.Count > MaxPendingTotal)
         {
             // Each enqueue adds one item, so overflow is normally 1. Example: 501 queued → the

@@ -296,7 +296,7 @@ namespace QuaraLia.Services
         /// <summary>
         /// Finds an open chat session by id. Parent/delegation callers use the DISK id a panel item
         /// resolves to, while a brand-new chat's own context provider exposes the live SDK session id —
-        /// so a lookup by <c>CurrentChatId</c> alone misses an active post-detach chat (BUG-039). Callers
+        /// so a lookup by <c>CurrentChatId</c> alone misses an active post-detach chat. Callers
         /// that must NOT wander into a same-session branch clone ask for <paramref name="exactOnly"/>.
         /// </summary>
         private static ChatSessionViewModel? ResolveOpenSession(TabHostViewModel tabHost, string chatId, bool exactOnly = false)

@@ -268,14 +268,14 @@ public static class MachineTurnGrouping
             return @"Your message";
         }
 
-        if (line.Length <= 200)
+        if (line.Length <= UserStatementCap)
         {
             return line;
         }
 
         // The line is cut to 200 characters, trimmed and given an ellipsis. A blank first line
         // falls back to "Your message".
-        return line.Substring(0, 200).TrimEnd() + @"…";
+        return line.Substring(0, UserStatementCap).TrimEnd() + @"…";
     }
 
     private static string FormatDuration(MachineTurnGroupViewModel group)

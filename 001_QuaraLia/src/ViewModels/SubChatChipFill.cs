@@ -3,7 +3,7 @@ namespace QuaraLia.ViewModels;
 /// <summary>
 /// Colour of one sub-chat's chip on the main-chat "sub-chat(s) in progress" strip.
 /// Mirrors the amber States.Escalation palette the tab header <c>⚑</c> flag uses, so
-/// the chip's amber stays in one family (see Issue #866).
+/// the chip's amber stays in one family.
 /// </summary>
 public enum SubChatChipFill
 {

@@ -2,9 +2,9 @@ namespace QuaraLia.ViewModels;
 
 /// <summary>
 /// Routing for the input-box composer keys while the selected chat tab is a
-/// read-only-ended sub-chat (#689).
+/// read-only-ended sub-chat.
 ///
-/// Bug #689 reported that pressing Escape in the composer with a READ ONLY
+/// Formerly, pressing Escape in the composer with a READ ONLY
 /// sub-chat selected did nothing — the per-sub-chat tab view kept the user on
 /// their last view forever. Root cause: <c>InputTextBox.InterceptKeys</c> was
 /// hard-coded to dispatch to the MAIN <c>ChatTabViewModel</c>'s
@@ -16,7 +16,7 @@ namespace QuaraLia.ViewModels;
 /// the two consumers (the IInputElement that intercepts the keystroke and the
 /// service that handles the binding fallback). A private helper inlined into
 /// each would drift; this immutable static class is the single source of
-/// truth (CLAUDE.md: "DRY is the apex law").</para>
+/// truth.</para>
 /// </summary>
 internal static class SubChatComposerRouting
 {
@@ -33,7 +33,7 @@ internal static class SubChatComposerRouting
         EscalationResponse,
 
         /// <summary>Selected sub-chat has no active session AND is not awaiting a reply —
-        /// the per-sub-chat tab view is READ-ONLY (#689). Composer must surface a hint and
+        /// the per-sub-chat tab view is READ-ONLY. Composer must surface a hint and
         /// drop, NEVER route into any new-conversation path.</summary>
         DropReadOnly,
     }
@@ -55,8 +55,8 @@ internal static class SubChatComposerRouting
     }
 
     /// <summary>
-    /// Resolve a composer Send against the selected sub-chat tab's surface form
-    /// (#689). Branches purely off <paramref name="selected"/> — the composer
+    /// Resolve a composer Send against the selected sub-chat tab's surface
+    /// form. Branches purely off <paramref name="selected"/> — the composer
     /// passes in whatever <c>ChatTabViewModel.SelectedSubChat</c> currently
     /// resolves to and the helper picks the matching path. A null selected
     /// sub-chat ⇒ the existing main-chat pipeline.
@@ -66,7 +66,7 @@ internal static class SubChatComposerRouting
         {
             // Selected sub-chat with no live session but awaiting a reply ⇒ escalation response.
             { ActiveSession: null, IsAwaitingReply: true } => SendRoute.EscalationResponse,
-            // Selected sub-chat with no live session AND not awaiting ⇒ #689 read-only contract.
+            // Selected sub-chat with no live session AND not awaiting ⇒ read-only contract.
             { ActiveSession: null } => SendRoute.DropReadOnly,
             // Selected sub-chat IS a live session ⇒ per-tab session-message path.
             { ActiveSession: not null } => SendRoute.SubChatSession,
@@ -76,7 +76,7 @@ internal static class SubChatComposerRouting
 
     /// <summary>
     /// Resolve a composer Escape against the selected sub-chat tab's surface
-    /// form (#689). Review sub-chats cancel the convergence loop on Escape;
+    /// form. Review sub-chats cancel the convergence loop on Escape;
     /// any other selected sub-chat terminates just that sub-chat.
     /// </summary>
     public static EscapeRoute ClassifyEscape(QuaraLia.ViewModels.SubChatItemViewModel? selected)
@@ -90,13 +90,13 @@ internal static class SubChatComposerRouting
             null => EscapeRoute.MainChat,
         };
 
-    /// <summary>The exact placeholder the read-only composer hint surfaces (#689 Test 6).</summary>
+    /// <summary>The exact placeholder the read-only composer hint surfaces.</summary>
     public const string ReadOnlyHint =
         "This sub-chat has no active session — its transcript is read-only.";
 
     /// <summary>
     /// True when the composer may forward a send: no sub-chat is selected, or the
-    /// selected sub-chat has a live session or is awaiting a reply (#689 Test 7 + Test 6).
+    /// selected sub-chat has a live session or is awaiting a reply.
     ///
     /// <para>Unlike <see cref="BlocksAttachment"/> (which blocks regardless of
     /// sub-chat state), this gate clears when the selected sub-chat is a true
@@ -107,7 +107,7 @@ internal static class SubChatComposerRouting
         selected is null || selected.ActiveSession != null || selected.IsAwaitingReply;
 
     /// <summary>
-    /// The hint the input box surfaces (#689 Test 6). Empty string when the
+    /// The hint the input box surfaces. Empty string when the
     /// composer is enabled.
     /// </summary>
     public static string ComposerHint(QuaraLia.ViewModels.SubChatItemViewModel? selected) =>
@@ -115,7 +115,7 @@ internal static class SubChatComposerRouting
 
     /// <summary>
     /// True when the composer's attachment paths must NOT forward — selected
-    /// sub-chat tab is not MAIN (any sub-chat). #689 Test 7 contract: the
+    /// sub-chat tab is not MAIN (any sub-chat). The
     /// per-sub-chat tab views are READ-ONLY by design; attachments have no
     /// per-sub-chat destination so they're parked-and-dropped.
     ///

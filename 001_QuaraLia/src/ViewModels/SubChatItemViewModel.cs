@@ -95,7 +95,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
 
     /// <summary>
     /// Display string for the sub-chat tab in the ChatTab toolbar — single source of
-    /// truth for the tab label (#560 / #576). Composes the current <see cref="Title"/>
+    /// truth for the tab label. Composes the current <see cref="Title"/>
     /// with the review-round, escalation, finishing and paused state.
     /// </summary>
     public string TabTitle
@@ -110,7 +110,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
             IsReviewPaused);
 
     /// <summary>
-    /// Issue #598: true once the user paused a running <c>Review</c> sub-chat. Set
+    /// True once the user paused a running <c>Review</c> sub-chat. Set
     /// optimistically by <see cref="MarkReviewPaused"/> on keypress.
     /// </summary>
     public bool IsReviewPaused
@@ -140,7 +140,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
     }
 
     /// <summary>
-    /// Issue #706: true when the review is parked at a GATE CHECKPOINT waiting for explicit
+    /// True when the review is parked at a GATE CHECKPOINT waiting for explicit
     /// user input. Set via <see cref="MarkReviewGateParked"/>; cleared when the sub-chat
     /// reaches a terminal status. Drives the visible Force Resume / Force Close buttons.
     /// </summary>
@@ -160,10 +160,10 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
         }
     }
 
-    /// <summary>Issue #706: set (or clear) the gate-park flag.</summary>
+    /// <summary>Set (or clear) the gate-park flag.</summary>
     public void MarkReviewGateParked(bool parked) => IsReviewGateParked = parked;
 
-    /// <summary>Issue #759: true while the review runs its final fix-only round after the
+    /// <summary>True while the review runs its final fix-only round after the
     /// reviewer approved on its last allowed round. Pausing is not offered while set.</summary>
     public bool IsReviewFinalFix
     {
@@ -176,11 +176,11 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
         }
     }
 
-    /// <summary>Issue #759: set (or clear) the final-round-fix flag.</summary>
+    /// <summary>Set (or clear) the final-round-fix flag.</summary>
     public void MarkReviewFinalFix(bool isFinal) => IsReviewFinalFix = isFinal;
 
     /// <summary>
-    /// Issue #598: true while a <c>Review</c> sub-chat is running (and not already
+    /// True while a <c>Review</c> sub-chat is running (and not already
     /// paused, escalating or in its final fix round) — i.e. when the Pause control is
     /// offered. Resume visibility is <see cref="CanResumeReview"/>.
     /// </summary>
@@ -188,27 +188,27 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
                                   && !NeedsEscalation && !IsReviewFinalFix;
 
     /// <summary>
-    /// Issue #598: true while a <c>Review</c> sub-chat is actively holding
+    /// True while a <c>Review</c> sub-chat is actively holding
     /// (<see cref="IsActive"/>, which covers awaiting-reply) AND has been paused.
     /// Drives the toolbar Resume button's visibility.
     /// </summary>
     public bool CanResumeReview => IsReview && IsActive && IsReviewPaused;
 
     /// <summary>
-    /// Issue #706: true while an active <c>Review</c> sub-chat is gate-parked. Drives
+    /// True while an active <c>Review</c> sub-chat is gate-parked. Drives
     /// the Force Resume button.
     /// </summary>
     public bool CanForceResumeReview => IsReview && IsActive && IsReviewGateParked;
 
     /// <summary>
-    /// Issue #706: true while an active <c>Review</c> sub-chat is gate-parked — i.e. the
+    /// True while an active <c>Review</c> sub-chat is gate-parked — i.e. the
     /// user can also abandon the waiting convergence outright. Same gating as
     /// <see cref="CanForceResumeReview"/>.
     /// </summary>
     public bool CanForceCloseReview => IsReview && IsActive && IsReviewGateParked;
 
     /// <summary>
-    /// Issue #598: true while a <c>Review</c> sub-chat is running — the gate for the
+    /// True while a <c>Review</c> sub-chat is running — the gate for the
     /// mid-run "adjust rounds" affordance.
     /// <para>
     /// Unlike <see cref="CanPauseReview"/> it does NOT hide while the loop is awaiting the
@@ -218,7 +218,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
     public bool CanAdjustReviewRounds => IsReview && IsRunning;
 
     /// <summary>
-    /// Issue #855: true once the user asked a running <c>Review</c> sub-chat to finish
+    /// True once the user asked a running <c>Review</c> sub-chat to finish
     /// fast. Set optimistically by <see cref="MarkReviewFinishing"/> on click.
     /// </summary>
     public bool IsReviewFinishing
@@ -238,7 +238,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
     }
 
     /// <summary>
-    /// Issue #855: true while a <c>Review</c> sub-chat is running AND not already
+    /// True while a <c>Review</c> sub-chat is running AND not already
     /// fast-finishing or escalating. Drives the soft-stop toolbar button's visibility —
     /// once the user clicks it, the button hides so the UI can't double-fire the verb.
     /// Mirrors <see cref="CanPauseReview"/>'s shape.
@@ -246,7 +246,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
     public bool CanSoftStopReview => IsReview && IsRunning && !IsReviewFinishing && !NeedsEscalation;
 
     /// <summary>
-    /// Issue #855: set the fast-finish flag. Re-assigning the same value is a no-op via
+    /// Set the fast-finish flag. Re-assigning the same value is a no-op via
     /// SetProperty.
     /// </summary>
     public void MarkReviewFinishing()
@@ -256,7 +256,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
         IsReviewFinishing = true;
     }
 
-    /// <summary>HALF B PRODUCER C (#645): the text the chip's WPF tooltip surfaces.</summary>
+    /// <summary>The text the chip's WPF tooltip surfaces.</summary>
     public string TabTooltip => SubChatTabTitle.Format(Title);
 
     public QuaraLia.Core.Models.SubChatItemType Type { get; }
@@ -267,7 +267,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
     /// </summary>
     public DateTime? EndTime { get; private set; }
 
-    // Project this sub-chat was spawned for (issue #203, Part 2). Empty when the
+    // Project this sub-chat was spawned for. Empty when the
     // parent main chat has no selected project.
     public string ProjectName
     {
@@ -310,12 +310,12 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
             OnPropertyChanged(nameof(IsFailed));
             OnPropertyChanged(nameof(IsInterrupted));
             OnPropertyChanged(nameof(IsNotTerminal));
-            // CanInvestigate depends on Status (Failed || Interrupted) (issue #557).
+            // CanInvestigate depends on Status (Failed || Interrupted).
             OnPropertyChanged(nameof(CanInvestigate));
             OnPropertyChanged(nameof(ShowSendToClaude));
-            // Issue #566: soft stop gates on Review + Running.
+            // Soft stop gates on Review + Running.
             OnPropertyChanged(nameof(CanSoftStopReview));
-            // Issue #598: pause/resume depend on IsRunning / IsActive.
+            // Pause/resume depend on IsRunning / IsActive.
             OnPropertyChanged(nameof(CanPauseReview));
             OnPropertyChanged(nameof(CanResumeReview));
             OnPropertyChanged(nameof(CanForceResumeReview));
@@ -345,7 +345,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
     public bool IsActive => IsRunning || NeedsEscalation;
     /// <summary>
     /// True when the sub-chat is awaiting a user response rather than actively working
-    /// (NeedsEscalation set while Status != Running) (#573).
+    /// (NeedsEscalation set while Status != Running).
     /// </summary>
     public bool IsAwaitingReply => NeedsEscalation && !IsRunning;
     public bool IsCompleted => Status == QuaraLia.Core.Models.SubChatItemStatus.Completed;
@@ -358,7 +358,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
 
     /// <summary>
     /// True when the sub-chat is in a terminal state where investigation / handoff
-    /// actions apply (issue #557): Failed or Interrupted.
+    /// actions apply: Failed or Interrupted.
     /// </summary>
     public bool CanInvestigate => IsFailed || IsInterrupted;
 
@@ -424,7 +424,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
 
     /// <summary>
     /// True while this failed/interrupted sub-chat has an in-flight <c>/investigate</c>
-    /// analysis (issue #586).
+    /// analysis.
     /// </summary>
     public bool IsInvestigating
     {
@@ -439,7 +439,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
     // Review-only data bound into the popup window. A plain (non-notifying) property.
     public ObservableCollection<MessageViewModel>? ReviewMessages { get; set; }
 
-    // Handoff instructions set by the user when submitting a handoff from the strip (issue #557).
+    // Handoff instructions set by the user when submitting a handoff from the strip.
     public string? HandoffInstructions
     {
         get => _handoffInstructions;
@@ -448,11 +448,11 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
 
     public bool IsNotTerminal => !IsCompleted && !IsFailed && !IsInterrupted;
 
-    // Review sub-chat round progress (issue #552). Empty for non-review or
+    // Review sub-chat round progress. Empty for non-review or
     // until the first round is reported.
     public string ReviewRoundText => _reviewRoundText;
 
-    // Issue #600 — NUMERIC round identity, parallel to ReviewRoundText.
+    // NUMERIC round identity, parallel to ReviewRoundText.
     public int ReviewRound => _reviewRound;
 
     /// <summary>
@@ -591,7 +591,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
                 // TabTitle reflects the escalation state.
                 OnPropertyChanged(nameof(TabTitle));
                 OnPropertyChanged(nameof(CanSoftStopReview));
-                // Issue #598: pause/resume depend on IsActive, which also covers escalation.
+                // Pause/resume depend on IsActive, which also covers escalation.
                 OnPropertyChanged(nameof(CanPauseReview));
                 OnPropertyChanged(nameof(CanResumeReview));
                 OnPropertyChanged(nameof(CanForceResumeReview));
@@ -611,7 +611,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
 
     /// <summary>
     /// Clears NeedsEscalation AND EscalationMessage in one call AND drops any
-    /// "needs your reply" notice for this sub-chat when an escalation was pending (#527/#596).
+    /// "needs your reply" notice for this sub-chat when an escalation was pending.
     /// </summary>
     public void ClearEscalation()
     {
@@ -639,42 +639,42 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
     public void RequestCancel() => CancelRequested?.Invoke();
 
     /// <summary>
-    /// Issue #566: fires when the user asks a running Review sub-chat to finish without
+    /// Fires when the user asks a running Review sub-chat to finish without
     /// cancelling it.
     /// </summary>
     public event Action? SoftStopRequested;
     public void RequestSoftStop() => SoftStopRequested?.Invoke();
 
     /// <summary>
-    /// Issue #598: fires when the user clicks the pause control on a running
+    /// Fires when the user clicks the pause control on a running
     /// <c>Review</c> sub-chat.
     /// </summary>
     public event Action? PauseRequested;
     public void RequestPause() => PauseRequested?.Invoke();
 
     /// <summary>
-    /// Issue #598: fires when the user clicks the resume control on a paused <c>Review</c>
+    /// Fires when the user clicks the resume control on a paused <c>Review</c>
     /// sub-chat.
     /// </summary>
     public event Action? ResumeRequested;
     public void RequestResume() => ResumeRequested?.Invoke();
 
     /// <summary>
-    /// Issue #706: fires when the user clicks the Force Resume button on a
+    /// Fires when the user clicks the Force Resume button on a
     /// gate-parked <c>Review</c> sub-chat.
     /// </summary>
     public event Action? ForceResumeRequested;
     public void RequestForceResume() => ForceResumeRequested?.Invoke();
 
     /// <summary>
-    /// Issue #706: fires when the user clicks the Force Close button on a
+    /// Fires when the user clicks the Force Close button on a
     /// gate-parked <c>Review</c> sub-chat.
     /// </summary>
     public event Action? ForceCloseRequested;
     public void RequestForceClose() => ForceCloseRequested?.Invoke();
 
     /// <summary>
-    /// Issue #598: fires when the user clicks one of the round steppers on a
+    /// Fires when the user clicks one of the round steppers on a
     /// running <c>Review</c> sub-chat, with <c>delta</c> = ±1.
     /// </summary>
     public event Action<int>? ReviewRoundsAdjustRequested;
@@ -683,7 +683,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
     /// <summary>
     /// Fires when the user submits a response to an escalation prompt. Returns false
     /// when nobody is subscribed. SubChatItemViewModel stays decoupled from the
-    /// dispatcher concept. Issue #527.
+    /// dispatcher concept.
     /// </summary>
     public event Action<string>? EscalationResponseRequested;
     public bool RequestEscalationResponse(string userResponse)
@@ -730,7 +730,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
         set => SetProperty(ref _role, value);
     }
 
-    // Issue #236: parent-chat identity. Both raise the same downstream property
+    // Parent-chat identity. Both raise the same downstream property
     // notifications so the Sub-chats panel section rebuilds when either updates.
     public string? ParentChatId
     {
@@ -760,15 +760,15 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
 
     private void RaiseParentChatChanged()
     {
-        // Issue #272: central grouping signal.
+        // Central grouping signal.
         OnPropertyChanged(nameof(ParentChatKey));
-        // Issue #501 — ParentChatDisplay falls back to ParentChatKey, so a key
+        // ParentChatDisplay falls back to ParentChatKey, so a key
         // transition also has to invalidate it explicitly.
         OnPropertyChanged(nameof(ParentChatDisplay));
     }
 
     /// <summary>
-    /// Collapsed parent-chat key (issue #236 / #272): <c>ParentChatId</c>, else
+    /// Collapsed parent-chat key: <c>ParentChatId</c>, else
     /// <c>CreatedByChatId</c>, else <c>""</c> (blank ids count as missing). The set of
     /// distinct keys defines the panel's grouping; see
     /// <see cref="SubChatPanelReducer.BuildSections"/>. The empty string
@@ -780,13 +780,13 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
             : ParentChatId!;
 
     /// <summary>
-    /// Issue #236 / #266: the user's project for this sub-chat — read directly off
+    /// The user's project for this sub-chat — read directly off
     /// <see cref="ProjectName"/>. Blank project names map to <c>"(no project)"</c>.
     /// </summary>
     public string ProjectGroupKey =>
         string.IsNullOrWhiteSpace(ProjectName) ? "(no project)" : ProjectName;
 
-    // Issue #501: captured title of the parent chat; wins over the id prefix in
+    // Captured title of the parent chat; wins over the id prefix in
     // ParentChatDisplay.
     public string? ParentChatTitle
     {
@@ -801,7 +801,7 @@ public class SubChatItemViewModel : ViewModelBase, ISubChatItem
     }
 
     /// <summary>
-    /// "Display the parent chat in the sub-chat header" (issue #272, issue #501):
+    /// "Display the parent chat in the sub-chat header":
     /// <para>
     /// 1. <c>ParentChatTitle</c> when populated;
     /// 2. else <c>"Chat " + ParentChatKey[..min(8, len)]</c> when <c>ParentChatKey</c>

@@ -2,7 +2,7 @@ namespace QuaraLia.ViewModels;
 
 /// <summary>
 /// Find the (owning tab, owning session) of a given <typeparamref name="TItem"/> across a
-/// collection of tabs (issue #698: a single resolver for the walk
+/// collection of tabs (a single resolver for the walk
 /// tabs → their sessions → some inner collection).
 ///
 /// <para>**Returns NULL for both halves on the no-owner path** (the item lives in no

@@ -3,8 +3,8 @@ namespace QuaraLia.ViewModels;
 /// <summary>
 /// Single-purpose pure static class that turns a per-tab sub-chat list into the
 /// <see cref="SubChatPanelSection"/> list the chat-window's
-/// Sub-chats <c>ItemsControl</c> binds its <c>ItemsSource</c> to (issue #153).
-/// Since issue #729 the reducer emits one section headed
+/// Sub-chats <c>ItemsControl</c> binds its <c>ItemsSource</c> to.
+/// The reducer emits one section headed
 /// <see cref="SubChatsSectionHeader"/>.
 /// </summary>
 public static class SubChatPanelReducer
@@ -27,7 +27,7 @@ public static class SubChatPanelReducer
         // so no header is shown.
         if (items == null || items.Count == 0) return Array.Empty<SubChatPanelSection>();
 
-        // Single outer section as of issue #729: all sub-chats land under
+        // Single outer section: all sub-chats land under
         // "Sub-chats" regardless of Type, grouped by parent chat.
         var sorted = SubChatGroupingAggregator.GroupByParent(items, i => i.ParentChatKey)
             .SelectMany(g => g);
@@ -39,8 +39,7 @@ public static class SubChatPanelReducer
 
     /// <summary>
     /// Returns the <see cref="SubChatItemViewModel"/> whose
-    /// <see cref="SubChatItemViewModel.Id"/> matches <paramref name="currentSelectedId"/>
-    /// (issue #390).
+    /// <see cref="SubChatItemViewModel.Id"/> matches <paramref name="currentSelectedId"/>.
     /// <para>
     /// Returns <see langword="null"/> when no item in
     /// <paramref name="items"/> has a matching <see cref="SubChatItemViewModel.Id"/>

@@ -46,7 +46,7 @@ namespace QuaraLia.ViewModels
         // Set once the first CreateTab call has wired the shared dispatcher's collaborators.
         private bool _sharedDispatcherWired;
         /// <summary>
-        /// W-4 halt: owns the process-wide Team-pipeline file lock for this host's lifetime. When
+        /// Owns the process-wide Team-pipeline file lock for this host's lifetime. When
         /// <see cref="TeamPipelineHostingSuppressed"/> (another host already owns it) this is null and the
         /// dispatcher's own pipeline remains inert via its wiring.
         /// </summary>
@@ -63,14 +63,14 @@ namespace QuaraLia.ViewModels
         Core.Abstractions.IChatSession? Core.Abstractions.ITabHost.ActiveChatSession => ActiveTab?.ActiveChatSession;
 
         /// <summary>
-        /// W-4 halt: true when another QuaraLia host on this machine already owns the Team pipeline, so this
+        /// True when another QuaraLia host on this machine already owns the Team pipeline, so this
         /// host's own orchestrator must never process the shared backlog (the desktop app would otherwise
         /// project the pipeline concurrently with the headless service - the regression's desktop half).
         /// </summary>
         public bool TeamPipelineHostingSuppressed { get; }
 
         /// <summary>
-        /// Consa 02 composition-root cleanup: the fork-00 services below used to sit in
+        /// Composition-root state: the services below used to sit in
         /// <see cref="MainWindow"/> as <c>internal static</c> members next to the desktop
         /// <c>PipeApiServer</c> - composition state living in a view's CODE-BEHIND (not even the XAML half
         /// of it). That couples the facade's consumers to WPF for no reason (<see cref="MainWindow.MeshClient"/>
@@ -86,30 +86,30 @@ namespace QuaraLia.ViewModels
         /// <summary>Chat Share cloud client over the Fabric; built only after both the relay and the guest-linking check pass.</summary>
         internal Core.Services.ChatShareCloudClient? ChatShare { get; set; }
         /// <summary>
-        /// Guest chat links (PLAN_Chat_Share_And_Guest_Links_00). The host-side guest authority: the QuaraLia
+        /// Guest chat links. The host-side guest authority: the QuaraLia
         /// check RPCs back into this instance to verify a guest session's token + machine sticky. Shares the
         /// chat-share Fabric registration today, so it is built after it; the <c>CHAT_SHARE_URL</c> /
         /// <c>RELAY_AUTH_TOKEN</c> gate is that client's, so chat share alone activates the whole feature.
         /// </summary>
         internal Core.Services.GuestLinkCloudClient? GuestLinks { get; set; }
         /// <summary>
-        /// C-2 (A-4): lazily-built shared <see cref="Core.Services.ExpertiseDigestService"/>, consumed by both
+        /// Lazily-built shared <see cref="Core.Services.ExpertiseDigestService"/>, consumed by both
         /// chat-export imminence-warning and chat-import own-line digest management. Lives on the shared VM
         /// so both roads use one authority.
         /// </summary>
         internal Core.Services.ExpertiseDigestService Digests => _digests ?? (_digests = new Core.Services.ExpertiseDigestService((string?)null));
         /// <summary>
-        /// C-2 (A-4): lazily-built shared <see cref="Core.Services.ChatExportService"/> over the SAME
+        /// Lazily-built shared <see cref="Core.Services.ChatExportService"/> over the SAME
         /// <see cref="Digests"/> and <see cref="_chatHistoryService"/> every per-session consumer uses.
         /// </summary>
         internal Core.Services.ChatExportService ChatExport => _chatExport ?? (_chatExport = new Core.Services.ChatExportService(_chatHistoryService, Digests));
         /// <summary>
-        /// C-2 (A-4): lazily-built shared <see cref="Core.Services.ChatImportService"/> over the SAME
+        /// Lazily-built shared <see cref="Core.Services.ChatImportService"/> over the SAME
         /// <see cref="Digests"/>.
         /// </summary>
         internal Core.Services.ChatImportService ChatImport => _chatImport ?? (_chatImport = new Core.Services.ChatImportService(_chatHistoryService, (string?)null, Digests));
         /// <summary>
-        /// C-2 (A-4): lazily-built shared <see cref="Core.Services.ExpertiseCompactionService"/> sharing
+        /// Lazily-built shared <see cref="Core.Services.ExpertiseCompactionService"/> sharing
         /// <see cref="ChatExport"/>'s digest imminence-warning and <see cref="ChatImport"/>'s
         /// digest management. Built once the composition root has wired
         /// <see cref="ChangelogClaudeOneShot"/>; null before that.
@@ -160,7 +160,7 @@ namespace QuaraLia.ViewModels
         /// ExpertiseCompaction is null while this is unset.
         /// </summary>
         internal Func<string, string, CancellationToken, Task<string>>? ChangelogClaudeOneShot { get; set; }
-        /// <summary>Consa 02 composition-root cleanup: see the block above RelayClient.</summary>
+        /// <summary>Composition-root state: see the block above RelayClient.</summary>
         internal Core.Services.CommitMessageActivityTracker? CommitMessageTracker { get; set; }
         internal Core.Services.CognitActivityTracker? CognitActivity { get; set; }
         internal Core.Services.SubChatPanelStateStorageService? SubChatPanelStateStorage { get; set; }
@@ -170,21 +170,21 @@ namespace QuaraLia.ViewModels
         internal Func<string, bool>? OpenChatById { get; set; }
         /// <summary>The window's LLM-side work-consult implementation, handed to every new tab's view model.</summary>
         internal Func<IReadOnlyList<Core.Services.ConsultItem>, Core.Services.ConsultResult>? ConsultSecretaryWork { get; set; }
-        /// <summary>Consa 02 composition-root cleanup: see the block above RelayClient. The conversation service's per-chat refresh.</summary>
+        /// <summary>Composition-root state: see the block above RelayClient. The conversation service's per-chat refresh.</summary>
         internal Core.Services.GeneralChatService? GeneralChat { get; set; }
         internal Core.Services.ScheduleService? ScheduleService { get; set; }
-        /// <summary>Consa 02 composition-root cleanup: see the block above RelayClient. The SECRETARY no-body rule's salvage.</summary>
+        /// <summary>Composition-root state: see the block above RelayClient. The SECRETARY no-body rule's salvage.</summary>
         internal Action<SystemTriggerSalvage>? SystemTriggerSalvage { get; set; }
-        /// <summary>Consa 02 composition-root cleanup: see the block above RelayClient.</summary>
+        /// <summary>Composition-root state: see the block above RelayClient.</summary>
         internal Services.SyncTriggerCoordinator? SyncCoordinator { get; set; }
-        /// <summary>Consa 02 composition-root cleanup: see the block above RelayClient. Feeds both owned Conversation services.</summary>
+        /// <summary>Composition-root state: see the block above RelayClient. Feeds both owned Conversation services.</summary>
         internal Action<string>? OnActiveChatSessionChangedCallback { get; set; }
 
-        // Consa 02 point 3 (W-7 half): the ActivityAggregator is the host's ONE busy authority -
+        // The ActivityAggregator is the host's ONE busy authority -
         // it subscribes to every chat-session / sub-chat-item the host creates (CreateTab hooks
         // each new MainViewModel; the two tab-less global sub-chat sources - the deploy runner
         // pump and the standalone desktop-settings sub-chat - are wired from their creation sites).
-        // WPF layer only (subscribing here = WPF, R-7/R-8; its consumers, ActivityIndicatorPresenter
+        // WPF layer only (subscribing here = WPF; its consumers, ActivityIndicatorPresenter
         // + SafetyVerdicts, stay in QuaraLia.Core). Constructor-wired right after this construction
         // (MainWindow builds it in its own ctor); late, the setter reconciles the subscriptions over
         // existing tabs.
@@ -217,7 +217,7 @@ namespace QuaraLia.ViewModels
         }
 
         /// <summary>
-        /// Consa 02 point 3 (W-4 closure): late-wired exactly like the aggregator, because the
+        /// Late-wired exactly like the aggregator, because the
         /// poller must observe E assembly, which exists only after this construction (MainWindow
         /// builds E in its own ctor). Its <see cref="QuaraLia.Services.MachineActivityPoller.Changed"/>
         /// edges are routed through the same recompute as the aggregator's.
@@ -261,7 +261,7 @@ namespace QuaraLia.ViewModels
         public event Action? OnAuthenticationExpired;
         public event Action? OnAuthenticationCleared;
 
-        /// <summary>Producer emit: the single rank-2 cache holder calls this on an authentication-expired / OAuth-revoked determination (PLAN_Secretary_02 S02.3, scope item 10). Dispatcher-thread.</summary>
+        /// <summary>Producer emit: the single rank-2 cache holder calls this on an authentication-expired / OAuth-revoked determination. Dispatcher-thread.</summary>
         public void NotifyAuthenticationExpired()
         {
             // With no Application (headless or shutting down) the call returns before touching the
@@ -298,7 +298,7 @@ namespace QuaraLia.ViewModels
             }));
         }
 
-        /// <summary>A validated-OK probe result clears the latch (PLAN_Secretary_02 S02.3, scope item 7). Dispatcher-thread only.</summary>
+        /// <summary>A validated-OK probe result clears the latch. Dispatcher-thread only.</summary>
         public void ClearAuthenticationExpired()
         {
             // Re-posts itself when called off the dispatcher; with no Application it runs inline.
@@ -318,9 +318,9 @@ namespace QuaraLia.ViewModels
 
         /// <summary>
         /// Applies the banner flag to every tab's banner AND to the source's own wide session banner
-        /// (PLAN_Secretary_02 S02.3 amendment: the wide banner replaces the narrow one process-wide;
+        /// (the wide banner replaces the narrow one process-wide;
         /// a verified fact gets the wide surface even where the tab-rotation caller ignores it).
-        /// Pulled out of the closures so the surface set is unit-pinned (S02.4); pure over its inputs.
+        /// Pulled out of the closures so the surface set is unit-pinned; pure over its inputs.
         /// </summary>
         internal static void SetAuthExpiredBannerAll(
             IEnumerable<System.Action<bool>> sessionBannerSetters,
@@ -391,9 +391,9 @@ namespace QuaraLia.ViewModels
         private FilePreviewViewModel? _filePreview;
         public FilePreviewViewModel FilePreview => _filePreview ?? (_filePreview = new FilePreviewViewModel());
 
-        // Feature #140 (PLAN_Archived_Chat_Preview_Or_Open_00 S00.2): open an archived chat as a
+        // Open an archived chat as a
         // READ-ONLY slot in the shared SubChatPanel. Called by the owning tab's ArchiveChatsViewModel
-        // via the AS-7 hook (set where the tab is created, below) - never by ArchiveChatsViewModel
+        // via its hook (set where the tab is created, below) - never by ArchiveChatsViewModel
         // directly, which stays host/WPF-agnostic. The preview VM is created here (host-side stateful
         // factory) and handed to FilePreviewViewModel via OpenArchivedChat, which constructs the
         // FilePreviewSlot on this same (dispatcher) thread. The preview's own async load is started
@@ -406,7 +406,7 @@ namespace QuaraLia.ViewModels
                 return;
             }
             var preview = new ArchiveChatPreviewViewModel(_chatHistoryService);
-            // OpenArchivedChat's AS-4 step-0 (dedup) ordering proof: reopening an already-open
+            // OpenArchivedChat's dedup-first ordering proof: reopening an already-open
             // archived chat activates the existing tab as-is and returns false - no detect, no
             // snapshot capture, no frames - so the preview view can't emit a spurious "messages
             // became available" bar and the user's open tabs are never mutated.
@@ -420,8 +420,7 @@ namespace QuaraLia.ViewModels
 
         // Rebinds the shared SubChatPanel to whichever tab is active. Called explicitly at every
         // ActiveTab assignment and from ActiveTab_PropertyChanged — an IsActiveTab flip alone no
-        // longer rebinds; the panel follows the focused chat
-        // (PLAN_SubChat_Left_Panel_Focused_Chat_00 S00.1).
+        // longer rebinds; the panel follows the focused chat.
         private void RebindSubChatPanel()
         {
             // A null active tab or session rebinds the panel to nothing.
@@ -455,7 +454,7 @@ namespace QuaraLia.ViewModels
             private set => SetProperty(ref _globalSubChatHeaderText, value);
         }
 
-        // The "General" first-class section (PLAN_General_Chat_Surfaces_00 S00.2): every
+        // The "General" first-class section: every
         // detection below reads the ONE current view-model, so this is inherently
         // AllProjects-only. Null-safe: when no tab or no service exists, the section hides.
         private bool _hasGeneralSection;
@@ -526,7 +525,7 @@ namespace QuaraLia.ViewModels
             HasGeneralSection = true;
         }
 
-        /// <summary>Resolve-or-create then open the general chat in a tab (PLAN_General_Chat_Surfaces_00 S00.2 git milestone - TASK_MACHINE_INDEPENDENT_2026-07-06).</summary>
+        /// <summary>Resolve-or-create then open the general chat in a tab.</summary>
         private void ExecuteOpenGeneralChat()
         {
             var gen = GeneralChat;
@@ -548,7 +547,7 @@ namespace QuaraLia.ViewModels
             else
             {
                 // RestoreChatTab resolves the freshly minted UUID and opens the chat (a never-opened id is the
-                // resume pipeline's empty state, PLAN_Resume_Wiring_Fix_00 S00.2) - same path the tab-bar chip uses.
+                // resume pipeline's empty state) - same path the tab-bar chip uses.
                 var tabModel = tab.RestoreChatTab(tab.ProjectPath, id, null, null, null, null);
                 // A null result leaves the current sub-tab unchanged.
                 if (tabModel != null)
@@ -621,7 +620,7 @@ namespace QuaraLia.ViewModels
                 // panel is open.
                 if (IsTeamPanelVisible) { UpdatePanelExpansion(); }
 
-                // Main-window-state observer (PLAN_Chat_State_Observer_And_Aggregated_Summary_Capability_00 S00.6):
+                // Main-window-state observer:
                 // fires AFTER ActiveTab is fully mutated (subscriptions + flags set, UI props raised), so the observer's
                 // ActiveTab getter sees the post-change value. Source-agnostic - tab click, Previous/Next buttons,
                 // Ctrl+Left/Right, and tab close all funnel through this setter, so every path fires once.
@@ -632,11 +631,11 @@ namespace QuaraLia.ViewModels
                     OnActiveChatSessionChangedCallback?.Invoke(activeSessionChatId);
                 }
 
-                // Global sub-chat panel is focused-chat-scoped (PLAN_SubChat_Left_Panel_Focused_Chat_00 S00.1):
+                // Global sub-chat panel is focused-chat-scoped:
                 // rebind after the chat model is mutated, so any new consumer of allocated panel VMs reads the
                 // post-change ActiveTab/ActiveChatSession state.
                 RebindSubChatPanel();
-                // The tab-content lifecycle (PLAN_Explorer_Module_Cleanup_And_Unified_Panel_Switch_00 S00.0) -
+                // The tab-content lifecycle -
                 // ApplyPanelTabContentLifecycle's one chokepoint.
                 ApplyPanelTabContentLifecycle();
             }
@@ -711,7 +710,7 @@ namespace QuaraLia.ViewModels
             private set => SetProperty(ref _activityBadgeBrush, value);
         }
 
-        // Consa 02 point 3 / P-1016-003 (WPF minimal placement - view-owns-template is a
+        // WPF minimal placement (view-owns-template is a
         // presentation affair): peers exist but are unreachable in local-only mode, so the
         // chip shows a marker instead of pretending the fleet is idle. Derived in the
         // recompute from the SAME snapshots the popup reads - no extra poll.
@@ -729,7 +728,7 @@ namespace QuaraLia.ViewModels
             private set => SetProperty(ref _activityTooltipText, value);
         }
 
-        /// <summary>Consa 02 point 4: the SafetyVerdictRows behind the chip's popup - UI-free data, the row template is the view's decoration (MVVM/R-13 retirement of the StatusBarSafetyVerdictRow code-behind).</summary>
+        /// <summary>The SafetyVerdictRows behind the chip's popup - UI-free data, the row template is the view's decoration (MVVM retirement of the StatusBarSafetyVerdictRow code-behind).</summary>
         private IReadOnlyList<SafetyVerdictRow> _safetyVerdictRows = Array.Empty<SafetyVerdictRow>();
         public IReadOnlyList<SafetyVerdictRow> SafetyVerdictRows
         {
@@ -737,7 +736,7 @@ namespace QuaraLia.ViewModels
             private set => SetProperty(ref _safetyVerdictRows, value);
         }
 
-        /// <summary>Consa 02 point 4: the chip popup's per-host groups (MVVM/R-13 replacement of the StatusBarActivityHostGroup code-behind; the merged read lives in ActivityRollup).</summary>
+        /// <summary>The chip popup's per-host groups (MVVM replacement of the StatusBarActivityHostGroup code-behind; the merged read lives in ActivityRollup).</summary>
         private IReadOnlyList<HostActivityGroup> _activityGroups = Array.Empty<HostActivityGroup>();
         public IReadOnlyList<HostActivityGroup> ActivityGroups
         {
@@ -745,11 +744,11 @@ namespace QuaraLia.ViewModels
             private set => SetProperty(ref _activityGroups, value);
         }
 
-        /// <summary>Consa 02 point 3 / P-1016-001 (G scope clause): the SAME signal the
+        /// <summary>The SAME signal the
         /// banner bound to - true while EITHER cache update OR a CLI download/swap is running.</summary>
         private bool UpdateOrCliSwapInProgress => Update.IsUpdating || Update.CliUpdating;
 
-        /// <summary>Consa 02 point 3: either source (aggregator bus / poller edge) requests a
+        /// <summary>Either source (aggregator bus / poller edge) requests a
         /// recompute; consumers (chip + popups) observe this VM's properties, so the thread
         /// hop happens HERE, not by consumer convention - a poller edge (timer thread) must
         /// never mutate chip properties off the dispatcher. Inline on the dispatcher.</summary>
@@ -768,7 +767,7 @@ namespace QuaraLia.ViewModels
         }
 
         /// <summary>
-        /// Convergent recompute (PLAN_Multi_Device_Mediterranean_Convergence_00 P6.1): the
+        /// Convergent recompute: the
         /// chip's LOCAL half is the aggregator's; its FLEET half is the poller's snapshots,
         /// merged in <see cref="ActivityRollup.Merge"/>; the verdict rows are the pure
         /// consensus over both. The dispatcher thread is the single publish point (the
@@ -787,7 +786,7 @@ namespace QuaraLia.ViewModels
 
             // Dedicated-handler work in the mesh (the one self-dispatch bypass) is fleet load
             // the local aggregator cannot see - add it at the consensus candidacy boundary so
-            // the halt matrix (C-3) counts it even when no agent thread is busy.
+            // the halt matrix counts it even when no agent thread is busy.
             int dedicatedAgentCount = 0;
             // Groups with a MachineId are the non-local ones; BuildActivityGroup treats a null
             // MachineId as the local machine. Example: two local items, plus peers holding 3 and 1
@@ -893,7 +892,7 @@ namespace QuaraLia.ViewModels
             };
         }
 
-        // The one WPF-ownership reader for the installed theme brushes (PLAN_Hive_Follow_Up_Splits_00 S00.1):
+        // The one WPF-ownership reader for the installed theme brushes:
         // looks the key up in the application resources and falls back to gray when no theme supplies it.
         private static System.Windows.Media.Brush ResolveBrush(string key)
         {
@@ -919,8 +918,8 @@ namespace QuaraLia.ViewModels
         public ICommand OpenS3SettingsCommand { get; }
 
         /// <summary>
-        /// Late-injection hook for the S3-configured check (pokeNot-backed in production,
-        /// OQ-5; <c>false</c> when left unset).
+        /// Late-injection hook for the S3-configured check (pokeNot-backed in production;
+        /// <c>false</c> when left unset).
         /// </summary>
         public Func<bool> IsS3Configured { get; set; } = static () => false;
 
@@ -1008,7 +1007,7 @@ namespace QuaraLia.ViewModels
             }
         }
 
-        /// <summary>Earned-trust notice banner (PLAN_Execution_Trust_Boundary_Consent_00 S00.5): shown ONCE, the first time a known project holds AI-added scripts. Follows the S3 multi-device banner's shape.</summary>
+        /// <summary>Earned-trust notice banner: shown ONCE, the first time a known project holds AI-added scripts. Follows the S3 multi-device banner's shape.</summary>
         private bool _showAiScriptTrustBanner;
         public bool ShowAiScriptTrustBanner
         {
@@ -1029,7 +1028,7 @@ namespace QuaraLia.ViewModels
         /// <summary>Late-injection hook the owner wires to open the Deploy window (mirrors <see cref="OnOpenS3SettingsRequested"/>).</summary>
         public Action? OnOpenDeployScriptsRequested { get; set; }
 
-        /// <summary>Show the one-time banner if AI-added scripts exist on a known project, then mark the notice shown (idempotent hook, callable once per eligible case - S00.5 caller contract).</summary>
+        /// <summary>Show the one-time banner if AI-added scripts exist on a known project, then mark the notice shown (idempotent hook, callable once per eligible case).</summary>
         public void RefreshAiScriptTrustNotice(
             IReadOnlyList<DeployScriptDefinition>? scripts,
             IReadOnlyList<Core.Services.KnownProject>? knownProjects)
@@ -1142,7 +1141,7 @@ namespace QuaraLia.ViewModels
         // Set while a forced view of the Orchestrator tab was requested (Show Panel / pill navigation).
         private bool _orchestratorTabRequested;
 
-        // ── Panel tab (Orchestrator / Archived chats) — PLAN_Chat_Archive_00 ──
+        // ── Panel tab (Orchestrator / Archived chats) ──
         private TeamPanelTab _activePanelTab;
         // The effective tab the gates were last raised for.
         private TeamPanelTab _raisedPanelTab;
@@ -1183,7 +1182,6 @@ namespace QuaraLia.ViewModels
 
         // ActiveTab's setter and ActiveTab_PropertyChanged both call it at their tail, so a later
         // tab rehydration hears the current lifecycle without a second channel.
-        // PLAN_Explorer_Module_Cleanup_And_Unified_Panel_Switch_00 S00.0.
         private void ApplyPanelTabContentLifecycle()
         {
             // Runs on every call, not only on a change, so re-entering Archive or Notepad reloads
@@ -1218,7 +1216,7 @@ namespace QuaraLia.ViewModels
         }
 
         /// <summary>
-        /// Orchestrator tab visibility gate (PLAN_Team_Orchestrator_Manual_Run_Control_00 S00.3, options A-def + C):
+        /// Orchestrator tab visibility gate:
         /// shown when ANY project has task rows, when any team renders in the panel, OR while a forced view
         /// was requested (Show Panel / a pill navigation raises <c>_orchestratorTabRequested</c>).
         /// </summary>
@@ -1228,7 +1226,7 @@ namespace QuaraLia.ViewModels
         public bool IsArchivePanelTab => EffectivePanelTab == TeamPanelTab.Archive;
         public bool IsNotepadPanelTab => EffectivePanelTab == TeamPanelTab.Notepad;
         /// <summary>
-        /// PLAN_Panel_Content_Lifecycle_00 S00.2: the third explorer surface - content
+        /// The third explorer surface - content
         /// (ExplorerPanelView) hosted in the OWNING tab's tree column, re-parented here
         /// via ContentPresenter.Content like every other sub-panel.
         /// </summary>
@@ -1284,7 +1282,7 @@ namespace QuaraLia.ViewModels
         public string OrchestratorTabTitle => TeamPanelTabState.OrchestratorTitle(TotalPendingCount);
 
         /// <summary>
-        /// The floating-team-panel windowing affordance (PLAN_Chat_Switch_00 section 3.1):
+        /// The floating-team-panel windowing affordance:
         /// exactly two dock states - docked in the middle panel, or a real top-level window
         /// that can be dragged to a secondary monitor and resized from its edges.
         /// </summary>
@@ -1292,7 +1290,7 @@ namespace QuaraLia.ViewModels
 
         /// <summary>
         /// The View-menu radio shape's setter semantics, PURE so the unit tests can
-        /// pin them without booting the window (PLAN_Chat_Switch_00 section 3.1): a
+        /// pin them without booting the window: a
         /// checked radio button selects its dock state, while the UNCHECK event (which fires
         /// on ANY selection change, including a programmatic tab switch) is a no-op:
         /// returns the CURRENT docked state so the caller sets nothing.
@@ -1427,7 +1425,7 @@ namespace QuaraLia.ViewModels
         public static Thickness ComputeSecretaryCardMargin(
             TeamPanelState state,
             double availableWidth = double.PositiveInfinity,
-            double cardWidth = 340)
+            double cardWidth = SecretaryCardWidth)
         {
             // Every state and width yields the same inset: 12 right, 8 bottom.
             return new Thickness(0, 0, 12, 8);
@@ -1472,8 +1470,7 @@ namespace QuaraLia.ViewModels
 
         public ObservableCollection<TeamViewModel> TeamPanelProjects { get; } = new();
 
-        /// <summary>The Hive's sole orchestrator surface, shared by the desktop and every headless node
-        /// (PLAN_Hive_ALTER00 P2.1).</summary>
+        /// <summary>The Hive's sole orchestrator surface, shared by the desktop and every headless node.</summary>
         internal TeamOrchestratorService SharedTeamDispatcher => _hostDispatcher;
 
         /// <summary>Consumer-boundary setter for the runtime's deploy launch path.</summary>
@@ -1481,13 +1478,12 @@ namespace QuaraLia.ViewModels
             System.Func<string, string, System.Threading.Tasks.Task> launcher)
             => _hostDispatcher.SetDeployChatLauncher(launcher);
 
-        /// <summary>Consumer-boundary setter for the fleet-wide spare-budget provider
-        /// (PLAN_Mesh_Fleet_Spare_Budget_Provider_00).</summary>
+        /// <summary>Consumer-boundary setter for the fleet-wide spare-budget provider.</summary>
         public void SetFleetBudgetProvider(
             System.Func<QuaraLia.Core.Mesh.FleetBudgetView> provider)
             => _hostDispatcher.FleetBudgetProvider = provider;
 
-        /// <summary>Consumer-boundary account-switch notifier (PLAN_Switch_Off_Open_Chats_00).
+        /// <summary>Consumer-boundary account-switch notifier.
         /// Settings->Account switch sites call this after the catalog switch.</summary>
         public void NotifyAccountSwitched() => _hostDispatcher.NotifyAccountSwitched();
 
@@ -1549,7 +1545,7 @@ namespace QuaraLia.ViewModels
 
         private InboxPanelViewModel? _inboxPanel;
         /// <summary>
-        /// PLAN_Inbox_Center_And_Thread_Ensurance_00 S00.5: set by
+        /// Set by
         /// ContentHostViewModel.NotifyOrchestratorPanelBecameHosted - the SINGLE
         /// wiring point for this global surface. Model-level so ShowBottomStrip can
         /// include the footer when System inbox content exists.
@@ -1695,19 +1691,19 @@ namespace QuaraLia.ViewModels
         public RelayCommand GlobalOpenReviewSubChatCommand { get; }
         public RelayCommand GlobalOpenSubChatCommand { get; }
         public RelayCommand GlobalEditHandoffInstructionsCommand { get; }
-        /// <summary>"General" section root (PLAN_General_Chat_Surfaces_00 S00.2 bullet-6):
+        /// <summary>"General" section root:
         /// open-or-create the workspace's general chat in a regular tab.</summary>
         public RelayCommand OpenGeneralChatCommand { get; }
 
         /// <summary>
-        /// Click handler for the "Nav URL" button on each sub-chat row (TASK_SUB_CHAT_NAV_BUTTON_00):
+        /// Click handler for the "Nav URL" button on each sub-chat row:
         /// switch to the parent chat tab, focus it (the tab's LinkedSubTab when the parent chat
         /// has one open), and - for a review - reveal the review's own content through its owning
         /// session. No backend wiring: purely local navigation.
         /// </summary>
         public RelayCommand NavigateToSubChatCommand { get; }
 
-        /// <summary>Consa 02 point 9 file-mover rule (Addition, no content move): fires on EVERY
+        /// <summary>Fires on EVERY
         /// active-tab change, wherever it originates (ActiveTab setter, SetHubSyncMode, tests). The VM keeps
         /// its per-tab push for tabs not yet wired.</summary>
         public event Action? OnActiveTabChanged;
@@ -1739,11 +1735,11 @@ namespace QuaraLia.ViewModels
         private readonly Dictionary<SubChatItemViewModel, QuaraLia.Views.SubChatWindow> _globalSubChatWindows = new();
         private readonly Dictionary<MainViewModel, PropertyChangedEventHandler> _teamHandlers = new();
 
-        // Consa 02 point 3 (W-7, WPF layer): the single process-wide busy authority. It assembles
-        // the locally-knowable in-flight activity; Consa 02 item 4 adds the mesh-wide truth.
+        // WPF layer: the single process-wide busy authority. It assembles
+        // the locally-knowable in-flight activity; the poller below adds the mesh-wide truth.
         private Services.ActivityAggregator? _activityAggregator;
 
-        // Consa 02 point 3 (W-4 closure): the facade's second busy dataset. The poller observes
+        // The facade's second busy dataset. The poller observes
         // E assembly's mesh reads only - its Changed edges drive the same recompute the
         // aggregator drives.
         private Services.MachineActivityPoller? _activityPoller;
@@ -1829,7 +1825,7 @@ namespace QuaraLia.ViewModels
             // DisposeAll sets them back to null.
             UpdateService.GetProcessingSessions = () => GetProcessingSessions();
             UpdateService.ForceStopAllSessions = () => ForceStopAllSessions();
-            // Runtime-awareness gate (Consa 02 item 3): no CLI swap underneath active work.
+            // Runtime-awareness gate: no CLI swap underneath active work.
             CliUpdateService.IsWorkActive = () => this.ActivityAggregator?.IsAnythingBusy ?? false;
             CliUpdateService.WorkActiveNames = () => this.ActivityAggregator?.GetBusyItemNames() ?? Array.Empty<string>();
             Update = new UpdateViewModel(updateService, settings, periodicTimerFactory);
@@ -1838,9 +1834,9 @@ namespace QuaraLia.ViewModels
             {
                 if (_activeTab != null) _activeTab.StatusText = text;
             };
-            // The facade republishes the snapshot on exactly these flags: P-1016-001's G scope
-            // clause has no event of its own, so the state that enables the prohibition must be
-            // its change event (point-9-R8).
+            // The facade republishes the snapshot on exactly these flags: the update-or-CLI-swap
+            // state has no event of its own, so the state that enables the prohibition must be
+            // its change event.
             Update.PropertyChanged += (_, e) =>
             {
                 // Only the two flags behind UpdateOrCliSwapInProgress trigger this recompute.
@@ -1874,8 +1870,8 @@ namespace QuaraLia.ViewModels
                     case TeamPanelTab value:
                         ActivePanelTab = value;
                         break;
-                    // The archive column parameterizes with the enum NAME (CommandParameter="Notepad",
-                    // PLAN_Chat_Archive_Tab_02), so the same command serves both tab sources.
+                    // The archive column parameterizes with the enum NAME (CommandParameter="Notepad"),
+                    // so the same command serves both tab sources.
                     case string name when System.Enum.TryParse<TeamPanelTab>(name, out var parsed):
                         ActivePanelTab = parsed;
                         break;
@@ -2174,7 +2170,7 @@ namespace QuaraLia.ViewModels
             }
         }
 
-        // PLAN_Chat_Completion_Cleanliness_And_Rename_State_Correctness_00 S00.3: row-level busy
+        // Row-level busy
         // tracking for the GLOBAL (cross-parent) sub-chat panel, the twin of
         // ChatSessionViewModel's PropertyChanged:IsRunning recompute (one shared recompute
         // path - ActivityAggregator.Recompute).
@@ -2302,8 +2298,7 @@ namespace QuaraLia.ViewModels
         /// <summary>
         /// Nav URL handler: switch the main window to the parent chat tab that owns the
         /// sub-chat, focus the parent chat itself, then reveal the sub-chat - a review through
-        /// its owning session, anything else through the global sub-chat window
-        /// (TASK_SUB_CHAT_NAV_BUTTON_00).
+        /// its owning session, anything else through the global sub-chat window.
         /// </summary>
         private void ExecuteNavigateToSubChat(SubChatItemViewModel item)
         {
@@ -2364,7 +2359,7 @@ namespace QuaraLia.ViewModels
                 var session = FindSessionByChatId(parentId);
                 if (session != null)
                 {
-                    // PARENT-ID rekey backfill (PLAN_SubChat_Nav_Recovery_00 S00.3): upgrade
+                    // PARENT-ID rekey backfill: upgrade
                     // the rehydrated meta key to the parent's canonical (post-first-message) id.
                     var canonical = session.CurrentChatId;
                     // Only a non-empty id that differs from the stored key is written back.
@@ -2637,7 +2632,7 @@ namespace QuaraLia.ViewModels
                 else if (e.PropertyName is nameof(TeamViewModel.RendersInPanel)
                                              or nameof(TeamViewModel.HasActiveSession))
                 {
-                    // PLAN_Hide_Last_Solo_Pipeline_00 S00.2 (a): a tab that forms an entry team
+                    // A tab that forms an entry team
                     // later (sessions load after tab wiring) must flip the panel surface.
                     OnPropertyChanged(nameof(HasAnyTeamFeatures));
                     OnPropertyChanged(nameof(ShowGlobalEmptyState));
@@ -2678,7 +2673,7 @@ namespace QuaraLia.ViewModels
         // ==================== TEAM STRIP — AGGREGATE STATE ====================
 
         /// <summary>
-        /// Maps the AGGREGATE dispatcher state (single shared dispatcher, section 16.5 C-4) to a
+        /// Maps the AGGREGATE dispatcher state (single shared dispatcher) to a
         /// <see cref="StripStateView"/> via the shared <see cref="TeamPanelAggregator.MapAggregateStateToStrip"/>
         /// mapping. Called on every state / soft-pause / health / badge change (DispatchStripRecompute).
         /// </summary>
@@ -2728,7 +2723,7 @@ namespace QuaraLia.ViewModels
                 ?? System.Windows.Media.Brushes.Gray;
         }
 
-        /// <summary>Single shared dispatcher (OD-CC2) => aggregate state is that dispatcher's state plus its soft-pause flag.</summary>
+        /// <summary>Single shared dispatcher => aggregate state is that dispatcher's state plus its soft-pause flag.</summary>
         private (OrchestratorState aggregate, bool aggregateSoftPaused) ComputeAggregateStripState()
         {
             // There is one dispatcher, so the aggregate is simply its state plus its soft-pause
@@ -2737,14 +2732,14 @@ namespace QuaraLia.ViewModels
             return (dispatcher.State, dispatcher.IsSoftPauseRequested);
         }
 
-        /// <summary>Shared dispatcher state (OD-CC2) - the P4 active-team HTTP route reads this.</summary>
+        /// <summary>Shared dispatcher state - the active-team HTTP route reads this.</summary>
         public OrchestratorState AggregateOrchestratorState => _hostDispatcher.State;
 
         /// <summary>The shared pipeline's per-project team statuses.</summary>
         public IReadOnlyList<ProjectTeamStatus> ActiveProjectTeamStatuses => _hostDispatcher.GetActiveProjectSnapshots().Item2;
 
         /// <summary>
-        /// The shared pipeline's active-team snapshot (PLAN_Hive_ALTER00 P2.2).
+        /// The shared pipeline's active-team snapshot.
         /// </summary>
         public (OrchestratorState State, IReadOnlyList<ProjectTeamStatus> Projects) GetActiveTeamSnapshots()
             => _hostDispatcher.GetActiveProjectSnapshots();
@@ -2860,7 +2855,7 @@ namespace QuaraLia.ViewModels
 
         private void ReconcileExecutingPhases(IReadOnlyList<SessionHealthInfo> snapshot)
         {
-            // Compute-once-consume-many (PLAN_Hive_ALTER00 C-10 finding): the backlog read and
+            // Compute-once-consume-many: the backlog read and
             // all landmark classification live in the shared pure function - this VM keeps its
             // storage mapping only.
             var rows = TeamPanelAggregator.ComputeExecutingPhaseRows(
@@ -2976,7 +2971,7 @@ namespace QuaraLia.ViewModels
 
         private IReadOnlyList<(string name, string chatId)> GetProcessingSessions()
         {
-            // Consa 02 point 3: the update GATE asks "is anything running" and the modal ROW lists
+            // The update GATE asks "is anything running" and the modal ROW lists
             // name what is running - both read the aggregator, so the two surfaces cannot diverge.
             var aggregator = this.ActivityAggregator;
             if (aggregator != null)
@@ -3210,7 +3205,7 @@ namespace QuaraLia.ViewModels
                 // registration is skipped for good if it was unset then.
                 _hostDispatcher.LlmRouter = this.LlmRouter;
                 _hostDispatcher.ClaudeOneShot = this.ChangelogClaudeOneShot;
-                // The C-1 liveness tracker rides in with the singleton.
+                // The liveness tracker rides in with the singleton.
                 _hostDispatcher.CommitMessageTracker = this.CommitMessageTracker;
                 _hostDispatcher.TokenStats = this.TokenStats;
                 // The dispatcher's governor-owned park sites, wired from the same shared
@@ -3218,7 +3213,7 @@ namespace QuaraLia.ViewModels
                 _hostDispatcher.LimitGovernor = this.LimitGovernor;
                 // Mirror reads project the SHARED recording plane.
                 _hostDispatcher.LimitStateGovernor = this.LimitGovernorService;
-                // Consa 02 point 13: the dispatcher resolves its change-of-plan main-chat
+                // The dispatcher resolves its change-of-plan main-chat
                 // target through the live-chat read port.
                 _hostDispatcher.UsageReadModel = this._usageService;
                 // Event-driven rolling-window wake shared with every tab's session over the dispatcher.
@@ -3252,7 +3247,7 @@ namespace QuaraLia.ViewModels
                 MeshClient = MeshClient,
                 // The headless daemon connection as last published (later ones reach every tab).
                 SharedHeadlessConnection = Core.Mesh.InProcessCliBackendFactory.HeadlessConnectionProvider?.Invoke(),
-                // Consa 02 composition-root cleanup: the window-owned instance shared by every tab.
+                // The window-owned instance shared by every tab.
                 CognitActivity = CognitActivity,
                 Planner = Planner,
             };
@@ -3282,10 +3277,10 @@ namespace QuaraLia.ViewModels
                 sharedServices.TaskSpec = TaskSpec;
                 sharedServices.VectorMemory = VectorMemory;
                 // The same window-owned tracker instance as the dispatcher's - all must see each
-                // other's claims/releases (O4 liveness invariant).
+                // other's claims/releases (liveness invariant).
                 sharedServices.CommitMessageTracker = CommitMessageTracker;
                 sharedServices.SecretaryColdCatchUp = SecretaryColdCatchUp;
-                // The claim-based Conversation service (PLAN_Secretary_02 S02.10): constructed ONCE by
+                // The claim-based Conversation service: constructed ONCE by
                 // MainWindow with the desktop's agent-spawn closure, shared by every tab.
                 sharedServices.SecretaryConversation = SecretaryConversation;
                 // Panel-save path: one storage service per process, shared by every tab's save/restore pair.
@@ -3293,15 +3288,15 @@ namespace QuaraLia.ViewModels
                 // One sub-chat completion notifier per process, shared by every tab.
                 sharedServices.SubChatNotifier = SubChatNotifier;
                 sharedServices.SalvageSystemTrigger = SystemTriggerSalvage;
-                // Consa 02 step 6 (A-1): one cost calculator + one usage-ratio service per
+                // One cost calculator + one usage-ratio service per
                 // process, shared by every tab's cost display / footer.
                 sharedServices.CostCalculator = CostCalculator;
                 sharedServices.UsageRatio = UsageRatio;
-                // Consa 02 step 6 (A-2): the S3 media client shared by every tab.
+                // The S3 media client shared by every tab.
                 sharedServices.S3Media = S3MediaClient;
                 // One on-demand sidecar client per process.
                 sharedServices.PdfSidecar = PdfSidecar;
-                // C-2 (A-4): one digest service per process, shared by every tab.
+                // One digest service per process, shared by every tab.
                 sharedServices.Digests = Digests;
                 sharedServices.Secretary = Secretary;
                 sharedServices.ChatClaim = ChatClaim;
@@ -3317,7 +3312,7 @@ namespace QuaraLia.ViewModels
                 // The desktop's own identity for the network capacity accounting.
                 sharedServices.OwnMachineIdProvider = () => this.MeshClient?.SelfMachineId;
 
-                // Consa 02 P1-3: the cross-FLEET /stats fan-out provider.
+                // The cross-FLEET /stats fan-out provider.
                 sharedServices.FleetStats = MeshClient is null
                     ? null
                     : new Services.FleetStatsFanout(MeshClient);
@@ -3339,8 +3334,7 @@ namespace QuaraLia.ViewModels
             // The sub-chat panel is global.
             tab.SubChatPanel = SubChatPanel;
 
-            // Explorer OnPreviewEntity hook (PLAN_Explorer_Module_Cleanup_And_Unified_Panel_Switch_00
-            // S00.1): fires for entity single-clicks and the toolbar Preview button.
+            // Explorer OnPreviewEntity hook: fires for entity single-clicks and the toolbar Preview button.
             tab.Explorer.OnPreviewEntity += node => FilePreview.OpenEntity(node.FullPath);
             // Idea-item "open in preview": hand the idea to the shared preview panel.
             tab.ShowIdeaInPreview = (notepad, noteName) =>
@@ -3370,7 +3364,7 @@ namespace QuaraLia.ViewModels
             tab.OnAuthenticationExpired = NotifyAuthenticationExpired;
             tab.OnAuthenticationCleared = ClearAuthenticationExpired;
             tab.TeamNotifier = this.TeamNotifier;
-            // Consa 02 point 7 / P-1008-005: the watchdog authority is host-owned
+            // The watchdog authority is host-owned
             // and injected into every tab.
             tab.ChatClosureWatchdog = this.ChatClosureWatchdog;
             tab.GeneralChat = this.GeneralChat;
@@ -3400,14 +3394,14 @@ namespace QuaraLia.ViewModels
             // Subscribe to team orchestrator changes
             SubscribeToTeamChanges(tab);
 
-            // Consa 02 point 3 (W-7): busy wiring for the tab's real collaborators, right here
+            // Busy wiring for the tab's real collaborators, right here
             // at construction. Per-session hooking is conditional only because a no-aggregator
             // headless composition legitimately has nothing to hook.
             var aggregator = this.ActivityAggregator;
             // Without an aggregator at creation time, this tab gets no busy tracking here.
             if (aggregator != null)
             {
-                // The ONE boundary setter (P-1010-001).
+                // The ONE boundary setter.
                 tab.ActivityAggregator = aggregator;
                 var orchestratorForAggregator = tab.Orchestrator;
                 if (orchestratorForAggregator != null)
@@ -3522,14 +3516,14 @@ namespace QuaraLia.ViewModels
                 tab.OnRequestShowNotepadPanel = null;
                 tab.Dispose();
             }
-            // Consa 02 point 7 / P-1008-003: per-tab session VMs died above.
+            // Per-tab session VMs died above.
             SecretaryConversation?.DisposeAll();
             // Shared team orchestrator owned by the host VM - disposed once here so no window teardown path
             // (Close, CleanupAndExit, etc.) can accidentally call `.Dispose()` twice.
             OrchestrationHub.Dispose();
             _secretaryDashboard?.Dispose();
             _hostDispatcher.Dispose();
-            // W-4 halt: release the process-wide pipeline lock LAST, so another host's orchestrator only
+            // Release the process-wide pipeline lock LAST, so another host's orchestrator only
             // takes the shared pipeline once this host's own dispatcher above has fully stopped.
             _teamPipelineOwnership?.Dispose();
             // Clearing the tabs can throw while bindings are tearing down; the host reference

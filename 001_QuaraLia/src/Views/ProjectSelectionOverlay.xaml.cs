@@ -22,7 +22,7 @@ namespace QuaraLia.Views
     /// </summary>
     public partial class ProjectSelectionOverlay : UserControl
     {
-        // The one-slot "not listed yet" stand-in (#640). A reference no project's machine_id
+        // The one-slot "not listed yet" stand-in. A reference no project's machine_id
         // could ever equal.
         private static readonly object NoHostTarget = new object();
         private ProjectRegistryService? _projectRegistry;
@@ -97,9 +97,9 @@ namespace QuaraLia.Views
 
         /// <summary>
         /// The host the user chose in the picker — the <c>machine_id</c> recorded on a NEW
-        /// chat, or <c>null</c> for "this machine" (#640). Only selectable remote rows and the
+        /// chat, or <c>null</c> for "this machine". Only selectable remote rows and the
         /// eligible local row yield a value; the read-only fixed-for-continuation row (current
-        /// host not offered, #641) yields <c>null</c> so reopening a project never writes a
+        /// host not offered) yields <c>null</c> so reopening a project never writes a
         /// minted claim.
         /// </summary>
         public string? SelectedHostMachineId => ReadBackHostRow()?.MachineId;
@@ -108,15 +108,15 @@ namespace QuaraLia.Views
         public string? SelectedHostMachineName => ReadBackHostRow()?.DisplayName;
 
         /// <summary>
-        /// True read-back of the picker (PR #645 round 6): always the SELECTED row — for the
-        /// read-only fixed row (#641) either yields null (this chat's claim is untouched,
+        /// True read-back of the picker: always the SELECTED row — for the
+        /// read-only fixed row either yields null (this chat's claim is untouched,
         /// non-minting), so Confirm can never write a recorded claim there.
         /// </summary>
         private HostMachineOption? ReadBackHostRow()
         {
             // While the picker is fixed, nothing is read back, even if the fixed row is a
             // selectable listed machine.
-            if (ResolveHostPickerLock().IsFixed) return null; // #641 round 3 — read-only fix row
+            if (ResolveHostPickerLock().IsFixed) return null; // read-only fixed row
             if (HostPicker.SelectedItem is not HostMachineOption picked) return null;
             // The local row and disabled rows both yield null, which means "this machine".
             if (picked.IsLocal || !picked.IsSelectable) return null;
@@ -124,8 +124,8 @@ namespace QuaraLia.Views
         }
 
         /// <summary>
-        /// Machines the picker may list RIGHT NOW — the pure #640 policy applied (PR #645
-        /// round 3): the device-wide default preselects; an invalid err-local-forever pin is
+        /// Machines the picker may list RIGHT NOW — the pure host policy applied:
+        /// the device-wide default preselects; an invalid err-local-forever pin is
         /// never a list row but IS confirmed while unavailable before any fallback label.
         /// Without a provider (host service seam unavailable) the Host row is hidden.
         /// </summary>
@@ -136,7 +136,7 @@ namespace QuaraLia.Views
                 HostPickerRow.Visibility = Visibility.Collapsed;
                 return;
             }
-            // #640 round 4: desired store + one-slot target. A changed host target is a new
+            // Desired store + one-slot target. A changed host target is a new
             // question, so an earlier user re-selection is not carried over to it.
             var target = CurrentHostTarget();
             // A deferred or repeated refresh keeps the user's choice only while the target is the
@@ -166,7 +166,7 @@ namespace QuaraLia.Views
                 // row.
                 rows = LocalOnlyRows();
             }
-            // #640 round 3: provider success must still leave the local Host row, whatever
+            // Provider success must still leave the local Host row, whatever
             // the provider returned (empty list, or only remote rows).
             if (rows.Count == 0)
             {
@@ -177,7 +177,7 @@ namespace QuaraLia.Views
             // rows is never empty here, so preselect is non-null: the default row if there is one,
             // otherwise the first.
             var preselect = rows.FirstOrDefault(o => o.IsDefault) ?? rows.FirstOrDefault();
-            // #641: a fixed-for-continuation chat selects the current host and LOCKS the
+            // A fixed-for-continuation chat selects the current host and LOCKS the
             // picker — the list may not offer an absent machine, so the saved id/name become
             // a synthesized read-only row forced into the Host row's ItemsSource.
             var pickerLock = ResolveHostPickerLock();
@@ -228,7 +228,7 @@ namespace QuaraLia.Views
             // restore the user's choice; otherwise the preselect wins.
             var reselect = _desiredHostMachineId == null ? null
                 : rows.FirstOrDefault(o => o.IsSelectable && string.Equals(o.MachineId, _desiredHostMachineId, StringComparison.Ordinal));
-            // #640 round 3 — notice/submit True Agreement: whenever the EFFECTIVE selection
+            // Notice/submit True Agreement: whenever the EFFECTIVE selection
             // isn't the user's desired host, the row now shown says "unavailable — local",
             // and the taxonomy reason for it (CURRENT error only).
             _applyingHostSelection = true;
@@ -291,7 +291,7 @@ namespace QuaraLia.Views
         /// refresh-driven selection changes are equally benign (write nothing). Selection
         /// that differs from the desired host while the LIST still offers it is a
         /// self-correction (a failed host returned) and must heal rather than clobber the
-        /// desired identity (PR #645 round 5).
+        /// desired identity.
         /// </summary>
         private void HostPicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -329,7 +329,7 @@ namespace QuaraLia.Views
         }
 
         /// <summary>
-        /// The always-present local Host row (#640). The device-wide default preselects over
+        /// The always-present local Host row. The device-wide default preselects over
         /// "this machine"; the invalid-pin label is only minted after a remote row was OFFERED
         /// and the CURRENT host error was fetched (see <see cref="RefreshHostMachines"/>).
         /// </summary>
@@ -338,9 +338,9 @@ namespace QuaraLia.Views
                 null, Environment.MachineName, null, false, true, null);
 
         /// <summary>
-        /// Taxonomy-specific notice (PR #645 round 8). <paramref name="listUnavailable"/> means
+        /// Taxonomy-specific notice. <paramref name="listUnavailable"/> means
         /// no host machines could be listed at all (host service unavailable), not that one
-        /// machine is down — "unavailable" there would be the misleading claim round 7 fixed
+        /// machine is down — "unavailable" there would be the misleading claim already fixed
         /// in the project tab.
         /// </summary>
         private void ShowHostFallbackNotice(string machineName, string? reason, bool listUnavailable = false)
@@ -381,12 +381,12 @@ namespace QuaraLia.Views
         }
 
         /// <summary>
-        /// The SINGLE picker reconciliation entry point and only writer of picker state
-        /// (PR #645 rounds 7/8). When the drop-down is open, records the new host question by
+        /// The SINGLE picker reconciliation entry point and only writer of picker state.
+        /// When the drop-down is open, records the new host question by
         /// arming the pending-refresh signal and returns with picker state untouched: no row
         /// source swap, no preselect/desired-slot churn, no collapsed warning, and no data
         /// propagation off <see cref="CurrentHostTarget"/> — so neither the host-target
-        /// producer nor the picker-action path (round 8) can repopulate the open list or
+        /// producer nor the picker-action path can repopulate the open list or
         /// overwrite a just-selected row. If the target changed while open, the arm's capture
         /// forgets the old target's desired host immediately.
         /// </summary>
@@ -427,7 +427,7 @@ namespace QuaraLia.Views
         }
 
         /// <summary>
-        /// Seam for focused tests (#640 PR review, required): the provider flows through the
+        /// Seam for focused tests: the provider flows through the
         /// real picker state machine without a backend HTTP client (project constraint).
         /// </summary>
         internal void SetHostMachineResolverForTest(
@@ -435,14 +435,14 @@ namespace QuaraLia.Views
             => _resolveHostMachines = resolve;
 
         /// <summary>
-        /// Seam for focused tests (#641): the fixed-host picker mode through the real state
+        /// Seam for focused tests: the fixed-host picker mode through the real state
         /// machine without a backend HTTP client (project constraint).
         /// </summary>
         internal void SetHostPickerLockForTest(Func<HostPickerLock>? resolve)
             => _resolveHostPickerLock = resolve;
 
         /// <summary>
-        /// Seam for focused tests (PR #645 round 7): the open-drop-down deferral and the
+        /// Seam for focused tests: the open-drop-down deferral and the
         /// host-target side are exercised through the REAL picker state machine (the
         /// established pattern — this repo has no WPF test-rig harness, so the listening
         /// host-target producers are pinned by source-shape tests instead).
@@ -453,7 +453,7 @@ namespace QuaraLia.Views
         internal void RefreshHostMachinesForTest(bool preserveSelection)
             => RefreshHostMachines(preserveSelection);
 
-        /// <summary>Drives the picker-ACTION path (PR #645 round 8): the single shared
+        /// <summary>Drives the picker-ACTION path: the single shared
         /// handler every real list-row interaction routes through — <c>SelectionChanged</c>
         /// for landing/keyboard selection, <c>PreviewMouseLeftButtonUp</c> for a click
         /// (which covers re-clicking the ALREADY-SELECTED row, where no selection change
@@ -514,7 +514,7 @@ namespace QuaraLia.Views
         public void RefreshProjects()
         {
             if (_projectRegistry == null) return;
-            // #539: the registry may still hold entries that were saved before they (or a
+            // The registry may still hold entries that were saved before they (or a
             // folder they are nested in) were blacklisted, so filter them out of the loaded
             // list too.
             var registry = _projectRegistry;
@@ -955,7 +955,7 @@ namespace QuaraLia.Views
         {
             if (_newProject == null || _git == null || _resolveHost == null || _resolveNewProjectsRoot == null)
                 return;
-            // PR #645 round 11: re-entrancy guard — the card has no IsEnabled affordance,
+            // Re-entrancy guard — the card has no IsEnabled affordance,
             // so a repeated click (or one before the root resolution below) spawned an
             // independent modal with its own root snapshot → later OK could create or
             // register under a stale root.
@@ -978,7 +978,7 @@ namespace QuaraLia.Views
         private async void Documents_Click(object sender, MouseButtonEventArgs e)
         {
             if (_documentsProject == null || _git == null) return;
-            // PR #645 round 15: re-entrancy guard. The card has no IsEnabled affordance,
+            // Re-entrancy guard. The card has no IsEnabled affordance,
             // so a second click during provisioning started another provisioning run.
             if (_documentsProvisioning) return;
             _documentsProvisioning = true;

@@ -118,7 +118,7 @@ public sealed class ExecutorAgentService
 
             if (streamError is not null)
             {
-                // OMIT-045: an EmptyTurn error with zero accumulated output is
+                // An EmptyTurn error with zero accumulated output is
                 // treated as a clean return signal (no-op / answer-in-text).
                 bool hasObservableProgress =
                     assistantText.Length > 0 || toolCalls.Count > 0;
@@ -144,8 +144,7 @@ public sealed class ExecutorAgentService
             {
                 msg.Content = assistantText.ToString();
                 lastAssistantText = msg.Content;
-                // Any visible text counts as "the executor answered" for
-                // OMIT-045.
+                // Any visible text counts as "the executor answered".
                 if (!string.IsNullOrWhiteSpace(msg.Content)) turnProducedAnswer = true;
             }
 
@@ -161,7 +160,7 @@ public sealed class ExecutorAgentService
                 }).ToList();
             }
 
-            // OMIT-045: only treat a "length" finish as truncation when a
+            // Only treat a "length" finish as truncation when a
             // tool-call block was being emitted. Plain-text completions hitting
             // the token ceiling are end-of-answer normal termination.
             bool plainTextTruncationOnly = string.Equals(finishReason, "length", StringComparison.OrdinalIgnoreCase)
@@ -215,7 +214,7 @@ public sealed class ExecutorAgentService
                         FinishReason: finishReason ?? "stop");
                 }
 
-                // OMIT-045: clean-shape turn — model already produced its
+                // Clean-shape turn — model already produced its
                 // answer in this or a previous iteration. Return success.
                 if (msg.Content is not null)
                 {

@@ -3,11 +3,11 @@ using QuaraLia.Models;
 using QuaraLia.Core.Services.Tools;
 namespace QuaraLia.Services.Executor;
 /// <summary>
-/// Wave 8 / Executor step 2: one operation the executor agent can run as a
+/// One operation the executor agent can run as a
 /// tool. Differs from <see cref="ITool"/> in <b>argument typing</b> so the
 /// orchestrator can normalise the call into one highlighted line — e.g.
 /// <c>search_files "foo" Models/</c> becomes <c>cd "&lt;project&gt;/Models"
-/// &amp;&amp; grep -rn '...' .</c> (architecture doc §6.4.1) in the button
+/// &amp;&amp; grep -rn '...' .</c> in the button
 /// area. <see cref="Name"/> doubles as the <c>toolName</c> accepted by the
 /// <c>[TOOLCALL]</c> block and as the grep line's first token.
 /// </summary>

@@ -13,7 +13,7 @@ namespace QuaraLia.Services.Reputation;
 /// <summary>
 /// Persists one <see cref="ReputationRecord"/> per identity as a JSON file in
 /// <c>%APPDATA%/QuaraLia/reputation/</c>. Per-identity <see cref="SemaphoreSlim"/> locks
-/// prevent concurrent corruption (AC8).
+/// prevent concurrent corruption.
 /// </summary>
 public partial class ReputationStore
 {
@@ -214,7 +214,7 @@ public partial class ReputationStore
     /// If the record does not exist yet (or is corrupt), a fresh zero-filled baseline
     /// is created, persisted, and returned. Because the load and the conditional create
     /// happen under the same lock, concurrent callers cannot produce a
-    /// TOCTOU double-write (R-4, AC8).
+    /// TOCTOU double-write.
     /// </summary>
     public async Task<ReputationRecord> GetOrCreateAsync(string identity)
     {
@@ -247,7 +247,7 @@ public partial class ReputationStore
     }
 
     /// <summary>
-    /// F-8: record the outcome of a task. Loads the record (starting a fresh one if absent),
+    /// Record the outcome of a task. Loads the record (starting a fresh one if absent),
     /// increments counters under per-identity lock.
     /// </summary>
     public async Task RecordTaskOutcome(string identity, bool succeeded, bool escalated)
@@ -280,7 +280,7 @@ public partial class ReputationStore
     }
 
     /// <summary>
-    /// F-8: append a single reputation incident under the per-identity lock.
+    /// Append a single reputation incident under the per-identity lock.
     /// </summary>
     public async Task AddIncident(string identity, ReputationIncident incident)
     {
@@ -315,7 +315,7 @@ public partial class ReputationStore
     }
 
     /// <summary>
-    /// F-8 / FR2-FR5 enforcement: validate + apply a trust-profile transition under
+    /// Validate + apply a trust-profile transition under
     /// the per-identity lock. Allowed transitions append a
     /// <see cref="ReputationTransition"/>; forbidden transitions are rejected with
     /// the gating approver role and a structured reason.
@@ -360,7 +360,7 @@ public partial class ReputationStore
     }
 
     /// <summary>
-    /// F-8 / FR7 deterministic disqualification: if the identity has a high/critical
+    /// Deterministic disqualification: if the identity has a high/critical
     /// incident since its most recent rehabilitation, auto-transition to
     /// <see cref="TrustProfile.Disqualified"/>.
     /// </summary>

@@ -12,7 +12,7 @@ public record TransitionResult(
     TransitionApprover RequiredApprover);
 
 /// <summary>
-/// Validates proposed reputation-profile transitions per FR2-FR5 rules (F-8).
+/// Validates proposed reputation-profile transitions.
 /// </summary>
 public static class TransitionValidator
 {
@@ -36,7 +36,7 @@ public static class TransitionValidator
                 TransitionApprover.System);
         }
 
-        // Any profile → Disqualified is always allowed (FR7/AC18/AC31).
+        // Any profile → Disqualified is always allowed.
         if (targetProfile == TrustProfile.Disqualified)
         {
             return new TransitionResult(
@@ -68,7 +68,7 @@ public static class TransitionValidator
             // This is the only way out of Disqualified, and its timestamp becomes the cutoff that
             // later incident checks use.
             case TrustProfile.Disqualified when targetProfile == TrustProfile.New:
-                // AC18 — manual rehabilitation via the operator surface, approved by the User.
+                // Manual rehabilitation via the operator surface, approved by the User.
                 return new TransitionResult(
                     true, null,
                     TransitionApprover.User);
@@ -94,7 +94,7 @@ public static class TransitionValidator
 
     /// <summary>
     /// New → Probationary requires TasksSucceeded &gt;= 10 and zero high/critical
-    /// incidents after the most recent rehab transition (AC18/D8-3 invariant).
+    /// incidents after the most recent rehab transition.
     /// </summary>
     private static TransitionResult ValidateNewToProbationary(ReputationRecord record)
     {
@@ -124,7 +124,7 @@ public static class TransitionValidator
 
     /// <summary>
     /// Probationary → Trusted requires TasksSucceeded &gt;= 30 and zero high/critical
-    /// incidents after the most recent rehab transition (AC18/D8-3 invariant).
+    /// incidents after the most recent rehab transition.
     /// </summary>
     private static TransitionResult ValidateProbationaryToTrusted(ReputationRecord record)
     {
