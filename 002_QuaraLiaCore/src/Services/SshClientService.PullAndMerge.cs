@@ -144,9 +144,9 @@ public partial class SshClientService : IDisposable
                     {
                         newConn.Id = Guid.NewGuid().ToString("N");
                         newConn.CreatedAt = serverConn.CreatedAt != default ? serverConn.CreatedAt : DateTime.UtcNow;
-                        // If the server has no UpdatedAt, CreatedAt is used, which is the same
-                        // fallback used for serverUpdatedAt below.
-                        newConn.UpdatedAt = serverConn.UpdatedAt != default ? serverConn.UpdatedAt : serverConn.CreatedAt;
+                        // The sync time is stored, so a server clock ahead of this one does not
+                        // count as a local edit next run.
+                        newConn.UpdatedAt = now;
                         newConn.ServerSshConnectionId = serverConn.Id;
                         newConn.ServerSshKeyId = serverConn.SshKeyId;
                         var cloudAuth = _cloudAuth;
@@ -185,10 +185,10 @@ public partial class SshClientService : IDisposable
                             match.ServerSshConnectionId = serverConn.Id;
                             match.ServerSshKeyId = serverConn.SshKeyId;
                             // CreateConnectionAsync gave the connection local timestamps. They are
-                            // replaced with the server's so the first update check does not
-                            // mistake the new row for a local edit.
+                            // replaced with the server's creation time and the sync time so the
+                            // first update check does not mistake the new row for a local edit.
                             match.CreatedAt = serverConn.CreatedAt != default ? serverConn.CreatedAt : match.CreatedAt;
-                            match.UpdatedAt = serverConn.UpdatedAt != default ? serverConn.UpdatedAt : serverConn.CreatedAt;
+                            match.UpdatedAt = now;
                             match.KnownHostFingerprint ??= serverConn.KnownHostFingerprint;
                             SerializeConnections(out connFile);
                         }

@@ -124,10 +124,9 @@ public partial class SshClientService : IDisposable
                     if (myKey != null)
                     {
                         myKey.ServerSshKeyId = serverKey.Id;
-                        // The local time is set from the server time (CreatedAt when UpdatedAt is
-                        // unset). This keeps the key from counting as locally edited next tick,
-                        // because the entry's LastSyncedAt is now.
-                        myKey.UpdatedAt = serverKey.UpdatedAt != default ? serverKey.UpdatedAt : serverKey.CreatedAt;
+                        // The local time is set to the sync time. This keeps the key from counting
+                        // as locally edited next tick, because the entry's LastSyncedAt is now.
+                        myKey.UpdatedAt = now;
                         SerializeKeys(out replaceSavedKeysJson);
                     }
                 }

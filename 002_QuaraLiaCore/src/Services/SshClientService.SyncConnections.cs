@@ -155,9 +155,9 @@ public partial class SshClientService : IDisposable
                     {
                         created.Id = Guid.NewGuid().ToString("N");
                         created.CreatedAt = serverConn.CreatedAt != default ? serverConn.CreatedAt : DateTime.UtcNow;
-                        // UpdatedAt falls back to the server CreatedAt, which may itself be
-                        // default.
-                        created.UpdatedAt = serverConn.UpdatedAt != default ? serverConn.UpdatedAt : serverConn.CreatedAt;
+                        // The sync time is stored, so a server clock ahead of this one does not
+                        // count as a local edit next run.
+                        created.UpdatedAt = now;
                         created.ServerSshConnectionId = serverConn.Id;
                         created.ServerSshKeyId = serverConn.SshKeyId;
 
@@ -207,7 +207,7 @@ public partial class SshClientService : IDisposable
                             stored.ServerSshConnectionId = serverConn.Id;
                             stored.ServerSshKeyId = serverConn.SshKeyId;
                             stored.CreatedAt = serverConn.CreatedAt != default ? serverConn.CreatedAt : stored.CreatedAt;
-                            stored.UpdatedAt = serverConn.UpdatedAt != default ? serverConn.UpdatedAt : serverConn.CreatedAt;
+                            stored.UpdatedAt = now;
                             // A fingerprint already stored locally is kept over the server's.
                             if (stored.KnownHostFingerprint == null)
                             {

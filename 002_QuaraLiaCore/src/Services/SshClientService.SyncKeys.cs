@@ -146,9 +146,9 @@ public partial class SshClientService : IDisposable
                     if (k != null)
                     {
                         k.ServerSshKeyId = serverKey.Id;
-                        // A default UpdatedAt falls back to CreatedAt. The same rule is used for
-                        // the sync entry below, so the next cycle sees no server change.
-                        k.UpdatedAt = serverKey.UpdatedAt != default ? serverKey.UpdatedAt : serverKey.CreatedAt;
+                        // The sync time is stored, so a server clock ahead of this one does not
+                        // count as a local edit next cycle.
+                        k.UpdatedAt = now;
                         SerializeKeys(out json);
                     }
                 }
