@@ -370,7 +370,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                     {
                         _svc.UnregisterCancelAction(entry.Id);
                         UnhookBoundSession();
-                        _svc.CompleteFire(entry, expectedGeneration, repeated: entry.Mode == ScheduleMode.Recurring && promptOverride is null);
+                        _svc.CompleteFire(entry, expectedGeneration, repeated: promptOverride is null);
                     });
                 }
 
@@ -472,7 +472,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
                 // failed send, so a chat that was created stays attached to the entry.
                 var chatId = newSession.CurrentChatId;
                 if (chatId != null) _svc.SetBoundChatId(entry, chatId);
-                _svc.CompleteFire(entry, expectedGeneration, repeated: entry.Mode == ScheduleMode.Recurring && promptOverride is null);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: promptOverride is null);
             });
         }
 
@@ -596,7 +596,7 @@ public class ScheduleFireHandler : IScheduleFireHandler
             {
                 _svc.UnregisterCancelAction(entry.Id);
                 UnhookChatIdSession();
-                _svc.CompleteFire(entry, expectedGeneration, repeated: entry.Mode == ScheduleMode.Recurring && promptOverride is null);
+                _svc.CompleteFire(entry, expectedGeneration, repeated: promptOverride is null);
             });
         }
 

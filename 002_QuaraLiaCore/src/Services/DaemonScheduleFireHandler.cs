@@ -79,7 +79,7 @@ public sealed class DaemonScheduleFireHandler : IScheduleFireHandler
         {
             // The fire completes only after the enqueue has succeeded. A recurring entry is armed
             // again, unless this delivers a script's completion prompt, which ends the schedule.
-            _svc.CompleteFire(entry, expectedGeneration, repeated: entry.Mode == ScheduleMode.Recurring && promptOverride is null);
+            _svc.CompleteFire(entry, expectedGeneration, repeated: promptOverride is null);
         }
         else
         {

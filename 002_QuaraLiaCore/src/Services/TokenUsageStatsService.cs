@@ -110,9 +110,7 @@ public class TokenUsageStatsService : IDisposable
                 var filePath = Path.Combine(StatsDir, group.Key + ".json");
                 try
                 {
-                    var existing = File.Exists(filePath)
-                        ? JsonSerializer.Deserialize<List<TokenUsageRecord>>(File.ReadAllText(filePath), JsonDefaults.ReadOptions) ?? new()
-                        : new List<TokenUsageRecord>();
+                    var existing = ReadFile(filePath);
                     existing.AddRange(group);
                     var json = JsonSerializer.Serialize(existing, JsonDefaults.Options);
 
@@ -504,14 +502,15 @@ public class TokenUsageStatsService : IDisposable
     private static List<TokenUsageRecord> LoadFile(string path)
     {
         // A missing, unreadable or malformed file yields an empty list, as does JSON "null".
-        if (!File.Exists(path)) return new();
-        try
-        {
-            var json = File.ReadAllText(path);
-            return JsonSerializer.Deserialize<List<TokenUsageRecord>>(json, JsonDefaults.ReadOptions) ?? new();
-        }
+        try { return ReadFile(path); }
         catch { return new(); }
     }
+
+    // Like LoadFile, but an unreadable or malformed file throws, so a flush never writes over it.
+    private static List<TokenUsageRecord> ReadFile(string path) =>
+        File.Exists(path)
+            ? JsonSerializer.Deserialize<List<TokenUsageRecord>>(File.ReadAllText(path), JsonDefaults.ReadOptions) ?? new()
+            : new();
 
     private static TokenUsageSummary Summarize(List<TokenUsageRecord> records) => new()
     {

@@ -331,6 +331,7 @@ public sealed class UsageRatioService : IUsageRatioProvider, IDisposable
                 StringComparer.OrdinalIgnoreCase);
 
         Action? handler = null;
+        bool added = false;
 
         lock (_lock)
         {
@@ -338,7 +339,6 @@ public sealed class UsageRatioService : IUsageRatioProvider, IDisposable
                 _snapshots[email] = new List<UsageRatioSnapshot>();
 
             var list = _snapshots[email];
-            bool added = false;
 
             foreach (var (model, tokenCount) in byModel)
             {
@@ -376,14 +376,14 @@ public sealed class UsageRatioService : IUsageRatioProvider, IDisposable
             _previousFetchTime[email] = now;
 
             if (added)
-                handler = OnRatioUpdated ?? (() => { });
+                handler = OnRatioUpdated;
         }
 
         // Saving and the event run outside the lock, and only when a sample was added.
-        if (handler != null)
+        if (added)
         {
             PersistSnapshots();
-            handler.Invoke();
+            handler?.Invoke();
         }
     }
 
