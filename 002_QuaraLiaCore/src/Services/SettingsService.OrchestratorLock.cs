@@ -43,15 +43,15 @@ public partial class SettingsService
             AppSettings disk;
             // Reload so the mutation applies to the latest saved list, not a stale copy that would
             // drop entries saved by another caller.
-            try { disk = Load(); }
-            catch (Exception ex)
+            if (!TryLoad(out disk, out var loadError))
             {
-                CoreDiagnostics.Log("SETTINGS_ERROR", $"UpdateOrchestratorProjects: Load() failed, using caller state: {ex.Message}");
+                CoreDiagnostics.Log("SETTINGS_ERROR", $"UpdateOrchestratorProjects: Load() failed, using caller state: {loadError}");
                 disk = settings;
             }
             // Returning true requests a save; in-place edits made before returning false stay only
-            // in the reloaded copy, or in the caller's list when the reload failed.
-            if (mutator(disk.OrchestratorActiveProjects))
+            // in the reloaded copy, or in the caller's list when the reload failed. An absent list
+            // is created here, so its first entry can be added.
+            if (mutator(disk.OrchestratorActiveProjects ??= new()))
             {
                 Save(disk);
                 // Only this list is copied back; the caller's other fields keep their older
@@ -70,13 +70,12 @@ public partial class SettingsService
         lock (_orchestratorLock)
         {
             AppSettings disk;
-            try { disk = Load(); }
-            catch (Exception ex)
+            if (!TryLoad(out disk, out var loadError))
             {
-                CoreDiagnostics.Log("SETTINGS_ERROR", $"UpdateOrchestratorLimitPauses: Load() failed, using caller state: {ex.Message}");
+                CoreDiagnostics.Log("SETTINGS_ERROR", $"UpdateOrchestratorLimitPauses: Load() failed, using caller state: {loadError}");
                 disk = settings;
             }
-            if (mutator(disk.OrchestratorLimitPauses))
+            if (mutator(disk.OrchestratorLimitPauses ??= new()))
             {
                 Save(disk);
                 if (!ReferenceEquals(disk, settings))

@@ -79,6 +79,22 @@ public sealed class SettingsVaultTests : IDisposable
     }
 
     [Fact]
+    public void OrchestratorListsStartWhenAbsentAndAnUnreadableFileKeepsTheCallersSettings()
+    {
+        var service = new SettingsService(_dir);
+        var settings = service.Load();
+        settings.UpdateChannel = "beta";
+        service.Save(settings);
+        service.UpdateOrchestratorProjects(settings, list => { list.Add("/p"); return true; });
+        Assert.Equal(new[] { "/p" }, new SettingsService(_dir).Load().OrchestratorActiveProjects);
+
+        File.WriteAllText(service.SettingsFilePath, "{ not json");
+        service.UpdateOrchestratorLimitPauses(settings, list => { list.Add(new OrchestratorLimitPause { ProjectPath = "/p" }); return true; });
+        var back = new SettingsService(_dir).Load();
+        Assert.Equal(("beta", "/p"), (back.UpdateChannel, back.OrchestratorLimitPauses!.Single().ProjectPath));
+    }
+
+    [Fact]
     public void ProtectedValuesRoundTripAndForeignBlobsFail()
     {
         var blob = SettingsService.Protect("token-123");
