@@ -235,28 +235,26 @@ namespace QuaraLia.Core.Services
             if (string.IsNullOrEmpty(workingDir))
                 return new List<string>();
 
-            // Porcelain status: one "XY PATH" entry per line.
-            var output = await RunGitAsync("status --porcelain", workingDir);
+            // Porcelain status with -z: one "XY PATH" entry per NUL, the path neither quoted nor
+            // escaped.
+            var output = await RunGitAsync("status --porcelain -z", workingDir);
             if (string.IsNullOrEmpty(output))
                 return new List<string>();
 
             var result = new List<string>();
-            // Splitting on both '\r' and '\n' handles CRLF output. A CRLF line becomes two pieces,
-            // and the empty one is dropped.
-            foreach (var line in output.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+            var entries = output.Split('\0', StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < entries.Length; i++)
             {
-                // A valid entry is at least "XY " plus one path character. Shorter pieces are
-                // noise from the split.
+                var line = entries[i];
+                // A valid entry is at least "XY " plus one path character.
                 if (line.Length < 4)
                     continue;
 
-                // Format: XY PATH or XY OLDPATH -> NEWPATH (two paths for renames/copies)
-                var filePart = line.Substring(3).Trim().Trim('"');
-
-                // For renamed/copied files, take the new path after " -> "
-                var arrowIdx = filePart.IndexOf(" -> ", StringComparison.Ordinal);
-                if (arrowIdx >= 0)
-                    filePart = filePart.Substring(arrowIdx + 4);
+                // Format: XY PATH; a rename or copy gives its new path here and its old path as
+                // the next entry, which is skipped.
+                var filePart = line.Substring(3);
+                if (line[0] is 'R' or 'C')
+                    i++;
 
                 // Build the full path: combine workingDir + relative path.
                 // path already contains forward slashes (GIT's actual format),
@@ -273,7 +271,7 @@ namespace QuaraLia.Core.Services
             if (string.IsNullOrEmpty(workingDir))
                 return new List<GitFileChange>();
 
-            // -z leaves paths unquoted and unescaped, unlike the plain porcelain parse above.
+            // -z leaves paths unquoted and unescaped.
             var output = await RunGitAsync("status --porcelain -z", workingDir);
             if (string.IsNullOrEmpty(output))
                 return new List<GitFileChange>();
@@ -1656,7 +1654,7 @@ namespace QuaraLia.Core.Services
                 return new List<GitCommitFile>();
 
             var (exitCode, stdout, _) = await RunGitFullAsync(
-                new[] { "diff-tree", "--root", "--no-commit-id", "-r", "--name-status", commitHash },
+                new[] { "diff-tree", "--root", "--no-commit-id", "-r", "-z", "--name-status", commitHash },
                 workingDir);
 
             if (exitCode != 0 || string.IsNullOrWhiteSpace(stdout))
@@ -1664,16 +1662,15 @@ namespace QuaraLia.Core.Services
 
             var files = new List<GitCommitFile>();
 
-            foreach (var line in stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            // With -z every field ends in a NUL and no path is quoted or escaped: a status and its
+            // path, or for a rename/copy ("R100") the old path and then the new one, which is kept.
+            var fields = stdout.Split('\0', StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i + 1 < fields.Length; i += 2)
             {
-                // Limited to 3 parts, so rename/copy lines "R100\told\tnew" keep the new path in
-                // parts[2].
-                var parts = line.Split('\t', 3);
-                if (parts.Length < 2)
-                    continue;
-
-                var status = parts[0].Trim();
-                var filePath = parts.Length >= 3 ? parts[2].Trim() : parts[1].Trim();
+                var status = fields[i].Trim();
+                if (status[0] is 'R' or 'C' && i + 2 < fields.Length)
+                    i++;
+                var filePath = fields[i + 1];
 
                 files.Add(new GitCommitFile { Status = status, FilePath = filePath });
             }

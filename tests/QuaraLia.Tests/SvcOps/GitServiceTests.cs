@@ -88,5 +88,10 @@ public sealed class GitServiceTests : IDisposable
         Assert.True(ok, detail);
         Assert.Equal(new[] { "keep.txt D False" },
             (await _git.GetChangedFilesWithStatusAsync(_repo)).Select(c => $"{c.RelativePath} {c.DisplayStatus} {c.IsStaged}"));
+
+        File.WriteAllText(Path.Combine(_repo, "é.txt"), "é\n");
+        Assert.True((await _git.CommitFilesAsync(new List<string> { "é.txt" }, "accent", _repo)).Success);
+        var accented = (await _git.GetCommitsAsync(_repo, "HEAD")).First().Hash;
+        Assert.Equal(new[] { "A é.txt" }, (await _git.GetCommitFilesAsync(_repo, accented)).Select(f => f.Status + " " + f.FilePath));
     }
 }
