@@ -221,6 +221,22 @@ public partial class SshClientService : IDisposable
                 string? passphraseSecretKeyText = null;
                 string? stalePassphraseSecretName = null;
 
+                // The secrets are encrypted before the live key is touched. Skipping here changes
+                // nothing and writes no sync entry, so the server copy still counts as newer and is
+                // pulled again next tick.
+                var encPK = "";
+                var encPH = "";
+                if (!string.IsNullOrEmpty(privKeyClear) && !SettingsService.TryProtect(privKeyClear, out encPK))
+                {
+                    CoreDiagnostics.Log("SSH_SYNC", $"Failed to encrypt synced SSH private key of '{localKey.Name}' — skipping this key, will retry next sync.");
+                    continue;
+                }
+                if (!string.IsNullOrEmpty(passphraseHint) && !SettingsService.TryProtect(passphraseHint, out encPH))
+                {
+                    CoreDiagnostics.Log("SSH_SYNC", $"Failed to encrypt synced SSH key passphrase of '{localKey.Name}' — skipping this key, will retry next sync.");
+                    continue;
+                }
+
                 lock (_lock)
                 {
                     var myKey = _keys.FirstOrDefault(k => k.Id == localKey.Id);
@@ -262,13 +278,6 @@ public partial class SshClientService : IDisposable
 
                 if (privateSecretName != null)
                 {
-                    // Skipping here writes no sync entry, so the server copy still counts as newer
-                    // and is pulled again next tick.
-                    if (!SettingsService.TryProtect(privKeyClear, out var encPK))
-                    {
-                        CoreDiagnostics.Log("SSH_SYNC", $"Failed to encrypt synced SSH private key '{privateSecretName}' — skipping this key, will retry next sync.");
-                        continue;
-                    }
                     _vault.AddOrUpdate(new VaultEntry
                     {
                         Name           = privateSecretName,
@@ -279,11 +288,6 @@ public partial class SshClientService : IDisposable
                 }
                 if (passphraseSecretKeyText != null)
                 {
-                    if (!SettingsService.TryProtect(passphraseHint, out var encPH))
-                    {
-                        CoreDiagnostics.Log("SSH_SYNC", $"Failed to encrypt synced SSH key passphrase '{passphraseSecretKeyText}' — skipping this key, will retry next sync.");
-                        continue;
-                    }
                     _vault.AddOrUpdate(new VaultEntry
                     {
                         Name           = passphraseSecretKeyText,

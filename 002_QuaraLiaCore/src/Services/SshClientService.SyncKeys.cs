@@ -245,6 +245,10 @@ public partial class SshClientService : IDisposable
                 string? privateSecretName = null;
                 string? passphraseSecretName = null;
                 string? removeLegacyPassphraseName = null;
+                // The secrets are encrypted before the live key is touched, so a failure leaves it
+                // as it was and the server copy is still the newer one next cycle.
+                var encryptedPrivate = SettingsService.Protect(privatePayload);
+                var encryptedPassphrase = SettingsService.Protect(passphrasePayload);
 
                 lock (_lock)
                 {
@@ -285,24 +289,22 @@ public partial class SshClientService : IDisposable
 
                 if (privateSecretName != null)
                 {
-                    var encrypted = SettingsService.Protect(privatePayload);
                     _vault.AddOrUpdate(new VaultEntry
                     {
                         Name = privateSecretName,
                         Category = VaultCategory.Ssh,
-                        ValueProtected = encrypted,
+                        ValueProtected = encryptedPrivate,
                         Tags = new List<string> { "ssh-key" }
                     });
                 }
 
                 if (passphraseSecretName != null)
                 {
-                    var encrypted = SettingsService.Protect(passphrasePayload);
                     _vault.AddOrUpdate(new VaultEntry
                     {
                         Name = passphraseSecretName,
                         Category = VaultCategory.Ssh,
-                        ValueProtected = encrypted,
+                        ValueProtected = encryptedPassphrase,
                         Tags = new List<string> { "ssh-passphrase" }
                     });
                 }
