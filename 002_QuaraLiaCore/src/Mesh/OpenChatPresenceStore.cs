@@ -30,6 +30,8 @@ public sealed class OpenChatPresenceStore : IDisposable
 
     private bool _disposed;
     private readonly object _lock = new();
+    // The owner this instance last published for; IsOpenElsewhere leaves its own entry out.
+    private string? _publishedOwnerId;
 
     public OpenChatPresenceStore(string? rootDir = null, Func<DateTime>? clock = null)
     {
@@ -56,6 +58,7 @@ public sealed class OpenChatPresenceStore : IDisposable
         // A null or empty owner is a silent no-op, since no later Clear could address such an
         // entry.
         if (string.IsNullOrEmpty(ownerId)) return;
+        _publishedOwnerId = ownerId;
         MutateExclusive(doc =>
         {
             // The whole entry is replaced, so chats closed since the last publish drop out. Ids
@@ -85,13 +88,14 @@ public sealed class OpenChatPresenceStore : IDisposable
     public bool IsOpenElsewhere(string? chatId)
     {
         if (string.IsNullOrEmpty(chatId)) return false;
-        return ReadFreshOpenChatIds().Contains(chatId, StringComparer.Ordinal);
+        return ReadFreshOpenChatIds(_publishedOwnerId).Contains(chatId, StringComparer.Ordinal);
     }
 
     /// <summary>Every chat id open in some process whose heartbeat is fresh (union across owners). Opportunistically
     /// rewrites the file to drop stale owners found along the way. Never throws — a corrupt or mid-rename file reads
-    /// as "nothing open" (empty), so a read failure degrades to "not marked open" rather than blocking a send.</summary>
-    public IReadOnlyList<string> ReadFreshOpenChatIds()
+    /// as "nothing open" (empty), so a read failure degrades to "not marked open" rather than blocking a send.
+    /// The chats of <paramref name="exceptOwnerId"/> are left out of the union.</summary>
+    public IReadOnlyList<string> ReadFreshOpenChatIds(string? exceptOwnerId = null)
     {
         PresenceDoc doc;
         try { doc = ReadDoc(); }
@@ -111,6 +115,7 @@ public sealed class OpenChatPresenceStore : IDisposable
             // ahead of this clock gives a negative difference and also counts as fresh.
             if (now - entry.HeartbeatUtc <= StaleAfter)
             {
+                if (owner == exceptOwnerId) continue;
                 foreach (var id in entry.OpenChatIds ?? new List<string>()) if (!string.IsNullOrEmpty(id)) fresh.Add(id);
             }
             else staleOwners.Add(owner);

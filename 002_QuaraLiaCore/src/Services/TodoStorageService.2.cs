@@ -141,7 +141,7 @@ public class TodoStorageService
 
         try
         {
-            var envelope = new TodoFile { SchemaVersion = 1, Items = items };
+            var envelope = new TodoFile { SchemaVersion = 2, Items = items };
             var json = JsonSerializer.Serialize(envelope, JsonDefaults.Options);
             // Serialization happens outside the lock so the lock is held only for the write
             // itself.

@@ -43,6 +43,12 @@ namespace QuaraLia.Core.Sync
         public const int DefaultThresholdBytes = 256 * 1024;
 
         /// <summary>
+        /// Ceiling on the decompressed size, the same as a pulled chat's (300 MiB minus 64 KiB). An envelope
+        /// that would expand past it is returned unchanged.
+        /// </summary>
+        public const int MaxDecompressedBytes = 300 * 1024 * 1024 - 64 * 1024;
+
+        /// <summary>
         /// Non-indented serialiser with relaxed escaping used for the envelope itself.
         /// </summary>
         private static readonly JsonSerializerOptions EnvelopeOptions = new()
@@ -92,7 +98,8 @@ namespace QuaraLia.Core.Sync
         /// <summary>
         /// Decompresses a JSON string produced by <see cref="Compress"/>.
         /// If the input is not a compressed envelope (no marker, invalid JSON, Base64
-        /// failure, decompression exception), the input is returned unchanged.
+        /// failure, decompression exception, output past <see cref="MaxDecompressedBytes"/>),
+        /// the input is returned unchanged.
         ///
         /// All errors are swallowed; a bad peer payload must never take down the caller.
         /// </summary>
@@ -136,7 +143,14 @@ namespace QuaraLia.Core.Sync
                 using var input = new MemoryStream(gz);
                 using var dec = new GZipStream(input, CompressionMode.Decompress);
                 using var output = new MemoryStream();
-                dec.CopyTo(output);
+                var buffer = new byte[81920];
+                int read;
+                while ((read = dec.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    if (output.Length + read > MaxDecompressedBytes)
+                        return dataJson;
+                    output.Write(buffer, 0, read);
+                }
 
                 return Encoding.UTF8.GetString(output.ToArray());
             }
