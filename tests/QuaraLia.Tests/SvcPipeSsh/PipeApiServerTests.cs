@@ -18,7 +18,7 @@ public sealed class PipeApiServerTests : IDisposable
     public void Dispose()
     {
         _server.Dispose();
-        Directory.Delete(_dir, recursive: true);
+        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
     }
 
     private string Sub(string name) => Directory.CreateDirectory(Path.Combine(_dir, name)).FullName;
