@@ -13,5 +13,7 @@ public partial class ChatInfoWindow : Window
         InitializeComponent();
         // Set after InitializeComponent so markup bindings resolve against this view model.
         DataContext = viewModel;
+        // The chat's details and token stats load once the window is up.
+        Loaded += (_, _) => _ = viewModel.LoadAsync();
     }
 }

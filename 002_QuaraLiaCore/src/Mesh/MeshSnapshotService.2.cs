@@ -90,13 +90,11 @@ public sealed class MeshSnapshotService : IDisposable
             : (sessions.Count == 1 ? sessions[0] : null);
         var workingDirectory = sessionInfo?.WorkingDirectory;
         var messageCount = sessionInfo?.MessageCount ?? 0;
-        // Every recent session is reported with isRunning false; per-session running state is not
-        // carried in this list.
         var recentSessions = sessions.Select(s => new
         {
             sessionId = s.SessionId,
             title = s.Title,
-            isRunning = false,
+            isRunning = s.IsProcessing,
             date = s.LastUserAt,
         }).ToList();
 
