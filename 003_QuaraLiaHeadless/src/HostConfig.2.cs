@@ -31,6 +31,7 @@ public sealed class HostConfig {
                 // The port must lie in 1..65535; a null result (JSON null) or a port of 0 also
                 // falls through to defaults.
                 if (loaded is { Port: > 0 and < 65536 }) {
+                    loaded.Relay ??= new RelayConfig();
                     fromDisk = true;
                     return loaded;
                 }

@@ -36,7 +36,7 @@ internal static class JsonBlockExtractor
                 if (fenceEnd > contentStart)
                 {
                     string candidate = text[contentStart..fenceEnd].Trim();
-                    if (candidate.Contains(keyNeedle) && IsValidJson(candidate))
+                    if (candidate.Contains(keyNeedle) && candidate.StartsWith('{') && IsValidJson(candidate))
                         return candidate;
                 }
             }

@@ -84,6 +84,15 @@ public sealed class RepoCommitRunner : IRepoCommitRunner
         }
 
         var diff = await _git.GetStagedDiffAsync(dir, ct);
+        if (diff is null)
+        {
+            return new RepoCommitResult
+            {
+                DisplayName = request.DisplayName,
+                Staged = true,
+                Error = "Could not read the staged changes — nothing was committed or pushed.",
+            };
+        }
         // A whitespace-only diff counts as nothing staged.
         if (string.IsNullOrWhiteSpace(diff))
         {

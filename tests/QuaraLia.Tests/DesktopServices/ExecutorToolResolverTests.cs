@@ -66,6 +66,20 @@ public sealed class ExecutorToolResolverTests : IDisposable
     }
 
     [Fact]
+    public async Task File_list_reports_the_total_and_omits_nothing_when_all_entries_fit()
+    {
+        File.WriteAllText(Path.Combine(_root, "a.txt"), "a");
+
+        var result = await new FileListTool().ExecuteAsync(
+            System.Text.Json.JsonDocument.Parse("{}").RootElement, new ExecutorToolScope(_root, "worker"), default);
+
+        using var doc = System.Text.Json.JsonDocument.Parse(result.Content);
+        Assert.Equal(2, doc.RootElement.GetProperty("total").GetInt32());
+        Assert.False(doc.RootElement.GetProperty("truncated").GetBoolean());
+        Assert.False(doc.RootElement.TryGetProperty("omitted", out _));
+    }
+
+    [Fact]
     public void Symlink_leading_out_of_the_project_is_refused()
     {
         var outside = Directory.CreateTempSubdirectory("ql-out-").FullName;

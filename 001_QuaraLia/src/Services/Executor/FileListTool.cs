@@ -111,7 +111,7 @@ namespace QuaraLia.Services.Executor
             {
                 entries = listed,
                 truncated,
-                omitted
+                total = omitted
             })));
         }
     }
