@@ -781,7 +781,7 @@ public sealed class ChatSyncEngine
     /// 300 MiB minus 64 KiB is 314,507,264 bytes. The same ceiling bounds both the wire read and
     /// the decompressed output.
     /// </summary>
-    private const int MaxPulledChatBytes = 300 * 1024 * 1024 - 64 * 1024;
+    internal const int MaxPulledChatBytes = 300 * 1024 * 1024 - 64 * 1024;
     /// <summary>
     /// 4 MiB minus 64 KiB is 4,128,768 bytes, and it is passed to MaybeCompress as the threshold.
     /// </summary>

@@ -46,7 +46,7 @@ namespace QuaraLia.Core.Sync
         /// Ceiling on the decompressed size, the same as a pulled chat's (300 MiB minus 64 KiB). An envelope
         /// that would expand past it is returned unchanged.
         /// </summary>
-        public const int MaxDecompressedBytes = 300 * 1024 * 1024 - 64 * 1024;
+        public const int MaxDecompressedBytes = QuaraLia.Core.Services.ChatSyncEngine.MaxPulledChatBytes;
 
         /// <summary>
         /// Non-indented serialiser with relaxed escaping used for the envelope itself.
