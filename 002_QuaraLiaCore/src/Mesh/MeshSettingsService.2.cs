@@ -103,7 +103,8 @@ public sealed class MeshSettingsService : IDisposable
         // could each save a copy lacking the other's change.
         lock (_settingsLock)
         {
-            var settings = _settings.Load();
+            if (!_settings.TryLoad(out var settings, out var loadError))
+                throw new MeshErrorException(MeshErrorCodes.Internal, $"Settings could not be read: {loadError}");
             switch (key)
             {
                 // The non-null assertions hold because the validation switch above set the

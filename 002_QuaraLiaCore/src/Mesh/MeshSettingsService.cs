@@ -120,8 +120,9 @@ public sealed class MeshSettingsService : IDisposable
         try
         {
             // Settings are reloaded inside the gate so the write starts from the latest saved
-            // state.
-            var settings = _settings.Load(true);
+            // state; an unreadable file is refused rather than overwritten with defaults.
+            if (!_settings.TryLoad(out var settings, out var loadError))
+                throw new MeshErrorException("INTERNAL", $"Settings could not be read: {loadError}");
             switch (key)
             {
                 case nameof(AppSettings.ReviewerEnabled): settings.ReviewerEnabled = boolValue!.Value; break;

@@ -21,6 +21,19 @@ public sealed class MeshSettingsServiceTests : TempDirTest
     }
 
     [Fact]
+    public async Task Update_OverAnUnreadableSettingsFile_IsRefusedAndLeavesTheFile()
+    {
+        var path = Path.Combine(Dir, "settings.json");
+        const string truncated = "{ \"NewProjectsRoot\": \"/tmp/p\"";
+        File.WriteAllText(path, truncated);
+
+        var result = await Send(_router, "settings.update", new { key = "ReviewAutoRetries", value = 7 });
+
+        Assert.Equal(MeshErrorCodes.Internal, result.Error!.Code);
+        Assert.Equal(truncated, File.ReadAllText(path));
+    }
+
+    [Fact]
     public async Task Get_ReportsTheDefaultNewProjectsRootAsAnAbsolutePath()
     {
         var root = Data(await Send(_router, "settings.get")).GetProperty("newProjectsRoot").GetString();
